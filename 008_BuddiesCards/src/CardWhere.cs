@@ -1,0 +1,14 @@
+namespace Buddies.Cards
+{
+    /// <summary>
+    /// Where a card currently is.
+    /// </summary>
+    public enum CardWhere
+    {
+        Archive,
+        Vale,
+        Market,
+        Capsule,
+        Home,
+    }
+}

@@ -1,0 +1,38 @@
+namespace Buddies.Body.Kit
+{
+    /// <summary>
+    /// Each member names a standard easing curve for act timing.
+    /// </summary>
+    public enum ActEase : byte
+    {
+        Linear,
+        InQuad,
+        OutQuad,
+        InOutQuad,
+        OutBack,
+        InBack,
+        OutElastic,
+        Step,
+        OutCubic,
+        InCubic,
+        InOutCubic,
+        InOutSine,
+    }
+
+    /// <summary>
+    /// Says what an act does when it reaches its end.
+    /// </summary>
+    public enum ActEnd : byte
+    {
+        OneShot,
+        Loop,
+        Hold,
+    }
+
+    public enum ActSlot : byte
+    {
+        Base,
+        Act,
+        Over,
+    }
+}

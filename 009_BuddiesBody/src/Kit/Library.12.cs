@@ -1,0 +1,295 @@
+namespace Buddies.Body.Kit
+{
+    public static partial class Library
+    {
+        // ----- hearth.admire.sit ----------------------------------------
+
+        private static ActClip HhAdmireSit() => VzOne("hearth.admire.sit", 2.4,
+            VzEv("sit", 0.30f, "look", 1.0f, "look", 1.7f),
+            AX.Join(AX.Tr(
+                VzT(A.Crouch, 0, 0f, .4f, 0.32f, 2f, 0.32f, 2.4f, 0f),
+                VzT(A.Pitch, 0, 0f, .4f, -4f, 2f, -4f, 2.4f, 0f),
+                VzT(A.Sy, 0, 0f, .8f, 0.012f, 1.4f, -0.008f, 2f, 0.010f, 2.4f, 0f),
+                VzT(A.HeadTilt, 0, 0f, .6f, 0.08f, 1.4f, -0.06f, 2f, 0f, 2.4f, 0f),
+                VzT(A.EarPerk, 0, 0f, .4f, 0.2f, 2f, 0.2f, 2.4f, 0f),
+                VzT(A.TailWag, 0, 0f, .4f, 0.6f, 2f, 0.6f, 2.4f, 0f),
+                VzT(A.TailRate, 0, 0f, .4f, 1.5f, 2f, 1.5f, 2.4f, 0f),
+                VzT(A.Smile, 0, 1f, .4f, 1.25f, 2.2f, 1.25f, 2.4f, 1.1f),
+                VzT(A.Lids, 0, 0f, .4f, -0.15f, 2f, -0.15f, 2.4f, 0f),
+                VzT(A.Shine, 0, 0f, .4f, 0.55f, 2.2f, 0.50f, 2.4f, 0.3f),
+                VzT(A.Pupil, 0, 0f, .4f, 0.25f, 2.2f, 0.20f, 2.4f, 0.1f),
+                VzT(A.Cat, 0, 0f, .6f, 0.2f, 2f, 0.2f, 2.4f, 0f),
+                VzT(A.BrowUp, 0, 0f, .4f, 0.12f, 2f, 0.12f, 2.4f, 0f),
+                VzP(A.Blush, 0, 0f, .6f, 0.25f, 2f, 0.25f, 2.4f, 0f),
+                VzT(A.NY, 0, 0f, .4f, -0.12f, 2f, -0.12f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.FY, 0, 0f, .4f, -0.12f, 2f, -0.12f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.NZ, 0, 0.12f, 2f, 0.12f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.FZ, 0, 0.12f, 2f, 0.12f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.NX, 0, -0.10f, 2f, -0.10f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.FX, 0, -0.10f, 2f, -0.10f, 2.3f, 0f, 2.4f, 0f)),
+            HhK(2.4f, 0.35f, 2f, 2.3f, 0.5f)));
+
+        // ----- hearth.admire.dream --------------------------------------
+
+        private static ActClip HhAdmireDream() => VzOne("hearth.admire.dream", 2.4,
+            VzEv("sit", 0.30f, "blink", 1.3f, "sigh", 1.9f),
+            AX.Join(AX.Tr(
+                VzT(A.Crouch, 0, 0f, .4f, 0.30f, 2f, 0.30f, 2.4f, 0f),
+                VzT(A.Lean, 0, 0f, .4f, 0.08f, 2f, 0.08f, 2.4f, 0f),
+                VzT(A.Pitch, 0, 0f, .4f, 3f, 2f, 3f, 2.4f, 0f),
+                VzT(A.HeadTilt, 0, 0f, .5f, 0.20f, 1.6f, 0.22f, 2.1f, 0.10f, 2.4f, 0f),
+                VzT(A.HeadRoll, 0, 0f, .5f, 0.08f, 2f, 0.08f, 2.4f, 0f),
+                VzT(A.Sy, 0, 0f, 1.9f, 0.010f, 2.1f, -0.020f, 2.3f, 0f, 2.4f, 0f),
+                VzT(A.EarDroop, 0, 0f, .5f, 0.15f, 2f, 0.15f, 2.4f, 0f),
+                VzT(A.TailWag, 0, 0f, .4f, 0.4f, 2f, 0.4f, 2.4f, 0f),
+                VzT(A.TailRate, 0, 0f, .4f, 1f, 2f, 1f, 2.4f, 0f),
+                VzT(A.Smile, 0, 1f, .4f, 1.2f, 2.2f, 1.2f, 2.4f, 1.1f),
+                VzT(A.Lids, 0, 0f, .4f, -0.40f, 1.2f, -0.40f, 1.3f, -1f, ActEase.InQuad, 1.5f, -0.40f, 2.2f, -0.40f, 2.4f, 0f),
+                VzT(A.Closed, 0, 1f),
+                VzT(A.Shine, 0, 0f, .4f, 0.5f, 2.2f, 0.45f, 2.4f, 0.25f),
+                VzT(A.Cat, 0, 0f, .7f, 0.25f, 2f, 0.25f, 2.4f, 0f),
+                VzT(A.Puff, 0, 0f, 1.8f, 0f, 1.95f, 0.30f, 2.1f, 0f, 2.4f, 0f),
+                VzT(A.Round, 0, 0f, 1.95f, 0.3f, 2.2f, 0.1f, 2.4f, 0f),
+                VzP(A.Blush, 0, 0f, .6f, 0.30f, 2f, 0.30f, 2.4f, 0f),
+                VzT(A.NK, 0, 0f, .5f, 0.85f, 2f, 0.85f, 2.25f, 0f, 2.4f, 0f),
+                VzT(A.NH, 0, 0f, .5f, 1f, 2.25f, 1f, 2.4f, 0f),
+                VzT(A.NX, 0, 0.02f, 2.25f, 0.02f, 2.4f, 0f),
+                VzT(A.NY, 0, -0.04f, 2.25f, -0.04f, 2.4f, 0f),
+                VzT(A.NZ, 0, -0.02f, 2.25f, -0.02f, 2.4f, 0f),
+                VzT(A.FK, 0, 0f, .5f, 0.45f, 2f, 0.45f, 2.25f, 0f, 2.4f, 0f),
+                VzT(A.FY, 0, -0.1f, 2f, -0.1f, 2.25f, 0f, 2.4f, 0f),
+                VzT(A.FZ, 0, 0.12f, 2f, 0.12f, 2.25f, 0f, 2.4f, 0f),
+                VzT(A.FX, 0, -0.1f, 2f, -0.1f, 2.25f, 0f, 2.4f, 0f))));
+
+        // ----- hearth.stretch.big ---------------------------------------
+
+        private static ActClip HhStretchBig() => VzOne("hearth.stretch.big", 1.7,
+            VzEv("wake", 0.30f, "yawn", 0.75f, "morning", 1.4f),
+            AX.Join(AX.Tr(
+                VzT(A.Lids, 0, -1f, .2f, -1f, .4f, -0.3f, ActEase.OutQuad, .9f, -0.9f, ActEase.InQuad, 1.2f, -1f, 1.4f, -0.2f, ActEase.OutQuad, 1.7f, 0f),
+                VzT(A.Closed, 0, 1f, .4f, -0.4f, 1.2f, -0.4f, 1.7f, 0f),
+                VzT(A.Open, 0, 0f, .35f, 0.05f, .6f, 0.95f, ActEase.InOutSine, 1f, 1f, 1.3f, 0.02f, 1.7f, 0f),
+                VzT(A.Round, 0, 0f, .45f, 0.3f, 1f, 0.35f, 1.3f, 0.1f, 1.7f, 0f),
+                VzT(A.Wide, 0, 0f, .55f, 0.15f, 1f, 0.15f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.Tongue, 0, 0f, .5f, 0.3f, 1.05f, 0.35f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.Smile, 0, 0.5f, .5f, 0.1f, 1.3f, 0.6f, 1.7f, 1.1f),
+                VzT(A.BrowUp, 0, 0f, .5f, 0.5f, 1f, 0.55f, 1.3f, 0.1f, 1.7f, 0f),
+                VzT(A.BrowIn, 0, 0f, .5f, 0.4f, 1f, 0.45f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.Tears, 0, 0f, 1.1f, 0f, 1.4f, 0.3f, 1.7f, 0.1f),
+                VzT(A.NK, 0, 0f, .3f, 0f, .6f, 0.9f, 1.05f, 0.9f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.FK, 0, 0f, .3f, 0f, .6f, 0.9f, 1.05f, 0.9f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.NY, 0, 0.1f, .6f, 0.6f, 1f, 0.65f, 1.3f, 0.1f, 1.7f, 0f),
+                VzT(A.FY, 0, 0.1f, .6f, 0.6f, 1f, 0.65f, 1.3f, 0.1f, 1.7f, 0f),
+                VzT(A.NX, 0, 0.12f, 1.3f, 0.12f, 1.7f, 0f),
+                VzT(A.FX, 0, 0.12f, 1.3f, 0.12f, 1.7f, 0f),
+                VzT(A.ChestUp, 0, 0f, .6f, 0.10f, 1f, 0.10f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.Sy, 0, 0f, .6f, 0.06f, 1f, 0.07f, 1.3f, -0.03f, 1.5f, 0f, 1.7f, 0f),
+                VzT(A.Pitch, 0, 0f, .6f, -6f, 1f, -6f, 1.3f, 0f, 1.7f, 0f),
+                VzT(A.HeadPitch, 0, 0.06f, .6f, -0.20f, 1f, -0.22f, 1.3f, 0.03f, 1.7f, 0f),
+                VzT(A.EarPerk, 0, 0f, .6f, 0.6f, 1.1f, 0.6f, 1.4f, 0.2f, 1.7f, 0f),
+                VzT(A.Tremble, 0, 0f, .65f, 0f, .75f, 0.004f, .98f, 0.004f, 1.1f, 0f, 1.7f, 0f),
+                VzT(A.TailWag, 0, 0f, 1.3f, 1.2f, 1.55f, 1.4f, 1.7f, 0f),
+                VzT(A.TailRate, 0, 0f, 1.3f, 3f, 1.55f, 4f, 1.7f, 0f))));
+
+        // ----- hearth.stretch.shake -------------------------------------
+
+        private static ActClip HhStretchShake() => VzOne("hearth.stretch.shake", 1.6,
+            VzEv("wake", 0.25f, "stretch", 0.55f, "shake", 0.95f),
+            AX.Join(AX.Tr(
+                VzT(A.Lids, 0, -1f, .2f, -1f, .45f, -0.2f, ActEase.OutQuad, .85f, -0.8f, .98f, -1f, 1.1f, -0.1f, ActEase.OutQuad, 1.6f, 0f),
+                VzT(A.Closed, 0, 1f, .45f, -0.3f, .9f, -0.3f, 1.6f, 0f),
+                VzT(A.Smile, 0, 0.5f, .5f, 0.4f, .9f, 0.5f, 1.2f, 1.25f, 1.6f, 1.15f),
+                VzT(A.Squeeze, 0, 0f, .85f, 0f, .98f, 0.9f, 1.1f, 0f),
+                VzT(A.BrowUp, 0, 0f, .5f, 0.3f, .9f, 0.2f, 1.3f, 0.25f, 1.6f, 0f),
+                VzT(A.Open, 0, 0f, .5f, 0.08f, .85f, 0.12f, 1.0f, 0f, 1.6f, 0f),
+                VzT(A.Shine, 0, 0f, 1.2f, 0.5f, 1.6f, 0.4f),
+                VzT(A.NK, 0, 0f, .3f, 0f, .55f, 0.9f, .9f, 0.9f, 1.1f, 0f, 1.6f, 0f),
+                VzT(A.FK, 0, 0f, .3f, 0f, .55f, 0.9f, .9f, 0.9f, 1.1f, 0f, 1.6f, 0f),
+                VzT(A.NY, 0, 0.1f, .55f, 0.55f, .9f, 0.55f, 1.1f, 0.1f, 1.6f, 0f),
+                VzT(A.FY, 0, 0.1f, .55f, 0.55f, .9f, 0.55f, 1.1f, 0.1f, 1.6f, 0f),
+                VzT(A.NX, 0, 0.12f, 1.1f, 0.12f, 1.6f, 0f),
+                VzT(A.FX, 0, 0.12f, 1.1f, 0.12f, 1.6f, 0f),
+                VzT(A.ChestUp, 0, 0f, .55f, 0.08f, .9f, 0.08f, 1.1f, 0f, 1.6f, 0f),
+                VzT(A.HeadPitch, 0, 0.06f, .55f, -0.18f, .9f, -0.18f, 1.1f, 0f, 1.6f, 0f),
+                VzT(A.Roll, 0, 0f, VzW(1f, 0.06f, 8, 8f, -8f), 1.5f, 0f, 1.6f, 0f),
+                VzT(A.HeadYaw, 0, 0f, VzW(1f, 0.06f, 8, 0.25f, -0.25f), 1.5f, 0f, 1.6f, 0f),
+                VzT(A.EarL, 0, 0f, VzW(1f, 0.06f, 8, 0.6f, -0.3f), 1.5f, 0f, 1.6f, 0f),
+                VzT(A.EarR, 0, 0f, VzW(1f, 0.06f, 8, -0.3f, 0.6f), 1.5f, 0f, 1.6f, 0f),
+                VzT(A.Tremble, 0, 0f, 1f, 0.012f, 1.45f, 0.012f, 1.55f, 0f, 1.6f, 0f),
+                VzT(A.Squash, 0, 0f, .98f, 0.04f, 1.45f, 0.04f, 1.55f, 0f, 1.6f, 0f),
+                VzT(A.TailWag, 0, 0f, 1f, 2f, 1.45f, 2f, 1.6f, 0f),
+                VzT(A.TailRate, 0, 0f, 1f, 8f, 1.45f, 8f, 1.6f, 0f))));
+
+        // ----- hearth.practice.eager ------------------------------------
+
+        private static ActClip HhPracEager() => VzOne("hearth.practice.eager", 0.9,
+            VzEv("plop", 0.40f, "hop", 0.70f),
+            AX.Join(AX.Tr(
+                VzT(A.Up, 0, 0f, .12f, 0.05f, ActEase.OutQuad, .24f, 0f, ActEase.InQuad, .66f, 0f, .76f, 0.08f, ActEase.OutQuad, .88f, 0f),
+                VzT(A.Pitch, 0, 0f, .30f, 12f, .46f, 12f, .60f, 0f, .9f, 0f),
+                VzT(A.Crouch, 0, 0f, .30f, 0.12f, .46f, 0.12f, .60f, 0f, .9f, 0f),
+                VzT(A.Squash, 0, 0f, .38f, 0f, .42f, 0.06f, .52f, 0f, .9f, 0f),
+                VzT(A.HeadPitch, 0, 0f, .30f, 0.20f, .46f, 0.20f, .62f, -0.05f, .9f, 0f),
+                VzT(A.Roll, 0, 0f, .50f, 0f, .55f, 3f, .62f, -3f, .7f, 0f, .9f, 0f),
+                VzT(A.EarPerk, 0, 0f, .15f, 0.8f, .8f, 0.8f, .9f, 0f),
+                VzT(A.TailWag, 0, 0f, .1f, 2.5f, .8f, 2.5f, .9f, 0f),
+                VzT(A.TailRate, 0, 0f, .1f, 9f, .8f, 9f, .9f, 0f),
+                VzT(A.Smile, 0, 1f, .15f, 1.4f, .9f, 1.4f),
+                VzT(A.Open, 0, 0f, .15f, 0.2f, .8f, 0.2f, .9f, 0.1f),
+                VzT(A.Teeth, 0, 0f, .15f, 0.35f, .9f, 0.3f),
+                VzT(A.Tongue, 0, 0f, .3f, 0.3f, .46f, 0.3f, .6f, 0f),
+                VzT(A.Lower, 0, 0f, .15f, 0.3f, .9f, 0.25f),
+                VzT(A.Shine, 0, 0f, .15f, 0.5f, .9f, 0.5f),
+                VzT(A.BrowUp, 0, 0f, .15f, 0.3f, .9f, 0.25f),
+                VzT(A.Pupil, 0, 0f, .15f, 0.2f, .9f, 0.15f),
+                VzT(A.NY, 0, 0f, .14f, -0.18f, .46f, -0.18f, .56f, 0.04f, .86f, 0f, .9f, 0f),
+                VzT(A.FY, 0, 0f, .14f, -0.18f, .46f, -0.18f, .56f, 0.04f, .86f, 0f, .9f, 0f)),
+            HhKZ(0.9f, 0.12f, 0.52f, 0.86f, 1f, 0.30f, -0.04f)));
+
+        // ----- hearth.practice.proud ------------------------------------
+
+        private static ActClip HhPracProud() => VzOne("hearth.practice.proud", 0.9,
+            VzEv("place", 0.36f, "proud", 0.66f),
+            AX.Join(AX.Tr(
+                VzT(A.Pitch, 0, 0f, .24f, 10f, .44f, 10f, .60f, -2f, .9f, 0f),
+                VzT(A.Crouch, 0, 0f, .24f, 0.12f, .44f, 0.12f, .60f, 0f, .9f, 0f),
+                VzT(A.Lean, 0, 0f, .24f, 0.08f, .44f, 0.08f, .60f, -0.06f, .78f, -0.04f, .9f, 0f),
+                VzT(A.ChestUp, 0, 0f, .60f, 0f, .72f, 0.14f, .84f, 0.12f, .9f, 0f),
+                VzT(A.HeadPitch, 0, 0f, .24f, 0.22f, .44f, 0.22f, .62f, -0.10f, .9f, 0f),
+                VzT(A.EarPerk, 0, 0f, .15f, 0.50f, .66f, 0.50f, .74f, 0.9f, .9f, 0f),
+                VzT(A.TailWag, 0, 0f, .55f, 0f, .70f, 2.4f, .86f, 2f, .9f, 0f),
+                VzT(A.TailRate, 0, 0f, .55f, 0f, .70f, 8f, .86f, 8f, .9f, 0f),
+                VzT(A.Smile, 0, 1f, .24f, 0.8f, .5f, 0.85f, .66f, 1.45f, .9f, 1.35f),
+                VzT(A.Tongue, 0, 0f, .24f, 0.4f, .5f, 0.4f, .62f, 0f),
+                VzT(A.BrowKnit, 0, 0f, .24f, 0.2f, .5f, 0.2f, .62f, 0f),
+                VzT(A.Lower, 0, 0f, .24f, 0.15f, .5f, 0.15f, .66f, 0.3f, .9f, 0.25f),
+                VzT(A.Shine, 0, 0f, .60f, 0f, .72f, 0.70f, .9f, 0.55f),
+                VzT(A.BrowUp, 0, 0f, .62f, 0f, .72f, 0.4f, .9f, 0.3f),
+                VzT(A.Lids, 0, 0f, .24f, -0.10f, .5f, -0.10f, .66f, 0.2f, .9f, 0.1f),
+                VzP(A.Blush, 0, 0f, .66f, 0.3f, .84f, 0.3f, .9f, 0f),
+                VzT(A.NY, 0, 0f, .18f, -0.16f, .44f, -0.16f, .5f, -0.08f, .56f, -0.16f, .62f, 0f, .9f, 0f),
+                VzT(A.FY, 0, 0f, .18f, -0.16f, .44f, -0.16f, .5f, -0.08f, .56f, -0.16f, .62f, 0f, .9f, 0f)),
+            HhKZ(0.9f, 0.14f, 0.50f, 0.64f, 1f, 0.30f, -0.05f)));
+
+        // ----- hearth.warm.cosy (looping) -------------------------------
+
+        private static ActClip HhWarmCosy() => VzFade(VzLoop("hearth.warm.cosy", 3.2,
+            VzT(A.Crouch, 0, 0.34f),
+            VzT(A.Pitch, 0, -3f),
+            VzT(A.Lean, 0, 0.06f, 1.6f, 0.12f, ActEase.InOutSine, 3.2f, 0.06f, ActEase.InOutSine),
+            VzT(A.Sy, 0, 0f, 1.6f, 0.012f, ActEase.InOutSine, 3.2f, 0f, ActEase.InOutSine),
+            VzT(A.HeadPitch, 0, 0.06f, 1.6f, 0.02f, ActEase.InOutSine, 3.2f, 0.06f, ActEase.InOutSine),
+            VzT(A.EarPerk, 0, 0.15f),
+            VzT(A.EarL, 0, 0f, 1.7f, 0f, 1.8f, 0.35f, 2f, 0f, 3.2f, 0f),
+            VzT(A.TailWag, 0, 0.5f),
+            VzT(A.TailRate, 0, 1.4f),
+            VzT(A.NK, 0, 0.85f),
+            VzT(A.FK, 0, 0.85f),
+            VzT(A.NZ, 0, 0.38f),
+            VzT(A.FZ, 0, 0.38f),
+            VzT(A.NY, 0, 0.06f, 1.6f, 0.10f, ActEase.InOutSine, 3.2f, 0.06f, ActEase.InOutSine),
+            VzT(A.FY, 0, 0.06f, 1.6f, 0.10f, ActEase.InOutSine, 3.2f, 0.06f, ActEase.InOutSine),
+            VzT(A.NX, 0, -0.06f),
+            VzT(A.FX, 0, -0.06f),
+            VzT(A.Smile, 0, 1.15f),
+            VzT(A.Lids, 0, -0.30f),
+            VzT(A.Lower, 0, 0.20f),
+            VzT(A.Shine, 0, 0.50f),
+            VzT(A.Pupil, 0, 0.20f),
+            VzT(A.Cat, 0, 0.15f),
+            VzT(A.Blush, 0, 0.25f)), 0.35f, 0.40f);
+
+        // ----- hearth.warm.sway (looping) -------------------------------
+
+        private static ActClip HhWarmSway() => VzFade(VzLoop("hearth.warm.sway", 3.6,
+            VzT(A.Crouch, 0, 0.36f),
+            VzT(A.Pitch, 0, 2f),
+            VzT(A.ArmTuck, 0, 0.50f),
+            VzT(A.Roll, 0, 0f, 0.9f, 3f, ActEase.InOutSine, 2.7f, -3f, ActEase.InOutSine, 3.6f, 0f, ActEase.InOutSine),
+            VzT(A.HeadRoll, 0, 0f, 0.9f, 0.06f, ActEase.InOutSine, 2.7f, -0.06f, ActEase.InOutSine, 3.6f, 0f, ActEase.InOutSine),
+            VzT(A.HeadTilt, 0, 0.06f),
+            VzT(A.Sy, 0, 0f, 1.8f, 0.012f, ActEase.InOutSine, 3.6f, 0f, ActEase.InOutSine),
+            VzT(A.EarDroop, 0, 0.12f),
+            VzT(A.TailWag, 0, 0.4f),
+            VzT(A.TailRate, 0, 1.2f),
+            VzT(A.Smile, 0, 1.2f),
+            VzT(A.Lids, 0, -0.25f),
+            VzT(A.Shine, 0, 0.45f),
+            VzT(A.Cat, 0, 0.20f),
+            VzT(A.Open, 0, 0.05f),
+            VzT(A.Round, 0, 0.12f),
+            VzT(A.Blush, 0, 0.2f)), 0.35f, 0.40f);
+
+        // ----- hearth.tend.bow ------------------------------------------
+
+        private static ActClip HhTendBow() => VzOne("hearth.tend.bow", 1.2,
+            VzEv("lay", 0.50f, "hush", 0.80f),
+            AX.Join(AX.Tr(
+                VzT(A.Pitch, 0, 0f, .25f, 14f, .85f, 14f, 1.10f, 0f, 1.2f, 0f),
+                VzT(A.Crouch, 0, 0f, .25f, 0.34f, .85f, 0.34f, 1.10f, 0f, 1.2f, 0f),
+                VzT(A.HeadPitch, 0, 0f, .25f, 0.3f, .85f, 0.3f, 1.1f, 0f, 1.2f, 0f),
+                VzT(A.EarDroop, 0, 0f, .25f, 0.5f, .95f, 0.5f, 1.2f, 0f),
+                VzT(A.TailWag, 0, 0f, .3f, 0.1f, 1f, 0f, 1.2f, 0f),
+                VzT(A.Smile, 0, 0.3f, .3f, 0.15f, .9f, 0.2f, 1.2f, 0.3f),
+                VzT(A.BrowIn, 0, 0f, .3f, 0.45f, .9f, 0.4f, 1.2f, 0f),
+                VzT(A.LidTilt, 0, 0f, .3f, -0.35f, .9f, -0.3f, 1.2f, 0f),
+                VzT(A.Lids, 0, 0f, .3f, -0.25f, .9f, -0.2f, 1.2f, 0f),
+                VzT(A.Tears, 0, 0f, .5f, 0.25f, 1f, 0.3f, 1.2f, 0.1f),
+                VzT(A.Shine, 0, 0f, .4f, 0.4f, 1.2f, 0.35f),
+                VzT(A.NY, 0, 0f, .18f, -0.2f, .4f, -0.34f, .55f, -0.34f, .66f, -0.28f, .86f, 0f, 1.2f, 0f),
+                VzT(A.FY, 0, 0f, .18f, -0.2f, .4f, -0.34f, .55f, -0.34f, .66f, -0.28f, .86f, 0f, 1.2f, 0f)),
+            HhKZ(1.2f, 0.16f, 0.76f, 0.92f, 1f, 0.30f, -0.04f)));
+
+        // ----- hearth.tend.hush -----------------------------------------
+
+        private static ActClip HhTendHush() => VzOne("hearth.tend.hush", 1.3,
+            VzEv("lay", 0.45f, "hush", 0.75f),
+            AX.Join(AX.Tr(
+                VzT(A.Pitch, 0, 0f, .25f, 10f, .95f, 10f, 1.20f, 0f, 1.3f, 0f),
+                VzT(A.Crouch, 0, 0f, .25f, 0.38f, .95f, 0.38f, 1.20f, 0f, 1.3f, 0f),
+                VzT(A.HeadPitch, 0, 0f, .25f, 0.25f, .95f, 0.25f, 1.20f, 0f, 1.3f, 0f),
+                VzT(A.HeadTilt, 0, 0f, .5f, 0f, .8f, 0.15f, 1.10f, 0.10f, 1.3f, 0f),
+                VzT(A.EarDroop, 0, 0f, .25f, 0.55f, 1f, 0.55f, 1.3f, 0f),
+                VzT(A.Sy, 0, 0f, 1f, 0f, 1.12f, -0.02f, 1.3f, 0f),
+                VzT(A.Smile, 0, 0.3f, .3f, 0.2f, 1f, 0.25f, 1.3f, 0.3f),
+                VzT(A.BrowIn, 0, 0f, .3f, 0.5f, 1f, 0.4f, 1.3f, 0f),
+                VzT(A.LidTilt, 0, 0f, .3f, -0.4f, 1f, -0.3f, 1.3f, 0f),
+                VzT(A.Lids, 0, 0f, .35f, -0.4f, .62f, -1f, ActEase.InQuad, 1f, -1f, 1.2f, -0.3f, 1.3f, 0f),
+                VzT(A.Closed, 0, 1f),
+                VzT(A.Tears, 0, 0f, .55f, 0.3f, 1f, 0.35f, 1.3f, 0.1f),
+                VzT(A.Round, 0, 0f, .7f, 0.2f, .9f, 0.20f, 1.1f, 0f, 1.3f, 0f),
+                VzT(A.Shine, 0, 0f, .4f, 0.4f, 1.3f, 0.30f),
+                VzT(A.NK, 0, 0f, .15f, 1f, .5f, 1f, .62f, 0f, 1.3f, 0f),
+                VzT(A.NY, 0, 0f, .15f, -0.30f, .45f, -0.34f, .62f, 0f, 1.3f, 0f),
+                VzT(A.NZ, 0, 0.28f, .55f, 0.28f, .66f, 0f, 1.3f, 0f),
+                VzT(A.NX, 0, -0.04f, .55f, -0.04f, .66f, 0f, 1.3f, 0f),
+                VzT(A.FK, 0, 0f, .15f, 1f, .5f, 1f, .6f, 0f, .72f, 0.8f, 1.1f, 0.8f, 1.25f, 0f, 1.3f, 0f),
+                VzT(A.FH, 0, 0f, .15f, 0f, .6f, 0f, .72f, 0.4f, 1.1f, 0.4f, 1.25f, 0f, 1.3f, 0f),
+                VzT(A.FY, 0, 0f, .15f, -0.30f, .45f, -0.34f, .6f, 0f, 1.3f, 0f),
+                VzT(A.FZ, 0, 0.28f, .55f, 0.28f, .66f, 0f, 1.3f, 0f),
+                VzT(A.FX, 0, -0.04f, .55f, -0.04f, .66f, 0f, 1.3f, 0f))));
+
+        // ----- hearth.gifthome.offer ------------------------------------
+
+        private static ActClip HhGiftOffer() => VzOne("hearth.gifthome.offer", 1.0,
+            VzEv("set", 0.40f, "look", 0.62f),
+            AX.Join(AX.Tr(
+                VzT(A.Lean, 0, 0f, .20f, 0.08f, .46f, 0.08f, .66f, -0.04f, .96f, 0f, 1f, 0f),
+                VzT(A.Up, 0, 0f, .30f, 0.02f, .46f, 0.02f, .60f, 0f, .78f, 0.05f, ActEase.OutQuad, .9f, 0f, 1f, 0f),
+                VzT(A.Squash, 0, 0f, .40f, 0f, .44f, 0.04f, .52f, 0f, 1f, 0f),
+                VzT(A.HeadRoll, 0, 0f, .56f, 0f, .72f, 0.10f, .92f, 0.08f, 1f, 0f),
+                VzT(A.HeadPitch, 0, 0f, .20f, 0.08f, .46f, 0.08f, .66f, -0.06f, .96f, 0f, 1f, 0f),
+                VzT(A.EarPerk, 0, 0f, .20f, 0.4f, .6f, 0.4f, .72f, 0.9f, .95f, 0.5f, 1f, 0f),
+                VzT(A.TailWag, 0, 0f, .55f, 0f, .7f, 2.4f, .95f, 2f, 1f, 0f),
+                VzT(A.TailRate, 0, 0f, .55f, 0f, .7f, 8f, .95f, 8f, 1f, 0f),
+                VzT(A.Smile, 0, 1f, .2f, 0.95f, .56f, 1f, .7f, 1.45f, 1f, 1.35f),
+                VzT(A.Shine, 0, 0f, .6f, 0f, .72f, 0.75f, 1f, 0.6f),
+                VzT(A.BrowUp, 0, 0f, .6f, 0f, .72f, 0.4f, 1f, 0.3f),
+                VzT(A.Lids, 0, 0f, .2f, -0.05f, .56f, -0.05f, .72f, 0.2f, 1f, 0.1f),
+                VzT(A.Pupil, 0, 0f, .66f, 0.25f, 1f, 0.20f),
+                VzP(A.Blush, 0, 0f, .7f, 0.3f, .9f, 0.3f, 1f, 0f),
+                VzT(A.NY, 0, 0f, .14f, 0.12f, .44f, 0.12f, .56f, 0.02f, .86f, 0f, 1f, 0f),
+                VzT(A.FY, 0, 0f, .14f, 0.12f, .44f, 0.12f, .56f, 0.02f, .86f, 0f, 1f, 0f)),
+            HhKZ(1f, 0.12f, 0.50f, 0.66f, 1f, 0.40f, -0.05f)));
+    }
+}

@@ -1,0 +1,11 @@
+namespace Buddies.Body
+{
+    /// <summary>
+    /// Names which view receives the motes.
+    /// </summary>
+    public enum MotesTarget
+    {
+        BuddyView,
+        Vale,
+    }
+}

@@ -1,0 +1,52 @@
+namespace Buddies.Evolution.Pixels
+{
+    /// <summary>
+    /// Enum values follow declaration order, so reordering members changes any stored numbers.
+    /// </summary>
+    public enum BattleRules
+    {
+        Legacy,
+        Buddies,
+        Arena,
+        Arena29,
+        Evo,
+    }
+
+    public struct DamageResult
+    {
+        public int Damage;
+        public bool IsCrit;
+        public bool IsMiss;
+        public string Affinity;
+    }
+
+    public static class PassiveKind
+    {
+        /// <summary>
+        /// Lowercase string keys compared by exact text, so a change of case makes a different
+        /// kind.
+        /// </summary>
+        public const string Regen = "regen";
+        public const string Overclock = "overclock";
+        public const string Thorns = "thorns";
+        public const string Lifesteal = "lifesteal";
+        public const string Bulwark = "bulwark";
+        public const string Laststand = "laststand";
+    }
+
+    public static class StatusKind
+    {
+        /// <summary>
+        /// Status keys are lowercase strings with underscores.
+        /// </summary>
+        public const string Burn = "burn";
+        public const string Freeze = "freeze";
+        public const string Poison = "poison";
+        public const string Stun = "stun";
+        public const string Shock = "shock";
+        public const string VoidDrain = "void_drain";
+        public const string AtkUp = "atk_up";
+        public const string DefDown = "def_down";
+        public const string Jam = "jam";
+    }
+}

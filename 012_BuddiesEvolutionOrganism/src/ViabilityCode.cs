@@ -1,0 +1,12 @@
+using System;
+
+namespace Buddies.Evolution.Organism
+{
+    /// <summary>
+    /// Backed by byte; Ok is 0 and is the default value of the enum.
+    /// </summary>
+    public enum ViabilityCode : byte
+    {
+        Ok, MissingKernel, BrainNoCompile, Exception, DiesInFirstExecution, TooLong,
+    }
+}
