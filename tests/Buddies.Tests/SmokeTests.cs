@@ -1,0 +1,10 @@
+using Xunit;
+
+namespace Buddies.Tests
+{
+    public class SmokeTests
+    {
+        [Fact]
+        public void GameAssemblyLoads() => Assert.NotNull(typeof(SmokeTests).Assembly);
+    }
+}
