@@ -587,13 +587,13 @@ namespace UnityEngine
         public void GetUVs(int ch, List<Vector4> l) { l.Clear(); if (_uv[ch] != null) l.AddRange(_uv[ch]); }
         public void GetTriangles(List<int> l, int sub) { l.Clear(); l.AddRange(_sub[sub]); }
         public void SetTriangles(int[] t, int sub) => SetTriangles(t, sub, true);
-        public void SetTriangles(int[] t, int sub, bool calcBounds) => SetIndices(t, MeshTopology.Triangles, sub, calcBounds);
+        public void SetTriangles(int[] t, int sub, bool calcBounds, int baseVertex = 0) => SetIndices(t, MeshTopology.Triangles, sub, calcBounds, baseVertex);
         public void SetTriangles(List<int> t, int sub) => SetIndices(t.ToArray(), MeshTopology.Triangles, sub, true);
-        public void SetTriangles(List<int> t, int sub, bool calcBounds) => SetIndices(t.ToArray(), MeshTopology.Triangles, sub, calcBounds);
+        public void SetTriangles(List<int> t, int sub, bool calcBounds, int baseVertex = 0) => SetIndices(t.ToArray(), MeshTopology.Triangles, sub, calcBounds, baseVertex);
         public int[] GetTriangles(int sub) => (int[])_sub[sub].Clone();
         public void SetIndices(int[] idx, MeshTopology topo, int sub) => SetIndices(idx, topo, sub, true);
         public void SetIndices(List<int> idx, MeshTopology topo, int sub) => SetIndices(idx.ToArray(), topo, sub, true);
-        public void SetIndices(List<int> idx, MeshTopology topo, int sub, bool calcBounds) => SetIndices(idx.ToArray(), topo, sub, calcBounds);
+        public void SetIndices(List<int> idx, MeshTopology topo, int sub, bool calcBounds, int baseVertex = 0) => SetIndices(idx.ToArray(), topo, sub, calcBounds, baseVertex);
         public void SetIndices(int[] idx, MeshTopology topo, int sub, bool calcBounds, int baseVertex = 0)
         {
             if (sub >= _sub.Length) subMeshCount = sub + 1;
