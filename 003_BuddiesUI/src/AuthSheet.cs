@@ -386,8 +386,8 @@ namespace Buddies.UI
                 float lo = pair > rowR.width - 8f * S ? (rowR.width - 8f * S) / pair : 1f;
                 float fw = mw * lo, vw = nw * lo;
                 float sx = rowR.center.x - (fw + gap * lo + vw) / 2f;
-                UIKit.Fit(new Rect(sx, rowR.y, fw + 1f, rowH), MailFor[i], _mailFor, minScale: 0.62f);
-                UIKit.FitRaw(new Rect(sx + fw + gap * lo, rowR.y, vw + 1f, rowH), MailTo[i], _mail, minScale: 0.62f);
+                UIKit.Fit(new Rect(sx, rowR.y, fw + 1f, rowH), MailFor[i], _mailFor, min: 0.62f);
+                UIKit.FitRaw(new Rect(sx + fw + gap * lo, rowR.y, vw + 1f, rowH), MailTo[i], _mail, min: 0.62f);
                 yy += rowH;
             }
             y = mailR.yMax + 12f * S;

@@ -258,7 +258,7 @@ namespace Buddies.UI
         }
 
         /// <summary>HSL (h v stopinjah, s in l v odstotkih) v barvo.</summary>
-        public static Color Hsla(float h, float s, float l, float a)
+        public static Color Hsla(float h, float s, float l, float a = 1f)
         {
             // Hue is wrapped into 0..1, negative values included. Example: h = -30 becomes
             // 330/360, about 0.917.

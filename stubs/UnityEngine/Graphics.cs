@@ -923,6 +923,7 @@ namespace UnityEngine
         public static void DrawTexture(Rect r, Texture t, Material m) { }
         public static void DrawTexture(Rect r, Texture t, Rect src, int l, int ri, int top, int bottom, Color c) { }
         public static void DrawTexture(Rect r, Texture t, Rect src, int l, int ri, int top, int bottom, Material m) { }
+        public static void DrawTexture(Rect r, Texture t, Rect src, int l, int ri, int top, int bottom, Color c, Material m, int pass) { }
         public static void DrawProceduralNow(MeshTopology topo, int count) { }
         public static void ExecuteCommandBuffer(CommandBuffer b) { }
         public static void SetRenderTarget(RenderTexture rt) { RenderTexture.active = rt; }
@@ -1072,6 +1073,8 @@ namespace UnityEngine
     public sealed class TextGenerator
     {
         readonly List<UIVertex> _verts = new List<UIVertex>();
+        public TextGenerator() { }
+        public TextGenerator(int initialCapacity) { _verts.Capacity = Math.Max(0, initialCapacity) * 4; }
         public IList<UIVertex> verts => _verts;
         public int vertexCount => _verts.Count;
         /// <summary>Lays the glyph quads of the text out on a fixed advance (no font rasteriser here).</summary>
