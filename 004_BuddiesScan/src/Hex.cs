@@ -24,6 +24,7 @@ namespace Buddies.Scan
         /// Return a copy of the color with alpha replaced.
         public static Color A(string s, float a) { var c = C(s); c.a = a; return c; }
         public static Color A(Color c, float a) { c.a = a; return c; }
+        public static Color C(string s, float a) => A(s, a);
 
         /// Lighten by `amt` in 0..255 space (applied to r,g,b, capped at 255).
         public static Color Lighten(string s, float amt = 46f) => Lighten(C(s), amt);

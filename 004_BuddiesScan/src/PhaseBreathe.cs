@@ -606,14 +606,14 @@ namespace Buddies.Scan
 
         public override void Pointer(float x, float y, PtrKind kind)
         {
-            if (kind != PtrKind.Tap && kind != PtrKind.Drag) return;
+            if (kind != PtrKind.Down && kind != PtrKind.Drag) return;
             bool hit = false;
             for (int i = _t.Count - 1; i >= 0; i--)
             {
                 Tgt tg = _t[i];
                 if (Hyp(x - tg.x, y - tg.y) < 22f) { _t.RemoveAt(i); _hits++; hit = true; R.Burst(tg.x, tg.y, C_HIT, 16f, 3.6f); R.Ring(tg.x, tg.y, "#ff5a4a", 160f); }
             }
-            if (hit || kind == PtrKind.Tap)
+            if (hit || kind == PtrKind.Down)
             {
                 _contain = Mathf.Max(0f, _contain - 0.08f);
                 R.PushE((int)x, (int)y);

@@ -52,6 +52,7 @@ namespace Buddies.Scan
         /// <summary>
         /// Without Info, the key falls back to the concrete type's name.
         /// </summary>
+        protected const float PI = Mathf.PI, TAU = Mathf.PI * 2f;
         public string Key { get { return Info == null ? GetType().Name : Info.Key; } }
         public string Accent { get { return Info == null ? "#8fb8ff" : Info.Accent; } }
 

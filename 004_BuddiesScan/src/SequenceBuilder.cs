@@ -98,7 +98,7 @@ namespace Buddies.Scan
             // appended.
             bp.Phases.Insert(1 + (int)(rnd() * Math.Max(1, bp.Phases.Count - 1)),
                 new SeqEntry { Key = "idle", Slot = "idle", Parts = new[] { PhaseCatalog.All["idle"].Part } });
-            if (finale == Finale.Collapse)
+            if (finale == Finale.Breach)
             {
                 bp.Phases.Add(new SeqEntry { Key = "breach", Slot = "fin", Parts = new[] { PhaseCatalog.All["breach"].Part } });
                 bp.Phases.Add(new SeqEntry { Key = "cryst", Slot = "fin", Parts = new[] { PhaseCatalog.All["cryst"].Part } });

@@ -271,7 +271,7 @@ namespace Buddies.Scan
                 AudioClip cc = Sfx.ClassicClip(e.Classic);
                 if (cc != null) PlayClip(cc, baseLin * Db(e.ClassicGain), stepSemis, pan, 0f, 0f, e.Prio);
             }
-            for (int l = 0; l < e.Layers.Count; l++)
+            for (int l = 0; l < e.Layers.Length; l++)
             {
                 SoundLayer ly = e.Layers[l];
                 if (ly.Clips.Length == 0) continue;

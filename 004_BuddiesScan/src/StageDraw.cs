@@ -90,7 +90,7 @@ public sealed class FirstExecution
     public readonly string Seed;
     // Species=true builds a diploid founder (DiploidLife.NewFounder) instead of Sim.Create.
     public readonly bool Species;
-    public Buddies.Core.Organism.Sim Life;
+    public Buddies.Evolution.Organism.Sim Life;
     public int Ticks;
     public string Error;
     /// <summary>
@@ -106,7 +106,7 @@ public sealed class FirstExecution
     public FirstExecution(string seed) : this(seed, Data.ArchiveSlot.IsSpecies) {}
     public FirstExecution(string seed, bool species) { Seed = seed; Species = species; }
     public void CreateAsync() => System.Threading.Tasks.Task.Run(() => {
-        try { Life = Species ? Core.Organism.DiploidLife.NewFounder(Core.Organism.Rng.NormHex(Seed), true, true, true) : Core.Organism.Sim.Create(Seed); }
+        try { Life = Species ? Evolution.Organism.DiploidLife.NewFounder(Evolution.Organism.Rng.NormHex(Seed), true, true, true) : Evolution.Organism.Sim.Create(Seed); }
         catch (Exception e) { Error = e.GetType().Name + ": " + e.Message; }
         // Set even when creation threw, so Ready can turn true with Life null and Error holding
         // the exception type and message; Step then returns false.
@@ -116,7 +116,7 @@ public sealed class FirstExecution
         // Refuses until the background task has finished, when creation failed, and once Target
         // steps have run, so Ticks never passes Target.
         if (!_ready || Life == null || Ticks >= Target) return false;
-        Life = Core.Organism.Step.Run(Life, 1);
+        Life = Evolution.Organism.Step.Run(Life, 1);
         Ticks++;
         return true;
     }
