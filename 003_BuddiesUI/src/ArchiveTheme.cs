@@ -15,6 +15,8 @@ namespace Buddies.UI
         public Color Bg, BgTop, Surface, Deep, Border, Line, Ink, Dim, Dim2, Blue, Teal, Gold, Red, Green, Grid, Scene, Outline;
         /// <summary>One colour per rarity tier, in <see cref="ArchiveTheme.RARITIES"/> order.</summary>
         public Color[] Rar;
+        /// <summary>A dark page: light ink on a ground darker than mid grey.</summary>
+        public bool Dark { get { return 0.299f * Bg.r + 0.587f * Bg.g + 0.114f * Bg.b < 0.5f; } }
     }
 
     /// <summary>

@@ -217,7 +217,9 @@ namespace UnityEngine
         internal override void OnDestroyInternal()
         {
             foreach (Transform ch in transform.Children.ToArray()) Loop.DestroyNow(ch.gameObject);
-            foreach (var c in _components.ToArray()) if (IsAlive(c)) Loop.DestroyNow(c);
+            // The transform goes with its object below, not through DestroyNow, which hands a
+            // Transform back to its GameObject.
+            foreach (var c in _components.ToArray()) if (IsAlive(c) && !(c is Transform)) Loop.DestroyNow(c);
             transform.SetParent(null, false);
             base.OnDestroyInternal();
             Loop.Unregister(this);

@@ -514,7 +514,12 @@ namespace Buddies.UI.Kit
         public static readonly UiKnob ValeJournalCraft = B("vale.journal-craft", true);
         public static readonly UiKnob ValeJournalRate = F("vale.journal-rate", 1, 0, 10);
         public static readonly UiKnob ValeLandPillW = F("vale.land-pill-w", 360, 120, 900);
+        public static readonly UiKnob ValeMoments = B("vale.moments", true);
+        public static readonly UiKnob ValeNightGlow = B("vale.night-glow", true);
+        public static readonly UiKnob ValeNightGlowA = F("vale.night-glow-a", 0.6, 0, 1);
         public static readonly UiKnob ValeObjectsOrb = B("vale.objects-orb", true);
+        public static readonly UiKnob ValeOpenBuddy = B("vale.open-buddy", true);
+        public static readonly UiKnob ValeOpenFrac = F("vale.open-frac", 0.5, 0.05, 1);
         public static readonly UiKnob ValePillA = F("vale.pill-a", 0.9, 0, 1);
         public static readonly UiKnob ValePillH = F("vale.pill-h", 40, 20, 120);
         public static readonly UiKnob ValeResD = F("vale.res-d", 52, 20, 160);
@@ -527,6 +532,8 @@ namespace Buddies.UI.Kit
         public static readonly UiKnob ValeSeeStrength = F("vale.see-strength", 0.45, 0, 1);
         public static readonly UiKnob ValeSheetH = F("vale.sheet-h", 0.45, 0.1, 0.95);
         public static readonly UiKnob ValeSheetLandW = F("vale.sheet-land-w", 0.38, 0.1, 0.9);
+        public static readonly UiKnob ValeStageFrac = F("vale.stage-frac", 0.6, 0.05, 1);
+        public static readonly UiKnob ValeStageUp = B("vale.stage-up", true);
         public static readonly UiKnob ValeTagA = F("vale.tag-a", 0.85, 0, 1);
         public static readonly UiKnob ValeTagGap = F("vale.tag-gap", 18, 0, 120);
         public static readonly UiKnob ValeThoughtHold = F("vale.thought-hold", 1.2, 0, 10);
