@@ -226,8 +226,9 @@ namespace Buddies.Tests
         // ---------------------------------------------------------------- drawing
 
         [Fact]
-        public void ACanvasDrawsIntoItsTextureAndPresentsItsLabels()
+        public void ACanvasClearsItsTextureAndPresentsItsLabels()
         {
+            // The stand-in has no rasteriser: the clear reaches the texture's pixels, the shapes don't.
             var c = new Canvas2D { Msaa = 1 };
             Assert.True(c.Begin(200, 100, 400, 4000, new Color(1f, 0f, 0f, 1f)));
             c.FillRect(10, 10, 50, 20, Color.white);
