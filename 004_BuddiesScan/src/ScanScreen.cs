@@ -308,7 +308,7 @@ namespace Buddies.Scan
                     UIKit.Label(new Rect(cx - w / 2, 8f * s, w, 30f * s), ph.Info.Title, UIKit.H1);
                     UIKit.Label(new Rect(cx - w / 2, 38f * s, w, 20f * s), PhaseCatalog.SubOf(ph), UIKit.Dim);
                     UIKit.Label(new Rect(cx - w / 2, 58f * s, w, 34f * s), ph.Info.Instr, UIKit.Small);
-                    UIKit.Label(new Rect(cx - w / 2, st.y - 22f * s, w, 20f * s),
+                    UIKit.Label(new Rect(Screen.width - 232f * s, 16f * s, 220f * s, 22f * s),
                         "PHASE " + (_ritual.Idx + 1) + "/" + _ritual.Seq.Count + "   " + Mathf.RoundToInt(_ritual.Progress * 100f) + "%   +" + _ritual.ScanBits + " BITS", UIKit.Small);
                 }
                 Chips(st, s);

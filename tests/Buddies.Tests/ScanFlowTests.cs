@@ -1,0 +1,168 @@
+// The scan as a whole: the Ritual and its host screen, and the sound services. These wait on the
+// parts the 004 files use (008 CodexSheet and the sheets, 009 VoiceBus/PresetKit/PresetStore/BuddyView,
+// 012 Sim/Entity, 013 ArchiveStore/Seasons; the imports of 001 and 014): define SCAN_FLOW, or drop the
+// #if, once 004's ItemGroup in Buddies.csproj removes nothing.
+#if SCAN_FLOW
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Buddies.Data;
+using Buddies.Scan;
+using Buddies.Scan.Theme;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    public class ScanFlowTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-scan-" + Guid.NewGuid().ToString("N"));
+        readonly List<GameObject> _made = new List<GameObject>();
+
+        public ScanFlowTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Host.Configure(_dir);
+        }
+
+        public void Dispose()
+        {
+            foreach (var g in _made) if (g != null) UnityEngine.Object.DestroyImmediate(g);
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        /// <summary>A ritual on the plan this device gets (no senses: the touch ports), played by
+        /// its own scripted player.</summary>
+        Ritual NewRitual(string salt = "SCAN_1700000000000_0_000000")
+        {
+            var go = new GameObject("stage");
+            _made.Add(go);
+            var stage = go.AddComponent<StageRenderer>();
+            stage.Init(1280, 720);
+            var senses = new Senses();
+            string why;
+            var plan = InductionPlan.Prepare(senses.Mask, out why);
+            Assert.True(plan != null, why);
+            var r = new Ritual(senses, stage, plan, SeedMint.Soul("curator"), salt, 7) { Autopilot = true };
+            r.Begin();
+            return r;
+        }
+
+        static void Until(Ritual r, Func<bool> done, int max = 60 * 600)
+        {
+            for (int i = 0; i < max && !done(); i++) r.Update(1f / 60f);
+            Assert.True(done(), "the ritual stalled at phase " + r.Idx + " (" + (r.Cur != null ? r.Cur.Key : "end") + ")");
+        }
+
+        [Fact]
+        public void SameSamplesMintTheSameSeed()
+        {
+            var a = NewRitual();
+            var b = NewRitual();
+            a.PushRaw("TCH", 140, 122, "SWD");
+            b.PushRaw("TCH", 140, 122, "SWD");
+            bool sa, sb;
+            DateTime now = new DateTime(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc);
+            string seed = a.Mint(s => "Crystal-Womb", now, out sa, false);
+            Assert.Equal(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
+            Assert.False(sa);
+            b.PushRaw("TCH");
+            Assert.NotEqual(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
+        }
+
+        [Fact]
+        public void AbortedScanPaysNothing()
+        {
+            var r = NewRitual();
+            Until(r, () => r.Idx >= 1);
+            Assert.True(r.ScanBits > 0);
+            int idx = r.Idx;
+            r.Abort();
+            Assert.True(r.Aborted);
+            Assert.Equal(0, r.ScanBits);
+            for (int i = 0; i < 120; i++) r.Update(1f / 60f);
+            Assert.Equal(idx, r.Idx);
+            Assert.Equal(0, r.ScanBits);
+        }
+
+        [Fact]
+        public void LockedPartChipSpendsForASurge()
+        {
+            var r = NewRitual();
+            // nothing is locked yet: no chip can be spent
+            Assert.Null(r.SpendPart(0, null));
+            Until(r, () => r.Idx >= 1);
+            var stims = new List<string>();
+            Assert.Equal(r.Chips[0].Label, r.SpendPart(0, stims.Add));
+            Assert.True(r.Chips[0].Spent);
+            Assert.Equal(1, r.SpentCount);
+            Assert.Null(r.SpendPart(0, stims.Add));                      // once only
+            Assert.Null(r.SpendPart(1, stims.Add));                      // the phase being played
+            Assert.Null(r.SpendPart(r.Chips.Count - 1, stims.Add));      // EXEC
+            Until(r, () => r.Finished);
+            // a spent part costs the pristine bonus and its own salvage
+            Assert.False(r.Pristine);
+            Assert.Equal((r.Seq.Count - 1) * 2, r.SalvagePay);
+        }
+
+        [Fact]
+        public void PendingScanResumes()
+        {
+            string seed = SeedMint.Seed(SeedMint.Soul("curator"), "SCAN_1_0_000000", "quiet");
+            Assert.Equal(seed, PendingRecovery.Parse(new PendingRecovery { Seed = seed }.Encode()).Seed);
+            Assert.Null(PendingRecovery.Parse("W|not-a-ticket|" + seed + "||0|12"));
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active)) st.SetPref("pending_recovery", seed);
+
+            var go = new GameObject("ScanScreen");
+            _made.Add(go);
+            go.AddComponent<ScanScreen>();
+            Host.Frame(); Host.Frame();
+            Click("FINISH THE RECOVERY");
+            for (int i = 0; i < 3000 && GUIRecord.Find("COMMIT") == null; i++) Host.Frame();
+            Assert.Equal("Execution", ScanScreen.Live.ActName);
+            Click("COMMIT");
+            Host.Frame();
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
+            {
+                Assert.NotNull(st.Get(seed));
+                Assert.Equal("", st.Pref("pending_recovery", ""));
+            }
+            Assert.Equal("Archive", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void SoundServicesSynthesiseClips()
+        {
+            foreach (string name in SfxSynth.Names)
+            {
+                int frames;
+                float[] pcm = SfxSynth.Render(name, 0, out frames);
+                Assert.Equal(frames * 2, pcm.Length);
+                Assert.Contains(pcm, v => Math.Abs(v) > 1e-3f);
+            }
+            int n;
+            float[] theme = ThemeSynth.Render(ThemeSpec.Get("neon"), ThemeRecipes.All().Values.First(), 0, 0, out n);
+            Assert.True(n > 0);
+            Assert.Contains(theme, v => Math.Abs(v) > 1e-3f);
+            var music = new MusicGen(48000, 1);
+            var buf = new float[48000 * 2];
+            for (int k = 0; k < 4; k++) music.Fill(buf, 48000);
+            Assert.Contains(buf, v => Math.Abs(v) > 1e-3f);
+        }
+
+        static void Click(string text)
+        {
+            var t = GUIRecord.Find(text);
+            Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
+            Vector2 p = t.Value.ScreenRect.center;
+            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
+            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
+            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
+        }
+    }
+}
+#endif

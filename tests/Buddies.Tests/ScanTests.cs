@@ -1,0 +1,28 @@
+using System;
+using System.IO;
+using System.Linq;
+using Buddies.Scan;
+using UnityEngine;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 004: the seed mint. The scan itself (ritual, host screen, sounds) is in
+    /// ScanFlowTests.cs, which waits on the parts the Ritual needs.</summary>
+    public class ScanTests
+    {
+        [Fact]
+        public void SameInputsMintTheSameSeed()
+        {
+            string soul = SeedMint.Soul("curator"), salt = "SCAN_1700000000000_3_a1b2c3";
+            string seed = SeedMint.Seed(soul, salt, "12|0|40|77|210");
+            Assert.Equal(seed, SeedMint.Seed(soul, salt, "12|0|40|77|210"));
+            Assert.Matches("^[0-9a-f]{64}$", seed);
+            // one sample more, or another salt, is another buddy
+            Assert.NotEqual(seed, SeedMint.Seed(soul, salt, "12|0|40|77|210|1"));
+            Assert.NotEqual(seed, SeedMint.Seed(soul, salt + "#SZN1", "12|0|40|77|210"));
+            Assert.Equal(SeedMint.FinaleOf(soul, salt), SeedMint.FinaleOf(soul, salt));
+            Assert.StartsWith("SCAN_1700000000000_3_", SeedMint.Salt(1700000000000, 3, () => 0.99f));
+        }
+    }
+}
