@@ -42,7 +42,7 @@ namespace Buddies.Scan
 
         // the pointer, in stage units
         readonly List<Vector2> _pts = new List<Vector2>(4);
-        bool _down;
+        bool _down, _away;
         Vector2 _last;
         int _lastN;
 
@@ -228,9 +228,11 @@ namespace Buddies.Scan
             if (_pts.Count > 0)
             {
                 Vector2 p = _pts[0];
+                if (_away) return;
                 if (!_down)
                 {
-                    if (p.x < 0f || p.x > 300f || p.y < 0f || p.y > 310f || Guide.OverInput(raw)) return;
+                    // a press that starts off the stage (a chip, a button) stays away until it lifts
+                    if (p.x < 0f || p.x > 300f || p.y < 0f || p.y > 310f || Guide.OverInput(raw)) { _away = true; return; }
                     _down = true;
                     _ritual.Input(PtrKind.Down, p, _pts);
                 }
@@ -239,6 +241,7 @@ namespace Buddies.Scan
                 _last = p;
                 _lastN = _pts.Count;
             }
+            else if (_away) _away = false;
             else if (_down)
             {
                 _down = false;
