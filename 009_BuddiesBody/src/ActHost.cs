@@ -10,8 +10,8 @@ namespace Buddies.Body
         /// </summary>
         public static void BeginFrame(BuddyFigure fig, ref ArmMemo m)
         {
-            if (m.A0) { fig.ArmK[0] = 0f; m.A0 = false; }
-            if (m.A1) { fig.ArmK[1] = 0f; m.A1 = false; }
+            if (m.FirstArmSet) { fig.ArmK[0] = 0f; m.FirstArmSet = false; }
+            if (m.SecondArmSet) { fig.ArmK[1] = 0f; m.SecondArmSet = false; }
         }
 
         /// <summary>
@@ -53,8 +53,8 @@ namespace Buddies.Body
             fig.TailRate = System.Math.Max(0f, a[63]);
             bool s1 = Arm(fig, lead, a[52] * g, a[53] * g, a[54] * g, a[55], a[56], rH, ht);
             bool s2 = Arm(fig, 1 - lead, a[57] * g, a[58] * g, a[59] * g, a[60], a[61], rH, ht);
-            if (s1) { if (lead == 0) m.A0 = true; else m.A1 = true; }
-            if (s2) { if (lead == 0) m.A1 = true; else m.A0 = true; }
+            if (s1) { if (lead == 0) m.FirstArmSet = true; else m.SecondArmSet = true; }
+            if (s2) { if (lead == 0) m.SecondArmSet = true; else m.FirstArmSet = true; }
         }
 
         /// <summary>

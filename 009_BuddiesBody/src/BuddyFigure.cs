@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Buddies.Body.Kit;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -733,10 +734,10 @@ namespace Buddies.Body
         }
         static Vector3 ScarUnit(BuddyScar sc, bool head)
         {
-            float u = sc.U / 255f;
+            float u = sc.TexU / 255f;
             // U and V are bytes 0..255. V sets latitude within ±1.3 rad on the torso and ±1.04 rad
             // on the head.
-            float lat = (sc.V / 255f - 0.5f) * 2.6f * (head ? 0.8f : 1f);
+            float lat = (sc.TexV / 255f - 0.5f) * 2.6f * (head ? 0.8f : 1f);
             // On the head, longitude covers 0.7 to about 5.58 rad instead of the full turn,
             // leaving about 0.7 rad out on each side of zero.
             float lon = head ? 0.7f + u * 4.8831997f : u * 6.2832f;
@@ -756,7 +757,7 @@ namespace Buddies.Body
             Vector3 t1 = Vector3.Cross(nrm, up).normalized;
             Vector3 t2 = Vector3.Cross(nrm, t1);
             // A repeatable slit angle from 0 to 179 degrees, taken from the scar's own fields.
-            float ang = (sc.U * 31 + sc.V * 17 + sc.Part * 13) % 180 * Mathf.Deg2Rad;
+            float ang = (sc.TexU * 31 + sc.TexV * 17 + sc.Part * 13) % 180 * Mathf.Deg2Rad;
             Vector3 dir = t1 * Mathf.Cos(ang) + t2 * Mathf.Sin(ang);
             float mean = (ext.x + ext.y + ext.z) / 3f;
             float sz = Mathf.Sqrt(Mathf.Max(0f, sc.Size));
@@ -843,7 +844,7 @@ namespace Buddies.Body
         }
         static bool SameScar(BuddyScar a, BuddyScar b)
         {
-            return a.Part == b.Part && a.U == b.U && a.V == b.V && a.Healed == b.Healed && a.Kind == b.Kind
+            return a.Part == b.Part && a.TexU == b.TexU && a.TexV == b.TexV && a.Healed == b.Healed && a.Kind == b.Kind
                 && Mathf.Abs(a.Knit - b.Knit) < 0.001f && Mathf.Abs(a.Size - b.Size) < 0.0001f;
         }
         static ulong DetailHash(string s)
@@ -876,7 +877,7 @@ namespace Buddies.Body
         }
         void ScarPoint(Rig rig, BuddyScar sc, out Vector3 p, out Vector3 n)
         {
-            float v = sc.V / 255f;
+            float v = sc.TexV / 255f;
             if (sc.Part == 0 && _head != null) { MassPoint(_head, _headGeoB, sc, true, out p, out n); return; }
             if (sc.Part >= 1 && sc.Part <= 4 && _torso != null) { MassPoint(_torso, _torsoGeoB, sc, false, out p, out n); return; }
             // Parts 10..13 are limbs: 10 and 11 arms, 12 and 13 legs. An odd part number is the
@@ -905,7 +906,7 @@ namespace Buddies.Body
             }
             if (_torso != null)
             {
-                var alt = new BuddyScar { Part = 1, U = sc.U, V = 255 };
+                var alt = new BuddyScar { Part = 1, TexU = sc.TexU, TexV = 255 };
                 MassPoint(_torso, _torsoGeoB, alt, false, out p, out n);
                 return;
             }
@@ -951,7 +952,7 @@ namespace Buddies.Body
         {
             float knit = Mathf.Clamp01(sc.Knit);
             float now = Time.time;
-            float seed = sc.U * 0.071f + sc.V * 0.113f + i * 1.7f;
+            float seed = sc.TexU * 0.071f + sc.TexV * 0.113f + i * 1.7f;
             float r = (float)rig.Ht * Mathf.Min(0.05f, 0.014f + 0.005f * Mathf.Sqrt(Mathf.Max(0f, sc.Size)));
             // A hash of the time step and the seed, giving a value in [0, 1) that changes 7 times
             // a second with a different phase per scar.
@@ -964,14 +965,14 @@ namespace Buddies.Body
             // of their length as they knit.
             float len = (sc.Kind == 2 ? 1.1f : 2.2f) * (1f - 0.65f * knit);
             float wid = sc.Kind == 2 ? 0.9f : 0.22f;
-            float tilt = (sc.U / 255f - 0.5f) * 1.6f + (1f - knit) * (flick - 0.5f) * 0.25f;
+            float tilt = (sc.TexU / 255f - 0.5f) * 1.6f + (1f - knit) * (flick - 0.5f) * 0.25f;
             sm.t.localPosition = p + nrm * (r * 0.12f);
             var look = Quaternion.LookRotation(nrm, Mathf.Abs(Vector3.Dot(nrm, Vector3.up)) > 0.95f ? Vector3.forward : Vector3.up);
             sm.t.localRotation = look * Quaternion.Euler(0f, 0f, tilt * 57.29578f);
             sm.t.localScale = new Vector3(r * wid, r * len, r * 0.12f);
             Vector3 c;
             if (sc.Kind == 2)
-                c = sc.U > 127 ? ThreeGeo.Col(28, 0.95, 0.62 + 0.2 * knit) : ThreeGeo.Col(195, 0.6, 0.78 + 0.15 * knit);
+                c = sc.TexU > 127 ? ThreeGeo.Col(28, 0.95, 0.62 + 0.2 * knit) : ThreeGeo.Col(195, 0.6, 0.78 + 0.15 * knit);
             else
                 c = ThreeGeo.Col(Mathf.Lerp(186f, 46f, knit), Mathf.Lerp(0.95f, 0.55f, knit), 0.7 + 0.22 * knit);
             Vector4 col = ThreeGeo.V4(c);

@@ -1,4 +1,5 @@
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Body
 {

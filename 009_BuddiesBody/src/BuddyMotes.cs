@@ -1,6 +1,7 @@
 using System;
 using Buddies.Core.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Body.Kit;

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Buddies.Core;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.UI;
 
 namespace Buddies.Body
@@ -62,7 +63,7 @@ namespace Buddies.Body
         public void Rebuild()
         {
             if (Stage == null) return;
-            BuddyLook.SetLights(Stage.Night, raw: true, shade: Stage.Tune.shade);
+            BuddyLook.SetLights(Stage.Night, rawTarget: true, sh: Stage.Tune.shade);
             _view.SetBackground(BuddyStage.Background(Stage.Night));
             try
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Body
 {

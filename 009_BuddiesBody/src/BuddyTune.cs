@@ -373,7 +373,7 @@ namespace Buddies.Body
                 object def = group.root == 0 ? (object)forms : group.root == 1 ? (object)anims : (object)fxs;
                 foreach (var c in group.c)
                 {
-                    if (c.kind != BuddyLabSchema.Kind.Num)
+                    if (c.kind != BuddyLabSchema.CtlKind.Float)
                     {
                         continue;
                     }

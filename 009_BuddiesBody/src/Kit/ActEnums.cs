@@ -34,5 +34,19 @@ namespace Buddies.Body.Kit
         Base,
         Act,
         Over,
+
+        // The names each actor gives the three slots: its stance or loop on Base, its body acts
+        // on Act, and face-only acts and reactions over them on Over.
+        Stance = Base,
+        Action = Act,
+        ActionHigh = Act,
+        Expression = Act,
+        Limbs = Act,
+        Emote = Act,
+        Override = Act,
+        Reaction = Over,
+        FaceOverride = Over,
+        Markers = Over,
+        Talk = Over,
     }
 }

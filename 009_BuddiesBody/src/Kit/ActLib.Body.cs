@@ -236,7 +236,7 @@ namespace Buddies.Body.Kit
             });
         }
         // A wave: n keys from t0, dt apart, alternating between a and b.
-        static VzWave VzW(double t0, double dt, int n, double a, double b)
+        static VzWave VzW(double t0, double dt, int n, double a, double b = 0)
         { var w = new VzWave(); w.T0 = t0; w.Dt = dt; w.N = n; w.A = a; w.B = b; return w; }
         /// <summary>
         /// Reads a mixed list of times, values, eases and waves into keys, in seconds, for the

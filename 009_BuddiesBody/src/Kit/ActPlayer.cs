@@ -107,7 +107,7 @@ namespace Buddies.Body.Kit {
             Inst cur = CurOf(SlotIndex(slot));
             // Loop clips return -1 even while playing; a finished one-shot returns 0, never a
             // negative value.
-            if (cur == null || cur.Clip.End != ActEnd.Once) return -1f;
+            if (cur == null || cur.Clip.End != ActEnd.OneShot) return -1f;
             double left = cur.TEnd - cur.T;
             return left > 0d ? (float)left : 0f;
         }
@@ -180,14 +180,14 @@ namespace Buddies.Body.Kit {
             r.Fresh = false;
             // A one-shot is freed on the frame it reaches TEnd; its events up to phase 1 have
             // already fired above.
-            if (end == ActEnd.Once && r.T >= r.TEnd) {
+            if (end == ActEnd.OneShot && r.T >= r.TEnd) {
                 Free(r);
                 return;
             }
             // For example, with a fade-in of 0.2 s, at T = 0.05 the weight is 0.25.
             float w = r.InDur > 0f ? (float)(r.T / r.InDur) : 1f;
             if (w > 1f) w = 1f;
-            if (end == ActEnd.Once && r.OutFade > 0f) {
+            if (end == ActEnd.OneShot && r.OutFade > 0f) {
                 float tail = (float)((r.TEnd - r.T) / r.OutFade);
                 if (tail < 1f) w *= tail;
             }
@@ -316,7 +316,7 @@ namespace Buddies.Body.Kit {
             // The crossfade time replaces a shorter fade-in on the clip.
             if (xfade > fadeIn) fadeIn = xfade;
             float fadeOut = 0f;
-            if (clip.End == ActEnd.Once) {
+            if (clip.End == ActEnd.OneShot) {
                 fadeOut = clip.FadeOut;
                 if (!(fadeOut > 0f)) fadeOut = 0f;
                 // both fades squeezed into a short clip

@@ -89,7 +89,7 @@ namespace Buddies.Body.Kit
         }
 
         // Clip-authored platform motion: attach this clip's own forward/side keys.
-        private static ActClip PlMo(ActClip c, object[] fwd, object[] side)
+        private static ActClip PlMo(ActClip c, object[] fwd, object[] side = null)
         {
             // The clip must already carry its final Dur and Id, since the ground keys are
             // normalised and checked against them here.

@@ -117,7 +117,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlSwatBat()
         {
-            double[] E = VzEv("swat", 0.36);
+            ActEvent[] E = VzEv("swat", 0.36);
             // The root lunges forward 0.12 just after the "swat" cue at 0.36 s, lining up with the
             // Pitch peak of 8.
             var B = O(0, 0, 0.2, 0, 0.38, 0.12, ActEase.OutQuad, 0.7, 0.12, 1.1, 0);
@@ -136,7 +136,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlSwatFlurry()
         {
-            double[] E = VzEv("swat", 0.3);
+            ActEvent[] E = VzEv("swat", 0.3);
             // Two lunges of 0.1 follow the two strikes. The offset is held flat between them so
             // the second swipe does not pull back.
             var B = O(0, 0, 0.2, 0, 0.32, 0.1, 0.55, 0.1, 0.66, 0.1, 1.1, 0, 1.5, 0);
@@ -157,7 +157,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlSwatTap()
         {
-            double[] E = VzEv("swat", 0.4);
+            ActEvent[] E = VzEv("swat", 0.4);
             var B = O(0, 0, 0.3, 0, 0.42, 0.1, 0.8, 0.1, 1.2, 0);
             return PlMo(VzOne("play.swat.tap", 1.2, E,
                 AX.Join(
@@ -251,7 +251,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlFlopSwoon()
         {
-            double[] E = VzEv("gasp", 0.1);
+            ActEvent[] E = VzEv("gasp", 0.1);
             // The sideways slide to 0.18 happens during the flop. It is passed as the second
             // offset, so it goes to a different axis from play.flop.limp's.
             var B = O(0, 0, 0.5, 0.18, 1.9, 0.18, 2.3, 0, 2.4, 0);
@@ -289,7 +289,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlFlopLimp()
         {
-            double[] E = VzEv("gasp", 0.1);
+            ActEvent[] E = VzEv("gasp", 0.1);
             // The limp flop falls forward (Pitch -62) rather than sideways. Its offset goes in the
             // first slot, the one play.flop.swoon leaves null.
             var B = O(0, 0, 0.5, 0.2, 1.5, 0.2, 1.9, 0, 2.2, 0);
@@ -324,7 +324,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlRollBarrel()
         {
-            double[] E = VzEv("whee", 0.25);
+            ActEvent[] E = VzEv("whee", 0.25);
             // Root offset for the barrel roll. It rises to 0.45 as the 360 degree spin ends at
             // 0.81 s, holds until 1.4 s and eases back to 0 at 2.2 s, so the roll carries the pet
             // sideways and the settle returns it.
@@ -354,7 +354,7 @@ namespace Buddies.Body.Kit
 
         static ActClip PlRollSomersault()
         {
-            double[] E = VzEv("whee", 0.2);
+            ActEvent[] E = VzEv("whee", 0.2);
             // The offset leads to 0.5 over the flip and returns by 2.1 s. It is passed in the slot
             // opposite to the barrel roll's, so the somersault travels along the other axis.
             var B = O(0, 0, 0.2, 0, 0.76, 0.5, ActEase.OutQuad, 1.3, 0.5, 2.1, 0);

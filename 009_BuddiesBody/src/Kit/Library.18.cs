@@ -1,4 +1,3 @@
-using Buddies.Body.Surface;
 using UnityEngine;
 
 namespace Buddies.Body.Kit

@@ -1,6 +1,4 @@
 using System;
-using Buddies.Body.Easing;
-using Buddies.Body.Face;
 
 namespace Buddies.Body.Kit
 {

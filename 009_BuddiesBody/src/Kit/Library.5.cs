@@ -1,5 +1,4 @@
 using static Buddies.Body.Kit.AX;
-using static Buddies.Body.Kit.Shapes;
 
 namespace Buddies.Body.Kit
 {

@@ -1,5 +1,3 @@
-using Buddies.Actor.Bodies;
-using Buddies.Actor.Motion;
 
 namespace Buddies.Body.Kit
 {

@@ -38,13 +38,13 @@ namespace Buddies.Body.Kit {
 
         public static VoiceIdentity[] ProtoVoices() {
             return new VoiceIdentity[] {
-                new VoiceIdentity("A-coo",    Tone.Sine,   820, 1.10f, 7.5f, .55f, .20f,
+                new VoiceIdentity("A-coo",    Tone.Coo,    820, 1.10f, 7.5f, .55f, .20f,
                     AccentOf("2a9e17c04b5f8d3361e0a9f2c47d58b10e6f3a2d9c84b7e15a0f6d2c38e94b71"), 11),
-                new VoiceIdentity("B-blip",   Tone.Tri,    560, 1.00f, 6.8f, .50f, .10f,
+                new VoiceIdentity("B-blip",   Tone.Blip,   560, 1.00f, 6.8f, .50f, .10f,
                     AccentOf("c71f04e9a2d65b3880f1c9e47a2d6b05f3e81c4a9d7026e5b8f13c0d4a69e27"), 22),
-                new VoiceIdentity("C-bloop",  Tone.Square, 400, .95f,  5.6f, .45f, .10f,
+                new VoiceIdentity("C-bloop",  Tone.Bloop,  400, .95f,  5.6f, .45f, .10f,
                     AccentOf("5e03b8d1f6a9c2470e8d3b5f1a6c94e270d5f8b3c1e6a49207f4d9b1e5c83a6"), 33),
-                new VoiceIdentity("D-squeak", Tone.Saw,    900, 1.15f, 8.2f, .60f, .30f,
+                new VoiceIdentity("D-squeak", Tone.Squeak, 900, 1.15f, 8.2f, .60f, .30f,
                     AccentOf("9b46e1a0d3f87c25e9a04d6b1f38c7e52a0d9f6b3e81c4705d2a8e6f1b9c34d"), 44)
             };
         }

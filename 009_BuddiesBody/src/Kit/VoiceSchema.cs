@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BuddyCore.Creatures;
-using BuddyCore.Util;
 using UnityEngine;
 
 namespace Buddies.Body.Kit

@@ -1,9 +1,7 @@
 using System;
 using Buddies.Body.Kit;
-using Buddies.Core.Body.Vocal;
 
 #if UNITY_2017_1_OR_NEWER
-using Buddies.Core.Body.Voice;
 #endif
 
 namespace Buddies.Body.Kit

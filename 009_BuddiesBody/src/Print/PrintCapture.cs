@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 
 namespace Buddies.Body.Print

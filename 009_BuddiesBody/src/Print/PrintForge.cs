@@ -22,14 +22,14 @@ namespace Buddies.Body.Print
         private static readonly string[] ZONE_WORDS = { "coat", "nose", "ears", "face", "tip",
             "dark", "white", "iris", "shine", "jewelry", "toy", "heart", "visage", "base", "tier",
             "mouth" };
-        private static readonly int[] N26 = { 20, 27, 35, 46, 61, 80, 106, 140, 184, 243, 322, 426, 561, 740, 976, 1287 };
-        private static readonly bool[] CRIT = { true, false, false, false, false, false, false, true, true, false, false, false, false, false, false, true };
-        private static readonly string[] FIL_NAME = { "cream", "matLetters", "iris", "pupil",
-            "clearCoat", "eyeHole", "eyeRim", "_" };
+        private static readonly int[] N26 = Offsets26();
+        private static readonly bool[] CRIT = Critical();
+        private static readonly string[] FIL_NAME = { "cream", "pink", "black", "grey",
+            "brown", "tan", "yellow", "red", "white" };
         private static readonly int[] FIL_RGB = { 0xFBECDC, 0xE37D92, 0x21201E, 0xD6D2CA, 0x725444, 0xD7BC87, 0xF4D26E, 0xD93D34, 0xFBF1E6 };
         private const byte COAT = 32, MARK = 64, MARK2 = 128;
-        private static readonly int[] E0 = { 0, 4, 5, 6, 7, 8, 9, 10, 10, 11, 12, 12, 13, 13, 14, 15, 16, 16, 17, 18, 19, 19, 20, 21, 21, 22, 22, 23, 23, 24, 25, 25 };
-        private static readonly int[] E1 = { 32, 33, 33, 34, 34, 35, 35, 35, 36, 36, 36, 37, 37, 37, 37, 38, 38, 38, 38, 38, 39, 39, 39, 39, 39, 39, 40, 40, 40, 40, 40, 40 };
+        private static readonly int[] E0 = { 0, 2, 4, 6, 0, 1, 4, 5, 0, 1, 2, 3 };
+        private static readonly int[] E1 = { 1, 3, 5, 7, 2, 3, 6, 7, 4, 5, 6, 7 };
         private static readonly Dictionary<char, string> GLYPH = new Dictionary<char, string> {
             {'A',"1.24 6 5 0 -6 5 0 -6 5~3.74 2 1.2 0 3.6 0~ m1.76 0 2.24 6 3.76 0 4.24 0 5 6 6.24 0 m4.5 4 3.7 0"},
             {'B',"0.7 0 0.7 -6 3.6 -6 4.3 -3.9 3.6 -2.1 5.1 -0.8 4.7 0 m2 -4.7 3.3 -4.7 4 -4.3 3.8 -3.4 2.8 -3.2 1.8 -3.1 m2.1 -1.9 3.4 -1.9 4.2 -1.4 3.9 -0.8 3 -0.6 2.1 -0.6"},

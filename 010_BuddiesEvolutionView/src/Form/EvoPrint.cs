@@ -60,7 +60,7 @@ public static class EvoPrint {
         var bk = new Bucket(M, Tri, 48);
         foreach (var p in inp.Parts) {
             // Face parts are neither counted nor checked, so they can never show as dropped.
-            if (p.Role == PrintRole.Face) continue;
+            if (p.Role == PrintRole.Carve) continue;
             rep.Parts++;
             V3 c;
             // A unit-sphere part is centred at its transform's translation, so its vertices need
@@ -215,9 +215,9 @@ public static class EvoPrint {
                 M = Aff.Of(pr.Map()) };
             if (pr.Shape == 0) { pp.V = V; pp.Tri = T; pp.UnitSphere = true; }
             else { EvoBodyLayout.MeshOf(pr.Shape, pr.Seed, out var vv, out var tt); pp.V = vv; pp.Tri = tt; }
-            if (pr.Fur > 0) { pp.Role = PrintRole.Torso; pp.Furred = true; }
-            else if (pr.Name.StartsWith("pbBody", StringComparison.Ordinal)) pp.Role = PrintRole.Torso;
-            else pp.Role = PrintRole.Limb;
+            if (pr.Fur > 0) { pp.Role = PrintRole.Body; pp.Furred = true; }
+            else if (pr.Name.StartsWith("pbBody", StringComparison.Ordinal)) pp.Role = PrintRole.Body;
+            else pp.Role = PrintRole.Solid;
             inp.Parts.Add(pp);
         }
         // Fixed fur settings and seed make this input independent of any live figure.

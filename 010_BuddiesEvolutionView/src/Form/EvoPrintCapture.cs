@@ -150,34 +150,34 @@ public static class EvoPrintCapture {
                 Name = nm, M = M, V = Flat(verts), Tri = mesh.triangles,
                 UnitSphere = IsUnitSphere(verts) };
             if (hostedMesh && traitParent) {                   // a trait prim's own channel
-                pp.Role = PrintRole.Torso; pp.Furred = true;
+                pp.Role = PrintRole.Body; pp.Furred = true;
             } else if (hostedMesh && pname == "head") {
                 pp.Role = PrintRole.Head; pp.Furred = true;
             } else if (hostedMesh) {
-                pp.Role = PrintRole.Metal; pp.Sink = 1;
+                pp.Role = PrintRole.Thin; pp.Sink = 1;
             }
-            else if (nm == "belly" || Starts(nm, "pbBody")) pp.Role = PrintRole.Torso;
-            else if (Starts(nm, "pb") || Starts(nm, "foot")) pp.Role = PrintRole.Limb;
+            else if (nm == "belly" || Starts(nm, "pbBody")) pp.Role = PrintRole.Body;
+            else if (Starts(nm, "pb") || Starts(nm, "foot")) pp.Role = PrintRole.Solid;
             else if (nm == "smile" || nm == "openMouth" || nm == "mouthLine" || nm == "mouthOpen") {
-                pp.Role = PrintRole.Face; pp.Sink = 1;
+                pp.Role = PrintRole.Carve; pp.Sink = 1;
             }
-            else if (Starts(nm, "cheek")) { pp.Role = PrintRole.Limb; pp.Sink = 1; }
-            else if (Starts(nm, "brow")) { pp.Role = PrintRole.Metal; pp.Sink = 1; }
-            else if (Starts(nm, "eye")) { pp.Role = PrintRole.Limb; pp.Sink = 1; }
+            else if (Starts(nm, "cheek")) { pp.Role = PrintRole.Solid; pp.Sink = 1; }
+            else if (Starts(nm, "brow")) { pp.Role = PrintRole.Thin; pp.Sink = 1; }
+            else if (Starts(nm, "eye")) { pp.Role = PrintRole.Solid; pp.Sink = 1; }
             else if (Starts(nm, "fang") || Starts(nm, "tooth") || Starts(nm, "teeth")) {
-                pp.Role = PrintRole.Emit; pp.Sink = 1;
+                pp.Role = PrintRole.Post; pp.Sink = 1;
             }
             else if (Starts(nm, "horn") || Starts(nm, "crest") || Starts(nm, "antStalk")) {
-                pp.Role = PrintRole.Metal; pp.Sink = 1;
+                pp.Role = PrintRole.Thin; pp.Sink = 1;
             }
-            else if (Starts(nm, "antTip")) pp.Role = PrintRole.Limb;
-            else if (Starts(nm, "wing")) { pp.Role = PrintRole.Metal; pp.Sink = 2; }
-            else if (Starts(nm, "tail")) { pp.Role = PrintRole.Limb; pp.Sink = 2; }
-            else if (Starts(nm, "arm") || Starts(nm, "leg") || Starts(nm, "hand")) pp.Role = PrintRole.Limb;
+            else if (Starts(nm, "antTip")) pp.Role = PrintRole.Solid;
+            else if (Starts(nm, "wing")) { pp.Role = PrintRole.Thin; pp.Sink = 2; }
+            else if (Starts(nm, "tail")) { pp.Role = PrintRole.Solid; pp.Sink = 2; }
+            else if (Starts(nm, "arm") || Starts(nm, "leg") || Starts(nm, "hand")) pp.Role = PrintRole.Solid;
             else {
                 // Unmatched names print as limbs and are reported through plain so new part names
                 // can be assigned a role.
-                pp.Role = PrintRole.Limb;
+                pp.Role = PrintRole.Solid;
                 if (plain != null) plain.Add(nm);
             }
             inp.Parts.Add(pp);
