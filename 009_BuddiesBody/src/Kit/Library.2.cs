@@ -1,4 +1,3 @@
-using Buddies.Core;
 
 namespace Buddies.Body.Kit
 {

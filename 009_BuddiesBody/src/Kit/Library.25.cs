@@ -1,4 +1,3 @@
-using Buddies.Core;
 using UnityEngine;
 
 namespace Buddies.Body.Kit {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using Buddies.Core;
 
 namespace Buddies.Body.Kit
 {

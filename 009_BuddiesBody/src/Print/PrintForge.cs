@@ -16,12 +16,12 @@ namespace Buddies.Body.Print
         private const int ZONES = 16;
         private const int Z_COAT = 1, Z_DARK = 5, Z_WHITE = 6, Z_IRIS = 7, Z_BASE = 14,
             Z_LETTERS = 15;
-        private static readonly string[] ZONE_FILE = { "fur", "nose", "ears", "face", "tip",
-            "dark", "white", "content", "light", "jewelry", "toys", "heart", "tag", "base",
-            "letters", "mouth" };
-        private static readonly string[] ZONE_WORDS = { "coat", "nose", "ears", "face", "tip",
-            "dark", "white", "iris", "shine", "jewelry", "toy", "heart", "visage", "base", "tier",
-            "mouth" };
+        private static readonly string[] ZONE_FILE = { "none", "coat", "belly", "blush", "pattern",
+            "dark", "white", "iris", "heart", "horn", "limbs", "paws", "tips", "extra", "base",
+            "letters" };
+        private static readonly string[] ZONE_WORDS = { "none", "coat", "belly", "blush", "pattern",
+            "dark", "white", "iris", "heart", "horn", "limbs", "paws", "tips", "extra", "base",
+            "letters" };
         private static readonly int[] N26 = Offsets26();
         private static readonly bool[] CRIT = Critical();
         private static readonly string[] FIL_NAME = { "cream", "pink", "black", "grey",
