@@ -340,8 +340,7 @@ namespace Buddies.Body.Kit
                 VzT(A.HeadRoll, 0,0, .1,0, .35,-.3, ActEase.OutBack, 1.2,-.26, 1.6,0, 1.8,0),
                 VzT(A.EarR, 0,0, .2,-.4, 1.2,-.35, 1.8,0),
                 VzT(A.EarL, 0,0, .2,.2, 1.2,.15, 1.8,0),
-                VzT(A.HeadPitch, 0,0, .3,-.06, 1.3,-.05, 1.8,0),
-                null);
+                VzT(A.HeadPitch, 0,0, .3,-.06, 1.3,-.05, 1.8,0));
         }
 
         // She hears something: both ears perk up at once, eyes a fraction

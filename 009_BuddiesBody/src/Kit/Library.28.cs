@@ -152,7 +152,7 @@ namespace Buddies.Body.Kit {
                     VzT(A.Crouch, 0, .4, 1, .46, 2, .4),
                     VzT(A.Pitch, 0, 9, 1, 11, 2, 9),
                     VzT(A.Lean, 0, 0.12),
-                    VzT(A.Roll, 0, 0, .2, VzW(.2, .1, 6, 2.5, -2.5), .9, 0, 2, 0),
+                    VzT(A.Roll, 0, 0, VzW(.2, .1, 6, 2.5, -2.5), .9, 0, 2, 0),
                     VzT(A.NK, 0, 0, 1, 0, 1.3, .5, 1.6, .5, 1.9, 0, 2, 0),
                     VzT(A.NY, 0, .12),
                     VzT(A.NZ, 0, .25),
