@@ -192,6 +192,19 @@ namespace Buddies.Tests
             Assert.True(loud);
         }
 
+        // ---- the parts kit ----
+
+        [Fact]
+        public void ThePartsKitReadsEveryPartAndKeepsItsPin()
+        {
+            PartsKit kit = PartsKit.FromFile(Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
+            foreach (string n in PartsKit.PART_NAMES) Assert.True(kit.Mesh.ContainsKey(n), n);
+            // The placeholder is not the pinned art: the pin only warns.
+            Assert.StartsWith("KIT MD5 MISMATCH", kit.Warning);
+            Assert.False(kit.Ok);
+            Assert.Equal(8, kit.Mesh["head"].vertexCount);
+        }
+
         // ---- presets ----
 
         [Fact]
@@ -227,6 +240,23 @@ namespace Buddies.Tests
     [Collection("presets")]
     public class BodyPresetTests
     {
+        [Fact]
+        public void TheVoiceBusSpeaksOnlyWithATune()
+        {
+            // Nothing baked: the game's buddies are silent.
+            Assert.False(VoiceBus.Ensure());
+            Assert.Null(VoiceBus.MakeActor(new VoiceIdentity()));
+            // The Lab's tune starts the bus; a buddy's sound takes a channel on it.
+            VoiceBus.UseLab(VoiceTune.Defaults());
+            Assert.True(VoiceBus.Ensure());
+            VoiceActor a = VoiceBus.MakeActor(VoiceIdentity.Of("b3a1c9", 1, 1, 1, "organic", null, 0.5, VoiceBus.Tune));
+            a.PlaySound("giggle", 3, VoiceView.Near, 1.0);
+            Assert.Equal("giggle", a.LastSound);
+            Assert.True(VoiceBus.Speaking);
+            a.Dispose();
+            Assert.False(VoiceBus.Speaking);
+        }
+
         [Fact]
         public void PresetStoreChecksAPresetAgainstTheManifest()
         {
