@@ -9,7 +9,6 @@ using System.IO;
 using System.Linq;
 using Buddies.Data;
 using Buddies.Scan;
-using Buddies.Scan.Theme;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -142,10 +141,6 @@ namespace Buddies.Tests
                 Assert.Equal(frames * 2, pcm.Length);
                 Assert.Contains(pcm, v => Math.Abs(v) > 1e-3f);
             }
-            int n;
-            float[] theme = ThemeSynth.Render(ThemeSpec.Get("neon"), ThemeRecipes.All().Values.First(), 0, 0, out n);
-            Assert.True(n > 0);
-            Assert.Contains(theme, v => Math.Abs(v) > 1e-3f);
             var music = new MusicGen(48000, 1);
             var buf = new float[48000 * 2];
             for (int k = 0; k < 4; k++) music.Fill(buf, 48000);

@@ -2,13 +2,14 @@ using System;
 using System.IO;
 using System.Linq;
 using Buddies.Scan;
+using Buddies.Scan.Theme;
 using UnityEngine;
 using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>Part 004: the seed mint. The scan itself (ritual, host screen, sounds) is in
-    /// ScanFlowTests.cs, which waits on the parts the Ritual needs.</summary>
+    /// <summary>Part 004: the seed mint and the theme voice. The scan itself (ritual, host screen,
+    /// the other sounds) is in ScanFlowTests.cs, which waits on the parts the Ritual needs.</summary>
     public class ScanTests
     {
         [Fact]
@@ -23,6 +24,20 @@ namespace Buddies.Tests
             Assert.NotEqual(seed, SeedMint.Seed(soul, salt + "#SZN1", "12|0|40|77|210"));
             Assert.Equal(SeedMint.FinaleOf(soul, salt), SeedMint.FinaleOf(soul, salt));
             Assert.StartsWith("SCAN_1700000000000_3_", SeedMint.Salt(1700000000000, 3, () => 0.99f));
+        }
+
+        [Fact]
+        public void ThemeVoiceSynthesisesEveryRecipe()
+        {
+            ThemeSpec theme = ThemeSpec.Get(ThemeSpec.DEFAULT);
+            foreach (var kv in ThemeRecipes.All())
+            {
+                int frames;
+                float[] pcm = ThemeSynth.Render(theme, kv.Value, 0, 0, out frames);
+                Assert.True(frames > 0 && pcm.Length >= frames * 2, kv.Key);
+                Assert.Contains(pcm, v => Math.Abs(v) > 1e-4f);
+                Assert.DoesNotContain(pcm, v => float.IsNaN(v) || Math.Abs(v) > 1f);
+            }
         }
     }
 }
