@@ -61,6 +61,10 @@ namespace Buddies.Body.Kit
             if (c != null) PlayClip(c, slot);
         }
 
+        /// <summary>The card's glimpse: a sleeping buddy wakes, looks round and dozes off again
+        /// (one of the "card.wake" clips, on its body lane).</summary>
+        public void Wake() { Play("card.wake", ActSlot.Act); }
+
         public void PlayClip(ActClip clip, ActSlot slot)
         {
             if (clip == null) return;
