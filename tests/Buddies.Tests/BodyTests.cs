@@ -144,6 +144,22 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AFaceActorEasesToItsMoodAndActsOnCue()
+        {
+            var a = new StageActor("b3a1c9", 1.0) { Touches = 0f };
+            a.SetMood("mood.happy");
+            Assert.Equal("mood.happy", a.MoodName);
+            float smile = FaceRegistry.Must("mood.happy").ValueOf(A.Smile, 1f);
+            for (int i = 0; i < 120; i++) a.Tick(1f / 60f, i / 60.0);
+            Assert.InRange(a.Mix.Out[A.Smile], smile - 0.05f, smile + 0.05f);
+            a.Wake();
+            Assert.StartsWith("card.wake.", a.LastPlayed);
+            Assert.True(a.Player.Busy(ActSlot.Limbs));
+            a.SetMood("no such mood");
+            Assert.Null(a.MoodName);
+        }
+
+        [Fact]
         public void EveryArenaGroupTheFightNamesIsRegistered()
         {
             Library.EnsureLoaded();
@@ -190,6 +206,24 @@ namespace Buddies.Tests
             bool loud = false;
             for (int i = 44; i + 1 < wa.Length && !loud; i += 2) loud = Math.Abs(BitConverter.ToInt16(wa, i)) > 1000;
             Assert.True(loud);
+        }
+
+        // ---- death prose and war dress ----
+
+        [Fact]
+        public void ADeathReadsPlainAndASuitIsTheSeeds()
+        {
+            Assert.Equal("old age", DeathWords.Plain(null));
+            Assert.Equal("lost too much blood, from hunger", DeathWords.Plain("blood failure -- starvation"));
+            Assert.Equal("its lungs filled with water", DeathWords.Plain("lung failure -- water"));
+
+            Assert.Equal("organic", WarDressRecipe.Bucket("Myceli-weave"));
+            List<DressPiece> a = WarDressRecipe.Build("b3a1c9", "Bipedal", "quartz lattice");
+            List<DressPiece> b = WarDressRecipe.Build("b3a1c9", "Bipedal", "quartz lattice");
+            Assert.NotEmpty(a);
+            Assert.Equal(a.Count, b.Count);
+            for (int i = 0; i < a.Count; i++) { Assert.Equal(a[i].Piece, b[i].Piece); Assert.Equal(a[i].Sx, b[i].Sx); }
+            Assert.Equal("crystalline", WarDressRecipe.Palette("b3a1c9", "quartz lattice").Bucket);
         }
 
         // ---- the parts kit ----
