@@ -785,7 +785,7 @@ namespace Buddies.Evolution.Organism
             return v;
         }
 
-        public static void FireStim(Sim sim, int stimId, double strength, int variant)
+        public static void FireStim(Sim sim, int stimId, double strength, int variant = 0)
         {
             var plan = sim.Plan;
             if (plan == null || plan.Stims == null) return;

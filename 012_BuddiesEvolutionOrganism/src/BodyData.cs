@@ -1,5 +1,5 @@
 using System;
-using static Buddies.Evolution.JsNum;
+using static Buddies.Evolution.Organism.JsNum;
 
 namespace Buddies.Evolution.Organism
 {

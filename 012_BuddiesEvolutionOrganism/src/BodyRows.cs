@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Evolution.Generation;
 
 namespace Buddies.Evolution.Organism
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Buddies.Evolution.Json;
 
 namespace Buddies.Evolution.Organism
 {
@@ -49,39 +48,39 @@ namespace Buddies.Evolution.Organism
         /// </summary>
         public static void Read(object src, ContestLife C, string self)
         {
-            var o = Json.Json.AsObj(src);
+            var o = Json.AsObj(src);
             if (o == null) return;
-            C.Status = Json.Json.ClampInt(o["status"], -1000000, 1_000_000);
-            var n = Json.Json.AsArr(o["n"]);
+            C.Status = Json.ClampInt(o["status"], -1000000, 1_000_000);
+            var n = Json.AsArr(o["n"]);
             // The counters are only restored when all eight are present; a short array leaves
             // every counter at its current value.
             if (n != null && n.Count >= 8)
             {
-                C.Contests = Json.Json.ClampInt(n[0], 0, 2_000_000_000); C.Wins = Json.Json.ClampInt(n[1], 0, 2_000_000_000);
-                C.Losses = Json.Json.ClampInt(n[2], 0, 2_000_000_000); C.Yields = Json.Json.ClampInt(n[3], 0, 2_000_000_000);
-                C.Withdrew = Json.Json.ClampInt(n[4], 0, 2_000_000_000); C.Kos = Json.Json.ClampInt(n[5], 0, 2_000_000_000);
-                C.Draws = Json.Json.ClampInt(n[6], 0, 2_000_000_000); C.DefeatsInRow = Json.Json.ClampInt(n[7], 0, 2_000_000_000);
+                C.Contests = Json.ClampInt(n[0], 0, 2_000_000_000); C.Wins = Json.ClampInt(n[1], 0, 2_000_000_000);
+                C.Losses = Json.ClampInt(n[2], 0, 2_000_000_000); C.Yields = Json.ClampInt(n[3], 0, 2_000_000_000);
+                C.Withdrew = Json.ClampInt(n[4], 0, 2_000_000_000); C.Kos = Json.ClampInt(n[5], 0, 2_000_000_000);
+                C.Draws = Json.ClampInt(n[6], 0, 2_000_000_000); C.DefeatsInRow = Json.ClampInt(n[7], 0, 2_000_000_000);
             }
             // Out-of-range or non-numeric values fall back to -1, the "none" value for the
             // cooldown and challenge round.
-            C.Cool = (long)Json.Json.ClampNum(o["cool"], -1, 1e15, -1);
+            C.Cool = (long)Json.ClampNum(o["cool"], -1, 1e15, -1);
             C.ChallengeTo = Seed(o["chTo"]);
-            C.ChallengeRound = (long)Json.Json.ClampNum(o["chRound"], -1, 1e15, -1);
-            C.ChallengeCause = Json.Json.ClampInt(o["chCause"], -1, 3);
+            C.ChallengeRound = (long)Json.ClampNum(o["chRound"], -1, 1e15, -1);
+            C.ChallengeCause = Json.ClampInt(o["chCause"], -1, 3);
             // A challenge pointing at no valid seed, or at this creature itself, is cleared as a
             // whole so target, round and cause never disagree.
             if (C.ChallengeTo == null || C.ChallengeTo == self) { C.ChallengeTo = null; C.ChallengeRound = -1; C.ChallengeCause = -1; }
-            var u = Json.Json.AsArr(o["uses"]);
+            var u = Json.AsArr(o["uses"]);
             // Missing trailing entries keep their current values; extra entries past five are
             // ignored.
-            if (u != null) for (var i = 0; i < 5 && i < u.Count; i++) C.Uses.Uses[i] = Json.Json.ClampInt(u[i], 0, 2_000_000_000);
-            var w = Json.Json.AsArr(o["watched"]);
-            if (w != null) for (var i = 0; i < 5 && i < w.Count; i++) C.Uses.Watched[i] = Json.Json.ClampInt(w[i], 0, 2_000_000_000);
-            var r = Json.Json.AsArr(o["rivals"]);
+            if (u != null) for (var i = 0; i < 5 && i < u.Count; i++) C.Uses.Uses[i] = Json.ClampInt(u[i], 0, 2_000_000_000);
+            var w = Json.AsArr(o["watched"]);
+            if (w != null) for (var i = 0; i < 5 && i < w.Count; i++) C.Uses.Watched[i] = Json.ClampInt(w[i], 0, 2_000_000_000);
+            var r = Json.AsArr(o["rivals"]);
             if (r == null) return;
             foreach (var e in r)
             {
-                var t = Json.Json.AsArr(e);
+                var t = Json.AsArr(e);
                 // Malformed rival rows are skipped rather than failing the read, and at most 16
                 // rivals are kept; anything beyond that is ignored even if valid.
                 if (t == null || t.Count < 8 || C.Rivals.Count >= 16) continue;
@@ -91,10 +90,10 @@ namespace Buddies.Evolution.Organism
                 if (s == null || s == self) continue;
                 C.Rivals.Add(new RivalRecord
                 {
-                    Seed = s, Contests = Json.Json.ClampInt(t[1], 0, 2_000_000_000), Wins = Json.Json.ClampInt(t[2], 0, 2_000_000_000),
-                    Losses = Json.Json.ClampInt(t[3], 0, 2_000_000_000), Yields = Json.Json.ClampInt(t[4], 0, 2_000_000_000),
-                    Fear = Json.Json.ClampInt(t[5], 0, 255), Cause = Json.Json.ClampInt(t[6], -1, 3),
-                    LastTick = (long)Json.Json.ClampNum(t[7], 0, 1e15, 0),
+                    Seed = s, Contests = Json.ClampInt(t[1], 0, 2_000_000_000), Wins = Json.ClampInt(t[2], 0, 2_000_000_000),
+                    Losses = Json.ClampInt(t[3], 0, 2_000_000_000), Yields = Json.ClampInt(t[4], 0, 2_000_000_000),
+                    Fear = Json.ClampInt(t[5], 0, 255), Cause = Json.ClampInt(t[6], -1, 3),
+                    LastTick = (long)Json.ClampNum(t[7], 0, 1e15, 0),
                 });
             }
         }

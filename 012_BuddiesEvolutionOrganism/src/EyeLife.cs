@@ -1,4 +1,3 @@
-using Buddies.Core.BrainGen;
 
 namespace Buddies.Evolution.Organism
 {

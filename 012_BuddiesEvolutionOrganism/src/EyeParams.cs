@@ -1,6 +1,3 @@
-using Buddies.Core.BrainGen;
-using Buddies.Core.Brains;
-using Buddies.Core.Expression;
 
 namespace Buddies.Evolution.Organism
 {

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Text;
 using Buddies.Evolution.Traits;
 using static Buddies.Evolution.Organism.FormGenes;
-using static Buddies.Evolution.JsNum;
+using static Buddies.Evolution.Organism.JsNum;
 
 namespace Buddies.Evolution.Organism {
   // FormGenome: whether a genome or a life is a form body.

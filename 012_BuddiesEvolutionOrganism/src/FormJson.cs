@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using static Buddies.Evolution.JsNum;
+using static Buddies.Evolution.Organism.JsNum;
 
 namespace Buddies.Evolution.Organism {
   // FormJson: a life's `form` block in sim.json, present exactly when the genome is a

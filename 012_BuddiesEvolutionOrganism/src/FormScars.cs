@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using Buddies.Evolution.Traits;
 using static Buddies.Evolution.Organism.FormGenes;
-using static Buddies.Evolution.Rng;
-using static Buddies.Evolution.JsNum;
+using static Buddies.Evolution.Organism.Rng;
+using static Buddies.Evolution.Organism.JsNum;
 
 namespace Buddies.Evolution.Organism {
   // FormScars: the wounds a form body takes, and the scars they leave.

@@ -51,6 +51,10 @@ namespace Buddies.Evolution.Organism
         Colony,
         Routine,
         Material,
+        // Names other files use for the half-life gene.
+        Chemistry = HalfLife,
+        Env = HalfLife,
+        Chem = HalfLife,
     }
 
     /// <summary>

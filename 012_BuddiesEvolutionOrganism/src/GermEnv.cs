@@ -114,7 +114,7 @@ namespace Buddies.Evolution.Organism
                     // A strain already held, or already queued this step for this resident under
                     // the wild route, is not queued twice.
                     bool held = false;
-                    for (int k = 0; k < ib.Inf.Count; k++)
+                    for (int k = 0; k < ib.Inf.Length; k++)
                         if (ib.Inf[k] != null && ib.Inf[k].G.Same(w.G)) { held = true; break; }
                     if (!held)
                         for (int p = 0; p < Germ.CATCHES.Count; p++)
@@ -313,7 +313,7 @@ namespace Buddies.Evolution.Organism
                     if (B.LastDrink == v.Tick) pkey = B.WaterOk ? WaterKey(v, B.WaterX, B.WaterY) : WaterKey(v, w.X, w.Y);
                     else if (Ground.WadeAt(v, w.X, w.Y) != 0) pkey = WaterKey(v, w.X, w.Y);
                 }
-                for (int i = 0; i < ib.Inf.Count; i++)
+                for (int i = 0; i < ib.Inf.Length; i++)
                 {
                     Infection inf = ib.Inf[i];
                     if (inf == null || inf.G.Shed == 0) continue;

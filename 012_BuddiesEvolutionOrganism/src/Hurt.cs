@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Evolution.Brain;
 using static Buddies.Evolution.Organism.Js;
 using static Buddies.Evolution.Organism.BodyPart;
 

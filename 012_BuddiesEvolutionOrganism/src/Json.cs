@@ -161,7 +161,7 @@ public static class Json
         if (i - start > MaxNumberChars)
             throw new FormatException("a number longer than " + MaxNumberChars + " chars at " + start);
         double v;
-        if (JsNum.TryParseShortest(s, start, i - start, out v)) return v;
+        if (Traits.JsNum.TryParseShortest(s, start, i - start, out v)) return v;
         // Reached only for literals the fast path declines.
         return ParseDoubleExact(s.Substring(start, i - start));
     }
@@ -290,7 +290,7 @@ public static class Json
 
     // Clamp with non-finite numbers (JSON can carry 1e999 -> inf) falling
     // back to the default.
-    public static double? ClampNumN(object v, double lo, double hi, double? dflt)
+    public static double? ClampNumN(object v, double lo, double hi, double? dflt = null)
     {
         double t = Num(v);
         // NaN and ±infinity both fail IsFinite and yield the default, which may itself be null.
@@ -317,7 +317,7 @@ public static class Json
         if (v == null) return "null";
         if (v == Undefined) return "undefined";
         if (v is bool b) return b ? "true" : "false";
-        if (v is double d) return JsNum.ToString(d);
+        if (v is double d) return Traits.JsNum.ToString(d);
         return v as string ?? "[object Object]";
     }
 
@@ -424,7 +424,7 @@ public static class Json
         {
             // NaN and ±infinity become null, as JSON.stringify writes them.
             Sep(); if (double.IsNaN(v) || double.IsInfinity(v)) sb.Append("null");
-                   else JsNum.AppendTo(sb, v); return this;
+                   else Traits.JsNum.AppendTo(sb, v); return this;
         }
 
         public W DblN(double? v)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Buddies.Evolution.Runtime;
 
 namespace Buddies.Evolution.Organism
 {

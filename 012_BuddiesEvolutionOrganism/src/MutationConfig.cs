@@ -1,6 +1,4 @@
 using System;
-using Buddies.Evolution.Evolution;
-using Buddies.Evolution.Runtime;
 
 namespace Buddies.Evolution.Organism
 {

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
-using Buddies.Evolution.Vivarium;
 
 namespace Buddies.Evolution.Organism {
 	/// An arrival, described the way a neighbour sees it.

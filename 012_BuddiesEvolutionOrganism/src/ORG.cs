@@ -1,4 +1,4 @@
-using static Buddies.Evolution.JsNum;
+using static Buddies.Evolution.Organism.JsNum;
 
 namespace Buddies.Evolution.Organism
 {

@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using Buddies.Evolution.Brain;
-using Buddies.Evolution.World;
 
 namespace Buddies.Evolution.Organism
 {

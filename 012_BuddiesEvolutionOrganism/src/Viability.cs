@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Evolution.Vivarium;
 
 namespace Buddies.Evolution.Organism {
 	/// The answer of `Viability.Check`.

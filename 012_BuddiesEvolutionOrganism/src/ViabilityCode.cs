@@ -8,5 +8,6 @@ namespace Buddies.Evolution.Organism
     public enum ViabilityCode : byte
     {
         Ok, MissingKernel, BrainNoCompile, Exception, DiesInFirstExecution, TooLong,
+        Died = DiesInFirstExecution,
     }
 }

@@ -1,4 +1,3 @@
-using Buddies.Evolution.Vivarium;
 
 namespace Buddies.Evolution.Organism {
 public sealed class WayTable {

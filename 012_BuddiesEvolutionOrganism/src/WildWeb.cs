@@ -1,9 +1,5 @@
 using System;
-using Buddies.Core;
-using Buddies.Core.Metabolism;
-using Buddies.Core.Needs;
 using Buddies.Evolution;
-using Buddies.Evolution.Land;
 
 namespace Buddies.Evolution.Organism{
 public static class WildWeb{

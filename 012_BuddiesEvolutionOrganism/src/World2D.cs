@@ -1,5 +1,4 @@
 using System;
-using ArborForge;
 
 namespace Buddies.Evolution.Organism
 {

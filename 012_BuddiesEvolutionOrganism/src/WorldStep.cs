@@ -53,6 +53,9 @@ namespace Buddies.Evolution.Organism
         public const double KERRBASE_RATE = 0.05;
         public const double KFAM_GAIN = 0.15;
         public const int KIND_COUNT = 20;
+        // The action slots the reflexes bias (Norvanor.ACTIONS): a walk serves both going to a
+        // thing and wandering.
+        public const int ACT_MOVE_TO = 1, ACT_WANDER = 1, ACT_MOVE_AWAY = 2, ACT_EAT = 3, ACT_PLAY = 4, ACT_SPEAK = 5;
         private const int KIND_NOURISHMENT = 0;
         private const int KIND_PLAYABLE = 1;
         private const int KIND_COMFORT = 11;

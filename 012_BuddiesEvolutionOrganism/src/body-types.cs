@@ -1,5 +1,4 @@
 using System;
-using Buddies.Evolution.Compile;
 
 namespace Buddies.Evolution.Organism
 {

@@ -111,9 +111,9 @@ namespace Buddies.Evolution.Pixels
             var actor = s.Participants[actorIdx];
             var target = s.Participants[targetIdx];
 
-            bool modern = s.Rules >= BattleRules.Modern;
-            bool passives = s.Rules >= BattleRules.Adaptive;
-            bool signature = s.Rules > BattleRules.Adaptive;
+            bool modern = s.Rules >= BattleRules.Buddies;
+            bool passives = s.Rules >= BattleRules.Arena;
+            bool signature = s.Rules > BattleRules.Arena;
             bool evo = s.Rules >= BattleRules.Evo;
 
             // Energy is gained before the action and capped at ULTIMATE_COST, so an actor at 80

@@ -10,6 +10,10 @@ namespace Buddies.Evolution.Pixels
         Arena,
         Arena29,
         Evo,
+        // The recorded-rules names the arena's replays use (27, 29 and 46).
+        Deferred = Arena,
+        V2 = Arena29,
+        Mastery = Evo,
     }
 
     public struct DamageResult

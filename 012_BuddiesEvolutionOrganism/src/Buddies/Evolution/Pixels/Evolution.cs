@@ -649,7 +649,7 @@ namespace Buddies.Evolution.Pixels
         public static PassiveInfo Of(Entity e, BattleRules rules)
         {
             // Before EvoWar rules, or when no evolved passive is set, the seed hash decides.
-            if (rules >= BattleRules.EvoWar && e != null && e.Evo != null && e.Evo.Passive != null)
+            if (rules >= BattleRules.Evo && e != null && e.Evo != null && e.Evo.Passive != null)
             {
                 PassiveInfo found = ByKey(e.Evo.Passive);
                 if (found == null) throw new ArgumentException($"EvoWar.Passive '{e.Evo.Passive}' is no passive");
