@@ -37,6 +37,8 @@ namespace Buddies.Evolution.Organism {
 		/// A crossing's far end.
 		public string To;
 		public const int BORN = 0, DIED = 1, BURIED = 2, ARRIVED = 3, DEPARTED = 4;
+		/// A departure read as the life moving out (to the archive or another vale).
+		public const int MOVED = DEPARTED;
 		public static readonly string[] NAMES = {
 			"born", "died", "buried", "arrived", "departed",
 		};
