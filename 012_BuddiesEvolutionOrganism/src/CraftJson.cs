@@ -180,7 +180,7 @@ public static partial class CraftJson
                 t.Stage = CraftRecipes.StageOf(t.Part);
                 // An unfinished thing has no completion tick; an unfinished plant bed is dropped
                 // entirely. A finished one with no tick gets 0.
-                if (t.Stage < (int)Stage.Made) { t.Done = -1; if (spec.Cat == (int)Cat.PlantBed) continue; }
+                if (t.Stage < ThingStage.DONE) { t.Done = -1; if (spec.Cat == (int)Cat.PlantBed) continue; }
                 else if (t.Done < 0) t.Done = 0;
                 if (spec.Cat != (int)Cat.PlantBed) t.State &= ~4; // a seed word is a plant's, nothing else's
                 bool dup = false;

@@ -246,7 +246,7 @@ namespace Buddies.Evolution.Organism
                 if (c != null)
                 {
                     if (c.GiftFor == k) c.GiftFor = -1; else if (c.GiftFor > k) c.GiftFor -= 1;
-                    if (c.Plan != null && c.Plan.Goal == CraftGoal.GiveTool)
+                    if (c.Plan != null && c.Plan.Goal == PlanGoal.GIVE)
                     {
                         if (c.Plan.Target == k) c.Plan.Target = -1; else if (c.Plan.Target > k) c.Plan.Target -= 1;
                     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Evolution.Sudoku;
 
 namespace Buddies.Evolution.Organism
 {

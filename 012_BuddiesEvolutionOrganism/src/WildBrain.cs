@@ -1,4 +1,3 @@
-using Buddies.Evolution.Sudoku;
 
 namespace Buddies.Evolution.Organism
 {
