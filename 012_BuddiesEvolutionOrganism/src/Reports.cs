@@ -1503,7 +1503,7 @@ namespace Buddies.Evolution.Organism
             r.NextKind = Weather.KindOf(v, next);
             // Up to 12 previous weather spells are listed, most recent first.
             for (long k = now - 1; k >= 0 && r.LastN < 12; k--) r.LastKinds[r.LastN++] = Weather.KindOf(v, k);
-            WildsPond p = W.Pond;
+            PondState p = W.Pond;
             r.HasPond = p != null; r.PondLevel01 = p != null ? p.Level / 1000f : 0; r.Puddles = W.Puddles.Count;
             for (int i = 0; i < W.Flora.Count; i++)
             {
