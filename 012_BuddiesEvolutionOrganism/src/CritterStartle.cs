@@ -8,7 +8,7 @@ namespace Buddies.Evolution.Organism
     {
         public int S, I;
         public long Until;
-        public double Dx = 1, Dy;
+        public double Dx, Dy;
         public bool Held;
         public string By;
     }

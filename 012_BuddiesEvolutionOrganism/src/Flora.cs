@@ -12,7 +12,7 @@ namespace Buddies.Evolution.Organism
         public int Stage;
         public int Grow;
         public int Water;
-        public int Hp = 255;
+        public int Hp;
         /// <summary>Rounds in a row spent below the wilt line.</summary>
         public int Dry;
         public int Age;

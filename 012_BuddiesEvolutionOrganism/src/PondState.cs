@@ -6,6 +6,6 @@ namespace Buddies.Evolution.Organism
     public sealed class PondState
     {
         public double X, Y, Rx, Ry;
-        public int Level = 620;
+        public int Level;
     }
 }

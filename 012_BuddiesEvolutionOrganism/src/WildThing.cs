@@ -9,7 +9,7 @@ namespace Buddies.Evolution.Organism
         public int ObjId;
         public int Kind;
         public long Tick;
-        public int Rot = 400;
+        public int Rot;
         public int Still;
         public double X, Y;
         public bool Offered;
