@@ -72,7 +72,7 @@ namespace Buddies.Evolution.Organism
         /// <summary>Whether building wins over what the agent attends to.</summary>
         public static System.Boolean BuildingWins(Sim sim) { Attend att = sim.Attend; if (att == null) return true; if (att.Kind == 16 || WorldStep.IsMaterial(att.Kind)) return true; float[] kv = sim.KindValence; if (kv == null || att.Kind < 0 || att.Kind >= kv.Length) return true; return kv[16] >= kv[att.Kind]; }
         static System.Boolean FreeMaterial(World w, System.Int32 i, WorldObject o) { return o != null && o.Present && !(o.Carried || o.Locked) && WorldStep.IsMaterial(o.Kind) && i != World2DStep.HeldRaw(w) && o.Fresh <= 0; }
-        public static System.Boolean DeliverPull2D(Sim sim, out System.Double tx, out System.Double ty) { tx = ty = 0; World w = sim.World; if (!Structured(w)) return false; Vessel soc = sim.Soc; System.Int32 ci = soc.CarryIdx; if (ci < 0 || ci >= w.Objects.Count) return false; System.Double d; System.Int32 si = NearestWanting(w.Shared, w.X, w.Y, w.Objects[ci].Kind, out d); if (si < 0) return false; Structure st = w.Shared.Structures[si]; tx = st.X; ty = st.Y; return true; }
+        public static System.Boolean DeliverPull2D(Sim sim, out System.Double tx, out System.Double ty) { tx = ty = 0; World w = sim.World; if (!Structured(w)) return false; SocState soc = sim.Soc; System.Int32 ci = soc.CarryIdx; if (ci < 0 || ci >= w.Objects.Count) return false; System.Double d; System.Int32 si = NearestWanting(w.Shared, w.X, w.Y, w.Objects[ci].Kind, out d); if (si < 0) return false; Structure st = w.Shared.Structures[si]; tx = st.X; ty = st.Y; return true; }
         public static System.Boolean FetchPull2D(Sim sim, out System.Double tx, out System.Double ty) { tx = ty = 0; World w = sim.World; if (sim.Soc.CarryIdx >= 0 || !CanBuild(sim) || !BuildingWins(sim)) return false; System.Int32 best = -1; System.Double bd = 0; // THE NEAREST FREE MATERIAL A BLUEPRINT WANTS
             for (System.Int32 i = 0; i < w.Objects.Count; i++) { WorldObject o = w.Objects[i]; System.Double d; if (!FreeMaterial(w, i, o) || NearestWanting(w.Shared, o.X, o.Y, o.Kind, out d) < 0) continue; System.Double dist = World2D.DistU(w.Span, w.X, w.Y, o.X, o.Y); if (best < 0 || dist < bd) { best = i; bd = dist; } }
             if (best < 0) return false; tx = w.Objects[best].X; ty = w.Objects[best].Y; return true;
@@ -161,7 +161,7 @@ namespace Buddies.Evolution.Organism
             World w = sim.World;
             if (!Structured(w)) return;
             ValeShared v = w.Shared;
-            Vessel soc = sim.Soc;
+            SocState soc = sim.Soc;
             System.Int32 ci = soc.CarryIdx;
             System.Double dU;
             if (ci >= 0 && ci < w.Objects.Count && w.Objects[ci].Carried)

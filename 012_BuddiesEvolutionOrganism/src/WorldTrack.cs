@@ -435,7 +435,7 @@ namespace Buddies.Evolution.Organism
             // Bite strength is the sum of gene values 52 and 53 over 160, so 80 and 80 give 1.0.
             double al = (a.Gen.P(52) + a.Gen.P(53)) / 160.0;
             BiochemStep.FireStim(r, STIM_BITTEN, al, 0);
-            Body.BodyTrack.Bitten(r, al,
+            BodyTrack.Bitten(r, al,
                 a.Gen.P(53) / 160.0, WildKinds.NameOf(a.Kind));
         }
 

@@ -36,7 +36,7 @@ namespace Buddies.Evolution.Pixels
             var def = st.Participants[attackerIdx == 0 ? 1 : 0];
             var m = att.Entity.Moves.Get(slot);
             if (m == null || m.Power == 0) return 0.0;
-            var sm = st.Rules >= RuleSet.Extended ? StatusEffects.ModsFor(att, def) : StatusMods.Neutral;
+            var sm = st.Rules >= BattleRules.Buddies ? StatusEffects.ModsFor(att, def) : StatusMods.Neutral;
             double a = att.Entity.Stats.Atk * sm.AtkMul;
             double dd = def.Entity.Stats.Def * sm.DefMul;
             // Damage is attack scaled by power/50, affinity and a 0.7 guard factor, minus 40% of
@@ -49,7 +49,7 @@ namespace Buddies.Evolution.Pixels
         {
             // Ultimate needs 100 energy, and under Extended rules it is blocked while void_drain
             // is on the actor.
-            if (slot == "ultimate") return p.Energy >= 100 && ((st.Rules < RuleSet.Extended) || !StatusEffects.Has(p, "void_drain"));
+            if (slot == "ultimate") return p.Energy >= 100 && ((st.Rules < BattleRules.Buddies) || !StatusEffects.Has(p, "void_drain"));
             // Guard and catalyst have no energy cost and are always affordable here.
             if (slot == "guard" || slot == "catalyst") return true;
             var mv = p.Entity.Moves.Get(slot);
@@ -78,9 +78,9 @@ namespace Buddies.Evolution.Pixels
             var opp = st.Participants[o];
             var mv = me.Entity.Moves;
             var rng = Rng(st);
-            var MC = (st.Rules >= RuleSet.Evolution && me.Entity.Evo != null) ? me.Entity.Evo.Ai : EvoWar.AI_TODAY;
-            var evoPrefer = (st.Rules >= RuleSet.Evolution && me.Entity.Evo != null) ? me.Entity.Evo.Prefer : null;
-            bool ext = st.Rules >= RuleSet.Extended;
+            var MC = (st.Rules >= BattleRules.Evo && me.Entity.Evo != null) ? me.Entity.Evo.Ai : EvoWar.AI_TODAY;
+            var evoPrefer = (st.Rules >= BattleRules.Evo && me.Entity.Evo != null) ? me.Entity.Evo.Prefer : null;
+            bool ext = st.Rules >= BattleRules.Buddies;
             double hpFrac = (double)me.CurrentHp / me.MaxHp;
             bool canUlt = Affordable(st, me, "ultimate");
             bool canHeavy = Affordable(st, me, "heavy");
