@@ -227,7 +227,6 @@ namespace Buddies.Evolution.Organism
             hs.Founded++;
             if (den != DenKind.NONE) hs.Dens++;
             LifeOf(sim).HomeId = d.Id;
-            sim.World.Home = World2D.Cell(x, y);
             Touch(v, d);
             Remember(v, sim, d);
             World2DFoot.Rebuild(v);

@@ -38,6 +38,9 @@ namespace Buddies.Evolution.Organism {
 		public const int BORN = 0, DIED = 1, BURIED = 2, ARRIVED = 3, DEPARTED = 4;
 		/// A departure read as the life moving out (to the archive or another vale).
 		public const int MOVED = DEPARTED;
+		/// The wilds' happenings as the vale's sounds number them: a stir of the water (a splash
+		/// when loud, a ripple when soft).
+		public enum L { Stir = 2 }
 		public static readonly string[] NAMES = {
 			"born", "died", "buried", "arrived", "departed",
 		};

@@ -137,18 +137,6 @@ namespace Buddies.Evolution.Organism
             ValeShared v = w != null ? w.Shared : null;
             if (v == null) return;
             if (sim.Soc != null && sim.Soc.CarryIdx >= 0) World2DBuild.Drop(sim);
-            // Whatever still points at the dropped index is let go.
-            if (sim.Soc != null && sim.Soc.CarryIdx >= 0)
-            {
-                int ci = sim.Soc.CarryIdx;
-                if (ci < v.Objects.Count && v.Objects[ci] != null && v.Objects[ci].Carried)
-                {
-                    WorldObject o = v.Objects[ci];
-                    o.Carried = false; o.Present = true; o.X = w.X; o.Y = w.Y;
-                }
-                sim.Soc.CarryIdx = -1;
-                if (sim.Play != null) { sim.Play.CarryWhy = 0; sim.Play.CarryFor = null; }
-            }
             World own = World.Create(sim.GenomeSeed);
             w.Shared = null;
             w.Objects = own.Objects;
