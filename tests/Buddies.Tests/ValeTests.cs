@@ -1,0 +1,124 @@
+using System.Collections.Generic;
+using Buddies.Evolution.Organism;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    // Job 10 of part 012: a vale of several founders, stepped through its own clock.
+    public class ValeTests
+    {
+        static readonly string[] SEEDS =
+        {
+            "a1b2c3d4e5f60718293a4b5c6d7e8f90a1b2c3d4e5f60718293a4b5c6d7e8f90",
+            "0f1e2d3c4b5a69788796a5b4c3d2e1f00f1e2d3c4b5a69788796a5b4c3d2e1f0",
+            "5555aaaa5555aaaa5555aaaa5555aaaa5555aaaa5555aaaa5555aaaa5555aaaa",
+        };
+
+        // A species vale as the habitat founds one: its founders arrive through the species
+        // door, then the wilds, the hearth and the craft are laid out.
+        static ValeShared FoundVale(int founders)
+        {
+            var v = ValeShared.Found("7e57ed0a11ce5eedc0ffee0000000000000000000000000000000000000000aa", 64, null, new List<WorldMark>());
+            ValeSpecies.World(v, 1);
+            for (int i = 0; i < founders; i++)
+            {
+                Sim s = DiploidLife.NewFounder(SEEDS[i], true, true);
+                DiploidLife.FirstExecution(s);
+                s.Lifespan = Sim.LifespanFromGenome(s.Genome);
+                if (i == 0) ValeSpecies.FormatOf(v, s);
+                Assert.True(ValeSpecies.Arrive(v, s, 0, 0.4 + 0.1 * i, 0.5));
+            }
+            ValeShared.EnsurePantry(v);
+            Wilds.Ensure(v, 0);
+            Hearth.Ensure(v, null);
+            Craft.Ensure(v);
+            return v;
+        }
+
+        [Fact]
+        public void FoundersStepRoundsAndAge()
+        {
+            ValeShared v = FoundVale(3);
+            var bio0 = new long[3];
+            for (int i = 0; i < 3; i++) bio0[i] = v.Residents[i].Clocks.Bio;
+            long eco0 = v.Wilds.Eco;
+            ValeShared.Step(v, 30);
+            Assert.Equal(30, v.Tick);
+            Assert.Equal(30 * 4, v.Round);
+            for (int i = 0; i < 3; i++)
+            {
+                Sim s = v.Residents[i];
+                if (s.Alive) Assert.Equal(bio0[i] + 30, s.Clocks.Bio);
+                Assert.Same(v, s.World.Shared);
+            }
+            Assert.True(v.Wilds.Eco > eco0);                 // the wilds' eco rounds ran
+            Assert.Equal(3, v.Snap.Length);                  // every round froze the roster's frame
+            Assert.Empty(v.Faulted);
+        }
+
+        [Fact]
+        public void JsonRoundTripGivesTheSameVale()
+        {
+            ValeShared v = FoundVale(2);
+            ValeShared.Step(v, 20);
+            string a = v.ToJson();
+            ValeShared back = ValeShared.FromJson(a);
+            Assert.NotNull(back);
+            Assert.Equal(a, back.ToJson());
+            Assert.Equal(v.Tick, back.Tick);
+            Assert.Equal(v.Objects.Count, back.Objects.Count);
+            Assert.NotNull(back.Hearth);
+            Assert.NotNull(back.Wilds);
+            Assert.NotNull(back.Craft);
+            Assert.True(back.Vivarium);
+            Assert.Null(ValeShared.FromJson("[1,2,3]"));
+        }
+
+        [Fact]
+        public void OfflineCatchUpRunsTheOwedTicksInSlices()
+        {
+            Assert.Equal(300L, WildAway.Owed(WildAway.LIVE_ON, 100, 3, 0));
+            Assert.Equal(0L, WildAway.Owed(WildAway.ONLY_WHILE_OPEN, 100, 3, 0));
+            ValeShared v = FoundVale(2);
+            WildAway.Before before = WildAway.Snap(v);
+            Assert.Equal(700L, WildAway.CatchUp(v, 700, null));
+            Assert.Equal(700L, v.Tick);
+            // A stop asked for after the first slice leaves the rest owed.
+            int asked = 0;
+            Assert.Equal((long)WildAway.CHUNK, WildAway.CatchUp(v, 700, () => asked++ > 0));
+            Assert.NotEmpty(WildAway.Report(v, before, v.Events, null));
+        }
+
+        [Fact]
+        public void ASlicedTickHoldsItsPlaceUntilItCompletes()
+        {
+            ValeShared v = FoundVale(2);
+            var cur = new ValeCursor();
+            int u = 3;
+            Assert.False(ValeShared.StepUnits(v, cur, ref u));
+            Assert.True(v.MidTick);
+            Assert.Equal(0, v.Tick);
+            u = int.MaxValue;
+            Assert.True(ValeShared.StepUnits(v, cur, ref u));
+            Assert.False(v.MidTick);
+            Assert.Equal(1, v.Tick);
+            Assert.Equal(4, v.Round);
+        }
+
+        [Fact]
+        public void ALifeLeavesAndIsRelinked()
+        {
+            ValeShared v = FoundVale(2);
+            Sim s = v.Residents[1];
+            ValeShared.Detach(s);
+            v.Residents.Remove(s);
+            Assert.Null(s.World.Shared);
+            Assert.Equal(2, s.World.Dim);                    // its floor is kept for the way back
+            Assert.True(ValeShared.Relink(s, v));
+            Assert.Contains(s, v.Residents);
+            Assert.Same(v.Objects, s.World.Objects);
+            Sim flat = Sim.Create(SEEDS[2]);
+            Assert.False(ValeShared.Relink(flat, v));        // a 1-D life arrives anew instead
+        }
+    }
+}
