@@ -76,7 +76,7 @@ namespace Buddies.Evolution.Organism
             if (Vivarium)
             {
                 LinkJson.WriteVale(w, this);
-                w.Key("mindVale").Bool(MindVale).Key("formVale").Bool(FormVale);
+                w.Key("bodyVale").Bool(BodyVale).Key("mindVale").Bool(MindVale).Key("formVale").Bool(FormVale);
                 if (BodyVale) GermJson.WriteVale(w, this);
                 MindWords.WriteVale(w, this);
             }
@@ -179,8 +179,11 @@ namespace Buddies.Evolution.Organism
             v.Hearth = HearthJson.Read(raw["hearth"]);
             v.Craft = CraftJson.Read(raw["craft"]);
             LinkJson.ReadVale(raw, v);
-            if (v.Vivarium)
+            // The link codec reads a body vale off the save's version; the flags saved beside it
+            // say which formats this vivarium holds.
+            if (v.Vivarium && !Json.IsNull(raw["bodyVale"]))
             {
+                v.BodyVale = Json.Truthy(raw["bodyVale"]);
                 v.MindVale = Json.Truthy(raw["mindVale"]);
                 v.FormVale = Json.Truthy(raw["formVale"]);
             }
