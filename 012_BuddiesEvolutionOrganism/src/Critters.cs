@@ -61,7 +61,7 @@ namespace Buddies.Evolution.Organism
                 double cx = World2D.CellX(c), cy = World2D.CellY(c);
                 // A cell is open when the grid allows it, it is off the pond water, and no flora
                 // lies within 1.2 of its centre.
-                bool open = World2D.IsOpen(v.Grid, cx, cy) && (w.Pond == null || !Wilds.InWater(v, w.Pond, cx, cy))
+                bool open = World2D.IsOpen(v.Grid, cx, cy) && (w.Pond == null || !Wilds.InWater(v, w.Pond, cx, cy, 0d))
                     && !Wilds.NearFlora(v, w, cx, cy, 1.2);
                 cellOk[c] = open;
                 // Written as !(x < 120) so rich means soil of 120 or more. This matches the rich
@@ -163,17 +163,17 @@ namespace Buddies.Evolution.Organism
             long t = w.EcoTick;
             switch (s)
             {
-                case 2: return Craft.HostAt(v, 8, i, t, indoor: false, out x, out y);
-                case 7: return Craft.HostAt(v, 18, i, t, indoor: false, out x, out y);
-                case 1: return Craft.HostAt(v, 19, i, t, indoor: false, out x, out y);
+                case 2: return Craft.HostAt(v, 8, i, t, lit: false, out x, out y);
+                case 7: return Craft.HostAt(v, 18, i, t, lit: false, out x, out y);
+                case 1: return Craft.HostAt(v, 19, i, t, lit: false, out x, out y);
                 case 0:
                 {
                     // outdoor hosts first, then the indoor ones
-                    int outN = Craft.HostCount(v, 19, t, indoor: false);
+                    int outN = Craft.HostCount(v, 19, t, lit: false);
                     // Species 0 numbers its outdoor hosts first and its indoor hosts after them. A
                     // slot index past outN becomes an index into the indoor list.
-                    return i < outN ? Craft.HostAt(v, 19, i, t, indoor: false, out x, out y)
-                        : Craft.HostAt(v, 5, i - outN, t, indoor: true, out x, out y);
+                    return i < outN ? Craft.HostAt(v, 19, i, t, lit: false, out x, out y)
+                        : Craft.HostAt(v, 5, i - outN, t, lit: true, out x, out y);
                 }
                 default: return false;
             }
@@ -221,10 +221,10 @@ namespace Buddies.Evolution.Organism
             if (v.Craft != null)
             {
                 long t0 = w.EcoTick;
-                memberH = Craft.HostCount(v, 8, t0, indoor: false);
-                stageH = Craft.HostCount(v, 18, t0, indoor: false);
-                grillH = Craft.HostCount(v, 19, t0, indoor: false);
-                roostInH = Craft.HostCount(v, 5, t0, indoor: true);
+                memberH = Craft.HostCount(v, 8, t0, lit: false);
+                stageH = Craft.HostCount(v, 18, t0, lit: false);
+                grillH = Craft.HostCount(v, 19, t0, lit: false);
+                roostInH = Craft.HostCount(v, 5, t0, lit: true);
             }
 
             for (int s = 0; s < 9; s++)
