@@ -1494,7 +1494,7 @@ namespace Buddies.Evolution.Organism
             WildsState W = v != null ? v.Wilds : null;
             if (W == null) return null;
             JournalReport r = new JournalReport();
-            byte mask = W.SeenMask; r.SeenMask = mask; r.SpellsSeen = W.SpellsSeen; r.Theme = W.Theme; r.Night = W.Light < 40;
+            int mask = W.SeenMask; r.SeenMask = mask; r.SpellsSeen = W.SpellsSeen; r.Theme = W.Theme; r.Night = W.Light < 40;
             for (int s = 0; s < 9; s++)
             { r.SeenAt[s] = W.SeenAt[s]; r.Pop[s] = W.Pop[s]; }
             for (int i = 0; i < W.Flora.Count; i++) { Flora f = W.Flora[i]; r.ByStage[f.Fam, f.Stage]++; }
