@@ -11,7 +11,7 @@ namespace Buddies.Evolution.Organism
     /// </summary>
     public static class BodyPain
     {
-        public static readonly string[] KINDS = { "sting", "ache", "burn", "chill" };
+        public static readonly string[] KINDS = { "sharp", "burn", "cold", "chemical" };
         public const int V_REGION = 0, V_KIND = 1, V_THRESHOLD = 2, V_GAIN = 3, V_REFLEX = 4, V_LEN = 5;
         static readonly string[] FIELDS = { "region", "kind", "threshold", "gain", "reflex" };
         static readonly int[] HI = { BodyPart.N_REGION - 1, 3, 255, 255, 1 };
@@ -85,13 +85,13 @@ namespace Buddies.Evolution.Organism
                  + ", gain " + v[V_GAIN] + (v[V_REFLEX] != 0 ? ", reflex" : "");
         }
 
-        /// <summary>A founder's nociceptors: one for every channel; stings and burns are reflexes.</summary>
+        /// <summary>A founder's nociceptors: one for every channel; sharp and burning pains are reflexes.</summary>
         internal static void Founders(FounderBlock b, ref int slot)
         {
             for (int r = 0; r < BodyPart.N_REGION; r++)
                 for (int k = 0; k < KINDS.Length; k++)
                 {
-                    int[] v = { r, k, 12 + b.D(0, 16), 160 + b.D(0, 60), k == 0 || k == 2 ? 1 : 0 };
+                    int[] v = { r, k, 12 + b.D(0, 16), 160 + b.D(0, 60), k == 0 || k == 1 ? 1 : 0 };
                     b.AddTo(slot++, 8, new Gene { Type = GeneType.Nociceptor, Vals = v, Header = BodyTrack.Hdr(B22Ids.ORGAN_NERVES) }, false);
                 }
         }

@@ -6,7 +6,7 @@ namespace Buddies.Evolution.Organism
     /// weather now, next and lately, the pond and the gardeners.</summary>
     public sealed class JournalReport
     {
-        public byte SeenMask;
+        public int SeenMask;
         public int SpellsSeen, Theme;
         public bool Night;
         public readonly long[] SeenAt = new long[9];

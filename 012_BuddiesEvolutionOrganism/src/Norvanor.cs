@@ -93,18 +93,34 @@ namespace Buddies.Evolution.Organism
         }
 
         // ---- actions ----
-        /// <summary>The actions, by decision cell. 0..7 every body, 8 with a body, 9 with a mind, 10 with a form.</summary>
-        public static readonly string[] ACTIONS =
+        /// <summary>
+        /// The actions by id (B22Ids.N_ACT_MAX of them): 0..7 every body, 8 with a body, 9 with a
+        /// mind, 10 with a form; then the body's care acts (11..), the world acts (20..) and the
+        /// mind's acts (32..). Ids without an act of their own read "act N".
+        /// </summary>
+        public static readonly string[] ACTIONS = BuildActions();
+        static string[] BuildActions()
         {
-            "rest", "approach", "retreat", "eat", "play", "call", "court", "tend", "drink", "groom", "display",
-        };
-        /// <summary>Another action a form body can take, uniformly among the rest.</summary>
+            string[] live = { "rest", "approach", "retreat", "eat", "play", "call", "court", "tend", "drink", "groom", "display" };
+            var a = new string[B22Ids.N_ACT_MAX];
+            for (int i = 0; i < a.Length; i++) a[i] = "act " + i;
+            Array.Copy(live, a, live.Length);
+            Array.Copy(BodyCare.ACT_NAMES, 0, a, BodyCare.ACT_LICK, BodyCare.ACT_NAMES.Length);
+            Array.Copy(WorldTrack.ACT_NAMES, 0, a, WorldTrack.ACT_HIDE, WorldTrack.ACT_NAMES.Length);
+            Array.Copy(MindTrack.ACT_NAMES, 0, a, B22Ids.ACT_MIND_FIRST, Math.Min(MindTrack.ACT_NAMES.Length, a.Length - B22Ids.ACT_MIND_FIRST));
+            return a;
+        }
+        /// <summary>Whether an id is an act some body can take.</summary>
+        static bool Live(int a) { return a >= 0 && a < ACTIONS.Length && !ACTIONS[a].StartsWith("act ", StringComparison.Ordinal); }
+        /// <summary>Another act a form body can take, uniformly among the live ones.</summary>
         public static int OtherLiveAct(GeneRng rng, int cur)
         {
-            int n = ACTIONS.Length;
-            if (cur < 0 || cur >= n) return rng.Below(n);
-            int pick = rng.Below(n - 1);
-            return pick < cur ? pick : pick + 1;
+            int n = 0;
+            for (int i = 0; i < ACTIONS.Length; i++) if (Live(i) && i != cur) n++;
+            int pick = rng.Below(n);
+            for (int i = 0; i < ACTIONS.Length; i++)
+                if (Live(i) && i != cur && pick-- == 0) return i;
+            return cur;
         }
 
         /// <summary>The words a buddy is born knowing, one per verb cell.</summary>

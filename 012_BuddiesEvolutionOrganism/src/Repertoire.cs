@@ -50,15 +50,10 @@ namespace Buddies.Evolution.Organism
             return NameOf(Acts[slot]);
         }
 
-        /// <summary>An action id's name: the strip and vale acts, then the body's care acts, the
-        /// world acts and the mind's acts.</summary>
+        /// <summary>An action id's name (Norvanor.ACTIONS).</summary>
         public static string NameOf(int a)
         {
-            if (a >= 0 && a < Norvanor.ACTIONS.Length) return Norvanor.ACTIONS[a];
-            if (a >= BodyCare.ACT_LICK && a - BodyCare.ACT_LICK < BodyCare.ACT_NAMES.Length) return BodyCare.ACT_NAMES[a - BodyCare.ACT_LICK];
-            if (a >= WorldTrack.ACT_HIDE && a - WorldTrack.ACT_HIDE < WorldTrack.ACT_NAMES.Length) return WorldTrack.ACT_NAMES[a - WorldTrack.ACT_HIDE];
-            if (a >= B22Ids.ACT_MIND_FIRST && a - B22Ids.ACT_MIND_FIRST < MindTrack.ACT_NAMES.Length) return MindTrack.ACT_NAMES[a - B22Ids.ACT_MIND_FIRST];
-            return "act " + a;
+            return a >= 0 && a < Norvanor.ACTIONS.Length ? Norvanor.ACTIONS[a] : "act " + a;
         }
 
         public static Repertoire Of(Genome g)
