@@ -350,7 +350,7 @@ namespace Buddies.Evolution.Organism
         {
             World w = sim.World;
             ValeShared v = w != null ? w.Shared : null;
-            if (w == null || w.Dim != 2 || v == null || v.Ground == null) { sim.WaterSig = 0; return; }
+            if (w == null || w.Dim != 2 || v == null || (v.Ground == null && v.Wilds == null)) { sim.WaterSig = 0; return; }
             double span = w.Span > 0 ? w.Span : 64;
             if (NearestWater(v, w.X, w.Y, span, BodyTune.SMELL_WATER_U * Math.Max(0.25, SenseFactor(sim)), out double wx, out double wy, out double du))
             {
@@ -366,11 +366,19 @@ namespace Buddies.Evolution.Organism
             }
         }
 
+        /// <summary>What water is under a point: the wilds' answer (the ground's pools and streams
+        /// where the vale has ground, else its pond and puddles), 0 for none.</summary>
+        static int WadeAt(ValeShared v, double x, double y)
+        {
+            if (v.Wilds != null) return Wilds.WadeAt(v, v.Wilds, x, y);
+            return v.Ground != null ? Ground.WadeAt(v, x, y) : 0;
+        }
+
         /// <summary>The nearest wadeable water from (x, y), searched ring by ring out to maxU units.</summary>
         static bool NearestWater(ValeShared v, double x, double y, double span, double maxU, out double wx, out double wy, out double du)
         {
             wx = x; wy = y; du = 0;
-            if (Ground.WadeAt(v, x, y) != 0) return true;
+            if (WadeAt(v, x, y) != 0) return true;
             for (double r = WATER_SENSE_STEP_U; r <= maxU; r += WATER_SENSE_STEP_U)
             {
                 int n = Math.Max(8, (int)(r * 1.5));
@@ -379,7 +387,7 @@ namespace Buddies.Evolution.Organism
                     double a = k * 2 * Math.PI / n;
                     double px = x + r / span * Math.Cos(a), py = y + r / span * Math.Sin(a);
                     if (px < 0 || px > 1 || py < 0 || py > 1) continue;
-                    if (Ground.WadeAt(v, px, py) != 0) { wx = px; wy = py; du = r; return true; }
+                    if (WadeAt(v, px, py) != 0) { wx = px; wy = py; du = r; return true; }
                 }
             }
             return false;
@@ -399,7 +407,7 @@ namespace Buddies.Evolution.Organism
             double span = w.Span > 0 ? w.Span : 64;
             if (!B.WaterOk) { B.RefusedDrinks++; return; }
             double du = World2D.DistU(span, w.X, w.Y, B.WaterX, B.WaterY);
-            if (du <= BodyTune.DRINK_AT_U || Ground.WadeAt(v, w.X, w.Y) != 0)
+            if (du <= BodyTune.DRINK_AT_U || WadeAt(v, w.X, w.Y) != 0)
             {
                 B.TripMode = 0; B.MemStall = 0; B.MemBest = 1e9;
                 if (sim.Chem[Norvanor.WATER] >= BodyTune.WATER_FULL - 1) { B.RefusedDrinks++; return; }
@@ -407,7 +415,7 @@ namespace Buddies.Evolution.Organism
                 BiochemStep.FireStim(sim, 31, BodyTune.DRAUGHT, 0);
                 B.Drinks++;
                 B.LastDrink = v.Tick;
-                int wade = Ground.WadeAt(v, w.X, w.Y);
+                int wade = WadeAt(v, w.X, w.Y);
                 B.DrinksBy[Math.Max(0, Math.Min(3, wade))]++;
                 if (!B.DidDrink) { B.DidDrink = true; WorldStep.LogLife(sim, "milestone", "first drink"); }
                 return;
