@@ -30,10 +30,9 @@ namespace Buddies.Evolution.Organism
         public static readonly int[] SOLID_COURSE = { 1, 0, 1, 0 };
         /// <summary>Wall courses per form: the cabin and the cottage three, the dome and the mound two.</summary>
         static readonly int[] COURSES = { 3, 2, 3, 2 };
-        /// <summary>The roof's material per form (thatch on the cabin and dome, sticks on the
-        /// cottage, stone on the mound).</summary>
-        static readonly int[] ROOF_MAT = { 14, 14, 13, 15 };
-        const int MAT_STICK = 13, MAT_LEAF = 14, MAT_PEBBLE = 15;
+        /// <summary>The roof's material per form: thatch, and stone on the mound.</summary>
+        static readonly int[] ROOF_MAT = { 14, 14, 14, 15 };
+        const int MAT_STICK = 13, MAT_LEAF = 14;
         /// <summary>The decor kinds a home keeps: the soft things and the treasures, and the
         /// materials a made thing is patterned from.</summary>
         static readonly int[] DECOR_KINDS = { 8, 11, 13, 14, 15, 17, 18, 19 };
@@ -62,14 +61,14 @@ namespace Buddies.Evolution.Organism
             for (int c = 0; c < courses; c++)
                 for (int s = 0; s < 8; s++)
                 {
-                    // Side 0 is the door: its courses are the door frame, sticks on every form.
+                    // Side 0 is the door: its courses are the door's frame.
                     int role = s == 0 ? PartRole.DOOR : PartRole.WALL;
                     int[] sup = c == 0 ? new int[0] : new[] { wallAt[s, c - 1] };
                     wallAt[s, c] = parts.Count;
-                    parts.Add(new PartDef { Role = role, Seg = s, Course = c, Mat = s == 0 ? MAT_STICK : main, Supports = sup });
+                    parts.Add(new PartDef { Role = role, Seg = s, Course = c, Mat = main, Supports = sup });
                 }
             // The window: a pane set into side 2 once its lower courses stand.
-            parts.Add(new PartDef { Role = PartRole.WINDOW, Seg = 2, Course = Math.Min(1, courses - 1), Mat = MAT_PEBBLE, Supports = new[] { wallAt[2, Math.Min(1, courses - 1)] } });
+            parts.Add(new PartDef { Role = PartRole.WINDOW, Seg = 2, Course = Math.Min(1, courses - 1), Mat = main, Supports = new[] { wallAt[2, Math.Min(1, courses - 1)] } });
             var roofs = new int[8];
             for (int s = 0; s < 8; s++)
             {
