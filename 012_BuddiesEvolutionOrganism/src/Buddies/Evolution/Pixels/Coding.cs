@@ -14,6 +14,17 @@ namespace Buddies.Evolution.Pixels
         Deferred = Arena,
         V2 = Arena29,
         Mastery = Evo,
+        // The arena's names (005): Glitch is the rules a match plays when none are given (the
+        // engine's own default), Colosseum the arena's (passives on, as its bench and recorded
+        // rules 27). SpeciesParity and VisionParity are the new fights: both must read evolved
+        // sheets (SaveSheets keeps Evo sheets from SpeciesParity on, and online fights play
+        // VisionParity), so both are Evo. HeroBattleV016 is where an evolved passive overrides
+        // the seed's (Passives.Of), also Evo.
+        Glitch = Legacy,
+        Colosseum = Arena,
+        SpeciesParity = Evo,
+        VisionParity = Evo,
+        HeroBattleV016 = Evo,
     }
 
     public struct DamageResult
