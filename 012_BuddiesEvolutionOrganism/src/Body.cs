@@ -374,6 +374,32 @@ namespace Buddies.Evolution.Organism
             return v.Ground != null ? Ground.WadeAt(v, x, y) : 0;
         }
 
+        /// <summary>
+        /// How far (x, y) lies from the nearest water way (a pool or stream of the ground, else the
+        /// pond and puddles), in span units: 0 standing in it, +infinity when none lies within
+        /// maxU. The rings are half a ground cell (span / 128) apart, so a view can ask whether a
+        /// body stands within a cell of the water.
+        /// </summary>
+        public static double WaterWayU(ValeShared v, double x, double y, double maxU = 8.0)
+        {
+            if (v == null || (v.Ground == null && v.Wilds == null)) return double.PositiveInfinity;
+            double span = v.Span > 0 ? v.Span : 64;
+            if (WadeAt(v, x, y) != 0) return 0;
+            double step = span / 128.0;
+            for (double r = step; r <= maxU + 1e-9; r += step)
+            {
+                int n = Math.Min(64, Math.Max(8, (int)Math.Ceiling(2 * Math.PI * r / step)));
+                for (int k = 0; k < n; k++)
+                {
+                    double a = k * 2 * Math.PI / n;
+                    double px = x + r / span * Math.Cos(a), py = y + r / span * Math.Sin(a);
+                    if (px < 0 || px > 1 || py < 0 || py > 1) continue;
+                    if (WadeAt(v, px, py) != 0) return r;
+                }
+            }
+            return double.PositiveInfinity;
+        }
+
         /// <summary>The nearest wadeable water from (x, y), searched ring by ring out to maxU units.</summary>
         static bool NearestWater(ValeShared v, double x, double y, double span, double maxU, out double wx, out double wy, out double du)
         {

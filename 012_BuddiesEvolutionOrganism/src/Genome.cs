@@ -3,7 +3,13 @@ namespace Buddies.Evolution.Organism
     /// <summary>
     /// Backed by byte, so gene operations fit in a single byte.
     /// </summary>
-    public enum GeneOp : byte { Founder, Point, Switch, Dup, Cut, Jump, UnequalDup, UnequalLoss, Routine }
+    public enum GeneOp : byte
+    {
+        Founder, Point, Switch, Dup, Cut, Jump, UnequalDup, UnequalLoss, Routine,
+        // The lab's name for the duplication (007 EvoLab.GenHome); declared last, so a Dup still
+        // prints as "Dup".
+        Duplicate = Dup,
+    }
 
     public enum GenomeStored { Absent, Current, Older, Newer, Damaged }
 

@@ -9,5 +9,8 @@ namespace Buddies.Evolution.Organism
     {
         Ok, MissingKernel, BrainNoCompile, Exception, DiesInFirstExecution, TooLong,
         Died = DiesInFirstExecution,
+        // The check itself threw (007 GenViability), as Exception; the aliases come last, so a
+        // code still prints by its first name.
+        FirstRunThrew = Exception,
     }
 }

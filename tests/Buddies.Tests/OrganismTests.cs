@@ -185,6 +185,31 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void TheWaterWayIsMeasuredFromWhereABodyStands()
+        {
+            var v = ValeShared.Found("7e57ed0a11ce5eedc0ffee0000000000000000000000000000000000000000aa", 64, null, new List<WorldMark>());
+            ValeSpecies.World(v, 1);
+            Sim s = DiploidLife.NewFounder(XX, true, true);
+            DiploidLife.FirstExecution(s);
+            ValeSpecies.FormatOf(v, s);
+            Assert.True(ValeSpecies.Arrive(v, s, 0, 0.5, 0.5));
+            Assert.True(Wilds.Ensure(v, 0));
+            // Somewhere on a grid over the vale there is water underfoot, and a step beside it the
+            // way is near but not zero.
+            double best = double.PositiveInfinity; int wet = 0;
+            for (int i = 1; i < 16; i++)
+                for (int j = 1; j < 16; j++)
+                {
+                    double d = Body.WaterWayU(v, i / 16.0, j / 16.0, 64);
+                    if (d == 0) wet++;
+                    best = System.Math.Min(best, d);
+                }
+            Assert.Equal(0, best);
+            Assert.True(wet < 15 * 15);
+            Assert.Equal(double.PositiveInfinity, Body.WaterWayU(null, 0.5, 0.5));
+        }
+
+        [Fact]
         public void TheThirdEditionFilesItsBlocksOnTheirSystems()
         {
             DiploidGenome d = Founders.Build(XY, false, true, true, true, true);
