@@ -6,12 +6,21 @@ namespace Buddies.Evolution.Organism
     public enum GeneOp : byte
     {
         Founder, Point, Switch, Dup, Cut, Jump, UnequalDup, UnequalLoss, Routine,
-        // The lab's name for the duplication (007 EvoLab.GenHome); declared last, so a Dup still
-        // prints as "Dup".
+        // The lab's names for the duplication (007 EvoLab.GenHome; GenBreed marks the copy's
+        // locus, NewLocus, under MUTATED_LOC); declared last, so a Dup still prints as "Dup".
         Duplicate = Dup,
+        MUTATED_LOC = Dup,
     }
 
-    public enum GenomeStored { Absent, Current, Older, Newer, Damaged }
+    public enum GenomeStored
+    {
+        Absent, Current, Older, Newer, Damaged,
+        // Callers' names for Absent: no genome text at all (013 ArchiveStore.7 calls a present
+        // value that is not a text Missing; 007 GenLifeline gives a Malformed one no note, unlike
+        // a Damaged one). Declared last, so the first names still print.
+        Missing = Absent,
+        Malformed = Absent,
+    }
 
     /// <summary>
     /// Backed by byte; X and Y sit beside the autosome kind.

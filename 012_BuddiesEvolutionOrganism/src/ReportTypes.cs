@@ -127,6 +127,9 @@ namespace Buddies.Evolution.Organism
         public SpaceReport M30;
         public HealthReport M31;         // module 31a: the animal's own body
         public RateReport M36;           // module 36: decision tempo
+        /// <summary>The body card's names for M31 and M36 (008 BodyMap).</summary>
+        public HealthReport Health => M31;
+        public RateReport Rates => M36;
     }
 
     // inspector's little self-map: where the animal is and what it's doing.

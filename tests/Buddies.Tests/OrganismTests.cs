@@ -210,6 +210,20 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AnAliasNeverRenamesTheCodeItStandsFor()
+        {
+            // Mutation records, viability reasons and stored-genome traces print these names; an
+            // enum with aliases names a value by whichever of its names the runtime picks, so this
+            // pins the picks (GeneType's names are never printed: GENE_TYPES is).
+            Assert.Equal("Dup", GeneOp.Dup.ToString());
+            Assert.Equal("DiesInFirstExecution", ViabilityCode.Died.ToString());
+            Assert.Equal("Exception", ViabilityCode.FirstRunThrew.ToString());
+            Assert.Equal("Absent", GenomeStored.Malformed.ToString());
+            Assert.Equal("Evo", BattleRules.VisionParity.ToString());
+            Assert.Equal("Arena", BattleRules.Deferred.ToString());
+        }
+
+        [Fact]
         public void TheThirdEditionFilesItsBlocksOnTheirSystems()
         {
             DiploidGenome d = Founders.Build(XY, false, true, true, true, true);
