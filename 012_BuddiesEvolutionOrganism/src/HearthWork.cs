@@ -18,9 +18,9 @@ namespace Buddies.Evolution.Organism
 
         public static bool Ensure(ValeShared v, IList<double[]> avoid) { return Ensure(v, avoid, null); }
 
-        /// <summary>Gives the vale its hearth (false when it has one): the homes' record, and
-        /// the commons on the layout's heart when it fits there, else in the clearing nearest
-        /// the middle.</summary>
+        /// <summary>Gives the vale its hearth (false when it has one): the homes' record, and,
+        /// once the vale has its structures, the commons on the layout's heart when it fits
+        /// there, else in the clearing nearest the middle.</summary>
         public static bool Ensure(ValeShared v, IList<double[]> avoid, double[] heartHint)
         {
             if (v == null || v.Hearth != null) return false;
@@ -38,8 +38,8 @@ namespace Buddies.Evolution.Organism
         {
             if (hs.CommonsId >= 0) return true;
             BlueprintSpec bp = World2DBuild.Of("hearth");
-            if (bp == null) return false;
-            if (v.Structures == null) v.Structures = new List<Structure>();
+            // The commons is one of the vale's structures: it waits for the society to be laid.
+            if (bp == null || v.Structures == null) return false;
             double x, y;
             if (!CommonsSpot(v, avoid, heartHint, bp.R, out x, out y)) return false;
             int id = World2DBuild.AddCommons(v, bp, x, y);
@@ -1298,6 +1298,7 @@ namespace Buddies.Evolution.Organism
             if (v == null) return;
             if (v.Hearth == null) Ensure(v, null);
             HearthState hs = v.Hearth;
+            if (v.Structures == null) v.Structures = new List<Structure>();
             if (hs.CommonsId < 0) FoundCommons(v, hs, null, null);
             int s = CommonsSite(v);
             if (s < 0) return;

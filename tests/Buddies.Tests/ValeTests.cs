@@ -75,6 +75,47 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void HomesRaisedByTheHearthSurviveTheSave()
+        {
+            ValeShared v = FoundVale(3);
+            Assert.Equal(3, HearthDev.Grow(v, HomeStage.FINISHED, 4, false, false));
+            Assert.Equal(3, Hearth.HomeCount(v));
+            for (int i = 0; i < 3; i++)
+            {
+                Dwelling d = Hearth.HomeOfSim(v.Residents[i]);
+                Assert.NotNull(d);
+                Assert.Equal(HomeStage.FINISHED, d.Stage);
+                Assert.Equal(Hearth.PartCount(d.Form), Hearth.PartsSet(d));
+                Assert.Equal(i, Hearth.InsideIndex(v, d.X, d.Y));
+                Assert.True(d.Decor.Count > 0);
+            }
+            Assert.True(Hearth.CommonsLit(v));
+            ValeShared.Step(v, 9);                           // one hearth beat over the homes
+            string a = v.ToJson();
+            ValeShared back = ValeShared.FromJson(a);
+            Assert.Equal(a, back.ToJson());
+            Assert.Equal(3, back.Hearth.Homes.Count);
+        }
+
+        [Fact]
+        public void TheGroundsPoolFillsToItsSpillAndDriesToItsFloor()
+        {
+            ValeShared v = FoundVale(1);
+            var spec = new GroundSpec { Basins = new double[] { 0.5, 0.3, 8, 8, 3, 1.2, 2.0 }, BasinLiq = new int[] { LiqKind.WATER } };
+            Ground.Build(v, spec);
+            Assert.True(Ground.PoolAt(v, 0, out PoolRead p));
+            Assert.Equal(p.Usual, p.Level, 6);
+            int stamp = Ground.WaterStamp(v);
+            Ground.DevLevel(v, 1);
+            Assert.True(Ground.DeepAt(v, 0.5, 0.3));          // two units over the floor: out of depth
+            Assert.False(Ground.LineClear(v, 0.2, 0.3, 0.8, 0.3));
+            Assert.True(Ground.WaterStamp(v) > stamp);
+            Ground.DevLevel(v, 0);
+            Assert.Equal(0, Ground.WetAt(v, 0.5, 0.3));
+            Assert.True(Ground.LineClear(v, 0.2, 0.3, 0.8, 0.3));
+        }
+
+        [Fact]
         public void OfflineCatchUpRunsTheOwedTicksInSlices()
         {
             Assert.Equal(300L, WildAway.Owed(WildAway.LIVE_ON, 100, 3, 0));
