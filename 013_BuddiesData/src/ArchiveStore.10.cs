@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Data {
     public sealed partial class ArchiveStore : IDisposable {

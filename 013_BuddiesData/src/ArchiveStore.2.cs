@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data.Circuit;
 using SQLite;
 
@@ -403,7 +405,11 @@ namespace Buddies.Data
             _db.RunInTransaction(() => {
             for (int i = 0; i < list.Count; i++)
                 if (SignalTasks.Counts(list[i], kind, elem, mode))
-                    if (SignalTasks.Tick(list[i], ref TaskProgress(day, i), n)) (done ?? (done = new List<SignalTask>())).Add(list[i]);
+                {
+                    int got = PrefNum(TaskKey(day, i));
+                    if (SignalTasks.Tick(list[i], ref got, n)) (done ?? (done = new List<SignalTask>())).Add(list[i]);
+                    SetPref(TaskKey(day, i), Num(got));
+                }
             });
             if (done != null) Log("[CIRCUIT] task complete (" + kind + "): " +
                 string.Join(", ", done.Select(x => x.Label).ToArray()));

@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Circuit;
 using SQLite;
 

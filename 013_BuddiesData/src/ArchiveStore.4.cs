@@ -7,6 +7,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Data.Market;
 using SQLite;
@@ -343,7 +344,7 @@ namespace Buddies.Data
             lock (Gate)
             {
                 EnsureCustody();
-                var hex = Buddies.Core.Organism.Rng.NormHex((seed != null) ? seed : "");
+                var hex = Buddies.Evolution.Organism.Rng.NormHex((seed != null) ? seed : "");
                 // Deaths are keyed by the normalised seed, so a repeat call, or a seed given in a
                 // different case, does not log the death twice.
                 if (_db.Table<HomeLogRow>().Where(l => l.Kind == "death" && l.Seed == hex).Count() > 0) return;
@@ -388,7 +389,7 @@ namespace Buddies.Data
             var r = new List<string>();
             // Without the species slot there are no genome records to read, so the list is empty.
             if (string.IsNullOrEmpty(id) || !SpeciesSlot) return r;
-            var hex = Buddies.Core.Organism.Rng.NormHex(id);
+            var hex = Buddies.Evolution.Organism.Rng.NormHex(id);
             lock (Gate)
                 try { r.AddRange(_db.QueryScalars<string>(
                     "select Id from genomes where lower(Carrier) = ? or lower(Sire) = ? order by Gen, At, Id", hex, hex)); }
@@ -635,7 +636,7 @@ namespace Buddies.Data
                 // be made from one buddy counted three times.
                 if (seeds == null || (seeds.Count != 1 && seeds.Count != 3) || seeds.Distinct().Count() != seeds.Count)
                 { r.Why = "reclaim one buddy, or three as the CURATOR'S PACK"; return r; }
-                var rows = seeds.Select(s => _db.Find<CuratorPoolRow>(Buddies.Core.Organism.Rng.NormHex(s))).ToList();
+                var rows = seeds.Select(s => _db.Find<CuratorPoolRow>(Buddies.Evolution.Organism.Rng.NormHex(s))).ToList();
                 if (rows.Any(x => x == null)) { r.Why = "the Curator no longer holds it"; return r; }
                 // Room is checked for the whole set before payment, so a pack is never partly
                 // reclaimed.

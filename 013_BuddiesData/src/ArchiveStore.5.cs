@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 using SQLite;
 using UnityEngine;

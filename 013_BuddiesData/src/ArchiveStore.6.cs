@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using SQLite;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 
 namespace Buddies.Data

@@ -1,4 +1,5 @@
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 using System;
 using System.Collections.Generic;
@@ -170,13 +171,13 @@ namespace Buddies.Data
 
         /// <summary>Admits a buddy from a held genome (or the given life): a founder through
         /// AddEntity, a child through TakeChild.</summary>
-        public EntityRow AdmitFromGenome(string id, string provenance, string name, Buddies.Core.Organism.Sim given = null)
+        public EntityRow AdmitFromGenome(string id, string provenance, string name, Buddies.Evolution.Organism.Sim given = null)
         {
             var g = given != null ? given.Diploid : GenomeOf(id);
             if (g == null) return null;
             // A held genome is cloned before a life is built from it, so the cached genome is not
             // shared with the new sim.
-            var sim = given ?? Buddies.Core.Organism.DiploidLife.FirstExecution(Buddies.Core.Organism.DiploidLife.NewSim(g.DeepClone()));
+            var sim = given ?? Buddies.Evolution.Organism.DiploidLife.FirstExecution(Buddies.Evolution.Organism.DiploidLife.NewSim(g.DeepClone()));
             if (g.Birth == null) return AddEntity(id, provenance, sim, true);
             // Children admitted here are archived, not residents, and they take no born slot.
             lock (Gate) return TakeChild(sim, provenance, "archived", 0d, name, false);
@@ -214,14 +215,14 @@ namespace Buddies.Data
                 if (Pref(EditionPref, "") != EditionDone)
                 {
                     int removed = 0;
-                    // The same stored/reason pair is passed by ref on every iteration. Classify is
+                    // The same stored/reason pair is passed out on every iteration. Classify is
                     // relied on to overwrite both, and a stale reason could otherwise carry into
                     // the next row's warning.
                     GenomeStored stored = default(GenomeStored);
                     string reason = null;
                     foreach (var g in _db.Query<GenomeRow>("select * from genomes"))
                     {
-                        DiploidCodec.Classify(g.Block, ref stored, ref reason);
+                        DiploidCodec.Classify(g.Block, out stored, out reason);
                         if (DiploidCodec.Refound(stored))
                         {
                             _db.Delete<GenomeRow>(g.Id);
@@ -363,10 +364,10 @@ namespace Buddies.Data
                     {
                         GenomeStored stored = GenomeStored.Damaged;
                         string reason = "its life could not be read";
-                        if (obj != null) DiploidCodec.Classify(obj["diploid"] as string, ref stored, ref reason);
+                        if (obj != null) DiploidCodec.Classify(obj["diploid"] as string, out stored, out reason);
                         // A diploid value that is present but not a string classifies as missing.
                         // It is treated as damaged, so it is kept and not re-founded.
-                        if (obj != null && stored == GenomeStored.Missing)
+                        if (obj != null && stored == GenomeStored.Absent)
                         {
                             stored = GenomeStored.Damaged;
                             reason = "its genome is damaged (not a text)";
@@ -624,7 +625,7 @@ namespace Buddies.Data
                 if (diploid == Json.Undefined || diploid == null) return null;
                 GenomeStored stored = default(GenomeStored);
                 string reason = null;
-                DiploidCodec.Classify(diploid as string, ref stored, ref reason);
+                DiploidCodec.Classify(diploid as string, out stored, out reason);
                 // Returns null for anything that is not a genome of an older edition, so the
                 // caller reads the life the normal way.
                 if (!DiploidCodec.Refound(stored)) return null;
@@ -633,7 +634,7 @@ namespace Buddies.Data
                 {
                     GenomeStored heldStored = default(GenomeStored);
                     string heldReason = null;
-                    DiploidCodec.Classify(held.Block, ref heldStored, ref heldReason);
+                    DiploidCodec.Classify(held.Block, out heldStored, out heldReason);
                     // A held genome row is removed only if it is also of an older edition. A
                     // current row stays, and UpgradeOne then refuses if its hash differs.
                     if (DiploidCodec.Refound(heldStored))

@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text;
 using SQLite;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 
 namespace Buddies.Data
@@ -21,7 +22,7 @@ namespace Buddies.Data
         private readonly bool _homeRole = AtHomeApp;
         private int _custodyVer = -1;
         private readonly Dictionary<string, long> _weights = new Dictionary<string, long>(StringComparer.Ordinal);
-        private readonly Dictionary<string, Buddies.Core.Organism.DiploidGenome> _genomes = new Dictionary<string, Buddies.Core.Organism.DiploidGenome>(StringComparer.Ordinal);
+        private readonly Dictionary<string, Buddies.Evolution.Organism.DiploidGenome> _genomes = new Dictionary<string, Buddies.Evolution.Organism.DiploidGenome>(StringComparer.Ordinal);
         private readonly HashSet<string> _genomeHeld = new HashSet<string>(StringComparer.Ordinal);
         public readonly List<string> Warnings = new List<string>();
         public Action<string> Log = _ => { };

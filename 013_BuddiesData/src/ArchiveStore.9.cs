@@ -7,8 +7,11 @@ using System.Security.Cryptography;
 using System.Text;
 using SQLite;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Data
 {

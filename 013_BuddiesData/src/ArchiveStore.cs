@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using System.Security.Cryptography;
 using Buddies.Core;
+using Organism = Buddies.Evolution.Organism;
 using SQLite;
 
 namespace Buddies.Data

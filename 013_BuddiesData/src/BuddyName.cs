@@ -1,4 +1,5 @@
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using System;
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
+using Buddies.Data.Market;
 using UnityEngine;
 
 namespace Buddies.Data

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 
 namespace Buddies.Data.Circuit

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
+using Mulberry32 = Buddies.Evolution.Organism.Mulberry32;
 
 namespace Buddies.Data.Circuit
 {
@@ -23,6 +26,29 @@ namespace Buddies.Data.Circuit
             // NEUTRAL has no rival element of its own, so it matches PLASMA or KINETIC. A null
             // rival becomes "" and matches no task.
             return t.Elem == "NEUTRAL" ? (e == "PLASMA" || e == "KINETIC") : e == t.Elem;
+        }
+
+        /// <summary>Does an event count toward a task? "win" counts for win_any, for win_elem when the
+        /// rival leans to its element, and for win_mode in its mode; "scan", "salvage" and "earn" count
+        /// for their own kinds. A live task (collect_form) is read from the archive, never counted.</summary>
+        public static bool Counts(SignalTask t, string kind, string elem, string mode)
+        {
+            if (t == null || t.Live) return false;
+            switch (t.Kind)
+            {
+                case "win_any": return kind == "win";
+                case "win_elem": return kind == "win" && ElemMatches(t, elem);
+                case "win_mode": return kind == "win" && mode == t.Mode;
+                default: return kind == t.Kind;
+            }
+        }
+
+        /// <summary>Adds n to a task's progress, capped at its Need; true only when this tick completes it.</summary>
+        public static bool Tick(SignalTask t, ref int got, int n)
+        {
+            if (got >= t.Need || n <= 0) return false;
+            got = Math.Min(t.Need, got + n);
+            return got >= t.Need;
         }
 
         /// <summary>Three of the seven kinds, drawn by a daily Mulberry32, each with its Need, Label and Reward.</summary>

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Data.Market
 {
@@ -23,6 +24,10 @@ namespace Buddies.Data.Market
         /// CapacityBase and CapacityMax leave room for 50 slots bought on top of the base.
         /// </summary>
         public const int CapacityMax = 100;
+
+        /// <summary>The price that splits the cheaper wardrobe pieces from the dearer ones (the
+        /// surplus and sealed caches).</summary>
+        public const int PIECE_COST_HIGH = 900;
 
         /// <summary>Buddies offered each day.</summary>
         public const int OfferSlots = 4;

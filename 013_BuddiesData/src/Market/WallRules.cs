@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Data.Market
 {
@@ -324,6 +325,17 @@ namespace Buddies.Data.Market
         /// <summary>
         /// Per-reward, per-soul seed, so the same reward yields the same result for a given soul.
         /// </summary>
+        /// <summary>The wardrobe piece a COMPLETE reward unlocks: a grantable piece picked by the
+        /// reward id's hash, the same piece for a reward every time.</summary>
+        public static string PieceOf(string id)
+        {
+            var pool = PieceGrants.Pool(null);
+            return pool.Count == 0 ? null : pool[(int)(Cosmetics.CosHash("WALL|" + id) % (uint)pool.Count)].Id;
+        }
+
+        /// <summary>The reward buddy's seed: bound to the reward and the relics held when it was claimed.</summary>
+        public static string SeedOf(string id, int relics) => MarketRules.Sha("ARCHIVE_VAULT|" + id + "|" + relics);
+
         public static string RewardSeed(string id, string soul) => MarketRules.Sha("ARCHIVE_VAULT|" + id + "|" + soul);
 
         public static bool AnyFilled(IDictionary<string, string> slots)
