@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Net {
 
@@ -226,7 +227,7 @@ namespace Buddies.Net {
             }
             if (cls == "V")                                  // an old personal code
             {
-                r.Kind = J.Str(env, "gz").Length > 0 ? CapsuleKind.Picked : CapsuleKind.LegacyBare;
+                r.Kind = J.Str(env, "gz").Length > 0 ? CapsuleKind.PbStasis : CapsuleKind.PbSeed;
                 r.Nick = SafeName(J.Str(env, "nick"), NickMax); return r;
             }
             if (cls != "B") { why = "an unknown capsule class"; return null; }

@@ -4,6 +4,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 
 namespace Buddies.Net
@@ -568,7 +569,7 @@ namespace Buddies.Net
                 host.Settle(h.C, true);
                 Log("[HOME] paired with the phone (SAME on both screens)");
             }
-            else if (Pairing.State == HomePairing.Step.Failed || Pairing.State == HomePairing.Step.None)
+            else if (Pairing.State == HomePairing.Step.Failed || Pairing.State == HomePairing.Step.Idle)
                 host.Settle(h.C, false);
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 
 namespace Buddies.Net
@@ -73,7 +74,7 @@ namespace Buddies.Net
                 return "THE SEALED MOVE DID NOT READ BACK WHOLE - NOTHING CHANGED";
             // The life leaves the archive before the file is written, so a failed write below
             // leaves the move waiting and the next pass stages it again.
-            var gone = Store.CommitMoveOut(parts, wire, requireArrival: false);
+            var gone = Store.CommitMoveOut(parts, wire, server: false);
             if (gone != null) return Upper(gone);
             // Only once the life is away does the file travel.
             if (Local.Write(Out, HomeKit.MoveName(parts.MoveId), Utf8(wire)))
@@ -107,7 +108,7 @@ namespace Buddies.Net
             // seals anything.
             if (!back.Ok || back.ParcelId != parcelId || back.Lines.Count != lines.Count)
                 return "THE PARCEL DID NOT READ BACK (" + Upper(back.Why) + ") - NOTHING CHANGED";
-            var gone = Store.SealParcel(parcelId, back.Lines, toHome, wire, requireArrival: false);
+            var gone = Store.SealParcel(parcelId, back.Lines, toHome, wire, server: false);
             if (gone != null) return gone.ToUpperInvariant();
             if (Local.Write(Out, HomeKit.ParcelName(parcelId), Utf8(wire)))
                 Store.MarkParcelSent(parcelId);
@@ -133,7 +134,7 @@ namespace Buddies.Net
                 if (!outFiles.Contains(nm) && !string.IsNullOrEmpty(m.Text) &&
                     Local.Write(Out, nm, Utf8(m.Text))) { rep.Staged++; Store.MarkMoveSent(m.MoveId); }
             }
-            foreach (var q in Store.ParcelsWaiting(requireArrival: false))
+            foreach (var q in Store.ParcelsWaiting(server: false))
             {
                 var nm = HomeKit.ParcelName(q.Id);
                 if (!outFiles.Contains(nm) && !string.IsNullOrEmpty(q.Text) &&
@@ -163,7 +164,7 @@ namespace Buddies.Net
                     var lk = HomeKit.ReadLooks(Text(Local.Read(In, f)), key);
                     // Only this pairing's looks are applied.
                     if (lk.Ok && lk.Pair == pair)
-                        Store.ApplyLooks(lk.Owned, lk.Worn, adopt: !Store.ServerLedger);
+                        Store.ApplyLooks(lk.Owned, lk.Worn, copyOwned: !Store.ServerLedger);
                     else rep.Bad++;
                     Local.Delete(In, f);
                 }
@@ -193,7 +194,7 @@ namespace Buddies.Net
                     }
                     else if (now - m.SentAt > ResendAfterMs) { Store.ReopenMove(m.MoveId); rep.Reopened++; }
                 }
-                foreach (var q in Store.ParcelsSent(requireArrival: false))
+                foreach (var q in Store.ParcelsSent(server: false))
                 {
                     if (theirManifest.Taken.Contains(q.Id)) { if (Store.SettleParcel(q.Id)) rep.Settled++; }
                     else if (now - q.SentAt > ResendAfterMs) { Store.ReopenParcel(q.Id); rep.Reopened++; }

@@ -7,6 +7,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Net
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 namespace Buddies.Net
 {
     /// <summary>THE SERVER WITNESSING BIRTH: nexus <c>/birth/begin</c> then <c>/birth/commit</c>.

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Buddies.Core.Organism;
-using Buddies.Core.Organism.Json;
+using Buddies.Evolution.Organism;
+using static Buddies.Evolution.Organism.Json;
 using Buddies.Data;
 using Buddies.Data.Market;
 
