@@ -72,7 +72,7 @@ namespace Buddies.Net
     public sealed class SeedCard
     {
         public string Seed = "";
-        public int Offer, Wins, Losses;
+        public int Offer, Extract, Wins, Losses;
         public bool Life;
     }
 
@@ -169,6 +169,7 @@ namespace Buddies.Net
     public sealed class LadderClaimAnswer
     {
         public int Paid, Bits, Rank;
+        public bool Already;
         public string Week = "";
     }
 
