@@ -51,16 +51,7 @@ namespace Buddies.Net
         public long At;
     }
 
-    public sealed class HomePostcard
-    {
-        public bool Ok;
-        public string Why = "";
-        public string Pair = "";
-        public long At;
-        public readonly List<PostcardResident> Residents = new List<PostcardResident>();
-        public readonly List<PostcardNote> Births = new List<PostcardNote>();
-        public readonly List<PostcardNote> Deaths = new List<PostcardNote>();
-    }
+    // HomePostcard is Buddies.Data's (013), over these two rows.
 
     public sealed class HomeParcelFile
     {

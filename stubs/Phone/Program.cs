@@ -70,7 +70,7 @@ namespace PhoneStandIn
         readonly ArchiveStore _store;
         readonly HomeDriver _d;
         readonly string _host;
-        readonly int _port;
+        int _port;
 
         public Phone(ArchiveStore store, string box, string host, int port)
         {
@@ -96,6 +96,7 @@ namespace PhoneStandIn
                     int port;
                     if (p.Length >= 3 && p[0] == HomeWire.Answer && int.TryParse(p[1], out port))
                     {
+                        _port = port;
                         _d.UseHost(new HomeFound { Host = _host, Port = port, Name = CapsuleKit.SafeName(p[2], 24) });
                         Console.WriteLine("FOUND " + p[2] + " AT " + _host + ":" + port);
                         return true;
@@ -107,6 +108,14 @@ namespace PhoneStandIn
             return false;
         }
 
+        /// <summary>Every pass starts on the loopback road: an empty road would make the app's phone
+        /// side look for the home vale across the Wi-Fi, which a run here must never do.</summary>
+        void Go()
+        {
+            _d.UseHost(new HomeFound { Host = _host, Port = _port, Name = "" });
+            _d.RoadNow();
+        }
+
         bool Until(Func<bool> done, int seconds)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(seconds);
@@ -114,7 +123,7 @@ namespace PhoneStandIn
             {
                 while (_d.Busy) Thread.Sleep(50);
                 if (done()) return true;
-                _d.RoadNow();
+                Go();
                 Thread.Sleep(300);
                 while (_d.Busy) Thread.Sleep(50);
                 if (done()) return true;
@@ -159,7 +168,7 @@ namespace PhoneStandIn
         public bool Road()
         {
             while (_d.Busy) Thread.Sleep(50);
-            _d.RoadNow();
+            Go();
             Thread.Sleep(200);
             while (_d.Busy) Thread.Sleep(50);
             Console.WriteLine("ROAD: " + _d.RoadLine + (_d.Error.Length > 0 ? " (" + _d.Error + ")" : ""));
