@@ -151,7 +151,7 @@ namespace Buddies.Net
             return true;
         }
 
-        internal static string LifeJson(CloudLife c)
+        public static string LifeJson(CloudLife c)
         {
             return J.W(c.Gz.Length + 512).Obj().Key("Seed").Str(c.Seed).Key("Gz").Str(c.Gz).Key("Sha").Str(c.Sha)
                 .Key("JsonBytes").Int(c.JsonBytes).Key("Bio").Int(c.Bio).Key("Alive").Bool(c.Alive).Key("Origin").Str(c.Origin).End().ToString();

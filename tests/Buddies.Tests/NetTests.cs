@@ -1,0 +1,198 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Buddies.Data;
+using Buddies.Evolution.Organism;
+using Buddies.Net;
+using NexusServer;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 014: capsules and QR, the home link's frames, and the Nexus client against the
+    /// server stand-in (started in-process on a free loopback port, its data in a temp folder).</summary>
+    public class NetTests : IDisposable
+    {
+        const string Key = "test-anon-key";
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-net-" + Guid.NewGuid().ToString("N"));
+        StandIn _server;
+        NexusTarget _target;
+        readonly INexusHttp _http = new NexusHttpClient();
+
+        public void Dispose()
+        {
+            if (_server != null) _server.Dispose();
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        void Serve()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = new StandIn(Path.Combine(_dir, "nexus"), Key);
+            _server.Start(port);
+            _target = new NexusTarget("http://127.0.0.1:" + port, Key);
+        }
+
+        static string Seed(int n) { return LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes("seed " + n)); }
+
+        // ---------------------------------------------------------------- capsules and QR
+
+        [Fact]
+        public void CapsuleTicketRoundTripsThroughShareText()
+        {
+            string ticket = CapsuleKit.MakeTicket("0123456789abcdef", "00112233445566778899AABBCCDDEEFF");
+            CapsuleRead r = CapsuleKit.Read(CapsuleKit.ShareText("REX - 3 WINS", ticket));
+            Assert.Equal(CapsuleKind.Ticket, r.Kind);
+            Assert.Equal("0123456789ABCDEF", r.Cap);
+            Assert.Equal(ticket, r.Code);
+        }
+
+        [Fact]
+        public void StasisCapsuleRoundTripsAndATamperedOneIsRefused()
+        {
+            string seed = Seed(1);
+            byte[] gz = LifeBlob.Gzip("{\"life\":1}");
+            string sha = LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes("{\"life\":1}"));
+            string code = CapsuleKit.MakeStasis(seed, "Ann", "soul1", 5, "Rex", 3, 1, 0, 4, sha, gz);
+            CapsuleRead r = CapsuleKit.Read(code);
+            Assert.Equal(CapsuleKind.Stasis, r.Kind);
+            Assert.Equal(seed, r.Seed);
+            Assert.Equal(sha, r.Sha);
+            Assert.Equal(3, r.Wins);
+            Assert.Equal(CapsuleKind.None, CapsuleKit.Read(code.Substring(0, code.Length / 2)).Kind);
+        }
+
+        [Fact]
+        public void QrImageDecodesToItsCode()
+        {
+            string ticket = CapsuleKit.MakeTicket("FEDCBA9876543210", "0123456789ABCDEF0123456789ABCDEF");
+            QrKit.Symbol s = QrKit.Encode(ticket);
+            Assert.NotNull(s);
+            int w;
+            byte[] gray = QrKit.Raster(s, 5, out w);
+            Assert.Equal(ticket, QrKit.Decode(gray, w, w));
+            Assert.Equal(ticket, CapsuleKit.Read(QrKit.Decode(gray, w, w)).Code);
+        }
+
+        // ---------------------------------------------------------------- the home link
+
+        [Fact]
+        public void HomeLinkServesASignedFrameAndRefusesATamperedOne()
+        {
+            string key = LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes("pair key"));
+            var box = new DirMailbox(Path.Combine(_dir, "home"), "home");
+            box.Write(HomeKit.BoxToPhone, "hello.homemove", Encoding.UTF8.GetBytes("hi"));
+            var home = new HomeLanServer(box, () => key, () => false, "PC");
+            Assert.True(home.Start());
+            try
+            {
+                using (var phone = new HomeLanMailbox("127.0.0.1", HomeWire.Port, () => key))
+                    Assert.Equal("hi", Encoding.UTF8.GetString(phone.Read(HomeKit.BoxToPhone, "hello.homemove")));
+
+                using (var c = new TcpClient("127.0.0.1", HomeWire.Port))
+                {
+                    NetworkStream s = c.GetStream();
+                    string head; long len;
+                    Assert.True(HomeWire.Send(s, "{\"v\":2,\"op\":\"hi\"}", null));
+                    Assert.True(HomeWire.ReceiveHead(s, HomeWire.MaxAnswerHead, out head, out len));
+                    string session = J.Str(J.Obj(J.Parse(head)), "s");
+                    HomeKeys k = HomeCrypto.KeysOf(key);
+                    byte[] ct = HomeCrypto.Encrypt(k.WireEnc, Encoding.UTF8.GetBytes("forged"));
+                    string h = HomeWire.Sha(ct);
+                    string mac = HomeWire.ReqMac(k.WireMac, session, 1, "write", HomeKit.BoxToHome, "x.homemove", ct.Length, h);
+                    ct[ct.Length - 1] ^= 1;   // the payload changed after it was signed
+                    string req = "{\"v\":2,\"op\":\"write\",\"box\":\"to-home\",\"name\":\"x.homemove\",\"q\":1,\"len\":" + ct.Length
+                        + ",\"h\":\"" + h + "\",\"mac\":\"" + mac + "\"}";
+                    Assert.True(HomeWire.Send(s, req, ct));
+                    Assert.True(HomeWire.ReceiveHead(s, HomeWire.MaxAnswerHead, out head, out len));
+                    JObj a = J.Obj(J.Parse(head));
+                    Assert.False(J.Bool(a, "ok"));
+                    Assert.Equal("a damaged request", J.Str(a, "why"));
+                }
+                Assert.Null(box.Read(HomeKit.BoxToHome, "x.homemove"));
+            }
+            finally { home.Stop(); }
+        }
+
+        [Fact]
+        public void SealedHomeFileReadsOnlyUnderItsPairing()
+        {
+            string key = LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes("pair key"));
+            string text = HomeKit.MakeReceipt("0123456789abcdef", "", Seed(2), 1, "taken", "", 5, key);
+            Assert.True(HomeKit.ReadReceipt(text, key).Ok);
+            Assert.Equal("not signed by this pairing", HomeKit.ReadReceipt(text, LifeBlob.Sha256Hex(new byte[] { 1 })).Why);
+            Assert.False(HomeKit.ReadReceipt(text.Replace("\"box\":\"", "\"box\":\"A"), key).Ok);
+        }
+
+        // ---------------------------------------------------------------- the Nexus and its stand-in
+
+        [Fact]
+        public async Task WrongPasswordIsRefused()
+        {
+            Serve();
+            await NexusAuth.SignUp(_http, _target, "ann@example.org", "right-password");
+            var e = await Assert.ThrowsAsync<NexusException>(() => NexusAuth.SignIn(_http, _target, "ann@example.org", "wrong-password"));
+            Assert.Equal(400, e.Status);
+            Assert.Equal(NexusFail.Refused, e.Kind);
+            Assert.True((await NexusAuth.SignIn(_http, _target, "ANN@example.org ", "right-password")).Valid);
+        }
+
+        [Fact]
+        public async Task RegisterSignInRefreshAndSignOut()
+        {
+            Serve();
+            SignUpResult up = await NexusAuth.SignUp(_http, _target, "bo@example.org", "secret-one");
+            Assert.False(up.NeedsConfirm);
+            await Assert.ThrowsAsync<NexusException>(() => NexusAuth.SignUp(_http, _target, "bo@example.org", "secret-two"));
+            NexusSession s = await NexusAuth.SignIn(_http, _target, "bo@example.org", "secret-one");
+            var link = new NexusLink(_http, _target, s);
+            string first = link.AccessToken;
+            Assert.True(await link.ForceRefresh());
+            Assert.NotEqual(first, link.AccessToken);
+            Assert.Equal(s.UserId, link.UserId);
+            // the used refresh token is spent: renewing with it again is refused
+            await Assert.ThrowsAsync<NexusException>(() => NexusAuth.Refresh(_http, _target, s.RefreshToken));
+            JObj acc = await link.Client.Rpc("account", "{}");
+            Assert.Equal(ArchiveStore.StartBits, J.Int(acc, "Bits", -1));
+
+            await NexusAuth.SignOut(_http, _target, link.AccessToken);
+            var e = await Assert.ThrowsAsync<NexusException>(() => link.Client.Rpc("account", "{}"));
+            Assert.Equal(NexusFail.Auth, e.Kind);
+            Assert.Equal(RefreshOutcome.Refused, link.LastRefresh);
+        }
+
+        [Fact]
+        public async Task TheServerWitnessesABirth()
+        {
+            Serve();
+            NexusSession s = (await NexusAuth.SignUp(_http, _target, "cy@example.org", "secret-three")).Session;
+            var link = new NexusLink(_http, _target, s);
+            Sim carrier = ArchiveStore.FounderLife(Seed(3)), sire = ArchiveStore.FounderLife(Seed(4));
+            foreach (Sim parent in new[] { carrier, sire })
+            {
+                string json = Serialize.ToJson(parent);
+                CloudLife c = LifeBlob.Up(Rng.NormHex(parent.GenomeSeed), LifeBlob.Gzip(json), LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes(json)),
+                    Encoding.UTF8.GetByteCount(json), 0, true, "test");
+                await link.Client.Rpc("life_put", Nexus.LifeJson(c));
+            }
+            var witness = new NexusBirthWitness(() => link.Client, null, null);
+            witness.CompileBegun(null, carrier, sire, 1);
+            DiploidGenome child = null;
+            bool done = false;
+            for (int i = 0; i < 200 && !done; i++)
+            {
+                done = witness.TryWitness(null, carrier, sire, 0, out child);
+                if (!done) await Task.Delay(50);
+            }
+            Assert.True(done);
+            Assert.NotNull(child);
+        }
+    }
+}
