@@ -119,7 +119,8 @@ namespace Buddies.Net
         }
 
         /// <summary>Every life both ways: the larger one wins, a life the account has and this
-        /// archive lacks joins it; nothing is deleted on either side.</summary>
+        /// archive lacks joins it. A buddy leaves this archive only when two looks at the
+        /// account both miss it and the account would not take its life (CloudMerge.Departures).</summary>
         static async Task Lives(ArchiveStore st, List<object> heads, SyncReport rep)
         {
             var cloud = new Dictionary<string, JObj>(StringComparer.Ordinal);
@@ -127,6 +128,7 @@ namespace Buddies.Net
             var local = new Dictionary<string, EntityRow>(StringComparer.Ordinal);
             foreach (EntityRow r in st.All()) if (J.IsHex64(r.Id)) local[r.Id] = r;
             CloudMerge.CollectionPlan plan = CloudMerge.Collection(cloud.Keys, local.Keys);
+            var upload = new Dictionary<string, CloudMerge.Upload>(StringComparer.Ordinal);
             foreach (string seed in local.Keys)
             {
                 VaultRow v = st.VaultHead(local[seed]);
@@ -134,12 +136,28 @@ namespace Buddies.Net
                 bool haveCloud = cloud.TryGetValue(seed, out h);
                 CloudMerge.Way way = CloudMerge.Life(v != null && v.Gz != null, v != null ? v.Bio : 0, v != null ? v.Sha : "",
                     haveCloud, haveCloud ? J.Long(h, "Bio", 0) : 0, haveCloud ? J.Str(h, "Sha") : "");
-                if (way == CloudMerge.Way.Push) { if (await PushLife(st, local[seed], v)) rep.LivesUp++; }
+                if (way == CloudMerge.Way.Push)
+                {
+                    try { if (await PushLife(st, local[seed], v)) { rep.LivesUp++; upload[seed] = CloudMerge.Upload.Accepted; } }
+                    catch (NexusException e) when (e.Kind == NexusFail.Refused)
+                    {
+                        upload[seed] = CloudMerge.Upload.Refused;
+                        rep.Refused++;
+                        Debug.Log("[NEXUS] the account did not take the life of " + seed.Substring(0, 12) + " (" + e.Message + ")");
+                    }
+                }
                 else if (way == CloudMerge.Way.Pull) { if (await PullLife(st, seed, local[seed], rep)) rep.LivesDown++; }
                 else rep.LivesKept++;
             }
             foreach (string seed in plan.Add)
                 if (await PullLife(st, seed, null, rep)) rep.Joined++;
+            if (plan.Depart.Count == 0) return;
+            var second = new List<string>();
+            foreach (object x in J.Arr((await Rpc("account", Body().Key("since").Int(long.MaxValue / 2).Key("client").Int(ClientVersion).End().ToString()))["Lives"]))
+                second.Add(J.Str(J.Obj(x), "Seed"));
+            CloudMerge.DeparturePlan dp = CloudMerge.Departures(local.Keys, cloud.Keys, second, upload);
+            foreach (string seed in dp.Leave) { st.Leave(seed, dp.Why[seed]); rep.Departed++; }
+            foreach (string seed in dp.Stay) rep.Held++;
         }
 
         static async Task<bool> PushLife(ArchiveStore st, EntityRow row, VaultRow v)

@@ -54,6 +54,8 @@ namespace NexusServer
 
         void KeepLife(string uid, JsonObject life)
         {
+            User u;
+            if (_db.Users.TryGetValue(uid, out u)) u.Gone.Remove(Str(life, "Seed"));
             string f = LifeFile(uid, Str(life, "Seed"));
             Directory.CreateDirectory(Path.GetDirectoryName(f));
             File.WriteAllText(f, life.ToJsonString());
@@ -66,12 +68,22 @@ namespace NexusServer
             return Directory.GetFiles(d, "*.json").Select(Path.GetFileNameWithoutExtension).OrderBy(x => x, StringComparer.Ordinal);
         }
 
-        void MoveLife(string from, string to, string seed)
+        /// <summary>A buddy leaves one account (its life, its ledger row) and, with a taker, joins
+        /// the taker's.</summary>
+        void Transfer(User from, User to, string seed, JsonObject life)
         {
-            JsonObject l = LifeOf(from, seed);
-            if (l == null) return;
-            KeepLife(to, l);
-            File.Delete(LifeFile(from, seed));
+            if (life == null) life = LifeOf(from.Id, seed);
+            if (File.Exists(LifeFile(from.Id, seed))) File.Delete(LifeFile(from.Id, seed));
+            from.Gone.Add(seed);
+            Ledger(from).Leave(seed, "left the account");
+            if (to == null || life == null) return;
+            KeepLife(to.Id, life);
+            string why;
+            Sim sim = Verified(life, out why);
+            if (sim != null && Ledger(to).Get(seed) == null)
+            {
+                try { Ledger(to).AddEntity(seed, "trade", sim, true); } catch (Exception) { /* a full ledger: the life is still kept */ }
+            }
         }
 
         JsonObject Rpc(string fn, User u, JsonObject q)
@@ -109,7 +121,12 @@ namespace NexusServer
                 case "buy_offer": return Order(u, "offer:" + Str(q, "Day") + ":" + Str(q, "Slot"), st => st.BuyOffer(Str(q, "Day"), Str(q, "Slot")), null);
                 case "open_pack": return Order(u, "pack:" + Str(q, "Item"), st => st.OpenPack(Str(q, "Item"), DateTime.Now), null);
                 case "open_cache": return Order(u, "cache:" + Str(q, "Item"), st => st.OpenCache(Str(q, "Item"), DateTime.Now), null);
-                case "extract": return Order(u, "extract", st => st.Extract(Str(q, "Seed")), null);
+                case "extract":
+                    {
+                        JsonObject o = Order(u, "extract", st => st.Extract(Str(q, "Seed")), null);
+                        Transfer(u, null, Str(q, "Seed"), null);
+                        return o;
+                    }
                 case "reclaim": return Order(u, "reclaim", st => st.Reclaim(Strs(q, "Seeds")), null);
                 case "day_seeds":
                     {
@@ -221,6 +238,7 @@ namespace NexusServer
         {
             string seed = Str(q, "Seed"), why;
             if (!J64(seed)) throw new Refuse(400, "bad_seed", "not a buddy");
+            if (u.Gone.Contains(seed)) throw new Refuse(409, "gone", "that buddy left the account");
             if (Str(q, "Gz").Length > LifeBlob.MaxB64) throw new Refuse(413, "too_large", "the life is larger than the server keeps");
             Sim sim = Verified(q, out why);
             if (sim == null) throw new Refuse(400, "life_refused", "the life was refused: " + why);
@@ -292,7 +310,6 @@ namespace NexusServer
             if (r.Why != null) throw new Refuse(400, "refused", r.Why);
             var pieces = st.OwnedPieces().Where(p => !before.Contains(p)).ToList();
             foreach (string p in r.Pieces) if (!pieces.Contains(p)) pieces.Add(p);
-            int salvage = Math.Max(0, r.Paid + (r.Paid < 0 ? 0 : 0));
             var o = new JsonObject
             {
                 ["Id"] = "o" + (++_db.Seq), ["Seq"] = _db.Seq, ["Item"] = item, ["Qty"] = 1,
@@ -338,7 +355,7 @@ namespace NexusServer
             if (!Ledger(u).SpendBits(l.Price, "market " + l.Id)) throw new Refuse(400, "refused", "not enough bits");
             Ledger(seller).EarnBits(l.Price, "sold " + l.Id);
             _db.Listings.Remove(l.Id);
-            MoveLife(l.Seller, u.Id, l.Seed);
+            Transfer(seller, u, l.Seed, life);
             u.Trades++; seller.Trades++;
             seller.Notices.Add(new JsonObject { ["Id"] = ++_db.Seq, ["Seed"] = l.Seed, ["Buyer"] = u.Name, ["Price"] = l.Price }.ToJsonString());
             var o = new JsonObject
@@ -402,8 +419,8 @@ namespace NexusServer
             u.Trades++;
             c.State = "taken"; c.Taker = u.Id; c.TakerName = u.Name;
             var life = JsonNode.Parse(c.Life) as JsonObject;
-            if (from != null && File.Exists(LifeFile(from.Id, c.Seed))) File.Delete(LifeFile(from.Id, c.Seed));
-            KeepLife(u.Id, life);
+            if (from != null) Transfer(from, u, c.Seed, life);
+            else KeepLife(u.Id, life);
             var o = new JsonObject
             {
                 ["Id"] = "o" + (++_db.Seq), ["Seq"] = _db.Seq, ["Item"] = "capsule:" + c.Cap, ["Total"] = c.Price, ["Paid"] = -c.Price,

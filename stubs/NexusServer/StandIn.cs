@@ -27,6 +27,7 @@ namespace NexusServer
         public List<string> Orders = new List<string>();          // purchase JSON, in order
         public List<string> Notices = new List<string>();
         public HashSet<string> Claims = new HashSet<string>();
+        public HashSet<string> Gone = new HashSet<string>();      // buddies that left the account (sold, taken, extracted)
         public Dictionary<string, string> Custody = new Dictionary<string, string>();
         public List<string> Parcels = new List<string>();
         public List<string> DefenseSeeds = new List<string>();
