@@ -30,10 +30,11 @@ namespace Buddies.Net
     }
 
     /// <summary>
-    /// Where the Nexus is: its base url and its public api key. Both are read from the player
-    /// settings "nexus_url" / "nexus_key" (or the -nexus-url / -nexus-key command line flags);
-    /// -nexus-local points at the stand-in on this machine. With no url set there is no Nexus and
-    /// the game plays on what is here.
+    /// Where the Nexus is: its base url and its public api key, read from the command line
+    /// (-nexus-url URL -nexus-key KEY, or -nexus-local for the stand-in on this machine at
+    /// 127.0.0.1:54321), else the environment (BUDDIES_NEXUS_URL / BUDDIES_NEXUS_KEY), else the
+    /// player settings "nexus_url" / "nexus_key". With no url set there is no Nexus and the game
+    /// plays on what is here.
     /// </summary>
     public sealed class NexusTarget
     {
@@ -72,7 +73,9 @@ namespace Buddies.Net
             if (url == null) url = PlayerPrefs.GetString(UrlPref, "");
             if (key == null) key = Environment.GetEnvironmentVariable("BUDDIES_NEXUS_KEY");
             if (key == null) key = PlayerPrefs.GetString(KeyPref, "");
-            return new NexusTarget(url, key);
+            var t = new NexusTarget(url, key);
+            // The stand-in on this machine answers to its own public key when none is set.
+            return t.Key.Length == 0 && t.IsLocal ? new NexusTarget(url, LocalKey) : t;
         }
 
         static string Flag(string[] args, string name)
