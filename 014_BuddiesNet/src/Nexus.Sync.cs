@@ -67,6 +67,7 @@ namespace Buddies.Net
 
                 await PutState(st, J.Obj(acc["State"]));
                 await Lives(st, J.Arr(acc["Lives"]), rep);
+                await Home(st, acc, rep);
 
                 LastSync = DateTime.UtcNow;
                 State = St.Online;
@@ -158,6 +159,26 @@ namespace Buddies.Net
             CloudMerge.DeparturePlan dp = CloudMerge.Departures(local.Keys, cloud.Keys, second, upload);
             foreach (string seed in dp.Leave) { st.Leave(seed, dp.Why[seed]); rep.Departed++; }
             foreach (string seed in dp.Stay) rep.Held++;
+        }
+
+        /// <summary>The account's home custody mirrored here, and the parcels the account carried
+        /// to this side taken in.</summary>
+        static async Task Home(ArchiveStore st, JObj acc, SyncReport rep)
+        {
+            var lines = new List<CustodyLine>();
+            foreach (object x in J.Arr(acc["Custody"])) lines.Add(J.Read<CustodyLine>(J.Obj(x)));
+            if (lines.Count > 0) st.MirrorCustody(lines);
+            foreach (object x in J.Arr(acc["Parcels"]))
+            {
+                JObj p = J.Obj(x);
+                if (p == null || J.Bool(p, "ToHome") != st.IsHomeRole) continue;
+                var items = new List<ParcelLine>();
+                foreach (object y in J.Arr(p["Items"])) { JObj l = J.Obj(y); if (l != null) items.Add(new ParcelLine { Item = J.Str(l, "item"), N = J.Int(l, "n", 0) }); }
+                bool already;
+                string why = st.TakeInParcel(J.Str(p, "Id"), items, J.Bool(p, "ToHome"), true, out already);
+                if (why != null) { rep.Warn("a parcel from the account was not taken in (" + why + ")"); continue; }
+                await Rpc("parcel_taken", Body().Key("Id").Str(J.Str(p, "Id")).End().ToString());
+            }
         }
 
         static async Task<bool> PushLife(ArchiveStore st, EntityRow row, VaultRow v)

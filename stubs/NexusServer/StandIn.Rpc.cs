@@ -196,6 +196,9 @@ namespace NexusServer
                         u.Custody[seed] = (Bool(q, "ToHome") ? "1" : "0") + "|" + moves + "|" + Str(q, "MoveId");
                         return new JsonObject { ["Ok"] = true, ["Moves"] = moves, ["Holder"] = Bool(q, "ToHome") ? 1 : 0, ["Seed"] = seed, ["MoveId"] = Str(q, "MoveId") };
                     }
+                case "parcel_taken":
+                    u.Parcels.RemoveAll(x => Str(JsonNode.Parse(x) as JsonObject, "Id") == Str(q, "Id"));
+                    return new JsonObject { ["Ok"] = true };
                 case "parcel_send":
                     {
                         JsonNode items; q.TryGetPropertyValue("Items", out items);
@@ -231,7 +234,19 @@ namespace NexusServer
                 ["Sealed"] = Arr(_db.Capsules.Values.Where(c => c.From == u.Id && c.State == "open").Select(c => c.Seed)),
                 ["Trades"] = u.Trades, ["State"] = JsonNode.Parse(u.State ?? "{}"),
                 ["Purchases"] = orders, ["Notices"] = notices, ["Lives"] = lives,
+                ["Custody"] = Custody(u), ["Parcels"] = new JsonArray(u.Parcels.Select(x => JsonNode.Parse(x)).ToArray()),
             };
+        }
+
+        static JsonArray Custody(User u)
+        {
+            var a = new JsonArray();
+            foreach (var kv in u.Custody)
+            {
+                string[] c = kv.Value.Split('|');
+                a.Add(new JsonObject { ["Seed"] = kv.Key, ["Holder"] = int.Parse(c[0]), ["Moves"] = int.Parse(c[1]), ["MoveId"] = c[2] });
+            }
+            return a;
         }
 
         JsonObject LifePut(User u, JsonObject q)
@@ -411,6 +426,19 @@ namespace NexusServer
         {
             Capsule c = Find(q);
             if (c.From == u.Id) throw new Refuse(400, "own_capsule", "that capsule is your own - recall it");
+            if (c.State == "taken" && c.Taker == u.Id)
+            {
+                // Redeemed before (its answer was lost on the way): the same order again.
+                string was = u.Orders.LastOrDefault(x => Str(JsonNode.Parse(x) as JsonObject, "Item") == "capsule:" + c.Cap);
+                if (was != null)
+                {
+                    var again = JsonNode.Parse(was) as JsonObject;
+                    again["Already"] = true;
+                    JsonObject kept = LifeOf(u.Id, c.Seed);
+                    if (kept != null) again["Lives"] = new JsonArray { kept };
+                    return again;
+                }
+            }
             if (c.State != "open") throw new Refuse(409, "capsule_" + c.State, "the capsule was " + c.State + " already");
             User from;
             _db.Users.TryGetValue(c.From, out from);
