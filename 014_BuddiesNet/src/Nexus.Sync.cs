@@ -22,9 +22,9 @@ namespace Buddies.Net
 
         /// <summary>
         /// One wallet cycle: the account's figures mirrored into its archive, the purchases it has
-        /// not applied yet applied, the account state merged both ways, and the lives pushed or
-        /// pulled (the larger life wins; nothing is deleted). Null when it ran (the outcome is in
-        /// State and Banner), else a line for the player.
+        /// not applied yet applied, the account state merged both ways, the lives pushed or pulled
+        /// (the larger life wins), departures only on two looks, and the home custody and parcels.
+        /// Null when it ran (the outcome is in State and Banner), else a line for the player.
         /// </summary>
         public static async Task<string> Sync()
         {
@@ -52,6 +52,7 @@ namespace Buddies.Net
                 st.MirrorListed(Strings(acc["Listed"]));
                 st.MirrorSealed(Strings(acc["Sealed"]));
                 st.MirrorTrades(J.Int(acc, "Trades", 0));
+                int balance = Bits;   // the account's balance now, not an older order's
                 foreach (object x in J.Arr(acc["Purchases"]))
                 {
                     var p = J.Read<Purchase>(J.Obj(x));
@@ -59,8 +60,9 @@ namespace Buddies.Net
                     await Apply(st, p);
                     rep.Bought++;
                 }
-                st.MirrorBalance(Bits);
-                rep.Bits = Bits;
+                Bits = balance;
+                st.MirrorBalance(balance);
+                rep.Bits = balance;
                 var notices = new List<Notice>();
                 foreach (object x in J.Arr(acc["Notices"])) notices.Add(J.Read<Notice>(J.Obj(x)));
                 if (notices.Count > 0) NexusMarket.Notify(notices, CurrentKey);
