@@ -22,9 +22,9 @@ namespace Buddies.Net
 
         /// <summary>
         /// One wallet cycle: the account's figures mirrored into its archive, the purchases it has
-        /// not applied yet applied, the account state merged both ways, and the lives pushed or
-        /// pulled (the larger life wins; nothing is deleted). Null when it ran (the outcome is in
-        /// State and Banner), else a line for the player.
+        /// not applied yet applied, the account state merged both ways, the lives pushed or pulled
+        /// (the larger life wins), departures only on two looks, and the home custody and parcels.
+        /// Null when it ran (the outcome is in State and Banner), else a line for the player.
         /// </summary>
         public static async Task<string> Sync()
         {
@@ -52,6 +52,7 @@ namespace Buddies.Net
                 st.MirrorListed(Strings(acc["Listed"]));
                 st.MirrorSealed(Strings(acc["Sealed"]));
                 st.MirrorTrades(J.Int(acc, "Trades", 0));
+                int balance = Bits;   // the account's balance now, not an older order's
                 foreach (object x in J.Arr(acc["Purchases"]))
                 {
                     var p = J.Read<Purchase>(J.Obj(x));
@@ -59,14 +60,16 @@ namespace Buddies.Net
                     await Apply(st, p);
                     rep.Bought++;
                 }
-                st.MirrorBalance(Bits);
-                rep.Bits = Bits;
+                Bits = balance;
+                st.MirrorBalance(balance);
+                rep.Bits = balance;
                 var notices = new List<Notice>();
                 foreach (object x in J.Arr(acc["Notices"])) notices.Add(J.Read<Notice>(J.Obj(x)));
                 if (notices.Count > 0) NexusMarket.Notify(notices, CurrentKey);
 
                 await PutState(st, J.Obj(acc["State"]));
                 await Lives(st, J.Arr(acc["Lives"]), rep);
+                await Home(st, acc, rep);
 
                 LastSync = DateTime.UtcNow;
                 State = St.Online;
@@ -158,6 +161,26 @@ namespace Buddies.Net
             CloudMerge.DeparturePlan dp = CloudMerge.Departures(local.Keys, cloud.Keys, second, upload);
             foreach (string seed in dp.Leave) { st.Leave(seed, dp.Why[seed]); rep.Departed++; }
             foreach (string seed in dp.Stay) rep.Held++;
+        }
+
+        /// <summary>The account's home custody mirrored here, and the parcels the account carried
+        /// to this side taken in.</summary>
+        static async Task Home(ArchiveStore st, JObj acc, SyncReport rep)
+        {
+            var lines = new List<CustodyLine>();
+            foreach (object x in J.Arr(acc["Custody"])) lines.Add(J.Read<CustodyLine>(J.Obj(x)));
+            if (lines.Count > 0) st.MirrorCustody(lines);
+            foreach (object x in J.Arr(acc["Parcels"]))
+            {
+                JObj p = J.Obj(x);
+                if (p == null || J.Bool(p, "ToHome") != st.IsHomeRole) continue;
+                var items = new List<ParcelLine>();
+                foreach (object y in J.Arr(p["Items"])) { JObj l = J.Obj(y); if (l != null) items.Add(new ParcelLine { Item = J.Str(l, "item"), N = J.Int(l, "n", 0) }); }
+                bool already;
+                string why = st.TakeInParcel(J.Str(p, "Id"), items, J.Bool(p, "ToHome"), true, out already);
+                if (why != null) { rep.Warn("a parcel from the account was not taken in (" + why + ")"); continue; }
+                await Rpc("parcel_taken", Body().Key("Id").Str(J.Str(p, "Id")).End().ToString());
+            }
         }
 
         static async Task<bool> PushLife(ArchiveStore st, EntityRow row, VaultRow v)
