@@ -507,7 +507,7 @@ namespace Buddies.Data
                 // its last stage band.
                 double frac = classic.Lifespan > 0 ? Math.Min(1d, (double)classic.Clocks.Bio / classic.Lifespan) : 0d;
                 long age = FounderAge(classic.LifeStageIdx, frac, life.Lifespan, life.Clocks.Bio);
-                Body.SetAge(life, age);
+                Buddies.Evolution.Organism.Body.SetAge(life, age);
                 // Forces the classic stage onto the new life even if SetAge lands it elsewhere.
                 if (life.LifeStageIdx != classic.LifeStageIdx) life.LifeStageIdx = classic.LifeStageIdx;
             }

@@ -144,6 +144,7 @@ namespace Buddies.Tests
             DeedShelf.Load();
             Assert.True(DeedShelf.Loaded);
             Assert.Empty(DeedShelf.Warnings);
+            Assert.StartsWith("catalogue 0 published deeds", DeedShelf.Source);
             Assert.NotNull(DeedShelf.Of("trench"));
             byte[] file = System.Text.Encoding.UTF8.GetBytes("{\"layout\":1}");
             var cat = new Catalogue();
@@ -436,7 +437,9 @@ namespace Buddies.Tests
             string json = a.ExportBackupJson();
             var b = Store("offline", "other");
             Assert.Equal(new[] { 1, 0, 0 }, b.ImportBackupJson(json));
-            Assert.Equal(a.VaultSha(row), b.VaultSha(b.Get(row.Id)));
+            Assert.Equal("scan", b.Get(row.Id).Provenance);
+            Assert.Equal(row.Id, Rng.NormHex(b.LoadLife(b.Get(row.Id)).Diploid.Id));
+            Assert.Empty(b.Warnings);
             Assert.Equal(new[] { 0, 1, 0 }, b.ImportBackupJson(json));
         }
 
