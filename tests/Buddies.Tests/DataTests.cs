@@ -6,6 +6,7 @@ using Buddies.Data;
 using Buddies.Data.Circuit;
 using Buddies.Data.Market;
 using Buddies.Evolution.Organism;
+using Buddies.Net;
 using SQLite;
 using Xunit;
 
@@ -352,23 +353,28 @@ namespace Buddies.Tests
         {
             var a = Store();
             var row = a.AddEntity(Seed("capsule"), "scan");
-            string why;
-            var parts = a.StasisOf(row.Id, out why);
-            Assert.Null(why);
-            a.ReleaseIntoCapsule(parts, "CAPSULE-CODE");
+            string sha = a.VaultSha(row);
+            string code = a.CapsuleSeal(row.Id).Code;
             Assert.Null(a.Get(row.Id));
-            Assert.Single(a.CapsulesMade());
+            Assert.Equal(code, a.CapsuleMade(row.Id).Code);
+            // The other phone reads the code as the Market's PASTE does, and redeems it.
+            var cap = CapsuleKit.Read(code);
+            byte[] gz; string json, why;
+            var life = CapsuleKit.OpenLife(cap, out gz, out json, out why);
+            Assert.Null(why);
             var b = Store("practice");
-            var r = b.RedeemCapsule(new CapsuleIn
+            var input = new CapsuleIn
             {
-                Kind = "stasis", Seed = parts.Seed, Gz = parts.Gz, Sha = parts.Sha, JsonBytes = parts.JsonBytes,
-                Life = Serialize.FromJson(ArchiveStore.Gunzip(parts.Gz)), From = "OPERATOR-A", FromSoul = a.Soul12, Nick = "",
-            });
+                Kind = "stasis", Seed = cap.Seed, From = cap.From, FromSoul = cap.FromSoul, Nick = cap.Nick,
+                Gz = gz, Sha = cap.Sha, JsonBytes = System.Text.Encoding.UTF8.GetByteCount(json), Life = life,
+            };
+            var r = b.RedeemCapsule(input);
             Assert.Null(r.Why);
             Assert.Equal(ArchiveStore.CapsuleFee, r.Fee);
             Assert.Equal(ArchiveStore.StartBits - ArchiveStore.CapsuleFee, b.Bits);
-            Assert.Equal(parts.Sha, b.VaultSha(b.Get(row.Id)));
-            Assert.Equal("you already hold this buddy", b.RedeemCapsule(new CapsuleIn { Kind = "stasis", Seed = parts.Seed }).Why);
+            Assert.Equal(sha, b.VaultSha(b.Get(row.Id)));
+            Assert.Equal("you already hold this buddy", b.RedeemCapsule(input).Why);
+            Assert.Throws<InvalidOperationException>(() => a.CapsuleSeal(row.Id));
         }
 
         // ---- 9. home custody
