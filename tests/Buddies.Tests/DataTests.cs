@@ -41,6 +41,10 @@ namespace Buddies.Tests
         public void AnOnlineSlotBoundToOneAccountRefusesAnother()
         {
             Assert.Throws<ArgumentException>(() => new ArchiveStore(_dir, "sandbox-Bad"));
+            Assert.Throws<ArgumentException>(() => ArchiveSlot.Active = "online:nothex");
+            ArchiveSlot.Active = "online:0123456789ab";
+            Assert.True(ArchiveSlot.IsOnline);
+            ArchiveSlot.Active = "offline";
             var s = Store("online:0123456789ab");
             Assert.True(File.Exists(Path.Combine(_dir, "archive-online-0123456789ab.db")));
             s.BindOwner("uid-a");
