@@ -1,6 +1,6 @@
 using System.Text;
 using UnityEngine;
-using T = Buddies.Core.Pixels.Tables;
+using T = Buddies.Evolution.Pixels.Tables;
 
 namespace Buddies.Cards
 {

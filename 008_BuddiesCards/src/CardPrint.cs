@@ -448,7 +448,7 @@ public sealed class CardPrint
         _t = new Thread(delegate() {
             try { _done = job(); }
             catch (Exception e) { _err = e.GetType().Name + ": " + e.Message; }
-        }) { IsBackground = true, Name = "card-print", Priority = ThreadPriority.BelowNormal };
+        }) { IsBackground = true, Name = "card-print", Priority = System.Threading.ThreadPriority.BelowNormal };
         _t.Start();
     }
 

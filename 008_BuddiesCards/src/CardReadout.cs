@@ -5,6 +5,7 @@ using System.Text;
 using UnityEngine;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.UI;
 
 namespace Buddies.Cards

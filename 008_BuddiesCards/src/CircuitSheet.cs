@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Buddies.Data.Circuit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.UI;
 using Buddies.Scan;
@@ -669,7 +670,7 @@ namespace Buddies.Cards
                 // when switching to the market.
                 Visible = false;
                 _store.SetPref("hub_face", "market");
-                MarketSheet.Show(_store);
+                MarketSheet.Show(_store, null);
                 return true;
             }
             topY = mktR.yMax;
@@ -1245,9 +1246,9 @@ namespace Buddies.Cards
             {
                 ServerPaid paid = await Nexus.Claim(Sortie, id, d.Bits);
                 if (_store == null) return;
-                // d is passed by ref, so the store can restate the debrief to match what the
+                // d is handed back by the store, so the debrief is restated to match what the
                 // server paid.
-                ClaimResult r = _store.ClaimSortie(NowMs(), FamOf, ref d, paid);
+                ClaimResult r = _store.ClaimSortie(NowMs(), FamOf, out d, paid);
                 if (r.Why == null)
                 {
                     SetDebrief(d, fam);

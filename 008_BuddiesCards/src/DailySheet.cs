@@ -24,7 +24,7 @@ namespace Buddies.Cards
         static string _tDay = "", _tTag = "", _tReward = "", _tBreak = "", _tFree = "";
         static bool _jackDone = true; static int _jackBefore = -1;
 
-        public static bool Visible { get { return Modal.IsOpen(ModalId.DailySheet); } private set { Modal.Set(ModalId.DailySheet, value); } }
+        public static bool Visible { get { return Modal.IsOpen(Modal.DAILY); } private set { Modal.Set(Modal.DAILY, value); } }
 
         public static void Show(ArchiveStore store, DailyResult r)
         {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using UnityEngine;
 

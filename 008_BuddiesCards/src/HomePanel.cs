@@ -492,7 +492,7 @@ namespace Buddies.Cards
             y += box + gap;
             // The SAME and NOT THE SAME buttons appear only once the pairing reaches the compare
             // step.
-            if (_d.Pairing.State == HomePairing.Step.Compare)
+            if (_d.Pairing.State == HomePairing.Step.Glyphs)
             {
                 var hw = (w - gap) / 2f;
                 if (UIKit.FitButton(new Rect(x, y, hw, bh), "SAME", UIKit.BtnPri))

@@ -1,5 +1,6 @@
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using UnityEngine;
 

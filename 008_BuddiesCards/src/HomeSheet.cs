@@ -24,8 +24,8 @@ namespace Buddies.Cards
 
         public static bool Visible
         {
-            get { return Modal.IsOpen(Modal.Home); }
-            private set { Modal.Set(Modal.Home, value); }
+            get { return Modal.IsOpen(Modal.HOME); }
+            private set { Modal.Set(Modal.HOME, value); }
         }
 
         public static HomeDriver Driver(ArchiveStore store)

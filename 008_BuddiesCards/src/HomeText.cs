@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards
@@ -172,7 +173,7 @@ namespace Buddies.Cards
             if (!f.Alive) return "its life ended before it had a home of its own.";
             // Stage index 2 is the first stage that may found a home, and the sentence names that
             // stage.
-            if (f.StageIdx < 2) return "no home yet -- a buddy founds its own from " + Words.Stage(Norvanor.LIFE_STAGES[2]) + " on. a young one may pile little practice huts beside a home it watched go up.";
+            if (f.StageIdx < 2) return "no home yet -- a buddy founds its own from " + UI.Words.Stage(Norvanor.LIFE_STAGES[2]) + " on. a young one may pile little practice huts beside a home it watched go up.";
             if (f.DenLand && !f.Knows) return "no home yet -- it has not learned to build, but in this wild land it needs no building: it can make a den, a cave or a rock overhang a buddy makes its own.";
             // The den fallback is mentioned only where the land allows dens.
             if (f.FewSpots && f.Knows) return "no home yet -- in this wild land a home can only be built on a few flat spots, found by exploring." + (f.DenLand ? " if every spot is taken, it makes a den instead: a cave or a rock overhang a buddy makes its own." : "");
@@ -579,7 +580,7 @@ namespace Buddies.Cards
                 for (int k = 0; k < notes.Length; k++) { var e = FirstLine(log, notes[k]); if (e != null) { if (entry == null || e.T < entry.T) entry = e; } }
                 // A dated row shows the logged note as it was written. An undated one falls back
                 // to the first note in its list.
-                if (entry != null) { dated.Add(new KeyValuePair<long, int>(entry.T, j)); text[j] = Words.Shown(entry.Note); }
+                if (entry != null) { dated.Add(new KeyValuePair<long, int>(entry.T, j)); text[j] = UI.Words.Shown(entry.Note); }
                 else { undated.Add(j); text[j] = notes[0]; }
             }
             // Dated firsts sort newest first by log time. Equal times fall back to the FIRST_BITS

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Body;
 using G = Buddies.UI.Gfx;
@@ -348,7 +349,7 @@ namespace Buddies.Cards {
             }
             // spine: a line running down the centre, lit by sampled cell activity
             var n = d.Sim.Neurons;
-            var top = c + new UVec(0, -R*0.95f), bot = c + new UVec(0, R*0.95f);
+            UVec top = c + new UVec(0, -R*0.95f), bot = c + new UVec(0, R*0.95f);
             G.Line(top, bot, new UColor(P.Teal.r, P.Teal.g, P.Teal.b, .35f), 2f*s);
             const int segs = 42;
             // When there are no neurons, only the bare spine line is drawn.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.UI;
@@ -372,7 +373,7 @@ namespace Buddies.Cards
             bool flag = false;
             // Look reports whether the tune overrides this panel's look, and any override means
             // the painted result can no longer be assumed.
-            return !UiMath.Look(tune.V, UiSchema.MarketPreview, null, ref fill, ref edge, ref radius, ref stroke, ref shade, ref lift, ref flag);
+            return !UiMath.Look(tune.V, UiSchema.MarketPreview, null, ref fill, ref edge, ref radius, ref stroke, ref shade, ref lift, out flag);
         }
 
         // The sheet's two opaque inner bands (tall: 4 in from the sides; wide: 4 in from top and

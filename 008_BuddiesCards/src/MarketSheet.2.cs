@@ -3,7 +3,9 @@ using System.Threading.Tasks;
 using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Net;
 using Buddies.Scan;
@@ -178,7 +180,7 @@ namespace Buddies.Cards
                 _pvHead = own ? "YOUR OWN CAPSULE, COMING BACK" : _pv.KindName + " FROM " + (_pv.From.Length > 0 ? _pv.From.ToUpperInvariant() : "AN OPERATOR");
                 if (_pv.CarriesLife && _pvLife != null)
                     _pvLife2 = "ITS WHOLE LIFE IS INSIDE - " + (_pvLife.Alive ? "" : "AN ECHO, ") + _pvLife.Days + " DAYS LIVED" + (_pv.Nick.Length > 0 ? " - \"" + _pv.Nick.ToUpperInvariant() + "\"" : "");
-                else _pvLife2 = _pv.Kind == CapsuleKind.Curated ? "ITS PROJECT BUDDY LIFE STAYS BEHIND - A FIRST LIFE FROM ITS SEED" : "A FIRST LIFE FROM ITS SEED";
+                else _pvLife2 = _pv.Kind == CapsuleKind.PbStasis ? "ITS PROJECT BUDDY LIFE STAYS BEHIND - A FIRST LIFE FROM ITS SEED" : "A FIRST LIFE FROM ITS SEED";
                 // A local capsule costs a flat 10 bits, or nothing when its FromSoul matches this
                 // archive's Soul12. An empty FromSoul never counts as own.
                 _pvFee = own ? 0 : 10;
@@ -239,7 +241,7 @@ namespace Buddies.Cards
             // cannot be armed.
             bool can = _pvStop == null && Btn(new Rect(r.xMax - 142 * s, r.yMax - 46 * s, 130 * s, 36 * s),
                 arm ? "TAP AGAIN" : "REDEEM", UIKit.BtnPri);
-            bool cancel = Btn(new Rect(r.x + 12 * s, r.yMax - 46 * s, 100 * s, 36 * s), "CANCEL");
+            bool cancel = Btn(new Rect(r.x + 12 * s, r.yMax - 46 * s, 100 * s, 36 * s), "CANCEL", UIKit.Btn);
             y += r.height + 6 * s;
             // Cancel is handled before the redeem check, so a frame that reports both clicks does
             // nothing but cancel.
@@ -288,7 +290,7 @@ namespace Buddies.Cards
             {
                 var input = new CapsuleIn
                 {
-                    Kind = cap.Kind == CapsuleKind.Stasis ? "stasis" : cap.Kind == CapsuleKind.Web ? "web" : "pb",
+                    Kind = cap.Kind == CapsuleKind.Stasis ? "stasis" : cap.Kind == CapsuleKind.WebCode ? "web" : "pb",
                     Seed = cap.Seed, From = cap.From, FromSoul = cap.FromSoul, Nick = cap.Nick,
                     Wins = cap.Wins, Losses = cap.Losses, Draws = cap.Draws, Battles = cap.Battles,
                     Gz = _pvGz, Sha = cap.Sha, JsonBytes = _pvJson, Life = _pvLife
@@ -402,8 +404,8 @@ namespace Buddies.Cards
             }
             // This adds any extra height the placed view took beyond the planned size.
             y += side + 10f * s + (view.height - side);
-            bool paste = Btn(new Rect(0f, y, (w - 6f * s) / 2f, 40f * s), "PASTE INSTEAD");
-            bool cancel = Btn(new Rect((w + 6f * s) / 2f, y, (w - 6f * s) / 2f, 40f * s), "CANCEL");
+            bool paste = Btn(new Rect(0f, y, (w - 6f * s) / 2f, 40f * s), "PASTE INSTEAD", UIKit.Btn);
+            bool cancel = Btn(new Rect((w + 6f * s) / 2f, y, (w - 6f * s) / 2f, 40f * s), "CANCEL", UIKit.Btn);
             y += 46f * s;
             if (paste) { StopScan(); _capMode = CapMode.Home; ReadCapsule(NativeShare.Clipboard, "the clipboard"); return; }
             if (cancel) { StopScan(); _capMode = CapMode.Home; Play("back"); }

@@ -444,7 +444,7 @@ namespace Buddies.Cards {
           Name = m.Name, Sub = m.Desc, Tint = true, Pal = own ? 4 : 1,
           Btn = "BUY", Price = pr, State = own ? "YOURS" : null, Tag = m, Tid = Tid(m.Item), PriceT = N(pr), Need = NeedOf(pr),
           Ico = "vale", ArtK = 0, ArtV = pub != null ? "pub:" + m.Key : m.Key,
-          ArtC = pub != null ? pub.Tint : (Color?)null
+          ArtC = pub != null ? pub.Tint : null
         });
       }
       _stimRows.Clear();

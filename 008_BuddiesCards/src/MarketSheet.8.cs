@@ -454,7 +454,7 @@ namespace Buddies.Cards
         static readonly Dictionary<string, int> _stims = new Dictionary<string, int>();
         static readonly Dictionary<string, int> _bps = new Dictionary<string, int>();
         static List<Buddies.Data.EntityRow> _all = new List<Buddies.Data.EntityRow>();
-        static readonly Dictionary<string, Buddies.Core.Pixels.Entity> _ent = new Dictionary<string, Buddies.Core.Pixels.Entity>();
+        static readonly Dictionary<string, Buddies.Evolution.Pixels.Entity> _ent = new Dictionary<string, Buddies.Evolution.Pixels.Entity>();
         static HashSet<string> _listed = new HashSet<string>();
         static string _bitsText = "0";
 

@@ -4,10 +4,12 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.Net;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
@@ -130,7 +132,7 @@ namespace Buddies.Cards
         private static GUIStyle _tSrc, _tSrcOn;
         private static Palette _tP;
         private const float PORT_W = 56f, PORT_H = 66f;
-        private static bool _circuitDot;
+        private enum CapMode { Home, Make, Preview, View, Scan }
         private const float TILE_ART = 64f;
 
         private static void SnapshotCapsules()
@@ -387,7 +389,7 @@ namespace Buddies.Cards
                     if (_store == null) return;
                     _mkRow = null;
                     Play("toggle");
-                    OpenView(t.Code, r.Id, true, false, false, t.Cap);
+                    OpenView(t.Ticket, r.Id, true, false, false, t.Cap);
                     // The list reloads after the view opens so the new capsule shows as waiting;
                     // LoadCapsules itself does nothing offline.
                     LoadCapsules();

@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading;
 using Buddies.Body;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using UnityEngine;
 
@@ -166,7 +167,7 @@ namespace Buddies.Cards
                 for (int k = 0; k < n; k++)
                 {
                     var s = f.Scars[k];
-                    d.Scars[k] = new BuddyScar { Part = s.Part, U = s.U, V = s.V, Size = s.Size, Healed = s.Healed };
+                    d.Scars[k] = new BuddyScar { Part = s.Part, TexU = s.U, TexV = s.V, Size = s.Size, Healed = s.Healed };
                 }
                 d.ScarCount = n;
                 return new BuddyLife { Tree = f.Traits, Detail = d };

@@ -122,7 +122,7 @@ namespace Buddies.Cards
             GUI.DrawTexture(r, UIKit.Disc(Fill(P), Ring, FracOf(r, ringDp)));
         }
 
-        public static void Draw(Rect r, Kit.UiPanel panel, string initials, GUIStyle initialsStyle, Palette P, float ringDp)
+        public static void Draw(Rect r, Buddies.UI.Kit.UiPanel panel, string initials, GUIStyle initialsStyle, Palette P, float ringDp)
         {
             if (Event.current.type != EventType.Repaint) return;
             float f = FracOf(r, ringDp);

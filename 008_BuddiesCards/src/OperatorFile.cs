@@ -457,7 +457,7 @@ namespace Buddies.Cards
                     if (!Guide.Allows("operator.account")) break;
                     Guide.Mark("operator.signin");
                     Play("toggle");
-                    AuthSheet.Show();
+                    AuthSheet.Show(null);
                     break;
                 case Act.Card:
                     // The seed and a copy of the deck are captured before Hide, because a card
@@ -663,10 +663,10 @@ namespace Buddies.Cards
                 Toast(line, bad);
                 return;
             }
-            // A null line means the sync ran, and the result comes from Nexus state. Retired is
-            // checked before On so an update gets its own message.
-            if (Nexus.State == Nexus.St.Retired) { Play("error"); Toast("THE SERVER IS BEING UPDATED - TRY LATER", true); }
-            else if (Nexus.State != Nexus.St.On) { Play("error"); Toast("NO CONNECTION - TRY AGAIN SOON", true); }
+            // A null line means the sync ran, and the result comes from Nexus state. Skewed is
+            // checked before Online so an update gets its own message.
+            if (Nexus.State == Nexus.St.Skewed) { Play("error"); Toast("THE SERVER IS BEING UPDATED - TRY LATER", true); }
+            else if (Nexus.State != Nexus.St.Online) { Play("error"); Toast("NO CONNECTION - TRY AGAIN SOON", true); }
             else if (Nexus.Banner != null) { Play("error"); Toast("SAVED - WITH A WARNING (SEE THE BANNER)", true); }
             else { Play("confirm"); Toast("SAVED ONLINE - " + N(Nexus.Bits) + " BITS"); }
         }

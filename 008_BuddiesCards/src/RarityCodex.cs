@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Cards.Codex;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using UnityEngine;
 
 namespace Buddies.Cards

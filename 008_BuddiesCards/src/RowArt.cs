@@ -129,7 +129,7 @@ namespace Buddies.Cards
         /// </summary>
         public struct Parts { public int Base; public int Battle; public int Vale; public int Total => Base + Battle + Vale; }
 
-        public static Parts Of(Core.Pixels.Entity e, Data.BattleRecRow rec)
+        public static Parts Of(Evolution.Pixels.Entity e, Data.BattleRecRow rec)
         {
             return new Parts
             {

@@ -1,5 +1,6 @@
 using Buddies.Body;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.UI;
 using UnityEngine;
@@ -16,7 +17,7 @@ namespace Buddies.Cards {
         /// </summary>
         class Entry {
             public BuddyLife Life;
-            public Core.Pixels.Entity War;   // the portrait entity, with missing picks filled from the seed
+            public Evolution.Pixels.Entity War;   // the portrait entity, with missing picks filled from the seed
             public float At;
             public int Stage;
             public int Gen;
@@ -38,7 +39,7 @@ namespace Buddies.Cards {
         const int Cap = 128;
 
         // the body of a loaded life: the form's pattern, mass and scars.
-        public static BuddyLife FromSim(EntityRow row, Core.Organism.Sim sim) {
+        public static BuddyLife FromSim(EntityRow row, Evolution.Organism.Sim sim) {
             // only an adult form has a body
             if (!Identity.IsForm(sim)) return null;
             var report = Reports.FormOf(sim);
@@ -52,7 +53,7 @@ namespace Buddies.Cards {
             int n = System.Math.Min(report.ScarCount, 16);
             for (int i = 0; i < n; i++) {
                 FormScar s = report.Scars[i];
-                detail.Scars[i] = new BuddyScar { Part = s.Part, U = s.U, V = s.V, Size = s.Size, Healed = s.Healed };
+                detail.Scars[i] = new BuddyScar { Part = s.Part, TexU = s.U, TexV = s.V, Size = s.Size, Healed = s.Healed };
             }
             detail.ScarCount = n;
             WoundLook.Fill(sim, detail);
@@ -70,7 +71,7 @@ namespace Buddies.Cards {
             return e == null ? null : e.Life;
         }
 
-        public static Core.Pixels.Entity War(ArchiveStore store, string id) {
+        public static Evolution.Pixels.Entity War(ArchiveStore store, string id) {
             Entry e = Get(store, id);
             return e == null ? null : e.War;
         }
@@ -89,7 +90,7 @@ namespace Buddies.Cards {
             try {
                 if (IsSpecies(store, id)) {
                     EntityRow row = store.Get(id);
-                    Core.Organism.Sim sim = row != null ? store.LoadLife(row) : null;
+                    Evolution.Organism.Sim sim = row != null ? store.LoadLife(row) : null;
                     if (sim != null) {
                         e.Life = FromSim(row, sim);
                         if (e.Life != null) {
@@ -119,11 +120,11 @@ namespace Buddies.Cards {
         static readonly System.Collections.Generic.Dictionary<string, PrimeEntry> _prime =
             new System.Collections.Generic.Dictionary<string, PrimeEntry>(64);
 
-        class PrimeEntry { public Core.Pixels.Entity E; }
+        class PrimeEntry { public Evolution.Pixels.Entity E; }
 
         // the entity built straight from the stored genome, with its rarity; picks the genome
         // doesn't carry are filled from the seed.
-        public static Core.Pixels.Entity Prime(ArchiveStore store, string id) {
+        public static Evolution.Pixels.Entity Prime(ArchiveStore store, string id) {
             if (!IsSpecies(store, id)) return null;
             EntityRow row = store.Get(id);
             if (row == null) return null;
@@ -157,14 +158,14 @@ namespace Buddies.Cards {
         }
 
         // fills the biome, hues and materiality the entity lacks from the entity the seed generates
-        public static Core.Pixels.Entity Dress(Core.Pixels.Entity e, string seed) {
+        public static Evolution.Pixels.Entity Dress(Evolution.Pixels.Entity e, string seed) {
             if (e == null || string.IsNullOrEmpty(seed)) return e;
             // Nothing is generated when every pick is already present, since generating from the
             // seed is only needed to fill gaps.
             if (!string.IsNullOrEmpty(e.Biome) && e.PrimaryHue != null
                 && e.SecondaryHue != null && e.AccentHue != null && !string.IsNullOrEmpty(e.Materiality)) return e;
-            Core.Pixels.Entity near;
-            try { near = Core.Pixels.Entity.GenerateComplexEntity(seed); }
+            Evolution.Pixels.Entity near;
+            try { near = Evolution.Pixels.Entity.GenerateComplexEntity(seed); }
             catch (System.Exception ex) {
                 UnityEngine.Debug.LogError("[SPECIES] "
                     + (seed.Length > 12 ? seed.Substring(0, 12) : seed) + " dress: " + ex.Message);

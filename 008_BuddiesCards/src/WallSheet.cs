@@ -10,6 +10,7 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.Net;

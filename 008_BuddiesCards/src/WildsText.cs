@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards
@@ -357,7 +358,7 @@ namespace Buddies.Cards
                     timed.Add(new KeyValuePair<long, int>(e.T, i));
                     // A logged first prints the log's own note, passed through Words.Shown, rather
                     // than the pattern.
-                    words[i] = Words.Shown(e.Note);
+                    words[i] = UI.Words.Shown(e.Note);
                 }
                 else { untimed.Add(i); words[i] = Unplaced(i, r); }
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Cards
 {
@@ -75,7 +76,7 @@ namespace Buddies.Cards
                 uint h = (uint)(w.Born * 0x9E3779B1L) ^ (uint)(w.Part * 0x9E37) ^ (uint)(w.Kind * 0x23D8);
                 d.Scars[n++] = new BuddyScar
                 {
-                    Part = PartOf(w.Part), U = (int)(h & 0xFF), V = (int)((h >> 8) & 0xFF),
+                    Part = PartOf(w.Part), TexU = (int)(h & 0xFF), TexV = (int)((h >> 8) & 0xFF),
                     Size = (float)Math.Max(1.0, (w.Size + w.Depth) / 10.0), Healed = -1L,
                     Kind = kind, Knit = sev
                 };

@@ -1,6 +1,8 @@
 using System.Text;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Cards.Art
 {

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Core.Organism;
+using Evolution.Organism;
 using UI;
 using UnityEngine;
 
@@ -118,15 +119,15 @@ public sealed class BodyMap
         if (c is null || sim is null) return;
         bool alive = sim.Alive;
         _dead = !alive;
-        HealthReport hp = ba?.Health;
-        RateReport orates = ba?.Rates;
+        HealthReport hp = ba?.M31;
+        RateReport orates = ba?.M36;
         float[] chem = sim.Chem;
 
         const float cx = W / 2;
         // Hit regions are rebuilt on every pass, in the order blood, nerve, meta, imm.
         _nHit = 0;
         c.Alpha = 1;
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
 
         // backing and faint grid
         c.RadialFillEllipse(W / 2, H * 0.42f, W * 1.2f, H, Canvas2D.Rgba(10, 31, 58, 1), Canvas2D.Rgba(12, 32, 56, 1));
@@ -157,7 +158,7 @@ public sealed class BodyMap
         // once the cap is reached.
         int moteCap = tier == "low" ? 44 : 96;
         int mote = 0;
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         for (int i = 0; i < CHANNELS.Length && mote < moteCap; i++)
         {
             float lvl = ConsoleKit.Ch(chem, CHANNELS[i].I) / 255f;
@@ -178,7 +179,7 @@ public sealed class BodyMap
                     Canvas2D.Hsla(CHANNELS[i].Hue, 92, 58 + lvl * 24, ConsoleKit.Q3(0.3f + lvl * 0.6f)));
             }
         }
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
         c.Alpha = 1;
         // The tap target sits on the bottom of the ring, not its centre, so it does not overlap
         // the spine and organs.
@@ -224,9 +225,9 @@ public sealed class BodyMap
             // no firing, it advances 0.192·0.6 ≈ 0.115 of the cord per second.
             _pulse = (_pulse + pdt * pspd * (0.6f + (float)sumFire)) % 1;
             float py = spineTop + (spineBot - spineTop) * _pulse;
-            c.SetBlend(Canvas2D.Blend.Add);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             c.FillCircle(cx, py, 3.2f, Canvas2D.Hsla(48, 100, 78, 0.85f));
-            c.SetBlend(Canvas2D.Blend.Alpha);
+            c.SetBlend(Canvas2D.Blend.Over);
         }
         c.Alpha = 1;
         AddHit("nerve", cx, (spineTop + spineBot) / 2, W * 0.07f);
@@ -259,8 +260,8 @@ public sealed class BodyMap
         float fs = MathF.Max(8, ConsoleKit.JsRound(H * 0.024f));
         c.Text("RESERVE", tx + tw / 2, ty - 4, fs, TC(tankLbl), TextAnchor.LowerCenter);
         // Drawing from the reserve is checked before Fed, so "drawing" wins when both apply.
-        if (mob > 0.01) ConsoleKit.GlyphText(c, "drawing", true, true, tx + tw / 2, ty + th + 4, fs, tankLbl, TC(tankLbl));
-        else if (hp is not null && hp.Fed) ConsoleKit.GlyphText(c, "storing", true, false, tx + tw / 2, ty + th + 4, fs, tankLbl, TC(tankLbl));
+        if (mob > 0.01) ConsoleKit.GlyphText(c, "drawing", true, true, tx + tw / 2, ty + th + 4, fs, tankLbl, TC(tankLbl), true);
+        else if (hp is not null && hp.Fed) ConsoleKit.GlyphText(c, "storing", true, false, tx + tw / 2, ty + th + 4, fs, tankLbl, TC(tankLbl), true);
         else c.Text("steady", tx + tw / 2, ty + th + 4, fs, TC(tankLbl), TextAnchor.UpperCenter);
         AddHit("meta", tx + tw / 2, ty + th / 2, 44.8f);
 
@@ -324,7 +325,7 @@ public sealed class BodyMap
             ConsoleKit.StrokePolyMiter(c, _hex, 6, Canvas2D.Hsla(2, 90, 64, ConsoleKit.Q3(0.30f + load * 0.6f)), 1 + load * 2.4f);
 
         var titres = hp?.Titre;
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         // Each titre entry draws up to two dots: an orbiting antibody and an antigen inside the
         // shield.
         for (int k = 0; titres is not null && k < titres.Count; k++)
@@ -349,7 +350,7 @@ public sealed class BodyMap
                     Canvas2D.Hsla(2, 95, 66, ConsoleKit.Q3(0.4f + ag * 0.55f)));
             }
         }
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
         c.Alpha = 1;
         AddHit("imm", ix, iy, W * 0.1f);
 
@@ -377,7 +378,7 @@ public sealed class BodyMap
         // ---- chemicals flowing between the systems ----
         float spLo = ConsoleKit.Ch(chem, 1) / 255, spEn = ConsoleKit.Ch(chem, 5) / 255, spCo2 = ConsoleKit.Ch(chem, 2) / 255;
         float spMg = ConsoleKit.Clamp01(ConsoleKit.Ch(chem, 19) / 255f);
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         // Each Signal gets its own index, which offsets its travellers' phase from the other
         // paths.
         Signal(c, T, 0, cx, spineTop, cx, spineBot, 190, 0.4f + spMg * 0.6f, 4);          // spinal impulse
@@ -385,7 +386,7 @@ public sealed class BodyMap
         Signal(c, T, 2, cx, bloodY, tx + tw / 2, ty + th / 2, 40, 0.3f + spLo * 0.7f, 3); // bloodstream to the reserve
         Signal(c, T, 3, cx, bloodY, ix, iy, 265, 0.3f + spEn * 0.6f, 3);                  // bloodstream to the shield
         Signal(c, T, 4, cx, bloodY, cx, spineTop, 200, 0.3f + spCo2 * 0.55f, 3);          // bloodstream to the spine
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
 
         // ---- brackets frame the whole figure, like a medical scan ----
         float bm = MathF.Max(5, ConsoleKit.JsRound(W * 0.012f)), cl = MathF.Max(9, ConsoleKit.JsRound(W * 0.026f));
@@ -479,8 +480,8 @@ public sealed class BodyMap
         string k = Key;
         // A selection with no text falls back to the "all" entry.
         if (!BM_INFO.TryGetValue(k, out string[]? info)) info = BM_INFO["all"];
-        HealthReport hp = ba?.Health;
-        RateReport orates = ba?.Rates;
+        HealthReport hp = ba?.M31;
+        RateReport orates = ba?.M36;
         float[] chem = sim?.Chem;
         // One builder is reused across calls, so each call clears it first. The returned string is
         // a fresh copy.
@@ -542,8 +543,8 @@ public sealed class BodyMap
     /// <summary>Five key cells from this frame's readings.</summary>
     public KeyCell[] Legend(Sim? sim, BrainActivityReport? ba)
     {
-        HealthReport hp = ba?.Health;
-        RateReport orates = ba?.Rates;
+        HealthReport hp = ba?.M31;
+        RateReport orates = ba?.M36;
         // a cell counts as firing when its level is above 40
         int firing = 0;
         float[]? neurons = sim?.Neurons;

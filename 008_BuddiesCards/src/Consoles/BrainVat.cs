@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards.Consoles
@@ -67,7 +68,7 @@ namespace Buddies.Cards.Consoles
             // empty panel.
             if (c == null) return;
             c.Alpha = 1f;
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
             c.FillRect(0, 0, W, H, NorvanorCss.Bg);
             Color a = Canvas2D.Rgba(10, 26, 42, .5f), b = Canvas2D.Rgba(8, 16, 26, .7f);
             // The two stops sample the top-to-bottom gradient at y=2 and y=438 of the 440-high

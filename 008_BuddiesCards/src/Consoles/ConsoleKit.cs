@@ -3,6 +3,7 @@ using System.Globalization;
 using UnityEngine;
 using Buddies.UI;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Cards.Consoles
 {

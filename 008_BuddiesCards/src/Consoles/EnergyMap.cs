@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using UnityEngine;
 
@@ -50,7 +51,7 @@ namespace Buddies.Cards.Consoles
         {
             if (c == null) return;
             c.Alpha = 1f;
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
             c.FillRect(0, 0, W, H, NorvanorCss.LiveCanvas);
             RateReport m = ba != null ? ba.M36 : null;
 
@@ -117,7 +118,7 @@ namespace Buddies.Cards.Consoles
 
             // Particles are drawn additive so overlapping ones brighten. The blend is reset to
             // Normal afterwards, otherwise the labels would also blend additively.
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             // The count is at least 3 particles. At base_ 1.0 there are 6, and at 0.6 round(3.6)
             // gives 4.
             int n = Mathf.Max(3, (int)ConsoleKit.JsRound(6f * base_));
@@ -131,7 +132,7 @@ namespace Buddies.Cards.Consoles
                 c.FillCircle(x, memY, 2.2f,
                     Canvas2D.Hsla(ConsoleKit.JsRound(38 + f * 110), 90, 66, 0.8f));
             }
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
 
             // The reserve, and a bar under the whole thing.
             if (storeF > 1.02)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards.Consoles

@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using UnityEngine;
 
@@ -222,7 +223,7 @@ namespace Buddies.Cards.Consoles
             Tracts(c, T, mode, sel);
 
             // synapses, additive
-            c.SetBlend(Canvas2D.Blend.Add);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             int segs = 0;
             // The cap bounds the number of synapse lines drawn per frame, 330 in signals and 110
             // otherwise; the low tier scales these to about 148 and 49. Cells are scanned in id
@@ -320,7 +321,7 @@ namespace Buddies.Cards.Consoles
                     c.FillCircle(_sx[t], _sy[t], rad * 0.5f, Canvas2D.Hsla(h, 95, 92, Mathf.Min(1f, a * 0.7f * emph)));
             }
             // The blend must return to None before the chips, or the text would add onto the glow.
-            c.SetBlend(Canvas2D.Blend.None);
+            c.SetBlend(Canvas2D.Blend.Over);
 
             // region names: one chip per lobe at its projected position, far to near, drawn after the
             // additive passes so they can't wash them out
@@ -423,7 +424,7 @@ namespace Buddies.Cards.Consoles
         // hard the source region is working, plus a charge notch that travels the road
         private void Tracts(Canvas2D c, float T, string mode, int sel)
         {
-            c.SetBlend(Canvas2D.Blend.Add);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             for (int f = 0; f < FLOW.Length; f++)
             {
                 // Reads _byId, so it relies on LobeProj having run this frame for every lobe named
@@ -459,7 +460,7 @@ namespace Buddies.Cards.Consoles
                     c.FillCircle(ex, ey, 1.4f + use * 2.6f, Canvas2D.Hsla(h, 100, 84, use * 0.85f * tractBase));
                 }
             }
-            c.SetBlend(Canvas2D.Blend.None);
+            c.SetBlend(Canvas2D.Blend.Over);
         }
 
         // the graticule drawn faint under the holo: a tilted ellipse at three depth levels and a scan band

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards.Consoles
@@ -555,7 +556,7 @@ namespace Buddies.Cards.Consoles
             Tracts(c, T, mode, sel);
 
             // live synapses: each firing cell shows its strongest input
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             int drawn = 0;
             // Budget on drawn links: 330 in signals mode and 110 otherwise, cut to 45% on low-end
             // settings.
@@ -681,7 +682,7 @@ namespace Buddies.Cards.Consoles
                 if (fire > 0.55f && alpha > 0.5f)
                     c.FillCircle(_sx[i], _sy[i], r * 0.5f, Canvas2D.Hsla(hue, 95f, 92f, Mathf.Min(1f, fire * 0.7f * alpha)));
             }
-            c.SetBlend(Canvas2D.Blend.Alpha);
+            c.SetBlend(Canvas2D.Blend.Over);
 
             // labels (drawn by the caller) and the selection brackets
             LblSize = Mathf.Round(H * 0.028f * Mathf.Clamp(Mathf.Sqrt(Zoom), 0.85f, 1.6f));
@@ -811,7 +812,7 @@ namespace Buddies.Cards.Consoles
         // A line from each copied lobe to the lobe it was copied from.
         private void Kin(Canvas2D c, int mode, int sel)
         {
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             for (int ix = 0; ix < _L; ix++)
             {
                 int parent = _parentIx[ix];
@@ -835,12 +836,12 @@ namespace Buddies.Cards.Consoles
                 c.Quad(p0.X, p0.Y, midX + nx * bend, midY + ny * bend, p1.X, p1.Y, Canvas2D.Hsla(hue, 95f, 72f, 0.42f * gain * dim), 1.3f);
                 c.FillCircle(p1.X, p1.Y, 2.6f, Canvas2D.Hsla(hue, 100f, 84f, 0.7f * gain * dim));
             }
-            c.SetBlend(Canvas2D.Blend.Alpha);
+            c.SetBlend(Canvas2D.Blend.Over);
         }
 
         private void Tracts(Canvas2D c, float T, int mode, int sel)
         {
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             for (int t = 0; t < _nf; t++)
             {
                 int src = _fa[t];
@@ -904,7 +905,7 @@ namespace Buddies.Cards.Consoles
                     c.FillCircle(px, py, 1.4f + act * 2.6f, Canvas2D.Hsla(hue, 100f, 84f, act * 0.85f * dim));
                 }
             }
-            c.SetBlend(Canvas2D.Blend.Alpha);
+            c.SetBlend(Canvas2D.Blend.Over);
         }
 
         private static void Grid(Canvas2D c, float cx, float cy, float sx, float sy, float ct, float T, float H)

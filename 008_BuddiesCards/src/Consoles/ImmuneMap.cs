@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards.Consoles
@@ -66,7 +67,7 @@ namespace Buddies.Cards.Consoles
         {
             if (c == null) return;
             c.Alpha = 1f;
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
             c.FillRect(0, 0, W, H, NorvanorCss.LiveCanvas);
             HealthReport m = ba != null ? ba.M31 : null;
             // With no health report there is nothing to draw past the background; the dimmed
@@ -94,7 +95,7 @@ namespace Buddies.Cards.Consoles
             // its capacity and its centre
             ConsoleKit.Circle(c, cx, cy, rR, Canvas2D.Hsla(190f, 85f, 60f, ConsoleKit.Q3(0.2f + cap * 0.6f)),
                 2f + cap * 4f);
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
 
             // pulses running round the capacity ring, more of them the more strains it knows
             int drip = Mathf.Min(28, known * 3 + 4);
@@ -106,7 +107,7 @@ namespace Buddies.Cards.Consoles
                 float a = ((T * 0.3f) + (float)i / drip) % 1f * (float)(Math.PI * 2.0);
                 c.FillCircle(cx + Mathf.Cos(a) * rR, cy + Mathf.Sin(a) * rR, 1.8f, cdrip);
             }
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
 
             // the strains on their own angles: bright where the bank is up to them
             List<Titre> titre = m.Titre;

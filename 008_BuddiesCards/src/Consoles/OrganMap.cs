@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 
 namespace Buddies.Cards.Consoles
@@ -105,7 +106,7 @@ namespace Buddies.Cards.Consoles
         {
             if (c == null) return;
             c.Alpha = 1f;
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
             c.FillRect(0, 0, W, H, NorvanorCss.LiveCanvas);
             if (!_have) { ConsoleKit.Dim(c, W, H, "reading the body ..."); return; }
             if (_fever > 1f)
@@ -129,10 +130,10 @@ namespace Buddies.Cards.Consoles
             }
 
             // a soft glow behind each live organ
-            c.SetBlend(Canvas2D.Blend.Additive);
+            c.SetBlend(Canvas2D.Blend.Lighter);
             for (int i = 0; i < N; i++)
                 if (_st[i] == 1) c.FillCircle(X[i], Y[i], R + 16.2f, Hue(_eff[i], 55f, 0.05f + 0.1f * _eff[i]));
-            c.SetBlend(Canvas2D.Blend.Normal);
+            c.SetBlend(Canvas2D.Blend.Over);
 
             for (int i = 0; i < N; i++)
             {
@@ -140,7 +141,7 @@ namespace Buddies.Cards.Consoles
                 if (_st[i] == 0)
                 {
                     c.StrokeCircle(x, y, R, Canvas2D.Hsla(210f, 25f, 60f, 0.28f), 1.2f, 3f, 4f);
-                    c.Text(ORG.Name(i), x, y + R + 12f, 9f, Canvas2D.Hsla(210f, 25f, 65f, 0.35f));
+                    c.Text(ORG.Name(i), x, y + R + 12f, 9f, Canvas2D.Hsla(210f, 25f, 65f, 0.35f), TextAnchor.MiddleCenter);
                     continue;
                 }
                 if (_st[i] == 2)
@@ -149,7 +150,7 @@ namespace Buddies.Cards.Consoles
                     c.StrokeCircle(x, y, R, Canvas2D.Hsla(2f, 80f, 55f, 0.8f), 1.6f);
                     c.Line(x - 7f, y - 7f, x + 7f, y + 7f, Canvas2D.Hsla(2f, 85f, 60f, 0.9f), 2f);
                     c.Line(x - 7f, y + 7f, x + 7f, y - 7f, Canvas2D.Hsla(2f, 85f, 60f, 0.9f), 2f);
-                    c.Text(ORG.Name(i), x, y + R + 12f, 9f, Canvas2D.Hsla(2f, 85f, 70f, 0.9f));
+                    c.Text(ORG.Name(i), x, y + R + 12f, 9f, Canvas2D.Hsla(2f, 85f, 70f, 0.9f), TextAnchor.MiddleCenter);
                     continue;
                 }
                 float effn = _eff[i], rr = R;
@@ -171,9 +172,9 @@ namespace Buddies.Cards.Consoles
                        x + Mathf.Cos(ca) * 26f, y + Mathf.Sin(ca) * 26f, Canvas2D.Rgba(255f, 255f, 255f, 0.75f), 1.2f);
                 // an amber dot when it was paid short of what it needed
                 if (_paid[i] < 0.97f) c.FillCircle(x + 15.3f, y - 15.3f, 2.8f, Canvas2D.Hsla(38f, 95f, 60f, 0.95f));
-                c.Text(_pct[i], x, y, 9f, Canvas2D.Rgba(255f, 255f, 255f, 0.92f));
+                c.Text(_pct[i], x, y, 9f, Canvas2D.Rgba(255f, 255f, 255f, 0.92f), TextAnchor.MiddleCenter);
                 c.Text(ORG.Name(i), x, y + R + 12f, 9f,
-                    ORG.IsVital(i) ? Canvas2D.Rgba(228f, 238f, 252f, 0.95f) : Canvas2D.Rgba(159f, 187f, 230f, 0.85f));
+                    ORG.IsVital(i) ? Canvas2D.Rgba(228f, 238f, 252f, 0.95f) : Canvas2D.Rgba(159f, 187f, 230f, 0.85f), TextAnchor.MiddleCenter);
                 // germs: a soft halo with the germs circling it
                 if (_inf[i] > 0f)
                 {
@@ -191,7 +192,7 @@ namespace Buddies.Cards.Consoles
             c.Text(_hudL, 10f, 12f, 9.5f, Canvas2D.Hsla(190f, 80f, 72f, 0.8f), TextAnchor.MiddleLeft);
             c.Text(_hudR, 470f, 12f, 9.5f, _fever >= 2f ? Canvas2D.Hsla(2f, 90f, 70f, 0.95f) : Canvas2D.Hsla(45f, 90f, 70f, 0.8f), TextAnchor.MiddleRight);
             c.Text("ring = lifeforce  |  tick = its ceiling  |  amber dot = underfed  |  red dots = germs",
-                240f, 293f, 8f, Canvas2D.Rgba(150f, 180f, 220f, 0.5f));
+                240f, 293f, 8f, Canvas2D.Rgba(150f, 180f, 220f, 0.5f), TextAnchor.MiddleCenter);
         }
     }
 }

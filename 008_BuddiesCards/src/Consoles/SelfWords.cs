@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Cards.Consoles
 {

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Cards.Consoles
 {
@@ -61,7 +62,7 @@ namespace Buddies.Cards.Consoles
         {
             Strain g = default;
             // The grey fallback is not a hue, so callers cannot mistake it for a strain.
-            if (!Strain.TryParse(hex, ref g)) return new Color(0.55f, 0.6f, 0.66f, 1f);
+            if (!Strain.TryParse(hex, out g)) return new Color(0.55f, 0.6f, 0.66f, 1f);
             return Tint(g);
         }
 
@@ -69,7 +70,7 @@ namespace Buddies.Cards.Consoles
         public static float HueHex(string hex)
         {
             Strain g = default;
-            if (!Strain.TryParse(hex, ref g)) return -1f;
+            if (!Strain.TryParse(hex, out g)) return -1f;
             return HueDeg(g);
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Cards.Consoles
 {
@@ -55,7 +56,7 @@ namespace Buddies.Cards.Consoles
             Set(rows, 7, ConsoleKit.Ch(c, 18));
             // A plain sim always fills exactly the ten default rows. Only a full body goes on to
             // list its organs.
-            if (!Buddies.Core.Organism.Body.IsBody(sim))
+            if (!Buddies.Evolution.Organism.Body.IsBody(sim))
             {
                 Set(rows, 8, Organ(sim, 0));
                 Set(rows, 9, Organ(sim, 1));

@@ -1,6 +1,7 @@
 using System;
 using Buddies.Cards.Consoles;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using UnityEngine;
 using Buddies.UI;
 namespace Buddies.Cards.Life
@@ -127,10 +128,10 @@ namespace Buddies.Cards.Life
             float fever = Mathf.Clamp01(SlFever() / 24f); float infl = Mathf.Clamp01(_cInflam / 160f);
             Color fc = SlFeverCol();
             // fever and inflammation, glowing on the dark
-            g.SetBlend(Canvas2D.Blend.Add);
+            g.SetBlend(Canvas2D.Blend.Lighter);
             g.StrokeCircle(ImX, CY, dialR, Al(fc, 0.06f + 0.3f * fever + 0.08f * Mathf.Sin(T * 2.2f) * fever), 6 + 10 * fever);
             if (infl > 0.05f) g.StrokeCircle(ImX, CY, dialR, Al(Plain.BAD, 0.12f * infl * (0.7f + 0.3f * Mathf.Sin(T * 3.1f))), 14);
-            g.SetBlend(Canvas2D.Blend.Alpha);
+            g.SetBlend(Canvas2D.Blend.Over);
             // ring colour = fever, ticks = the skin's state, gaps = open wounds
             g.StrokeCircle(ImX, CY, dialR, Al(fc, 0.55f), 1.1f, 3, 3);
             Color og = SlStateCol(SlOrganState(_slSt[11], _slEff[11]));   // skin
@@ -179,7 +180,7 @@ namespace Buddies.Cards.Life
                 }
                 if (_slImmAb[i] > 0 && _slAlive)   // antibodies out, aimed at this germ
                 {
-                    g.SetBlend(Canvas2D.Blend.Add);
+                    g.SetBlend(Canvas2D.Blend.Lighter);
                     int pk = 2 + Mathf.RoundToInt(_slImmAb[i] * 3f);
                     for (int q = 0; q < pk; q++)
                     {
@@ -187,7 +188,7 @@ namespace Buddies.Cards.Life
                         SlPackets(ImX + Mathf.Cos(a + off) * memR, CY + Mathf.Sin(a + off) * memR, cx, cy, 1,
                             T * 0.8f + q * 0.37f, Canvas2D.Hsla(168, 90, 72, 0.9f), 1.3f);
                     }
-                    g.SetBlend(Canvas2D.Blend.Alpha);
+                    g.SetBlend(Canvas2D.Blend.Over);
                 }
             }
             // the defence organs, their state at a glance
@@ -215,7 +216,7 @@ namespace Buddies.Cards.Life
                 g.FillCircle(lay.KX + 6f, ky + lo, 2.6f, Canvas2D.Hsla(168f, 80, 66)); ky += st;
                 g.StrokeCircle(lay.KX + 6f, ky + lo, 4f, Al(SlStateCol(_slGState[3]), 0.9f), 2);
                 ky += st + 4f;
-                g.Line(lay.KX, ky - 10f, lay.KX + lay.KW, ky - 10f, Al(SL_LINE, 0.16f));
+                g.Line(lay.KX, ky - 10f, lay.KX + lay.KW, ky - 10f, Al(SL_LINE, 0.16f), 1f);
                 for (int i = 0; i < _slImmN; i++)
                 {
                     g.FillCircle(lay.KX + 6f, ky, 3.2f, Canvas2D.Hsla(_slImmHue[i], 80, 62));
@@ -347,9 +348,9 @@ namespace Buddies.Cards.Life
                 var c = Canvas2D.Hsla(_slStrHue[i], 80, 62);
                 // The dot size grows with the square root of the host count, capped at 16 hosts.
                 float rr = 2.5f + 2.2f * Mathf.Sqrt(Mathf.Min(16, _slStrHosts[i]));
-                g.SetBlend(Canvas2D.Blend.Add);
+                g.SetBlend(Canvas2D.Blend.Lighter);
                 g.RadialFill(_slStrX[i], _slStrY[i], rr * 2.4f, Al(c, 0.3f), Al(c, 0));
-                g.SetBlend(Canvas2D.Blend.Alpha);
+                g.SetBlend(Canvas2D.Blend.Over);
                 g.FillCircle(_slStrX[i], _slStrY[i], rr, Al(c, 0.9f));
                 for (int t = 0; t < 6; t++) { float ta = t * Mathf.PI / 3 + T * 0.5f; g.Line(_slStrX[i] + Mathf.Cos(ta) * rr, _slStrY[i] + Mathf.Sin(ta) * rr, _slStrX[i] + Mathf.Cos(ta) * (rr + 2.2f), _slStrY[i] + Mathf.Sin(ta) * (rr + 2.2f), Al(c, 0.8f), 0.9f); }
                 if (_slStrMine[i]) g.StrokeCircle(_slStrX[i], _slStrY[i], rr + 5 + 1.5f * Mathf.Sin(T * 3), Al(Color.white, 0.85f), 1.2f);
@@ -363,7 +364,7 @@ namespace Buddies.Cards.Life
                 g.FillRoundRect(AX, y + 6, LaneW, 4, 2, Canvas2D.Rgba(8, 20, 36, 0.9f));
                 if (share > 0.001f) g.FillRoundRect(AX, y + 6, Mathf.Max(4, LaneW * share), 4, 2, Al(Plain.OKAY, 0.8f));
                 g.StrokeRoundRect(AX, y + 6, LaneW, 4, 2, Canvas2D.Rgba(120, 200, 255, 0.28f), 0.8f);
-                if (share > 0.001f && _slStrN > 0) { g.SetBlend(Canvas2D.Blend.Add); SlPackets(AX, y + 8, AX + LaneW, y + 8, 1 + Mathf.RoundToInt(share * 4), T * (0.2f + share), Al(Plain.OKAY, 0.9f), 1.4f); g.SetBlend(Canvas2D.Blend.Alpha); }
+                if (share > 0.001f && _slStrN > 0) { g.SetBlend(Canvas2D.Blend.Lighter); SlPackets(AX, y + 8, AX + LaneW, y + 8, 1 + Mathf.RoundToInt(share * 4), T * (0.2f + share), Al(Plain.OKAY, 0.9f), 1.4f); g.SetBlend(Canvas2D.Blend.Over); }
             }
         }
         void SlGermLabels(Rect local, float s, float W, float H)
@@ -506,7 +507,7 @@ namespace Buddies.Cards.Life
                 SlLink(pA.x, pA.y, pB.x, pB.y);
             }
             // 2) the flows themselves, along the same links
-            g.SetBlend(Canvas2D.Blend.Add);
+            g.SetBlend(Canvas2D.Blend.Lighter);
             // Packets run only while alive; the links stay drawn as traces even then.
             if (_slAlive) for (int k = 0; k < SL_EN_LINK.Length / 2; k++)
                     if (SlEnFlow(k, out int n, out float ph, out var col, out float r))
@@ -523,7 +524,7 @@ namespace Buddies.Cards.Life
                 // shrinks as the tank fills.
                 SlPackets(cW.x, cW.y - L.TH * 0.5f - 9, cW.x, cW.y - L.TH * 0.5f + L.TH * (1 - Mathf.Clamp01(_cWater / 255f)), 3, _slFlowPh[7], Canvas2D.Hsla(205f, 95, 72, 0.95f), 1.6f);
             }
-            g.SetBlend(Canvas2D.Blend.Alpha);
+            g.SetBlend(Canvas2D.Blend.Over);
             // 3) the cells: eight tanks and the burn
             for (int i = 0; i < 9; i++)
             { if (i == 4) continue; var c = EnCell(L, i); SlEnBand(i, out float lo, out float hi); SlTank(c.x - L.TW / 2, c.y - L.TH / 2, L.TW, L.TH, SlEnV(i), SlEnCol(i), lo, hi, T); }
@@ -549,7 +550,7 @@ namespace Buddies.Cards.Life
                 g.Line(mx + w2 / 2, wy - 6, mx + w2 / 2, wy + 6, Canvas2D.Rgba(255, 255, 255, 0.35f), 1f);
                 float ax = mx + w2 / 2 + v * (w2 / 2 - 4);
                 var ac = v < -0.15f ? Plain.OKAY : v > 0.15f ? Plain.GOOD : SL_TEAL;
-                g.SetBlend(Canvas2D.Blend.Add); g.RadialFill(ax, wy, 9, Al(ac, 0.55f), Al(ac, 0)); g.SetBlend(Canvas2D.Blend.Alpha);
+                g.SetBlend(Canvas2D.Blend.Lighter); g.RadialFill(ax, wy, 9, Al(ac, 0.55f), Al(ac, 0)); g.SetBlend(Canvas2D.Blend.Over);
                 g.FillRoundRect(ax - 2, wy - 7, 4, 14, 2, Al(Color.Lerp(ac, Color.white, 0.4f), 0.95f));
             }
         }
@@ -654,9 +655,9 @@ namespace Buddies.Cards.Life
                 float mood = _slMoodX[_slTrHead];
                 var c = mood > 0.15f ? Plain.GOOD : mood < -0.15f ? Plain.BAD : SL_TEAL;
                 float r = 4.5f * (1 + 0.15f * BeatShape(_slBeatPh));
-                g.SetBlend(Canvas2D.Blend.Add);
+                g.SetBlend(Canvas2D.Blend.Lighter);
                 g.RadialFill(px, py, r * 3.2f, Al(c, 0.45f), Al(c, 0));
-                g.SetBlend(Canvas2D.Blend.Alpha);
+                g.SetBlend(Canvas2D.Blend.Over);
                 g.FillCircle(px, py, r, Al(Color.Lerp(c, Color.white, 0.35f), 1f));
                 g.StrokeCircle(px, py, r + 3 + 5 * Frac(T * 0.7f), Al(c, 0.6f * (1 - Frac(T * 0.7f))), 1f);
             }
@@ -921,7 +922,7 @@ namespace Buddies.Cards.Life
             _cGlu = Ch(c, 1); _cAtp = Ch(c, 2); _cO2 = Ch(c, 5); _cCo2 = Ch(c, 6); _cWater = Ch(c, 41);
             _cGly = Ch(c, 24); _cFat = Ch(c, 46) + Ch(c, 207); _cAmino = Ch(c, 47); _cMuscle = Ch(c, 48);
             // The muscle floor scales with body mass: a mass of 1.5 gives 192.
-            double mass = Body.Mass(sim); _cMuscleLo = (float)(128 * mass);
+            double mass = Evolution.Organism.Body.Mass(sim); _cMuscleLo = (float)(128 * mass);
             _cGut = Ch(c, 42) + Ch(c, 43) + Ch(c, 44) + Ch(c, 45);
             // Gut capacity grows with the cube root of mass: a mass of 8 gives 400. The floor of 1
             // keeps _cGut / _cGutCap from dividing by zero.
@@ -1107,7 +1108,7 @@ namespace Buddies.Cards.Life
                     float rw = W - 8 - rx;
                     if (rw > 10)
                     {
-                        { g.FillRoundRect(rx, ry - 2, rw, 4, 2, Al(gcol, 0.22f)); float pu = Frac(T * 0.22f + gi * 0.17f); float cx = rx + rw * pu; g.SetBlend(Canvas2D.Blend.Add); g.RadialFill(cx, ry, 7, Al(gcol, 0.5f), Al(gcol, 0)); g.SetBlend(Canvas2D.Blend.Alpha); }
+                        { g.FillRoundRect(rx, ry - 2, rw, 4, 2, Al(gcol, 0.22f)); float pu = Frac(T * 0.22f + gi * 0.17f); float cx = rx + rw * pu; g.SetBlend(Canvas2D.Blend.Lighter); g.RadialFill(cx, ry, 7, Al(gcol, 0.5f), Al(gcol, 0)); g.SetBlend(Canvas2D.Blend.Over); }
                     }
                 }
                 y += 20 + rh + 8;
@@ -1124,7 +1125,7 @@ namespace Buddies.Cards.Life
             float ix = x + 15, iy = y + 17, ir = 10, tx = x + 31, tw = cw - 38, ty = y + SL_OG_CH * 0.6f;
             float tH = SL_OG_CH * 0.26f;
             // an organ this body does not have: a dashed ring and a flat line
-            if (st0 == 0) { g.StrokeCircle(ix, iy, ir * 0.8f, Canvas2D.Rgba(119, 149, 196, 0.35f), 1, 2, 2); g.Line(tx, ty + tH * 0.5f, tx + tw, ty + tH * 0.5f, Canvas2D.Rgba(119, 149, 196, 0.18f)); return; }
+            if (st0 == 0) { g.StrokeCircle(ix, iy, ir * 0.8f, Canvas2D.Rgba(119, 149, 196, 0.35f), 1, 2, 2); g.Line(tx, ty + tH * 0.5f, tx + tw, ty + tH * 0.5f, Canvas2D.Rgba(119, 149, 196, 0.18f), 1f); return; }
             if (st0 == 3)
             {
                 g.FillCircle(ix, iy, ir, Canvas2D.Rgba(20, 22, 30, 0.95f)); g.StrokeCircle(ix, iy, ir, Al(Plain.BAD, 0.9f), 1.6f);
@@ -1341,7 +1342,7 @@ namespace Buddies.Cards.Life
             SlTank(L.LX, L.TankY, hw, L.TankH, _cGly / 255f, Canvas2D.Hsla(38f, 90, 60), 100 / 255f, 200 / 255f, T);
             SlTank(L.LX + hw + 2f, L.TankY, hw, L.TankH, Mathf.Min(1, _cFat / 255f), Canvas2D.Hsla(52f, 80, 70), 80 / 255f, -1f, T);
             SlTank(L.RX, L.TankY, L.TankW, L.TankH, _cWater / 255f, Canvas2D.Hsla(205f, 85, 60), 145 / 255f, 195 / 255f, T);
-            g.SetBlend(Canvas2D.Blend.Add);
+            g.SetBlend(Canvas2D.Blend.Lighter);
             // Stores drawing down (negative rates) send packets toward the loop; filling up
             // reverses them.
             float store = -(_rGly + _rFat);
@@ -1388,7 +1389,7 @@ namespace Buddies.Cards.Life
                     g.FillCircle(head.x + Mathf.Cos(a) * rr, head.y + Mathf.Sin(a) * rr, 1.1f, Canvas2D.Hsla(265f, 90, 76, 0.75f * (1 - ph * 0.6f)));
                 }
             }
-            g.SetBlend(Canvas2D.Blend.Alpha);
+            g.SetBlend(Canvas2D.Blend.Over);
             for (int n = 0; n < 5; n++) SlSysNode(L, n, T, beat, breath);
             SlSysFoot(W, L);
         }
@@ -1413,9 +1414,9 @@ namespace Buddies.Cards.Life
                 // the heart in the middle, beating
                 Color hc = SlStateCol(SlOrganState(_slSt[5], _slEff[5]));
                 float hr = r * (1 + 0.13f * beat);
-                g.SetBlend(Canvas2D.Blend.Add);
+                g.SetBlend(Canvas2D.Blend.Lighter);
                 g.RadialFill(p.x, p.y, hr * 2.2f, Al(hc, 0.1f + 0.22f * beat), Al(hc, 0));
-                g.SetBlend(Canvas2D.Blend.Alpha);
+                g.SetBlend(Canvas2D.Blend.Over);
                 SlGauge(p.x, p.y, hr, eff, c, 0, 2.2f);
                 g.FillCircle(p.x, p.y, hr * 0.45f, Al(hc, 0.35f + 0.5f * beat));
                 g.StrokeCircle(p.x, p.y, hr * (1.25f + 0.35f * Frac(_slBeatPh)), Al(hc, 0.4f * (1 - Frac(_slBeatPh))), 1.1f);
@@ -1638,13 +1639,13 @@ namespace Buddies.Cards.Life
                 }
                 if (!_slAlive)
                 {
-                    _slCv.SetBlend(Canvas2D.Blend.Alpha);
+                    _slCv.SetBlend(Canvas2D.Blend.Over);
                     _slCv.FillRect(0, 0, W, H, Canvas2D.Rgba(8, 16, 26, 0.5f));
                 }
             }
             finally
             {
-                _slCv.SetBlend(Canvas2D.Blend.Alpha);
+                _slCv.SetBlend(Canvas2D.Blend.Over);
                 _slCv.End();
             }
             // Set only after a full draw; Draw presents the canvas and its labels only once this
@@ -1667,7 +1668,7 @@ namespace Buddies.Cards.Life
         void SlBack(float W, float H)
         {
             var g = _slCv;
-            g.SetBlend(Canvas2D.Blend.Alpha);
+            g.SetBlend(Canvas2D.Blend.Over);
             g.RadialFillEllipse(W * 0.5f, H * 0.42f, W * 0.8f, H * 0.9f, Canvas2D.Rgba(16, 42, 74, 1f), Canvas2D.Rgba(10, 26, 46, 1f));
             Color grid = Canvas2D.Rgba(120, 200, 255, 0.045f);
             const float step = 24f;

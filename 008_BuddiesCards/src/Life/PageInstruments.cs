@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.UI;
 
 namespace Buddies.Cards.Life
@@ -192,7 +194,7 @@ namespace Buddies.Cards.Life
             }
             cv.FillPoly(_poly, 6, Al(TEAL, 0.16f + 0.05f * Mathf.Sin(T * 1.7f)));
             cv.StrokePoly(_poly, 6, Al(TEAL, 0.9f), 1.6f, true);
-            cv.SetBlend(Canvas2D.Blend.Add);
+            cv.SetBlend(Canvas2D.Blend.Lighter);
             for (int n = 0; n < 4; n++)
             {
                 float a = sweep - Mathf.PI / 2f - n * 0.07f;
@@ -208,7 +210,7 @@ namespace Buddies.Cards.Life
                 cv.RadialFill(_poly[i].x, _poly[i].y, 7f + 6f * near, Al(c, 0.25f + 0.5f * near), Al(c, 0f));
                 cv.FillCircle(_poly[i].x, _poly[i].y, 2.4f + 0.8f * Mathf.Sin(T * 2.2f + i), Al(Color.Lerp(c, Color.white, 0.3f), 1f));
             }
-            cv.SetBlend(Canvas2D.Blend.Normal);
+            cv.SetBlend(Canvas2D.Blend.Over);
 
             // The moves, one row each, with power and aim bars.
             if (_mvN == 0) return;
@@ -227,10 +229,10 @@ namespace Buddies.Cards.Life
                 cv.FillRoundRect(bx, by, Mathf.Max(4f, bw * _mvPow[i]), 3.5f, 1.75f, Al(c, 0.9f));
                 cv.FillRoundRect(bx, by + 5f, bw, 2f, 1f, Canvas2D.Rgba(8f, 20f, 36f, 0.95f));
                 cv.FillRoundRect(bx, by + 5f, Mathf.Max(3f, bw * _mvAcc[i]), 2f, 1f, Al(TEAL, 0.7f));
-                cv.SetBlend(Canvas2D.Blend.Add);
+                cv.SetBlend(Canvas2D.Blend.Lighter);
                 float gx = bx + bw * _mvPow[i] * Frac(T * 0.45f + i * 0.21f);
                 cv.RadialFill(gx, by + 1.75f, 6f, Al(Color.Lerp(c, Color.white, 0.5f), 0.7f), Al(c, 0f));
-                cv.SetBlend(Canvas2D.Blend.Normal);
+                cv.SetBlend(Canvas2D.Blend.Over);
             }
         }
 
@@ -356,16 +358,16 @@ namespace Buddies.Cards.Life
             if (T > 0)
             {
                 float sx = x0 + (xNow - x0) * Frac(T * 0.18f);
-                cv.SetBlend(Canvas2D.Blend.Add);
+                cv.SetBlend(Canvas2D.Blend.Lighter);
                 cv.FillRectV(sx - 1f, y - 34f, 2f, 44f, Al(TEAL, 0f), Al(TEAL, 0.5f));
                 cv.RadialFill(sx, y, 10f, Al(TEAL, 0.35f), Al(TEAL, 0f));
-                cv.SetBlend(Canvas2D.Blend.Normal);
+                cv.SetBlend(Canvas2D.Blend.Over);
             }
             Color c0 = _hEnded ? DIM : GOLD;
             float pe = 0.5f + 0.5f * Mathf.Sin(T * 2.4f);
-            cv.SetBlend(Canvas2D.Blend.Add);
+            cv.SetBlend(Canvas2D.Blend.Lighter);
             cv.RadialFill(xNow, y, 14f + 4f * pe, Al(c0, 0.35f), Al(c0, 0f));
-            cv.SetBlend(Canvas2D.Blend.Normal);
+            cv.SetBlend(Canvas2D.Blend.Over);
             cv.Line(xNow, y - 40f, xNow, y + band * 0.5f + 6f, Al(c0, 0.95f), 1.6f);
             cv.FillCircle(xNow, y - 40f, 3f, c0);
         }
@@ -447,9 +449,9 @@ namespace Buddies.Cards.Life
 
             // The read head, sweeping to and fro.
             float hx = x0 + w * (0.5f + 0.42f * Mathf.Sin(T * 0.5f));
-            cv.SetBlend(Canvas2D.Blend.Add);
+            cv.SetBlend(Canvas2D.Blend.Lighter);
             cv.FillRectV(hx - 8f, y0 - 4f, 16f, (y1 - y0) + 8f, Al(GOLD, 0f), Al(GOLD, 0.18f));
-            cv.SetBlend(Canvas2D.Blend.Normal);
+            cv.SetBlend(Canvas2D.Blend.Over);
             cv.Line(hx, y0 - 6f, hx, y1 + 6f, Al(GOLD, 0.8f), 1f);
             cv.StrokeCircle(hx, ym, 9f + 2f * Mathf.Sin(T * 3f), Al(GOLD, 0.7f), 1f);
         }
@@ -544,11 +546,11 @@ namespace Buddies.Cards.Life
 
                 if (on)
                 {
-                    cv.SetBlend(Canvas2D.Blend.Add);
+                    cv.SetBlend(Canvas2D.Blend.Lighter);
                     float e = Frac(T * 0.6f);
                     cv.StrokeCircle(n.x, n.y, r * (1.1f + 0.6f * e), Al(GOLD, 0.6f * (1f - e)), 1.4f);
                     cv.RadialFill(n.x, n.y - r * 0.2f, r * 0.5f, Al(GOLD, 0.45f + 0.2f * Mathf.Sin(T * 2.5f)), Al(GOLD, 0f));
-                    cv.SetBlend(Canvas2D.Blend.Normal);
+                    cv.SetBlend(Canvas2D.Blend.Over);
                     cv.FillCircle(n.x, n.y - r * 0.2f, 3.2f, GOLD);
                 }
             }
@@ -708,9 +710,9 @@ namespace Buddies.Cards.Life
                         {
                             if (dif)
                             {
-                                cv.SetBlend(Canvas2D.Blend.Add);
+                                cv.SetBlend(Canvas2D.Blend.Lighter);
                                 cv.RadialFill(x, y, rad * 3f, Al(c, 0.30f), Al(c, 0f));
-                                cv.SetBlend(Canvas2D.Blend.Normal);
+                                cv.SetBlend(Canvas2D.Blend.Over);
                             }
                             cv.FillCircle(x, y, rad, Al(c, 0.5f + 0.5f * faceSide));
                         }
@@ -808,13 +810,13 @@ namespace Buddies.Cards.Life
                     // A life that has ended stands still, dimmed.
                     if (!_alive)
                     {
-                        _cv.SetBlend(Canvas2D.Blend.Normal);
+                        _cv.SetBlend(Canvas2D.Blend.Over);
                         _cv.FillRect(0f, 0f, _W, _H, Canvas2D.Rgba(8f, 16f, 26f, 0.42f));
                     }
                 }
                 finally
                 {
-                    _cv.SetBlend(Canvas2D.Blend.Normal);
+                    _cv.SetBlend(Canvas2D.Blend.Over);
                     _cv.End();
                 }
                 _drawn = _want;
@@ -899,7 +901,7 @@ namespace Buddies.Cards.Life
         void Back(float W, float H)
         {
             Canvas2D cv = _cv;
-            cv.SetBlend(Canvas2D.Blend.Normal);
+            cv.SetBlend(Canvas2D.Blend.Over);
             cv.RadialFillEllipse(W * 0.5f, H * 0.45f, W * 0.8f, H * 0.95f, Canvas2D.Rgba(16f, 42f, 74f, 1f), Canvas2D.Rgba(10f, 26f, 46f, 1f));
             Color grid = Canvas2D.Rgba(120f, 200f, 255f, 0.045f);
             for (float x = 24f; x < W; x += 24f) cv.Line(x, 0f, x, H, grid, 0.8f);

@@ -61,7 +61,7 @@ namespace Buddies.Cards.Looks
             return new LookGrad { Type = Radial, Rep = repeating };
         }
 
-        public static LookGrad Con(float fromDeg)
+        public static LookGrad Con(float fromDeg = 0f)
         {
             return new LookGrad { Type = Conic, Angle = fromDeg };
         }
