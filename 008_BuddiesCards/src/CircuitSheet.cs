@@ -67,6 +67,7 @@ namespace Buddies.Cards
         private static SortieDebrief _deb;
         private static string _debFam;
         private static bool _claiming;
+        private static bool _factsBusy, _factsAgain;   // one server facts read in flight; a request during it asks for one more pass
 
         // The caches.
         private static readonly List<Commendation> _rows = new List<Commendation>(80);

@@ -164,6 +164,64 @@ namespace Buddies.Cards
             SnapshotPacks();
         }
 
+        /// <summary>
+        /// The shelf of the kind shown: every piece of it that is held (worn or not), what is on
+        /// the shelf today, and the six base doctrines, which are won in the arena, not bought.
+        /// The rows follow the catalogue's order; the head counts what is held.
+        /// </summary>
+        static void SnapshotKind()
+        {
+            _pieces.Clear();
+            _pieceRows.Clear();
+            _freeRow = null;
+            DateTime today = DateTime.Now;
+            string worn;
+            _eq.TryGetValue(_kind, out worn);
+            int held = 0;
+            foreach (CosItem it in Cosmetics.OfKind(_kind))
+            {
+                bool holds = _store.HoldsPiece(it.Id);
+                bool baseDoc = !holds && PieceGrants.IsBaseDoctrine(it.Id);
+                // A piece that is neither held nor a base doctrine shows only while it is on the
+                // shelf today.
+                if (!holds && !baseDoc && !Cosmetics.OnShelf(it, today, _store.HoldsPiece)) continue;
+                _pieces.Add(it);
+                if (holds) held++;
+                bool on = holds && worn == it.Id;
+                var m = new PieceRow
+                {
+                    It = it, Holds = holds, On = on, BaseDoc = baseDoc,
+                    InkCol = it.Col == null && (it.Palette == null || it.Palette.Length < 2),
+                    Col = PieceCol(it, ArchiveTheme.P), Arm = "w:" + it.Id, Tid = Tid(it.Id)
+                };
+                if (holds)
+                {
+                    m.Btn = on ? "TAKE OFF" : "WEAR";
+                    m.State = on ? "WORN NOW" : "YOURS";
+                    m.ChipT = on ? "WORN" : Buddies.Data.Market.Wardrobe.IsFree(it.Id) ? "FREE" : "YOURS";
+                    m.ChipC = on ? Plain.INFO : Plain.OKAY;
+                    if (_freeRow == null && !on && Buddies.Data.Market.Wardrobe.IsFree(it.Id)) _freeRow = m;
+                }
+                else if (baseDoc)
+                {
+                    int d = Array.IndexOf(PieceGrants.BaseDoctrines, it.Id);
+                    m.Btn = "WIN " + PieceGrants.BaseDoctrineModes[d].ToUpperInvariant() + " IN THE ARENA";
+                    m.State = "WON IN THE ARENA";
+                }
+                else
+                {
+                    m.Btn = "BUY";
+                    m.State = it.Limited ? "LIMITED - ON THE SHELF TODAY" : "ON THE SHELF";
+                    m.PriceT = N(it.Cost);
+                    m.Need = NeedOf(it.Cost);
+                }
+                _pieceRows.Add(m);
+            }
+            int ki = Array.IndexOf(KINDS, _kind);
+            _kindHead = ki >= 0 ? KIND_PL[ki] : _kind.ToUpperInvariant();
+            _kindNote = held + " held  -  " + (_pieces.Count - held) + " more to find";
+        }
+
         static void DrawWardrobe(ref float y, float w, float vh, float s, Palette P)
         {
             EventType ev = Event.current.type;
