@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Live;
 using Buddies.UI;
 using Buddies.UI.Kit;
@@ -31,7 +32,7 @@ namespace Buddies.Habitat
                 if (sim == null) continue;
                 // Only living residents count as camping, while line 32 adds the camps made by
                 // every resident with a sim.
-                if (Reports.CampOf(sim, ref read) && sim.Alive) camping++;
+                if (Reports.CampOf(sim, out read) && sim.Alive) camping++;
                 camps += read.Camped;
             }
             // The header shows the camping count, so the first loop has to finish before any item
@@ -42,7 +43,7 @@ namespace Buddies.Habitat
             {
                 var res = _run.Residents[i];
                 var sim = res.Sim;
-                if (sim == null || !sim.Alive || !Reports.CampOf(sim, ref camp)) continue;
+                if (sim == null || !sim.Alive || !Reports.CampOf(sim, out camp)) continue;
                 var where = Craft.CampWords(camp.Why);
                 var state = camp.Set ? (camp.At ? "camped" : "camp set up") : "on the way";
                 var line = camp.Set
@@ -282,7 +283,7 @@ namespace Buddies.Habitat
                         sig = JMix(sig, -3L);
                         continue;
                     }
-                    bool camping = Reports.CampOf(sim, ref camp) && sim.Alive;
+                    bool camping = Reports.CampOf(sim, out camp) && sim.Alive;
                     sig = JMix(sig, camping ? 1 : 0);
                     sig = JMix(sig, camp.Set ? 1 : 0);
                     sig = JMix(sig, camp.At ? 1 : 0);

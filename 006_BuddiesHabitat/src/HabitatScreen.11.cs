@@ -4,7 +4,9 @@ using Buddies.Body.Kit;
 using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
@@ -12,6 +14,7 @@ using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using Words = Buddies.UI.Words;
 
 namespace Buddies.Habitat {
 public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows {
@@ -51,7 +54,7 @@ public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows {
             }
             // A show starts when either the bout round or the show round changes, so a new bout
             // whose show round happens to match the last one still plays.
-            if (Reports.BoutOf(s, ref bout) && bout.ShowMine && bout.ShowRound >= 0L
+            if (Reports.BoutOf(s, out bout) && bout.ShowMine && bout.ShowRound >= 0L
                 && (bout.BoutRound != _pShowBout[i] || bout.ShowRound != _pShowRound[i])) {
                 _pShowBout[i] = bout.BoutRound; _pShowRound[i] = bout.ShowRound;
                 StartShow(i, v, bout);
@@ -309,7 +312,7 @@ public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows {
             || vs.Held == _pkIdx || Time.unscaledTime - _pkT > 6f) { PickClear(); return; }
         // Outside the normal gesture state the timer keeps resetting, so the tag does not expire
         // mid-gesture.
-        if (_g != G.Normal) { _pkT = Time.unscaledTime; }
+        if (_g != G.None) { _pkT = Time.unscaledTime; }
         Vector3 w = _objects.WorldOf(_pkIdx); if (w != Vector3.zero) { _pkAt = w; }
         if (_fx != null && UiLayout.KB(UiSchema.ValeRing)) {
             // The ring is placed on the terrain height; the terrain is queried with z negated.

@@ -6,8 +6,11 @@ using Buddies.UI;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using UnityEngine;
+using LifeHash = Buddies.Habitat.Live.LifeHash;
 
 namespace Buddies.Habitat
 {
@@ -280,7 +283,7 @@ namespace Buddies.Habitat
             _fullUntil = Time.unscaledTime + 2.4f; _fullA = p; _fullB = q;
             return 2;
         }
-        void PlayTurn(ISpeciesMoves mv, ResidentView a, ResidentView b, int slot, int react, Buddies.Core.Pixels.Entity war)
+        void PlayTurn(ISpeciesMoves mv, ResidentView a, ResidentView b, int slot, int react, Buddies.Evolution.Pixels.Entity war)
         {
             // A negative slot is shown as the guard slot 4.
             bool guardShow = slot < 0 || slot == 4;

@@ -1,7 +1,6 @@
 using System;
 using Buddies.Cards.Life;
 using Buddies.Core;
-using Buddies.Habitat.Console;
 using Buddies.Habitat.Live;
 using Buddies.Scan;
 using Buddies.UI;

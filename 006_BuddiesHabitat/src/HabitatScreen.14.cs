@@ -3,6 +3,7 @@ using Buddies.Body;
 using Buddies.Cards.Codex;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Live;
 using Buddies.UI;
 using UnityEngine;

@@ -10,12 +10,14 @@ using Buddies.UI.Kit;
 using Buddies.Body;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
 using Buddies.Net;
 using Buddies.Scan;
 using Buddies.Data;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat
 {
@@ -242,18 +244,18 @@ namespace Buddies.Habitat
                 _wilds = new WildsScene(_world, _assets.Wilds, v, _layout, _W, _terrain, _stage);
                 var fv = _wilds.Flora;
                 var pz = _wilds.Pond;
-                Debug.Log("[WILDS] view open: plants " + Buddies.Core.Organism.Wilds.FloraCount(v)
+                Debug.Log("[WILDS] view open: plants " + Buddies.Evolution.Organism.Wilds.FloraCount(v)
                     + ", pond " + (pz.Has
                         ? "r " + pz.RadiusU.ToString("0.0") + " u, pads " + pz.PadCount
                           + ", stream " + (pz.HasStream ? "yes" : "no")
                         : "none")
-                    + ", puddles " + Buddies.Core.Organism.Wilds.PuddleCount(v)
+                    + ", puddles " + Buddies.Evolution.Organism.Wilds.PuddleCount(v)
                     + ", theme " + v.Wilds.Theme
-                    + (Buddies.Habitat.Live.WildsLook.ViewTheme >= 0
-                        ? " (view " + Buddies.Habitat.Live.WildsLook.ViewTheme + ")" : "")
+                    + (WildsLook.ViewTheme >= 0
+                        ? " (view " + WildsLook.ViewTheme + ")" : "")
                     + ", kit " + _assets.Wilds.Pieces.Count + " pieces"
                     + (fv.KitComplete ? "" : " MISSING " + fv.Missing)
-                    + ", knob " + (Buddies.Habitat.Live.WildsLook.KnobOn ? "on" : "OFF"));
+                    + ", knob " + (WildsLook.KnobOn ? "on" : "OFF"));
                 // An incomplete kit still opens the view; the player is only warned.
                 if (!fv.KitComplete) Banner("THE WILDS KIT LACKS PIECES - " + WildsClip(fv.Missing));
             }

@@ -5,6 +5,7 @@ using UnityEngine;
 using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
@@ -13,6 +14,7 @@ using Buddies.Net;
 using Buddies.Scan;
 using Buddies.UI;
 using Buddies.UI.Kit;
+using ObjectsView = Buddies.Evolution.View.Live.ObjectsView;
 namespace Buddies.Habitat
 {
     /// <summary>

@@ -6,6 +6,7 @@ using Buddies.Body;
 using Buddies.Cards.Life;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
@@ -14,6 +15,7 @@ using Buddies.Scan;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat
 {
@@ -242,7 +244,7 @@ namespace Buddies.Habitat
             Banner(r.ShownUpper + " STOPPED IN THE VALE AND WAS SET ASIDE - ITS LAST SAVED LIFE IS KEPT");
             // a set-aside body is taken OUT OF THE ROOM: everything that pointed at it lets go
             _echoT.Remove(r);
-            if (_con != ConsoleMode.Closed && _conR == r) CloseConsole();
+            if (_con != Con.None && _conR == r) CloseConsole();
             if (_offerTo == r) _offerTo = null;
             if (i >= 0 && i < _views.Count)
             {
@@ -289,7 +291,7 @@ namespace Buddies.Habitat
         private void OnGone(ValeRunner.Resident r, int i, string why)
         {
             _echoT.Remove(r);
-            if (_con != ConsoleMode.Closed && _conR == r) CloseConsole();          // ...and its thoughts
+            if (_con != Con.None && _conR == r) CloseConsole();          // ...and its thoughts
             if (_offerTo == r) _offerTo = null;                                // and any line to it
             if (i >= 0 && i < _views.Count)
             {
@@ -503,7 +505,7 @@ namespace Buddies.Habitat
             BoutView bout = default(BoutView);
             Sim me = _views[_sel].R.Sim;
             // A partner index that falls outside the vale's residents gives no pair.
-            if (_run == null || !Reports.BoutOf(me, ref bout) || bout.Partner < 0
+            if (_run == null || !Reports.BoutOf(me, out bout) || bout.Partner < 0
                 || bout.Partner >= _run.Vale.Residents.Count) return -1;
             Sim partner = _run.Vale.Residents[bout.Partner];
             for (int i = 0; i < _views.Count; i++)

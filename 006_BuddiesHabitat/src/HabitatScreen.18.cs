@@ -4,6 +4,7 @@ using Buddies.Cards.Codex;
 using Buddies.Cards.Consoles;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Live;
 using Buddies.Net;
 using Buddies.UI;

@@ -5,6 +5,7 @@ using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Habitat.Live;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using Buddies.Data;
@@ -218,7 +219,7 @@ namespace Buddies.Habitat
             // A resident's sheet and this card both answer the thumb: a card under
             // a sheet is a dead control. One or the other, never both.
             if (_sel >= 0) { _cardId = -1; return; }
-            if (_sheet != Sheet.Closed || _dispOpen || ConsoleOpen || _tour >= 0) return;
+            if (_sheet != Sheet.None || _dispOpen || ConsoleOpen || _tour >= 0) return;
             SiteCard(x, w, bottom);
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Buddies.Cards;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.UI;

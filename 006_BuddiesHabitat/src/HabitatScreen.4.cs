@@ -3,6 +3,7 @@ using System.Globalization;
 using UnityEngine;
 using Buddies.UI;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Cards.Consoles;
 using Buddies.Habitat.Live;
 
@@ -716,7 +717,7 @@ namespace Buddies.Habitat
                 {
                     ThingView tv = default;
                     // A slot that can't be read is skipped, not counted.
-                    if (!Craft.ThingAt(shared, i, ref tv)) continue;
+                    if (!Craft.ThingAt(shared, i, out tv)) continue;
                     if (tv.Recipe == 2) stoneNow++;
                     if (tv.Stage >= 2) bridgeNow++;
                 }

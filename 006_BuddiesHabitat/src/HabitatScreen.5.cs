@@ -6,6 +6,7 @@ using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Scan;
 using Buddies.UI;
@@ -16,6 +17,7 @@ using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
 using VM = Buddies.Habitat.Kit.ValeMath;
 using RV = Buddies.Habitat.Live.ResidentView;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 namespace Buddies.Habitat
 {
     public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows

@@ -5,7 +5,9 @@ using System.Text;
 using UnityEngine;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat
 {
@@ -789,7 +791,7 @@ namespace Buddies.Habitat
 
         private static Color EchoCol(Buddies.Habitat.Live.ValeRunner.Resident r, float light)
         {
-            return Buddies.Habitat.Stage.ThreeCol.Hsl(r.T.hue / 360d, 0.45, light);
+            return ThreeCol.Hsl(r.T.hue / 360d, 0.45, light);
         }
 
         private bool EchoGone(Buddies.Habitat.Live.ValeRunner.Resident r)

@@ -2,6 +2,7 @@ using System;
 using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
@@ -252,7 +253,7 @@ namespace Buddies.Habitat
                 // strobe tours: a resident acting under a landmark's pull flashes that landmark.
                 foreach (var r in _run.Residents)
                     if (r.Sim.Alive && r.Sim.LastAction == 1)
-                        if (World2DStep.MarkPull2D(r.Sim, ref px, ref py))
+                        if (World2DStep.MarkPull2D(r.Sim, out px, out py))
                         {
                             var hit = World2DStep.MarkTarget2D(r.Sim);
                             if (hit != null) _fx.MarkTour(hit.Idx, 0.7f);

@@ -6,6 +6,7 @@ using Buddies.UI;
 using Buddies.Data;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Habitat
 {

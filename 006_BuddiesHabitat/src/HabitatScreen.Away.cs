@@ -5,6 +5,7 @@ using System.Threading;
 using UnityEngine;
 using Buddies.Body;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;

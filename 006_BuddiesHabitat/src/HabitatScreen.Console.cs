@@ -4,6 +4,7 @@ using Buddies.UI;
 using TVitals = Buddies.Cards.Consoles.VitalsBars;
 using Buddies.Cards.Consoles;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Habitat
 {
@@ -174,7 +175,7 @@ namespace Buddies.Habitat
         void ConsoleLens()
         {
             if (_cam == null) return;
-            if (_con == Con.Off) return;
+            if (_con == Con.None) return;
             bool land = Screen.width > Screen.height;
             float cx = 0f, cy = 0f;
             if (land)
@@ -391,7 +392,7 @@ namespace Buddies.Habitat
             if (br && tab == 1) _nFire = _fire.Build(sim, ba, _fireRows);
             // A slower report is read when one exists, falling back to the live one.
             if (br && tab == 2) RewireRead(sim, _conSlow != null ? _conSlow : ba);
-            if (!br && tab == 0) { _body.Read(sim, ba, ref _bmTitle, ref _bmBody, ref _bmLive); _bmKey = _body.Legend(sim, ba); }
+            if (!br && tab == 0) { _body.Read(sim, ba, out _bmTitle, out _bmBody, out _bmLive); _bmKey = _body.Legend(sim, ba); }
             if (!br && tab == 1) VitalsRead(sim);
             if (!br && tab == 2) _nEnz = EnergyMap.EnzBars(ba, _enz);
             if (!br && tab == 3) { _nIm = ImmuneMap.Rows(ba, _imRows); _nTitre = ImmuneMap.Titres(ba, _titre); }

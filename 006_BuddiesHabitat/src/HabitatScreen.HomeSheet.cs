@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Live;
 using Buddies.UI;
 using Buddies.UI.Kit;
@@ -28,7 +29,7 @@ namespace Buddies.Habitat
             DwellingView d = default;
             DwellingView got = default;
             for (int i = 0; i < Hearth.HomeCount(v); i++)
-                if (Hearth.HomeAt(v, i, ref got) && got.Id == _hmId) { hi = i; d = got; break; }
+                if (Hearth.HomeAt(v, i, out got) && got.Id == _hmId) { hi = i; d = got; break; }
             // If the home is no longer in the book, the rows are dropped and the sheet is closed
             // only if it was showing this home. The false return tells the caller nothing is left
             // to draw.
@@ -91,7 +92,7 @@ namespace Buddies.Habitat
                 // A resident counts as inside only if its world shares this vale and Hearth places
                 // its position in this home's id. Residents without a Sim or a world are skipped.
                 if (w == null || w.Shared != v || Hearth.InsideHome(v, w.X, w.Y) != _hmId) continue;
-                Reports.HearthActOf(r.Sim, ref act);
+                Reports.HearthActOf(r.Sim, out act);
                 insiders.Add(i); doing.Add(HomeDoing(act, Reports.IsAsleep(r.Sim)));
             }
             int memo = d.Memorial ? Hearth.MemorialBlossoms(v, hi) : 0;
@@ -128,7 +129,7 @@ namespace Buddies.Habitat
             Color ink = pal.Ink, dim = pal.Dim, teal = pal.Teal, gold = pal.Gold;
             // THE TIMELINE — the scheme's own life, planned to the finish
             if (Hearth.Faulted(v)) JNote(rows, "THE HEARTH IS PAUSED THIS SESSION - the home shows as it stood when it stopped", true);
-            if (cf != null && Buddies.Core.Organism.Craft.Faulted(v)) JNote(rows, "THE CRAFT IS PAUSED THIS SESSION - its things show as they stood when it stopped", true);
+            if (cf != null && Buddies.Evolution.Organism.Craft.Faulted(v)) JNote(rows, "THE CRAFT IS PAUSED THIS SESSION - its things show as they stood when it stopped", true);
             // With no known owner, the home is told as alive unless it is a memorial, and StageIdx
             // falls back to 4.
             var facts = new HomeText.Facts { R = rep, Alive = ownerKnown ? owner.Sim.Alive : !d.Memorial,
@@ -232,7 +233,7 @@ namespace Buddies.Habitat
             {
                 // A missing craft report becomes an empty one, so later reads of cf.R are not
                 // null.
-                cf.R = Buddies.Core.Organism.Reports.CraftOf(owner) ?? new CraftReport();
+                cf.R = Buddies.Evolution.Organism.Reports.CraftOf(owner) ?? new CraftReport();
                 cf.StageIdx = owner.LifeStageIdx;
                 cf.Log = owner.LifeLog;
                 try { cf.FavFam = Nature.Of(owner).FavFam; } catch (System.Exception) { cf.FavFam = -1; }
@@ -240,10 +241,10 @@ namespace Buddies.Habitat
             else cf.SpotKnown = false;          // a stranger's life is not read
             // its pieces, one sweep in book order (the one home's culling)
             var st = v.Craft;
-            int n = Buddies.Core.Organism.Craft.ThingCount(v);
+            int n = Buddies.Evolution.Organism.Craft.ThingCount(v);
             ThingView th = default;
             for (int i = 0; i < n; i++)
-                if (Buddies.Core.Organism.Craft.ThingAt(v, i, ref th) && th.Home == d.Id)
+                if (Buddies.Evolution.Organism.Craft.ThingAt(v, i, out th) && th.Home == d.Id)
                 {
                     cf.Things.Add(new CraftText.Item { Recipe = th.Recipe, Place = th.Place,
                         Neat = th.Neat, Variant = th.Variant, Stage = th.Stage, PartsSet = th.PartsSet, Parts = th.Parts, State = th.State,
@@ -280,7 +281,7 @@ namespace Buddies.Habitat
                 for (int k = 0; k < t.Helpers.Count; k++) sig = JMix(sig, (HomeName(t.Helpers[k]) ?? t.Helpers[k] ?? "").GetHashCode());
             }
             for (int i = 0; i < cf.Trinkets.Count; i++) { var it = cf.Trinkets[i]; sig = JMix(sig, it.Craft); sig = JMix(sig, it.Mats); sig = JMix(sig, (it.Maker ?? "").GetHashCode()); }
-            return JMix(sig, Buddies.Core.Organism.Craft.Faulted(v) ? 1 : 0);
+            return JMix(sig, Buddies.Evolution.Organism.Craft.Faulted(v) ? 1 : 0);
         }
 
         // THE HOME panel — shares the arriving letter's sheet space

@@ -3,7 +3,7 @@ using Buddies.Cards; using Buddies.Cards.Life;
 using Buddies.Habitat.Live;
 using Buddies.UI;
 using Buddies.UI.Kit;
-using COut = Buddies.Core.Organism;
+using COut = Buddies.Evolution.Organism;
 
 namespace Buddies.Habitat
 {
@@ -468,7 +468,7 @@ namespace Buddies.Habitat
                     else if (hm.Stage >= 2) { kind = "roof going on"; kc = warn; }
                     else if (hm.Stage >= 1) { kind = "walls going up"; kc = warn; }
                     else { kind = "a plan"; kc = dim; }
-                    int den = Buddies.Core.Organism.Hearth.DenOf(v, hm.Id);
+                    int den = Buddies.Evolution.Organism.Hearth.DenOf(v, hm.Id);
                     // A den replaces the built stage label unless the home is a memorial or away;
                     // the den phrase is still used for the detail in those cases.
                     if (den != 0 && !hm.Memorial && !hm.Away) { kind = "a den"; kc = good; }
@@ -519,7 +519,7 @@ namespace Buddies.Habitat
             int n = 0, a = 0;
             double x = 0, y = 0, z = 0;
             for (int i = 0, c = COut.Ground.MarkCount(v); i < c; i++)
-                if (COut.Ground.MarkAt(v, i, ref a, ref x, ref y, ref z) && a == 0) n++;
+                if (COut.Ground.MarkAt(v, i, out a, out x, out y, out z) && a == 0) n++;
             return n;
         }
 

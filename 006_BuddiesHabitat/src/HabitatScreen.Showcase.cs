@@ -1,14 +1,19 @@
 using System;
 using Buddies.Cards.Consoles;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Scan;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
+using Palette = Buddies.UI.Palette;
+using Words = Buddies.UI.Words;
 
 namespace Buddies.Habitat
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Buddies.Cards.Consoles;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Live;
 using Buddies.UI;
 using UnityEngine;
@@ -181,7 +182,7 @@ namespace Buddies.Habitat
 
         private void SpStores(Sim sim, float[] c)
         {
-            double mass = Buddies.Core.Organism.Body.Mass(sim);
+            double mass = Buddies.Evolution.Organism.Body.Mass(sim);
             // The cube root turns mass into a linear size, so the gut's capacity grows with
             // length, not weight. Mass 8 gives size 2 and a capacity of 400.
             double size = Math.Pow(mass, 1.0 / 3.0);
@@ -420,7 +421,7 @@ namespace Buddies.Habitat
             for (int i = 0; i < shown; i++)
             {
                 GermReport.Row row = kinds[i];
-                bool parsed = Strain.TryParse(row.Genome, ref strain);
+                bool parsed = Strain.TryParse(row.Genome, out strain);
                 // The bar fills at 8 hosts. A genome that does not parse is drawn in the dim
                 // colour rather than a strain tint.
                 SpMeter(row.Wild ? "a wild germ" : "a germ", Mathf.Clamp01(row.Hosts / 8f),

@@ -3,6 +3,7 @@ using UnityEngine;
 using Buddies.Cards.Consoles;
 using Buddies.Cards.Life;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;

@@ -5,6 +5,7 @@ using Buddies.Cards;
 using Buddies.Cards.Life;
 using Buddies.Core;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;

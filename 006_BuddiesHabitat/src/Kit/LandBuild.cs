@@ -181,8 +181,8 @@ namespace Buddies.Habitat.Kit
         /// The water radius is 0.791 of rPond. The aspect, held to 0.5..2, stretches one axis by
         /// its root and shrinks the other; turn below 0.5 picks which axis is long.
         /// </summary>
-        public int MainPond(double x, double z, double rPond, double depth, double usual,
-            double aspect, double turn, int coves)
+        public int MainPond(double x, double z, double rPond, double depth = 1, double usual = 0.55,
+            double aspect = 1, double turn = 0, int coves = 1)
         {
             double rMax = rPond * LandBuild.POND_WATER_K;
             this._pondWant = rMax;
@@ -300,7 +300,7 @@ namespace Buddies.Habitat.Kit
         }
 
         public int Stream(List<double[]> path, double w, double depth, double wade,
-            double fx, double fz, int to)
+            double fx, double fz, int to = 0)
         {
             // Depth is raised so the ford's rise, 0.55 of depth minus wade, leaves at least 0.8 of
             // cut: with wade 0.3 the floor is 0.5 / 0.45, about 1.11.

@@ -183,7 +183,7 @@ namespace Buddies.Habitat.Kit
             public void Heart(double x, double z) { L.Heart = new[] { x, z }; }
             public void Pond(double x, double z, double r) { L.Pond = new[] { x, z, r }; }
 
-            public void Meadow(double x, double z, double r, double h) { if (L.Meadows.Count < 16) L.Meadows.Add(new[] { x, z, r, h }); }
+            public void Meadow(double x, double z, double r, double h = 1) { if (L.Meadows.Count < 16) L.Meadows.Add(new[] { x, z, r, h }); }
 
             public void Slot(string bp, double x, double z)
             {

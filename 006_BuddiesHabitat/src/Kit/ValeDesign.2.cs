@@ -171,7 +171,7 @@ namespace Buddies.Habitat.Kit
         // ----- introduced regions -----------------------------------------
 
         static Comp ThemeStart(string seed, string theme, string name, double w, double d, double cz,
-            string shape, double cornerR, double height, double rough, double dens)
+            string shape = "rect", double cornerR = 0.1, double height = 0, double rough = 0.3, double dens = 0.36)
         {
             ValeEnv E = ThemeEnv(new Buddies.Habitat.Kit.ValeGen.Seq(seed), theme, w, d, cz, shape, cornerR, height, rough);
             var A = new Comp(seed, E) { L = { Theme = theme, Origin = theme, Name = name, Dens = dens } };

@@ -80,7 +80,7 @@ namespace Buddies.Habitat.Kit
                 double ex = ax + dx * t - px, ez = az + dz * t - pz;
                 return System.Math.Sqrt(ex * ex + ez * ez);
             }
-            public void Keep(double x, double z, double r, int maxBulk)
+            public void Keep(double x, double z, double r, int maxBulk = -1)
             { _zones.Add(new Zone { X0 = x, Z0 = z, X1 = x, Z1 = z, R = r, MaxBulk = maxBulk }); }
             public void KeepMarks(double x, double z, double r) { _marks.Add(new double[] { x, z, r }); }
             public void DesignHeart(double x, double z, double soft)
@@ -98,7 +98,7 @@ namespace Buddies.Habitat.Kit
             public static bool IsMarkKind(string k) { return k != null && MarkKinds.Contains(k); }
             public void KeepSeg(double x0, double z0, double x1, double z1, double r, int maxBulk)
             { _zones.Add(new Zone { X0 = x0, Z0 = z0, X1 = x1, Z1 = z1, R = r, MaxBulk = maxBulk }); }
-            public void KeepPath(System.Collections.Generic.List<double[]> path, double r, int maxBulk)
+            public void KeepPath(System.Collections.Generic.List<double[]> path, double r, int maxBulk = -1)
             {
                 // Fewer than two points adds no zone.
                 for (int i = 0; i + 1 < path.Count; i++) KeepSeg(path[i][0], path[i][1], path[i + 1][0], path[i + 1][1], r, maxBulk);

@@ -354,7 +354,7 @@ namespace Buddies.Habitat.Kit
         }
 
         // A cone falling off over radius r, optionally with a crown dip.
-        public void Cone(double cx, double cz, double h, double r, int q, double cr, double cd)
+        public void Cone(double cx, double cz, double h, double r, int q, double cr = 0, double cd = 0)
         {
             for (int k = 0; k < CORNERS; k++)
             {
@@ -445,7 +445,7 @@ namespace Buddies.Habitat.Kit
         // notch into the rim. `sheer` makes the bowl a flat floor with a
         // vertical wall instead of a smooth dip.
         public void Crater(double cx, double cz, double r, double rimH, double depth, double rimW,
-                           double notchTurn, double notchW, bool sheer)
+                           double notchTurn, double notchW, bool sheer = false)
         {
             double nx = 0, nz = 0;
             if (notchW > 0) ValeDesign.Dir(notchTurn, out nx, out nz);

@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Body.Kit;
 
 namespace Buddies.Habitat.Live {

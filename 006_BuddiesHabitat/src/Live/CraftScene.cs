@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat.Live
 {

@@ -1,4 +1,3 @@
-using Buddies.Body.Audio;
 
 namespace Buddies.Habitat.Live {
     /// <summary>

@@ -219,7 +219,7 @@ namespace Buddies.Habitat.Live
 
         private ExprVerbs.Verb _held;
 
-        public void Tick(double dt, Buddies.Core.Organism.Sim sim, bool moving, bool carried, ExprFrame outFrame)
+        public void Tick(double dt, Buddies.Evolution.Organism.Sim sim, bool moving, bool carried, ExprFrame outFrame)
         {
             // A negative or NaN dt becomes 0, and dt is capped at 0.1 s, so a long stall can't
             // jump a verb past its end in one tick.
@@ -230,7 +230,7 @@ namespace Buddies.Habitat.Live
             bool alive = sim != null && sim.Alive;
             int act = sim == null ? ACT_SENSE : sim.LastAction;
             double arousal = alive ? Clamp(Or0(sim.Chem[CH_AROUSAL]) / 255d, 0, 1) : 0;
-            bool sleepy = alive && Buddies.Core.Organism.Mind.IsAsleep(sim);
+            bool sleepy = alive && Buddies.Evolution.Organism.Mind.IsAsleep(sim);
 
             // Select runs before the verb advances, so a verb armed this tick is sampled at t = dt
             // on this same tick.
@@ -267,7 +267,7 @@ namespace Buddies.Habitat.Live
             return _rng / 4294967296.0;
         }
 
-        private void Select(double dtR, Buddies.Core.Organism.Sim sim, int act, double arousal, bool sleepy, bool alive, bool moving, bool carried)
+        private void Select(double dtR, Buddies.Evolution.Organism.Sim sim, int act, double arousal, bool sleepy, bool alive, bool moving, bool carried)
         {
             // The timers count down even while the resident is dead, so they aren't stale when it
             // comes back to life.
@@ -384,7 +384,7 @@ namespace Buddies.Habitat.Live
 
         // //  idle picking (rolled from ch, so it answers the mood)
 
-        private void IdleWeights(Buddies.Core.Organism.Sim sim)
+        private void IdleWeights(Buddies.Evolution.Organism.Sim sim)
         {
             float[] ch = sim.Chem;
             double[] wt = _w;
@@ -399,9 +399,9 @@ namespace Buddies.Habitat.Live
             bool anx = lbl == M_HURTING || lbl == M_AFRAID || lbl == M_STRESSED;
             // With no world, the ambient temperature defaults to 128, which is inside the 95..175
             // band, so neither shiver nor pant is weighted.
-            double amb = sim.World == null ? 128 : Buddies.Core.Organism.WorldStep.AmbTempOf(sim.World.X);
+            double amb = sim.World == null ? 128 : Buddies.Evolution.Organism.WorldStep.AmbTempOf(sim.World.X);
             bool cold = amb < 95, hot = amb > 175;
-            double happy = Buddies.Core.Organism.JsNum.MathRound(Or0(ch[CH_HAPPINESS]));
+            double happy = Buddies.Evolution.Organism.JsNum.MathRound(Or0(ch[CH_HAPPINESS]));
             double fear = Or0(ch[CH_ALARM]);
             bool nuzzleOk = happy > 60 && fear < 90;
 
@@ -491,7 +491,7 @@ namespace Buddies.Habitat.Live
 
         private static void Cand(double v, int i, ref double best, ref int bi) { if (v > best) { best = v; bi = i; } }
 
-        public static int MoodOf(Buddies.Core.Organism.Sim sim)
+        public static int MoodOf(Buddies.Evolution.Organism.Sim sim)
         {
             if (sim == null) return M_CALM;
             return MoodLabel(sim.Chem);
@@ -499,7 +499,7 @@ namespace Buddies.Habitat.Live
 
         //  small helpers
 
-        private static int Lessons(Buddies.Core.Organism.Sim sim) { return sim.Soc == null ? 0 : sim.Soc.Lessons; }
+        private static int Lessons(Buddies.Evolution.Organism.Sim sim) { return sim.Soc == null ? 0 : sim.Soc.Lessons; }
 
         // Or0 maps 0 and NaN to 0
         private static double Or0(float v) { return (v == 0f || float.IsNaN(v)) ? 0d : v; }

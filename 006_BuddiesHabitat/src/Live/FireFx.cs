@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 namespace Buddies.Habitat.Live
 {
     /// <summary>

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 using UM = UnityEngine.Mathf;
 

@@ -1,8 +1,11 @@
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat.Live
 {

@@ -1,6 +1,7 @@
 using System;
 using Buddies.Body.Kit;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Habitat.Live
 {

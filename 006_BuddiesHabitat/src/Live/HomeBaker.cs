@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using K = Buddies.Habitat.Live.HomeLook;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 namespace Buddies.Habitat.Live
 {
     //
@@ -57,7 +59,7 @@ namespace Buddies.Habitat.Live
             x.Den = (d.Den != 0);
             // Plus holds when the window faces the direction four steps round from the door. It
             // selects two window segments instead of six.
-            x.Plus = d.Window == Buddies.Core.Organism.Hearth.Dir(d.Door + 4);
+            x.Plus = d.Window == Buddies.Evolution.Organism.Hearth.Dir(d.Door + 4);
             x.WinSeg = x.Plus ? 2 : 6;
             x.OwnerLight = K.HueLight(d.Hue); x.GroupLight = K.GroupLight(d.Group); x.Tidy = Taste.OfSeed(d.Owner).Order == 0;
             x.PaintUv = paintUv;
@@ -113,7 +115,7 @@ namespace Buddies.Habitat.Live
                     HomeBake.Wire(x, HoloWire.Of(k), M34.Identity(), true, K.Code(slot, role, BLOB_NONE), Color.white, _lanes);
                 }
             }
-            string key = Buddies.Core.Organism.HomeForm.KEYS[fm];
+            string key = Buddies.Evolution.Organism.HomeForm.KEYS[fm];
             // The floor and cut cap appear from stage 1. The ring, the seam and ornaments appear
             // from stage 3.
             if (stage >= 1 && !x.Den)
@@ -233,8 +235,8 @@ namespace Buddies.Habitat.Live
         //  CUT-CORNER CAP — drawn only over the segments whose pieces stand at the current stage.
         void CutCap(BakeCtx x, int form, int slot)
         {
-            var key = K.Piece("cut_cap_" + Buddies.Core.Organism.HomeForm.KEYS[form]);
-            var glk = K.Piece("cut_cap_" + Buddies.Core.Organism.HomeForm.KEYS[form] + "_glow");
+            var key = K.Piece("cut_cap_" + Buddies.Evolution.Organism.HomeForm.KEYS[form]);
+            var glk = K.Piece("cut_cap_" + Buddies.Evolution.Organism.HomeForm.KEYS[form] + "_glow");
             if (key == null && glk == null) return;
             bool any = false;
             // All eight _segUp flags must be filled before KeepBySeg runs, because it reads them

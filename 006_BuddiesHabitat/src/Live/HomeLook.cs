@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat.Live
 {

@@ -4,8 +4,12 @@ using System.Diagnostics;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat.Live
 {

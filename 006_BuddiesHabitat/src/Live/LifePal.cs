@@ -1,5 +1,6 @@
 using UnityEngine;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat.Live
 {

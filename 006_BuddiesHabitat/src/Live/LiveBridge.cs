@@ -2,7 +2,7 @@ using System;
 using Buddies.Cards;
 using Buddies.Core;
 using Buddies.Core.Pixels;
-using Buddies.Core.Structures;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using UnityEngine;
 
@@ -60,7 +60,7 @@ namespace Buddies.Habitat.Live
     /// <summary>Species-specific move kit with strike reporting.</summary>
     public interface ISpeciesMoves : IValeMoves
     {
-        bool PlayWar(ResidentView shower, ResidentView receiver, int playSlot, Buddies.Core.Pixels.Entity war, int react, int detail, bool summonAtStrike);
+        bool PlayWar(ResidentView shower, ResidentView receiver, int playSlot, Buddies.Evolution.Pixels.Entity war, int react, int detail, bool summonAtStrike);
         /// <summary>
         /// Called with shower, receiver, play slot and a flag; replacing it drops any earlier
         /// handler.

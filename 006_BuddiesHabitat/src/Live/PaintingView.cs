@@ -1,7 +1,10 @@
 using System;
 using Buddies.Habitat.Stage;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using UnityEngine;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 
 namespace Buddies.Habitat.Live
 {
@@ -75,7 +78,7 @@ namespace Buddies.Habitat.Live
                 // The first read of a slot happens whether or not it is visible; later reads need
                 // bounds that pass the frustum test.
                 if (_read[i] && !seen) continue;
-                if (!Hearth.HomeAt(v, i, ref d)) continue;
+                if (!Hearth.HomeAt(v, i, out d)) continue;
                 _next[i] = _t + EVERY; _read[i] = true; did++;
                 Read(i, d, v);
             }

@@ -3,8 +3,13 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsBuf = Buddies.Evolution.View.Live.WildsBuf;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat.Live
 {

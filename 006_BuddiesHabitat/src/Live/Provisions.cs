@@ -1,4 +1,5 @@
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using UnityEngine;
 
 namespace Buddies.Habitat.Live

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;

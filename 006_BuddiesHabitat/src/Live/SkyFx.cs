@@ -1,8 +1,12 @@
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsBuf = Buddies.Evolution.View.Live.WildsBuf;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat.Live
 {

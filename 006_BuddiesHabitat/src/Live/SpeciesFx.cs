@@ -2,9 +2,11 @@ using System;
 using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat.Live
 {

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Live
 {
@@ -509,9 +512,9 @@ namespace Buddies.Habitat.Live
             return f.T.Y(px, pz);
         }
 
-        public static Stage.ThreeXform Xf(StructurePart p)
+        public static ThreeXform Xf(StructurePart p)
         {
-            return Stage.ThreeXform.Make(p.X, 0, p.Z, p.Rx, p.Ry, p.Rz, p.Sx, p.Sy, p.Sz);
+            return ThreeXform.Make(p.X, 0, p.Z, p.Rx, p.Ry, p.Rz, p.Sx, p.Sy, p.Sz);
         }
 
         private static UnityEngine.Vector3 World(ref Frame f, double lx, double ly, double lz, double y0)
@@ -529,7 +532,7 @@ namespace Buddies.Habitat.Live
         /// any other mode = kit per-vertex colour modulated by tint (or the tint
         /// alone). yOff lifts the part in the composition's own frame.</summary>
         public static void Tris(Stage.ValeMeshBuilder b, Kit.KitMeshData k,
-            Stage.ThreeXform xf, ref Frame f, double y0, double yOff, int mode,
+            ThreeXform xf, ref Frame f, double y0, double yOff, int mode,
             UnityEngine.Color tint, float phase,
             ref UnityEngine.Bounds box, ref bool boxed)
         {
@@ -582,7 +585,7 @@ namespace Buddies.Habitat.Live
         /// <summary>Appends one part's outline edges (boundary, crease and
         /// non-manifold edges of the welded mesh) as line segments.</summary>
         public static void Edges(Stage.ValeMeshBuilder b, Kit.KitMeshData k,
-            Stage.ThreeXform xf, ref Frame f, double y0, double yOff)
+            ThreeXform xf, ref Frame f, double y0, double yOff)
         {
             int[] pairs = EdgesOf(k);
             if (pairs == null || pairs.Length == 0) return;

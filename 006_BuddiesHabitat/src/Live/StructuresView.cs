@@ -2,10 +2,14 @@ using System;
 using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Live
 {

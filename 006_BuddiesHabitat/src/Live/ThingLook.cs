@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.UI;
 using UnityEngine;

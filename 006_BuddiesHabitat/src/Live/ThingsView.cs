@@ -2,10 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 using Object = UnityEngine.Object;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 
 namespace Buddies.Habitat.Live
 {
@@ -165,7 +168,7 @@ namespace Buddies.Habitat.Live
             ThingView t = default(ThingView);
             for (int i = 0; i < Craft.ThingCount(v); i++)
             {
-                if (!Craft.ThingAt(v, i, ref t)) continue;
+                if (!Craft.ThingAt(v, i, out t)) continue;
                 if (t.Id != id) continue;
                 at = ResidentView.UnitToUnity(_W, _T, t.X, t.Y) + Vector3.up * 0.6f;
                 return true;
@@ -442,7 +445,7 @@ namespace Buddies.Habitat.Live
             {
                 // Cleared first so a record that fails to read is not baked into a stale group.
                 _groupOf[i] = -1;
-                if (!Craft.ThingAt(v, i, ref tv)) continue;
+                if (!Craft.ThingAt(v, i, out tv)) continue;
                 int g = GroupOf(v, tv);
                 if (g < 0) continue;
                 _groupOf[i] = g;
@@ -490,7 +493,7 @@ namespace Buddies.Habitat.Live
             _homeGrid = false;
             DwellingView d = default(DwellingView);
             // Only home slots can have a home. VALE (16) never does.
-            bool hasHome = g.Index < SLOTS && Hearth.HomeAt(v, g.Index, ref d);
+            bool hasHome = g.Index < SLOTS && Hearth.HomeAt(v, g.Index, out d);
             Dwelling home = hasHome && v.Hearth != null && g.Index < v.Hearth.Homes.Count
                 ? v.Hearth.Homes[g.Index] : null;
             if (home == null) hasHome = false;
@@ -501,7 +504,7 @@ namespace Buddies.Habitat.Live
             ThingView tv = default(ThingView);
             for (int i = 0; i < _scanN; i++)
             {
-                if (_groupOf[i] != g.Index || !Craft.ThingAt(v, i, ref tv)) continue;
+                if (_groupOf[i] != g.Index || !Craft.ThingAt(v, i, out tv)) continue;
                 Vector3 at;
                 Emit(g, v, i, tv, hasHome, d, home, homeF, out at);
                 built++;
@@ -883,7 +886,7 @@ namespace Buddies.Habitat.Live
             {
                 Sim r = v.Residents[i];
                 if (r == null) continue;
-                if (!Reports.CraftActOf(r, ref a) || !a.Owned) continue;
+                if (!Reports.CraftActOf(r, out a) || !a.Owned) continue;
                 if (a.Act != 9 && a.Act != 10 && a.Act != 11) continue;
                 // _actWho is the index into v.Residents, not into the view list.
                 _actThing[_actN] = a.Thing; _actKind[_actN] = a.Act; _actWho[_actN] = i;
@@ -902,7 +905,7 @@ namespace Buddies.Habitat.Live
             // At most one swing is rebaked a frame, unless the frame is open.
             for (int i = 0; i < n; i++)
             {
-                if (!Craft.ThingAt(v, i, ref tv) || tv.Recipe != 13) continue;
+                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != 13) continue;
                 Swing s = FindSwing(tv.Id);
                 if (s == null)
                 {
@@ -1096,12 +1099,12 @@ namespace Buddies.Habitat.Live
             GiantRead ta = default(GiantRead), tb = default(GiantRead);
             for (int i = 0; i < n; i++)
             {
-                if (!Ground.GiantAt(v, i, ref ta) || ta.Float || !GiantKind.Stem(ta.Kind)) continue;
+                if (!Ground.GiantAt(v, i, out ta) || ta.Float || !GiantKind.Stem(ta.Kind)) continue;
                 // Each pair is tried once (j > i), so the search is quadratic in the number of
                 // giants.
                 for (int j = i + 1; j < n; j++)
                 {
-                    if (!Ground.GiantAt(v, j, ref tb) || tb.Float || !GiantKind.Stem(tb.Kind)) continue;
+                    if (!Ground.GiantAt(v, j, out tb) || tb.Float || !GiantKind.Stem(tb.Kind)) continue;
                     double mx = (ta.X + tb.X) * 0.5, my = (ta.Y + tb.Y) * 0.5;
                     double d = World2D.DistU(v.Span, mx, my, tv.X, tv.Y);
                     if (d < best) { best = d; a = i; b = j; }
@@ -1109,8 +1112,8 @@ namespace Buddies.Habitat.Live
             }
             // No qualifying pair leaves ga and gb at their defaults.
             if (a < 0) return false;
-            Ground.GiantAt(v, a, ref ga);
-            Ground.GiantAt(v, b, ref gb);
+            Ground.GiantAt(v, a, out ga);
+            Ground.GiantAt(v, b, out gb);
             return true;
         }
 
@@ -1204,12 +1207,12 @@ namespace Buddies.Habitat.Live
                     for (int i = 0; i < Craft.ThingCount(v); i++)
                     {
                         // The act's thing must be a kite (recipe 15).
-                        if (!Craft.ThingAt(v, i, ref tv) || tv.Id != _actThing[a] || tv.Recipe != 15) continue;
+                        if (!Craft.ThingAt(v, i, out tv) || tv.Id != _actThing[a] || tv.Recipe != 15) continue;
                         ti = i; break;
                     }
                     if (ti < 0) continue;
                     ThingView tk = default(ThingView);
-                    Craft.ThingAt(v, ti, ref tk);
+                    Craft.ThingAt(v, ti, out tk);
                     Kite k = FindKite(tk.Id);
                     if (k == null)
                     {

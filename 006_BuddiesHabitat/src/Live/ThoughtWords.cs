@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using Buddies.Cards.Consoles;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Habitat.Live
 {
@@ -391,7 +392,7 @@ namespace Buddies.Habitat.Live
             if (v == null || v.Wilds == null) return null;
             WildsTables();
             WildsActView act = default(WildsActView);
-            if (Reports.WildsActOf(s, ref act))
+            if (Reports.WildsActOf(s, out act))
             {
                 // Species indices outside 0..8 fall back to the generic phrases below, because the
                 // species tables hold 9 entries.
@@ -512,7 +513,7 @@ namespace Buddies.Habitat.Live
             for (int t = 0; t < A_KIND.Length; t++) _bury[t] = "burying " + A_KIND[t] + " for later";
             for (int a = 0; a < 5;a++) for (int k = 0; k < 8; k++)
             {
-                string w = Buddies.Core.Organism.Weather.Word(a, k);
+                string w = Buddies.Evolution.Organism.Weather.Word(a, k);
                 // Weather kinds 3 and 6 use their own word; kind 4 is always "storm"; every other
                 // kind is "the weather". JoyLine follows the same mapping.
                 _shelter[a, k] = (k == 3 || k == 6) ? "waiting out the " + w : k == 4 ? "waiting out the storm" : "waiting out the weather";
@@ -550,7 +551,7 @@ namespace Buddies.Habitat.Live
             HearthActView ha = default(HearthActView);
             // HearthActOf's result is ignored and Act 0 is treated as no act, which relies on the
             // default view having Act 0.
-            Reports.HearthActOf(s, ref ha);
+            Reports.HearthActOf(s, out ha);
             if (ha.Act != 0)
             {
                 Dwelling home = HomeIn(v, ha.Home);
@@ -607,7 +608,7 @@ namespace Buddies.Habitat.Live
                 if (ih != null && ih.Owner == s.GenomeSeed)
                 {
                     WildsActView wa = default(WildsActView);
-                    if (v.Wilds != null && Reports.WildsActOf(s, ref wa) && wa.Act == 7)
+                    if (v.Wilds != null && Reports.WildsActOf(s, out wa) && wa.Act == 7)
                         return _shelterHome[ThemeOf(v), KindNow(v)];
                 }
                 else if (ih != null && !ih.Memorial) return FriendLine2(_visit, ih.Owner, "visiting ", "", "visiting a friend");
@@ -726,7 +727,7 @@ namespace Buddies.Habitat.Live
             CraftTables();
             CraftLife L = s.Craft;
             CraftActView ca = default(CraftActView);
-            if (Reports.CraftActOf(s, ref ca) && ca.Act != 0) switch (ca.Act)
+            if (Reports.CraftActOf(s, out ca) && ca.Act != 0) switch (ca.Act)
             {
                 case 1:
                     // When 9 or fewer rounds remain, the line shows the thing being made; with
@@ -779,7 +780,7 @@ namespace Buddies.Habitat.Live
         private static int CampWhy(Sim s)
         {
             CampRead cr = default(CampRead);
-            int why = Reports.CampOf(s, ref cr) ? cr.Why : -1;
+            int why = Reports.CampOf(s, out cr) ? cr.Why : -1;
             return why >= 0 && why <= 9 ? why : 0;
         }
 
@@ -912,12 +913,12 @@ namespace Buddies.Habitat.Live
             // Steps outside the plan return glyph 0, and kind stays -1.
             if (i < 0 || i >= p.N) return 0;
             int st = p.StepAt(i);
-            int verb = Buddies.Core.Organism.Plans.VerbOf(st), noun = Buddies.Core.Organism.Plans.NounOf(st);
+            int verb = Buddies.Evolution.Organism.Plans.VerbOf(st), noun = Buddies.Evolution.Organism.Plans.NounOf(st);
             switch (verb)
             {
                 case 3:
                 {
-                    int j = Buddies.Core.Organism.Plans.IndexOf(st);
+                    int j = Buddies.Evolution.Organism.Plans.IndexOf(st);
                     Hunt H = s != null && s.Craft != null ? s.Craft.Hunt : null;
                     // The why glyph is used only for a scored hunt entry inside both bounds.
                     // Negative scores, such as the taken marker, fall back to glyph 1.

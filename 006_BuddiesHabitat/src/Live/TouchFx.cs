@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Live
 {
@@ -108,13 +111,13 @@ namespace Buddies.Habitat.Live
 
         static Mesh RingMesh(double inner, double outer, int segs)
         {
-            var b = new ValeMeshBuilder("hand-ring", uv: true, normals: true);
+            var b = new ValeMeshBuilder("hand-ring", normals: true, uvSets: 1);
             ValeGeo.Ring(b, inner, outer, segs, ThreeXform.Make(0, 0, 0, -Math.PI / 2, 0, 0, 1, 1, 1), Color.white);
             return b.ToMesh();
         }
         static Mesh Quad()
         {
-            var b = new ValeMeshBuilder("hand-quad", uv: true, normals: true);
+            var b = new ValeMeshBuilder("hand-quad", normals: true, uvSets: 1);
             ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1, Vector4.zero);
             return b.ToMesh();
         }

@@ -1,4 +1,5 @@
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Scan;
 using UnityEngine;
@@ -39,7 +40,7 @@ namespace Buddies.Habitat.Live
                 rain = w.Wet / 255f;
                 wind = w.Wind / 255f;
                 // A pond never sits below 0.45: Water01 of 0 gives 0.45, of 1 gives 0.8.
-                if (Buddies.Core.Organism.Wilds.PondOf(v, ref p)) water = 0.45f + 0.35f * Mathf.Clamp01(p.Water01);
+                if (Buddies.Evolution.Organism.Wilds.PondOf(v, out p)) water = 0.45f + 0.35f * Mathf.Clamp01(p.Water01);
             }
 
             night = Mathf.Clamp01(night);

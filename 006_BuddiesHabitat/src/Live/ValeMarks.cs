@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 using Buddies.Habitat.Kit;
 using UnityEngine;

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 
@@ -787,7 +789,7 @@ namespace Buddies.Habitat.Live
                     // a CARRIED body is exempt: only the settled adult moves out.
                     if (s.World != null && s.World.Carried) continue;
                     int rank = Colony.DispersalRank(Vale, s);
-                    double age = Body.Age(s);
+                    double age = Buddies.Evolution.Organism.Body.Age(s);
                     // The test age <= yAge favours the older adult. Because of <=, an equal age
                     // goes to the later one in the roster.
                     if (rank < yRank || (rank == yRank && age <= yAge)) { yRank = rank; yAge = age; y = Residents[i]; }
@@ -1129,7 +1131,7 @@ namespace Buddies.Habitat.Live
             Enqueue(() => {
                 string why = "NO RESIDENT TO BUILD IT";
                 Resident r = Actor();
-                int id = r != null ? Doors2D.PlaceBlueprint(r.Sim, key, ux, uy, ref why) : -1;
+                int id = r != null ? Doors2D.PlaceBlueprint(r.Sim, key, ux, uy, out why) : -1;
                 Log("[VALE] blueprint " + key + " at " + ux.ToString("0.000") + "," + uy.ToString("0.000")
                     + " -> " + (id >= 0 ? "structure " + id : "refused (" + why + ")"));
                 if (done != null) done(id, why);

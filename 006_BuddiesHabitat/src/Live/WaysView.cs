@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
-using U = Buddies.Habitat.Stage.ThreeToUnity;
+using U = Buddies.Evolution.View.Stage.ThreeToUnity;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
 
 namespace Buddies.Habitat.Live
 {
@@ -171,7 +173,7 @@ namespace Buddies.Habitat.Live
             for (var i = 0; i < n; i++)
             {
                 // recipe 2: paving
-                if (!Craft.ThingAt(v, i, ref tv) || tv.Recipe != 2) continue;
+                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != 2) continue;
                 var c = Ground.ChannelOf(v, tv.X, tv.Y);
                 var depth = c >= 0 ? Ground.FordDepth(v, c) : 0.0;
                 var surf = Ground.SurfaceAt(v, tv.X, tv.Y);

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 
 namespace Buddies.Habitat.Live
 {

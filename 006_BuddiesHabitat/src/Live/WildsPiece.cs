@@ -1,4 +1,5 @@
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 

@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
-using Buddies.Habitat.Kit.ValeMath;
+using static Buddies.Habitat.Kit.ValeMath;
 using Buddies.Habitat.Stage;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
 
 namespace Buddies.Habitat.Live
 {

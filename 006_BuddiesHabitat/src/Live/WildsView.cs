@@ -3,9 +3,15 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
-using Buddies.Habitat.Kit.ValeMath;
+using static Buddies.Habitat.Kit.ValeMath;
 using Buddies.Habitat.Stage;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using WildsBuf = Buddies.Evolution.View.Live.WildsBuf;
+using WildsLook = Buddies.Evolution.View.Live.WildsLook;
+using WildsReact = Buddies.Evolution.View.Live.WildsReact;
 
 namespace Buddies.Habitat.Live
 {
@@ -284,7 +290,7 @@ namespace Buddies.Habitat.Live
             var fv = new FloraView();
             for (int i = 0; i < flora; i++)
             {
-                if (!Wilds.FloraAt(v, i, ref fv)) continue;
+                if (!Wilds.FloraAt(v, i, out fv)) continue;
                 var e = LiveOf(fv.Id);
                 // On a stage change the old entry fades out in its own slot and a new slot opens.
                 // During FADE_OUT one id holds two slots.
@@ -461,7 +467,7 @@ namespace Buddies.Habitat.Live
                 bool lar = false, cage = false;
                 for (int i = 0; i < n; i++)
                 {
-                    if (!Wilds.CacheAt(v, i, ref cx, ref cy, ref ws, ref lar, ref cage)) continue;
+                    if (!Wilds.CacheAt(v, i, out cx, out cy, out ws, out lar, out cage)) continue;
                     if (!(lar || cage)) continue;
                     h = h * 31 + (lar ? 1 : 2);
                     // Positions are quantized to 1/4096 of the normalized range, so smaller jitter
@@ -495,7 +501,7 @@ namespace Buddies.Habitat.Live
             bool lar = false, cage = false;
             for (int i = 0; i < ns; i++)
             {
-                if (!Wilds.CacheAt(v, i, ref cx, ref cy, ref ws, ref lar, ref cage)) continue;
+                if (!Wilds.CacheAt(v, i, out cx, out cy, out ws, out lar, out cage)) continue;
                 if (!(lar || cage)) continue;
                 // One piece per spot: skip a same-kind cache within 0.8 units.
                 bool dup = false;

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage
 {

@@ -24,7 +24,7 @@ namespace Buddies.Habitat.Stage
         /// A stream is allocated only when requested; a disabled stream stays null and is skipped
         /// by V and ToMesh, so its arguments are dropped.
         /// </summary>
-        public ValeMeshBuilder(string name, bool normals, bool colors, int uvSets)
+        public ValeMeshBuilder(string name, bool normals = true, bool colors = true, int uvSets = 0)
         {
             Name = name;
             if (normals) N = new List<Vector3>();
@@ -89,7 +89,7 @@ namespace Buddies.Habitat.Stage
         }
 
         /// <summary>Upload as a Unity mesh. keepReadable=false → UploadMeshData(true) (frees CPU copy). margin expands the bounds.</summary>
-        public Mesh ToMesh(MeshTopology topo, float margin, bool keepReadable)
+        public Mesh ToMesh(MeshTopology topo = MeshTopology.Triangles, float margin = 0f, bool keepReadable = true)
         {
             return ToMesh(topo, margin, keepReadable, null);
         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using Buddies.Habitat.Kit;
 using UnityEngine;
+using ThreeJs = Buddies.Evolution.View.Stage.ThreeJs;
 
 namespace Buddies.Habitat.Stage
 {

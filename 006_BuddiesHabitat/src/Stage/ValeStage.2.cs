@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage
 {

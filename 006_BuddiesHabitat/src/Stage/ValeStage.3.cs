@@ -2,6 +2,7 @@ using System;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage
 {

@@ -4,6 +4,9 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using K = Buddies.Habitat.Kit;
 using B = Buddies.Habitat.Stage.ValeMeshBuilder;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeJs = Buddies.Evolution.View.Stage.ThreeJs;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage
 {

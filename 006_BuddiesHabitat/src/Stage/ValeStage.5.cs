@@ -4,6 +4,8 @@ using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using static Buddies.Habitat.Kit.ValeMath;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeJs = Buddies.Evolution.View.Stage.ThreeJs;
 
 namespace Buddies.Habitat.Stage;
 

@@ -4,6 +4,8 @@ using Buddies.Data;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using ThreeJs = Buddies.Evolution.View.Stage.ThreeJs;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage
 {

@@ -2,6 +2,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using Buddies.Habitat.Kit;
+using ThreeCol = Buddies.Evolution.View.Stage.ThreeCol;
+using ThreeJs = Buddies.Evolution.View.Stage.ThreeJs;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
+using ThreeXform = Buddies.Evolution.View.Stage.ThreeXform;
 
 namespace Buddies.Habitat.Stage {
     public sealed partial class ValeStage {

@@ -2,6 +2,7 @@ using System;
 using Buddies.UI;
 using UnityEngine;
 using U = UnityEngine;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 
 namespace Buddies.Habitat.Stage
 {

@@ -130,6 +130,23 @@ namespace Buddies.Habitat.Stage
                     // Adds colour while alpha only fades the stored value, unlike Add which leaves
                     // it unchanged.
                     asrc = BlendMode.Zero; adst = BlendMode.OneMinusSrcAlpha; break;
+                case ValeBlend.Screen:
+                    // 1 - (1 - src)(1 - dst): lightens without ever blowing out.
+                    src = BlendMode.One; dst = BlendMode.OneMinusSrcColor;
+                    asrc = BlendMode.Zero; adst = BlendMode.One; break;
+                case ValeBlend.ScreenStrong:
+                    src = BlendMode.One; dst = BlendMode.One;
+                    asrc = BlendMode.Zero; adst = BlendMode.One; break;
+                case ValeBlend.SoftAdd:
+                    // Adds less where the target is already bright.
+                    src = BlendMode.OneMinusDstColor; dst = BlendMode.One;
+                    asrc = BlendMode.Zero; adst = BlendMode.One; break;
+                case ValeBlend.Premul:
+                    src = BlendMode.One; dst = BlendMode.OneMinusSrcAlpha;
+                    asrc = BlendMode.One; adst = BlendMode.OneMinusSrcAlpha; break;
+                case ValeBlend.Alpha:
+                    src = BlendMode.SrcAlpha; dst = BlendMode.OneMinusSrcAlpha;
+                    asrc = BlendMode.Zero; adst = BlendMode.One; break;
             }
             // The enum values are cast to int and stored as floats for the shader's blend
             // properties.
