@@ -9,7 +9,7 @@ namespace Buddies.Cards
 {
     /// <summary>Paints one creature card: the frame shell, the header, the
     /// window, the footer and the button deck under it.</summary>
-    public static class CardPainter
+    public static partial class CardPainter
     {
         public const float W = 380f;
         public const float H = 684f;

@@ -10,5 +10,6 @@ namespace Buddies.Cards
         Market,
         Capsule,
         Home,
+        None,
     }
 }
