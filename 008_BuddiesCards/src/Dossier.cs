@@ -198,12 +198,12 @@ namespace Buddies.Cards
             {
                 var st = new DSection { Title = "THE SIX", Accent = Hx("#ffd23f") };
                 Stats s = E.Stats;
-                st.Gauge("HP", s.Hp / 100.0, CardFacts.StatInk("hp"), s.Hp.ToString(IC));
-                st.Gauge("ATK", s.Atk / 100.0, CardFacts.StatInk("atk"), s.Atk.ToString(IC));
-                st.Gauge("DEF", s.Def / 100.0, CardFacts.StatInk("def"), s.Def.ToString(IC));
-                st.Gauge("SPD", s.Spd / 100.0, CardFacts.StatInk("spd"), s.Spd.ToString(IC));
-                st.Gauge("INT", s.Int / 100.0, CardFacts.StatInk("int"), s.Int.ToString(IC));
-                st.Gauge("SPR", s.Spr / 100.0, CardFacts.StatInk("spr"), s.Spr.ToString(IC));
+                st.Gauge("HP", s.Hp / 255.0, CardFacts.StatInk("hp"), s.Hp.ToString(IC));
+                st.Gauge("ATK", s.Atk / 255.0, CardFacts.StatInk("atk"), s.Atk.ToString(IC));
+                st.Gauge("DEF", s.Def / 255.0, CardFacts.StatInk("def"), s.Def.ToString(IC));
+                st.Gauge("SPD", s.Spd / 255.0, CardFacts.StatInk("spd"), s.Spd.ToString(IC));
+                st.Gauge("INT", s.Int / 255.0, CardFacts.StatInk("int"), s.Int.ToString(IC));
+                st.Gauge("SPR", s.Spr / 255.0, CardFacts.StatInk("spr"), s.Spr.ToString(IC));
                 secs.Add(st);
             }
             if (E != null && E.Moves != null)

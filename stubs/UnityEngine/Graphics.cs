@@ -1033,7 +1033,9 @@ namespace UnityEngine
         public bool dynamic => true;
         public int lineHeight => (int)Math.Ceiling(Math.Max(1, fontSize) * 1.2f);
         public string[] fontNames { get; set; } = new string[0];
-        public Material material { get; set; }
+        Material _material;
+        /// <summary>A dynamic font's material, made on first use (its glyph atlas is never drawn here).</summary>
+        public Material material { get => _material ?? (_material = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" }); set => _material = value; }
         public Font() { }
         public Font(string name) { this.name = name; }
         public static Font CreateDynamicFontFromOSFont(string name, int size) => new Font(name) { fontSize = size, fontNames = new[] { name } };
