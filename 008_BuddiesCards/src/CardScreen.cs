@@ -415,7 +415,7 @@ namespace Buddies.Cards
             bool armed = MarketSheet.CardArmed("x:" + row.Id);
             if (UIKit.FitButton(new Rect(x, y, bw, bh), armed ? "TAP AGAIN TO EXTRACT" : "EXTRACT BUDDY", armed ? UIKit.BtnDanger : UIKit.Btn))
             {
-                if (MarketSheet.CardExtract(_store, row)) { _manage = false; Leaving(row.Id); }
+                if (MarketSheet.CardExtract(_store, row)) { _manage = false; if (_store.Get(row.Id) == null) Leaving(row.Id); }
             }
             y += bh + gap;
             if (UIKit.FitButton(new Rect(x, y, bw, bh), "DECORATE", UIKit.Btn)) Decorate();

@@ -1,0 +1,369 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Buddies.Cards;
+using Buddies.Cards.Codex;
+using Buddies.Data;
+using Buddies.Data.Market;
+using Buddies.Evolution.Organism;
+using Buddies.UI;
+using SQLite;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>The engine stand-in is one world: these tests run alone.</summary>
+    [CollectionDefinition("cards", DisableParallelization = true)]
+    public class CardsCollection { }
+
+    /// <summary>Part 008: the Card scene (browse, turn, read, decorate, manage), the codex, and a rule
+    /// of each phone sheet, through the archive store in a temporary folder.</summary>
+    [Collection("cards")]
+    public class CardsTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-cards-" + Guid.NewGuid().ToString("N"));
+        readonly List<GameObject> _made = new List<GameObject>();
+        readonly List<ArchiveStore> _open = new List<ArchiveStore>();
+
+        public CardsTests()
+        {
+            Directory.CreateDirectory(_dir);
+            Host.Configure(_dir, 1080, 1920);
+        }
+
+        public void Dispose()
+        {
+            SheetHost.Draw = null;
+            MarketSheet.Hide(); CircuitSheet.Hide(); DailySheet.Hide(); WallSheet.Hide(); OperatorFile.Hide();
+            if (DecorateSheet.Visible) DecorateSheet.Hide();
+            foreach (var g in _made) if (g != null) UnityEngine.Object.DestroyImmediate(g);
+            foreach (var s in _open) if (!s.Disposed) s.Dispose();
+            CardScreen.Deck = null; CardScreen.OpenId = null;
+            CodexSheet.Release();
+            ArchiveStore.AtHomeApp = false;
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        sealed class SheetHost : MonoBehaviour
+        {
+            public static Func<bool> Draw;
+            void OnGUI() { if (Draw != null) Draw(); }
+        }
+
+        ArchiveStore Store()
+        {
+            var s = new ArchiveStore(_dir, "offline");
+            _open.Add(s);
+            return s;
+        }
+
+        List<string> Seed(int n)
+        {
+            var ids = new List<string>();
+            using (var st = new ArchiveStore(_dir, "offline"))
+                for (int i = 0; i < n; i++) ids.Add(st.AddEntity(ArchiveStore.SeedFromText("card-" + i), "scan").Id);
+            return ids;
+        }
+
+        /// <summary>The Card scene as the home screen opens it: the deck and the card, then the scene's root.</summary>
+        CardScreen OpenCard(List<string> deck, string id)
+        {
+            CardScreen.Deck = deck;
+            CardScreen.OpenId = id;
+            SceneManager.LoadScene("Card");
+            Host.Frame();
+            var go = new GameObject("CardScreen");
+            _made.Add(go);
+            var cs = go.AddComponent<CardScreen>();
+            Frames(3);
+            return cs;
+        }
+
+        void Sheet(Func<bool> draw)
+        {
+            SheetHost.Draw = draw;
+            var go = new GameObject("sheet");
+            _made.Add(go);
+            go.AddComponent<SheetHost>();
+            Frames(2);
+        }
+
+        static void Frames(int n) { for (int i = 0; i < n; i++) Host.Frame(); }
+
+        static CardDeck Deck() { return UnityEngine.Object.FindAnyObjectByType<CardDeck>(); }
+
+        static GUIText Drawn(string text)
+        {
+            // the text itself first, else the newest one that holds it
+            GUIText? t = GUIRecord.LastFrame.Where(x => x.Text == text).Select(x => (GUIText?)x).LastOrDefault() ?? GUIRecord.Find(text);
+            Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
+            return t.Value;
+        }
+
+        static void Tap(Vector2 p)
+        {
+            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
+            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
+            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
+        }
+
+        static void Click(string text) { Tap(Drawn(text).ScreenRect.center); Host.Frame(); }
+
+        // ---------------------------------------------------------------- the Card scene
+
+        [Fact]
+        public void TheDeckKeepsTheHomeScreensOrderAndItsButtonsAnswer()
+        {
+            ArchiveStore.AtHomeApp = true;               // the home build
+            var ids = Seed(3);
+            var order = new List<string> { ids[2], ids[0], ids[1] };
+            var cs = OpenCard(order, ids[0]);
+            CardDeck deck = Deck();
+            Assert.Equal(order, deck.Ids);
+            Assert.Equal(1, deck.Index);
+            cs.Step(1);
+            Assert.Equal(ids[1], CardScreen.OpenId);
+            cs.Step(1);                                   // the last card stays the last
+            Assert.Equal(ids[1], CardScreen.OpenId);
+            deck.OnButton(CardPainter.BTN_WAKE);
+            Assert.True(deck.Waking);
+            deck.OnButton(CardPainter.BTN_INSPECT);
+            Assert.True(deck.Inspect);
+            deck.OnButton(CardPainter.BTN_BATTLE);        // the home build keeps the arena on the phone
+            Frames(2);
+            Assert.Equal("Card", SceneManager.GetActiveScene().name);
+            deck.OnButton(CardPainter.BTN_ARCHIVE);
+            Frames(2);
+            Assert.Equal("Archive", SceneManager.GetActiveScene().name);
+        }
+
+        [Fact]
+        public void TheExpandKeyTurnsTheCardAndItsBackPagesThroughThePanels()
+        {
+            var ids = Seed(2);
+            SysSheet.CardFlip = true;
+            CardBack.PanelMem = 0;
+            var cs = OpenCard(ids, ids[0]);
+            CardDeck deck = Deck();
+            deck.OnButton(CardPainter.BTN_EXPAND);
+            for (int i = 0; i < 120 && !deck.BackLanded; i++) Host.Frame();
+            Assert.True(deck.BackLanded);
+            Host.Frame();
+            Assert.True(CardBack.Landed);
+            Drawn("IDENTITY");                           // THE FILE is the first panel
+            // the shift key right of the panel's name, tapped where the back shows it
+            CardBackGeo.Box next = CardBackGeo.Next;
+            Tap(deck.BackRectOf(new Rect(next.X, next.Y, next.W, next.H)).center);
+            Frames(2);
+            Assert.Equal(1, CardBack.PanelMem);
+            Assert.Equal("WAR", deck.BackLook.PanelName);
+            Drawn("IN BATTLE");
+            CardBackGeo.Box flip = CardBackGeo.Flip;
+            Tap(deck.BackRectOf(new Rect(flip.X, flip.Y, flip.W, flip.H)).center);
+            for (int i = 0; i < 120 && deck.Flipped; i++) Host.Frame();
+            Assert.False(deck.Flipped);
+        }
+
+        [Fact]
+        public void EveryTabReadsTheLifeAndAnEndedLifeOffersANewOne()
+        {
+            var ids = Seed(1);
+            var st = Store();
+            EntityRow row = st.Get(ids[0]);
+            Sim life = st.LoadLife(row);
+            var d = new Dossier(row, life) { Store = st, NameLookup = x => CardScreen.NameIn(st, x) };
+            foreach (string tab in Dossier.TABS) Assert.NotEmpty(d.Tab(tab));
+            Assert.Contains(d.Tab("ORIGIN")[0].Items, it => it.Kind == 2 && !string.IsNullOrEmpty(it.Value));
+            Assert.DoesNotContain(d.Tab("HISTORY").SelectMany(s => s.Items), it => it.Kind == 5);
+            life.Alive = false;
+            var ended = new Dossier(row, life) { Store = st };
+            Assert.Contains(ended.Tab("HISTORY").SelectMany(s => s.Items), it => it.Kind == 5 && it.Value == "rebirth");
+            var seedOnly = new Dossier(row, null);
+            Assert.Contains("seed alone", seedOnly.Tab("VITALS")[0].Items[0].Value);
+        }
+
+        [Fact]
+        public void DecoratingACardKeepsItsFavouriteAndNicknameInTheArchive()
+        {
+            var ids = Seed(2);
+            SysSheet.CardFlip = false;
+            var cs = OpenCard(ids, ids[1]);
+            Deck().OnButton(CardPainter.BTN_MANAGE);
+            Frames(2);
+            Click("DECORATE");
+            Assert.True(DecorateSheet.Visible);
+            Click("FAVOURITE - TAP TO MARK THIS CARD");
+            Drawn("FAVOURITE - MARKED");
+            Click("DONE");
+            Assert.False(DecorateSheet.Visible);
+            var st = Store();
+            Assert.True(st.Decor(ids[1]).Fav);
+            CardBack.FileFacts f = CardScreen.BuildFile(st, st.Get(ids[1]), null, x => CardScreen.MakeFacts(st, x, true), null, null, "");
+            Assert.True(f.Fav);
+            Assert.False(st.Decor(ids[0]) != null && st.Decor(ids[0]).Fav);
+        }
+
+        [Fact]
+        public void ManageExtractsAfterASecondTapAndSellingWaitsForSignIn()
+        {
+            var ids = Seed(3);
+            var cs = OpenCard(ids, ids[0]);
+            int bits = Store().Bits;
+            Deck().OnButton(CardPainter.BTN_MANAGE);
+            Frames(2);
+            Click("SELL THIS BUDDY");
+            Assert.True(MarketSheet.CardListVisible);
+            Drawn("Selling a buddy happens ONLINE");
+            cs.Back();
+            Deck().OnButton(CardPainter.BTN_MANAGE);
+            Frames(2);
+            Click("EXTRACT BUDDY");
+            using (var st = new ArchiveStore(_dir, "offline")) Assert.NotNull(st.Get(ids[0]));
+            Click("TAP AGAIN TO EXTRACT");
+            using (var st = new ArchiveStore(_dir, "offline"))
+            {
+                Assert.Null(st.Get(ids[0]));
+                Assert.True(st.Bits > bits);
+            }
+            Assert.Equal(2, Deck().Ids.Count);
+        }
+
+        // ---------------------------------------------------------------- the codex
+
+        [Fact]
+        public void TheCodexReadsEveryChapterAndContinuesWhereTheReaderLeftOff()
+        {
+            List<CodexChapter> book = CodexSheet.Book;
+            Assert.Equal(new[] { "cards", "vale", "arena", "privacy" }, book.Select(c => c.Id));
+            Assert.All(book, c => Assert.DoesNotContain(c.Problems, p => p.Fail));
+            var set = new List<CodexProblem>();
+            CodexText.ValidateSet(book, set);
+            Assert.Empty(set);
+            Assert.NotNull(book[1].SectionOf("deeds"));     // the sections the habitat opens the vale at
+            Assert.NotNull(book[2].SectionOf("lobby"));
+
+            CodexSheet.Show("vale", "deeds");
+            Sheet(CodexSheet.Draw);
+            Assert.True(CodexSheet.Visible);
+            Drawn("THE VALE");
+            Click("CLOSE");
+            Assert.False(CodexSheet.Visible);
+            CodexSheet.ShowContinue();
+            Assert.Equal("codex/vale", CodexSheet.PerfLabel);
+            using (var st = new ArchiveStore(_dir, "offline"))
+                Assert.StartsWith("vale:", st.Pref(CodexReadState.LastKey, ""));
+        }
+
+        // ---------------------------------------------------------------- the phone sheets
+
+        [Fact]
+        public void TheWardrobeWearsAFreeThemeItHolds()
+        {
+            Seed(1);
+            var st = Store();
+            st.SetPref("wardrobe_kind", "theme");
+            string was = st.Equipped("theme");
+            MarketSheet.Show(st, "wardrobe");
+            Sheet(MarketSheet.Draw);
+            Click("WEAR");
+            string now = st.Equipped("theme");
+            Assert.NotEqual(was, now);
+            Assert.True(Wardrobe.IsFree(now));
+            MarketSheet.Hide();
+        }
+
+        [Fact]
+        public void TheFirstDailySignalBeginsAStreakAndLeadsToTheCircuit()
+        {
+            var st = Store();
+            DailySheet.Show(st, st.CollectDailySignal(DateTime.Now));
+            Sheet(DailySheet.Draw);
+            Drawn("DAY 1");
+            Drawn("a new streak begins");
+            Click("THE CIRCUIT");
+            Assert.False(DailySheet.Visible);
+            Assert.True(CircuitSheet.Visible);
+            CircuitSheet.Hide();
+        }
+
+        [Fact]
+        public void ADoneSignalTaskPaysItsBitsWhenClaimed()
+        {
+            var st = Store();
+            DateTime now = DateTime.Now;
+            TaskState t = st.Tasks(now).Tasks.First(x => string.IsNullOrEmpty(x.Task.Form));
+            st.TaskEvent(t.Task.Kind, now, t.Task.Elem, t.Task.Mode, t.Task.Need);
+            int bits = st.Bits;
+            CircuitSheet.Show(st, "signal");
+            Sheet(CircuitSheet.Draw);
+            Click("CLAIM +" + t.Task.Reward);
+            Assert.True(st.Tasks(now).Tasks[t.Index].Claimed);
+            Assert.True(st.Bits >= bits + t.Task.Reward);
+            CircuitSheet.Hide();
+        }
+
+        [Fact]
+        public void AutoFillPutsTheArchivesBuddiesOnTheWall()
+        {
+            Seed(3);
+            var st = Store();
+            Assert.Empty(st.WallSlots());
+            WallSheet.Show(st);
+            Sheet(WallSheet.Draw);
+            Click("AUTO-FILL");
+            Assert.NotEmpty(st.WallSlots());
+            WallSheet.Hide();
+        }
+
+        [Fact]
+        public void TheOperatorsPictureIsABuddyOfTheArchive()
+        {
+            var ids = Seed(1);
+            var st = Store();
+            string name = BuddyName.Upper(st.Get(ids[0]));
+            OperatorFile.Show(st);
+            Sheet(OperatorFile.Draw);
+            Drawn("PLAYING OFFLINE");
+            Assert.DoesNotContain(GUIRecord.LastFrame, t => t.Control && t.Text == "RENAME");   // naming needs an online sign-in
+            Click("SET PICTURE");
+            Click(name);
+            Assert.Equal(ids[0], st.OperatorPicture);
+            OperatorFile.Hide();
+        }
+
+        [Fact]
+        public void TheSuccessionMovesAClassicLifeThenOpensTheArchive()
+        {
+            string id = ArchiveStore.SeedFromText("classic");
+            var classic = Sim.Create(id);
+            var packed = VaultPack.Pack(classic);
+            using (var db = new SQLiteConnection(Path.Combine(_dir, "archive-offline.db")))
+            {
+                db.CreateTable<EntityRow>(); db.CreateTable<VaultRow>();
+                db.Insert(new EntityRow { Id = id, Name = "Classic", Provenance = "scan", Status = "archived", AddedAt = 1, VaultKey = "v:" + id });
+                db.Insert(new VaultRow { Key = "v:" + id, Gz = packed.Gz, Sha = packed.Sha, JsonBytes = packed.JsonBytes, Bio = classic.Clocks.Bio, Alive = true });
+            }
+            var st = Store();
+            bool opened = false;
+            Assert.True(SuccessionScreen.Gate(st, Path.Combine(_dir, "backup"), () => opened = true));
+            Sheet(() => { SuccessionScreen.Draw(); return true; });
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!opened && clock.Elapsed.TotalSeconds < 30) Host.Frame();
+            Assert.True(opened, string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
+            Assert.False(SuccessionScreen.Visible);
+            Assert.NotNull(st.LoadLife(st.Get(id)).Diploid);
+        }
+
+        [Fact]
+        public void TheHomeValeEntryAsksToBeSetUpUntilPaired()
+        {
+            var st = Store();
+            Assert.StartsWith("HOME VALE - SET UP", HomeSheet.EntryLabel(st));
+        }
+    }
+}
