@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Buddies.Cards
+namespace Buddies.Data.Circuit
 {
     /// <summary>
     /// One earned service mark: its kind ("ember", "crystal", "orbital", "veteran"), its hue in
