@@ -5,6 +5,11 @@ using Buddies.Evolution.Pixels;
 using Buddies.Evolution.Traits;
 using Xunit;
 
+// The simulation is single-threaded by design: its steppers share static scratch buffers
+// (StepRule._stack, MindGenome.FeatBuf, World2D._scratch, MindBehave._props, the JSON and
+// neighbourhood pools), so test classes must not step sims at the same time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Buddies.Tests
 {
     // Part 012's organism jobs: founders, stepping, breeding, the codec, the save, expression and
