@@ -1,10 +1,14 @@
 using System.Collections.Generic;
+using System.IO;
 using Buddies.Evolution.Organism;
 using Xunit;
 
 namespace Buddies.Tests
 {
     // Part 012, the wilds of a vale: the pond and puddles, the flora, the web, and their save.
+    // A vale steps its lives through the organism's shared scratch (BiochemStep), single-threaded
+    // as in the game, so these run alone.
+    [Collection("wilds alone")]
     public class WildsTests
     {
         static readonly string[] SEEDS =
@@ -14,7 +18,7 @@ namespace Buddies.Tests
         };
 
         // A species vale as the habitat founds one, with its wilds laid out on an open floor.
-        static ValeShared Vale(int founders)
+        internal static ValeShared Vale(int founders)
         {
             var v = ValeShared.Found("7e57ed0a11ce5eedc0ffee0000000000000000000000000000000000000000aa", 64, null, new List<WorldMark>());
             ValeSpecies.World(v, 1);
@@ -46,7 +50,9 @@ namespace Buddies.Tests
             if (w.Web != null)
             {
                 // The web's ledger comes back whole, so a reloaded wild still balances.
-                Assert.Equal(w.Web.Animals.Count, back.Web.Animals.Count);
+                int alive = 0;
+                foreach (WildAnimal x in w.Web.Animals) if (x.Alive) alive++;
+                Assert.Equal(alive, back.Web.Animals.Count);
                 Assert.Equal(w.Web.FoundN, back.Web.FoundN);
                 Assert.Equal(w.Web.ToBuddiesN, back.Web.ToBuddiesN);
             }
@@ -123,6 +129,46 @@ namespace Buddies.Tests
             var partner = sick; partner.Sig = 0x4321; partner.Vir = 2; partner.Res = 7;
             Germ.Seed(v, s, partner, 200000);
             Assert.True(WildGerms.GiftLoad(s) > 0);
+        }
+    }
+
+    // The recorder hooks the web's static birth-and-death record, which every vale calls: it
+    // too runs alone, so no other test's vale writes into its files.
+    [CollectionDefinition("wilds alone", DisableParallelization = true)]
+    public class WildsAloneCollection { }
+
+    [Collection("wilds alone")]
+    public class WildRecorderTests
+    {
+        [Fact]
+        public void TheRecorderWritesTheWildArchive()
+        {
+            ValeShared v = WildsTests.Vale(1);
+            ValeShared.Step(v, 9);                                   // the web is founded on the first eco round
+            string dir = Path.Combine(Path.GetTempPath(), "wilds-" + System.Guid.NewGuid().ToString("N"));
+            try
+            {
+                using (var rec = new WildRecorder(dir))
+                {
+                    // One sample an epoch of 1200 eco rounds, nine ticks each.
+                    rec.Step(v);
+                    ValeShared.Step(v, 9 * 1200);
+                    rec.Step(v);
+                    rec.Step(v);                                     // the same epoch is sampled once
+                    rec.Finish(v);
+                    Assert.Equal(2, rec.Archive.Count);
+                    Assert.Equal(2, rec.Queen.Count);
+                }
+                Assert.Null(WildWeb.OnRecord);                      // the recorder let go of the web
+                string[] wilds = File.ReadAllLines(Path.Combine(dir, "wilds.tsv"));
+                Assert.Equal(3, wilds.Length);
+                Assert.Equal(wilds[0].Split('\t').Length, wilds[1].Split('\t').Length);
+                Assert.True(File.ReadAllLines(Path.Combine(dir, "plants.tsv")).Length > 1);
+                Assert.Equal(4, File.ReadAllLines(Path.Combine(dir, "timeshift.tsv")).Length);
+                Assert.True(File.ReadAllLines(Path.Combine(dir, "garden.tsv")).Length > 1);
+                Assert.Equal(2, File.ReadAllLines(Path.Combine(dir, "observers.tsv")).Length);
+            }
+            finally { if (Directory.Exists(dir)) Directory.Delete(dir, true); }
         }
     }
 }
