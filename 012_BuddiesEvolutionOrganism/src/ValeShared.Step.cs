@@ -337,6 +337,12 @@ namespace Buddies.Evolution.Organism
                 try { World2DPlay.StepRound(v); }
                 catch (Exception e) { v.FaultPart("play", e); }
             }
+            if (v.FormVale && !v.ContestsDisabled)
+            {
+                if (v.Contests == null) v.Contests = new List<ContestBout>();
+                try { Contest.Round(v); }
+                catch (Exception e) { v.ContestsDisabled = true; v.FaultPart("contests", e); }
+            }
             if (!v.Paused("links") && !v.LinkDisabled)
             {
                 try { Link.StepRound(v); }

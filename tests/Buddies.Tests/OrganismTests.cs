@@ -166,7 +166,7 @@ namespace Buddies.Tests
         public void AFailedHeartKillsAndNamesWhatFailedIt()
         {
             Sim s = FormFounder(XY);
-            Body.Damage(s, ORG.HEART, DMG.STARVATION, 300);
+            Buddies.Evolution.Organism.Body.Damage(s, ORG.HEART, DMG.STARVATION, 300);
             Assert.Equal(0, s.OrganLF[ORG.HEART]);
             Step.Run(s, 1);
             Assert.False(s.Alive);
@@ -205,13 +205,13 @@ namespace Buddies.Tests
             for (int i = 1; i < 16; i++)
                 for (int j = 1; j < 16; j++)
                 {
-                    double d = Body.WaterWayU(v, i / 16.0, j / 16.0, 64);
+                    double d = Buddies.Evolution.Organism.Body.WaterWayU(v, i / 16.0, j / 16.0, 64);
                     if (d == 0) wet++;
                     best = System.Math.Min(best, d);
                 }
             Assert.Equal(0, best);
             Assert.True(wet < 15 * 15);
-            Assert.Equal(double.PositiveInfinity, Body.WaterWayU(null, 0.5, 0.5));
+            Assert.Equal(double.PositiveInfinity, Buddies.Evolution.Organism.Body.WaterWayU(null, 0.5, 0.5));
         }
 
         [Fact]

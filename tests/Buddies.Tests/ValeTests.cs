@@ -16,13 +16,13 @@ namespace Buddies.Tests
 
         // A species vale as the habitat founds one: its founders arrive through the species
         // door, then the wilds, the hearth and the craft are laid out.
-        static ValeShared FoundVale(int founders)
+        static ValeShared FoundVale(int founders, bool forms = false)
         {
             var v = ValeShared.Found("7e57ed0a11ce5eedc0ffee0000000000000000000000000000000000000000aa", 64, null, new List<WorldMark>());
             ValeSpecies.World(v, 1);
             for (int i = 0; i < founders; i++)
             {
-                Sim s = DiploidLife.NewFounder(SEEDS[i], true, true);
+                Sim s = DiploidLife.NewFounder(SEEDS[i], true, true, forms);
                 DiploidLife.FirstExecution(s);
                 s.Lifespan = Sim.LifespanFromGenome(s.Genome);
                 if (i == 0) ValeSpecies.FormatOf(v, s);
@@ -53,6 +53,18 @@ namespace Buddies.Tests
             }
             Assert.True(v.Wilds.Eco > eco0);                 // the wilds' eco rounds ran
             Assert.Equal(3, v.Snap.Length);                  // every round froze the roster's frame
+            Assert.Empty(v.Faulted);
+        }
+
+        // A vale of forms runs its contest round each round, and it does not fault.
+        [Fact]
+        public void FormsContestInTheirVale()
+        {
+            ValeShared v = FoundVale(3, forms: true);
+            Assert.True(v.FormVale);
+            ValeShared.Step(v, 200);
+            Assert.NotNull(v.Contests);
+            Assert.False(v.ContestsDisabled);
             Assert.Empty(v.Faulted);
         }
 
