@@ -835,8 +835,8 @@ namespace Buddies.Core
             return Fnv(h, ';');
         }
 
-        public static uint Fnv1a(string s) => Organism.Rng.Fnv1a(s);
-        public static string Fnv1aHex(string s) => Organism.Rng.Fnv1aHex(s);
+        public static uint Fnv1a(string s) => Evolution.Organism.Rng.Fnv1a(s);
+        public static string Fnv1aHex(string s) => Evolution.Organism.Rng.Fnv1aHex(s);
         private static uint FoldString(uint h, string s)
         {
             for (int i = 0; i < s.Length; i++) h = (h ^ s[i]) * 16777619u;
@@ -845,11 +845,11 @@ namespace Buddies.Core
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private static uint Fnv(uint h, char c) => (h ^ c) * 16777619u;
 
-        public static string NormHex(string key) => Organism.Rng.NormHex(key);
-        public static int Nib(string hex, int i) => i >= hex.Length ? 0 : Organism.Rng.HexVal(hex[i]);
-        public static uint SeedInt(string hex, int offset) => Organism.Rng.SeedInt(hex, offset);
-        public static uint ToUint32(double d) => Organism.Rng.ToUint32(d);
-        public static uint NodeNoiseHash(double t, double idx, double salt) => Organism.Rng.NodeNoiseHash(t, idx, salt);
+        public static string NormHex(string key) => Evolution.Organism.Rng.NormHex(key);
+        public static int Nib(string hex, int i) => i >= hex.Length ? 0 : Evolution.Organism.Rng.HexVal(hex[i]);
+        public static uint SeedInt(string hex, int offset) => Evolution.Organism.Rng.SeedInt(hex, offset);
+        public static uint ToUint32(double d) => Evolution.Organism.Rng.ToUint32(d);
+        public static uint NodeNoiseHash(double t, double idx, double salt) => Evolution.Organism.Rng.NodeNoiseHash(t, idx, salt);
         public static void NodeNoiseTrace(double t, double idx, double salt, out double s2, out double p3, out double p4, out uint h)
         {
             // the node noise hash stage by stage, so runtimes can be compared
@@ -857,13 +857,13 @@ namespace Buddies.Core
             double s0 = t * 2654435761.0;
             double s1 = idx * 40503.0;
             s2 = s0 + s1 + salt;
-            uint u0 = Organism.Rng.ToUint32(s2);
+            uint u0 = Evolution.Organism.Rng.ToUint32(s2);
             p3 = u0 * 2246822519.0;
-            uint u1 = Organism.Rng.ToUint32(p3);
+            uint u1 = Evolution.Organism.Rng.ToUint32(p3);
             p4 = u1 * 3266489917.0;
-            h = Organism.Rng.ToUint32(p4);
+            h = Evolution.Organism.Rng.ToUint32(p4);
         }
-        public static string ToFixed6(double x) => Organism.JsNum.ToFixed6(x);
+        public static string ToFixed6(double x) => Evolution.Organism.JsNum.ToFixed6(x);
 
         public static string Sha256Hex(byte[] data)
         {
@@ -988,11 +988,11 @@ namespace Buddies.Core
 
         public struct Mulberry32
         {
-            private Organism.Mulberry32 _m;
+            private Evolution.Organism.Mulberry32 _m;
 
             public Mulberry32(uint seed)
             {
-                _m = new Organism.Mulberry32(seed);
+                _m = new Evolution.Organism.Mulberry32(seed);
             }
 
             public uint State

@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
 using Buddies.Evolution.Traits;
 using UnityEngine;

@@ -341,4 +341,54 @@ namespace Buddies.Tests
             }
         }
     }
+
+    // Jobs 1 and 4 of part 009: a stage of buddies from seeds, and the stills cache on disk.
+    public class BodyStageTests
+    {
+        static PartsKit Kit() => PartsKit.FromFile(System.IO.Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
+
+        [Fact]
+        public void AStageBuildsBuddiesFromSeedsAndStepsThem()
+        {
+            var root = new GameObject("stage-test").transform;
+            var stage = new BuddyStage(Kit(), root);
+            try
+            {
+                stage.Build(new[] { "aurora-7", "", "ember-2" });
+                Assert.Equal(2, stage.Creatures.Count);
+                Assert.NotEqual(stage.Creatures[0].Cx, stage.Creatures[1].Cx);
+                stage.Pose = "walk";
+                stage.Step(0.5);
+                Assert.All(stage.Creatures, c => Assert.NotNull(c.LastRig));
+                var cam = new GameObject("cam").AddComponent<Camera>();
+                stage.PlaceCamera(cam);
+                Assert.True(Vector3.Distance(cam.transform.position, root.TransformPoint(stage.CamTarget)) > 0.5f);
+            }
+            finally { stage.Dispose(); UnityEngine.Object.DestroyImmediate(root.gameObject); }
+        }
+
+        [Fact]
+        public void StillsAreWrittenUnderTheirKeyAndStaleOnesPruned()
+        {
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "stills-" + System.Guid.NewGuid().ToString("N"));
+            Host.Configure(dir);
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(dir, "stills"));
+            string stale = System.IO.Path.Combine(dir, "stills", "old-s0-00000000.png");
+            System.IO.File.WriteAllBytes(stale, new byte[] { 1 });
+            var go = new GameObject("stills");
+            try
+            {
+                var stills = go.AddComponent<BuddyStills>();
+                stills.Init(Kit(), BuddyTuneFile.LoadBaked());
+                Assert.Null(stills.Get("aurora-7"));
+                for (int i = 0; i < 3 && stills.Loaded == 0; i++) stills.Pump();
+                Assert.NotNull(stills.Get("aurora-7"));
+                Assert.Equal(1, stills.Rendered);
+                Assert.Single(System.IO.Directory.GetFiles(System.IO.Path.Combine(dir, "stills"), "aurora-7-*.png"));
+                for (int i = 0; i < 100 && System.IO.File.Exists(stale); i++) System.Threading.Thread.Sleep(20);
+                Assert.False(System.IO.File.Exists(stale));
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+    }
 }

@@ -1,4 +1,5 @@
 using System;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Core.Pixels
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Core.Pixels {
   // One extra pixel feature, derived from the same seedKey the entity portrait uses.

@@ -1,4 +1,5 @@
 namespace Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 /// <summary>Maps a TraitTree onto a BodySpec: zero values fall back to defaults, ear types are remapped
 /// and fur length is rescaled to 0..1.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
-using static Buddies.Core.JsNum;
+using Buddies.Evolution.Traits;
+using static Buddies.Evolution.Traits.JsNum;
 
 namespace Buddies.Core.Traits {
   /// <summary>

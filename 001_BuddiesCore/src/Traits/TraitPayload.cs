@@ -1,4 +1,5 @@
 namespace Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 using System;
 using System.Collections.Generic;
