@@ -2,7 +2,8 @@
 // the game assembly, runs its RuntimeInitializeOnLoadMethod hooks, loads the first scene, runs frames
 // at 1/60 s and plays the steps given on its command line against the engine stand-in.
 //   dotnet run --project stubs/Player -- [--scene Boot] [--data DIR] [--size 1280x720] STEP...
-//   steps: frames N | click TEXT | tap X Y | type TEXT | key NAME | wait TEXT [N] | dump
+//   steps: frames N | click TEXT | tap X Y | hold X Y N | drag X0 Y0 X1 Y1 N | type TEXT | key NAME
+//          | wait TEXT [N] | dump
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -65,6 +66,19 @@ static class Program
                     Press(new Vector2(x, y));
                     break;
                 }
+                case "hold":
+                {
+                    var p = new Vector2(F(s[++i]), F(s[++i]));
+                    Hold(p, p, int.Parse(s[++i], CultureInfo.InvariantCulture));
+                    break;
+                }
+                case "drag":
+                {
+                    var a = new Vector2(F(s[++i]), F(s[++i]));
+                    var b = new Vector2(F(s[++i]), F(s[++i]));
+                    Hold(a, b, int.Parse(s[++i], CultureInfo.InvariantCulture));
+                    break;
+                }
                 case "type":
                     foreach (char c in s[++i])
                         Host.Queue(new Event(EventType.KeyDown) { character = c, keyCode = KeyOf(c), mousePositionScreen = Mouse });
@@ -103,6 +117,27 @@ static class Program
     }
 
     static Vector2 Mouse;
+
+    static float F(string v) => float.Parse(v, CultureInfo.InvariantCulture);
+
+    // Presses at a, moves to b over n frames (staying put when a == b), then releases.
+    static void Hold(Vector2 a, Vector2 b, int n)
+    {
+        n = Math.Max(1, n);
+        Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = a, delta = a - Mouse });
+        Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = a, button = 0, clickCount = 1 });
+        Mouse = a;
+        Host.Frame();
+        for (int k = 1; k <= n && !Host.QuitRequested; k++)
+        {
+            var p = Vector2.Lerp(a, b, (float)k / n);
+            if (p != Mouse) Host.Queue(new Event(EventType.MouseDrag) { mousePositionScreen = p, delta = p - Mouse, button = 0 });
+            Mouse = p;
+            Host.Frame();
+        }
+        Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = b, button = 0, clickCount = 1 });
+        Host.Frame();
+    }
 
     static void Frames(int n) { for (int k = 0; k < n && !Host.QuitRequested; k++) Host.Frame(); }
 
