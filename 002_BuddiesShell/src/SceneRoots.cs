@@ -13,6 +13,7 @@ namespace Buddies.Shell
     {
         static readonly Dictionary<string, Type> Roots = new Dictionary<string, Type>
         {
+            {"Card", typeof(Buddies.Cards.CardScreen)},
         };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
