@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Buddies.Cards;
 using Buddies.Cards.Codex;
+using Buddies.Cards.Looks;
 using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.Evolution.Organism;
@@ -231,6 +232,19 @@ namespace Buddies.Tests
                 Assert.True(st.Bits > bits);
             }
             Assert.Equal(2, Deck().Ids.Count);
+        }
+
+        [Fact]
+        public void ARingLookIsPaintedRoundTheThumbnailAndNeverOverIt()
+        {
+            // the operator's ring: the frame drawn at 1 px a unit round a 64-unit thumbnail at (40, 40)
+            LookBakeResult r = LookBake.Ring(new LookCanvas(), CardLookData.Of("frame:ornate"), 64);
+            Assert.Equal(144, r.W);
+            Func<int, int, byte> alpha = (x, y) => r.Rgba[((r.H - 1 - y) * r.W + x) * 4 + 3];   // rows come bottom first
+            for (int y = 44; y < 100; y++)                 // the thumbnail's hole, clear of its soft rounded edge
+                for (int x = 44; x < 100; x++) Assert.Equal(0, alpha(x, y));
+            Assert.True(alpha(35, 72) > 0);              // the frame's band, left of it
+            Assert.True(r.Painted > 0 && r.Painted < r.W * r.H);
         }
 
         // ---------------------------------------------------------------- the codex
