@@ -13,6 +13,7 @@ namespace Buddies.Shell
     {
         static readonly Dictionary<string, Type> Roots = new Dictionary<string, Type>
         {
+            {"Scan", typeof(Buddies.Scan.ScanScreen)},
             {"Card", typeof(Buddies.Cards.CardScreen)},
         };
 

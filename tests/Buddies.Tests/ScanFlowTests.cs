@@ -1,8 +1,4 @@
-// The scan as a whole: the Ritual and its host screen, and the sound services. These wait on the
-// parts the 004 files use (008 CodexSheet and the sheets, 009 VoiceBus/PresetKit/PresetStore/BuddyView,
-// 012 Sim/Entity, 013 ArchiveStore/Seasons; the imports of 001 and 014): define SCAN_FLOW, or drop the
-// #if, once 004's ItemGroup in Buddies.csproj removes nothing.
-#if SCAN_FLOW
+// The scan as a whole: the Ritual and its host screen, and the sound services.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -160,4 +156,3 @@ namespace Buddies.Tests
         }
     }
 }
-#endif
