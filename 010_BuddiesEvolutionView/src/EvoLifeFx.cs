@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Evolution.View.Form;
 using Buddies.Evolution.View.Live;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using UnityEngine;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View {
     /// <summary>Life effects drawn over the residents in the vale: a link

@@ -9,7 +9,19 @@ using Buddies.Habitat.Kit;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
-using ValeCue = Buddies.Evolution.View.Live.ValeCue;
+using ValeCue = Buddies.Habitat.Live.ValeCue;
+using ResidentView = Buddies.Habitat.Live.ResidentView;
+using ValeRunner = Buddies.Habitat.Live.ValeRunner;
+using HomeLook = Buddies.Habitat.Live.HomeLook;
+using PondScene = Buddies.Habitat.Live.PondScene;
+using IValeMoves = Buddies.Habitat.Live.IValeMoves;
+using SummonKind = Buddies.Habitat.Live.SummonKind;
+using CritterKit = Buddies.Habitat.Live.CritterKit;
+using CritterView = Buddies.Habitat.Live.CritterView;
+using BodyTraces = Buddies.Habitat.Live.BodyTraces;
+using ValeView = Buddies.Habitat.Stage.ValeView;
+using ValeOrbit = Buddies.Habitat.Stage.ValeOrbit;
+using ValeFx = Buddies.Habitat.Stage.ValeFx;
 
 namespace Buddies.Evolution.View
 {
@@ -43,13 +55,13 @@ namespace Buddies.Evolution.View
         static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
         readonly Transform _root; readonly Camera _cam;
-        readonly Stage.ValeView _view; readonly PartsKit _kit; readonly BuddyTuneFile _tune;
+        readonly ValeView _view; readonly PartsKit _kit; readonly BuddyTuneFile _tune;
 
         Transform _world;
         Live.EvoAssets _assets;
         ValeShared _v;
         EvoHome _home;
-        Live.ValeRunner _run;
+        ValeRunner _run;
         ValeLayout _layout;
         ValeWorld _W;
         ValeMath.Terrain _terrain;
@@ -60,12 +72,12 @@ namespace Buddies.Evolution.View
         Live.WildsScene _wilds;
         Live.HomesScene _homes;
         Live.CraftScene _craft;
-        Live.CritterView _critters;
+        CritterView _critters;
         Func<string, string> _nameOf;
         Func<string, string> _cwNames;
 
-        readonly Stage.ValeOrbit _orbit = new Stage.ValeOrbit();
-        readonly List<Live.ResidentView> _views = new List<Live.ResidentView>();
+        readonly ValeOrbit _orbit = new ValeOrbit();
+        readonly List<ResidentView> _views = new List<ResidentView>();
         readonly List<float> _echoT = new List<float>();
         readonly List<bool> _wasAlive = new List<bool>();
         readonly List<Vector3> _labelVp = new List<Vector3>();
@@ -99,13 +111,13 @@ namespace Buddies.Evolution.View
 
         // bench
         bool _bnOn;
-        Live.ResidentView _bnA, _bnB;
+        ResidentView _bnA, _bnB;
         Pixels.Entity _bnEA, _bnEB;
         Pixels.BattleState _bnSt;
         float _bnNext;
         int _bnTurns, _bnCount;
         Vector3 _bnMid, _bnPa, _bnPb;
-        readonly List<Live.ResidentView> _bnViews = new List<Live.ResidentView>(2);
+        readonly List<ResidentView> _bnViews = new List<ResidentView>(2);
         string _bnNameA = "", _bnNameB = "";
         long BenchTurnsPlayedAtStage;
         public int BenchHpA, BenchMaxA, BenchHpB, BenchMaxB;
@@ -119,7 +131,7 @@ namespace Buddies.Evolution.View
         // drinking
         int _bfFaults;
         bool _bfOff;
-        Live.ResidentView[] _bfWho = new Live.ResidentView[16];
+        ResidentView[] _bfWho = new ResidentView[16];
         float[] _bfK = new float[16];
         float[] _bfAskT = new float[16];
         float[] _bfRip = new float[16];
@@ -141,7 +153,7 @@ namespace Buddies.Evolution.View
         public static bool FightLog;
         bool _mvPrepTried;
         long _strikeSummons;
-        Live.ResidentView[] _psWho;
+        ResidentView[] _psWho;
         long[] _psBout;
         long[] _psRound;
 
@@ -158,7 +170,7 @@ namespace Buddies.Evolution.View
         int _gmFaults;
         bool _gmOff;
         public bool FrameGroomPair;
-        Live.ResidentView[] _gmWho = new Live.ResidentView[16];
+        ResidentView[] _gmWho = new ResidentView[16];
         float[] _gmK = new float[16];
         float[] _gmHold = new float[16];
         int[] _gmPart = new int[16];
@@ -167,7 +179,7 @@ namespace Buddies.Evolution.View
         // illness
         int _ilFaults;
         bool _ilOff;
-        Live.ResidentView[] _ilWho = new Live.ResidentView[16];
+        ResidentView[] _ilWho = new ResidentView[16];
         float[] _ilAsk = new float[16];
         float[] _ilLvl = new float[16];
         float[] _ilFev = new float[16];
@@ -198,7 +210,7 @@ namespace Buddies.Evolution.View
             _root = new GameObject("evo-vale-view").transform;
             var cg = new GameObject("evo-vale-eye"); cg.transform.SetParent(_root, false);
             _cam = cg.AddComponent<Camera>();
-            _view = _root.gameObject.AddComponent<Stage.ValeView>();
+            _view = _root.gameObject.AddComponent<ValeView>();
             _view.Init(_cam);
             Life = new EvoLifeFx(_root, _views, i => SeedAt(i));
             _root.gameObject.SetActive(false);
@@ -304,14 +316,14 @@ namespace Buddies.Evolution.View
                     // not change which ground it reads.
                     _terrain.Height = (x, z) => { double ux, uy; ValeSpace.WorldToUnit(gw, x, z, out ux, out uy); return Ground.Y(gv, ux, uy); };
                 }
-                _run = new Live.ValeRunner(v);
+                _run = new ValeRunner(v);
                 for (int i = 0; i < v.Residents.Count; i++) _run.Add(v.Residents[i], NameOf(v.Residents[i].GenomeSeed));
 
                 _world = new GameObject("evo-vale-world").transform;
                 _world.SetParent(_root, false);
                 _stage = new Stage.ValeStage(_world, _assets.Kits);
                 _stage.SetFamily(null);
-                _stage.Fx = Stage.ValeFx.Detail();
+                _stage.Fx = ValeFx.Detail();
                 // The smaller deeds hide the footpaths and streams when the wilds tidy knob is on.
                 var dealB = home.Deed ?? "";
                 // The footpaths and streams are hidden only on these three deeds, with wilds
@@ -329,7 +341,7 @@ namespace Buddies.Evolution.View
                 _markPts.Clear();
                 if (home.Marks != null)
                     foreach (WorldMark m in home.Marks)
-                        _markPts.Add(Live.ResidentView.UnitToUnity(_W, _terrain, m.X, m.Y));
+                        _markPts.Add(ResidentView.UnitToUnity(_W, _terrain, m.X, m.Y));
                 _fx.SetMarks(_markPts);
 
                 // Residents in roster order.
@@ -383,7 +395,7 @@ namespace Buddies.Evolution.View
         void AddView(int i)
         {
             var r = _run.Residents[i];
-            var rv = new Live.ResidentView(r, i, _kit, _tune, _world);
+            var rv = new ResidentView(r, i, _kit, _tune, _world);
             rv.UseKits(_assets.Kits);
             _views.Add(rv);
             bool alive = r.Sim.Alive;
@@ -415,7 +427,7 @@ namespace Buddies.Evolution.View
             _homesOff = null;
             if (_assets.Hearth == null)
             { _homesOff = _assets.HearthProblem ?? "the hearth kit did not load"; Debug.LogError("[EVO-VIEW] the homes view is OFF: " + _homesOff); return; }
-            Live.HomeLook.Bind(_v, _assets.Hearth);
+            HomeLook.Bind(_v, _assets.Hearth);
             if (_v.Hearth == null) { _homesOff = "this vale has no hearth"; return; }
             try { _homes = new Live.HomesScene(_world, _assets.Hearth, _assets.Kits, _assets.Wilds, _v, _W, _terrain); }
             catch (Exception e)
@@ -447,19 +459,19 @@ namespace Buddies.Evolution.View
         {
             // The shared critter kit is started once, from the wilds kit or refused with its
             // problem, unless it is already ready, loading or failed.
-            if (!Live.CritterKit.Ready && !Live.CritterKit.Loading && Live.CritterKit.Problem == null)
+            if (!CritterKit.Ready && !CritterKit.Loading && CritterKit.Problem == null)
             {
-                if (_assets.Wilds != null) Live.CritterKit.Use(_assets.Wilds);
-                else Live.CritterKit.Refuse(_assets.WildsProblem ?? "the wilds kit did not load");
+                if (_assets.Wilds != null) CritterKit.Use(_assets.Wilds);
+                else CritterKit.Refuse(_assets.WildsProblem ?? "the wilds kit did not load");
             }
-            _critters = new Live.CritterView(_world);
+            _critters = new CritterView(_world);
             if (_cwNames == null) _cwNames = CritterName;
             Live.ThoughtWords.NameOf = _cwNames;
             // The snow tint follows the wilds theme.
             int theme = _v.Wilds != null ? _v.Wilds.Theme : 0;
             // Theme 3 and theme 2 each get their own snow colour. Every other theme gets the
             // default pale white.
-            Live.BodyTraces.SnowColour = theme == 3 ? new Vector4(0.36f, 0.34f, 0.35f, 1f)
+            BodyTraces.SnowColour = theme == 3 ? new Vector4(0.36f, 0.34f, 0.35f, 1f)
                                        : theme == 2 ? new Vector4(0.8f, 0.94f, 1f, 1f)
                                        :              new Vector4(0.92f, 0.96f, 1f, 1f);
         }
@@ -489,12 +501,12 @@ namespace Buddies.Evolution.View
             // another view's hook is not unset.
             if (_cwNames != null && ReferenceEquals(Live.ThoughtWords.NameOf, _cwNames)) Live.ThoughtWords.NameOf = null;
             // Static view settings are put back to neutral, so they do not leak past this build.
-            Live.ResidentView.WildsWeather = -1;                       // no weather outside a build
-            Live.ResidentView.PlaySpeed = 1f;
+            ResidentView.WildsWeather = -1;                       // no weather outside a build
+            ResidentView.PlaySpeed = 1f;
             if (_craft != null) { try { _craft.Dispose(); } catch { } _craft = null; }
             Live.ThingLook.Unbind();
             if (_homes != null) { try { _homes.Dispose(_stage); } catch { } _homes = null; }
-            Live.HomeLook.Unbind();
+            HomeLook.Unbind();
             CloseWilds();
             if (_structures != null) { try { _structures.Dispose(); } catch { } _structures = null; }
             if (_objects != null) { try { _objects.Dispose(); } catch { } _objects = null; }
@@ -517,7 +529,7 @@ namespace Buddies.Evolution.View
 
         // ------------------------------------------------------------ selection
 
-        public Live.ResidentView ViewOf(int i)
+        public ResidentView ViewOf(int i)
         {
             if (i < 0 || i >= _views.Count) return null;
             return _views[i];
@@ -604,7 +616,7 @@ namespace Buddies.Evolution.View
 
             _run.Speed = speed;
             // Animation never runs slower than real time. A speed under 1 still plays clips at 1.
-            Live.ResidentView.PlaySpeed = (float)Math.Max(1, speed);  // faster viewing animates up
+            ResidentView.PlaySpeed = (float)Math.Max(1, speed);  // faster viewing animates up
             MotesPick(dt);
             bool night = _todT >= 0 && _todT < 0.25;
             for (int i = 0; i < _views.Count; i++)
@@ -677,12 +689,12 @@ namespace Buddies.Evolution.View
             // and the kept flags below make sure one view is never used for two slots.
             var at = new Dictionary<Sim, int>();
             for (int i = 0; i < _views.Count; i++) at[_views[i].R.Sim] = i;
-            var views = new List<Live.ResidentView>(sims.Count);
+            var views = new List<ResidentView>(sims.Count);
             var echo = new List<float>(sims.Count);
             var alive = new List<bool>(sims.Count);
             // A fresh runner is built in the new order. Kept residents are re-added as their
             // existing objects, so their running state carries over.
-            var run = new Live.ValeRunner(_v);
+            var run = new ValeRunner(_v);
             var kept = new bool[_views.Count];
             Sim selSim = _sel >= 0 && _sel < _views.Count ? _views[_sel].R.Sim : null;
             for (int i = 0; i < sims.Count; i++)
@@ -700,7 +712,7 @@ namespace Buddies.Evolution.View
                 {
                     // New sims get a fresh view. A sim that arrives already dead starts as a fully
                     // vanished echo.
-                    var rv = new Live.ResidentView(run.Add(sims[i], NameOf(sims[i].GenomeSeed)), i, _kit, _tune, _world);
+                    var rv = new ResidentView(run.Add(sims[i], NameOf(sims[i].GenomeSeed)), i, _kit, _tune, _world);
                     rv.UseKits(_assets.Kits);
                     views.Add(rv);
                     echo.Add(sims[i].Alive ? -1f : ECHO_LINGER + ECHO_FADE);
@@ -819,7 +831,7 @@ namespace Buddies.Evolution.View
         void TickHearth(float dt)
         {
             if (_homes == null) return;
-            bool on = Live.HomeLook.KnobOn;
+            bool on = HomeLook.KnobOn;
             try
             {
                 _homes.Show(on, _stage);
@@ -867,7 +879,7 @@ namespace Buddies.Evolution.View
             if (_critters == null) return;
             var wilds = _v.Wilds;
             // With no wilds, there is no weather (-1).
-            Live.ResidentView.WildsWeather = wilds != null ? Organism.Weather.At(_v, _v.Tick).Kind : -1;
+            ResidentView.WildsWeather = wilds != null ? Organism.Weather.At(_v, _v.Tick).Kind : -1;
             bool on = UiLayout.KB(UiSchema.ValeWildsCritters) && UiLayout.KB(UiSchema.ValeWilds);
             _critters.Tick(dt, _t, _v, _views, _cam, _W, _terrain, _speed, on, _stage.WildsShed, _stage.Nightness);
             Live.WildWebView.Frame(dt, _v, _W, _terrain, _cam, on);
@@ -893,13 +905,13 @@ namespace Buddies.Evolution.View
                     case 2:
                     case 14:
                     case 17:
-                        rv.GlanceAt(Live.ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y), 0.3f);
+                        rv.GlanceAt(ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y), 0.3f);
                         break;
                     case 12:
-                        rv.GlanceAt(Live.ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y) + Vector3.up * 1.8f, 0.3f);
+                        rv.GlanceAt(ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y) + Vector3.up * 1.8f, 0.3f);
                         break;
                     case 11:
-                        rv.GlanceAt(Live.ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y) + Vector3.up * 1.4f, 0.3f);
+                        rv.GlanceAt(ResidentView.UnitToUnity(_W, _terrain, act.X, act.Y) + Vector3.up * 1.4f, 0.3f);
                         break;
                     case 13:
                         rv.GlanceAt(_cam.transform.position, 0.3f);
@@ -977,7 +989,7 @@ namespace Buddies.Evolution.View
                 {
                     var w = r.Sim.World;
                     if (w == null) continue;
-                    sum += Live.ResidentView.UnitToUnity(_W, _terrain, w.X, w.Y);
+                    sum += ResidentView.UnitToUnity(_W, _terrain, w.X, w.Y);
                     n++;
                 }
             // With no residents in the world, the view centres on the world's middle, -Cz in Unity
@@ -1181,7 +1193,7 @@ namespace Buddies.Evolution.View
                     }
                     Vector3 at = ray.origin + ray.direction * hi;
                     double ux, uy;
-                    Live.ResidentView.UnityToUnit(_W, at, out ux, out uy);
+                    ResidentView.UnityToUnit(_W, at, out ux, out uy);
                     // A hit outside the unit square, or NaN, is no pick. The negated comparisons
                     // also reject NaN.
                     if (!(ux >= 0.0) || !(ux <= 1.0) || !(uy >= 0.0) || !(uy <= 1.0)) return false;
@@ -1231,7 +1243,7 @@ namespace Buddies.Evolution.View
             w.PendTo = -1;
         }
 
-        static bool Awake(Live.ResidentView v)
+        static bool Awake(ResidentView v)
         {
             return v != null && v.R.Sim.Alive && !Organism.Reports.IsAsleep(v.R.Sim) && !v.Held;
         }
@@ -1331,14 +1343,14 @@ namespace Buddies.Evolution.View
             }
         }
 
-        void OnLesson(int i, Live.ResidentView v, SocState so)
+        void OnLesson(int i, ResidentView v, SocState so)
         {
             int t = so.LastTeacher;
             if (t >= 0 && t < _views.Count && t != i) v.GlanceAt(_views[t].Head, GLANCE_S);
             else if (t == -1 && _v.CuratorEv != null)                    // warned off by the curator: look at its place
             {
                 var ev = _v.CuratorEv;
-                v.GlanceAt(Live.ResidentView.UnitToUnity(_W, _terrain, ev.X, ev.Y) + Vector3.up * (ev.Kind == 7 ? 2.4f : 0.6f), GLANCE_S);
+                v.GlanceAt(ResidentView.UnitToUnity(_W, _terrain, ev.X, ev.Y) + Vector3.up * (ev.Kind == 7 ? 2.4f : 0.6f), GLANCE_S);
             }
             // Lessons weaker than GLYPH_MIN show as watching. Stronger ones show good or bad by
             // the sign of LastVs.
@@ -1374,7 +1386,7 @@ namespace Buddies.Evolution.View
         }
 
         /// <summary>A sentence heard turns the hearer and the speaker toward each other.</summary>
-        void OnTalk(int i, Live.ResidentView v, Sim s)
+        void OnTalk(int i, ResidentView v, Sim s)
         {
             long round; int addr; string word;
             if (!Buddies.Evolution.Organism.Reports.TalkOf(s, out round, out addr, out word) || string.IsNullOrEmpty(word)) return;
@@ -1388,7 +1400,7 @@ namespace Buddies.Evolution.View
 
         /// <summary>A word learned: cue the learner, and turn it toward the buddy whose
         /// recent sentence it heard, if there is one.</summary>
-        void OnWordLearned(int i, Live.ResidentView v)
+        void OnWordLearned(int i, ResidentView v)
         {
             v.Cue(ValeCue.WordLearned);
             long round = _v.Round;
@@ -1406,7 +1418,7 @@ namespace Buddies.Evolution.View
 
         /// <summary>A move seen: turn the buddy toward the one it came from, if in view;
         /// a fresh discovery also cues it.</summary>
-        void OnMoveSeen(int i, Live.ResidentView v, PlayState ps, bool fresh)
+        void OnMoveSeen(int i, ResidentView v, PlayState ps, bool fresh)
         {
             Buddies.Evolution.Organism.MoveSource src = null;
             for (int k = 0; k < ps.Moves.Count; k++)
@@ -1418,7 +1430,7 @@ namespace Buddies.Evolution.View
             if (fresh && kin != null) v.Cue(ValeCue.LessonGood);
         }
 
-        void OnMeet(int i, Live.ResidentView v, Sim s, float now)
+        void OnMeet(int i, ResidentView v, Sim s, float now)
         {
             // Only a buddy within 7 units on the ground plane counts (7 squared is 49). The
             // nearest one is taken, and only if it is a friend.
@@ -1549,7 +1561,7 @@ namespace Buddies.Evolution.View
             _motesT -= dt;
             if (_motesT > 0f) return;
             _motesT = 0.25f;
-            Live.ResidentView.PickMotes(_views, _cam.transform.position, m.valeNearest);
+            ResidentView.PickMotes(_views, _cam.transform.position, m.valeNearest);
         }
 
         // ------------------------------------------------------------ bench
@@ -1659,9 +1671,9 @@ namespace Buddies.Evolution.View
             return sb.ToString();
         }
 
-        Live.ResidentView MakeGhost(Live.ResidentView of, Vector3 at, int index)
+        ResidentView MakeGhost(ResidentView of, Vector3 at, int index)
         {
-            var g = new Live.ResidentView(of.R, index, _kit, _tune, _world);
+            var g = new ResidentView(of.R, index, _kit, _tune, _world);
             g.UseKits(_assets.Kits);
             g.Ghost = true;
             g.GhostAt = at;
@@ -1705,7 +1717,7 @@ namespace Buddies.Evolution.View
         bool OpenAt(Vector3 p)
         {
             double ux, uy;
-            Live.ResidentView.UnityToUnit(_W, p, out ux, out uy);
+            ResidentView.UnityToUnit(_W, p, out ux, out uy);
             // A 2% border keeps bench spots off the vale's edge.
             if (ux <= 0.02 || ux >= 0.98 || uy <= 0.02 || uy >= 0.98) return false;
             return World2DFoot.OpenFor(_v, ux, uy);
@@ -1856,7 +1868,7 @@ namespace Buddies.Evolution.View
             }
         }
 
-        static string EvoSummonStatus(Live.ResidentView v)
+        static string EvoSummonStatus(ResidentView v)
         {
             if (v != null) return v.StatusCode.ToString(Invariant);
             return "-";
@@ -1894,7 +1906,7 @@ namespace Buddies.Evolution.View
             if (v == null || !v.Vivarium || Life == null) { DrinkersNow = 0; return; }
             int n = _views.Count;
             if (n > _bfK.Length) GrowBodySlots(Math.Max(n, _bfK.Length * 2));
-            Live.PondScene pond = _wilds != null ? _wilds.Pond : null;
+            PondScene pond = _wilds != null ? _wilds.Pond : null;
             int drinkers = 0;
             // Frame-rate-independent easing. With rate 4 the lean moves about 63% of the way to
             // its target in a quarter second.
@@ -2142,7 +2154,7 @@ namespace Buddies.Evolution.View
             }
             bool defence = ev.Slot == 4;
             float strength = defence ? 0.8f : SummonStrengthOf(ev.Slot);
-            rv.Summon(defence ? Form.SummonKind.Defence : Form.SummonKind.Offence, strength, toward);
+            rv.Summon(defence ? SummonKind.Defence : SummonKind.Offence, strength, toward);
             ContestSummonsFired++;
             LastContestSummonView = ai;
             LastContestSummonSlot = ev.Slot;
@@ -2322,7 +2334,7 @@ namespace Buddies.Evolution.View
         }
 
         /// <summary>A strike lands: the striker conjures its summon toward the receiver.</summary>
-        void OnStrike(Live.ResidentView shower, Live.ResidentView receiver, int slot, bool guardShow)
+        void OnStrike(ResidentView shower, ResidentView receiver, int slot, bool guardShow)
         {
             if (shower == null) return;
             Vector3 toward = Vector3.zero;
@@ -2333,7 +2345,7 @@ namespace Buddies.Evolution.View
             }
             bool defence = guardShow || slot == 4;
             float strength = defence ? 0.8f : SummonStrengthOf(slot);
-            shower.Summon(defence ? Form.SummonKind.Defence : Form.SummonKind.Offence, strength, toward);
+            shower.Summon(defence ? SummonKind.Defence : SummonKind.Offence, strength, toward);
             _strikeSummons++;
             ContestSummonsFired++;
             LastContestSummonSlot = slot;
@@ -2359,7 +2371,7 @@ namespace Buddies.Evolution.View
             if (_psWho == null || _psWho.Length < n)
             {
                 int size = Math.Max(16, n * 2);
-                var who = new Live.ResidentView[size];
+                var who = new ResidentView[size];
                 var bouts = new long[size];
                 var rounds = new long[size];
                 if (_psWho != null)
@@ -2412,7 +2424,7 @@ namespace Buddies.Evolution.View
             }
         }
 
-        void StartShow(int i, Live.ResidentView v, BoutView b, Live.IValeMoves mv)
+        void StartShow(int i, ResidentView v, BoutView b, IValeMoves mv)
         {
             if (b.Partner < 0 || b.Partner >= _views.Count || b.Partner == i || _mvOff) return;
             var partner = _views[b.Partner];
@@ -2437,7 +2449,7 @@ namespace Buddies.Evolution.View
         }
 
         /// <summary>How much of a move to play: none at fast speed, full near the orbit centre.</summary>
-        int FightDetailFor(Live.ResidentView a, Live.ResidentView b)
+        int FightDetailFor(ResidentView a, ResidentView b)
         {
             // Above 1.5x speed, moves are summon-only (detail 0).
             if (_speed > 1.5) return 0;
@@ -2448,7 +2460,7 @@ namespace Buddies.Evolution.View
             return (mid - _orbit.Target).sqrMagnitude < 324f ? 2 : 1;
         }
 
-        bool OnScreenView(Live.ResidentView v)
+        bool OnScreenView(ResidentView v)
         {
             if (_cam == null) return true;
             Vector3 p = _cam.WorldToViewportPoint(v.Head);
@@ -2526,7 +2538,7 @@ namespace Buddies.Evolution.View
             ContestTurnsQueued++;
         }
 
-        Live.ResidentView RosterOfView(string seed)
+        ResidentView RosterOfView(string seed)
         {
             int i = RosterOf(seed);
             if (i < 0 || i >= _views.Count) return null;
@@ -2566,7 +2578,7 @@ namespace Buddies.Evolution.View
             ContestTurnsPlayed++;
         }
 
-        void PlayTurn(Live.IEvoMoves mv, Live.ResidentView a, Live.ResidentView b, int slot, int damage, int react,
+        void PlayTurn(Live.IEvoMoves mv, ResidentView a, ResidentView b, int slot, int damage, int react,
                       Pixels.Entity war, string label, int turn, int detail)
         {
             // A negative slot is shown as a guard, slot 4, the same as a real guard.
@@ -2665,7 +2677,7 @@ namespace Buddies.Evolution.View
             }
         }
 
-        static void Puff(Live.ResidentView v, float k)
+        static void Puff(ResidentView v, float k)
         {
             if (v == null || v.Puppet || v.Actor == null) return;
             Transform t = v.ActRoot;

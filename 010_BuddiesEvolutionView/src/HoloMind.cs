@@ -442,7 +442,7 @@ public sealed class HoloMind
         if (mode != M_SIGNALS) { Shells(c, mode, sel); }
         if (mode == M_GENES || mode == M_STRUCTURE) { Kin(c, mode, sel); }
         Tracts(c, T, mode, sel);
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         // the strongest incoming synapse of each active cell
         int rb = 0;
         // The synapse line budget is counted in drawn lines, dimmed ones included. Low-quality
@@ -522,7 +522,7 @@ public sealed class HoloMind
             c.FillCircle(_sx[i], _sy[i], rr, Canvas2D.Hsla(hue, sat, 60 + a * 26, Mathf.Min(1, al)));
             if (a > 0.55f && vl > 0.5f) { c.FillCircle(_sx[i], _sy[i], rr * 0.5f, Canvas2D.Hsla(hue, 95, 92, Mathf.Min(1, a * 0.7f * vl))); }
         }
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
         LblSize = Mathf.Round(ch * 0.028f * Mathf.Clamp(Mathf.Sqrt(Zoom), 0.85f, 1.6f));
         for (int i = 0; i < _nlp; i++)
         {
@@ -617,7 +617,7 @@ public sealed class HoloMind
     // An arc from each copy back to the lobe it was copied from.
     private void Kin(Canvas2D c, int mode, int sel)
     {
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         for (int i = 0; i < _L; i++)
         {
             int ps = _parentIx[i];
@@ -635,12 +635,12 @@ public sealed class HoloMind
             c.Quad(a.X, a.Y, ex + nx * bulge, ey + ny * bulge, bq.X, bq.Y, Canvas2D.Hsla(hue, 95, 72, 0.42f * k * dim), 1.3f);
             c.FillCircle(bq.X, bq.Y, 2.6f, Canvas2D.Hsla(hue, 100, 84, 0.7f * k * dim));
         }
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
     }
 
     private void Tracts(Canvas2D c, float T, int mode, int sel)
     {
-        c.SetBlend(Canvas2D.Blend.Add);
+        c.SetBlend(Canvas2D.Blend.Lighter);
         for (int i = 0; i < _nf; i++)
         {
             int fr = _fa[i], to = _fb[i];
@@ -688,7 +688,7 @@ public sealed class HoloMind
                 c.FillCircle(xp2, yp2, 1.4f + act * 2.6f, Canvas2D.Hsla(hue, 100, 84, act * 0.85f * dim));
             }
         }
-        c.SetBlend(Canvas2D.Blend.Alpha);
+        c.SetBlend(Canvas2D.Blend.Over);
     }
 
     private static void Grid(Canvas2D c, float cx, float cy, float sx, float sy, float ct, float T, float H)

@@ -1,5 +1,6 @@
 using UnityEngine;
 using Buddies.Evolution.Organism;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View
 {

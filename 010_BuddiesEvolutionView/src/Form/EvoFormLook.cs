@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Text;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Evolution.View.Form
 {

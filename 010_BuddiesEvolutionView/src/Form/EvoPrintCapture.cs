@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Body.Print;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.PeldeMex;
 using UnityEngine;
 

@@ -3,9 +3,12 @@
 // Nothing here is a wireframe edge: a line is a leg, a joint, a ridge, a vein, or a rim.
 using System.Collections.Generic;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Evolution.View.EvoEngine;
 using Buddies.Evolution.View.Stage;
 using UnityEngine;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Form
 {

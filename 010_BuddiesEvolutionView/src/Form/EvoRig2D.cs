@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Evolution.View.Form
 {
@@ -121,7 +122,7 @@ namespace Buddies.Evolution.View.Form
                     double headCosCap = headX + swayCap * .4;
                     double ex3 = headCosCap + (side * System.Math.Cos(a0) * erX * wsc + sd2 * .2) * rH;
                     double ey3 = headCy + System.Math.Sin(a0) * erX * rH;
-                    Rig2D.RotAbout(ex3, ey3, headCosCap, headCy, headT, ref rx, ref ry);
+                    Rig2D.RotAbout(ex3, ey3, headCosCap, headCy, headT, out rx, out ry);
                     ears[i2] = new RigEar { x = rx, y = ry, r = earRx * (1 - System.Math.Max(0, side * sd2) * .3) * (1 + side * ea2), sgn = side, rot = headT + side * (lo * 1.3 - up * .18), squash = 1 - lo * .4 + up * .16 };
                 }
                 // A zero blink rate falls back to a period of 3.6, which also prevents dividing by

@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Evolution.View.Form
 {

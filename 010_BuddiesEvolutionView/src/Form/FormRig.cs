@@ -1,6 +1,6 @@
 // The form rig: plain data records filled by the painter and read by the projection.
-using Buddies.Body.Addressable;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Evolution.View.EvoEngine;
 
 namespace Buddies.Evolution.View.Form

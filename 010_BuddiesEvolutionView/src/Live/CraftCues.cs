@@ -1,6 +1,7 @@
 using System;
 using Buddies.Body.Kit;
 using Buddies.Evolution.Organism;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -101,7 +102,7 @@ namespace Buddies.Evolution.View.Live
             if (act == CraftAct.SURVEY || act == CraftAct.LOOK) return 1.6f;
             return 2.5f;
         }
-        static bool LoopAct(int act) { return act == CraftAct.SIT || act == CraftAct.SLIDE || act == CraftAct.SWING || act == CraftAct.PUSH || act == CraftAct.KITE; }
+        static bool LoopAct(int act) { return act == CraftAct.SIT || act == CraftAct.SLIDE || act == CraftAct.SWING || act == CraftAct.PUSH || act == CraftAct.FLY; }
 
         /// <summary>
         /// Yield hands the expression slot to something else and blocks new clips from this class
@@ -152,7 +153,7 @@ namespace Buddies.Evolution.View.Live
                     int group = GroupOfAct(desired, rounds);
                     // A learner is only looked up for long teach acts. Acts of 9 rounds or fewer
                     // use the make group instead (see GroupOfAct).
-                    _learner = desired == CraftAct.TEACH && rounds > 9 ? Reports.LearnerOf(sim) : -1;
+                    _learner = desired == CraftAct.MAKE && rounds > 9 ? Reports.LearnerOf(sim) : -1;
                     if (desired == CraftAct.TINKER) TinkerKinds(sim, vs, a);
                     Hooks(desired, a);
                     // A looping clip already running for the same group is left alone, so a new
@@ -221,7 +222,7 @@ namespace Buddies.Evolution.View.Live
         {
             switch (act)
             {
-                case CraftAct.TEACH: return rounds <= 9 ? _gMake : _gTeach;
+                case CraftAct.MAKE: return rounds <= 9 ? _gMake : _gTeach;
                 case CraftAct.TINKER: return _gTinker;
                 case CraftAct.STUDY: return _gStudy;
                 case CraftAct.SURVEY: return _gSurvey;
@@ -232,7 +233,7 @@ namespace Buddies.Evolution.View.Live
                 case CraftAct.SLIDE: return _gSlide;
                 case CraftAct.SWING: return _gSwing;
                 case CraftAct.PUSH: return _gPush;
-                case CraftAct.KITE: return _gFly;
+                case CraftAct.FLY: return _gFly;
                 case CraftAct.LOOK: return _gLook;
                 default: return -1;
             }
@@ -287,11 +288,11 @@ namespace Buddies.Evolution.View.Live
 
         int LabelLoop(Sim sim, ValeShared vs, CraftLife L, bool any, CraftActView a, GroundRead g, ActorView v)
         {
-            if (any && a.Act == CraftAct.GIVE && L.Gift != null && !v.Walking) return _gGive;
+            if (any && a.Act == CraftAct.GIVING && L.Gift != null && !v.Walking) return _gGive;
             // Seat comes from States earlier in the same tick, so this relies on States running
             // before LabelLoop.
             if (Seat) return _gSeated;
-            if (any && a.Act == CraftAct.HUNT && v.Walking) return _gHunt;
+            if (any && a.Act == CraftAct.HUNTING && v.Walking) return _gHunt;
             int want = -1;
             if (g.Has && v.Walking && g.Grade >= 0.45) want = _gClimb;
             else if (g.Has && g.Wading && !Slide) want = _gWade;
@@ -335,7 +336,7 @@ namespace Buddies.Evolution.View.Live
         void States(Sim sim, ValeShared vs, CraftLife L, bool any, CraftActView a, bool held)
         {
             int act = any ? a.Act : CraftAct.NONE;
-            Slide = act == CraftAct.SLIDE && a.Owned; Fly = act == CraftAct.KITE && a.Owned;
+            Slide = act == CraftAct.SLIDE && a.Owned; Fly = act == CraftAct.FLY && a.Owned;
             if (act == CraftAct.SWING && a.Owned)
             { Swing = true; SwingThing = a.Thing; SwingX = a.X; SwingY = a.Y; }
             // The seat only counts when the creature is within SEAT_AT_U of the seat point. With
@@ -344,9 +345,9 @@ namespace Buddies.Evolution.View.Live
             { Seat = true; SeatX = a.X; SeatY = a.Y; }
             if (!held) return;
             PropRecipe = PropOf(sim, any, a, out PropThing, out PropFull, out PropDesign, out PropHue);
-            if (PropRecipe == CraftRecipes.CRAFTED_TRINKET)
+            if (PropRecipe == Recipe.TRINKET)
             {
-                HoldUp = act == CraftAct.GIVE ? 0.22f : 0.08f; HoldFwd = 0.08f;
+                HoldUp = act == CraftAct.GIVING ? 0.22f : 0.08f; HoldFwd = 0.08f;
             }
         }
 
@@ -358,10 +359,10 @@ namespace Buddies.Evolution.View.Live
             if (L == null || vs == null || vs.Craft == null) return -1;
             // A held gift takes priority over whatever is carried and is always shown as a crafted
             // trinket.
-            if (L.Gift != null) { design = L.Gift.Craft; hue = L.Gift.Hue; return CraftRecipes.CRAFTED_TRINKET; }
+            if (L.Gift != null) { design = L.Gift.Craft; hue = L.Gift.Hue; return Recipe.TRINKET; }
             bool owned = any && a.Owned;
             // While flying a kite nothing is held. While sliding only carry kind 14 is held.
-            if (a.Carrying < 0 || (owned && a.Act == CraftAct.KITE) || (owned && a.Act == CraftAct.SLIDE && a.Carrying != 14)) return -1;
+            if (a.Carrying < 0 || (owned && a.Act == CraftAct.FLY) || (owned && a.Act == CraftAct.SLIDE && a.Carrying != 14)) return -1;
             thing = L.Holding; full = L.CupFull;
             return a.Carrying;
         }
@@ -376,7 +377,7 @@ namespace Buddies.Evolution.View.Live
             float climb = Reach((float)u);
             switch (a.Act)
             {
-                case CraftAct.TEACH:
+                case CraftAct.MAKE:
                 {
                     double h = WorkH(a.Recipe, a.Thing, vs);
                     Gaze(a.X, a.Y, h); SetAim(a.X, a.Y, h);
@@ -464,7 +465,7 @@ namespace Buddies.Evolution.View.Live
         {
             _tk0 = -1; _tk1 = -1;
             var spec = CraftRecipes.Of(a.Recipe);
-            if (a.Recipe == CraftRecipes.CRAFTED_TRINKET)
+            if (a.Recipe == Recipe.TRINKET)
             {
                 int p0, p1;
                 if (Reports.TrinketPawsOf(sim, out p0, out p1)) { _tk0 = p0; _tk1 = p1; }
@@ -483,10 +484,10 @@ namespace Buddies.Evolution.View.Live
         {
             switch (act)
             {
-                case CraftAct.TEACH: CraftSounds.Hook(CraftSounds.MAKE, a.X, a.Y, 0.6f); break;
+                case CraftAct.MAKE: CraftSounds.Hook(CraftSounds.MAKE, a.X, a.Y, 0.6f); break;
                 case CraftAct.SLIDE: CraftSounds.Hook(CraftSounds.SLIDE, a.X, a.Y, 0.8f); break;
                 case CraftAct.SWING: case CraftAct.PUSH: CraftSounds.Hook(CraftSounds.SWING, a.X, a.Y, 0.5f); break;
-                case CraftAct.KITE: CraftSounds.Hook(CraftSounds.KITE, a.X, a.Y, 0.5f); break;
+                case CraftAct.FLY: CraftSounds.Hook(CraftSounds.KITE, a.X, a.Y, 0.5f); break;
             }
         }
 

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

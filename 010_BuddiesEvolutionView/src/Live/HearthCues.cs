@@ -4,6 +4,7 @@ using Buddies.Body;
 using Buddies.Body.Kit;
 using Buddies.PeldeMex;
 using Buddies.Evolution.Organism;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {

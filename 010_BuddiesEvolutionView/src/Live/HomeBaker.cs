@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
-using Buddies.Habitat.Kit.Vale;
 using UnityEngine;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -6,6 +6,8 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live
 {

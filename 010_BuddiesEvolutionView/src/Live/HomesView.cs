@@ -9,6 +9,9 @@ using Buddies.Evolution.View.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Terrain = Buddies.Habitat.Kit.ValeMath.Terrain;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

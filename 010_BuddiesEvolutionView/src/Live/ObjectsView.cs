@@ -7,6 +7,8 @@ using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
 using ValeMath = Buddies.Habitat.Kit.ValeMath;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live;
 

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -4,6 +4,8 @@ using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using UnityEngine;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -6,6 +6,9 @@ using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Math = System.Math;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

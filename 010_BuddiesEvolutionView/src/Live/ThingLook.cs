@@ -7,6 +7,7 @@ using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
 using K = Buddies.Habitat.Kit.ValeMath;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {

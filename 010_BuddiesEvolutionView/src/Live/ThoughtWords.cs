@@ -205,12 +205,12 @@ namespace Buddies.Evolution.View.Live
             for (int k = 0; k < MOODS.Length; k++) if (MOODS[k] == mood) { col = k; break; }
             // A mood outside MOODS is built fresh each call and never cached, so arbitrary mood
             // strings cannot grow the table.
-            if (col < 0) return Words.Stage(Stage(s)) + "  -  " + mood.ToUpperInvariant();
+            if (col < 0) return Buddies.UI.Words.Stage(Stage(s)) + "  -  " + mood.ToUpperInvariant();
 
             var cached = _captions[rowFor, col];
             if (cached != null) return cached;
 
-            var caption = Words.Stage(Stage(s)) + "  -  " + mood.ToUpperInvariant();
+            var caption = Buddies.UI.Words.Stage(Stage(s)) + "  -  " + mood.ToUpperInvariant();
             _captions[rowFor, col] = caption;
             return caption;
         }
@@ -270,7 +270,7 @@ namespace Buddies.Evolution.View.Live
             WildsTables();
 
             WildsActView enc = default(WildsActView);
-            if (Reports.WildsActOf(s, ref enc))
+            if (Reports.WildsActOf(s, out enc))
             {
                 // A species outside the nine per-species tables gets k = -1, which selects the
                 // generic wording rather than another species' name.
@@ -427,7 +427,7 @@ namespace Buddies.Evolution.View.Live
             HearthActView h = default(HearthActView);
             // The return value is ignored. A default view has Act 0, which falls through to the
             // carry and location checks.
-            Reports.HearthActOf(s, ref h);
+            Reports.HearthActOf(s, out h);
             if (h.Act != 0)
             {
                 Dwelling home = HomeIn(v, h.Home);
@@ -505,7 +505,7 @@ namespace Buddies.Evolution.View.Live
                 if (home != null && home.Owner == s.GenomeSeed)
                 {
                     WildsActView wa = default(WildsActView);
-                    if (v.Wilds != null && Reports.WildsActOf(s, ref wa) && wa.Act == 7)
+                    if (v.Wilds != null && Reports.WildsActOf(s, out wa) && wa.Act == 7)
                         return _shelterHome[ThemeOf(v), KindNow(v)];
                 }
                 else if (home != null && !home.Memorial)
@@ -662,7 +662,7 @@ namespace Buddies.Evolution.View.Live
             CraftTables();
             var life = s.Craft;
             CraftActView c = default(CraftActView);
-            if (Reports.CraftActOf(s, ref c) && c.Act != 0)
+            if (Reports.CraftActOf(s, out c) && c.Act != 0)
             {
                 switch (c.Act)
                 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Buddies.Evolution.View.Stage;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -4,6 +4,9 @@ using Buddies.Evolution.Organism;
 using Buddies.Evolution.View;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -162,7 +165,7 @@ namespace Buddies.Evolution.View.Live
             for (int i = 0; i < n; i++)
             {
                 ThingView tv;
-                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != RecipeBook.WAYS) continue;
+                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != Recipe.STONES) continue;
                 int ci = Ground.ChannelOf(v, tv.X, tv.Y);
                 double depth = ci >= 0 ? Ground.FordDepth(v, ci) : 0;
                 double surf = Ground.SurfaceAt(v, tv.X, tv.Y);

@@ -5,6 +5,7 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -1,5 +1,4 @@
 using Buddies.Evolution.View.Stage;
-using Buddies.Habitat.Kit.Props;
 
 namespace Buddies.Evolution.View.Live
 {

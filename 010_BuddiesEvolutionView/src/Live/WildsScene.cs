@@ -4,6 +4,7 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using UnityEngine;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {

@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Look = Buddies.Habitat.Kit.ValeLook;
 using Lay = Buddies.Habitat.Kit.ValeLayout;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Stage
 {
