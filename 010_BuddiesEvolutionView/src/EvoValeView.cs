@@ -22,6 +22,7 @@ using BodyTraces = Buddies.Habitat.Live.BodyTraces;
 using ValeView = Buddies.Habitat.Stage.ValeView;
 using ValeOrbit = Buddies.Habitat.Stage.ValeOrbit;
 using ValeFx = Buddies.Habitat.Stage.ValeFx;
+using ResidentExpr = Buddies.Habitat.Live.ResidentExpr;
 
 namespace Buddies.Evolution.View
 {
@@ -1277,9 +1278,9 @@ namespace Buddies.Evolution.View
                 int fired = rv.Expr.LastFired;
                 if (fired != 0)                       // the body speaks: a mark in reach
                 {
-                    if ((fired & StageDirector.R_MARK) != 0 && sim.MarkIn >= 0 && sim.MarkIn < _markPts.Count)
+                    if ((fired & (1 << ResidentExpr.R_MARK)) != 0 && sim.MarkIn >= 0 && sim.MarkIn < _markPts.Count)
                         _fx.MarkArrive(sim.MarkIn);
-                    if ((fired & StageDirector.R_MEET) != 0) OnMeet(i, rv, sim, now);
+                    if ((fired & (1 << ResidentExpr.R_MEET)) != 0) OnMeet(i, rv, sim, now);
                 }
                 var soc = sim.Soc;                    // the culture: a lesson just landed
                 if (soc != null)
@@ -1296,8 +1297,8 @@ namespace Buddies.Evolution.View
                     {
                         w.Ask = ps.AskRound;
                         int target = RosterOf(ps.AskTo);
-                        rv.Cue(ps.AskKind == BuddyActs.MATCH_KIND_POUNCE ? ValeCue.AskPounce :
-                               ps.AskKind == BuddyActs.MATCH_KIND_SIDE ? ValeCue.AskSide : ValeCue.AskToy);
+                        rv.Cue(ps.AskKind == PlaySlot.BASIC ? ValeCue.AskPounce :
+                               ps.AskKind == PlaySlot.HEAVY ? ValeCue.AskSide : ValeCue.AskToy);
                         if (target >= 0 && target != i && Awake(_views[target]) && !_views[target].InBout)
                         {
                             _views[target].GlanceAt(rv.Head, 1.3f);            // the asker's head
@@ -1333,7 +1334,7 @@ namespace Buddies.Evolution.View
                 {
                     var sim = _views[i].R.Sim;
                     double tu, tv;
-                    if (sim.Alive && sim.LastAction == Buddies.Evolution.Organism.ActionOut.ACT_MARK
+                    if (sim.Alive && sim.LastAction == Buddies.Evolution.Organism.WorldTrack.ACT_MARK
                         && Buddies.Evolution.Organism.World2DStep.MarkPull2D(sim, out tu, out tv))
                     {
                         var near = Buddies.Evolution.Organism.World2DStep.MarkTarget2D(sim);

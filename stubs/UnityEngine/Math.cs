@@ -957,6 +957,7 @@ namespace UnityEngine
     {
         // Left, right, bottom, top, near, far planes of a view-projection matrix.
         public static Plane[] CalculateFrustumPlanes(Camera cam) => CalculateFrustumPlanes(cam.projectionMatrix * cam.worldToCameraMatrix);
+        public static void CalculateFrustumPlanes(Camera cam, Plane[] planes) => CalculateFrustumPlanes(cam).CopyTo(planes, 0);
         public static Plane[] CalculateFrustumPlanes(Matrix4x4 m)
         {
             var rows = new[] { m.GetRow(0), m.GetRow(1), m.GetRow(2), m.GetRow(3) };

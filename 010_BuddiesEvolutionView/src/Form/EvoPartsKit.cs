@@ -387,13 +387,13 @@ sb.Append(FormName).Append(": ").Append(Segments).Append(" seg, cover ").Append(
         // --- factories -----------------------------------------------------
 
         // The bipedal template.
-        public static EvoPlan Bipedal(Buddies.Core.Traits.TraitTree T)
+        public static EvoPlan Bipedal(Buddies.Evolution.Traits.TraitTree T)
         {
             return FromTemplate(BIPEDAL, T);
         }
 
         // A plan from a form's template, with tail and claws from the trait tree.
-        public static EvoPlan FromTemplate(int form, Buddies.Core.Traits.TraitTree T)
+        public static EvoPlan FromTemplate(int form, Buddies.Evolution.Traits.TraitTree T)
         {
             form = Math.Max(0, Math.Min(7, form));
             EvoPlan p = new EvoPlan(); p.Form = form; p.Segments = 1; p.Elongation = 64;
@@ -457,7 +457,7 @@ sb.Append(FormName).Append(": ").Append(Segments).Append(" seg, cover ").Append(
     }
     public sealed class EvoPrintReport
     {
-        public Print.PrintResult R;
+        public Buddies.Body.Print.PrintResult R;
         public int Parts, Kept;
         public long Cells;
         public bool Proven;

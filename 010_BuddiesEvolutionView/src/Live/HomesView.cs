@@ -438,7 +438,7 @@ namespace Buddies.Evolution.View.Live
                 // The piece names run hut_pile_a to hut_pile_f.
                 for (var g = 0; g < hg && g < 6; g++) // at most six logs per pile
                     HomeBake.Lit(cx, HomeLook.Piece("hut_pile_" + (char)('a' + g)), M34.Identity(), false,
-                        HomeLook.Code(BakeView.Def, 0, 0), 0, 0, Color.white, 0, 0, 1, null);
+                        HomeLook.Code(0, 0, 0), 0, 0, Color.white, 0, 0, 1, null);
             }
             KitBake.Into(_hutMesh, cx.Lit, MeshTopology.Triangles);
             if (cx.Boxed) { var hb = cx.Box; hb.Expand(0.5f); _hutMesh.bounds = hb; }

@@ -1171,7 +1171,7 @@ public sealed class ObjectsView : IDisposable
     /// material kinds, or none near, have no site.</summary>
     private static Vector3? IntoSite(Seen rec, ValeShared v, ValeWorld W, ValeMath.Terrain terrain)
     {
-        if (!ObjectLook.IsMaterial(rec.Kind) || v.Structures == null) return null;
+        if (!WorldStep.IsMaterial(rec.Kind) || v.Structures == null) return null;
         float best = 4.4f;
         Vector3? hit = null;
         for (int s = 0; s < v.Structures.Count; s++)

@@ -112,7 +112,7 @@ namespace Buddies.Evolution.View.Live
             _owned.Add(_mesh);
             // The mesh bounds cover the whole world plus 80 units, so culling never drops the pool
             // even though every vertex starts at the origin.
-            float span = W.Span * 2f + 80f;
+            float span = (float)W.Span * 2f + 80f;
             buf.Into(_mesh, UnityEngine.MeshTopology.Triangles,
                 new UnityEngine.Bounds(new UnityEngine.Vector3(0, 10, -W.Cz), new UnityEngine.Vector3(span, 60, span)));
             _r = WildsLook.Renderer(_root, "wilds-sky", _mesh, _mat);
@@ -147,7 +147,7 @@ namespace Buddies.Evolution.View.Live
             float dim = WildsLook.DIM[k] + (WildsLook.DIM[nx] - WildsLook.DIM[k]) * bl;
             float mist = WildsLook.MIST[k] + (WildsLook.MIST[nx] - WildsLook.MIST[k]) * bl;
             // Y is negated when moving the sim's wind into view space.
-            var dir = new UnityEngine.Vector2(Now.WindDx, -Now.WindDy);
+            var dir = new UnityEngine.Vector2((float)Now.WindDx, (float)-Now.WindDy);
             if (_first)
             {
                 _first = false;

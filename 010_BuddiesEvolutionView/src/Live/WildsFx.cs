@@ -462,7 +462,7 @@ namespace Buddies.Evolution.View.Live
             for (int i = 0; i < pix.Length; i++) pix[i] = new Color32(255, 255, 255, 0);
             for (int g = 0; g < 16; g++)
             {
-                var rows = Buddies.Evolution.View.Stage.ValeFont.Glyph("01<>{}[]#+=/*:|%"[g]);
+                var rows = Buddies.Habitat.Stage.ValeFont.Glyph("01<>{}[]#+=/*:|%"[g]);
                 int cx = (g % 4) * 8, cy = (g / 4) * 8;
                 for (int r = 0; r < 7; r++)
                     for (int c = 0; c < 5; c++)

@@ -1,0 +1,47 @@
+using System;
+using Buddies.Body;
+using Buddies.Habitat.Live;
+using UnityEngine;
+using Entity = Buddies.Evolution.Pixels.Entity;
+
+namespace Buddies.Evolution.View.Live
+{
+    /// <summary>The evolution vale's move player hook: EvoMovePlayer (011) registers here;
+    /// null leaves the bodies playing their own clips and the summons firing at once.</summary>
+    public static class ValeMoves
+    {
+        public static IValeMoves Impl;
+    }
+
+    /// <summary>A move player that plays a contest turn's war read and reports its strikes.</summary>
+    public interface IEvoMoves : IValeMoves
+    {
+        bool PlayWar(ResidentView shower, ResidentView receiver, int playSlot, Entity war, int react, int detail, bool summonAtStrike);
+        /// <summary>Called at each strike with shower, receiver, play slot and whether it is a guard show.</summary>
+        Action<ResidentView, ResidentView, int, bool> Strike { get; set; }
+        long StartedCount { get; }
+        long FinishedCount { get; }
+        long StrikeCount { get; }
+        string LastIdentity { get; }
+        int LastDetail { get; }
+    }
+
+    /// <summary>What the open vale lends the move player: the parts kit and tune its bodies are
+    /// built from, the camera, and the ground under a point. Set by EvoValeView while a vale is
+    /// open; Prepared once the player took the camera.</summary>
+    public static class EvoMoveHost
+    {
+        public static PartsKit Kit;
+        public static BuddyTuneFile Tune;
+        public static Camera Eye;
+        public static Func<Vector3, float> Ground;
+        public static bool Prepared;
+
+        /// <summary>The ground height under p; 0 while no vale lends its ground.</summary>
+        public static float GroundAt(Vector3 p)
+        {
+            var g = Ground;
+            return g != null ? g(p) : 0f;
+        }
+    }
+}
