@@ -23,6 +23,7 @@ using ValeView = Buddies.Habitat.Stage.ValeView;
 using ValeOrbit = Buddies.Habitat.Stage.ValeOrbit;
 using ValeFx = Buddies.Habitat.Stage.ValeFx;
 using ResidentExpr = Buddies.Habitat.Live.ResidentExpr;
+using LifeHash = Buddies.Habitat.Live.LifeHash;
 
 namespace Buddies.Evolution.View
 {

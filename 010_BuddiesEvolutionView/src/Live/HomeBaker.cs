@@ -172,7 +172,7 @@ namespace Buddies.Evolution.View.Live
                     mask |= 1UL << p;
                     setN++;
                     M34 crook = Crook(d.Id, p, neat, k, knob);
-                    HomeBake.Lit(x, k, crook, true, HomeLook.Code(slot, role), role == 2 ? 0f : 1f,
+                    HomeBake.Lit(x, k, crook, true, HomeLook.Code(slot, role, 0), role == 2 ? 0f : 1f,
                         x.Memorial ? 2 : 0, Color.white, 0, doorD, holeHalf, null);
                     if (!x.Memorial) Twins(x, nm, crook, role, doorD, holeHalf, p);
                     // The centre of the tilted mesh is taken through the same crook, so PartC
@@ -186,7 +186,7 @@ namespace Buddies.Evolution.View.Live
                     // Unfinished parts are drawn as wireframe untilted, since they have no
                     // neatness to tilt by.
                     HomeBake.Wire(x, HoloWire.Of(k), M34.Identity(), true,
-                        HomeLook.Code(slot, role), Color.white, _lanes);
+                        HomeLook.Code(slot, role, 0), Color.white, _lanes);
                 }
             }
             string key = HomeForm.KEYS[form];
@@ -195,7 +195,7 @@ namespace Buddies.Evolution.View.Live
             if (stage >= 1)
             {
                 HomeBake.Lit(x, HomeLook.Piece("home_" + key + "_floor"), M34.Identity(), true,
-                    HomeLook.Code(slot, 0), 1f, x.Memorial ? 2 : 0, Color.white, 0, 0, 1, null);
+                    HomeLook.Code(slot, 0, 0), 1f, x.Memorial ? 2 : 0, Color.white, 0, 0, 1, null);
                 CutCap(x, form, slot);
             }
 
@@ -203,10 +203,10 @@ namespace Buddies.Evolution.View.Live
             {
                 KitMeshData ring = HomeLook.Piece("home_" + key + "_ring_hue");
                 if (ring != null) HomeBake.Glow(x, ring, M34.Identity(), true,
-                    HomeLook.Code(slot, 2), x.OwnerLight, 0.11f, 0, 1, null);
+                    HomeLook.Code(slot, 2, 0), x.OwnerLight, 0.11f, 0, 1, null);
                 KitMeshData eye = HomeLook.Piece("home_" + key + "_eye_seam");
                 if (eye != null) HomeBake.Glow(x, eye, M34.Identity(), true,
-                    HomeLook.Code(slot, 2), x.GroupLight, 0.29f, 0, 1, null);
+                    HomeLook.Code(slot, 2, 0), x.GroupLight, 0.29f, 0, 1, null);
                 Ornaments(x, form, slot, holeD, holeHalf, false);
             }
             else if (stage >= 3)
@@ -244,13 +244,13 @@ namespace Buddies.Evolution.View.Live
             // 2 gives 0.236.
             float phase = p * 0.618034f % 1f;
             KitMeshData hue = HomeLook.Piece(nm + "_hue");
-            if (hue != null) HomeBake.Glow(x, hue, m, true, HomeLook.Code(x.Slot, role), x.OwnerLight,
+            if (hue != null) HomeBake.Glow(x, hue, m, true, HomeLook.Code(x.Slot, role, 0), x.OwnerLight,
                 phase, doorD, doorHalf, null);
             KitMeshData seam = HomeLook.Piece(nm + "_seam");
-            if (seam != null) HomeBake.Glow(x, seam, m, true, HomeLook.Code(x.Slot, role), x.GroupLight,
+            if (seam != null) HomeBake.Glow(x, seam, m, true, HomeLook.Code(x.Slot, role, 0), x.GroupLight,
                 phase, doorD, doorHalf, null);
             KitMeshData glow = HomeLook.Piece(nm + "_glow");
-            if (glow != null) HomeBake.Glow(x, glow, m, true, HomeLook.Code(x.Slot, role), Color.white,
+            if (glow != null) HomeBake.Glow(x, glow, m, true, HomeLook.Code(x.Slot, role, 0), Color.white,
                 phase, doorD, doorHalf, null);
             KitMeshData pane = HomeLook.Piece(nm + "_pane_glow");
             // Pane glow is coded with extra channel 1 to tell it apart from the other twins.
@@ -274,7 +274,7 @@ namespace Buddies.Evolution.View.Live
                 float phase = i * 0.37f % 1f;
                 if (twin == 0)
                 {
-                    HomeBake.Lit(x, k, M34.Identity(), true, HomeLook.Code(slot, role),
+                    HomeBake.Lit(x, k, M34.Identity(), true, HomeLook.Code(slot, role, 0),
                         role == 2 ? 0f : 0.8f, memorial ? 2 : 0, Color.white, 0, dD, doorHalf, null);
                     // Vents get an ember blob hovering 1.2 units above the top centre of their
                     // mesh.
@@ -289,7 +289,7 @@ namespace Buddies.Evolution.View.Live
                 }
                 else if (memorial) { }
                 else if (twin == 1)
-                    HomeBake.Glow(x, k, M34.Identity(), true, HomeLook.Code(slot, role), x.OwnerLight,
+                    HomeBake.Glow(x, k, M34.Identity(), true, HomeLook.Code(slot, role, 0), x.OwnerLight,
                         phase, dD, doorHalf, null);
                 else if (twin == 2)
                     HomeBake.Glow(x, k, M34.Identity(), true, HomeLook.Code(slot, role, 2), x.GroupLight,
@@ -311,9 +311,9 @@ namespace Buddies.Evolution.View.Live
             // With no standing segment, every cap triangle would be dropped, so nothing is baked.
             if (!any) return;
             if (cap != null) HomeBake.Lit(x, cap, M34.Identity(), true,
-                HomeLook.Code(slot, 3), 0.4f, 0, Color.white, 0, 0, 1, KeepBySeg(cap));
+                HomeLook.Code(slot, 3, 0), 0.4f, 0, Color.white, 0, 0, 1, KeepBySeg(cap));
             if (capG != null) HomeBake.Glow(x, capG, M34.Identity(), true,
-                HomeLook.Code(slot, 3), Color.white, 0.50f, 0, 1, KeepBySeg(capG));
+                HomeLook.Code(slot, 3, 0), Color.white, 0.50f, 0, 1, KeepBySeg(capG));
         }
 
         /// <summary>Whether a segment's wall still stands.</summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Buddies.Body;
 using Buddies.Habitat.Kit;
-using Buddies.Habitat.Kit.ValeMath;
+using static Buddies.Habitat.Kit.ValeMath;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
 using UnityEngine;

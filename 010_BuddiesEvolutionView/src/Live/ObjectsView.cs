@@ -481,7 +481,7 @@ public sealed class ObjectsView : IDisposable
             cv.FillText("READY", 64, 80, 20, true, line);
         }
         // Each panel texture is made once per kind and kept until Dispose.
-        hit = ValePaint.ToTexture(cv, mip: true, linear: false, "disp-panel-" + kind);
+        hit = ValePaint.ToTexture(cv, true, false, "disp-panel-" + kind);
         _owned.Add(hit);
         _panelTex[kind] = hit;
         return hit;
@@ -604,8 +604,8 @@ public sealed class ObjectsView : IDisposable
         _pileSolidR = Go("pile", _cairn.transform, _pileSolid, Lit("cairn-piece")).GetComponent<MeshRenderer>();
         _pileHoloMat = HoloKit.Fill("cairn-blueprint", _owned);
         _pileHoloR = Go("pile-blueprint", _cairn.transform, _pileHolo, _pileHoloMat).GetComponent<MeshRenderer>();
-        _pileB = KitBake.Stream("cairn-pile");
-        _pileHB = KitBake.Stream("cairn-blueprint");
+        _pileB = KitBake.Stream("cairn-pile", true);
+        _pileHB = KitBake.Stream("cairn-blueprint", true);
         _cairn.SetActive(false);
     }
     public int PileN => _cairnN;

@@ -66,7 +66,7 @@ namespace Buddies.Evolution.View.Live
             if (culled) GeometryUtility.CalculateFrustumPlanes(cam, _planes);
             int n = Math.Min(TILE_H, Hearth.HomeCount(v));
             int used = 0;
-            for (int s = 0; s < n && used < HomeLook.PAPER_READS_PER_FRAME; s++)
+            for (int s = 0; s < n && used < 2; s++)
             {
                 // Tiles still waiting don't use up the per-frame read budget, so later slots can
                 // still be read this frame.

@@ -114,7 +114,7 @@ namespace Buddies.Evolution.View.Live
             // even though every vertex starts at the origin.
             float span = (float)W.Span * 2f + 80f;
             buf.Into(_mesh, UnityEngine.MeshTopology.Triangles,
-                new UnityEngine.Bounds(new UnityEngine.Vector3(0, 10, -W.Cz), new UnityEngine.Vector3(span, 60, span)));
+                new UnityEngine.Bounds(new UnityEngine.Vector3(0, 10, -(float)W.Cz), new UnityEngine.Vector3(span, 60, span)));
             _r = WildsLook.Renderer(_root, "wilds-sky", _mesh, _mat);
             // Hidden until an Update finds a precipitation mode.
             _r.enabled = false;   // hidden until an Update finds a precipitation mode

@@ -161,7 +161,7 @@ namespace Buddies.Evolution.View.Live
             int rebuilt = 0;
             // The opening frame may bake a whole burst; later frames bake at most one way each, so
             // changes spread over frames.
-            int cap = openFrame ? ThingsView.REBUILDS : 1;
+            int cap = openFrame ? MAX : 1;
             for (int i = 0; i < n; i++)
             {
                 ThingView tv;
@@ -208,12 +208,8 @@ namespace Buddies.Evolution.View.Live
                 (0.55f + (_look != null ? (float)_look.Glow * 0.45f : 0.45f))
                 * UnityEngine.Mathf.Clamp(ThingLook.KGlow, 0f, 2f));
             HomeLook.SetPulse(_mWire, HomeLook.HoloPulse);
-            _mWire.SetFloat(ValeIds.Opacity,
-                HomeLook.WireOpacity(HomeLook.Attr("thing|ways|plan|altOp",
-                    HomeLook.PATHWAY.GetFloat("altOp"))) * ThingLook.KWire);
-            _mOutline.SetFloat(ValeIds.Opacity,
-                HomeLook.Attr("thing|ways|outline|altOp",
-                    HomeLook.PATHWAY.GetFloat("altOp")) * UnityEngine.Mathf.Clamp(ThingLook.KWire, SUNK_LIFT, 2f));
+            _mWire.SetFloat(ValeIds.Opacity, 0.3f * ThingLook.KWire);
+            _mOutline.SetFloat(ValeIds.Opacity, 0.42f * UnityEngine.Mathf.Clamp(ThingLook.KWire, SUNK_LIFT, 2f));
         }
 
         private Ent Find(int id)
