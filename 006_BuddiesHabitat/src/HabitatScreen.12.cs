@@ -306,7 +306,7 @@ namespace Buddies.Habitat
             if (receiver != null) { dir = receiver.Pos - shower.Pos; dir.y = 0f; }
             bool guard = guardShow || slot == 4;
             var mv = ValeMoves.Impl as ISpeciesMoves;
-            SummonKind kind = guard ? SummonKind.Guard : SummonKind.Attack;
+            SummonKind kind = guard ? SummonKind.Defence : SummonKind.Offence;
             float str = guard ? 0.8f : SummonStrengthOf(slot);
             Live.SummonMove spec = FormSummon.MoveOf(kind, str);
             // With a moves implementation present, the summon is timed to its strike peak and end.

@@ -11,7 +11,7 @@ namespace Buddies.Habitat
 {
     using UI = Buddies.UI.UIKit;
     using Codex = Buddies.Cards.Codex;
-    using Kit = Buddies.UI.Kit;
+    using UKit = Buddies.UI.Kit;
 
     /// <summary>The room with its residents in it: the spoken lines, thoughts and
     /// care glyphs drawn over their heads, and the hosting of the room's interface
@@ -111,7 +111,7 @@ namespace Buddies.Habitat
                 // under the band. It keeps its stack slot, so bubbles pinned this way still stack.
                 if (_topClear > 0 && r.y < _topClear) r.y = _topClear + n * (h0 + 4 * s);
                 GUI.color = new Color(1f, 1f, 1f, alpha * 0.88f);
-                UI.DrawPanel(r, A(ArchiveTheme.P.Deep, 0.82f), A(b.C, 0.55f), Kit.UiSchema.ValeBubble, 9f, 1.5f);
+                UI.DrawPanel(r, A(ArchiveTheme.P.Deep, 0.82f), A(b.C, 0.55f), UKit.UiSchema.ValeBubble, 9f, 1.5f);
                 GUI.color = Color.white;
                 FitLine(r, b.Text, bubbleStyle);
                 // A remark is the same bubble with a tail under it turned at the resident

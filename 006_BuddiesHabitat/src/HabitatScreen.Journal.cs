@@ -62,7 +62,7 @@ namespace Buddies.Habitat
             var ink = P.Ink; var dim = P.Dim; var good = P.Teal; var warn = P.Gold;
             // the fault rides the first row at the strongest register, so a stale inventory never reads as still true
             if (COut.Wilds.Faulted(v))
-                JNote(rows, "THE WILDS ARE PAUSED THIS SESSION - the journal shows them as they stood when they stopped", strong: true);
+                JNote(rows, "THE WILDS ARE PAUSED THIS SESSION - the journal shows them as they stood when they stopped", warn: true);
             if (j == null)
             {
                 JNote(rows, "this vale has no wild life yet", false);
@@ -173,7 +173,7 @@ namespace Buddies.Habitat
                 if (plan > 0) { if (sb.Length > 0) sb.Append(THOUGHT_SELF_SEP); sb.Append("planted ").Append(plan); }
                 if (seen > 0) { if (sb.Length > 0) sb.Append(THOUGHT_SELF_SEP); sb.Append("saw ").Append(seen).Append(seen == 1 ? " seed grow" : " seeds grow"); }
                 JItem(rows, r.Shown, n + " growing", sb.Length > 0 ? sb.ToString() : null,
-                    ArchiveTheme.Rarity(r.Row.Rarity), n > 0 ? good : dim, interactive: true, longV: false);
+                    ArchiveTheme.Rarity(r.Row.Rarity), n > 0 ? good : dim, rawA: true, wrapC: false);
                 named++;
             }
             for (int i = 0; i < j.Gardeners.Count; i++)
@@ -187,7 +187,7 @@ namespace Buddies.Habitat
                 // a known seed may still carry an empty name - guard on the value, not the key
                 if (g.Seed != null && _jNames.TryGetValue(g.Seed, out gone) && !string.IsNullOrEmpty(gone))
                     JItem(rows, _jNames[g.Seed], g.Plants + " growing", "no longer in this vale",
-                        dim, good, interactive: true, longV: false);
+                        dim, good, rawA: true, wrapC: false);
                 else
                     JItem(rows, "a buddy no longer here", g.Plants + " growing", null,
                         dim, good, false, false);
@@ -208,7 +208,7 @@ namespace Buddies.Habitat
                 if (w == null || w.CompanionS < 0 || w.CompanionS >= 9) continue;
                 var r = run.Residents[i];
                 JItem(rows, r.Shown, COut.Species.NAMES[w.CompanionS], null,
-                    ArchiveTheme.Rarity(r.Row.Rarity), good, interactive: true, longV: false);
+                    ArchiveTheme.Rarity(r.Row.Rarity), good, rawA: true, wrapC: false);
                 companioned++;
             }
             if (companioned == 0)
@@ -233,7 +233,7 @@ namespace Buddies.Habitat
                 }
                 if (n > 3) sb.Append("  -  ...");
                 JItem(rows, r.Shown, n + (n == 1 ? " keepsake" : " keepsakes"), sb.ToString(),
-                    ArchiveTheme.Rarity(r.Row.Rarity), good, interactive: true, longV: true);
+                    ArchiveTheme.Rarity(r.Row.Rarity), good, rawA: true, wrapC: true);
                 given++;
             }
             if (given == 0)
@@ -265,7 +265,7 @@ namespace Buddies.Habitat
                 if (CraftText.Learnable(r) && (FirstOf(cr, r) != null || cr.Knowers[r] > 0)) noticed++;
             JHead(rows, "THE CRAFT", noticed + " OF " + inRoom + " THINGS KNOWN", good, dim);
             if (COut.Craft.Faulted(v))
-                JNote(rows, "THE CRAFT IS PAUSED THIS SESSION - its things show as they stood when it stopped", strong: true);
+                JNote(rows, "THE CRAFT IS PAUSED THIS SESSION - its things show as they stood when it stopped", warn: true);
 
             var sb = new StringBuilder(160);
             // the learnable recipes in table order; the bridge (21) has its own row below, the trinket (20) counts
@@ -448,7 +448,7 @@ namespace Buddies.Habitat
             JHead(rows, "THE HOMES", dwellings + (dwellings == 1 ? " HOME" : " HOMES")
                 + (hr.Memorials > 0 ? THOUGHT_SELF_SEP + hr.Memorials + (hr.Memorials == 1 ? " MEMORIAL" : " MEMORIALS") : ""), good, dim);
             if (COut.Hearth.Faulted(v))
-                JNote(rows, "THE HEARTH IS PAUSED THIS SESSION - the homes show as they stood when it stopped", strong: true);
+                JNote(rows, "THE HEARTH IS PAUSED THIS SESSION - the homes show as they stood when it stopped", warn: true);
             var sb = new StringBuilder(96);
             // two passes: the homes first, the memorials after
             for (int pass = 0; pass < 2; pass++)
@@ -483,7 +483,7 @@ namespace Buddies.Habitat
                     sb.Append(THOUGHT_SELF_SEP).Append(HomeText.Many(hm.Decor, "thing", "things"));
                     sb.Append(THOUGHT_SELF_SEP).Append(HomeText.Many(hm.Nights, "night", "nights"));
                     if (hm.Guests > 0) sb.Append(THOUGHT_SELF_SEP).Append(HomeText.Many(hm.Guests, "visit", "visits"));
-                    JItem(rows, name, kind, sb.ToString(), who, kc, interactive: live, longV: true);
+                    JItem(rows, name, kind, sb.ToString(), who, kc, rawA: live, wrapC: true);
                 }
             if (hr.Rows.Count == 0)
                 JNote(rows, hr.NoRoom > 0

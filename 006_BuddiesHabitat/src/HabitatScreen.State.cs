@@ -48,6 +48,13 @@ namespace Buddies.Habitat
         /// <summary>Who owns the press this frame: the chrome, the console's canvas or the world.</summary>
         enum Own { None, Ui, Console, World }
 
+        /// <summary>Wound stages the hurt head reads (Wound.STAGES: 0 open .. 4 scar): a wound
+        /// below Healing is still being mended.</summary>
+        static class WoundStage { public const int Open = 0, Healing = 4; }
+
+        /// <summary>The wound kinds the hurt head names apart (HURT.*).</summary>
+        static class WoundKind { public const int Fracture = HURT.FRACTURE; }
+
         /// <summary>One card of the DEEDS sheet.</summary>
         sealed class DeedCard
         {

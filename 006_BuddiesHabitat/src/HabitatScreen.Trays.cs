@@ -493,7 +493,7 @@ namespace Buddies.Habitat
             if (_tour >= 0) { _tour = -1; return true; }
             // The held object is dropped at the terrain height under its point. The terrain is
             // sampled at the negated z.
-            if (_heldIdx >= 0) { DropHeld(new Vector3(_heldPoint.x, _terrain.Y(_heldPoint.x, -_heldPoint.z), _heldPoint.z)); return true; }
+            if (_heldIdx >= 0) { DropHeld(new Vector3(_heldPoint.x, (float)_terrain.Y(_heldPoint.x, -_heldPoint.z), _heldPoint.z)); return true; }
             if (_sel >= 0) { _sel = -1; _follow = false; return true; }
             return false;
         }
@@ -521,7 +521,7 @@ namespace Buddies.Habitat
         private static void FitLine(Rect r, string text, GUIStyle st)
             => UIKit.Fit(r, text, st, Mathf.Clamp(10.5f * UIKit.Scale / Mathf.Max(1, st.fontSize), 0.62f, 1f));
         // A button row sized for its own label (the buttons wordWrap, so Height is wrong at a width).
-        private static float BtnH(GUIStyle st, float dp)
+        private static float BtnH(GUIStyle st, float dp = 32f)
         {
             bool wasW = st.wordWrap; st.wordWrap = false;
             // Measuring unwrapped at a width of 4000 gives the height of one line of glyphs,

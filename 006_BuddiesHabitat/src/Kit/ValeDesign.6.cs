@@ -58,7 +58,7 @@ namespace Buddies.Habitat.Kit
             var F = new Frontier(c, "fragments", 4);
             var R = F.R;
             R.Base(6);
-            F.Blocks(isles, 7.5, 2, 3, 24);
+            R.Blocks(isles, 7.5, 2, 3, 24);
             // 4225 is the full relief grid (65 × 65 samples); only shelf cells, the bridge and gap
             // area inside land but outside the rectangles, are raised.
             for (int i = 0; i < 4225; i++)
@@ -224,7 +224,7 @@ namespace Buddies.Habitat.Kit
             var F = new Frontier(c, "digital", 4);
             var R = F.R;
             R.Base(3);
-            F.Blocks(isles, 8, 1.4, 3, 26);
+            R.Blocks(isles, 8, 1.4, 3, 26);
             // Same 65 × 65 grid as the fragmented layout, with a lower 1.4 lift to match the
             // shallower base and chasm.
             for (int i = 0; i < 4225; i++) if (shelf(R.X[i], R.Z[i])) R.H[i] += 1.4;

@@ -140,16 +140,16 @@ namespace Buddies.Habitat.Live
         {
             switch (act)
             {
-                case HearthAct.ARRANGING: return 8;
+                case HearthAct.SETIN: return 8;
                 case HearthAct.FUMBLE: return 6;
-                case HearthAct.MAKEBED: return 10;
-                case HearthAct.ARRANGING2: return 10;
+                case HearthAct.MAKE_BED: return 10;
+                case HearthAct.ARRANGE: return 10;
                 case HearthAct.ADMIRE: return 24;
                 case HearthAct.STRETCH: return 12;
                 case HearthAct.PRACTICE: return 8;
                 case HearthAct.WARM: return 36;
                 case HearthAct.TEND: return 10;
-                case HearthAct.GIFTHOME: return 8;
+                case HearthAct.GIFT_HOME: return 8;
                 default: return 12;
             }
         }
@@ -161,7 +161,7 @@ namespace Buddies.Habitat.Live
             {
                 case HearthAct.STRETCH: return 1.0f;
                 case HearthAct.ADMIRE: return 1.5f;
-                case HearthAct.MAKEBED: return 2.0f;
+                case HearthAct.MAKE_BED: return 2.0f;
                 default: return 2.5f;
             }
         }
@@ -297,7 +297,7 @@ namespace Buddies.Habitat.Live
             _kind = -1;
             switch (a.Act)
             {
-                case HearthAct.ARRANGING:
+                case HearthAct.SETIN:
                     switch (Reports.CarryKind(sim))
                     {
                         case ItemKind.Dish: _kind = 0; break;
@@ -308,8 +308,8 @@ namespace Buddies.Habitat.Live
                     // selects variants 0, 1 or 2.
                     return _kind < 0 ? Pick(_gSetIn) : Variant(_gSetIn, _kind);
                 case HearthAct.FUMBLE: return Pick(_gFumble);
-                case HearthAct.MAKEBED: return Pick(_gBed);
-                case HearthAct.ARRANGING2:
+                case HearthAct.MAKE_BED: return Pick(_gBed);
+                case HearthAct.ARRANGE:
                     Dwelling h = HomeById(sim, a.Home);
                     if (h == null || a.Slot < 0
                         || a.Slot >= Hearth.SlotCount(h.Form)) return Pick(_gArrange);
@@ -318,7 +318,7 @@ namespace Buddies.Habitat.Live
                     // Slot height picks the variant: below 0.6 is low (0), below 1.6 is middle
                     // (1), otherwise high (2). For example, a slot at height 1.0 gives variant 1.
                     return Variant(_gArrange, sh < 0.6 ? 0 : (sh < 1.6 ? 1 : 2));
-                case HearthAct.GIFTHOME: return Pick(_gGift);
+                case HearthAct.GIFT_HOME: return Pick(_gGift);
                 case HearthAct.ADMIRE: return Pick(_gAdmire);
                 case HearthAct.STRETCH: return Pick(_gStretch);
                 case HearthAct.PRACTICE: return Pick(_gPractice);
@@ -355,11 +355,11 @@ namespace Buddies.Habitat.Live
                     // Down at the feet: the work is down here.
                     GazeH = 0.15;
                     return;
-                case HearthAct.MAKEBED:
+                case HearthAct.MAKE_BED:
                     // At the bed's height.
                     GazeH = 0.3;
                     return;
-                case HearthAct.ARRANGING:
+                case HearthAct.SETIN:
                     // The duty cycle: the hands reach to the part's height,
                     // and the carried kind shapes the motion.
                     double ph = PartH(h, a.Part);
@@ -389,8 +389,8 @@ namespace Buddies.Habitat.Live
                         return;
                     }
                     return;
-                case HearthAct.ARRANGING2:
-                case HearthAct.GIFTHOME:
+                case HearthAct.ARRANGE:
+                case HearthAct.GIFT_HOME:
                     double oh = SlotH(h, a.Slot);
                     GazeH = oh;
                     SetAim(a.X, a.Y, oh);
@@ -401,7 +401,7 @@ namespace Buddies.Habitat.Live
                     HoldUp = Clamp((float)(oh - 1.05) * 0.6f, -0.7f, 0.9f) * reach;
                     // The gaze only switches to the owner after 55% of the act. An owner who is
                     // not found among the residents leaves the gaze on the slot.
-                    if (a.Act == HearthAct.GIFTHOME && u > 0.55 && h != null)
+                    if (a.Act == HearthAct.GIFT_HOME && u > 0.55 && h != null)
                     {
                         // The gift given: the eyes go to the home's owner.
                         ValeShared shg = sim.World.Shared;
@@ -530,7 +530,7 @@ namespace Buddies.Habitat.Live
             // No null check is made on h here. The only caller reaches it inside an h != null
             // branch.
             return s >= 0 && s < Hearth.SlotCount(h.Form)
-                && Hearth.SLOTS[h.Form][s].Kind == (int)LitKind.Bed;
+                && Hearth.SLOTS[h.Form][s].Kind == SlotKind.BED;
         }
         /// A part's working height, by the kind of part.
         private static double PartH(Dwelling h, int p)

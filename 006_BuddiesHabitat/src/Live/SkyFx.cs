@@ -82,9 +82,9 @@ namespace Buddies.Habitat.Live
                         _owned.Add(_mesh);
                         // Bounds are set by hand because every vertex sits at the origin; computed
                         // bounds would collapse and the mesh would be culled.
-                        float span = W.Span * 2f + 80f;
+                        float span = (float)W.Span * 2f + 80f;
                         b.Into(_mesh, MeshTopology.Triangles, new Bounds(
-                                new Vector3(0f, 10f, -W.Cz), new Vector3(span, 60f, span)));
+                                new Vector3(0f, 10f, -(float)W.Cz), new Vector3(span, 60f, span)));
                         _r = WildsLook.Renderer(_root, "wilds-sky", _mesh, _mat);
                         // Stays hidden until Update finds a precipitation mode with visible
                         // density.
@@ -118,7 +118,7 @@ namespace Buddies.Habitat.Live
                         float mistT = WildsLook.MIST[a] + (WildsLook.MIST[c] - WildsLook.MIST[a]) * bl;
                         // Y is negated so the sim's wind direction matches the engine's ground
                         // axes.
-                        Vector2 dirT = new Vector2(Now.WindDx, -Now.WindDy);
+                        Vector2 dirT = new Vector2((float)Now.WindDx, -(float)Now.WindDy);
                         // The first tick after construction or Release snaps to the target, so
                         // weather never visibly fades in from zero.
                         if (_first)

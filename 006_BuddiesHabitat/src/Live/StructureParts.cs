@@ -764,7 +764,7 @@ namespace Buddies.Habitat.Live
 
         /// <summary>Pushes a builder into a cleared mesh, with 32-bit indices when
         /// the vertex count needs them.</summary>
-        public static void Into(UnityEngine.Mesh m, Stage.ValeMeshBuilder b, UnityEngine.MeshTopology topo)
+        public static void Into(UnityEngine.Mesh m, Stage.ValeMeshBuilder b, UnityEngine.MeshTopology topo = UnityEngine.MeshTopology.Triangles)
         {
             m.Clear();
             if (b.Empty) return;

@@ -77,14 +77,14 @@ namespace Buddies.Habitat.Live
             _K = kits;
 
             _mSolid = ValeMats.Make("ValeLit", "structure-lit", queue: 2000,
-                blend: ValeBlend.Opaque, zw: true, cast: true, cull: CullMode.Off,
+                blend: ValeBlend.Opaque, fog: true, zwrite: true, cull: CullMode.Off,
                 owned: _owned);
             _mSolid.SetVector(ValeIds.Color, Vector4.one);
             // Rim light and see-through support for the solid parts.
             _mSolid.SetFloat(ValeIds.Rim, 1f);
             _mSolid.SetFloat(ValeIds.SeeThrough, 1f);
             _mTwin = ValeMats.Make("ValeGlow", "structure-glow", queue: 2710,
-                blend: ValeBlend.NormalGlow, zw: true, cast: false, cull: CullMode.Off,
+                blend: ValeBlend.NormalGlow, fog: true, zwrite: true, cull: CullMode.Off,
                 owned: _owned);
             _mTwin.SetVector(ValeIds.Color, Vector4.one);
             _mTwin.SetFloat(ValeIds.Opacity, 0.45f);

@@ -742,6 +742,22 @@ namespace Buddies.Habitat.Live
             return n;
         }
 
+        /// <summary>Up to <paramref name="ticks"/> catch-up ticks in a row (on a worker while the
+        /// screen holds the vale Frozen); <paramref name="stop"/> ends it early, and
+        /// <paramref name="done"/> hears the running count after each tick.</summary>
+        public long CatchUp(long ticks, Func<bool> stop, Action<long> done)
+        {
+            long n = 0;
+            while (n < ticks && (stop == null || !stop()))
+            {
+                long k = CatchUpTick();
+                if (k <= 0) break;
+                n += k;
+                if (done != null) done(n);
+            }
+            return n;
+        }
+
         // -------------------------------------------------- ROOM POLICY
 
         public int Adults()
@@ -1027,7 +1043,7 @@ namespace Buddies.Habitat.Live
         }
 
         /// <summary>The actor takes object idx.</summary>
-        public void Take(int idx, Action<bool> done)
+        public void Take(int idx, Action<bool> done = null)
         {
             if (No()) { if (done != null) done(false); return; }
             Enqueue(() => {

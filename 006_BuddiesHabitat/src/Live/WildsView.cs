@@ -262,7 +262,7 @@ namespace Buddies.Habitat.Live
             {
                 _look = look;
                 _matSolid.SetVector(ValeIds.Color, ThreeCol.Int(look.Flora));
-                _matGlow.SetFloat(ValeIds.Opacity, 0.45f + look.Glow * 0.55f);
+                _matGlow.SetFloat(ValeIds.Opacity, 0.45f + (float)look.Glow * 0.55f);
             }
             // See-through is on only when the stage asks for it, parity is off, and at least one
             // resident exists.

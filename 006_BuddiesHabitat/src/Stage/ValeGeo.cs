@@ -91,7 +91,7 @@ namespace Buddies.Habitat.Stage
         }
 
         public static void Sphere(ValeMeshBuilder b, double r, int ws, int hs,
-            ThreeXform xf, Color c, Vector4? u0Const)
+            ThreeXform xf, Color c, Vector4? u0Const = null)
         {
             int[,] g = new int[hs + 1, ws + 1];
             for(int iy = 0; iy <= hs; iy++)
@@ -200,7 +200,7 @@ namespace Buddies.Habitat.Stage
         }
 
         public static void PlaneQuad(ValeMeshBuilder b, double w, double h,
-            ThreeXform xf, Color c, double repU, double repV, Vector4 u1)
+            ThreeXform xf, Color c, double repU = 1, double repV = 1, Vector4 u1 = default)
         {
             int start = b.Count;
             for(int row = 0; row <= 1; row++)

@@ -56,6 +56,7 @@ namespace Buddies.Habitat.Stage
         }
 
         public int V(Vector3 p, Vector3 n, Color c) { return V(p, n, c, Vector4.zero, Vector4.zero, Vector4.zero); }
+        public int V(Vector3 p, Vector3 n, Color c, Vector4 u0, Vector4 u1) { return V(p, n, c, u0, u1, Vector4.zero); }
         /// <summary>
         /// These shorthand overloads fill the normal with Vector3.up and unused UV sets with zero.
         /// </summary>

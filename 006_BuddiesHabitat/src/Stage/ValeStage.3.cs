@@ -255,7 +255,7 @@ namespace Buddies.Habitat.Stage
         // Each pillar reaches the wall top, with a minimum height of 1.
         double pht = Math.Max(1.0, wt - bot);
         ValeGeo.Cylinder(bp, 0.11, 0.11, pht, 8,
-          ThreeXform.Make(px[i][0], bot + pht / 2, px[i][1]), Color.white);
+          ThreeXform.Make(px[i][0], bot + pht / 2, px[i][1], 0, 0, 0, 1, 1, 1), Color.white);
       }
       _mPillars = ValeMats.Make("ValeGlow", "vale-field-pillars", 2732,
         ValeBlend.Normal, false, true, CullMode.Back, _owned);

@@ -324,7 +324,7 @@ public sealed partial class ValeStage
         _mPulses.SetVector(ValeIds.Color, ThreeCol.Int(colHex));
         _mPulses.SetFloat(ValeIds.Opacity, opacity);
         _mPulses.SetFloat(ValeIds.Shape, soft && Fx.softPoints ? 3f : sizeMode == SIZE_WORLD ? 2f : 0f);
-        var r = AddPiece("vale-circuit-pulses", b, MeshTopology.Triangles, 0, _mPulses, cull: true, bounds: new Bounds(ToUnity(0, 2, _W.Cz), new Vector3((float)_W.W + 8, 12, (float)_W.D + 8)));
+        var r = AddPiece("vale-circuit-pulses", b, MeshTopology.Triangles, 0, _mPulses, dynamic: true, bounds: new Bounds(ToUnity(0, 2, _W.Cz), new Vector3((float)_W.W + 8, 12, (float)_W.D + 8)));
         if (r == null) return;
         _pulseMesh = r.GetComponent<MeshFilter>().sharedMesh; _pulseMesh.MarkDynamic();
         _pulseV = new Vector3[n * 4];

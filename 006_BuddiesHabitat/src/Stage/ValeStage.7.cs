@@ -65,14 +65,14 @@ namespace Buddies.Habitat.Stage {
                 var zz = Math.Sin(el) * Math.Sin(az) * 90;
                 var col = ThreeCol.Hsl(h, 0.5, 0.5);
                 var em = ThreeCol.Scale(ThreeCol.Hsl(h, DECK_LIGHT_RAIL_H, 0.28), 0.7);
-                ValeGeo.Sphere(pb, r, 22, 16, ThreeXform.Make(rr, vr, zz), Lc(col),
+                ValeGeo.Sphere(pb, r, 22, 16, ThreeXform.Make(rr, vr, zz, 0, 0, 0, 1, 1, 1), Lc(col),
                     new UnityEngine.Vector4(em.x, em.y, em.z, 0f));
                 // About half of the planets get a ring, chosen from the seed so it is stable for a
                 // given seed.
                 if (ValeMath.H01(seed + "prr" + I(j)) > .5) {
                     ValeGeo.Ring(prb, r * 1.4, r * 2.1, 40,
                         ThreeXform.Make(rr, vr, zz, 1.1,
-                            ValeMath.H01(seed + "prx" + I(j)) * 3, SEAM_W), Lc(ThreeCol.Hsl(h, DECK_LIGHT_RAIL_H, 0.65)));
+                            ValeMath.H01(seed + "prx" + I(j)) * 3, SEAM_W, 1, 1, 1), Lc(ThreeCol.Hsl(h, DECK_LIGHT_RAIL_H, 0.65)));
                 }
             }
             if (!pb.Empty) {
@@ -112,7 +112,7 @@ namespace Buddies.Habitat.Stage {
                     double th = ValeMath.H01(seed + "co" + I(i));
                     double sp = 0.15 + ValeMath.H01(seed + "cs" + I(i)) * 0.5;
                     var Xc = ThreeXform.Make(x0, L / 2 + .5, z, 0,
-                        side >= DECK_LIGHT_RAIL_H ? Math.PI / 2 : 0);
+                        side >= DECK_LIGHT_RAIL_H ? Math.PI / 2 : 0, 0, 1, 1, 1);
                     ValeGeo.PlaneQuad(rb, 2 + ValeMath.H01(seed + "cwd" + I(i)) * 1.5, L, Xc,
                         UnityEngine.Color.white, 1,
                         Math.Max(1, ThreeJs.Round(L / 4)),

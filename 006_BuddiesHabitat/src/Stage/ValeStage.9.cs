@@ -44,18 +44,9 @@ namespace Buddies.Habitat.Stage
                 new[] { "3a3434", "2e2828", "4a4242", "5a2e24" },   // volcanic
                 new[] { "34404e", "2a3644", "3e4c5c", "24303c" },   // digital
             };
-            PhysClass = new Dictionary<string, string>
-            {
-                { "grasswedge", "soft" }, { "fern", "soft" }, { "reed", "soft" }, { "succulent", "soft" },
-                { "flower", "soft" }, { "shroom", "soft" }, { "wireshroom", "soft" }, { "bush", "soft" },
-                { "mosspatch", "soft" }, { "datanode", "soft" }, { "pebbles", "soft" }, { "footpath", "soft" },
-                { "stream", "soft" },
-                { "rock", "climb" }, { "rock2", "climb" }, { "platform", "climb" }, { "crystalcluster", "climb" },
-                { "tree", "solid" }, { "pine", "solid" }, { "pine2", "solid" }, { "cybertree", "solid" },
-                { "datatree", "solid" }, { "crystaltree", "solid" }, { "bigcrystal", "solid" }, { "monolith", "solid" },
-                { "pillar", "solid" }, { "tower", "solid" }, { "totem", "solid" }, { "beacon", "solid" }, { "arch", "solid" },
-            };
-            NoBend = new HashSet<string> { "pebbles", "footpath", "mosspatch", "stream" };
+            // the physical classes are the kit's own table (ValePhys), one copy
+            PhysClass = ValePhys.Table;
+            NoBend = ValePhys.NoBendSet;
             SwayOf = new Dictionary<string, float>
             {
                 { "reed", 0.16f }, { "grasswedge", 0.14f }, { "fern", 0.12f }, { "flower", 0.12f },
@@ -71,15 +62,10 @@ namespace Buddies.Habitat.Stage
             _idHomeDiscs = _idHomeDiscN = _idHomesMode = int.MinValue;
         }
 
-        float _riverGlyphOp;
-
         /// <summary>A kit piece's physical class: the layout's override, else the table, else solid.</summary>
         string ClassOf(string k)
         {
-            string c;
-            if (_L != null && _L.Phys != null && _L.Phys.ClassOverride != null
-                && _L.Phys.ClassOverride.TryGetValue(k, out c) && !string.IsNullOrEmpty(c)) return c;
-            return PhysClass.TryGetValue(k, out c) ? c : "solid";
+            return ValePhys.ClassOf(k, _L != null ? _L.Phys : null);
         }
 
         /// <summary>A placement's sway phase, 0..1, hashed from its index.</summary>
