@@ -91,7 +91,7 @@ public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows {
             // A pending ask is dropped without a cue once it is older than 3 seconds or the target
             // index no longer exists. A bout with the asked one counts as a yes.
             if (to >= _views.Count || now - _pendT[i] > 3f) { _pendTo[i] = -1; }
-            else if (Reports.BoutOf(_views[i].R.Sim, ref bout) && bout.Partner == to) { _pendTo[i] = -1; }
+            else if (Reports.BoutOf(_views[i].R.Sim, out bout) && bout.Partner == to) { _pendTo[i] = -1; }
             else if (round >= _pendRound[i] + 1L && now - _pendT[i] >= 0.6f) {
                 _pendTo[i] = -1;
                 if (Awake(_views[to]) && !_views[to].InBout) { _views[to].Cue(ValeCue.AnswerNo); }

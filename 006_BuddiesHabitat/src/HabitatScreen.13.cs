@@ -21,7 +21,7 @@ namespace Buddies.Habitat
         /// <summary>Put a spoken line over a resident, keeping at most three of hers
         /// at once: the oldest beyond the newest two is dropped before the new one
         /// is added.</summary>
-        private void BubbleTo(ResidentView v, string text, Color c, ResidentView to)
+        private void BubbleTo(ResidentView v, string text, Color c, ResidentView to = null)
         {
             if (v == null || string.IsNullOrEmpty(text)) return;
             int n = 0;

@@ -14,6 +14,7 @@ using Buddies.UI.Kit;
 using UnityEngine;
 using Palette = Buddies.UI.Palette;
 using Words = Buddies.UI.Words;
+using WordBubbles = Buddies.Evolution.View.WordBubbles;
 
 namespace Buddies.Habitat
 {

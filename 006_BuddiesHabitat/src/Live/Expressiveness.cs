@@ -185,7 +185,7 @@ namespace Buddies.Habitat.Live
         public ResidentExpr(int index) { _index = index; _seed0 = unchecked((uint)((int)0x9E3779B1 ^ (index * (int)0x85EBCA6B))); }
 
         // start a verb from outside with the given priority and optional cooldown
-        public bool Play(string name, int pri, double? cd) { return Arm(ExprVerbs.Get(name), pri, cd, SRC_PLAY); }
+        public bool Play(string name, int pri, double? cd = null) { return Arm(ExprVerbs.Get(name), pri, cd, SRC_PLAY); }
 
         // plays a verb's curves directly, without touching priority, hold or cooldown
         public bool PlayVerb(string name)

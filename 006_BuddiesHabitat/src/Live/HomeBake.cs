@@ -142,7 +142,7 @@ namespace Buddies.Habitat.Live
         /// `code` and `lampW` go to the vertex data; `doorD`/`doorHalf` is the
         /// door slide to apply (0 = none). `keep`, when given, selects which
         /// triangles are emitted.</summary>
-        public static void Lit(BakeCtx x, KitMeshData k, M34 m, bool rw, float code, float lampW, int colMode, Color c, float tintK, double doorD, double doorHalf, bool[] keep = null)
+        public static void Lit(BakeCtx x, KitMeshData k, M34 m, bool rw, float code, float lampW, int colMode, Color c, float tintK = 0f, double doorD = 0, double doorHalf = 1, bool[] keep = null)
         {
             if (k == null || k.Pos == null || k.Tri == null) return;
             ValeMeshBuilder b = x.Lit;
@@ -185,7 +185,7 @@ namespace Buddies.Habitat.Live
 
         /// <summary>The glow voice: vertex colour multiplied by `light`, with
         /// `code` and `phase` in the vertex data.</summary>
-        public static void Glow(BakeCtx x, KitMeshData k, M34 m, bool rw, float code, Color light, float phase, double doorD, double doorHalf, bool[] keep = null)
+        public static void Glow(BakeCtx x, KitMeshData k, M34 m, bool rw, float code, Color light, float phase, double doorD = 0, double doorHalf = 1, bool[] keep = null)
         {
             if (k == null || k.Pos == null || k.Tri == null) return;
             ValeMeshBuilder b = x.Glow;

@@ -32,14 +32,14 @@ namespace Buddies.Habitat.Live
         /// to the last entry.
         /// </summary>
         static readonly float[] SIZE_BY_SLOT = { 0.42f, 0.72f, 0.55f, 0.62f, 0.75f, 0.5f };
-        static readonly string[][] NEST_VAR =
+        internal static readonly string[][] NEST_VAR =
         {
             new[] { "shell", "shell_a", "shell_b" },
             new[] { "feather", "feather_a", "feather_b" },
             new[] { "crystal", "crystal_a", "crystal_b" },
         };
-        static readonly string[] LEAF_VAR = { "leaf", "leaf_a", "leaf_b" };
-        static readonly string[] PEBBLE_VAR = { "pebble", "pebble_a", "pebble_b" };
+        internal static readonly string[] LEAF_VAR = { "leaf", "leaf_a", "leaf_b" };
+        internal static readonly string[] PEBBLE_VAR = { "pebble", "pebble_a", "pebble_b" };
         static readonly string[] RELIC = { "shell_relic", "feather_shard", "crystal_data" };
         static readonly Vector3[] BED_AT =
         {
