@@ -141,6 +141,30 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Unity's main-thread context: work posted to it (await continuations) runs in the player loop.</summary>
+    internal sealed class MainThreadContext : System.Threading.SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)> _q = new System.Collections.Concurrent.ConcurrentQueue<(System.Threading.SendOrPostCallback, object)>();
+        readonly int _thread = Environment.CurrentManagedThreadId;
+        public override void Post(System.Threading.SendOrPostCallback d, object state) => _q.Enqueue((d, state));
+        public override void Send(System.Threading.SendOrPostCallback d, object state)
+        {
+            if (Environment.CurrentManagedThreadId == _thread) { d(state); return; }
+            using var done = new System.Threading.ManualResetEventSlim();
+            _q.Enqueue((s => { try { d(s); } finally { done.Set(); } }, state));
+            done.Wait();
+        }
+        public override System.Threading.SynchronizationContext CreateCopy() => this;
+        internal void Drain()
+        {
+            int n = _q.Count;
+            while (n-- > 0 && _q.TryDequeue(out var w))
+            {
+                try { w.Item1(w.Item2); } catch (Exception ex) { Debug.LogException(ex); }
+            }
+        }
+    }
+
     /// <summary>The face of the player loop that the console player and the tests drive.</summary>
     public static class Host
     {
@@ -180,6 +204,8 @@ namespace UnityEngine
         public static void Boot(Assembly game, string firstScene)
         {
             Game = game;
+            Loop.Context = new MainThreadContext();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(Loop.Context);
             RunInitializers(game, RuntimeInitializeLoadType.SubsystemRegistration);
             RunInitializers(game, RuntimeInitializeLoadType.AfterAssembliesLoaded);
             RunInitializers(game, RuntimeInitializeLoadType.BeforeSplashScreen);
@@ -206,6 +232,7 @@ namespace UnityEngine
 
     internal static class Loop
     {
+        internal static MainThreadContext Context;
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         internal static readonly List<Component> Others = new List<Component>();
@@ -354,6 +381,7 @@ namespace UnityEngine
                 if (Live(mb) && !mb._started) { mb._started = true; Invoke(mb, "Start", null); }
             foreach (var mb in Behaviours.ToArray())
                 if (Live(mb) && mb._started) Invoke(mb, "Update", null);
+            Context?.Drain();
             RunRoutines(false);
             List<(double at, Action a)> due;
             lock (_laterLock)
