@@ -57,7 +57,7 @@ namespace Buddies.Shell
         static Nexus.St _nexus = Nexus.St.Idle;
         static bool _signedIn;
         static DateTime _lastSync = DateTime.MinValue;
-        static HomeUpdate.Phase _update = HomeUpdate.Phase.Idle;
+        static UpdateCheck.Phase _update = UpdateCheck.Phase.Idle;
         static string _own = "";
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
@@ -75,7 +75,7 @@ namespace Buddies.Shell
             _signedIn = Nexus.SignedIn;
             _nexus = Nexus.State;
             _lastSync = Nexus.LastSync;
-            _update = HomeUpdate.State;
+            _update = UpdateCheck.State;
             Application.logMessageReceivedThreaded += Heard;
         }
 
@@ -181,27 +181,27 @@ namespace Buddies.Shell
             }
             _syncing = net && Nexus.Syncing;
 
-            var up = HomeUpdate.State;
+            var up = UpdateCheck.State;
 
             if (up != _update)
             {
                 _update = up;
                 switch (up)
                 {
-                    case HomeUpdate.Phase.Newer:
+                    case UpdateCheck.Phase.Newer:
                         Add("A NEW VERSION IS READY TO DOWNLOAD", Kind.Good);
                         break;
-                    case HomeUpdate.Phase.Same:
+                    case UpdateCheck.Phase.Same:
                         Add("THIS IS THE NEWEST VERSION");
                         break;
-                    case HomeUpdate.Phase.NoAnswer:
+                    case UpdateCheck.Phase.NoAnswer:
                         Add("THE UPDATE CHECK GOT NO ANSWER", Kind.Warn);
                         break;
-                    case HomeUpdate.Phase.Ready:
+                    case UpdateCheck.Phase.Ready:
                         Add("THE UPDATE IS DOWNLOADED - CLOSE AND UPDATE",
                             Kind.Good);
                         break;
-                    case HomeUpdate.Phase.Failed:
+                    case UpdateCheck.Phase.Failed:
                         Add("THE UPDATE DID NOT DOWNLOAD", Kind.Bad);
                         break;
                 }
@@ -225,9 +225,9 @@ namespace Buddies.Shell
                     live = "CONNECTING TO YOUR ACCOUNT ...";
                 else if (_syncing)
                     live = "SYNCING WITH YOUR ACCOUNT ...";
-                else if (up == HomeUpdate.Phase.Checking)
+                else if (up == UpdateCheck.Phase.Checking)
                     live = "LOOKING FOR AN UPDATE ...";
-                else if (up == HomeUpdate.Phase.Downloading)
+                else if (up == UpdateCheck.Phase.Downloading)
                     live = "DOWNLOADING THE UPDATE ...";
                 else if (link != null && link.PairingOpen)
                     live = link.Pairing.Glyphs != null

@@ -448,7 +448,7 @@ namespace Buddies.Shell
                 if (UIKit.FitButton(ru, "UPDATES", UIKit.Btn))
                 {
                     _showUpdate = true; _showAccount = false; _updList.Y = 0;
-                    HomeUpdate.Check();
+                    UpdateCheck.Check();
                 }
                 // REFRESH: pull by hand; disabled while a question is being asked.
                 Rect rf = new Rect(ru.x - rfW - gp, nh, rfW, nhh);

@@ -477,7 +477,7 @@ namespace Buddies.Shell
                 _updList.Y = 0f;
                 // The dialog opens and its notes scroll back to the top before the check runs, so
                 // its progress shows immediately.
-                HomeUpdate.Check();
+                UpdateCheck.Check();
             }
             if (UIKit.FitButton(new Rect(r.x + halfW + 8f * s, r.yMax - kh, halfW, kh), "QUIT", UIKit.Btn))
                 Application.Quit();
@@ -532,10 +532,10 @@ namespace Buddies.Shell
             float keyH = 48f * s;
             Tx(new Rect(x, y, textW, 28f * s), "UPDATES", _oTitle, P.Ink);
             y += 32f * s;
-            Tx(new Rect(x, y, textW, 24f * s), "YOU HAVE " + HomeUpdate.Mine, _oBody, P.Dim);
+            Tx(new Rect(x, y, textW, 24f * s), "YOU HAVE " + UpdateCheck.Mine, _oBody, P.Dim);
             y += 26f * s;
 
-            string line = HomeUpdate.Line ?? "";
+            string line = UpdateCheck.Line ?? "";
             // The wrapped height is measured again only when the status line or width changes; the
             // null-coalescing above keeps an empty string in place of null.
             if (!ReferenceEquals(_updLineFor, line) || Mathf.Abs(_updLineW - textW) > 0.5f)
@@ -544,7 +544,7 @@ namespace Buddies.Shell
                 _updLineW = textW;
                 _updLineH = line.Length > 0 ? UIKit.TextH(_b, line, textW) : 0f;
             }
-            Tx(new Rect(x, y, textW, _updLineH), line, _b, HomeUpdate.State == HomeUpdate.Phase.Failed ? P.Red : P.Ink);
+            Tx(new Rect(x, y, textW, _updLineH), line, _b, UpdateCheck.State == UpdateCheck.Phase.Failed ? P.Red : P.Ink);
             y += _updLineH + 8f * s;
 
             float keyY = box.yMax - keyH - 14f * s;
@@ -552,7 +552,7 @@ namespace Buddies.Shell
             float noteH = UIKit.LineH(_oSmall) + 4f * s;
             // When there are no notes, an empty array stands in so the loop and content height
             // come out as zero.
-            string[] notes = HomeUpdate.Notes ?? new string[0];
+            string[] notes = UpdateCheck.Notes ?? new string[0];
             Rect list = new Rect(x - 4f * s, y, textW + 8f * s, Mathf.Max(noteH, keyY - 8f * s - y));
             float content = notes.Length * noteH;
             _updList.Begin(list, content, s);
@@ -568,15 +568,15 @@ namespace Buddies.Shell
 
             // A failed update offers UPDATE again as a retry; CLOSE AND UPDATE appears only once
             // the download is ready.
-            if (HomeUpdate.State == HomeUpdate.Phase.Newer || HomeUpdate.State == HomeUpdate.Phase.Failed)
+            if (UpdateCheck.State == UpdateCheck.Phase.Newer || UpdateCheck.State == UpdateCheck.Phase.Failed)
             {
                 if (UIKit.FitButton(new Rect(x, keyY, keyW, keyH), "UPDATE", UIKit.BtnPri))
-                    HomeUpdate.Download();
+                    UpdateCheck.Download();
             }
-            else if (HomeUpdate.State == HomeUpdate.Phase.Ready
+            else if (UpdateCheck.State == UpdateCheck.Phase.Ready
                      && UIKit.FitButton(new Rect(x, keyY, keyW, keyH), "CLOSE AND UPDATE", UIKit.BtnPri))
             {
-                HomeUpdate.ApplyAndQuit();
+                UpdateCheck.ApplyAndQuit();
             }
             if (UIKit.FitButton(new Rect(x + keyW + 10f * s, keyY, keyW, keyH), "NOT YET", UIKit.Btn))
                 _showUpdate = false;

@@ -349,7 +349,7 @@ namespace Buddies.Shell
                     s, 1, 230f), "CHECK FOR UPDATES", UIKit.Btn) && fire)
                 {
                     _showUpdate = true;
-                    HomeUpdate.Check();
+                    UpdateCheck.Check();
                 }
             }
             y2 += rowH + gap;

@@ -519,7 +519,7 @@ namespace Buddies.Shell
             if (UIKit.FitButton(new Rect(x, y, w, bh), "CHECK FOR UPDATES", UIKit.Btn))
             {
                 _showUpdate = true;
-                HomeUpdate.Check();
+                UpdateCheck.Check();
             }
             y += bh + gap;
             if (UIKit.FitButton(new Rect(x, y, half, bh), Screen.fullScreen ? "WINDOWED" : "FULL SCREEN", UIKit.Btn)) ToggleFull();
@@ -559,13 +559,13 @@ namespace Buddies.Shell
             float px = card.x + 20 * s, py = card.y + 16 * s, fw = card.width - 40 * s, bh = 52 * s;
             Tx(new Rect(px, py, fw, 28 * s), "UPDATES", _h2, P.Ink);
             py += 34 * s;
-            Tx(new Rect(px, py, fw, 24 * s), "YOU HAVE " + HomeUpdate.Mine, _b, P.Dim);
+            Tx(new Rect(px, py, fw, 24 * s), "YOU HAVE " + UpdateCheck.Mine, _b, P.Dim);
             py += 28 * s;
             // The status line, word-wrapped to its own height.
-            float lh = UIKit.TextH(_b, HomeUpdate.Line, fw);
-            Tx(new Rect(px, py, fw, lh), HomeUpdate.Line, _b, HomeUpdate.State == HomeUpdate.Phase.Failed ? P.Red : P.Ink);
+            float lh = UIKit.TextH(_b, UpdateCheck.Line, fw);
+            Tx(new Rect(px, py, fw, lh), UpdateCheck.Line, _b, UpdateCheck.State == UpdateCheck.Phase.Failed ? P.Red : P.Ink);
             py += lh + 10 * s;
-            foreach (string line in HomeUpdate.Notes)
+            foreach (string line in UpdateCheck.Notes)
             {
                 // Notes that would run into the buttons are dropped.
                 if (py > card.yMax - bh - 24 * s) break;
@@ -574,12 +574,12 @@ namespace Buddies.Shell
             }
             float by = card.yMax - bh - 14 * s, wb = (fw - 10 * s) / 2f;
             // Failed offers UPDATE again, so the download can be retried.
-            if (HomeUpdate.State == HomeUpdate.Phase.Newer || HomeUpdate.State == HomeUpdate.Phase.Failed)
+            if (UpdateCheck.State == UpdateCheck.Phase.Newer || UpdateCheck.State == UpdateCheck.Phase.Failed)
             {
-                if (UIKit.FitButton(new Rect(px, by, wb, bh), "UPDATE", UIKit.BtnPri)) HomeUpdate.Download();
+                if (UIKit.FitButton(new Rect(px, by, wb, bh), "UPDATE", UIKit.BtnPri)) UpdateCheck.Download();
             }
-            else if (HomeUpdate.State == HomeUpdate.Phase.Ready
-                && UIKit.FitButton(new Rect(px, by, wb, bh), "CLOSE AND UPDATE", UIKit.BtnPri)) HomeUpdate.ApplyAndQuit();
+            else if (UpdateCheck.State == UpdateCheck.Phase.Ready
+                && UIKit.FitButton(new Rect(px, by, wb, bh), "CLOSE AND UPDATE", UIKit.BtnPri)) UpdateCheck.ApplyAndQuit();
             if (UIKit.FitButton(new Rect(px + wb + 10 * s, by, wb, bh), "NOT YET", UIKit.Btn)) _showUpdate = false;
         }
 

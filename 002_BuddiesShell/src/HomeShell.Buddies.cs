@@ -429,7 +429,7 @@ namespace Buddies.Shell
             string post = _itPost;
             // The pending post is cleared before it is added, so each post reaches the activity
             // list only once.
-            if (post.Length > 0) { _itPost = ""; HomeActivity.Add(post, _itPostBad != 0 ? HomeActivity.Kind.Bad : HomeActivity.Kind.Yes); }
+            if (post.Length > 0) { _itPost = ""; HomeActivity.Add(post, _itPostBad != 0 ? HomeActivity.Kind.Bad : HomeActivity.Kind.Good); }
             // Clearing the signature and the read time forces a full re-read on the next gather.
             if (_itRefresh) { _itRefresh = false; _itSig = ""; _readAt = -10f; }   // the next gather restarts the watch
         }

@@ -6,6 +6,9 @@ using System.Text;
 using Buddies.Core.Organism;
 using Buddies.Core.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Organism;
+using Buddies.Evolution.Pixels;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

@@ -19,7 +19,7 @@ namespace Buddies.Shell
     /// stale or missing answer costs only a message and nothing changes. The
     /// download itself opens in the browser.
     /// </summary>
-    public static class UpdateCheck
+    public static partial class UpdateCheck
     {
         /// <summary>
         /// The only address asked; every answer is judged against APP, HOST_A, HOST_B and this
@@ -744,6 +744,13 @@ namespace Buddies.Shell
 
         public static void ClearLeftovers()
         {
+            // The home vale's downloads (UpdateCheck.Home) are spent once the app has restarted.
+            try
+            {
+                string dir = Path.Combine(Application.persistentDataPath, DownloadDir);
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+            catch (Exception e) { Debug.LogWarning("[UPDATE] leftovers: " + e.GetType().Name); }
         }
 
         static string Sha256Hex(string path)
