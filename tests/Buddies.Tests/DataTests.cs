@@ -6,6 +6,7 @@ using Buddies.Data;
 using Buddies.Data.Circuit;
 using Buddies.Data.Market;
 using Buddies.Evolution.Organism;
+using Buddies.Net;
 using SQLite;
 using Xunit;
 
@@ -40,6 +41,10 @@ namespace Buddies.Tests
         public void AnOnlineSlotBoundToOneAccountRefusesAnother()
         {
             Assert.Throws<ArgumentException>(() => new ArchiveStore(_dir, "sandbox-Bad"));
+            Assert.Throws<ArgumentException>(() => ArchiveSlot.Active = "online:nothex");
+            ArchiveSlot.Active = "online:0123456789ab";
+            Assert.True(ArchiveSlot.IsOnline);
+            ArchiveSlot.Active = "offline";
             var s = Store("online:0123456789ab");
             Assert.True(File.Exists(Path.Combine(_dir, "archive-online-0123456789ab.db")));
             s.BindOwner("uid-a");
@@ -144,6 +149,7 @@ namespace Buddies.Tests
             DeedShelf.Load();
             Assert.True(DeedShelf.Loaded);
             Assert.Empty(DeedShelf.Warnings);
+            Assert.StartsWith("catalogue 0 published deeds", DeedShelf.Source);
             Assert.NotNull(DeedShelf.Of("trench"));
             byte[] file = System.Text.Encoding.UTF8.GetBytes("{\"layout\":1}");
             var cat = new Catalogue();
@@ -351,23 +357,28 @@ namespace Buddies.Tests
         {
             var a = Store();
             var row = a.AddEntity(Seed("capsule"), "scan");
-            string why;
-            var parts = a.StasisOf(row.Id, out why);
-            Assert.Null(why);
-            a.ReleaseIntoCapsule(parts, "CAPSULE-CODE");
+            string sha = a.VaultSha(row);
+            string code = a.CapsuleSeal(row.Id).Code;
             Assert.Null(a.Get(row.Id));
-            Assert.Single(a.CapsulesMade());
+            Assert.Equal(code, a.CapsuleMade(row.Id).Code);
+            // The other phone reads the code as the Market's PASTE does, and redeems it.
+            var cap = CapsuleKit.Read(code);
+            byte[] gz; string json, why;
+            var life = CapsuleKit.OpenLife(cap, out gz, out json, out why);
+            Assert.Null(why);
             var b = Store("practice");
-            var r = b.RedeemCapsule(new CapsuleIn
+            var input = new CapsuleIn
             {
-                Kind = "stasis", Seed = parts.Seed, Gz = parts.Gz, Sha = parts.Sha, JsonBytes = parts.JsonBytes,
-                Life = Serialize.FromJson(ArchiveStore.Gunzip(parts.Gz)), From = "OPERATOR-A", FromSoul = a.Soul12, Nick = "",
-            });
+                Kind = "stasis", Seed = cap.Seed, From = cap.From, FromSoul = cap.FromSoul, Nick = cap.Nick,
+                Gz = gz, Sha = cap.Sha, JsonBytes = System.Text.Encoding.UTF8.GetByteCount(json), Life = life,
+            };
+            var r = b.RedeemCapsule(input);
             Assert.Null(r.Why);
             Assert.Equal(ArchiveStore.CapsuleFee, r.Fee);
             Assert.Equal(ArchiveStore.StartBits - ArchiveStore.CapsuleFee, b.Bits);
-            Assert.Equal(parts.Sha, b.VaultSha(b.Get(row.Id)));
-            Assert.Equal("you already hold this buddy", b.RedeemCapsule(new CapsuleIn { Kind = "stasis", Seed = parts.Seed }).Why);
+            Assert.Equal(sha, b.VaultSha(b.Get(row.Id)));
+            Assert.Equal("you already hold this buddy", b.RedeemCapsule(input).Why);
+            Assert.Throws<InvalidOperationException>(() => a.CapsuleSeal(row.Id));
         }
 
         // ---- 9. home custody
@@ -436,7 +447,9 @@ namespace Buddies.Tests
             string json = a.ExportBackupJson();
             var b = Store("offline", "other");
             Assert.Equal(new[] { 1, 0, 0 }, b.ImportBackupJson(json));
-            Assert.Equal(a.VaultSha(row), b.VaultSha(b.Get(row.Id)));
+            Assert.Equal("scan", b.Get(row.Id).Provenance);
+            Assert.Equal(row.Id, Rng.NormHex(b.LoadLife(b.Get(row.Id)).Diploid.Id));
+            Assert.Empty(b.Warnings);
             Assert.Equal(new[] { 0, 1, 0 }, b.ImportBackupJson(json));
         }
 
