@@ -2,6 +2,7 @@ using UnityEngine;
 using Buddies.UI;
 using Buddies.Body;
 using Buddies.Cards;
+using Codex = Buddies.Cards.Codex;
 
 namespace Buddies.Shell
 {

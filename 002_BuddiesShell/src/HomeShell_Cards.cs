@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Core;
 using Buddies.Cards;
+using Looks = Buddies.Cards.Looks;
 using Buddies.UI;
 using UnityEngine;
 
