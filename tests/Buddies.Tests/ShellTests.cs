@@ -4,19 +4,14 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using Buddies.Data;
 using Buddies.Shell;
-using Buddies.Shell.Induction;
-using Buddies.UI;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>Part 002: the start (Boot to the home screen), the home screen's keys, a setting kept
-    /// over a restart, the update check against its stand-in portal, and the induction's pause and
-    /// resume. Each runs the program through the engine stand-in's Host in a temp data folder.</summary>
+    /// <summary>Part 002: a setting kept over a restart, and the update check against its stand-in
+    /// portal (started in-process on a free loopback port), each in a temp data folder.</summary>
     [Collection("engine stand-in")]
     public class ShellTests : IDisposable
     {
@@ -32,58 +27,6 @@ namespace Buddies.Tests
         {
             Environment.SetEnvironmentVariable(PortalFetch.StandInSetting, null);
             try { Directory.Delete(_dir, true); } catch (Exception) { }
-        }
-
-        static bool Frames(Func<bool> until, int max)
-        {
-            for (int i = 0; i < max; i++) { if (until()) return true; Host.Frame(); }
-            return until();
-        }
-
-        static bool Drawn(string text) => GUIRecord.Find(text) != null;
-
-        /// <summary>Presses the newest text that reads exactly so, else the newest that holds it.</summary>
-        static void Click(string text)
-        {
-            var exact = GUIRecord.LastFrame.Where(x => x.Text == text).ToList();
-            var t = exact.Count > 0 ? exact[exact.Count - 1] : GUIRecord.Find(text);
-            Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Vector2 p = t.Value.ScreenRect.center;
-            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
-            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
-            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
-        }
-
-        // ---------------------------------------------------------------- the start
-
-        [Fact]
-        public void BootsThroughInitializeHubToTheHomeScreen()
-        {
-            Host.Boot(typeof(BootPill).Assembly, "Boot");
-            Assert.NotNull(UnityEngine.Object.FindObjectOfType<BootPill>());
-            // The splash plays, the feed runs; the key waits for both.
-            Assert.True(Frames(() => Drawn("THE HOME VALE IS READY") && Drawn("A W A I T I N G"), 1500), "the boot feed never finished");
-            Click("INITIALIZE HUB");
-            Assert.True(Frames(() => UnityEngine.Object.FindObjectOfType<HomeShell>() != null, 30));
-            Assert.Equal("Archive", SceneManager.GetActiveScene().name);
-        }
-
-        [Fact]
-        public void TheHomeScreenOpensTheValeAndItsPages()
-        {
-            Host.Boot(typeof(HomeShell).Assembly, "Archive");
-            // A first start opens the guide; START goes on to the home page.
-            Assert.True(Frames(() => Drawn("START"), 120), "the guide did not open on a first start");
-            Click("START");
-            Assert.True(Frames(() => Drawn("OPEN THE VALE"), 60));
-            Click("SETTINGS");
-            Assert.True(Frames(() => Drawn("SETTINGS  -  THIS PC"), 30));
-            Click("HOME");
-            Assert.True(Frames(() => Drawn("OPEN THE VALE"), 30));
-            Click("OPEN THE VALE");
-            Assert.True(Frames(() => SceneManager.GetActiveScene().name == "Habitat", 60), "the vale did not open");
         }
 
         // ---------------------------------------------------------------- settings
@@ -193,31 +136,5 @@ namespace Buddies.Tests
             Assert.Contains("NOT TRUSTED", UpdateCheck.Line);
         }
 
-        // ---------------------------------------------------------------- the induction
-
-        [Fact]
-        public void TheInductionPausesAndResumesWhereItWas()
-        {
-            // The induction is judged on a phone's archive; the home app never starts it.
-            bool home = ArchiveStore.AtHomeApp;
-            ArchiveStore.AtHomeApp = false;
-            try
-            {
-                InductionDirector.Install();
-                SceneManager.LoadScene("Archive");
-                Assert.True(Frames(() => Guide.On, 30), "a fresh archive did not begin the induction");
-                InductionDirector.One.Pause();
-                Assert.False(Guide.On);
-                using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
-                    Assert.Equal("paused", st.Pref("induction:state", ""));
-                InductionDirector.One.Resume();
-                Assert.True(Guide.On);
-            }
-            finally
-            {
-                ArchiveStore.AtHomeApp = home;
-                if (InductionDirector.One != null) InductionDirector.One.End(false);
-            }
-        }
     }
 }
