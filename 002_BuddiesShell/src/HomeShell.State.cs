@@ -699,8 +699,11 @@ namespace Buddies.Shell
                 _itShowHow = !_itShowHow;
             float tw = head.width - keyW - 44f * s;
             Tx(new Rect(head.x + 16f * s, head.y + 10f * s, tw, UIKit.LineH(_oTitle)), "THE THINGS AT THE HOME VALE", _oTitle, P.Ink);
+            int held = 0;
+            foreach (ItemsCard c in _itCards) if (c.N > 0) held++;
             string note = _itNote.Length > 0 ? _itNote
-                        : _itCards.Count + (_itCards.Count == 1 ? " KIND" : " KINDS") + " OF THING HERE  -  " + (_itWayOn ? "SEND TO PHONE IS OPEN" : "SEND TO PHONE IS CLOSED");
+                        : (held == 0 ? "NOTHING HERE YET" : held + (held == 1 ? " KIND" : " KINDS") + " OF THING HERE")
+                          + "  -  " + (_itWayOn ? "SEND TO PHONE IS OPEN" : "SEND TO PHONE IS CLOSED");
             Tx(new Rect(head.x + 16f * s, head.y + 12f * s + UIKit.LineH(_oTitle), tw, UIKit.LineH(_oSmall)), note, _oSmall,
                _itNote.Length == 0 ? P.Dim : _itSending ? P.Teal : _itNoteGood ? P.Green : P.Gold);
 
