@@ -79,8 +79,8 @@ namespace Buddies.Shell
                 if (k != _cpDecoK || evicted)
                 {
                     _cpDecoK = k;
-                    _cpFr = _cpDeco.Frame != null ? CardLooks.CardLayer("frame", _cpDeco.Frame, Looks.LookPart.Frame, k) : null;
-                    _cpBd = _cpDeco.Border != null ? CardLooks.CardLayer("border", _cpDeco.Border, Looks.LookPart.Frame, k) : null;
+                    _cpFr = _cpDeco.Frame != null ? CardLooks.CardLayer("frame", _cpDeco.Frame, Looks.LookPart.Base, k) : null;
+                    _cpBd = _cpDeco.Border != null ? CardLooks.CardLayer("border", _cpDeco.Border, Looks.LookPart.Base, k) : null;
                 }
             }
             // Bit 1 means the frame is ready and bit 2 the border. A layer that finishes loading
