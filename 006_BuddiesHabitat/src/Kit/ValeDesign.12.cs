@@ -5,6 +5,26 @@ namespace Buddies.Habitat.Kit
 {
     public static partial class ValeDesign
     {
+        static ValeDesign()
+        {
+            // The compass: 72 headings 5 degrees apart, turn i/72 pointing along (DX, DZ) =
+            // (cos, sin) of its angle, worked with the design's own sine so every runtime lays
+            // the same land.
+            DX = new double[72]; DZ = new double[72];
+            for (int i = 0; i < 72; i++)
+            {
+                double a = i * Math.PI / 36.0;
+                DX[i] = DSin(a + Math.PI / 2.0);
+                DZ[i] = DSin(a);
+            }
+            // The kit pieces' measured reach and top by kind. The kit art is not in this tree:
+            // no kind is measured, and every piece is laid at the design's own default reach and
+            // top (KitR, KitTop).
+            KitSize = new Dictionary<string, double[]>(StringComparer.Ordinal);
+            // The frontier deeds (FrontierComp's): their land is composed here, not themed.
+            FrontierDeeds = new[] { "trench", "coral", "glass", "geode", "magma", "cinder", "latency", "fragments", "jungle", "summit" };
+        }
+
         internal sealed partial class Frontier
         {
             /// <summary>A tall pillar's reach at a natural-height scale k (a fill item's radius).</summary>
