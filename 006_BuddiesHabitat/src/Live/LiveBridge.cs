@@ -101,7 +101,7 @@ namespace Buddies.Habitat.Live
     public enum SummonKind { Offence, Defence }
 
     /// <summary>Which move a showing opens with.</summary>
-    public enum SummonMove { Auto = -1, Basic, Tactical, Heavy, Ultimate, Guard }
+    public enum SummonMove { Auto = -1, Basic, Tactical, Heavy, Ultimate, Guard, Strike = Basic }
 
     /// <summary>The vale's reaction vocabulary.  Byte values are the wire ordinals.</summary>
     public enum ValeCue : byte
