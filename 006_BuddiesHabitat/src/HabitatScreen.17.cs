@@ -396,6 +396,8 @@ namespace Buddies.Habitat
             Score.Moment = _todT >= 0.0 && _todT < 0.25 ? "vale-night" : null;
             GestureOwner();
             HandleInput(dt);
+            // Leaving from the input (back, escape) closed the vale under this frame.
+            if (_run == null) return;
             ConsoleTick(dt);
             EchoTick(dt);
             ImmersiveTick(dt);
