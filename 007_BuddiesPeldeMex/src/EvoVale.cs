@@ -88,12 +88,12 @@ namespace Buddies.PeldeMex {
         {
             // Does nothing when babies are requested, for a null or bodiless sim, or when the
             // lifespan is not positive, so the stage division never runs on a zero lifespan.
-            if (FoundBabies || sim == null || !Body.IsBody(sim) || sim.Lifespan <= 0) return;
+            if (FoundBabies || sim == null || !Buddies.Evolution.Organism.Body.IsBody(sim) || sim.Lifespan <= 0) return;
             int stages = Norvanor.LIFE_STAGES.Length - 1;
             // Integer ceiling: with lifespan 1000 and 4 stages the target age is (2000 + 3) / 4 =
             // 500, so an inexact division rounds up instead of down.
             long target = (sim.Lifespan * 2L + stages - 1) / stages;          // ceil(2*lifespan/stages)
-            Body.SetAge(sim, target);
+            Buddies.Evolution.Organism.Body.SetAge(sim, target);
             // Stage index 2 is set directly alongside the age so both agree without waiting for a
             // step to recompute the stage.
             sim.LifeStageIdx = 2;
@@ -314,7 +314,7 @@ namespace Buddies.PeldeMex {
             if (stale > 0) why = stale + " duplicate " + (stale == 1 ? "life" : "lives")
                                  + " (the same id twice -- a checkpoint saved before the stale-file fix) left out";
             // The vivarium modes follow from the residents it carried.
-            if (v.Vivarium && v.Residents.Any(r => Body.IsBody(r))) v.BodyVale = true;
+            if (v.Vivarium && v.Residents.Any(r => Buddies.Evolution.Organism.Body.IsBody(r))) v.BodyVale = true;
             if (v.Vivarium && v.Residents.Any(r => MindGenome.Is(r))) v.MindVale = true;
             if (v.Vivarium && v.Residents.Any(r => FormGenome.Is(r))) v.FormVale = true;
             return v;

@@ -201,21 +201,21 @@ namespace Buddies.PeldeMex
             if (g == null) return f;
             switch (g.Type)
             {
-                case GeneType.Production:
+                case GeneType.HalfLife:
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("halfLife", g.HalfLife.ToString(IC)));
                     break;
-                case GeneType.Conversion:
+                case GeneType.InitialConcentration:
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("value", g.Value.ToString(IC)));
                     break;
-                case GeneType.Enzyme:
+                case GeneType.Reaction:
                     f.Add(new KeyValuePair<string, string>("in", Pairs(g.In)));
                     f.Add(new KeyValuePair<string, string>("out", Pairs(g.Out)));
                     f.Add(new KeyValuePair<string, string>("rate", g.Rate.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("enzyme", g.Enz == 0 ? "-" : g.Enz + " " + Name(Norvanor.ENZYMES, g.Enz)));
                     break;
-                case GeneType.Switch:
+                case GeneType.Emitter:
                     f.Add(new KeyValuePair<string, string>("locus", g.Locus ?? "?"));
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("mode", g.Mode ?? "analog"));
@@ -225,7 +225,7 @@ namespace Buddies.PeldeMex
                     string flags = ((g.FlagReset ? "reset " : "") + (g.FlagInvert ? "invert " : "") + (g.FlagClear ? "clear" : "")).Trim();
                     f.Add(new KeyValuePair<string, string>("flags", flags.Length == 0 ? "-" : flags));
                     break;
-                case GeneType.Nstate:
+                case GeneType.Receptor:
                     f.Add(new KeyValuePair<string, string>("chem",      Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("locus",     g.Locus ?? "?"));
                     f.Add(new KeyValuePair<string, string>("mode",      g.Mode  ?? "analog"));
@@ -234,20 +234,20 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("nominal",   g.Nominal.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("gain",      g.Gain.ToString(IC)));
                     break;
-                case GeneType.Lobe:
+                case GeneType.BrainLobe:
                     f.Add(new KeyValuePair<string, string>("lobe", g.LobeId ?? "?"));
                     f.Add(new KeyValuePair<string, string>("size", g.W + " x " + g.H));
                     f.Add(new KeyValuePair<string, string>("wta", g.Wta ? "yes" : "no"));
                     f.Add(new KeyValuePair<string, string>("rule", Rule(g.SvRule)));
                     break;
-                case GeneType.Tract:
+                case GeneType.BrainTract:
                     f.Add(new KeyValuePair<string, string>("tract", (g.Src ?? "?") + " -> " + (g.Dst ?? "?")));
                     f.Add(new KeyValuePair<string, string>("kind", g.Kind.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("fanIn", g.FanIn.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("plastic", g.Plastic ? "yes" : "no"));
                     f.Add(new KeyValuePair<string, string>("rule", Rule(g.SvRule)));
                     break;
-                case GeneType.Cell:
+                case GeneType.Instinct:
                     f.Add(new KeyValuePair<string, string>("lobe", g.Lobe ?? "?"));
                     f.Add(new KeyValuePair<string, string>("cell", g.Cell.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("action", g.Action + " " + Name(Norvanor.ACTIONS, g.Action)));
@@ -260,13 +260,13 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("atpDamage", g.AtpDamage.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("clockRate", g.ClockRate.ToString(IC)));
                     break;
-                case GeneType.Colour:
+                case GeneType.Appearance:
                     f.Add(new KeyValuePair<string, string>("part", g.Part ?? "?"));
                     f.Add(new KeyValuePair<string, string>("hue", g.Hue.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("value", g.Value.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("pose", g.Pose.ToString(IC)));
                     break;
-                case GeneType.Motor:
+                case GeneType.Effector:
                     f.Add(new KeyValuePair<string, string>("action", Name(Norvanor.EFFECTOR_ACTIONS, g.Action)));
                     f.Add(new KeyValuePair<string, string>("tract", (g.Src ?? "?") + " -> " + (g.Dst ?? "?")));
                     f.Add(new KeyValuePair<string, string>("tf", "TF" + g.Tf + " = chem " + Chem(Norvanor.TfId(g.Tf))));
@@ -277,22 +277,22 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("grad", g.Grad.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("rule", Rule(g.SvRule)));
                     break;
-                case GeneType.Gut:
+                case GeneType.Differentiator:
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("out", Chem(g.OutChem)));
                     f.Add(new KeyValuePair<string, string>("gain", g.Gain.ToString(IC)));
                     break;
-                case GeneType.Endocrine:
+                case GeneType.Ratchet:
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("out", Chem(g.OutChem)));
                     f.Add(new KeyValuePair<string, string>("dir", g.Dir.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("rate", g.Rate.ToString(IC)));
                     break;
-                case GeneType.Clear:
+                case GeneType.Diffusible:
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("rate", g.Rate.ToString(IC)));
                     break;
-                case GeneType.Sense:
+                case GeneType.Stimulus:
                     f.Add(new KeyValuePair<string, string>("stimulus", g.Stim + " " + Name(Norvanor.STIMULI, g.Stim)));
                     f.Add(new KeyValuePair<string, string>("chem", Chem(g.Chem)));
                     f.Add(new KeyValuePair<string, string>("amount", g.Amount.ToString(IC)));
@@ -308,7 +308,7 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("act", g.Action + " " + Name(Norvanor.ACTIONS, g.Action)));
                     f.Add(new KeyValuePair<string, string>("gain", g.Gain.ToString(IC)));
                     break;
-                case GeneType.Motif:
+                case GeneType.MindLobe:
                     f.Add(new KeyValuePair<string, string>("inst", g.Inst.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("kind", MindGenome.KindName(g.LKind)));
                     f.Add(new KeyValuePair<string, string>("role", g.Role == 0 ? "input" : (g.Role == 2 ? "output" : "hidden")));
@@ -323,7 +323,7 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("wta", g.Wta ? "yes" : "no"));
                     f.Add(new KeyValuePair<string, string>("rule", Rule(g.SvRule)));
                     break;
-                case GeneType.Synapse:
+                case GeneType.MindTract:
                     f.Add(new KeyValuePair<string, string>("tract", "inst " + g.SrcInst + " -> inst " + g.DstInst));
                     f.Add(new KeyValuePair<string, string>("kind", g.Kind.ToString(IC)));
                     f.Add(new KeyValuePair<string, string>("fanIn", g.FanIn.ToString(IC)));
@@ -332,13 +332,13 @@ namespace Buddies.PeldeMex
                     f.Add(new KeyValuePair<string, string>("init", (g.Init / 1000.0).ToString("0.###", IC)));
                     f.Add(new KeyValuePair<string, string>("rule", Rule(g.SvRule)));
                     break;
-                case GeneType.Drive2:
-                case GeneType.Sense2:
-                case GeneType.Act2:
-                case GeneType.Recep:
+                case GeneType.Reflex:
+                case GeneType.SleepInstinct:
+                case GeneType.Detector:
+                case GeneType.Voice:
                     f.Add(new KeyValuePair<string, string>("gene", MindBehave.Text(g)));
                     break;
-                case GeneType.Open:
+                case GeneType.Chemical:
                     // a self-describing chemical: its number, class, half-life, cost, toxic target,
                     // secretion and taste
                     if (g.Vals != null && g.Vals.Length >= 8)
@@ -356,7 +356,7 @@ namespace Buddies.PeldeMex
                     }
                     else f.Add(new KeyValuePair<string, string>("gene", OpenGenes.Text(g.Type, g.Vals)));
                     break;
-                case GeneType.Schedule:
+                case GeneType.Variator:
                     // the rate multipliers and recombination options, in permille / ppm
                     if (g.Vals != null && g.Vals.Length >= 13)
                     {
@@ -372,7 +372,7 @@ namespace Buddies.PeldeMex
                     }
                     else f.Add(new KeyValuePair<string, string>("gene", OpenGenes.Text(g.Type, g.Vals)));
                     break;
-                case GeneType.Tf:
+                case GeneType.Switch:
                     if (g.Vals != null && g.Vals.Length >= 6)
                     {
                         int[] tv = g.Vals;
@@ -388,11 +388,11 @@ namespace Buddies.PeldeMex
                     }
                     else f.Add(new KeyValuePair<string, string>("gene", OpenGenes.Text(g.Type, g.Vals)));
                     break;
-                case GeneType.Pathway:
-                case GeneType.Reaction:
-                case GeneType.Hormone:
-                case GeneType.Rhythm:
-                case GeneType.Channel:
+                case GeneType.Nociceptor:
+                case GeneType.Nature:
+                case GeneType.Colony:
+                case GeneType.Routine:
+                case GeneType.Material:
                     // These types list their raw values in order, and an empty array shows "-". A
                     // null array adds no field at all.
                     if (g.Vals != null)
@@ -406,7 +406,7 @@ namespace Buddies.PeldeMex
                         f.Add(new KeyValuePair<string, string>("values", vs.Length > 0 ? vs.ToString() : "-"));
                     }
                     break;
-                case GeneType.Immune:
+                case GeneType.Mhc:
                     f.Add(new KeyValuePair<string, string>("locus", "immune pattern " + g.Id.ToString(IC)));
                     string bits = "";
                     // Sixteen bits are printed most significant first: a value of 5 reads
@@ -535,7 +535,7 @@ namespace Buddies.PeldeMex
             if (a == null) return indent + "(no allele at this locus on this homolog)\n";
             StringBuilder sb = new StringBuilder();
             // An allele without a gene is shown with the Production type name.
-            sb.Append(indent).Append(TypeName(a.Gene != null ? a.Gene.Type : GeneType.Production)).Append("   ")
+            sb.Append(indent).Append(TypeName(a.Gene != null ? a.Gene.Type : GeneType.HalfLife)).Append("   ")
                 .Append(LocusText(a.Locus, a.Slot)).Append("   block ").Append(BlockOf(a.Slot)).Append('\n');
             sb.Append(indent).Append("Degree ").Append(a.Degree).Append("   Dominance ").Append(a.Dominance)
                 .Append("   silent ").Append(a.Silent ? "YES" : "no")
