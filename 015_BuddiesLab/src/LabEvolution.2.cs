@@ -4,6 +4,7 @@ using Buddies.PeldeMex;
 using Buddies.Evolution.View;
 using Buddies.UI;
 using UnityEngine;
+using Organism = Buddies.Evolution.Organism;
 
 namespace Buddies.Lab
 {

@@ -241,7 +241,7 @@ namespace Buddies.Lab
             for (int s = 0; s < 14; s++)
             {
                 WordBubbles.Spark sp = wb.Sparks[s];
-                if (!sp.On || !_v3.LabelVp(sp.From, ref from) || !_v3.LabelVp(sp.To, ref to))
+                if (!sp.On || !_v3.LabelVp(sp.From, out from) || !_v3.LabelVp(sp.To, out to))
                     continue;
                 float age = now - sp.T0;
                 Color keep = GUI.color;
@@ -329,7 +329,7 @@ namespace Buddies.Lab
             for (int b = 0; b < 5; b++)
             {
                 WordBubbles.Bub bub = wb.Bubs[b];
-                if (!bub.On || bub.Word == null || !_v3.LabelVp(bub.Speaker, ref at))
+                if (!bub.On || bub.Word == null || !_v3.LabelVp(bub.Speaker, out at))
                     continue;
                 float age = now - bub.T0;
                 float alpha = WordBubbles.Alpha(bub, now);

@@ -5,6 +5,8 @@ using System.IO;
 using UnityEngine;
 using Buddies.Core.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Pixels;
+using Buddies.Evolution.Traits;
 using Buddies.PeldeMex;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View;

@@ -304,7 +304,7 @@ namespace Buddies.Lab
             Vector2 vp = default(Vector2);
             for (int i = 0; i < n; i++)
             {
-                if (!_v3.LabelVp(i, ref vp)) continue;
+                if (!_v3.LabelVp(i, out vp)) continue;
                 // A 220x20 cell centred on the projected head point, raised so the text sits above
                 // it.
                 var cell = new Rect(r.x + vp.x * r.width - 110f, r.y + vp.y * r.height - 22f, 220f, 20f);

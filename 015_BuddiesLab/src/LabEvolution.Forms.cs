@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Evolution;
 using Buddies.PeldeMex;
 using Buddies.Evolution.Organism;
@@ -303,7 +304,7 @@ namespace Buddies.Lab
                     // sees the two lives already side by side.
                     FdBringTogether(p.A, p.B);
                     string why = null;
-                    if (Contest.DevStart(_v, p.A, p.B, 1, ref why))
+                    if (Contest.DevStart(_v, _v.Residents[p.A].GenomeSeed, _v.Residents[p.B].GenomeSeed, 1, ref why))
                     {
                         _fdA = p.A; _fdB = p.B; _fdSeedA = _v.Residents[p.A].GenomeSeed; _fdSeedB = _v.Residents[p.B].GenomeSeed;
                         _fdState = 2; _fdT0 = now; _fdPhaseLogged = -1; _fdSawBout = _fdEnded = false; _fdSawBattle = false; _fdTried.Add(key);

@@ -5,6 +5,7 @@ using Buddies.Evolution;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View;
 using UnityEngine;
+using Organism = Buddies.Evolution.Organism;
 
 namespace Buddies.Lab
 {

@@ -275,7 +275,7 @@ namespace Buddies.Lab
         {
             if (!_thOn || _thShown == null || _sel < 0 || _v3 == null) return;
             Vector2 vp = default;
-            if (!_v3.LabelVp(_sel, ref vp)) return;
+            if (!_v3.LabelVp(_sel, out vp)) return;
             EnsureThoughtStyles();
             bool self = _thShownSelf;
             string sub = self ? null : _thSub;

@@ -4,6 +4,8 @@ using System.Linq;
 using System.Text;
 using Buddies.Core.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Pixels;
+using Buddies.Evolution.Traits;
 using Buddies.PeldeMex;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Form;
@@ -79,7 +81,7 @@ namespace Buddies.Lab
             // The checkpoint list is scanned again on every entry, so directories written while
             // the station was hidden show up. _cpIx is not reset, which is why every read of the
             // list clamps it.
-            _checkpoints = GenCheckpoints.Scan("D:/Buddies/logs/evolution", 48);
+            _checkpoints = GenCheckpoints.Scan(LabEvolution.LogRoot, 48);
             CheckpointText();
             NonceText();
             if (!_entered)
@@ -1438,14 +1440,14 @@ namespace Buddies.Lab
 
         // -------------------------------------------------------------------------- the mutate ----
 
-        private static readonly GeneOp[] MUT_OPS = { GeneOp.Tweak, GeneOp.Retype, GeneOp.Shift, GeneOp.Unmask, GeneOp.Junk };
+        private static readonly GeneOp[] MUT_OPS = { GeneOp.Point, GeneOp.Switch, GeneOp.Dup, GeneOp.Cut, GeneOp.Jump };
         private static readonly int[] MUT_NS = { 1, 3, 8, 20 };
         private static readonly int[] CROSS_NS = { 100, 500, 2000 };
         private static readonly string[] MUT_N_TEXT = { "1", "3", "8", "20" };
         private static readonly string[] CROSS_N_TEXT = { "100", "500", "2000" };
 
         private GenMutate _mutate;
-        private GeneOp _mutOp = GeneOp.Tweak;
+        private GeneOp _mutOp = GeneOp.Point;
         private int _mutN = 3;
         private string _mutateText = "MUTATE: N mutations of one operator on a copy of the subject, made by the real mutation engine -- pick the operator and N, then MUTATE.";
         private readonly GenTracks _tM = new GenTracks();
