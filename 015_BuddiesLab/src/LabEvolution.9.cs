@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using Buddies.Core;
-using Buddies.Cards;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View;
 
