@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
 
@@ -54,7 +55,7 @@ namespace Buddies.Lab
             }
             // Ok needs all three foundings to place both structures. The hint count is only shown
             // when the layout has any slot hints.
-            if(bothFound==3) Add(rep, CheckLevel.Ok, "structures", "the starter structures found their places in "+bothFound+" of "+3+" sample foundings"+(slotPairs.Count>0?" ("+taken+" of "+(slotPairs.Count*3)+" slot hints taken)":""));
+            if(bothFound==3) Add(rep, CheckLevel.Pass, "structures", "the starter structures found their places in "+bothFound+" of "+3+" sample foundings"+(slotPairs.Count>0?" ("+taken+" of "+(slotPairs.Count*3)+" slot hints taken)":""));
             else if(pathMiss==3 && shelterMiss==3) Add(rep, CheckLevel.Fail, "structures", "no clearing for PATH STONES or THE SHELTER in any sample founding -- open some ground (or place the slot hints on open ground)");
             else Add(rep, CheckLevel.Warn, "structures", "the starter structures missed in some foundings (path missing "+pathMiss+" of "+3+", shelter "+shelterMiss+" of "+3+") -- open ground near the middle helps");
             // This warns even when the structures were found, because a hint that was skipped
@@ -65,7 +66,7 @@ namespace Buddies.Lab
             // Each bought blueprint takes 4 units of room, and a negative worstRoom counts as
             // zero. For example, a worstRoom of 13 gives 3 blueprints, and anything under 4 gives
             // a Warn with 0 rooms.
-            Add(rep, worstRoom>=4?CheckLevel.Ok:CheckLevel.Warn, "room", "with eight residents' pantry the vale has room for "+rooms+" bought blueprint"+(rooms==1?"":"s"));
+            Add(rep, worstRoom>=4?CheckLevel.Pass:CheckLevel.Warn, "room", "with eight residents' pantry the vale has room for "+rooms+" bought blueprint"+(rooms==1?"":"s"));
         }
         /// <summary>
         /// A single Fail line marks the whole report as failed. Ok and Warn lines never clear that
@@ -356,7 +357,7 @@ namespace Buddies.Lab
             int k = System.Array.IndexOf(Buddies.Body.BuddyTune.Arches.NAMES, g ?? "");
             // The index is checked against both arrays, so a name list longer than ARCH cannot
             // index past its end.
-            if(k>=0 && k<Buddies.Core.Traits.Archetypes.ARCH.Length) return "nudges for every "+Buddies.Core.Traits.Archetypes.ARCH[k].n.ToUpperInvariant()+" (1 = no change), weighted by each buddy's own blend";
+            if(k>=0 && k<Buddies.Evolution.Traits.Archetypes.ARCH.Length) return "nudges for every "+Buddies.Evolution.Traits.Archetypes.ARCH[k].n.ToUpperInvariant()+" (1 = no change), weighted by each buddy's own blend";
             // An unknown group falls back to its own name, which keeps the sidebar from showing a
             // blank.
             return g ?? "";

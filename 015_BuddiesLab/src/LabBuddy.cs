@@ -13,6 +13,7 @@ using Buddies.Body.Kit;
 using Buddies.Body.Print;
 using Buddies.Cards;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Evolution;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Form;
@@ -46,8 +47,8 @@ namespace Buddies.Lab
                 BuddyLife life = null;
                 try
                 {
-                    Buddies.Core.Organism.Sim founder = Buddies.Core.Organism.DiploidLife.FirstExecution(
-                        Buddies.Core.Organism.DiploidLife.NewSim(Buddies.Core.Organism.Founders.Build(seeds[i], false,
+                    Buddies.Evolution.Organism.Sim founder = Buddies.Evolution.Organism.DiploidLife.FirstExecution(
+                        Buddies.Evolution.Organism.DiploidLife.NewSim(Buddies.Evolution.Organism.Founders.Build(seeds[i], false,
                             true, true, true, true)));
                     life = SpeciesLook.FromSim(null, founder);
                     // A fixed gallery age overrides each buddy's own age and uses its adult mass.

@@ -5,6 +5,7 @@ using UnityEngine;
 using Buddies.Body;
 using Buddies.Body.Kit;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Lab
 {

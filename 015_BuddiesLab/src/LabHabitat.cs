@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data.Market;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;

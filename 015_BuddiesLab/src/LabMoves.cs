@@ -8,6 +8,7 @@ using Buddies.Body;
 using Buddies.Arena;
 using Buddies.Arena.Kit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 

@@ -4,8 +4,10 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using Buddies.Evolution.View.Stage;
 using DBG = UnityEngine.Debug;
 
 // === THEME === THE LANDSCAPES.

@@ -3,7 +3,6 @@ using Buddies.Evolution;
 using Buddies.Evolution.Fight;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
-using Buddies.UI.Station;
 using UnityEngine;
 
 namespace Buddies.Lab

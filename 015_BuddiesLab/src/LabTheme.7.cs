@@ -5,6 +5,7 @@ using System.IO;
 using System.Text;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using Buddies.Evolution.View.Stage;
 
 namespace Buddies.Lab
 {
@@ -834,8 +835,6 @@ namespace Buddies.Lab
         private static readonly Dictionary<string, string> _hexEdit = new Dictionary<string, string>();
 
         private static readonly string[] TABS = { "FILE", "LOOK", "WORLD", "LAND", "FILL", "CHECK", "PUBLISH" };
-
-        private enum DK { Scale, Lean, Hue, Sat, Bright }
 
         // ------------------------------------------------------- render state
         private sealed class ThemeOpen { public int Kind; public string Arg = ""; }

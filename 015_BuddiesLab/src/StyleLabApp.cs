@@ -910,15 +910,15 @@ namespace Buddies.Lab
         {
             // Every station with an autosave writes it right away on quit, not deferred, because
             // the process is ending.
-            if (Buddy != null) Buddy.Autosave(immediate: true);
-            if (Voice != null) Voice.Autosave(immediate: true);
-            if (Sound != null) Sound.Autosave(immediate: true);
-            if (Habitat != null) Habitat.Autosave(immediate: true);
-            if (Kits != null) Kits.Autosave(immediate: true);
-            if (Theme != null) Theme.Autosave(immediate: true);
-            if (UiLayout != null) UiLayout.Autosave(immediate: true);
-            if (Moves != null) Moves.Autosave(immediate: true);
-            if (Text != null) Text.Autosave(immediate: true);
+            if (Buddy != null) Buddy.Autosave(true);
+            if (Voice != null) Voice.Autosave(true);
+            if (Sound != null) Sound.Autosave(true);
+            if (Habitat != null) Habitat.Autosave(true);
+            if (Kits != null) Kits.Autosave(true);
+            if (Theme != null) Theme.Autosave(true);
+            if (UiLayout != null) UiLayout.Autosave(true);
+            if (Moves != null) Moves.Autosave(true);
+            if (Text != null) Text.Autosave(true);
         }
 
         void OnDestroy()
