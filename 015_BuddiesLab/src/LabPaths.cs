@@ -19,6 +19,14 @@ namespace Buddies.Lab
 
         internal static void SetRoot(string root) { _root = root; }
 
+        /// <summary>A fixed place of the developer's machine, or where the named environment setting
+        /// points it on this one.</summary>
+        internal static string Setting(string env, string fixedPath)
+        {
+            string o = Environment.GetEnvironmentVariable(env);
+            return string.IsNullOrEmpty(o) ? fixedPath : o;
+        }
+
         public static string Root
         {
             get
@@ -42,7 +50,7 @@ namespace Buddies.Lab
                     }
                 }
                 catch { }
-                _root = candidate ?? @"D:\Buddies";
+                _root = candidate ?? Setting("BUDDIES_LAB_ROOT", @"D:\Buddies");
                 return _root;
             }
         }

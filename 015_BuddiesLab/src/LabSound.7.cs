@@ -9,7 +9,6 @@ using Buddies.Cards;
 using Buddies.Scan;
 using Buddies.Scan.Theme;
 using Buddies.Shell;
-using Buddies.UI.Audio;
 
 namespace Buddies.Lab
 {
