@@ -56,7 +56,9 @@ namespace Buddies.Lab
                 }
                 catch { /* one bad PATH entry never kills the search */ }
             }
-            return File.Exists(SdkAdb) ? SdkAdb : null;
+            // ADB_EXE points the SDK's adb at this machine's.
+            string sdk = LabPaths.Setting("ADB_EXE", SdkAdb);
+            return File.Exists(sdk) ? sdk : null;
         }
 
         /// <summary>Push a compiled preview file: <c>adb push</c> into the

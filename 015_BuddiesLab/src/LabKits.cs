@@ -125,7 +125,7 @@ namespace Buddies.Lab {
 
         // ==== the folders (kept next to LabPaths; the docs folder that holds the generator) =======
 
-        internal static string Docs { get { return DocsDefault; } }
+        internal static string Docs { get { return LabPaths.Setting("BUDDIES_DOCS", DocsDefault); } }
         internal static string BlenderExe {
             get {
                 string o = Environment.GetEnvironmentVariable("BLENDER_EXE");

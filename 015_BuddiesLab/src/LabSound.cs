@@ -56,7 +56,7 @@ namespace Buddies.Lab
         readonly List<float> _bedLvl = new List<float>();
 
         // ---- the library folder ---------------------------------------------
-        internal const string LibraryRoot = @"D:\BuddiesAudio";
+        internal static readonly string LibraryRoot = LabPaths.Setting("BUDDIES_AUDIO", @"D:\BuddiesAudio");
         float _libCheckAt;
         bool _libViewDirty = true;
 

@@ -7,7 +7,7 @@ using Buddies.Core.Organism;
 using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
-using Buddies.Evolution.View.Stage;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 using DBG = UnityEngine.Debug;
 
 // === THEME === THE LANDSCAPES.

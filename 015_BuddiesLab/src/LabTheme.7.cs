@@ -5,7 +5,7 @@ using System.IO;
 using System.Text;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
-using Buddies.Evolution.View.Stage;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 
 namespace Buddies.Lab
 {

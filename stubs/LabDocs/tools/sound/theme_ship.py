@@ -1,0 +1,40 @@
+#!/usr/bin/env python3
+# Stand-in for tools\sound\theme_ship.py (it encodes the baked theme's WAVs to OGG with the audio
+# toolchain and writes their licence rows -- host programs that can't be had here). It reads the
+# bake.json the Style Lab wrote, ships every clip into Assets\_Project\Audio\Resources\Sfx (the WAV
+# itself stands in for its OGG), and rewrites the game's `sound` preset -- one event per recipe
+# playing its clips -- pinned by md5 in Presets\manifest.json as the game checks it.
+#   theme_ship.py --theme ID --name NAME --bake DIR
+import argparse, hashlib, json, os, shutil, sys
+sys.path.insert(0, os.path.join(os.path.dirname(os.path.abspath(__file__)), ".."))
+import labhost
+
+BUSES = ["ui", "fx", "battle", "vale", "ambient", "voices", "music"]
+a = argparse.ArgumentParser()
+a.add_argument("--theme", required=True); a.add_argument("--name", required=True); a.add_argument("--bake", required=True)
+o = a.parse_args()
+try: bake = json.load(open(os.path.join(o.bake, "bake.json")))
+except (OSError, ValueError) as e: print("[THEME] FAIL no bake.json in %s (%s)" % (o.bake, e)); sys.exit(1)
+project = os.path.join(labhost.root(), "Assets", "_Project")
+sfx = os.path.join(project, "Audio", "Resources", "Sfx")
+os.makedirs(sfx, exist_ok=True)
+events, clips = [], 0
+for ev in bake.get("events", []):
+    for c in ev["clips"]:
+        shutil.copyfile(os.path.join(o.bake, c + ".wav"), os.path.join(sfx, c + ".wav")); clips += 1
+    bus = BUSES[ev.get("bus", 0)] if 0 <= ev.get("bus", 0) < len(BUSES) else "ui"
+    events.append('    { "id": "%s", "bus": "%s", "gain": 0, "classic": "", "classicGain": -60, "ration": 0, "streakStep": 0, '
+                  '"streakMax": 0, "streakWindow": 0, "duck": 0, "duckHold": 0, "prio": 1,\n      "layers": [\n        { "clips": [%s], '
+                  '"gain": 0, "gainRand": 0 }\n      ] }' % (ev["id"], bus, ", ".join('"%s"' % c for c in ev["clips"])))
+text = ('{\n  "kind": "sound",\n  "v": 1,\n  "name": "%s",\n  "buses": {\n%s\n  },\n  "events": [\n%s\n  ]\n}\n'
+        % (o.name, ",\n".join('    "%s": { "gain": 0, "classic": false }' % b for b in BUSES), ",\n".join(events)))
+presets = os.path.join(project, "Presets", "Resources", "Presets")
+data = text.encode("utf-8")
+labhost.write(os.path.join(presets, "sound.json"), data)
+man = os.path.join(presets, "manifest.json")
+try: entries = [e for e in json.load(open(man)).get("presets", []) if e.get("kind") != "sound"]
+except (OSError, ValueError): entries = []
+entries.append({"kind": "sound", "name": o.name, "md5": hashlib.md5(data).hexdigest(), "bytes": len(data)})
+labhost.write(man, '{\n  "presets": [%s]\n}\n' % ",".join('\n    { "kind": "%s", "name": "%s", "md5": "%s", "bytes": %d }'
+                                                         % (e["kind"], e["name"], e["md5"], e["bytes"]) for e in entries))
+print("[THEME] shipped %d clips of the theme '%s' as '%s' -- the sound preset is rewritten" % (clips, o.theme, o.name))
