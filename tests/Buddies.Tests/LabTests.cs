@@ -1,0 +1,189 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Buddies.Lab;
+using Buddies.UI.Kit;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 015, the Style Lab: its preset disk (save and bake into the game), the tooling
+    /// (a build job through the build runner and the docs folder's tools, a phone preview over adb),
+    /// the UI LAYOUT's live link and SHIP IT's steps. The lab's root is a temp folder; the outside
+    /// programs are the stand-ins in stubs/.</summary>
+    [Collection("lab")]
+    public class LabTests : IDisposable
+    {
+        readonly string _root = Path.Combine(Path.GetTempPath(), "buddies-lab-" + Guid.NewGuid().ToString("N"));
+        static readonly string Repo = UnityEngine.Application.ProjectRoot;
+
+        public LabTests()
+        {
+            Directory.CreateDirectory(_root);
+            LabPaths.SetRoot(_root);
+            LabPaths.Ensure();
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_root, true); } catch (Exception) { }
+        }
+
+        static string Voice(string name) { return "{\n  \"kind\": \"voice\",\n  \"name\": \"" + name + "\",\n  \"v\": 1\n}\n"; }
+
+        [Fact]
+        public void PresetsSaveThenBakeIntoTheGameWithAPin()
+        {
+            string why, msg;
+            Assert.True(LabDisk.Save("voice", "warm", Voice("warm"), false, out why), why);
+            Assert.False(LabDisk.Save("voice", "warm", Voice("warm"), false, out why));
+            Assert.Equal("exists", why);
+
+            Assert.True(LabDisk.Bake("voice", "warm", null, out msg), msg);
+            BakedState st = LabDisk.ReadBaked("voice");
+            Assert.True(st.Ok);
+            Assert.Equal("warm", st.Name);
+            Assert.Contains("\"voice\"", File.ReadAllText(LabPaths.Manifest));
+        }
+
+        [Fact]
+        public void ABakedNameIsNeverRewrittenWithOtherContents()
+        {
+            string why, msg;
+            LabDisk.Save("voice", "warm", Voice("warm"), false, out why);
+            Assert.True(LabDisk.Bake("voice", "warm", null, out msg), msg);
+            LabDisk.Save("voice", "warm", Voice("warm").Replace("\"v\": 1", "\"v\": 2"), true, out why);
+            Assert.False(LabDisk.Bake("voice", "warm", null, out msg));
+            Assert.StartsWith("BAKE REFUSED", msg);
+        }
+
+        [Fact]
+        public void ABakeRefusesAFileCarryingAnotherNameInside()
+        {
+            string why, msg;
+            LabDisk.Save("voice", "copy", Voice("warm"), false, out why);
+            Assert.False(LabDisk.Bake("voice", "copy", null, out msg));
+            Assert.Contains("carries kind", msg);
+            Assert.False(File.Exists(LabPaths.GameFile("voice")));
+        }
+
+        [Fact]
+        public void ThePlayerApkBuildRunsTheToolsAndRecordsTheApk()
+        {
+            string tag = Path.Combine(_root, "Assets", "_Project", "Shell");
+            Directory.CreateDirectory(tag);
+            File.Copy(Path.Combine(Repo, "002_BuddiesShell", "src", "BootWelcome.cs"), Path.Combine(tag, "BuildTag.cs"));
+            string tools = Path.Combine(Repo, "stubs", "LabDocs", "tools");
+            Assert.True(Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre));
+
+            BuildJob gates = Job("gates", py, pre, Path.Combine(tools, "gates.py"), "run");
+            Assert.Equal("OK", gates.Record.Result);
+            BuildJob player = Job("player", py, pre, Path.Combine(tools, "build_android.py"), "player");
+            Assert.Equal("OK", player.Record.Result);
+            Assert.Equal(Path.Combine(_root, "Builds", "buddies-b22-v50.12.apk"), player.Record.Apk);
+            Assert.Equal(BuildRunner.Md5File(player.Record.Apk), player.Record.Md5);
+            Assert.Contains(player.StagesCopy(), s => s.Name == BuildRunner.StageGate && !s.Failed);
+        }
+
+        [Fact]
+        public void APlayerBuildStopsAtStaleGates()
+        {
+            string tag = Path.Combine(_root, "Assets", "_Project", "Shell");
+            Directory.CreateDirectory(tag);
+            File.Copy(Path.Combine(Repo, "002_BuddiesShell", "src", "BootWelcome.cs"), Path.Combine(tag, "BuildTag.cs"));
+            Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre);
+            BuildJob player = Job("player", py, pre, Path.Combine(Repo, "stubs", "LabDocs", "tools", "build_android.py"), "player");
+            Assert.Equal("FAILED", player.Record.Result);
+            Assert.Equal(BuildRunner.StageGates, player.Record.Stage);
+        }
+
+        BuildJob Job(string kind, string py, string pre, string script, string cmd)
+        {
+            var j = new BuildJob { Kind = kind, Title = kind, Exe = py, Args = pre + "-u \"" + script + "\" " + cmd, WorkDir = Path.GetDirectoryName(script), TimeoutMs = 60000 };
+            j.Env["BUDDIES_LAB_ROOT"] = _root;
+            j.ApkGuess = "";
+            BuildRunner.Work(j);
+            return j;
+        }
+
+        [Fact]
+        public void APresetPreviewReachesThePhoneOverAdb()
+        {
+            string phone = Path.Combine(_root, "phone");
+            Environment.SetEnvironmentVariable("ADB_EXE", Path.Combine(Repo, "stubs", "Adb", "adb"));
+            Environment.SetEnvironmentVariable("ADB_PHONE", phone);
+            try
+            {
+                string why;
+                LabDisk.Save("voice", "warm", Voice("warm"), false, out why);
+                var adb = new LabAdb();
+                adb.Push(LabPaths.PresetFile("voice", "warm"), "voice", "warm");
+                var sw = Stopwatch.StartNew();
+                while ((adb.Busy || adb.Line.EndsWith("...", StringComparison.Ordinal)) && sw.ElapsedMilliseconds < 20000) Thread.Sleep(20);
+                Assert.StartsWith("PREVIEW ON PHONE", adb.Line);
+                Assert.Equal(Voice("warm"), File.ReadAllText(Path.Combine(phone, LabAdb.Folder.TrimStart('/'), "voice.json")));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADB_EXE", null);
+                Environment.SetEnvironmentVariable("ADB_PHONE", null);
+            }
+        }
+
+        [Fact]
+        public void TheLiveLinkAdmitsOnlyAGameCarryingItsToken()
+        {
+            using (var link = new LabLink(LabLink.NewToken()))
+            {
+                using (var bad = new TcpClient("127.0.0.1", link.Port))
+                {
+                    Send(bad, UiLinkProto.HelloLine("0123456789abcdef", 400, 800, 1f, "t"));
+                    Wait(() => link.Refused == 1);
+                }
+                Assert.False(link.Connected);
+                using (var game = new TcpClient("127.0.0.1", link.Port))
+                {
+                    Send(game, UiLinkProto.HelloLine(link.Token, 400, 800, 1f, "t"));
+                    Wait(() => link.Connected);
+                    var lines = new System.Collections.Generic.List<string>();
+                    link.Drain(lines);
+                    Assert.StartsWith("hello ", lines[0]);
+                    Assert.True(link.SendTune(UiLinkProto.TuneLine(1, new UiTune(), "w")));
+                    var r = new StreamReader(game.GetStream());
+                    Assert.StartsWith("tune 1 {", r.ReadLine());
+                }
+            }
+        }
+
+        static void Send(TcpClient c, string line)
+        {
+            byte[] b = Encoding.ASCII.GetBytes(line + "\n");
+            c.GetStream().Write(b, 0, b.Length);
+        }
+
+        static void Wait(Func<bool> done)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < 5000) Thread.Sleep(10);
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void ShipItLightsTheFirstStepThatWaits()
+        {
+            var f = new ShipFacts { HasKind = true, KindTitle = "VOICE", Name = "warm", Unsaved = 1, BakeVerb = "BAKE FOR THE APK" };
+            ShipStep[] s = ShipModel.Steps(f);
+            Assert.Equal(Lamp.Todo, s[0].Lamp);
+            Assert.Equal(Lamp.Off, s[1].Lamp);
+
+            f.Unsaved = 0;
+            f.SavedAt = DateTime.Now;
+            s = ShipModel.Steps(f);
+            Assert.Equal(Lamp.Done, s[0].Lamp);
+            Assert.Equal(Lamp.Todo, s[1].Lamp);
+        }
+    }
+}
