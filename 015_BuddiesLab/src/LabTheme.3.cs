@@ -4,8 +4,10 @@ using System.Globalization;
 using System.Text;
 using UnityEngine;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
+using ThreeToUnity = Buddies.Evolution.View.Stage.ThreeToUnity;
 using DBG = UnityEngine.Debug;
 
 // === THEME === THE LANDSCAPES.
