@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Buddies.Body;
 using Buddies.Body.Print;
 using Buddies.Core.Traits;
 using Buddies.Evolution.Organism;
@@ -109,6 +110,32 @@ namespace Buddies.Tests
                 body.Fill(rig, 0, false, 0, 0.5, 0.5, 0.5, 0);
                 Assert.NotEmpty(body.Prims);
             }
+        }
+
+        [Fact]
+        public void AFormsFigureStandsOnItsLaidOutBodyAndABipedOnItsOwn()
+        {
+            TraitTree t = TraitsFor.Compute(XX);
+            PartsKit kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+            var parent = new UnityEngine.GameObject("figures").transform;
+            var state = new BuddyState { t = 0, eyeOpen = 1, arousal = 0.18 };
+
+            EvoPlan spider = EvoPlan.FromTemplate(EvoPlan.ARACHNOID, t);
+            var fig = new EvoFigure(kit, new BuddyTune(), spider);
+            fig.Build(t, parent);
+            fig.Pose(EvoRig2D.RigOf(t, spider, Standing()), state);
+            Assert.True(fig.PrintableBody);
+            Assert.NotNull(fig.Root.Find("evoBody/pbfurAbd"));                 // its abdomen, laid out by the plan
+            Assert.False(fig.Root.Find("bodyG/torso/torso.0").GetComponent<UnityEngine.MeshRenderer>().enabled);   // the prims stand in its place
+
+            EvoPlan biped = EvoPlan.FromTemplate(EvoPlan.BIPEDAL, t);
+            var own = new EvoFigure(kit, new BuddyTune(), biped);
+            own.Build(t, parent);
+            own.Pose(EvoRig2D.RigOf(t, biped, Standing()), state);
+            Assert.False(own.PrintableBody);
+            Assert.Null(own.Root.Find("evoBody"));
+            Assert.True(own.Root.Find("bodyG/torso/torso.0").GetComponent<UnityEngine.MeshRenderer>().enabled);
+            fig.Dispose(); own.Dispose();
         }
 
         [Fact]
