@@ -22,6 +22,8 @@ using BodyTraces = Buddies.Habitat.Live.BodyTraces;
 using ValeView = Buddies.Habitat.Stage.ValeView;
 using ValeOrbit = Buddies.Habitat.Stage.ValeOrbit;
 using ValeFx = Buddies.Habitat.Stage.ValeFx;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
+using TouchFx = Buddies.Habitat.Live.TouchFx;
 using ResidentExpr = Buddies.Habitat.Live.ResidentExpr;
 using LifeHash = Buddies.Habitat.Live.LifeHash;
 
@@ -67,9 +69,9 @@ namespace Buddies.Evolution.View
         ValeLayout _layout;
         ValeWorld _W;
         ValeMath.Terrain _terrain;
-        Stage.ValeStage _stage;
+        ValeStage _stage;
         Live.ObjectsView _objects;
-        Live.TouchFx _fx;
+        TouchFx _fx;
         Live.StructuresView _structures;
         Live.WildsScene _wilds;
         Live.HomesScene _homes;
@@ -323,7 +325,7 @@ namespace Buddies.Evolution.View
 
                 _world = new GameObject("evo-vale-world").transform;
                 _world.SetParent(_root, false);
-                _stage = new Stage.ValeStage(_world, _assets.Kits);
+                _stage = new ValeStage(_world, _assets.Kits);
                 _stage.SetFamily(null);
                 _stage.Fx = ValeFx.Detail();
                 // The smaller deeds hide the footpaths and streams when the wilds tidy knob is on.
@@ -339,7 +341,7 @@ namespace Buddies.Evolution.View
                 _stage.SetTier("high");
                 _view.Stage = _stage;
                 _objects = new Live.ObjectsView(_world, _assets.Kits);
-                _fx = new Live.TouchFx(_world);
+                _fx = new TouchFx(_world);
                 _markPts.Clear();
                 if (home.Marks != null)
                     foreach (WorldMark m in home.Marks)
@@ -1009,7 +1011,7 @@ namespace Buddies.Evolution.View
             if (home != null && IsFinite(home.Theta) && IsFinite(home.Phi) && IsFinite(home.Radius)
                 && IsFinite(home.Tx) && IsFinite(home.Ty) && IsFinite(home.Tz))
             {
-                _orbit.Target = Stage.ValeStage.ToUnity(home.Tx, home.Ty, home.Tz);
+                _orbit.Target = ValeStage.ToUnity(home.Tx, home.Ty, home.Tz);
                 _orbit.Radius = Mathf.Clamp((float)home.Radius, 4f, 110f);
                 _orbit.Theta = (float)home.Theta;
                 _orbit.Phi = Mathf.Clamp((float)home.Phi, 0.22f, 1.5f);
@@ -1451,7 +1453,7 @@ namespace Buddies.Evolution.View
             // The range check guards against a roster that grew since PrimeWatch sized the table.
             if (key < 0 || key >= _sparkT.Length || now - _sparkT[key] < SPARK_GAP) return;
             _sparkT[key] = now;
-            _fx.Sparkles((v.Head + _views[near].Head) * 0.5f + Vector3.up * 0.2f, Live.TouchFx.GOLD, 6, 1.4f);
+            _fx.Sparkles((v.Head + _views[near].Head) * 0.5f + Vector3.up * 0.2f, TouchFx.GOLD, 6, 1.4f);
             v.Cue(ValeCue.FriendMeet);
         }
 

@@ -5,7 +5,7 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
-using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -202,18 +202,18 @@ namespace Buddies.Evolution.View.Live
             float cG = HomeLook.Code(slot, role, 4);
             // Grey trinkets bake lit pieces with shade flag 2 and skip every glow pass.
             int noShade = grey ? 2 : 0;
-            HomeBake.Lit(x, dk, m, false, cL, 1f, noShade, UnityEngine.Color.white);
+            HomeBake.Lit(x, dk, m, false, cL, 1f, noShade, UnityEngine.Color.white, 0, 0, 1, null);
             int parts = 1;
             // Each item's glow phase differs by 0.29 per index: i = 4 gives 1.16 % 1 = 0.16.
             float ph = (i * 0.29f) % 1f;
             if (!grey)
             {
                 KitMeshData fh = ThingLook.Piece(_frameHue[item.Craft]);
-                if (fh != null) HomeBake.Glow(x, fh, m, false, cG, ThingLook.HueLight(hue), ph);
+                if (fh != null) HomeBake.Glow(x, fh, m, false, cG, ThingLook.HueLight(hue), ph, 0, 1, null);
                 KitMeshData fs = ThingLook.Piece(_frameSeam[item.Craft]);
-                if (fs != null) HomeBake.Glow(x, fs, m, false, cG, ThingLook.GroupLight(group), ph);
+                if (fs != null) HomeBake.Glow(x, fs, m, false, cG, ThingLook.GroupLight(group), ph, 0, 1, null);
                 KitMeshData fg = ThingLook.Piece(_frameGlow[item.Craft]);
-                if (fg != null) HomeBake.Glow(x, fg, m, false, cG, UnityEngine.Color.white, ph);
+                if (fg != null) HomeBake.Glow(x, fg, m, false, cG, UnityEngine.Color.white, ph, 0, 1, null);
             }
             int packed = item.Mats;
             int nm = Craft.MatCount(packed);
@@ -261,18 +261,18 @@ namespace Buddies.Evolution.View.Live
                 UnityEngine.Color c = SlotColour(kw, item.Hue, taste,
                     a.Slot * 2 + (twoToned ? 1 : 0), var + (item.Var & 3));
                 HomeBake.Lit(x, dm, sm, false, cL, 1f, noShade,
-                             grey ? UnityEngine.Color.white : c);
+                             grey ? UnityEngine.Color.white : c, 0, 0, 1, null);
                 parts++;
                 if (!grey && kw >= 0 && kw < _matGlow.Length)
                 {
                     KitMeshData gw = ThingLook.Piece(_matGlow[kw]);
                     // Each head's glow phase is offset by a further 0.13 per anchor, wrapped into
                     // 0..1.
-                    if (gw != null) HomeBake.Glow(x, gw, sm, false, cG, UnityEngine.Color.white, (ph + 0.13f * mi) % 1f);
+                    if (gw != null) HomeBake.Glow(x, gw, sm, false, cG, UnityEngine.Color.white, (ph + 0.13f * mi) % 1f, 0, 1, null);
                     KitMeshData gh = ThingLook.Piece(_matHue[kw]);
-                    if (gh != null) HomeBake.Glow(x, gh, sm, false, cG, ThingLook.HueLight(hue), (ph + 0.13f * mi) % 1f);
+                    if (gh != null) HomeBake.Glow(x, gh, sm, false, cG, ThingLook.HueLight(hue), (ph + 0.13f * mi) % 1f, 0, 1, null);
                     KitMeshData gs = ThingLook.Piece(_matSeam[kw]);
-                    if (gs != null) HomeBake.Glow(x, gs, sm, false, cG, ThingLook.GroupLight(group), (ph + 0.13f * mi) % 1f);
+                    if (gs != null) HomeBake.Glow(x, gs, sm, false, cG, ThingLook.GroupLight(group), (ph + 0.13f * mi) % 1f, 0, 1, null);
                 }
             }
             return parts;

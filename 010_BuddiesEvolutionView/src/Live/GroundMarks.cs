@@ -4,6 +4,7 @@ using UnityEngine;
 using Buddies.Evolution.Organism;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live {
     // Two small maps the ground keeps (wear and soil) are drawn into two

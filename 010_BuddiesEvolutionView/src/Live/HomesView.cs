@@ -11,7 +11,7 @@ using UnityEngine.Rendering;
 using Terrain = Buddies.Habitat.Kit.ValeMath.Terrain;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
-using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

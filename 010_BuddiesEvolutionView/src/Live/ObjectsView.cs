@@ -297,7 +297,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Sphere(double r, int ws, int hs)
     {
         var b = new ValeMeshBuilder("halo");
-        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white);
+        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white, null);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh Box()
@@ -309,7 +309,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Plane()
     {
         var b = new ValeMeshBuilder("plane");
-        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white);
+        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1, Vector4.zero);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh RingMesh(double inner, double outer, int segs)
@@ -374,7 +374,7 @@ public sealed class ObjectsView : IDisposable
                 ? new Color(k.Col[v * 4], k.Col[v * 4 + 1], k.Col[v * 4 + 2], k.Col[v * 4 + 3])
                 : Color.white;
             b.V(new Vector3(k.Pos[v * 3], k.Pos[v * 3 + 1], -k.Pos[v * 3 + 2]),
-                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero);
+                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero, Vector4.zero);
         }
         for (int t = 0; t + 2 < k.Tri.Length; t += 3) b.TriThree(k.Tri[t], k.Tri[t + 1], k.Tri[t + 2]);
         hit = Keep(b.ToMesh(MeshTopology.Triangles));

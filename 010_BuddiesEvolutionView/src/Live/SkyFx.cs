@@ -5,7 +5,7 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using Buddies.Habitat.Stage;
-using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

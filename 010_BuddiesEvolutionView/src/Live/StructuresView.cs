@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 using Math = System.Math;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
-using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {

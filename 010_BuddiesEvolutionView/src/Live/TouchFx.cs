@@ -94,7 +94,7 @@ namespace Buddies.Evolution.View.Live
         }
         Material Glow(string name, int queue)
         {
-            var m = ValeMats.Make("ValeGlow", name, queue, ValeBlend.AddGlow, cull: CullMode.Off, owner: _owned);
+            var m = ValeMats.Make("ValeGlow", name, queue, ValeBlend.AddGlow, false, false, CullMode.Off, _owned);
             // Every material starts with zero opacity, so a pooled object shows nothing until
             // Update sets its values.
             m.SetVector(ValeIds.Color, Vector4.one); m.SetFloat(ValeIds.Opacity, 0);
@@ -102,7 +102,7 @@ namespace Buddies.Evolution.View.Live
         }
         Material Tex(string name, Texture2D tex)
         {
-            var m = ValeMats.Make("ValeTex", name, 2805, ValeBlend.NormalGlow, cull: CullMode.Off, owner: _owned);
+            var m = ValeMats.Make("ValeTex", name, 2805, ValeBlend.NormalGlow, false, false, CullMode.Off, _owned);
             m.SetTexture(ValeIds.MainTex, tex);
             m.SetVector(ValeIds.Color, Vector4.one); m.SetFloat(ValeIds.Opacity, 0);
             return m;
@@ -132,7 +132,7 @@ namespace Buddies.Evolution.View.Live
         static Mesh Quad()
         {
             var b = new ValeMeshBuilder("hand-quad");
-            ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1);
+            ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1, Vector4.zero);
             return b.ToMesh(MeshTopology.Triangles);
         }
         static Texture2D HeartTexture()

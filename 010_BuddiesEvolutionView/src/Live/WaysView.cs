@@ -6,7 +6,7 @@ using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Live;
 using Buddies.Habitat.Stage;
-using ValeStage = Buddies.Evolution.View.Stage.ValeStage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -323,15 +323,15 @@ namespace Buddies.Evolution.View.Live
                 double lift = sunk ? ty + SUNK_LIFT - k.MinY : outLift - Math.Min(0f, k.MinY);
                 M34 at = M34.Translate(0, lift - x.F.Gy, 0);
                 M34 wonk = at.Mul(ThingLook.Crook(tv.Id, p, role, k, ThingLook.KWonky * 0.5f, false));
-                HomeBake.Lit(x, k, wonk, false, cL, 0f, 0, UnityEngine.Color.white);
+                HomeBake.Lit(x, k, wonk, false, cL, 0f, 0, UnityEngine.Color.white, 0, 0, 1, null);
                 if (!sunk)
                 {
                     KitMeshData ln = ThingLook.Twin(2, tv.Variant, p, 1);
-                    if (ln != null) HomeBake.Glow(x, ln, wonk, false, cG, hueLit, p * 0.21f);
+                    if (ln != null) HomeBake.Glow(x, ln, wonk, false, cG, hueLit, p * 0.21f, 0, 1, null);
                     KitMeshData gl = ThingLook.Twin(2, tv.Variant, p, 2);
-                    if (gl != null) HomeBake.Glow(x, gl, wonk, false, cG, sellenorLit, p * 0.21f);
+                    if (gl != null) HomeBake.Glow(x, gl, wonk, false, cG, sellenorLit, p * 0.21f, 0, 1, null);
                     KitMeshData rl = ThingLook.Twin(2, tv.Variant, p, 3);
-                    if (rl != null) HomeBake.Glow(x, rl, wonk, false, cG, UnityEngine.Color.white, p * 0.21f);
+                    if (rl != null) HomeBake.Glow(x, rl, wonk, false, cG, UnityEngine.Color.white, p * 0.21f, 0, 1, null);
                 }
                 else
                 {

@@ -5,6 +5,7 @@ using Buddies.Evolution.Organism;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 using Buddies.Habitat.Live;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -39,7 +40,7 @@ namespace Buddies.Evolution.View.Live
         /// Repeated calls with the same state do nothing. Hiding also releases the sky's hold on
         /// the stage.
         /// </summary>
-        public void Show(bool on, Stage.ValeStage stage)
+        public void Show(bool on, ValeStage stage)
         {
             if (on == _shown) return;
             _shown = on;
@@ -51,7 +52,7 @@ namespace Buddies.Evolution.View.Live
             WildsLook.Active = on;
         }
 
-        public void Tick(float dt, float t, ValeShared v, Stage.ValeStage stage, Camera cam, List<ResidentView> views)
+        public void Tick(float dt, float t, ValeShared v, ValeStage stage, Camera cam, List<ResidentView> views)
         {
             // While hidden, or with no wilds state, nothing updates and Active is left as is.
             if (!_shown || v == null || v.Wilds == null) return;
@@ -103,7 +104,7 @@ namespace Buddies.Evolution.View.Live
         /// Owned objects such as the glyph atlas are destroyed last, and then the shared lookup
         /// state is cleared.
         /// </summary>
-        public void Dispose(Stage.ValeStage stage)
+        public void Dispose(ValeStage stage)
         {
             Sky.Release(stage);
             Marks.Show(false, stage);
