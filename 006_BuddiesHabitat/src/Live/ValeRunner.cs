@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Data;
 using Buddies.Habitat.Kit;
 
@@ -740,6 +742,22 @@ namespace Buddies.Habitat.Live
             return n;
         }
 
+        /// <summary>Up to <paramref name="ticks"/> catch-up ticks in a row (on a worker while the
+        /// screen holds the vale Frozen); <paramref name="stop"/> ends it early, and
+        /// <paramref name="done"/> hears the running count after each tick.</summary>
+        public long CatchUp(long ticks, Func<bool> stop, Action<long> done)
+        {
+            long n = 0;
+            while (n < ticks && (stop == null || !stop()))
+            {
+                long k = CatchUpTick();
+                if (k <= 0) break;
+                n += k;
+                if (done != null) done(n);
+            }
+            return n;
+        }
+
         // -------------------------------------------------- ROOM POLICY
 
         public int Adults()
@@ -787,7 +805,7 @@ namespace Buddies.Habitat.Live
                     // a CARRIED body is exempt: only the settled adult moves out.
                     if (s.World != null && s.World.Carried) continue;
                     int rank = Colony.DispersalRank(Vale, s);
-                    double age = Body.Age(s);
+                    double age = Buddies.Evolution.Organism.Body.Age(s);
                     // The test age <= yAge favours the older adult. Because of <=, an equal age
                     // goes to the later one in the roster.
                     if (rank < yRank || (rank == yRank && age <= yAge)) { yRank = rank; yAge = age; y = Residents[i]; }
@@ -1025,7 +1043,7 @@ namespace Buddies.Habitat.Live
         }
 
         /// <summary>The actor takes object idx.</summary>
-        public void Take(int idx, Action<bool> done)
+        public void Take(int idx, Action<bool> done = null)
         {
             if (No()) { if (done != null) done(false); return; }
             Enqueue(() => {
@@ -1129,7 +1147,7 @@ namespace Buddies.Habitat.Live
             Enqueue(() => {
                 string why = "NO RESIDENT TO BUILD IT";
                 Resident r = Actor();
-                int id = r != null ? Doors2D.PlaceBlueprint(r.Sim, key, ux, uy, ref why) : -1;
+                int id = r != null ? Doors2D.PlaceBlueprint(r.Sim, key, ux, uy, out why) : -1;
                 Log("[VALE] blueprint " + key + " at " + ux.ToString("0.000") + "," + uy.ToString("0.000")
                     + " -> " + (id >= 0 ? "structure " + id : "refused (" + why + ")"));
                 if (done != null) done(id, why);

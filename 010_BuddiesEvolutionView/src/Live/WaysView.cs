@@ -4,6 +4,9 @@ using Buddies.Evolution.Organism;
 using Buddies.Evolution.View;
 using Buddies.Evolution.View.Stage;
 using Buddies.Habitat.Kit;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
+using ValeStage = Buddies.Habitat.Stage.ValeStage;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -158,11 +161,11 @@ namespace Buddies.Evolution.View.Live
             int rebuilt = 0;
             // The opening frame may bake a whole burst; later frames bake at most one way each, so
             // changes spread over frames.
-            int cap = openFrame ? ThingsView.REBUILDS : 1;
+            int cap = openFrame ? MAX : 1;
             for (int i = 0; i < n; i++)
             {
                 ThingView tv;
-                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != RecipeBook.WAYS) continue;
+                if (!Craft.ThingAt(v, i, out tv) || tv.Recipe != Recipe.STONES) continue;
                 int ci = Ground.ChannelOf(v, tv.X, tv.Y);
                 double depth = ci >= 0 ? Ground.FordDepth(v, ci) : 0;
                 double surf = Ground.SurfaceAt(v, tv.X, tv.Y);
@@ -205,12 +208,8 @@ namespace Buddies.Evolution.View.Live
                 (0.55f + (_look != null ? (float)_look.Glow * 0.45f : 0.45f))
                 * UnityEngine.Mathf.Clamp(ThingLook.KGlow, 0f, 2f));
             HomeLook.SetPulse(_mWire, HomeLook.HoloPulse);
-            _mWire.SetFloat(ValeIds.Opacity,
-                HomeLook.WireOpacity(HomeLook.Attr("thing|ways|plan|altOp",
-                    HomeLook.PATHWAY.GetFloat("altOp"))) * ThingLook.KWire);
-            _mOutline.SetFloat(ValeIds.Opacity,
-                HomeLook.Attr("thing|ways|outline|altOp",
-                    HomeLook.PATHWAY.GetFloat("altOp")) * UnityEngine.Mathf.Clamp(ThingLook.KWire, SUNK_LIFT, 2f));
+            _mWire.SetFloat(ValeIds.Opacity, 0.3f * ThingLook.KWire);
+            _mOutline.SetFloat(ValeIds.Opacity, 0.42f * UnityEngine.Mathf.Clamp(ThingLook.KWire, SUNK_LIFT, 2f));
         }
 
         private Ent Find(int id)
@@ -324,15 +323,15 @@ namespace Buddies.Evolution.View.Live
                 double lift = sunk ? ty + SUNK_LIFT - k.MinY : outLift - Math.Min(0f, k.MinY);
                 M34 at = M34.Translate(0, lift - x.F.Gy, 0);
                 M34 wonk = at.Mul(ThingLook.Crook(tv.Id, p, role, k, ThingLook.KWonky * 0.5f, false));
-                HomeBake.Lit(x, k, wonk, false, cL, 0f, 0, UnityEngine.Color.white);
+                HomeBake.Lit(x, k, wonk, false, cL, 0f, 0, UnityEngine.Color.white, 0, 0, 1, null);
                 if (!sunk)
                 {
                     KitMeshData ln = ThingLook.Twin(2, tv.Variant, p, 1);
-                    if (ln != null) HomeBake.Glow(x, ln, wonk, false, cG, hueLit, p * 0.21f);
+                    if (ln != null) HomeBake.Glow(x, ln, wonk, false, cG, hueLit, p * 0.21f, 0, 1, null);
                     KitMeshData gl = ThingLook.Twin(2, tv.Variant, p, 2);
-                    if (gl != null) HomeBake.Glow(x, gl, wonk, false, cG, sellenorLit, p * 0.21f);
+                    if (gl != null) HomeBake.Glow(x, gl, wonk, false, cG, sellenorLit, p * 0.21f, 0, 1, null);
                     KitMeshData rl = ThingLook.Twin(2, tv.Variant, p, 3);
-                    if (rl != null) HomeBake.Glow(x, rl, wonk, false, cG, UnityEngine.Color.white, p * 0.21f);
+                    if (rl != null) HomeBake.Glow(x, rl, wonk, false, cG, UnityEngine.Color.white, p * 0.21f, 0, 1, null);
                 }
                 else
                 {
