@@ -9,6 +9,7 @@ using Buddies.Evolution.Organism;
 using Buddies.Evolution.Traits;
 using Buddies.Evolution.View;
 using Buddies.Evolution.View.Live;
+using ResidentView = Buddies.Habitat.Live.ResidentView;
 
 namespace Buddies.Lab
 {
