@@ -169,11 +169,11 @@ public sealed class ObjectsView : IDisposable
         _root.SetParent(parent, false);
         _K = kits;
         _twinMat = ValeMats.Make("ValeGlow", "obj-wild-glow", 2712,
-            ValeBlend.AddGlow, depthWrite: true, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.AddGlow, fog: true, zwrite: true, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _twinMat.SetVector(ValeIds.Color, Vector4.one);
         _twinMat.SetFloat(ValeIds.Opacity, 0.62f);
         _twinOfferMat = ValeMats.Make("ValeGlow", "obj-wild-offered", 2712,
-            ValeBlend.AddGlow, depthWrite: true, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.AddGlow, fog: true, zwrite: true, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _twinOfferMat.SetVector(ValeIds.Color, Vector4.one);
         _twinOfferMat.SetFloat(ValeIds.Opacity, 1f);
         _pod = Keep(Icosa(0.5f));
@@ -385,8 +385,8 @@ public sealed class ObjectsView : IDisposable
     private Material Lit(string name)
     {
         var m = ValeMats.Make("ValeLit", name, 2000,
-            ValeBlend.Opaque, depthWrite: true, depthTest: true,
-            cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Opaque, fog: true, zwrite: true,
+            cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         m.SetVector(ValeIds.Color, Vector4.one);
         return m;
     }
@@ -394,7 +394,7 @@ public sealed class ObjectsView : IDisposable
     {
         var m = ValeMats.Make("ValeGlow", name, queue,
             additive ? ValeBlend.AddGlow : ValeBlend.Screen,
-            depthWrite: false, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            fog: true, zwrite: false, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         m.SetVector(ValeIds.Color, Vector4.one);
         m.SetFloat(ValeIds.Opacity, 0.30f);
         return m;
@@ -434,7 +434,7 @@ public sealed class ObjectsView : IDisposable
         body.GetComponent<MeshRenderer>().sharedMaterial.SetVector(ValeIds.Color, LinHex(0x2a3646));
         Place(body.transform, 0, 1.8, 0, 0, 0, 0, 2.2, 3.6, 1.8);
         _panelMat = ValeMats.Make("ValeTex", "disp-panel", 2800,
-            ValeBlend.Normal, depthWrite: false, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Normal, fog: true, zwrite: false, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _panelMat.SetVector(ValeIds.Color, Vector4.one);
         _panelMat.SetFloat(ValeIds.Opacity, 0.85f);
         var f = Go("panel", _disp.transform, _plane, _panelMat);
@@ -515,8 +515,8 @@ public sealed class ObjectsView : IDisposable
         };
         _owned.Add(_paintTex);
         var ping = ValeMats.Make("ValeTex", "easel-art", 2800,
-            ValeBlend.Normal, depthWrite: true, depthTest: true,
-            cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Normal, fog: true, zwrite: true,
+            cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         ping.SetTexture(ValeIds.MainTex, _paintTex);
         ping.SetVector(ValeIds.Color, Vector4.one);
         ping.SetFloat(ValeIds.Opacity, 1f);
