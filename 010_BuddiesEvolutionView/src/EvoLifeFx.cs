@@ -1629,7 +1629,7 @@ namespace Buddies.Evolution.View {
 
         private void Apply(Touch touch) {
             ResidentView view = touch.V;
-            EvoFigure fig = view.Fig;
+            var fig = view.Fig;
             view.FxShift = touch.Shift;
             view.FxLean = touch.Lean;
             view.FxYaw = touch.Yaw;
@@ -2056,8 +2056,8 @@ namespace Buddies.Evolution.View {
         }
 
         private static Vector3 BrowOf(ResidentView view) {
-            EvoRig rig = view.LastRig;
-            EvoFigure fig = view.Fig;
+            var rig = view.LastRig;
+            var fig = view.Fig;
             // The brow is placed in the figure's own space, scaled by rig height, so it follows
             // the rig's current pose. Without a rig it falls back to the head position pushed
             // forward by BROW_F.
@@ -2069,7 +2069,7 @@ namespace Buddies.Evolution.View {
         }
 
         private static Vector3 CoreOf(ResidentView view) {
-            EvoFigure fig = view.Fig;
+            var fig = view.Fig;
             if (fig != null && fig.BodyG != null) {
                 return fig.BodyG.position;
             }

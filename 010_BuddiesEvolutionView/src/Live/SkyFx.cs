@@ -6,6 +6,7 @@ using Buddies.Habitat.Kit;
 using UnityEngine;
 using Buddies.Habitat.Stage;
 using ValeStage = Buddies.Habitat.Stage.ValeStage;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {

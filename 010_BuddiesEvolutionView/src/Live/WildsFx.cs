@@ -6,6 +6,7 @@ using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Habitat.Stage;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {
