@@ -39,7 +39,7 @@ namespace Buddies.Tests
         {
             string why, msg;
             Assert.True(LabDisk.Save("voice", "warm", Voice("warm"), false, out why), why);
-            Assert.False(LabDisk.Save("voice", "warm", Voice("warm"), false, out why));
+            Assert.False(LabDisk.Save("voice", "warm", Voice("warm").Replace("\"v\": 1", "\"v\": 2"), false, out why));
             Assert.Equal("exists", why);
 
             Assert.True(LabDisk.Bake("voice", "warm", null, out msg), msg);
@@ -55,9 +55,9 @@ namespace Buddies.Tests
             string why, msg;
             LabDisk.Save("voice", "warm", Voice("warm"), false, out why);
             Assert.True(LabDisk.Bake("voice", "warm", null, out msg), msg);
-            LabDisk.Save("voice", "warm", Voice("warm").Replace("\"v\": 1", "\"v\": 2"), true, out why);
-            Assert.False(LabDisk.Bake("voice", "warm", null, out msg));
-            Assert.StartsWith("BAKE REFUSED", msg);
+            Assert.False(LabDisk.Save("voice", "warm", Voice("warm").Replace("\"v\": 1", "\"v\": 2"), true, out why));
+            Assert.Contains("never rewritten", why);
+            Assert.Equal(Voice("warm"), File.ReadAllText(LabPaths.GameFile("voice")));
         }
 
         [Fact]

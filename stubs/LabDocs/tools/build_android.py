@@ -47,7 +47,7 @@ def build(flavour):
     print("[build] exit=0")
     print("[MANIFEST] com.archive.pixels ok")
     print("[sign] signed with the release key")
-    print("[GATE] " + apk + " -- a " + flavour + " mode build")
+    print("[GATE] " + apk + " -- a " + flavour + " mode")
     print("[GATE] the file: %d bytes, md5 %s" % (os.path.getsize(apk), labhost.md5(apk)))
     print("[GATE] RELEASE OK")
     if flavour == "player":
@@ -69,7 +69,7 @@ def preview():
 def install(flavour):
     apk = apk_path(flavour)
     if not os.path.isfile(apk): print("[install] FAIL no " + apk); sys.exit(1)
-    print("[GATE] " + apk + " -- a " + flavour + " mode build")
+    print("[GATE] " + apk + " -- a " + flavour + " mode")
     print("[GATE] RELEASE OK")
     adb = os.environ.get("ADB_EXE") or "adb"
     r = subprocess.run([adb, "install", "-r", apk], capture_output=True, text=True)
