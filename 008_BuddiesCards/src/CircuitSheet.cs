@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Buddies.Data.Circuit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.UI;
 using Buddies.Scan;
@@ -66,6 +67,7 @@ namespace Buddies.Cards
         private static SortieDebrief _deb;
         private static string _debFam;
         private static bool _claiming;
+        private static bool _factsBusy, _factsAgain;   // one server facts read in flight; a request during it asks for one more pass
 
         // The caches.
         private static readonly List<Commendation> _rows = new List<Commendation>(80);
@@ -669,7 +671,7 @@ namespace Buddies.Cards
                 // when switching to the market.
                 Visible = false;
                 _store.SetPref("hub_face", "market");
-                MarketSheet.Show(_store);
+                MarketSheet.Show(_store, null);
                 return true;
             }
             topY = mktR.yMax;
@@ -1245,9 +1247,9 @@ namespace Buddies.Cards
             {
                 ServerPaid paid = await Nexus.Claim(Sortie, id, d.Bits);
                 if (_store == null) return;
-                // d is passed by ref, so the store can restate the debrief to match what the
+                // d is handed back by the store, so the debrief is restated to match what the
                 // server paid.
-                ClaimResult r = _store.ClaimSortie(NowMs(), FamOf, ref d, paid);
+                ClaimResult r = _store.ClaimSortie(NowMs(), FamOf, out d, paid);
                 if (r.Why == null)
                 {
                     SetDebrief(d, fam);
