@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Buddies.Lab;
+using Buddies.UI;
 using Buddies.UI.Kit;
 using Xunit;
 
@@ -169,6 +170,25 @@ namespace Buddies.Tests
             var sw = Stopwatch.StartNew();
             while (!done() && sw.ElapsedMilliseconds < 5000) Thread.Sleep(10);
             Assert.True(done());
+        }
+
+        [Fact]
+        public void ACodexSectionEditShowsInTheTextModel()
+        {
+            string project = Path.Combine(_root, "Assets", "_Project");
+            string codex = TextSources.CodexDir(project);
+            Directory.CreateDirectory(codex);
+            foreach (string f in Directory.GetFiles(Path.Combine(Repo, "008_BuddiesCards", "Resources", "Codex")))
+                File.Copy(f, Path.Combine(codex, Path.GetFileName(f)));
+            TextSources src = TextSources.Read(project);
+            var p = new TextPreset();
+            TextSec sec = LabTextOps.Model(p, src).Chapters[0].Secs.Find(x => !x.Intro);
+
+            TextPreset q = LabTextOps.WithSectionEdit(p, src, sec.Key, sec.Title, "The archive keeps every buddy.", out string why, out string done);
+            Assert.Null(why);
+            Assert.True(LabTextOps.SectionText(q, src, LabTextOps.WalkOps(q, src), sec.Key, out string title, out string body, out bool intro));
+            Assert.Equal("The archive keeps every buddy.", body);
+            Assert.True(LabTextOps.Model(q, src).Sec(sec.Key).Edited);
         }
 
         [Fact]
