@@ -6,8 +6,11 @@ using Buddies.UI;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using UnityEngine;
+using LifeHash = Buddies.Habitat.Live.LifeHash;
 
 namespace Buddies.Habitat
 {
@@ -280,7 +283,7 @@ namespace Buddies.Habitat
             _fullUntil = Time.unscaledTime + 2.4f; _fullA = p; _fullB = q;
             return 2;
         }
-        void PlayTurn(ISpeciesMoves mv, ResidentView a, ResidentView b, int slot, int react, Buddies.Core.Pixels.Entity war)
+        void PlayTurn(ISpeciesMoves mv, ResidentView a, ResidentView b, int slot, int react, Buddies.Evolution.Pixels.Entity war)
         {
             // A negative slot is shown as the guard slot 4.
             bool guardShow = slot < 0 || slot == 4;
@@ -303,7 +306,7 @@ namespace Buddies.Habitat
             if (receiver != null) { dir = receiver.Pos - shower.Pos; dir.y = 0f; }
             bool guard = guardShow || slot == 4;
             var mv = ValeMoves.Impl as ISpeciesMoves;
-            SummonKind kind = guard ? SummonKind.Guard : SummonKind.Attack;
+            SummonKind kind = guard ? SummonKind.Defence : SummonKind.Offence;
             float str = guard ? 0.8f : SummonStrengthOf(slot);
             Live.SummonMove spec = FormSummon.MoveOf(kind, str);
             // With a moves implementation present, the summon is timed to its strike peak and end.

@@ -7,6 +7,8 @@ using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
 using ValeMath = Buddies.Habitat.Kit.ValeMath;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live;
 
@@ -295,7 +297,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Sphere(double r, int ws, int hs)
     {
         var b = new ValeMeshBuilder("halo");
-        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white);
+        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white, null);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh Box()
@@ -307,7 +309,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Plane()
     {
         var b = new ValeMeshBuilder("plane");
-        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white);
+        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1, Vector4.zero);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh RingMesh(double inner, double outer, int segs)
@@ -372,7 +374,7 @@ public sealed class ObjectsView : IDisposable
                 ? new Color(k.Col[v * 4], k.Col[v * 4 + 1], k.Col[v * 4 + 2], k.Col[v * 4 + 3])
                 : Color.white;
             b.V(new Vector3(k.Pos[v * 3], k.Pos[v * 3 + 1], -k.Pos[v * 3 + 2]),
-                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero);
+                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero, Vector4.zero);
         }
         for (int t = 0; t + 2 < k.Tri.Length; t += 3) b.TriThree(k.Tri[t], k.Tri[t + 1], k.Tri[t + 2]);
         hit = Keep(b.ToMesh(MeshTopology.Triangles));
@@ -479,7 +481,7 @@ public sealed class ObjectsView : IDisposable
             cv.FillText("READY", 64, 80, 20, true, line);
         }
         // Each panel texture is made once per kind and kept until Dispose.
-        hit = ValePaint.ToTexture(cv, mip: true, linear: false, "disp-panel-" + kind);
+        hit = ValePaint.ToTexture(cv, true, false, "disp-panel-" + kind);
         _owned.Add(hit);
         _panelTex[kind] = hit;
         return hit;
@@ -602,8 +604,8 @@ public sealed class ObjectsView : IDisposable
         _pileSolidR = Go("pile", _cairn.transform, _pileSolid, Lit("cairn-piece")).GetComponent<MeshRenderer>();
         _pileHoloMat = HoloKit.Fill("cairn-blueprint", _owned);
         _pileHoloR = Go("pile-blueprint", _cairn.transform, _pileHolo, _pileHoloMat).GetComponent<MeshRenderer>();
-        _pileB = KitBake.Stream("cairn-pile");
-        _pileHB = KitBake.Stream("cairn-blueprint");
+        _pileB = KitBake.Stream("cairn-pile", true);
+        _pileHB = KitBake.Stream("cairn-blueprint", true);
         _cairn.SetActive(false);
     }
     public int PileN => _cairnN;
@@ -1169,7 +1171,7 @@ public sealed class ObjectsView : IDisposable
     /// material kinds, or none near, have no site.</summary>
     private static Vector3? IntoSite(Seen rec, ValeShared v, ValeWorld W, ValeMath.Terrain terrain)
     {
-        if (!ObjectLook.IsMaterial(rec.Kind) || v.Structures == null) return null;
+        if (!WorldStep.IsMaterial(rec.Kind) || v.Structures == null) return null;
         float best = 4.4f;
         Vector3? hit = null;
         for (int s = 0; s < v.Structures.Count; s++)
