@@ -21,7 +21,7 @@ namespace Buddies.Lab
             var slotPairs = new List<KeyValuePair<string, double[]>>();
             // The hints are changed from world X/Z into unit coordinates once, up front. Both the
             // structure placement and the taken count below read them in that space.
-            foreach(var s in L.Slots) { double ux = 0, uz = 0; ValeSpace.WorldToUnit(world, s.X, s.Z, ref ux, ref uz); slotPairs.Add(new KeyValuePair<string, double[]>(s.Bp, new[] { ux, uz })); }
+            foreach(var s in L.Slots) { double ux, uz; ValeSpace.WorldToUnit(world, s.X, s.Z, out ux, out uz); slotPairs.Add(new KeyValuePair<string, double[]>(s.Bp, new[] { ux, uz })); }
             // worstRoom starts at int.MaxValue so the first founding's room always replaces it.
             int taken = 0, pathMiss = 0, shelterMiss = 0, worstRoom = int.MaxValue, bothFound = 0;
             // Three sample foundings, numbered 1 to 3. The 3 written in the messages below has to
