@@ -1367,7 +1367,7 @@ namespace Buddies.Lab
                     }
                     break;
                 }
-                case MoveTune.CtlKind.Toggle:
+                case MoveTune.CtlKind.Bool:
                 {
                     Tune.TryGet(c.p, out double v);
                     Def.TryGet(c.p, out double d);
