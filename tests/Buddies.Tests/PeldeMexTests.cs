@@ -105,6 +105,31 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ABirthSaysWhichCopyEachGeneCameFrom()
+        {
+            DiploidGenome carrier = Founders.Build(XX, false, true, true), sire = Founders.Build(XY, false, true, true);
+            GenBreed b = GenBreed.Run(carrier, sire, 7, new MutationConfig { LambdaPpm = 0, UnequalPer10kGametes = 0 }, true);
+            Assert.True(b.V.Ok, b.V.Text);
+            Assert.Equal(0, b.Mutations);
+            Assert.True(b.Crossovers > 0);
+            for (int side = 0; side < 2; side++)
+            {
+                DiploidGenome parent = side == 0 ? carrier : sire;
+                for (int p = 0; p < 19; p++)
+                {
+                    Chromosome kid = b.Child.Homologs[side][p];
+                    for (int i = 0; kid != null && i < kid.Genes.Count; i++)
+                    {
+                        byte o = b.Origin[side][p][i];
+                        Assert.InRange(o, GenBreed.FROM_M, GenBreed.FROM_P);
+                        Allele src = parent.Homologs[o][p].Genes.FirstOrDefault(x => x.Locus == kid.Genes[i].Locus);
+                        Assert.True(src != null && GenText.SameState(src, kid.Genes[i]), "pair " + p + " gene " + i + " is not from copy " + o);
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void ASeedIsItsOwnHexOrItsHash()
         {
             Assert.Equal(XY, GenPopulation.SeedHex(" " + XY.ToUpperInvariant() + " "));
