@@ -169,11 +169,11 @@ public sealed class ObjectsView : IDisposable
         _root.SetParent(parent, false);
         _K = kits;
         _twinMat = ValeMats.Make("ValeGlow", "obj-wild-glow", 2712,
-            ValeBlend.AddGlow, depthWrite: true, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.AddGlow, fog: true, zwrite: true, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _twinMat.SetVector(ValeIds.Color, Vector4.one);
         _twinMat.SetFloat(ValeIds.Opacity, 0.62f);
         _twinOfferMat = ValeMats.Make("ValeGlow", "obj-wild-offered", 2712,
-            ValeBlend.AddGlow, depthWrite: true, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.AddGlow, fog: true, zwrite: true, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _twinOfferMat.SetVector(ValeIds.Color, Vector4.one);
         _twinOfferMat.SetFloat(ValeIds.Opacity, 1f);
         _pod = Keep(Icosa(0.5f));
@@ -297,7 +297,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Sphere(double r, int ws, int hs)
     {
         var b = new ValeMeshBuilder("halo");
-        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white);
+        ValeGeo.Sphere(b, r, ws, hs, ThreeXform.Identity(), Color.white, null);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh Box()
@@ -309,7 +309,7 @@ public sealed class ObjectsView : IDisposable
     private static Mesh Plane()
     {
         var b = new ValeMeshBuilder("plane");
-        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white);
+        ValeGeo.PlaneQuad(b, 1, 1, ThreeXform.Identity(), Color.white, 1, 1, Vector4.zero);
         return b.ToMesh(MeshTopology.Triangles);
     }
     private static Mesh RingMesh(double inner, double outer, int segs)
@@ -374,7 +374,7 @@ public sealed class ObjectsView : IDisposable
                 ? new Color(k.Col[v * 4], k.Col[v * 4 + 1], k.Col[v * 4 + 2], k.Col[v * 4 + 3])
                 : Color.white;
             b.V(new Vector3(k.Pos[v * 3], k.Pos[v * 3 + 1], -k.Pos[v * 3 + 2]),
-                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero);
+                new Vector3(k.Nrm[v * 3], k.Nrm[v * 3 + 1], -k.Nrm[v * 3 + 2]), c, Vector4.zero, Vector4.zero, Vector4.zero);
         }
         for (int t = 0; t + 2 < k.Tri.Length; t += 3) b.TriThree(k.Tri[t], k.Tri[t + 1], k.Tri[t + 2]);
         hit = Keep(b.ToMesh(MeshTopology.Triangles));
@@ -385,8 +385,8 @@ public sealed class ObjectsView : IDisposable
     private Material Lit(string name)
     {
         var m = ValeMats.Make("ValeLit", name, 2000,
-            ValeBlend.Opaque, depthWrite: true, depthTest: true,
-            cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Opaque, fog: true, zwrite: true,
+            cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         m.SetVector(ValeIds.Color, Vector4.one);
         return m;
     }
@@ -394,7 +394,7 @@ public sealed class ObjectsView : IDisposable
     {
         var m = ValeMats.Make("ValeGlow", name, queue,
             additive ? ValeBlend.AddGlow : ValeBlend.Screen,
-            depthWrite: false, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            fog: true, zwrite: false, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         m.SetVector(ValeIds.Color, Vector4.one);
         m.SetFloat(ValeIds.Opacity, 0.30f);
         return m;
@@ -434,7 +434,7 @@ public sealed class ObjectsView : IDisposable
         body.GetComponent<MeshRenderer>().sharedMaterial.SetVector(ValeIds.Color, LinHex(0x2a3646));
         Place(body.transform, 0, 1.8, 0, 0, 0, 0, 2.2, 3.6, 1.8);
         _panelMat = ValeMats.Make("ValeTex", "disp-panel", 2800,
-            ValeBlend.Normal, depthWrite: false, depthTest: false, cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Normal, fog: true, zwrite: false, cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         _panelMat.SetVector(ValeIds.Color, Vector4.one);
         _panelMat.SetFloat(ValeIds.Opacity, 0.85f);
         var f = Go("panel", _disp.transform, _plane, _panelMat);
@@ -515,8 +515,8 @@ public sealed class ObjectsView : IDisposable
         };
         _owned.Add(_paintTex);
         var ping = ValeMats.Make("ValeTex", "easel-art", 2800,
-            ValeBlend.Normal, depthWrite: true, depthTest: true,
-            cull: UnityEngine.Rendering.CullMode.Off, _owned);
+            ValeBlend.Normal, fog: true, zwrite: true,
+            cull: UnityEngine.Rendering.CullMode.Off, owned: _owned);
         ping.SetTexture(ValeIds.MainTex, _paintTex);
         ping.SetVector(ValeIds.Color, Vector4.one);
         ping.SetFloat(ValeIds.Opacity, 1f);
