@@ -1978,6 +1978,14 @@ namespace Buddies.Habitat.Live
                         Spawn(t, new Vector3(pos.x, OverY(pos), pos.z), 0.9f, 1.4f);
                     }
                 }
+            for (int i = 0; i < _drinks.Count; i++)
+            {
+                Vector4 d = _drinks[i];
+                var at = new Vector3(d.x, d.y, d.z);
+                if (RnOf(at) <= _wl * 1.05f || PuddleUnder(at))
+                    Spawn(t, new Vector3(at.x, OverY(at), at.z), 0.35f + 0.55f * d.w, 1f + 0.5f * d.w);
+            }
+            _drinks.Clear();
             if (Strokes != null)
             {
                 int n = Strokes.StrokeCount;
@@ -2016,6 +2024,15 @@ namespace Buddies.Habitat.Live
                     live++;
             RipplesLive = live;
         }
+
+        /// <summary>A drinking buddy's mouth at the water: a ripple there on the next update, sized
+        /// by k (a draught 1, a sip less), when it is over the pond or a puddle.</summary>
+        public void QueueDrink(Vector3 at, float k)
+        {
+            if (_drinks.Count < 16) _drinks.Add(new Vector4(at.x, at.y, at.z, Mathf.Clamp01(k)));
+        }
+
+        private readonly List<Vector4> _drinks = new List<Vector4>(16);
 
         private bool PuddleUnder(Vector3 at)
         {

@@ -226,6 +226,19 @@ namespace Buddies.Habitat.Live
             return r;
         }
 
+        /// <summary>A life that already lives in this vale joins the runner's roster as it is: no
+        /// door and no archive row of its own (its seed and the name it goes by stand in for the
+        /// row), its lifespan as the vale set it.</summary>
+        public Resident Add(Sim sim, string name)
+        {
+            var row = new EntityRow { Id = sim.GenomeSeed, Name = name ?? "", Status = "resident" };
+            var r = new Resident { Row = row, Sim = sim, T = Identity.IsSpecies(sim) ? Identity.Traits(row, sim) : TraitsFor.Compute(row.Id) };
+            r.BaseLifespan = sim.Genome != null ? Sim.LifespanFromGenome(sim.Genome) : sim.Lifespan;
+            r.DeathSeen = !sim.Alive;
+            Residents.Add(r);
+            return r;
+        }
+
         /// <summary>A door: out to the archive (the save precedes this -- see the scene).</summary>
         public void Leave(Resident r)
         {
