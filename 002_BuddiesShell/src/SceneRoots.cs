@@ -15,6 +15,7 @@ namespace Buddies.Shell
         {
             {"Scan", typeof(Buddies.Scan.ScanScreen)},
             {"Card", typeof(Buddies.Cards.CardScreen)},
+            {"Habitat", typeof(Buddies.Habitat.HabitatScreen)},
         };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

@@ -81,6 +81,8 @@ namespace Buddies.Evolution.Organism
         public readonly List<ValeEvent> Events = new List<ValeEvent>();
         public readonly List<ValeFault> Faulted = new List<ValeFault>();
         public readonly List<string> Traces = new List<string>();
+        /// <summary>The vale parts paused this session, in the order they threw.</summary>
+        public readonly List<string> SystemFaults = new List<string>();
         public ValeCursor Cursor;
 
         // Vale parts paused for this session after a fault (never saved: a reopened vale tries
@@ -121,6 +123,7 @@ namespace Buddies.Evolution.Organism
         void FaultPart(string where, Exception e)
         {
             if (!_paused.Add(where)) return;
+            SystemFaults.Add(where);
             Faulted.Add(new ValeFault { Sim = null, Where = where, Error = e, Tick = Tick });
             Trace("fault: the vale's " + where + " threw and is paused: " + (e != null ? e.GetType().Name + ": " + e.Message : "?"));
         }
@@ -129,6 +132,13 @@ namespace Buddies.Evolution.Organism
         public void FaultCraft(Exception e) { FaultPart("craft", e); }
         public void FaultWilds(Exception e) { FaultPart("wilds", e); }
         internal void FaultHearth(Exception e) { FaultPart("hearth", e); }
+
+        /// <summary>The banner for the newest paused part, or null when none is.</summary>
+        public string FaultBanner()
+        {
+            if (SystemFaults.Count == 0) return null;
+            return "THE VALE'S " + PartName(SystemFaults[SystemFaults.Count - 1]) + " STOPPED - PAUSED UNTIL THE VALE REOPENS";
+        }
 
         /// <summary>A vale part's name as the host reports it.</summary>
         public static string PartName(string where)

@@ -438,6 +438,25 @@ namespace Buddies.Evolution.View.Live
         }
 
         /// <summary>
+        /// The same box raised and deepened by the ground's relief: the terrain is sampled over
+        /// the span and the box grows by its lowest and highest points.
+        /// </summary>
+        public static Bounds ValeBounds(ValeWorld W, ValeMath.Terrain T)
+        {
+            Bounds b = ValeBounds(W);
+            if (T == null) return b;
+            double s = W.Span, lo = 0, hi = 0;
+            for (int i = 0; i <= 8; i++)
+                for (int j = 0; j <= 8; j++)
+                {
+                    double y = T.Y(-s / 2 + s * i / 8, W.Cz - s / 2 + s * j / 8);
+                    lo = Math.Min(lo, y); hi = Math.Max(hi, y);
+                }
+            b.SetMinMax(b.min + new Vector3(0, (float)lo, 0), b.max + new Vector3(0, (float)hi, 0));
+            return b;
+        }
+
+        /// <summary>
         /// Makes an unlit-style child renderer: shadows, probes and dynamic occlusion are off. The
         /// mesh and material are shared, not copied, so the caller still owns them.
         /// </summary>
