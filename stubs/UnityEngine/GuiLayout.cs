@@ -33,12 +33,18 @@ namespace UnityEngine
         sealed class Group
         {
             public Rect Rect; public bool Horizontal; public float Cx, Cy, W, H; public int Clips;
+            public int Id; public float Fixed; public int Expanders;
         }
+        // What the Layout pass measured of each horizontal group (its fixed widths and how many
+        // elements expand), so the other passes share the spare width out as Unity's layout does.
+        static readonly Dictionary<(int, int), (float fixedW, int expanders)> _measured = new Dictionary<(int, int), (float, int)>();
+        static int _groups;
         static readonly Stack<Group> _stack = new Stack<Group>();
         static Group Top => _stack.Peek();
 
         internal static void Reset()
         {
+            _groups = 0;
             _stack.Clear();
             _stack.Push(new Group { Rect = new Rect(0, 0, Screen.width, Screen.height) });
         }
@@ -60,7 +66,8 @@ namespace UnityEngine
             Rect r;
             if (g.Horizontal)
             {
-                if (Opt(o, GUILayoutOption.K.ExpandWidth, 0) > 0) w = Math.Max(w, g.Rect.width - g.Cx);
+                if (Opt(o, GUILayoutOption.K.ExpandWidth, 0) > 0) { w = Math.Max(w, Spare(g)); g.Expanders++; }
+                else g.Fixed += w + Gap;
                 r = new Rect(g.Rect.x + g.Cx, g.Rect.y, w, h);
                 g.Cx += w + Gap; g.W = Math.Max(g.W, g.Cx - Gap); g.H = Math.Max(g.H, h);
             }
@@ -89,14 +96,27 @@ namespace UnityEngine
         public static GUILayoutOption ExpandHeight(bool e) => new GUILayoutOption(GUILayoutOption.K.ExpandHeight, e ? 1 : 0);
 
         public static void Space(float px) => Next(Top.Horizontal ? px : 0, Top.Horizontal ? 0 : px, null);
-        public static void FlexibleSpace() => Next(Top.Horizontal ? 8 : 0, Top.Horizontal ? 0 : 8, null);
+        public static void FlexibleSpace()
+        {
+            if (Top.Horizontal) Next(0, 0, new[] { ExpandWidth(true) });
+            else Next(0, 8, null);
+        }
+
+        // An expanding element's share of the row: what the Layout pass left over after the
+        // fixed elements, split among the expanding ones; before any Layout pass, the rest of the row.
+        static float Spare(Group g)
+        {
+            if (Event.current != null && Event.current.type != EventType.Layout && _measured.TryGetValue((GUIUtility._base, g.Id), out var m) && m.expanders > 0)
+                return Math.Max(0, (g.Rect.width - m.fixedW) / m.expanders - Gap);
+            return Math.Max(0, g.Rect.width - g.Cx);
+        }
 
         static void Push(bool horizontal, GUILayoutOption[] o)
         {
             var r = Next(0, 0, null);
             var parent = Top;
             float w = Opt(o, GUILayoutOption.K.Width, parent.Horizontal ? parent.Rect.width - (r.x - parent.Rect.x) : parent.Rect.width);
-            _stack.Push(new Group { Rect = new Rect(r.x, r.y, w, Opt(o, GUILayoutOption.K.Height, 0)), Horizontal = horizontal });
+            _stack.Push(new Group { Rect = new Rect(r.x, r.y, w, Opt(o, GUILayoutOption.K.Height, 0)), Horizontal = horizontal, Id = ++_groups });
             // undo the placeholder advance: the group's real size is added when it ends
             if (parent.Horizontal) parent.Cx -= Gap; else parent.Cy -= Gap;
         }
@@ -104,10 +124,11 @@ namespace UnityEngine
         {
             if (_stack.Count <= 1) return;
             var g = _stack.Pop();
+            if (g.Horizontal && Event.current != null && Event.current.type == EventType.Layout) _measured[(GUIUtility._base, g.Id)] = (g.Fixed, g.Expanders);
             for (int i = 0; i < g.Clips; i++) GUI.EndGroup();
             var p = Top;
             float w = g.Rect.width > 0 && g.Clips > 0 ? g.Rect.width : g.W, h = g.Rect.height > 0 ? g.Rect.height : g.H;
-            if (p.Horizontal) { p.Cx += w + Gap; p.W = Math.Max(p.W, p.Cx - Gap); p.H = Math.Max(p.H, h); }
+            if (p.Horizontal) { p.Cx += w + Gap; p.Fixed += w; p.W = Math.Max(p.W, p.Cx - Gap); p.H = Math.Max(p.H, h); }
             else { p.Cy += h + Gap; p.H = Math.Max(p.H, p.Cy - Gap); p.W = Math.Max(p.W, w); }
             GUILayoutUtility.SetLast(new Rect(g.Rect.x, g.Rect.y, w, h));
         }
