@@ -62,7 +62,8 @@ namespace Buddies.Lab
         // ---- the theme mode -----------------------------------------------------------
         bool _thReady, _thDirty, _thFilesOpen, _textDirty = true;
         ThemeSpec _th, _thStart;
-        string _thStartId = ThemeSpec.DEFAULT, _thName = "", _thSaveName = "", _bakeName = "";
+        string _thStartId = ThemeSpec.DEFAULT, _thName = "", _thSaveName = "";
+        internal string _bakeName = "";     // BAKE AS: the name the theme bakes under
         string _thWorkText = "", _keyText = "", _clipHint = "", _recInfo = "", _edText = "";
         string _thRestoreText, _thRestoreNote;
         float _thAutosaveAt = -1f;

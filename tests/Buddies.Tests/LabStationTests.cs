@@ -1,0 +1,248 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using Buddies.Body;
+using Buddies.Body.Print;
+using Buddies.Habitat.Kit;
+using Buddies.Lab;
+using Buddies.Lab.Holo;
+using Buddies.UI.Kit;
+using UnityEngine;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 015, the Style Lab's stations: each station built on the lab as its start builds it
+    /// (the buddy kit, the world, the bench), its job run through its own code. The lab's root is a
+    /// temp folder laid out by stubs/LabRoot; the outside programs are the stand-ins in stubs/.</summary>
+    [Collection("lab")]
+    public class LabStationTests : IDisposable
+    {
+        readonly string _root = Path.Combine(Path.GetTempPath(), "buddies-lab-" + Guid.NewGuid().ToString("N"));
+        static readonly string Repo = Application.ProjectRoot;
+        readonly StyleLabApp _app;
+
+        public LabStationTests()
+        {
+            // the lab's settings point its fixed places at the stand-ins and at temp folders
+            Environment.SetEnvironmentVariable("BUDDIES_LAB_ROOT", _root);
+            Environment.SetEnvironmentVariable("BUDDIES_DOCS", Path.Combine(Repo, "stubs", "LabDocs"));
+            Environment.SetEnvironmentVariable("BUDDIES_AUDIO", Path.Combine(Path.GetTempPath(), "buddies-lab-audio"));
+            Environment.SetEnvironmentVariable("BLENDER_EXE", Path.Combine(Repo, "stubs", "Blender", "blender"));
+            var mk = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "LabRoot", "make-root.sh") + "\" \"" + _root + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            mk.WaitForExit();
+            LabPaths.SetRoot(_root);
+            LabPaths.Ensure();
+            // The lab starts as on this machine: it builds its stations, then stops at the buddy kit's
+            // pin (the placeholder kit is not the pinned art); each test begins the station it needs.
+            _app = new GameObject("style-lab").AddComponent<StyleLabApp>();
+            Host.Frame();
+            Host.Frame();
+            Assert.False(_app.Kit.Ok);
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(_app.gameObject);
+            try { Directory.Delete(_root, true); } catch (Exception) { }
+        }
+
+        static void Until(Func<bool> done, int ms = 20000)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) Thread.Sleep(20);
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void AUiLayoutKnobIsSavedAndBakedAsTheUiPreset()
+        {
+            LabUi ui = _app.UiLayout;
+            ui.Begin();
+            Assert.True(ui.Pick("archive.header"));
+            ui.Set(UiSchema.Id("archive.header.x"), 12);
+
+            IBench b = ui.Bench;
+            Assert.True(b.BenchSaveAs("wide", false, out string msg), msg);
+            Assert.Null(b.BakeBlock());
+            Assert.True(b.BenchBake(out msg), msg);
+            Assert.Equal(12, UiTune.FromJson(LabDisk.ReadBaked("ui").Text, out string why).V[UiSchema.Id("archive.header.x")]);
+        }
+
+        [Fact]
+        public void ABuddyPrintsAsAnStlAndAColourZip()
+        {
+            LabBuddy buddy = _app.Buddy;
+            buddy.Begin();
+            LabPrint print = buddy.Print;
+            print.K.kind = 1;                          // a colour print, coarse enough to forge in seconds
+            print.K.voxelMm = 0.6f;
+            print.K.fur = false;
+            print.Seed = "aurora-7";
+            print.Invalidate(0f);
+            Host.Frame();                              // the forge is due: it starts on its worker
+            print.Update(true);
+            Until(() => { print.Update(true); return print.Last != null && !print.Busy; }, 60000);
+            Assert.True(print.Last.Watertight, PrintForge.Summary(print.Last));
+            Assert.NotNull(print.SaveStl());
+
+            print.SaveZip();
+            Until(() => { print.Update(true); return Directory.GetFiles(LabPrint.Dir, "*-colour.zip").Length == 1; }, 60000);
+            Assert.Single(Directory.GetFiles(LabPrint.Dir, "*.stl"));
+        }
+
+        [Fact]
+        public void TheSoundThemeIsBakedIntoTheGame()
+        {
+            LabSound sound = _app.Sound;
+            sound.Begin();
+            sound._bakeName = "night";
+            sound.BakeTheme();
+            Until(() => { Host.Frame(); sound.Update(1f / 60f, true); return sound.BakedSt.Ok; }, 60000);
+            Assert.Equal("night", sound.BakedSt.Name);
+            Assert.NotEmpty(sound.Tune.Events);
+            Assert.True(File.Exists(Path.Combine(_root, "Assets", "_Project", "Audio", "Resources", "Sfx", "th-neon-tap.wav")));
+        }
+
+        [Fact]
+        public void AStudioShotIsSavedAndRecorded()
+        {
+            LabStudio studio = _app.Studio;
+            studio.Begin();
+            IBench bench = studio;
+            Assert.True(bench.BenchSaveAs("opening", false, out string msg), msg);
+            string spec = Path.Combine(LabStudio.ShotsDir, "opening.json");
+            LabShot shot = LabShot.FromJson(File.ReadAllText(spec), out string why);
+            Assert.Null(why);
+
+            // RECORD's job: python -u studio.py shot <the saved shot>
+            Assert.True(Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre));
+            var job = new BuildJob { Kind = "studio-record", Title = "record", Exe = py, Args = pre + "-u \"" + LabStudio.Tool + "\" shot \"" + spec + "\"", TimeoutMs = 60000 };
+            BuildRunner.Work(job);
+            Assert.Equal("OK", job.Record.Result);
+            string done = File.ReadAllText(Path.Combine(LabStudio.TakesDir, "opening", "done.json"));
+            Assert.Contains("\"frames\": " + shot.Frames, done);
+        }
+
+        [Fact]
+        public void BuildPlusInstallPutsThePlayerApkOnThePhone()
+        {
+            string phone = Path.Combine(_root, "phone");
+            Environment.SetEnvironmentVariable("ADB_EXE", Path.Combine(Repo, "stubs", "Adb", "adb"));
+            Environment.SetEnvironmentVariable("ADB_PHONE", phone);
+            try
+            {
+                LabBuild.Start(_app, BuildKind.Gates);
+                Until(() => { LabBuild.Tick(_app); return !LabBuild.Running; }, 60000);
+                LabBuild.Start(_app, BuildKind.ShipIt);
+                Until(() => { LabBuild.Tick(_app); return LabBuild.LastJob.Kind == "install" && !LabBuild.Running; }, 60000);
+                Assert.True(LabBuild.LastJob.Record.Ok, LabBuild.LastJob.Record.ResultText);
+                Assert.Equal(File.ReadAllBytes(LabBuild.LastJob.Record.Apk), File.ReadAllBytes(Path.Combine(phone, "installed.apk")));
+                Assert.Contains(LabBuild.Records, r => r.Kind == "player" && r.Ok);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ADB_EXE", null);
+                Environment.SetEnvironmentVariable("ADB_PHONE", null);
+            }
+        }
+
+        [Fact]
+        public void TheJudgeSheetComparesBakedAndWorking()
+        {
+            _app.Buddy.Begin();
+            _app.Compare.Run();
+            Until(() => { Host.Frame(); return Directory.Exists(LabPaths.Sheets) && Directory.GetFiles(LabPaths.Sheets, "judge-*.png").Length == 1; }, 60000);
+            var sheet = new Texture2D(2, 2);
+            Assert.True(sheet.LoadImage(File.ReadAllBytes(Directory.GetFiles(LabPaths.Sheets, "judge-*.png")[0])));
+            Assert.True(sheet.width > 2000);
+        }
+
+        [Fact]
+        public void ABuddyLookTunedOnItsTabIsSavedUnderAName()
+        {
+            LabBuddy buddy = _app.Buddy;
+            buddy.Begin();
+            BuddyLabSchema.Sellenor body = Array.Find(BuddyLabSchema.GROUPS, g => g.tab == "FORM" && g.g == "Body & fur");
+            BuddyLabSchema.Set(BuddyLabSchema.Root(body, buddy.Stage), "body.w", 1.5f);
+            buddy.Changed(false);
+
+            IBench bench = _app.BuddyBench;
+            Assert.True(bench.BenchSaveAs("roundish", false, out string msg), msg);
+            var back = BuddyTuneFile.FromJson(File.ReadAllText(LabPaths.PresetFile("buddy-tune", "roundish")), new BuddyTune(), new BuddyAnim());
+            Assert.Equal("roundish", back.name);
+            Assert.Equal(1.5f, BuddyLabSchema.Get(back.form, "body.w"));
+        }
+
+        [Fact]
+        public void ASavedVoiceIsDeletedToTheTrashAndLeavesTheBench()
+        {
+            LabVoice voice = _app.Voice;
+            voice.Begin();
+            IBench bench = _app.VoiceBench;
+            Assert.True(bench.BenchSaveAs("warm", false, out string msg), msg);
+            _app.Bench.Delete(bench, "voice", "warm");
+            Assert.False(File.Exists(LabPaths.PresetFile("voice", "warm")));
+            Assert.Single(Directory.GetFiles(LabTrash.Dir("voice"), "*warm*", SearchOption.AllDirectories));
+            Assert.Equal("", bench.BenchName);
+        }
+
+        [Fact]
+        public void TheVoiceReelsExportAsWav()
+        {
+            LabVoice voice = _app.Voice;
+            voice.Begin();
+            voice.Export(true);
+            string dir = Path.Combine(LabPaths.Lab, "voice");
+            Until(() => Directory.Exists(dir) && Directory.GetFiles(dir, "voice.json", SearchOption.AllDirectories).Length == 1);
+            string[] wavs = Directory.GetFiles(dir, "*.wav", SearchOption.AllDirectories);
+            Assert.Contains(wavs, w => Path.GetFileName(w) == "voicebox-conversation.wav");
+            Assert.Equal((byte)'R', File.ReadAllBytes(wavs[0])[0]);
+        }
+
+        [Fact]
+        public void AValeLayoutIsEditedAndPublishedAsADeed()
+        {
+            HoloDoc doc = HoloDoc.New(null, "meadow");
+            doc.PickKind("rock");
+            Assert.True(doc.Place(4, -6, null) >= 0);
+            string text = doc.ToJson();
+            Assert.True(LabPublish.PublishDeed("meadow", "MEADOW", "a rock in the grass", "#2a4a6a", 500, "authored", text, null, out string msg), msg);
+            Assert.True(File.Exists(Path.Combine(LabPublish.Vale, "deeds", "meadow.json")));
+            Assert.Contains(LabPublish.Read(null).Deeds, d => d.Id == "meadow");
+        }
+
+        [Fact]
+        public void AThemeIsPublishedAsADeedOnlyOnce()
+        {
+            ThemeSpec theme = ValeThemes.Get(ValeThemes.Crystal);
+            theme.Name = "frostglass";
+            string text = ValeThemeJson.ToJson(theme);
+            Assert.True(LabPublish.PublishDeed("frostglass", "FROSTGLASS", "", "#6ab0d0", 900, "themed", text, null, out string msg), msg);
+            Assert.Equal(text, File.ReadAllText(Path.Combine(LabPublish.Vale, "themes", "frostglass.json")));
+            Assert.False(LabPublish.PublishDeed("frostglass", "FROSTGLASS 2", "", "#6ab0d0", 900, "themed", text + " ", null, out msg));
+            Assert.Contains("forever", msg);
+        }
+
+        [Fact]
+        public void AKitFamilyIsGeneratedByBlender()
+        {
+            string docs = Path.Combine(Repo, "stubs", "LabDocs");
+            var job = new KitJob
+            {
+                Id = "tidelight", Exe = Path.Combine(Repo, "stubs", "Blender", "blender"),
+                Script = Path.Combine(docs, "tools", "blender", "kit_family.py"),
+                OutDir = Path.Combine(LabPaths.Lab, "kits", "out"),
+                ParamsText = File.ReadAllText(Path.Combine(docs, "tools", "blender", "families", "tidelight.json")),
+            };
+            job.Prepare();
+            Directory.CreateDirectory(job.OutDir);
+            File.WriteAllText(job.WorkFile, job.ParamsText);
+            KitRunner.Work(job);
+            Assert.Null(job.Fail);
+            Assert.True(job.ExportOk && job.LookReady && job.ValeReady);
+            Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(job.Glb), 0, 4));
+        }
+    }
+}
