@@ -6,6 +6,7 @@ using Buddies.Habitat.Kit;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Buddies.Habitat.Stage;
+using Buddies.Habitat.Live;
 
 namespace Buddies.Evolution.View.Live
 {
@@ -434,6 +435,25 @@ namespace Buddies.Evolution.View.Live
             // Covers the full span plus a margin of 4 on each side, 24 high and centred at y = 5,
             // so culling keeps meshes whose vertices move on the GPU.
             return new Bounds(new Vector3(0, 5f, -(float)W.Cz), new Vector3(s + 8, 24, s + 8));
+        }
+
+        /// <summary>
+        /// The same box raised and deepened by the ground's relief: the terrain is sampled over
+        /// the span and the box grows by its lowest and highest points.
+        /// </summary>
+        public static Bounds ValeBounds(ValeWorld W, ValeMath.Terrain T)
+        {
+            Bounds b = ValeBounds(W);
+            if (T == null) return b;
+            double s = W.Span, lo = 0, hi = 0;
+            for (int i = 0; i <= 8; i++)
+                for (int j = 0; j <= 8; j++)
+                {
+                    double y = T.Y(-s / 2 + s * i / 8, W.Cz - s / 2 + s * j / 8);
+                    lo = Math.Min(lo, y); hi = Math.Max(hi, y);
+                }
+            b.SetMinMax(b.min + new Vector3(0, (float)lo, 0), b.max + new Vector3(0, (float)hi, 0));
+            return b;
         }
 
         /// <summary>
