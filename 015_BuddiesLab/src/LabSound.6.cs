@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Arena;
 using Buddies.Cards;
 using Buddies.Shell;
 using UnityEngine;

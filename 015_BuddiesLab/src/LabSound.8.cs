@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using UnityEngine;
 using Buddies.Scan;
-using Buddies.Arena;
 using Buddies.Body.Kit;
 using Buddies.Scan.Theme;
 

@@ -1,6 +1,5 @@
 using System;
 using Buddies.Evolution;
-using Buddies.Evolution.Fight;
 using Buddies.Habitat.Kit;
 using Buddies.Habitat.Stage;
 using UnityEngine;
