@@ -4,7 +4,9 @@ using System.IO;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Buddies.Habitat.Kit;
 using Buddies.Lab;
+using Buddies.Lab.Holo;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using Xunit;
@@ -189,6 +191,50 @@ namespace Buddies.Tests
             Assert.True(LabTextOps.SectionText(q, src, LabTextOps.WalkOps(q, src), sec.Key, out string title, out string body, out bool intro));
             Assert.Equal("The archive keeps every buddy.", body);
             Assert.True(LabTextOps.Model(q, src).Sec(sec.Key).Edited);
+        }
+
+        [Fact]
+        public void AValeLayoutIsEditedAndPublishedAsADeed()
+        {
+            HoloDoc doc = HoloDoc.New(null, "meadow");
+            doc.PickKind("rock");
+            Assert.True(doc.Place(4, -6, null) >= 0);
+            string text = doc.ToJson();
+            Assert.True(LabPublish.PublishDeed("meadow", "MEADOW", "a rock in the grass", "#2a4a6a", 500, "authored", text, null, out string msg), msg);
+            Assert.True(File.Exists(Path.Combine(LabPublish.Vale, "deeds", "meadow.json")));
+            Assert.Contains(LabPublish.Read(null).Deeds, d => d.Id == "meadow");
+        }
+
+        [Fact]
+        public void AThemeIsPublishedAsADeedOnlyOnce()
+        {
+            ThemeSpec theme = ValeThemes.Get(ValeThemes.Crystal);
+            theme.Name = "frostglass";
+            string text = ValeThemeJson.ToJson(theme);
+            Assert.True(LabPublish.PublishDeed("frostglass", "FROSTGLASS", "", "#6ab0d0", 900, "themed", text, null, out string msg), msg);
+            Assert.Equal(text, File.ReadAllText(Path.Combine(LabPublish.Vale, "themes", "frostglass.json")));
+            Assert.False(LabPublish.PublishDeed("frostglass", "FROSTGLASS 2", "", "#6ab0d0", 900, "themed", text + " ", null, out msg));
+            Assert.Contains("forever", msg);
+        }
+
+        [Fact]
+        public void AKitFamilyIsGeneratedByBlender()
+        {
+            string docs = Path.Combine(Repo, "stubs", "LabDocs");
+            var job = new KitJob
+            {
+                Id = "tidelight", Exe = Path.Combine(Repo, "stubs", "Blender", "blender"),
+                Script = Path.Combine(docs, "tools", "blender", "kit_family.py"),
+                OutDir = Path.Combine(LabPaths.Lab, "kits", "out"),
+                ParamsText = File.ReadAllText(Path.Combine(docs, "tools", "blender", "families", "tidelight.json")),
+            };
+            job.Prepare();
+            Directory.CreateDirectory(job.OutDir);
+            File.WriteAllText(job.WorkFile, job.ParamsText);
+            KitRunner.Work(job);
+            Assert.Null(job.Fail);
+            Assert.True(job.ExportOk && job.LookReady && job.ValeReady);
+            Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(job.Glb), 0, 4));
         }
 
         [Fact]
