@@ -1829,7 +1829,7 @@ namespace Buddies.Lab
         private int _spBase;
         private EvoFigure _spFig;
         private EvoPlan _spDraw;     // the DRAWN plan; the entry's plan stays clean
-        private EvoSummon _spAura;
+        private FormSummon _spAura;
         private double _spT;
         private bool _spWalk;
         private double _spMs;
@@ -2029,7 +2029,7 @@ namespace Buddies.Lab
             }
             _spFig.Build(e.Tree, Stage.Parent);
             if (!EvoFormLook.Printable)
-                _spAura = new EvoSummon(_spFig, _app.Kit, e.Plan.Form, e.Tree.cacheKey, e.Tree.hue, e.Tree.irisHue);
+                _spAura = new FormSummon(_spFig, _app.Kit, e.Plan.Form, e.Tree.cacheKey, e.Tree.hue, e.Tree.irisHue);
             _spMs = sw.Elapsed.TotalMilliseconds;
             SpeciesPose(0f);
             _spRenderers = _spFig.CountRenderers();
@@ -2284,7 +2284,7 @@ namespace Buddies.Lab
             if (_smAt < 0f || _spList.Count == 0) return;
             CultureInfo ic = CultureInfo.InvariantCulture;
             string name = _spList[Mathf.Clamp(_smEntry, 0, _spList.Count - 1)].Name.PadRight(11);
-            EvoSummon aura = _spAura;
+            FormSummon aura = _spAura;
             if (_smStep == 0)
             {
                 if (!_smLogged && _smAt >= 1f)
@@ -2507,7 +2507,7 @@ namespace Buddies.Lab
             GUI.Label(new Rect(vr.x + 12f, vr.y + 40f, Mathf.Min(760f, vr.width - 24f), 24f),
                 _spRenderers + " renderers, built in " + _spMs.ToString("0.0", CultureInfo.InvariantCulture) + " ms, " +
                 (_spFig != null ? _spFig.ProjQuads : 0) + " light quads   |   " + kitLine + "   |   " + EvoFormLook.Summary() +
-                "   |   " + EvoDetailKit.Summary() + "   pattern " + (_spFig != null && _spFig.PatternInfo != null ? _spFig.PatternInfo : "-") +
+                "   |   " + BuddyDetailKit.Summary() + "   pattern " + (_spFig != null && _spFig.PatternInfo != null ? _spFig.PatternInfo : "-") +
                 "   detail parts " + (_spFig != null ? _spFig.DetailParts : 0),
                 LabStyle.Banner);
             SpeciesPrintRow(new Rect(vr.x + 12f, vr.y + 70f, Mathf.Min(760f, vr.width - 24f), 30f), _spFig);

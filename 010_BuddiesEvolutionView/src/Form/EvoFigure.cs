@@ -46,6 +46,9 @@ namespace Buddies.Evolution.View.Form
             Plan = plan;
         }
 
+        /// <summary>The buddy figure under the form, for what rides on its body (a form's summon).</summary>
+        public static implicit operator BuddyFigure(EvoFigure f) => f?._b;
+
         public TraitTree T => _b.T;
         public BodySpec B => _b.B;
         public Transform Space => _b.Space;

@@ -66,5 +66,12 @@ namespace Buddies.Evolution.View.Form
         public double tailX, tailY, tailZ;
         public double slither;
         public bool legless;
+
+        /// <summary>The body frame a summon rides on (a form's summon reads the rig as the buddy's).</summary>
+        public static implicit operator Buddies.Core.Traits.Rig(EvoRig r) => r == null ? null : new Buddies.Core.Traits.Rig
+        {
+            Ht = r.Ht, rH = r.rH, bodyW = r.bodyW, bodyH = r.bodyH, floorY = r.floorY,
+            cxb = r.cxb, bodyCy = r.bodyCy, headX = r.headX, headCy = r.headCy, pose = r.pose,
+        };
     }
 }
