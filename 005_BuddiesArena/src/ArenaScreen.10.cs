@@ -6,6 +6,7 @@ using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Net;
 using Buddies.Scan;

@@ -7,7 +7,9 @@ using Buddies.Arena.Kit;
 using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.UI;
 using Pixels = Buddies.Core.Pixels;
@@ -137,10 +139,10 @@ namespace Buddies.Arena
                     Sim s = _store.LoadLife(row);
                     if (!Buddies.Data.Identity.IsForm(s)) continue;    // a non-evo life: the founder path covers it
                     ContestLife cl = s.Form.Contest;
-                    Pixels.Entity lived = Buddies.Data.Identity.Lived(row, s, cl.Uses, Buddies.Core.Organism.Contest.Status01(cl.Status));
+                    Pixels.Entity lived = Buddies.Data.Identity.Lived(row, s, cl.Uses, Buddies.Evolution.Organism.Contest.Status01(cl.Status));
                     BuddyLife lk = SpeciesLook.FromSim(row, s);
                     FighterLook look = lk == null ? null : new FighterLook
-                    { Tree = lk.Tree, Detail = lk.Detail, Form = Buddies.Core.Organism.Reports.FormOf(s).Form };
+                    { Tree = lk.Tree, Detail = lk.Detail, Form = Buddies.Evolution.Organism.Reports.FormOf(s).Form };
                     // When there is no look, LifeF defaults to 0.35.
                     _sp[seed] = new SpOwn { Row = row, Lived = lived, Look = look, LifeF = lk != null ? lk.Detail.LifeF : 0.35f };
                 }
@@ -190,7 +192,7 @@ namespace Buddies.Arena
             // The server's sheet is used only for a founder seed with no local genome. An own
             // genome always takes precedence over a fetched sheet.
             if (_store.GenomeHead(seed) == null && Hex64(seed)
-                && _srvSheets.TryGetValue(seed, out Buddies.Core.Organism.JObj sj))
+                && _srvSheets.TryGetValue(seed, out Buddies.Evolution.Organism.JObj sj))
             {
                 // The server's sheet applied onto the founder's prime.
                 SpeciesCard card = SpeciesFoes.Founder(seed);
@@ -238,7 +240,7 @@ namespace Buddies.Arena
                 if (this == null) return false;                                    // the screen died under the await
             }
             if (json == null) return false;
-            foreach (KeyValuePair<string, Buddies.Core.Organism.JObj> kv in SpeciesSheet.Read(json)) _srvSheets[kv.Key] = kv.Value;
+            foreach (KeyValuePair<string, Buddies.Evolution.Organism.JObj> kv in SpeciesSheet.Read(json)) _srvSheets[kv.Key] = kv.Value;
             _srvText = json;
             Debug.Log("[ARENA-SPECIES] the server's prime sheets for " + _srvSheets.Count + " of " + need.Count + " cards (the rest: their seeds' founders)");
             return true;
@@ -296,7 +298,7 @@ namespace Buddies.Arena
         {
             if (!_planEvo || e == null || e.Evo == null || string.IsNullOrEmpty(e.SeedKey)) return null; // non-evo -> single still
             // Seed keys are normalised so they match the hex keys used in _sp and _looks.
-            string k = Buddies.Core.Organism.Rng.NormHex(e.SeedKey);
+            string k = Buddies.Evolution.Organism.Rng.NormHex(e.SeedKey);
             SpOwn own;
             if (_sp.TryGetValue(k, out own) && own.Look != null) return own.Look;
             if (_looks.TryGetValue(k, out FighterLook lk)) return lk;
@@ -344,7 +346,7 @@ namespace Buddies.Arena
         // The replay's card function, from the record's own sheets.
         CardResolver ReplayResolver(BattleRow row)
         {
-            Dictionary<string, Buddies.Core.Organism.JObj> sheets = SpeciesSheet.Read(row != null ? row.Sheets : null);
+            Dictionary<string, Buddies.Evolution.Organism.JObj> sheets = SpeciesSheet.Read(row != null ? row.Sheets : null);
             // A replay starts from empty caches, so looks from an earlier fight cannot leak into
             // it.
             _sp.Clear();
@@ -356,7 +358,7 @@ namespace Buddies.Arena
                 // A recorded sheet of a non-ally seed without a genome applies onto its founder.
                 return (string seed, int side, bool ally) =>
                 {
-                    Buddies.Core.Organism.JObj bundled;
+                    Buddies.Evolution.Organism.JObj bundled;
                     // A recorded sheet replaces the founder only for a 64-hex seed with no genome
                     // on this device. Any other seed falls back to the live card path.
                     if (!ally && sheets.TryGetValue(seed, out bundled) && _store.GenomeHead(seed) == null && Hex64(seed))
@@ -372,7 +374,7 @@ namespace Buddies.Arena
             {
                 if (side == 0 && !ally)
                 {
-                    Buddies.Core.Organism.JObj my;
+                    Buddies.Evolution.Organism.JObj my;
                     if (sheets.TryGetValue(seed, out my))      // the record's sheet over this device's genome card (or the founder)
                     {
                         var genome = _store.GenomeOf(seed);
@@ -404,13 +406,13 @@ namespace Buddies.Arena
             int actor = prev.CurrentActorIndex;
             // Slots come from the FormWar.SLOTS order. An unknown act gives -1, and only slots 0
             // to 4 are tallied as uses.
-            int slot = System.Array.IndexOf(Buddies.Core.Organism.FormWar.SLOTS, act);
+            int slot = System.Array.IndexOf(Buddies.Evolution.Organism.FormWar.SLOTS, act);
             if (actor == 0)
             {
                 a.Turns++;
                 if (slot >= 0 && slot < 5) a.Uses[slot]++;
             }
-            int lost = Buddies.Core.Organism.FormWar.HpLost(prev, next, 0);
+            int lost = Buddies.Evolution.Organism.FormWar.HpLost(prev, next, 0);
             // A hit records the striking slot only when actor 1 made it. Any other loss of hp is
             // stored as slot -1, which StruckPart treats as "by its hash".
             if (lost > 0) a.Hits.Add(new AftHit { Lost = lost, MaxHp = next.Participants[0].MaxHp, Slot = actor == 1 ? slot : -1, Turn = prev.Turn });
@@ -528,26 +530,26 @@ namespace Buddies.Arena
                     // So injury goes up by exactly the hp share, for example 25 hp gives +25
                     // injury, and the cap is 255.
                     double stim = hp / 0.5;
-                    Buddies.Core.Organism.BiochemStep.FireStim(s, 2, stim, 0);
-                    Buddies.Core.Organism.BiochemStep.FireStim(s, 3, stim * 0.7, 0);
+                    Buddies.Evolution.Organism.BiochemStep.FireStim(s, 2, stim, 0);
+                    Buddies.Evolution.Organism.BiochemStep.FireStim(s, 3, stim * 0.7, 0);
                     double was = s.Injury;
                     s.Injury = System.Math.Min(255d, s.Injury + stim * 0.5);
                     int part = StruckPart(s, h.Slot, h.Turn);
                     // The wound's size is the injury actually added after the 255 cap, not the
                     // stimulus.
-                    Buddies.Core.Organism.FormScars.Wound(s, s.Injury - was, part);
+                    Buddies.Evolution.Organism.FormScars.Wound(s, s.Injury - was, part);
                     // Only the first six part names are listed. The line below appends ", ..."
                     // when there are more.
-                    if (newWounds < 6) who.Append(newWounds > 0 ? ", " : "").Append(part >= 0 ? Buddies.Core.Organism.FormScars.PartName(part) : "by its hash");
+                    if (newWounds < 6) who.Append(newWounds > 0 ? ", " : "").Append(part >= 0 ? Buddies.Evolution.Organism.FormScars.PartName(part) : "by its hash");
                     newWounds++;
                 }
             }
-            if (dealtTotal > 0) Buddies.Core.Organism.MindTrace.Hit(s.Brain, "arena: a battle's wounds reached WOUND_BATTLE_MAX (" + Buddies.Core.Organism.JsNum.ToFixed(dealtTotal, 2) + " not dealt)");
+            if (dealtTotal > 0) Buddies.Evolution.Organism.MindTrace.Hit(s.Brain, "arena: a battle's wounds reached WOUND_BATTLE_MAX (" + Buddies.Evolution.Organism.JsNum.ToFixed(dealtTotal, 2) + " not dealt)");
             // The verdict's reward: WIN or LOSE (a forfeit is a loss).
             bool won = result == "won", lost = result == "lost" || result == "forfeit";
-            if (won) Buddies.Core.Organism.BiochemStep.FireStim(s, 33, 100, 0);
-            else if (lost) Buddies.Core.Organism.BiochemStep.FireStim(s, 34, 100, 0);
-            if (a.Turns > 0) Buddies.Core.Organism.BiochemStep.FireStim(s, 7, 3d * a.Turns, 0);
+            if (won) Buddies.Evolution.Organism.BiochemStep.FireStim(s, 33, 100, 0);
+            else if (lost) Buddies.Evolution.Organism.BiochemStep.FireStim(s, 34, 100, 0);
+            if (a.Turns > 0) Buddies.Evolution.Organism.BiochemStep.FireStim(s, 7, 3d * a.Turns, 0);
 
             // The status moves against an opponent at the even status of 1000.
             ContestLife cl = s.Form.Contest; int innitialStatus = cl.Status;
@@ -557,17 +559,17 @@ namespace Buddies.Arena
                 // This is an Elo-like step with K = 32 against an even opponent at 1000.
                 // Expect1000 is passed the status gap for the win and the loss cases, and the step
                 // is divided by 1000. The integer division truncates toward zero.
-                cl.Status = innitialStatus + 32 * (1000 - Buddies.Core.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = innitialStatus + 32 * (1000 - Buddies.Evolution.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
             }
             else if (lost)
             {
-                cl.Status = innitialStatus - 32 * (1000 - Buddies.Core.Organism.Contest.Expect1000(innitialStatus - even)) / 1000;
+                cl.Status = innitialStatus - 32 * (1000 - Buddies.Evolution.Organism.Contest.Expect1000(innitialStatus - even)) / 1000;
             }
             else
             {
                 // A draw uses half the weight (16) around an expectation of 500, so the status
                 // rises when below even and falls when above it.
-                cl.Status = innitialStatus + 16 * (500 - Buddies.Core.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = innitialStatus + 16 * (500 - Buddies.Evolution.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
             }
 
             int bu = 0;
@@ -578,10 +580,10 @@ namespace Buddies.Arena
             _aftShort = (newWounds > 0 ? newWounds == 1 ? "1 NEW SCAR" : newWounds + " NEW SCARS" : "NOT A SCRATCH") +
                 (statusMove > 0 ? " - PROUDER" : statusMove < 0 ? " - HUMBLED" : "");
             return newWounds + " wounds" + (newWounds > 0 ? " (" + who + (newWounds > 6 ? ", ..." : "") + ")" : "") +
-                ", injury " + Buddies.Core.Organism.JsNum.ToFixed(innitial, 1) + " -> " + Buddies.Core.Organism.JsNum.ToFixed(s.Injury, 1) +
-                (dealtTotal > 0 ? " (held at " + Buddies.Core.Organism.JsNum.ToFixed(100d, 0) + ": " + Buddies.Core.Organism.JsNum.ToFixed(dealtTotal, 1) + " not dealt)" : "") +
+                ", injury " + Buddies.Evolution.Organism.JsNum.ToFixed(innitial, 1) + " -> " + Buddies.Evolution.Organism.JsNum.ToFixed(s.Injury, 1) +
+                (dealtTotal > 0 ? " (held at " + Buddies.Evolution.Organism.JsNum.ToFixed(100d, 0) + ": " + Buddies.Evolution.Organism.JsNum.ToFixed(dealtTotal, 1) + " not dealt)" : "") +
                 ", " + (won ? "WIN " + 100 : lost ? "LOSE " + 100 : "no win / lose") +
-                ", EXERT " + Buddies.Core.Organism.JsNum.ToFixed(3d * a.Turns, 0) +
+                ", EXERT " + Buddies.Evolution.Organism.JsNum.ToFixed(3d * a.Turns, 0) +
                 ", status " + innitialStatus + " -> " + cl.Status +
                 ", uses +" + bu + " (b" + a.Uses[0] + " h" + a.Uses[1] + " t" + a.Uses[2] + " u" + a.Uses[3] + " g" + a.Uses[4] + ")";
         }
@@ -604,7 +606,7 @@ namespace Buddies.Arena
             // The pick ranges over 0 .. 2*count-1, two per patch that has a kind, so it selects
             // one of that patch's two parts. Mixing in the turn and the form's wound count gives a
             // different part to each wound from the same genome.
-            int pick = (int)(Buddies.Core.Organism.Rng.Fmix32(Fnv(s.GenomeSeed, 2892855406u) ^ (uint)turn ^ (uint)s.Form.Wounds) % (uint)(2 * count));
+            int pick = (int)(Buddies.Evolution.Organism.Rng.Fmix32(Fnv(s.GenomeSeed, 2892855406u) ^ (uint)turn ^ (uint)s.Form.Wounds) % (uint)(2 * count));
             for (int i = 0; i < 4; i++)
                 for (int j = 0; j < 2; j++)
                     if (ph.Kind[i, j] != 0)

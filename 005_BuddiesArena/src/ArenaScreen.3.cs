@@ -4,6 +4,7 @@ using Buddies.Arena.Director;
 using Buddies.Arena.Fx;
 using Buddies.Cards;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Scan;
 using Buddies.UI;

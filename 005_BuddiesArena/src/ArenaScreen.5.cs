@@ -1,6 +1,6 @@
 using System; using System.Collections; using System.Collections.Generic;
 using System.Linq;
-using Buddies.Core; using Buddies.Core.Pixels;
+using Buddies.Core; using Buddies.Core.Pixels; using Buddies.Evolution.Pixels;
 using Buddies.Scan; using Buddies.Data; using Buddies.Cards; using Buddies.Body; using Buddies.Habitat; using Buddies.Net;
 using Buddies.UI; using Buddies.UI.Kit; using Buddies.Cards.Codex;
 using Buddies.Arena.Kit;

@@ -4,6 +4,7 @@ using System.Linq;
 using Buddies.Arena.Kit;
 using Buddies.Arena.Stage;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Scan;
 using Buddies.UI;

@@ -3,6 +3,7 @@ using System.Linq;
 using UnityEngine;
 using Buddies.Arena.Kit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Scan;
 using Buddies.UI;

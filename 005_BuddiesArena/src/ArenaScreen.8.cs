@@ -8,6 +8,7 @@ using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Habitat;
 using Buddies.Net;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Buddies.Arena.Kit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Net;
 using Buddies.Scan;

@@ -6,6 +6,7 @@ using Buddies.Arena.Fighters;
 using Buddies.Arena.Kit;
 using Buddies.Body;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Data.Circuit;
 using Buddies.Habitat.Live;

@@ -762,10 +762,10 @@ namespace Buddies.Evolution.Fight
                     return;
                 }
             }
-            Buddies.Core.Pixels.Entity se = p.A.Rv.War;
+            Buddies.Evolution.Pixels.Entity se = p.A.Rv.War;
             if (se != null && se.Moves != null)
             {
-                Buddies.Core.Pixels.Move c = se.Moves.Get(slot);
+                Buddies.Evolution.Pixels.Move c = se.Moves.Get(slot);
                 if (c != null)
                 {
                     name = c.Name;

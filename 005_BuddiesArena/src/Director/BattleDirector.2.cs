@@ -6,6 +6,7 @@ using Buddies.Arena.Moves;
 using Buddies.Arena.Stage;
 using Buddies.Arena.Kit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 namespace Buddies.Arena.Director
 {
     /// <summary>Beat consumer: draws the verdict on the two figures.</summary>
@@ -564,7 +565,7 @@ namespace Buddies.Arena.Director
         {
             if (Dense(x))
             {
-                var ps = P2Spec.Flipbook(Flip.Fire, FxBlend.Add, Flip.Random,
+                var ps = P2Spec.Flipbook(Flip.Fire, FxBlend.Add, Fx2Atlas.ElementIndex("Thermal"),
                     0.18f, 0.28f, 0.5f, 0.1f);
                 ps.Up = 0.75f;
                 ps.Gravity = -0.5f;

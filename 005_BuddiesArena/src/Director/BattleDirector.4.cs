@@ -6,6 +6,7 @@ using Buddies.Arena.Moves;
 using Buddies.Arena.Stage;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using UnityEngine;
 

@@ -6,6 +6,7 @@ using Buddies.Arena.Fx;
 using Buddies.Arena.Kit;
 using Buddies.Arena.Moves;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using UnityEngine;

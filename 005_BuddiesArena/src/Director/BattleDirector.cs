@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Arena.Fx;

@@ -1,5 +1,6 @@
 using Buddies.Body;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 
 namespace Buddies.Arena.Fighters
 {

@@ -3,6 +3,7 @@ using Buddies.Arena.Fighters;
 using Buddies.Arena.Kit;
 using Buddies.Body;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using UnityEngine;
 
 namespace Buddies.Arena.Fx

@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Core.Db;
 using Buddies.Core.Pixels;
-using Buddies.Core.Roll;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Arena.Kit
 {

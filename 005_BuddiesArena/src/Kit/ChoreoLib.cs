@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Buddies.Body;
 using Buddies.Core;
-using static Buddies.Core.Geo;
-using static Buddies.Body.Body;
 
 namespace Buddies.Arena.Kit;
 

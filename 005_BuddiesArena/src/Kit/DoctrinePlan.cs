@@ -2,6 +2,7 @@ namespace Buddies.Arena.Kit
 {
     using System;
     using Buddies.Core.Pixels;
+    using Buddies.Evolution.Pixels;
 
     /// <summary>Turns a chosen <see cref="Doctrine"/> into the battle it asks for.</summary>
     public static class DoctrinePlan

@@ -1,8 +1,5 @@
 using System;
 using UnityEngine;
-using Body.Runtime;
-using Body.Spec;
-using Combat.Catalog;
 
 namespace Buddies.Arena.Kit
 {

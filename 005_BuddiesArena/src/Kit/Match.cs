@@ -1,4 +1,5 @@
 using Buddies.Core.Pixels;  // BattleRules
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Arena.Kit
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Arena.Kit
 {
@@ -68,10 +69,10 @@ namespace Buddies.Arena.Kit
         }
 
         private readonly CardResolver _resolve;
-        private Buddies.Core.Pixels.Entity Resolve(string seed, int side, bool ally)
+        private Buddies.Evolution.Pixels.Entity Resolve(string seed, int side, bool ally)
         {
             var e = _resolve != null ? _resolve(seed, side, ally) : null;
-            return e ?? Buddies.Core.Pixels.Entity.GenerateComplexEntity(seed);
+            return e ?? Buddies.Evolution.Pixels.Entity.GenerateComplexEntity(seed);
         }
 
         public bool Training { get { return Def.Key == Modes.Training; } }

@@ -3,6 +3,7 @@ namespace Buddies.Arena.Kit
     using System;
     using System.Collections.Generic;
     using Buddies.Core.Pixels;
+    using Buddies.Evolution.Pixels;
 
     /// <summary>The single keys reported with a match.</summary>
     public sealed class Novelty

@@ -1,9 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Buddies.Core.Db;
 using Buddies.Core.Pixels;
-using Buddies.Core.Roll;
+using Buddies.Evolution.Pixels;
 
 namespace Buddies.Arena.Kit
 {

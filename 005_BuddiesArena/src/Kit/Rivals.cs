@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Arena.Kit
 {

@@ -1,4 +1,3 @@
-using Buddies.Arena.Species;
 
 namespace Buddies.Arena.Kit
 {

@@ -2,7 +2,9 @@ namespace Buddies.Arena.Kit
 {
     using System.Collections.Generic;
     using Buddies.Core.Organism;
+    using Buddies.Evolution.Organism;
     using Buddies.Core.Pixels;
+    using Buddies.Evolution.Pixels;
 
     /// <summary>An opposing body for an encounter, resolved to a prime <see cref="Entity"/>.</summary>
     public sealed class SpeciesCard

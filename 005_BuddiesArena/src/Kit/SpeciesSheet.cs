@@ -4,8 +4,10 @@ namespace Buddies.Arena.Kit
     using System.Collections.Generic;
     using System.Text;
     using Buddies.Core.Organism;
+    using Buddies.Evolution.Organism;
     using Buddies.Core.Pixels;
-    using W = Buddies.Core.Organism.Json.W;
+    using Buddies.Evolution.Pixels;
+    using W = Buddies.Evolution.Organism.Json.W;
 
     /// <summary>
     /// Every opposing body of a match as one replayable value — identity, combat sheet,

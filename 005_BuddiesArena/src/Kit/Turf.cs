@@ -1,5 +1,6 @@
 using System;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 
 namespace Buddies.Arena.Kit
 {

@@ -3,6 +3,7 @@ namespace Buddies.Arena.Kit
     using System;
     using System.Collections.Generic;
     using Buddies.Core.Pixels;
+    using Buddies.Evolution.Pixels;
     /// <summary>
     /// One battle turn, with the old state beside the new one and the engine's log
     /// between them. Reconstructed results that disagree with the engine never reach the

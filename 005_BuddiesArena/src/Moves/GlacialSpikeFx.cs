@@ -1,7 +1,5 @@
 using System;
 using UnityEngine;
-using Buddies.Arena.Assets;
-using Buddies.Arena.Combat;
 using Buddies.Arena.Fx;
 
 namespace Buddies.Arena.Moves

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Buddies.Arena.Kit;
 using Buddies.Habitat.Kit;
-using Buddies.Habitat.Kit.ValeMath;
+using static Buddies.Habitat.Kit.ValeMath;
 using Buddies.Habitat.Stage;
 using UnityEngine;
 

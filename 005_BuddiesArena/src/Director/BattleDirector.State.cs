@@ -1,0 +1,6 @@
+namespace Buddies.Arena.Director
+{
+    public sealed partial class BattleDirector
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Buddies.Arena.Fighters
+{
+    public sealed class FighterView
+    {
+    }
+}

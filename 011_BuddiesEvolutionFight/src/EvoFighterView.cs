@@ -1,0 +1,6 @@
+namespace Buddies.Evolution.Fight
+{
+    public sealed class EvoFighterView
+    {
+    }
+}
