@@ -7,6 +7,8 @@ using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
 using ValeMath = Buddies.Habitat.Kit.ValeMath;
+using Buddies.Habitat.Live;
+using Buddies.Habitat.Stage;
 
 namespace Buddies.Evolution.View.Live;
 
@@ -1169,7 +1171,7 @@ public sealed class ObjectsView : IDisposable
     /// material kinds, or none near, have no site.</summary>
     private static Vector3? IntoSite(Seen rec, ValeShared v, ValeWorld W, ValeMath.Terrain terrain)
     {
-        if (!ObjectLook.IsMaterial(rec.Kind) || v.Structures == null) return null;
+        if (!WorldStep.IsMaterial(rec.Kind) || v.Structures == null) return null;
         float best = 4.4f;
         Vector3? hit = null;
         for (int s = 0; s < v.Structures.Count; s++)
