@@ -106,7 +106,7 @@ namespace Buddies.Arena
             bool myTurn = MyTurn(d);
             // Fires only on the frame the ultimate turns ready, not on every frame it stays ready,
             // and not once the match is done.
-            if (ultReady && !_ultWasReady && d.Phase != ArenaPhase.Done)
+            if (ultReady && !_ultWasReady && d.Phase != Director.Phase.MatchEnd)
             {
                 Sfx.Play("reveal", 1f); //the ultimate just became available
                 ArenaFeel.On("banner", -1);

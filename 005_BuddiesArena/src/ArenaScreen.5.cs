@@ -292,7 +292,7 @@ namespace Buddies.Arena {
     || _ruleStFor != _stFor || _ruleVer != UiLayout.Version) {
     _ruleFor = _def; _ruleWon = won; _ruleW = tw; _ruleStFor = _stFor; _ruleVer = UiLayout.Version;
     Doctrine d = Doctrines.Of(_def.Doctrine);
-    string rule = ArenaCodex.PlainRule(_def);
+    string rule = _def.Rule;
     float twoLines = UIKit.LineH(_sRule) * 2f + 1f;
     _ruleSt = _sRule;
     _ruleS = d == null ? rule : rule + (won ? "   -   " + d.Name + " doctrine earned" : "   -   your first win earns the " + d.Name + " doctrine");

@@ -576,8 +576,8 @@ namespace UnityEngine
         public void SetUVs(int ch, Vector2[] u, int start, int length, MeshUpdateFlags f = 0) => _uv[ch] = Seg(u, start, length).Select(v => new Vector4(v.x, v.y, 0, 0)).ToList();
         public void SetUVs(int ch, Vector3[] u, int start, int length, MeshUpdateFlags f = 0) => _uv[ch] = Seg(u, start, length).Select(v => new Vector4(v.x, v.y, v.z, 0)).ToList();
         public void SetUVs(int ch, Vector4[] u, int start, int length, MeshUpdateFlags f = 0) => _uv[ch] = Seg(u, start, length).ToList();
-        public void SetTriangles(int[] t, int start, int length, int sub, bool calcBounds = true, int baseVertex = 0)
-            => SetIndices(Seg(t, start, length), MeshTopology.Triangles, sub, calcBounds, baseVertex);
+        public void SetTriangles(int[] t, int start, int length, int sub, bool calculateBounds = true, int baseVertex = 0)
+            => SetIndices(Seg(t, start, length), MeshTopology.Triangles, sub, calculateBounds, baseVertex);
         public void SetIndices(int[] idx, int start, int length, MeshTopology topo, int sub, bool calcBounds = true, int baseVertex = 0)
             => SetIndices(Seg(idx, start, length), topo, sub, calcBounds, baseVertex);
         public void GetVertices(List<Vector3> l) { l.Clear(); l.AddRange(_v); }

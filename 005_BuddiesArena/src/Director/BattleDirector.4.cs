@@ -121,7 +121,7 @@ namespace Buddies.Arena.Director
                             th.Angle = (i / 8f * Mathf.PI * 2f) * Mathf.Rad2Deg - 90f;
                             // o and d are captured per loop pass. Each chevron moves out from 0.9
                             // to 1.4 and fades to alpha 0.
-                            th.OnTick = (s, k) => { s.Pos = o + d * (.9f + k * .5f); s.Color = Clr(Vector4.Lerp(tc, new Vector4(tc.r, tc.g, tc.b, 0f), k)); };
+                            th.OnTick = (s, k) => { s.Pos = o + d * (.9f + k * .5f); s.Col = Clr(Vector4.Lerp(tc, new Vector4(tc.r, tc.g, tc.b, 0f), k)); };
                         }
                         x.M.Bolt(a.ChestWorld, atk.ChestWorld, Color.white, tc, .06f, .2f, 1, .3f, .05f); // FXSHOW-V2:thorns lash back
                         Fx2Kit.SparkShower(x, atk.ChestWorld, Color.white, tc, 8, 4f, atk.ChestWorld - a.ChestWorld, 1.2f);

@@ -146,7 +146,7 @@ namespace Buddies.Arena.Director
                 F[i].Appear = 0f;
                 F[i].SetBase("stance");
             }
-            if (Cam != null) Cam.Go(Cam.Establish(), instant: true);
+            if (Cam != null) Cam.Go(Cam.Establish(), true);
             if (Stage != null) Stage.Ring.Ignite(0.7f);
             Feel.Invoke("intro", -1);
         }
@@ -227,7 +227,7 @@ namespace Buddies.Arena.Director
                 Fx.P.Homing(f.FeetWorld + off + Vector3.up * 0.6f, 1, in cage,
                     f.Motion, Vector3.up * 1.1f, 14f, 0.2f);
             }
-            Fx.Shock(f.FeetWorld, p.Main, 2.2f, 0.45f, ring: true, core: 0.15f);
+            Fx.Shock(f.FeetWorld, p.Main, 2.2f, 0.45f, true, 0.15f);
             f.Play("intro", out float _);
             f.Cue(FightCue.Intro);
             Feel.Invoke("materialise", side);
@@ -370,7 +370,7 @@ namespace Buddies.Arena.Director
                 case "ultimate": return SummonMove.Ultimate;
                 case "heavy": return SummonMove.Heavy;
                 case "tactical": return SummonMove.Tactical;
-                default: return SummonMove.Strike;
+                default: return SummonMove.Basic;
             }
         }
 
@@ -482,7 +482,7 @@ namespace Buddies.Arena.Director
                 case "wide": Cam.Go(Cam.UltWide(actor)); break;
                 case "broadcast": Cam.Go(Cam.Broadcast()); break;
                 // Cut-ins jump instantly; every other shot blends.
-                case "cutin": Cam.Go(Cam.CutIn(actor), instant: true); break;
+                case "cutin": Cam.Go(Cam.CutIn(actor), true); break;
                 case "hold": break;
                 default: Cam.Go(Cam.Attack(actor)); break;
             }

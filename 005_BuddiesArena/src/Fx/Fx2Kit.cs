@@ -119,7 +119,7 @@ namespace Buddies.Arena.Fx
         }
 
         /// <summary>Re-anchor a shape to the attacker's hand every tick, plus a fixed offset.</summary>
-        public static Fx2Shape OnPaw(Fx2Shape s, FighterView a, bool near, Vector3 off)
+        public static Fx2Shape OnPaw(Fx2Shape s, FighterView a, bool near, Vector3 off = default)
         {
             // A dead or missing shape is returned unchanged, so callers can chain this without
             // checks.
@@ -1733,7 +1733,7 @@ namespace Buddies.Arena.Fx
             if (size >= 0.6f) x.D.Bulge(at, 0.3f * size, 0.014f, 0.14f);
         }
 
-        public static void Shockwave(Fx2 x, Vector3 at, Color col, Color edge, float r1, float life, bool ground, float refract = -1f)
+        public static void Shockwave(Fx2 x, Vector3 at, Color col, Color edge, float r1, float life, bool ground = true, float refract = -1f)
         {
             if (x == null) return;
             // A ground wave is lifted 0.05 above the higher of the point and the floor, so it

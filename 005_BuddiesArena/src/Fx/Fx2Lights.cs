@@ -145,7 +145,7 @@ namespace Buddies.Arena.Fx
                 // every tick in the parent's local space.
                 _mesh.bounds = new Bounds(Vector3.zero, Vector3.one * 2000f);
                 _mat = new Material(sh) { name = "fx2-light-pools", renderQueue = QUEUE };
-                ValeMats.SetBlend(_mat, ValeBlend.Add2);
+                ValeMats.SetBlend(_mat, ValeBlend.AddGlow);
                 _go = new GameObject("fx2-light-pools");
                 _go.transform.SetParent(parent, false);
                 _go.AddComponent<MeshFilter>().sharedMesh = _mesh;
@@ -179,7 +179,7 @@ namespace Buddies.Arena.Fx
                 _smesh.SetTriangles(tris, 0, false);
                 _smesh.bounds = new Bounds(Vector3.zero, Vector3.one * 2000f);
                 _smat = new Material(ss) { name = "fx2-cast-shadows", renderQueue = SHADOW_QUEUE };
-                ValeMats.SetBlend(_smat, ValeBlend.Soft);
+                ValeMats.SetBlend(_smat, ValeBlend.Normal);
                 _sgo = new GameObject("fx2-cast-shadows");
                 _sgo.transform.SetParent(parent, false);
                 _sgo.AddComponent<MeshFilter>().sharedMesh = _smesh;

@@ -239,7 +239,7 @@ namespace Buddies.Arena.Fx
         /// <summary>Standing motes circling EITHER a LIVE transform OR a fixed point. When a centre is
         /// given, `offset` is added to its position every tick; when none is, `offset` is the orbit
         /// centre itself, absolute.</summary>
-        public void Orbiting(Transform centre, Vector3 offset, int n, in P2Spec s, float r, float w, float y)
+        public void Orbiting(Transform centre, Vector3 offset, int n, in P2Spec s, float r, float w, float y = 0f)
         {
             // Density scales their count.
             float f = FxScale.Count * (_owner != null ? _owner.Density : 1f);

@@ -97,7 +97,7 @@ namespace Buddies.Arena.Fx
         float S() => (float)_r.NextDouble() * 2f - 1f;
         int Next(int n) => n <= 0 ? 0 : _r.Next(n);
 
-        static ValeBlend Vb(FxBlend b) => b == FxBlend.Glow ? ValeBlend.Glow
+        static ValeBlend Vb(FxBlend b) => b == FxBlend.Glow ? ValeBlend.NormalGlow
             : b == FxBlend.Add ? ValeBlend.Add : ValeBlend.Normal;
 
         Fx2Shape Get(K2 kind)
@@ -537,7 +537,7 @@ namespace Buddies.Arena.Fx
             s.Spin = 10f; s.Fade = 0.4f;
             s.Angle = R() * 360f;
             s.Glows = false;
-            Setup(s.M1, 9, 0, 0, ValeBlend.Screen, 3043, CullMode.Off, false);
+            Setup(s.M1, 9, 0, 0, ValeBlend.AddGlow, 3043, CullMode.Off, false);
             return s;
         }
 

@@ -140,15 +140,15 @@ namespace Buddies.Arena.Fx
                                     Pal pal, int tier, float k, bool guarded)
         {
             fx.ImpactStar(at, Color.Lerp(pal.Core, Color.white, 0.5f),
-                scale: 0.7f * k, duration: 0.16f + 0.02f * tier);
-            fx.Shock(at, pal.Main, maxScale: 0.8f * k,
-                     duration: 0.24f + 0.03f * tier);
+                0.7f * k, 0.16f + 0.02f * tier);
+            fx.Shock(at, pal.Main, 0.8f * k,
+                     0.24f + 0.03f * tier, false);
             if (tier >= 2)
-                fx.Shock(at, pal.Core, maxScale: 1.4f * k,
-                         duration: 0.38f + 0.05f * tier);
+                fx.Shock(at, pal.Core, 1.4f * k,
+                         0.38f + 0.05f * tier, false);
             // This mirrors the spark rule in V2 so both paths halve the sparks on a guard.
-            fx.Sparks(at, pal.Core, count: Mathf.RoundToInt(SPARKS[tier] * (guarded ? 0.5f : 1f)),
-                      speed: 5.5f + 1.2f * tier, dir: dir, spread: 1.25f);
+            fx.Sparks(at, pal.Core, Mathf.RoundToInt(SPARKS[tier] * (guarded ? 0.5f : 1f)),
+                      5.5f + 1.2f * tier, dir, 1.25f);
             if (guarded) return;
             // unguarded hits add a spinning gold confetti burst
             var cube = PSpec.Make(Spr.Diamond, FxBlend.Add, GoldHot, Gold,

@@ -91,7 +91,7 @@ namespace Buddies.Arena.Fx
             P.Burst(at, n, in p, dir, cone);
         }
 
-        public void Motes(Vector3 at, Color c, int n, float speed, float up,
+        public void Motes(Vector3 at, Color c, int n, float speed, float up = 0.4f,
                           float size = 0.12f, float life = 0.9f, float spread = 0.3f)
         {
             if (X2 != null) { Fx2Kit.MotesV2(X2, at, c, n, speed, up, size, life, spread); return; }
@@ -110,7 +110,7 @@ namespace Buddies.Arena.Fx
             bloom.R0 = size * 0.4f; bloom.R1 = size * 0.9f; bloom.Fade = 0.6f;
         }
 
-        public FxShape Shock(Vector3 at, Color c, float r1, float life, bool ground, float r0 = 0.15f)
+        public FxShape Shock(Vector3 at, Color c, float r1, float life, bool ground = true, float r0 = 0.15f)
         {
             if (X2 != null) return Fx2Kit.ShockV2(X2, at, c, r1, life, ground, r0);
             // Ground rings face straight up. Air rings face the camera, and fall back to world

@@ -144,7 +144,7 @@ namespace Buddies.Arena.Fx
 
     private static ValeBlend Vb(FxBlend b)
     {
-      switch (b) { case FxBlend.Glow: return ValeBlend.Glow; case FxBlend.Add: return ValeBlend.Add; default: return ValeBlend.Normal; }
+      switch (b) { case FxBlend.Glow: return ValeBlend.NormalGlow; case FxBlend.Add: return ValeBlend.Add; default: return ValeBlend.Normal; }
     }
 
     // ---------------------------------------------------------------------

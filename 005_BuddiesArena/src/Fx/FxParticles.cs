@@ -20,7 +20,7 @@ public struct PSpec
     public float FadeIn;
     public float Up;
 
-    public static PSpec Make(Spr s, FxBlend b, Color c0, Color c1, float size0, float size1, float life, float speed) =>
+    public static PSpec Make(Spr s, FxBlend b, Color c0, Color c1, float size0, float size1, float life, float speed = 0f) =>
         new()
         {
             Sprite = s, Blend = b, C0 = c0, C1 = c1, Size0 = size0, Size1 = size1,
@@ -98,7 +98,7 @@ public sealed class FxParticles : IDisposable
         var shader = Resources.Load<Shader>("ArenaFxParticle");
         if (shader == null) Debug.LogError("[ARENA] shader ArenaFxParticle missing from Arena/Resources");
 
-        var blends = new[] { ValeBlend.Additive, ValeBlend.AlphaBlend, ValeBlend.Inky };
+        var blends = new[] { ValeBlend.Add, ValeBlend.NormalGlow, ValeBlend.Normal };
         // Queues run Additive 3062, AlphaBlend 3061, Inky 3060, so Inky draws first and Additive
         // last. The index k must match the FxBlend value cast to byte in Emit, since Tick buckets
         // by that byte.
@@ -279,7 +279,7 @@ public sealed class FxParticles : IDisposable
     /// <summary>Particles that circle <paramref name="center"/> at <paramref name="r"/> in the horizontal plane,
     /// raised by <paramref name="y"/>. Pos is reassembled from the transform each tick, so the cloud stays glued to a
     /// moving emitter. O(1) state: one radius/speed/phase per particle.</summary>
-    public void Orbiting(Transform center, Vector3 offset, int n, in PSpec s, float r, float w, float y)
+    public void Orbiting(Transform center, Vector3 offset, int n, in PSpec s, float r, float w, float y = 0f)
     {
         // Orbit counts ignore Density; only FxScale.Count scales them.
         if (FxScale.Count != 1f) n = Mathf.Max(1, Mathf.RoundToInt(n * FxScale.Count));

@@ -27,7 +27,7 @@ public static class FxScale
     private static readonly float[] _saved = new float[DEPTH * 3];
     private static int _depth;
 
-    public static void Push(float size, float count, float life)
+    public static void Push(float size, float count = 1f, float life = 1f)
     {
         // Past DEPTH levels the old values are not saved but depth still counts, so the pops stay
         // paired.

@@ -28,7 +28,7 @@ namespace Buddies.Arena.Fx {
     /// life and speed vary by 30% and 40%.
     /// </summary>
     public static P2Spec Make(Spr2 s, FxBlend b, Color c0, Color c1, float size0, float size1,
-      float life, float speed) => new P2Spec {
+      float life, float speed = 0f) => new P2Spec {
         Sprite = s, Book = Flip.None, Blend = b, C0 = c0, C1 = c1, Ramp = -1,
         Size0 = size0, Size1 = size1, Life = life, LifeJit = .3f,
         Speed = speed, SpeedJit = .4f, Drag = 1.5f, Bounce = .35f,

@@ -236,7 +236,7 @@ namespace Buddies.Arena.Kit
         {
             return new Track(ch, keys);
         }
-        public static ChoreoEvent Ev(string n, float t)
+        public static ChoreoEvent Ev(string n, float t = 1f)
         {
             return new ChoreoEvent(n, t);
         }

@@ -377,18 +377,18 @@ namespace Buddies.Arena.Kit
             float v = ActClip.SampleTrack(_koRoot[c], p < 0f ? 0f : (p > 1f ? 1f : p));
             // Only the two roll channels flip when mirrored; turn, nod, rise and shift are not
             // mirror-sensitive here.
-            return _koMirror && (ch == A.BodyRollA || ch == A.BodyRollB) ? -v : v;
+            return _koMirror && (ch == A.Roll || ch == A.HeadRoll) ? -v : v;
         }
         static int RootIndex(A ch)
         {
             switch (ch)
             {
-                case A.BodyTurnY: return 0;
-                case A.BodyNod: return 1;
-                case A.BodyRollA: return 2;
-                case A.BodyRollB: return 3;
-                case A.BodyRise: return 4;
-                case A.BodyShift: return 5;
+                case A.Yaw: return 0;
+                case A.Pitch: return 1;
+                case A.Roll: return 2;
+                case A.HeadRoll: return 3;
+                case A.Up: return 4;
+                case A.Lean: return 5;
             }
             return -1;
         }
@@ -753,62 +753,62 @@ namespace Buddies.Arena.Kit
                     // 0.5 alone gives weight 0.7.
                     float sn = Clamp01(Math.Max(squint, mouth * 1.4f));
                     if (sn <= 0.001f) break;
-                    Set(A.Satisfied, squint, sn);
-                    Set(A.Brow, -0.5f, sn);
+                    Set(A.Squeeze, squint, sn);
+                    Set(A.BrowUp, -0.5f, sn);
                     Set(A.Smile, mouth * 0.5f, sn);
-                    Set(A.Reflect, 0.5f, sn);
-                    Set(A.C26, System.Math.Max(0f, -brow), sn);
-                    Set(A.C25, 0.8f, sn);
+                    Set(A.Shake, 0.5f, sn);
+                    Set(A.BrowKnit, System.Math.Max(0f, -brow), sn);
+                    Set(A.BrowAsym, 0.8f, sn);
                     break;
                 case K_DODGE:
                     float gn = Clamp01(mouth / 0.40f);
                     if (gn <= 0.001f) break;
-                    Set(A.Grave, 0.7f, gn);
+                    Set(A.Round, 0.7f, gn);
                     Set(A.Smile, mouth * 0.7f, gn);
-                    Set(A.Intensity, 0.5f, gn);
-                    Set(A.C24, 0.6f, gn);
-                    Set(A.Brow, 0.2f, gn);
+                    Set(A.Lids, 0.5f, gn);
+                    Set(A.BrowIn, 0.6f, gn);
+                    Set(A.BrowUp, 0.2f, gn);
                     break;
                 case K_RECOVER:
                     if (squint <= 0.001f) break;
-                    Set(A.Intensity, -1f, squint);
-                    Set(A.EyeSmile, 0.3f, squint);
-                    Set(A.Brow, -0.2f, squint);
+                    Set(A.Lids, -1f, squint);
+                    Set(A.Closed, 0.3f, squint);
+                    Set(A.BrowUp, -0.2f, squint);
                     Set(A.Smile, 0.15f, squint);
                     break;
                 case K_STRIKE:
                     if (!(brow > 0.05f)) break;
-                    Set(A.C26, -0.9f, brow);
-                    Set(A.C25, 0.7f, brow);
-                    Set(A.C17, 0.6f, brow);
+                    Set(A.BrowKnit, -0.9f, brow);
+                    Set(A.BrowAsym, 0.7f, brow);
+                    Set(A.Shine, 0.6f, brow);
                     break;
                 case -B_WIN:
-                    Set(A.Brow, 1.5f, 1f);
+                    Set(A.BrowUp, 1.5f, 1f);
                     Set(A.Smile, mouth * 0.45f, 1f);
-                    Set(A.MouthOpen, mouth * 0.2f, 1f);
-                    Set(A.EyeSquint, squint, 1f);
-                    Set(A.C24, System.Math.Max(0f, -brow) * 1.5f, 1f);
+                    Set(A.Open, mouth * 0.2f, 1f);
+                    Set(A.Lower, squint, 1f);
+                    Set(A.BrowIn, System.Math.Max(0f, -brow) * 1.5f, 1f);
                     if (squint > 0.5f)
                     {
-                        Set(A.Intensity, -(squint - 0.5f) * 2f, 1f);
-                        Set(A.EyeSmile, -1f, 1f);
+                        Set(A.Lids, -(squint - 0.5f) * 2f, 1f);
+                        Set(A.Closed, -1f, 1f);
                     }
                     break;
                 case -B_LOSE:
                     float rn = Clamp01(squint / 0.6f);
                     if (rn <= 0.001f) break;
-                    Set(A.Intensity, -0.45f, rn);
-                    Set(A.C17, -0.8f, rn);
-                    Set(A.C26, System.Math.Max(0.2f, -brow), rn);
-                    Set(A.Brow, -0.5f, rn);
-                    Set(A.C23, 0.5f, rn);
-                    Set(A.C22, 0.4f, rn);
+                    Set(A.Lids, -0.45f, rn);
+                    Set(A.Shine, -0.8f, rn);
+                    Set(A.BrowKnit, System.Math.Max(0.2f, -brow), rn);
+                    Set(A.BrowUp, -0.5f, rn);
+                    Set(A.BrowUp, 0.5f, rn);
+                    Set(A.LookK, 0.4f, rn);
                     break;
                 case -B_GUARD:
-                    Set(A.C26, -0.55f, 0.8f);
-                    Set(A.C17, 0.45f, 0.8f);
-                    Set(A.EyeSquint, System.Math.Max(0.15f, squint), 0.8f);
-                    Set(A.Brow, 0.25f, 0.8f);
+                    Set(A.BrowKnit, -0.55f, 0.8f);
+                    Set(A.Shine, 0.45f, 0.8f);
+                    Set(A.Lower, System.Math.Max(0.15f, squint), 0.8f);
+                    Set(A.BrowUp, 0.25f, 0.8f);
                     break;
             }
         }
@@ -861,7 +861,7 @@ namespace Buddies.Arena.Kit
             // Cubic ease in-out over 0.55 s: half-way (u 0.5) the yaw is 180 degrees.
             float e = u < 0.5f ? 4f * u * u * u : 1f - (float)Math.Pow(-2 * u + 2, 3) / 2f;
             SpinYaw = _spinDir * 360f * e;
-            Frame.Add[(int)A.BodyTurnY] += 0.05f * (float)Math.Sin(Math.PI * u);   // a small flick
+            Frame.Add[(int)A.Yaw] += 0.05f * (float)Math.Sin(Math.PI * u);   // a small flick
         }
 
         // ---- The buddy's own strike: windup and shout ----

@@ -31,7 +31,7 @@ namespace Buddies.Arena.Moves
         }
 
         /// <summary>A charge-ring with a darker refraction rider — the shock telegraph. Returns the ring.</summary>
-        public static Fx2Shape Shock(Fx2 x, Vector3 at, Color body, Color edge, float r0, float r1, float life, bool ground, float width, float refract)
+        public static Fx2Shape Shock(Fx2 x, Vector3 at, Color body, Color edge, float r0, float r1, float life, bool ground = true, float width = 0.12f, float refract = 0f)
         {
             // Ground rings are lifted 0.05 to clear the floor and laid flat with an up normal.
             // Otherwise the normal is zero.
@@ -92,7 +92,7 @@ namespace Buddies.Arena.Moves
         }
 
         /// <summary>The wall-crawl, one close body part to the next and lengthening away. The same points carry it.</summary>
-        public static void Crawl(Fx2 x, FighterView f, Color col, float width)
+        public static void Crawl(Fx2 x, FighterView f, Color col, float width = 0.045f)
         {
             if (x == null || f == null || f.Fig == null || f.Motion == null) return;
             Vector3 a = Fx2Kit.BodyPoint(x, f, true);

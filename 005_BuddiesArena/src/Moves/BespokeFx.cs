@@ -206,13 +206,13 @@ namespace Buddies.Arena.Moves
         // Weak tell: a soft post-hit shock ring.
         protected void WeakAccent(Vector3 at, float size) { if (Fx.X2 != null) Fx2Kit.WeakAccent(Fx.X2, at, size); else {
             Fx.Shock(at, ArenaColors.Weak, 2.0f * size, 0.34f, false, 0.40f); } }
-        protected void Lit(Color c, float k, float life) { Fx.L.Add(c, k, life); }
+        protected void Lit(Color c, float k, float life = 0.3f) { Fx.L.Add(c, k, life); }
         /// <summary>Softly pulse the arena's full-dome ring — the struck shield breathes with the impact.</summary>
-        protected void RingPulse(float k) { if (Fx.Ring != null) Fx.Ring.Pulse(k); }
+        protected void RingPulse(float k = 1f) { if (Fx.Ring != null) Fx.Ring.Pulse(k); }
 
         // Feedback. Null-safe: ScreenFilm is optional.
         protected void ScreenFlash(Color c, float k, float decay) { if (Fx.Screen != null) Fx.Screen.Flash(c, k, decay); }
-        protected void Aberration(float amount, float seconds) { if (Fx.Screen != null) Fx.Screen.Aberration(amount, seconds); }
+        protected void Aberration(float amount, float seconds = 0.12f) { if (Fx.Screen != null) Fx.Screen.Aberration(amount, seconds); }
         protected void ZoomAt(Vector3 world, float amount, float seconds) { if (Fx.Screen != null) Fx.Screen.Zoom(Fx.Uv(world), amount, seconds); }
         protected void ImpactFrame(int frames) { if (Fx.Screen != null) Fx.Screen.ImpactFrame(frames); }
         protected void Desaturate(float k) { if (Fx.Screen != null) Fx.Screen.Desaturate(k); }
@@ -277,7 +277,7 @@ namespace Buddies.Arena.Moves
         protected static float InQuad(float u) { u = Mathf.Clamp01(u); return u * u; }
 
         // Paw-tracking shapes: the shape rides the chosen paw, keeping the caller's offset.
-        protected FxShape OnPaw(FxShape s, bool near, Vector3 off)
+        protected FxShape OnPaw(FxShape s, bool near, Vector3 off = default)
         {
             var f = X.A;
             var o = off;

@@ -134,12 +134,12 @@ namespace Buddies.Arena.Moves {
       sf.R1 = 1f * sk;
       sf.Spin = 90f;
       sf.GrowEase = Grow.OutCubic;
-      Fx.Shock(at, p.Main, DOME_R * sk, 0.22f, overGround: false, liftZ: 0.1f);
+      Fx.Shock(at, p.Main, DOME_R * sk, 0.22f, false, 0.1f);
       // Foot shock, decal, flash and settling snow are all reserved for unguarded hits; guarded
       // hits get the block effect instead.
       if (!X.Guarded) {
         var feet = dc.FeetWorld;
-        Fx.Shock(feet, p.Main, 1.35f * sk, 0.36f, overGround: true, liftZ: 0.2f);
+        Fx.Shock(feet, p.Main, 1.35f * sk, 0.36f, true, 0.2f);
         Fx.M.Decal(feet, p.Core, p.Main, 0.3f, 1.2f * sk, 1.5f, FxBlend.Glow, 0f, 0f, 0.75f).A0 = 0.7f;
         var fc = p.Main; float fk = Mathf.Min(0.8f, 0.45f * k);
         After(0.08f, () => dc.Flash(fc, fk, 0.5f));

@@ -28,17 +28,17 @@ namespace Buddies.Arena.Stage
             var sh = Resources.Load<Shader>("ArenaFxMesh");
             // Render queues order the transparent layers: pool 3041, floor 3042, ring 3043,
             // curtain 3044, nodes 3045. ZWrite is off, so this order alone decides the blending.
-            _ringMat = Mat(sh, "ring", 3043, ValeBlend.Additive, 0);          // terrain ring
-            _floorMat = Mat(sh, "floor", 3042, ValeBlend.Flat, 4);            // hex floor
-            _curtainMat = Mat(sh, "curtain", 3044, ValeBlend.Additive, 2);    // boundary curtain
-            _nodeMat = Mat(sh, "node", 3045, ValeBlend.Additive, 1);          // holo nodes
+            _ringMat = Mat(sh, "ring", 3043, ValeBlend.Add, 0);          // terrain ring
+            _floorMat = Mat(sh, "floor", 3042, ValeBlend.Opaque, 4);            // hex floor
+            _curtainMat = Mat(sh, "curtain", 3044, ValeBlend.Add, 2);    // boundary curtain
+            _nodeMat = Mat(sh, "node", 3045, ValeBlend.Add, 1);          // holo nodes
             _floorMat.SetFloat("_Hex", 3.2f);
             _floorMat.SetVector("_Ring", new Vector4(0f, 0f, 0f, 0f));   // whole disc
             _floorMat.SetFloat("_Noise", POOL);                               // in-arena hex floor surface, kept visible
             _curtainMat.SetVector("_Scroll", new Vector4(0f, 0.35f, 0f, 0f));
             _curtainMat.SetFloat("_Noise", 0.8f);
             // The arena effect surface as its own mesh, reaching just past the ring.
-            _poolMat = Mat(sh, "pool", 3041, ValeBlend.Additive, 4);
+            _poolMat = Mat(sh, "pool", 3041, ValeBlend.Add, 4);
             _poolMat.SetVector("_Ring", Vector4.zero); _poolMat.SetFloat("_Noise", 0.12f);
 
             Add("ring-band", TerrainRing(st, 5.11f, 5.29f, 0.04f, 96), _ringMat);
