@@ -10,6 +10,7 @@ using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Net;
 using Buddies.Scan;
+using Phase = Buddies.Arena.Director.Phase;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
@@ -119,7 +120,7 @@ namespace Buddies.Arena
                     if (m.Seq != L.Seq + 1) break;
                     // Every move is replayed on the local shadow state. A move the rules reject
                     // hands the duel to the referee instead of being played.
-                    if (!ShadowApply(L, m.Side, m.Tok, m.Seq, out string why))
+                    if (!ShadowApply(L, m.Side, m.Tok.Length == 1 ? m.Tok[0] : '?', m.Seq, out string why))
                     {
                         L.Violation = "move " + m.Seq + " by side " + m.Side + " (" + m.Tok + "): " + why;
                         Debug.LogError("[ARENA] LIVE protocol: " + L.Violation + " -- asking the referee");
@@ -127,7 +128,7 @@ namespace Buddies.Arena
                         return;
                     }
                     L.Seq = m.Seq;
-                    L.Feed.Append(m.Tok);
+                    L.Feed.Append(m.Tok[0]);
                     // The opponent's checksum is only compared against ours for logging. The
                     // record on the Nexus stays the authority.
                     if (m.Side != L.Side && m.Sum.Length > 0 && m.Sum != L.LastSum)
@@ -192,7 +193,7 @@ namespace Buddies.Arena
             L.Sending = true;
             try
             {
-                LiveMoveAnswer a = await Nexus.LiveMove(L.Room.Room, L.Seq + 1, tok, sum);
+                LiveMoveAnswer a = await Nexus.LiveMove(L.Room.Room, L.Seq + 1, tok.ToString(), sum);
                 if (this == null || _live != L) return;
                 if (a.Ok)
                 {

@@ -12,7 +12,7 @@ using Buddies.Core.Pixels;
 using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.UI;
-using Pixels = Buddies.Core.Pixels;
+using Pixels = Buddies.Evolution.Pixels;
 
 namespace Buddies.Arena
 {
@@ -286,7 +286,7 @@ namespace Buddies.Arena
             for (int i = 0; i < n; i++)
             {
                 FormScar fs = r.Scars[i];
-                bd.Scars[i] = new BuddyScar { Part = fs.Part, U = fs.U, V = fs.V, Size = fs.Size, Healed = fs.Healed };
+                bd.Scars[i] = new BuddyScar { Part = fs.Part, TexU = fs.U, TexV = fs.V, Size = fs.Size, Healed = fs.Healed };
             }
             bd.ScarCount = n;
             return bd;

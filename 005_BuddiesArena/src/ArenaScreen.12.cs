@@ -19,6 +19,7 @@ using Buddies.Scan;
 using Buddies.Net;
 using Buddies.UI;
 using Debug = UnityEngine.Debug;
+using Palette = Buddies.UI.Palette;
 
 namespace Buddies.Arena
 {

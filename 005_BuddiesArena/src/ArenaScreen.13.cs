@@ -312,7 +312,7 @@ namespace Buddies.Arena
 
         // Everything a settled battle (or a refereed one that has now returned) shows: the won
         // modes, the doctrine a first win unlocks, the lead's record, and the result screen.
-        void AfterSettle(string result, string leadSeed, Core.Pixels.Entity rivalE)
+        void AfterSettle(string result, string leadSeed, Evolution.Pixels.Entity rivalE)
         {
             // The won modes are captured before the store is re-read. A doctrine unlocks only when
             // this mode moves from not won to won in this settle, never on later wins.

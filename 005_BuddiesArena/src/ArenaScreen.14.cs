@@ -49,7 +49,7 @@ namespace Buddies.Arena
             string kind = null;
             // The id names the one open battle; kind is filled in alongside it and decides below
             // whether a return is tried at all.
-            string id = _store.OpenBattle(ref kind);
+            string id = _store.OpenBattle(out kind);
             if (id == null)
             {
                 return true;
@@ -94,7 +94,7 @@ namespace Buddies.Arena
                         }
                         return true;
                     }
-                    catch (NexusException ex) when (ex.Kind == NexusFail.Rejected && !NoSuchBattle(ex))
+                    catch (NexusException ex) when (ex.Kind == NexusFail.Refused && !NoSuchBattle(ex))
                     {
                         Debug.Log("[ARENA] battle " + id + " is not returned (" + ex.Message + ") -- it is forfeited");
                     }
@@ -104,7 +104,7 @@ namespace Buddies.Arena
                 {
                     await Nexus.BattleStart(id);
                 }
-                catch (NexusException ex) when (ex.Kind == NexusFail.Rejected && !NoSuchBattle(ex))
+                catch (NexusException ex) when (ex.Kind == NexusFail.Refused && !NoSuchBattle(ex))
                 {
                     Debug.LogWarning("[ARENA] battle " + id + " cannot be started to be forfeited (" + ex.Message
                         + ") -- the server holds its end");

@@ -140,12 +140,12 @@ namespace Buddies.Arena
             {
                 // Any open sheet or refusal disables the lobby underneath it, so taps reach only
                 // the sheet.
-                GUI.enabled = !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.Off);
+                GUI.enabled = !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.None);
                 if (land) DrawLobbyLand(x, w, top, bottom, s, P); else DrawLobby(x, w, top, bottom, s, P);
                 GUI.enabled = true;
                 // Only one sheet is drawn at a time, checked in this order: multiplayer, ladder,
                 // picker, decks, doctrine.
-                if (_mp != Mp.Off) DrawMpSheet(x, w, top, bottom, s, P, land);
+                if (_mp != Mp.None) DrawMpSheet(x, w, top, bottom, s, P, land);
                 else if (_ladderSheet) DrawLadderSheet(x, w, top, bottom, s, P, land);
                 else if (_picker) DrawPicker(x, w, top, bottom, s, P, land);
                 else if (_decksSheet) DrawDecksSheet(x, w, top, bottom, s, P, land);

@@ -5,6 +5,7 @@ using Buddies.Scan; using Buddies.Data; using Buddies.Cards; using Buddies.Body;
 using Buddies.UI; using Buddies.UI.Kit; using Buddies.Cards.Codex;
 using Buddies.Arena.Kit;
 using Buddies.Arena.Director;
+using Phase = Buddies.Arena.Director.Phase;
 using UnityEngine; using UnityEngine.InputSystem; using UnityEngine.InputSystem.Controls;
 
 namespace Buddies.Arena {

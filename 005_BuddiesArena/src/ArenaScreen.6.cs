@@ -294,7 +294,7 @@ namespace Buddies.Arena
             {
                 Rect b = new Rect(r.x + i * (bw + 6f * s), r.y, bw, r.height);
                 bool on = _rivalKind == KINDS[i];
-                UIKit.DrawPanel(b, on ? A(ink, 0.3f) : P.Deep, on ? ink : P.Border, UiSchema.LobbyKinds, 10, 2f, vpad: 2f);
+                UIKit.DrawPanel(b, on ? A(ink, 0.3f) : P.Deep, on ? ink : P.Border, UiSchema.LobbyKinds, 10, 2f, lip: 2f);
                 FitLabel(new Rect(b.x + 3f * s, b.y, b.width - 6f * s, b.height), KIND_LBL[i], _sMidC, on ? P.Ink : P.Dim);
                 if (UIKit.Button(b, "", GUIStyle.none))
                 {
@@ -319,7 +319,7 @@ namespace Buddies.Arena
         private void FighterCard(Rect r, string seed, Entity e, string title, bool mine, float s, Palette P)
         {
             Color ink = ArchiveTheme.Rarity(e.Rarity);
-            UIKit.DrawPanel(r, A(P.Surface, 0.92f), ink, UiSchema.LobbyRivalCard, 14f, 2.5f, hpad: 6f, vpad: 3f);
+            UIKit.DrawPanel(r, A(P.Surface, 0.92f), ink, UiSchema.LobbyRivalCard, 14f, 2.5f, lip: 3f);
             Texture2D still = _stills != null ? _stills.Get(seed) : null;
             // The still keeps a 256:300 aspect, so a 150-tall still inside 16 units of padding is
             // 128 wide.
@@ -387,7 +387,7 @@ namespace Buddies.Arena
         {
             int bal = BitsNow();
             wr = (Rect)UiLayout.Place(UiSchema.LobbyWager, wr, UiAnchor.BottomLeft);
-            UIKit.DrawPanel(wr, A(P.Surface, 0.9f), _wagerLock ? P.Green : P.Border, UiSchema.LobbyWager, 12f, 2f, vpad: 2f);
+            UIKit.DrawPanel(wr, A(P.Surface, 0.9f), _wagerLock ? P.Green : P.Border, UiSchema.LobbyWager, 12f, 2f, lip: 2f);
             float ry = wr.y + (wr.height - 34f * s) * 0.5f;
             Label(new Rect(wr.x + 12 * s, wr.y, 86f * s, wr.height), "WAGER", _sMid, P.Dim);
 
@@ -407,9 +407,9 @@ namespace Buddies.Arena
                 Banner("WAGER LOCKED - tap LOCKED to change it"); Sfx.Play("error");
                 Event.current.Use();
             }
-            UIKit.DrawPanel(minus, P.Deep, P.Border, UiSchema.LobbyStep, vpad: 2f);
+            UIKit.DrawPanel(minus, P.Deep, P.Border, UiSchema.LobbyStep, lip: 2f);
             Label(minus, "-", _sBigC, _wagerLock ? P.Dim : P.Ink);
-            UIKit.DrawPanel(plus, P.Deep, P.Border, UiSchema.LobbyStep, vpad: 2f);
+            UIKit.DrawPanel(plus, P.Deep, P.Border, UiSchema.LobbyStep, lip: 2f);
             Label(plus, "+", _sBigC, _wagerLock ? P.Dim : P.Ink);
 
             Icon(new Rect(wr.x + 138 * s, wr.center.y - 9f * s, 18f * s, 18f * s), "bits", P.Gold);
@@ -417,7 +417,7 @@ namespace Buddies.Arena
             // LOCK: pin an amount so an accidental +/- can't change it (persists).
             if (@lock.x > plus.xMax + 4f * s)
             {
-                UIKit.DrawPanel(@lock, _wagerLock ? A(P.Green, 0.3f) : P.Deep, _wagerLock ? P.Green : P.Border, UiSchema.LobbyWagerLock, vpad: 2f);
+                UIKit.DrawPanel(@lock, _wagerLock ? A(P.Green, 0.3f) : P.Deep, _wagerLock ? P.Green : P.Border, UiSchema.LobbyWagerLock, lip: 2f);
                 Label(@lock, _wagerLock ? "LOCKED" : "LOCK", _sTinyC, _wagerLock ? P.Green : P.Dim);
                 if (UIKit.Button(@lock, "", GUIStyle.none) && Guide.Allows("arena.lobby.wager"))
                 {

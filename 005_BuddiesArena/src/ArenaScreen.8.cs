@@ -585,7 +585,7 @@ namespace Buddies.Arena
         /// Is the Nexus's question still unanswered? Only lost contact and a missing answer
         /// are worth a second ask; any other failure is the server's answer.
         /// </summary>
-        static bool Unanswered(NexusException e) { return e.Kind == NexusFail.Unreached || e.Kind == NexusFail.Unanswered; }
+        static bool Unanswered(NexusException e) { return e.Kind == NexusFail.Offline; }
 
         /// <summary>Engage, asked once more if no answer came.</summary>
         async Task<Engage2Answer> EngageAsk(string bid, EngageArgs q)

@@ -24,7 +24,7 @@ namespace Buddies.Arena
         /// <summary>True when the server refused because it has no such battle.</summary>
         static bool NoSuchBattle(NexusException ex)
         {
-            return ex.Kind == NexusFail.Fail
+            return ex.Kind == NexusFail.Refused
                    && ex.Message.IndexOf("no such battle", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
@@ -224,7 +224,7 @@ namespace Buddies.Arena
                 _mp = Mp.None;
                 // An insufficient-funds refusal is recognised only by the words in the server's
                 // message, so a change in that message falls back to the generic banner.
-                bool bits = ex.Kind == NexusFail.Fail && ex.Message.IndexOf("insufficient", StringComparison.OrdinalIgnoreCase) >= 0;
+                bool bits = ex.Kind == NexusFail.Refused && ex.Message.IndexOf("insufficient", StringComparison.OrdinalIgnoreCase) >= 0;
                 Banner(bits ? "NOT ENOUGH BITS FOR THAT STAKE" : ex.Say());
                 Sfx.Play("error", 1f);
             }
@@ -653,7 +653,7 @@ namespace Buddies.Arena
                 Feats = "",
                 Season = 0,
                 Side = room.Side,
-                Room = room.Room,
+                Room = (int)room.Room,
                 Refereed = "ok",
                 Rules = room.Rules >= 46 ? 46 : (room.Rules >= 29 ? 29 : 27),
                 Sheets = room.Rules >= 46 && _srvText.Length <= 65536 ? _srvText : ""

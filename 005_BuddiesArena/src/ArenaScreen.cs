@@ -12,6 +12,7 @@ using Buddies.Data.Circuit;
 using Buddies.Habitat.Live;
 using Buddies.Net;
 using Buddies.Scan;
+using Phase = Buddies.Arena.Director.Phase;
 using UnityEngine;
 using Buddies.UI;
 using Buddies.UI.Kit;
@@ -148,7 +149,6 @@ namespace Buddies.Arena
         MpRoom _mpRoom;
         bool _mpBusy;
         MpRoom _spec;
-        LiveRun _live;
         const float HiddenPlateH = 70f;
         Task<bool> _resolving;
 
@@ -439,6 +439,7 @@ namespace Buddies.Arena
             int fam = SeasonPay.FeaturedFamily(now);
             // A missing rival is never featured, and the turf name then shows as "?".
             _turfFeatured = _rivalSeed != null && fam == Turf.FamilyOf(_rivalSeed);
+            _season = _turfFeatured ? season.Idx + 1 : 0;
             _turfLine = "HOME TURF  " + (_rivalSeed != null ? Turf.NameOf(_rivalSeed) : "?") + (_turfFeatured ? "   *  FEATURED +25%" : "");
             _seasonLine = "SEASON " + (season.Idx + 1) + "  " + season.Title + "  -  " + season.DaysLeft
                 + (season.DaysLeft == 1 ? " DAY" : " DAYS") + " LEFT  -  FEATURED " + (fam >= 0 ? Turf.Names[fam] : "?");

@@ -12,7 +12,7 @@ namespace Buddies.Arena.Director
     /// <summary>Where a battle stands: the director ticks one of these at a time.</summary>
     public enum Phase
     {
-        Intro, AwaitInput, Playing, Transition, Choose, Swap, MatchEnd,
+        Intro, AwaitInput, Think, Playing, Transition, Choose, Swap, MatchEnd,
     }
 
     /// <summary>
@@ -204,6 +204,7 @@ namespace Buddies.Arena.Director
             {
                 case Phase.Intro: IntroTick(dt); break;
                 case Phase.AwaitInput: AwaitTick(); break;
+                case Phase.Think: ThinkTick(); break;
                 case Phase.Playing: PlayTick(dt); break;
                 case Phase.Transition: TransitionTick(dt); break;
                 case Phase.Choose: ChooseTick(dt); break;
@@ -213,8 +214,8 @@ namespace Buddies.Arena.Director
         }
 
         /// <summary>
-        /// Input is open. A replay plays its next token, the rival (or the curator on AUTO)
-        /// decides after a short think; otherwise the curator's Act is awaited.
+        /// Input is open. A replay plays its next token; the rival (or the curator on AUTO) goes
+        /// to think; otherwise the curator's Act is awaited.
         /// </summary>
         void AwaitTick()
         {
@@ -227,8 +228,16 @@ namespace Buddies.Arena.Director
             }
             int side = St.CurrentActorIndex;
             if (side == 0 && !Auto) return;
-            if (_phaseT < ReplayThink) return;
+            Phase = Phase.Think; _phaseT = 0f;
             ThinkBegin();
+        }
+
+        /// <summary>The computer side decides after a beat: a tag when its card is failing, else a move.</summary>
+        void ThinkTick()
+        {
+            if (_phaseT < ReplayThink) return;
+            int side = St.CurrentActorIndex;
+            Phase = Phase.AwaitInput; _phaseT = 0f;
             int tag = Plan.TagChoice(side, St);
             if (tag >= 0) { BeginTag(side, tag); return; }
             StartTurn(SmartAi.Choose(St));
