@@ -17,6 +17,9 @@ namespace Buddies.Evolution.Fight
     using Buddies.Evolution.View.Live;
     using Buddies.Scan;
     using P3 = UnityEngine.Vector3;
+    using Debug = UnityEngine.Debug;
+    using IValeMoves = Buddies.Habitat.Live.IValeMoves;
+    using ResidentView = Buddies.Habitat.Live.ResidentView;
 
     public sealed class EvoMovePlayer : IEvoMoves, IValeMoves
     {

@@ -47,6 +47,8 @@ namespace Buddies.Arena.Fighters
 
         /// <summary>0 gone .. 1 fully here.</summary>
         public float Appear = 1f;
+        /// <summary>Off: the body is not drawn, but it still moves and its points still read (a hidden twin).</summary>
+        public bool Visible = true;
         public bool LookAtCamera;
         public bool Phased, Frozen, Stunned, Shocked, Poisoned, Burning, Jammed;
         /// <summary>The fall is a rigid topple (the v2 look) rather than a slump.</summary>
@@ -54,10 +56,10 @@ namespace Buddies.Arena.Fighters
         /// <summary>Which side a dodge steps to: -1 or 1.</summary>
         public float Dodge = 1f;
 
-        public string Base { get; private set; }
-        public string ClipName { get; private set; }
+        public string Base { get { return _clips.Base; } }
+        public string ClipName { get { return _clips.ClipName; } }
         /// <summary>The playing clip's progress 0..1 (0 when none plays).</summary>
-        public float ClipP { get; private set; }
+        public float ClipP { get { return _clips.ClipP; } }
         public bool HasSummon { get { return SummonView != null; } }
         public bool FaceOn { get { return Actor != null; } }
         /// <summary>The body's size factor (its detail's size), 1 for the seed's own.</summary>
@@ -68,7 +70,7 @@ namespace Buddies.Arena.Fighters
         /// <summary>The head's height above home, smoothed.</summary>
         public float HeadAvgH { get; private set; }
         /// <summary>Down on the floor: the KO base once its fall has landed.</summary>
-        public bool Lying { get { return Base == ChoreoLib.Ko && (_clip == null || ClipName != ChoreoLib.Ko || ClipP >= 0.5f); } }
+        public bool Lying { get { return _clips.Lying; } }
 
         public Color EyeColor
         {
@@ -78,18 +80,12 @@ namespace Buddies.Arena.Fighters
 
         readonly float _life;
         readonly Transform _act;
-        readonly VarPicker _pick;
         readonly ChoreoFrame _frame = new ChoreoFrame();
         readonly BuddyDetail _detail;
         ArmMemo _arms;
         Rig _rig;
 
-        Choreo _base;
-        float _baseT;
-        Choreo _clip;
-        float _clipT, _clipDur;
-        int _flavour, _serial;
-        float _fade;
+        readonly FightClips _clips;
 
         float _stop, _shake, _shakeT;
         Vector3 _knock, _knockV;
@@ -112,7 +108,7 @@ namespace Buddies.Arena.Fighters
             Growth = _detail != null && _detail.SizeK > 0f ? _detail.SizeK : 1f;
             HalfWidth = 0.55f * Growth;
             HeadAvgH = HT * 0.8f * Growth;
-            _pick = new VarPicker(seed);
+            _clips = new FightClips(Family, seed);
 
             Anchor = new GameObject("fighter-" + side).transform;
             Anchor.SetParent(world, false);
@@ -177,53 +173,18 @@ namespace Buddies.Arena.Fighters
 
         // ---- clips --------------------------------------------------------------
 
-        /// <summary>
-        /// The base posture the body returns to between clips: stance, guard and win loop; ko and
-        /// lose hold their last pose.
-        /// </summary>
-        public void SetBase(string clip)
-        {
-            int fl;
-            Base = clip;
-            _base = ChoreoLib.Get(Family, clip, 0, out fl);
-            _baseT = 0f;
-        }
+        /// <summary>The base posture the body returns to between clips (FightClips.SetBase).</summary>
+        public void SetBase(string clip) { _clips.SetBase(clip); }
 
-        /// <summary>
-        /// Plays a clip once over the base: one of its looks, never the same twice in a row; its
-        /// length in seconds comes back through dur. A fall or a defeat becomes the base it holds.
-        /// </summary>
-        public Choreo Play(string clip, out float dur, float speed = 1f)
-        {
-            int look = _pick.Next(Family + "." + clip, ChoreoLib.Looks(Family, clip));
-            Choreo c = ChoreoLib.Get(Family, clip, look, out _flavour);
-            dur = c.Dur / Mathf.Max(0.05f, FamilyStyle.Speed(Family) * (speed > 0f ? speed : 1f));
-            _clip = c;
-            _clipT = 0f;
-            _clipDur = Mathf.Max(0.05f, dur);
-            _fade = 0f;
-            ClipName = clip;
-            ClipP = 0f;
-            _serial++;
-            if (ChoreoLib.Holds(clip)) SetBase(clip);
-            else if (clip == ChoreoLib.Recover && Base == ChoreoLib.Ko) SetBase(ChoreoLib.Stance);
-            return c;
-        }
+        /// <summary>Plays a clip once over the base; its length in seconds comes back through dur.</summary>
+        public Choreo Play(string clip, out float dur, float speed = 1f) { return _clips.Play(clip, out dur, speed); }
 
         /// <summary>Seconds until the playing clip reaches a named event, or -1.</summary>
-        public float Until(string ev)
-        {
-            if (_clip == null) return -1f;
-            float e = _clip.EventT(ev, -1f);
-            if (e < 0f) return -1f;
-            return Mathf.Max(0f, e * _clipDur - _clipT);
-        }
+        public float Until(string ev) { return _clips.Until(ev); }
 
         public void Stop()
         {
-            _clip = null;
-            ClipName = null;
-            ClipP = 0f;
+            _clips.Stop();
             _stop = 0f;
             _knock = _knockV = Vector3.zero;
             _lift = _liftV = 0f;
@@ -306,31 +267,7 @@ namespace Buddies.Arena.Fighters
             if (_stop > 0f) { _stop -= real; adt = 0f; }
 
             // the clips
-            _baseT += adt;
-            _frame.Clear();
-            float w = 0f;
-            if (_clip != null)
-            {
-                _clipT += adt;
-                ClipP = Mathf.Clamp01(_clipT / _clipDur);
-                _fade = Mathf.Min(1f, _fade + adt / 0.08f);
-                w = _fade * (ClipP >= 1f ? 0f : 1f);
-                if (ClipP >= 1f)
-                {
-                    _clip = null;
-                    ClipName = null;
-                    ClipP = 0f;
-                }
-            }
-            float bp = _base.Loop ? _baseT / Mathf.Max(0.05f, _base.Dur) : Mathf.Clamp01(_baseT / Mathf.Max(0.05f, _base.Dur));
-            _base.SampleAdd(bp, _frame, 1f - w);
-            if (_clip != null)
-            {
-                _clip.SampleAdd(ClipP, _frame, w);
-                Flavour.AddTo(_flavour, ClipP, _frame);
-                FamilyStyle.Apply(Family, ClipName, ClipP, _clip, _t, _frame);
-            }
-            else FamilyStyle.Apply(Family, Base, bp, _base, _t, _frame);
+            _clips.Advance(adt, _t, _frame);
 
             // knocks spring back
             _knockV += (-_knock * 60f - _knockV * 14f) * dt;
@@ -393,7 +330,7 @@ namespace Buddies.Arena.Fighters
             float sx = 1f + _frame[Ch.Sx], sy = 1f + _frame[Ch.Sy], sf = 1f + _frame[Ch.Sf];
             float ap = Mathf.Clamp01(Appear);
             Motion.localScale = new Vector3(Mathf.Max(0.2f, sx) * ap, Mathf.Max(0.2f, sy) * ap, Mathf.Max(0.2f, sf) * ap);
-            if (Fig.Space != null) Fig.Space.gameObject.SetActive(ap > 0.01f);
+            if (Fig.Space != null) Fig.Space.gameObject.SetActive(Visible && ap > 0.01f);
         }
 
         /// <summary>The face: the clip's coarse read handed to the reaction lanes.</summary>
@@ -404,12 +341,12 @@ namespace Buddies.Arena.Fighters
             {
                 Clip = FightActor.KindOf(ClipName),
                 ClipP = ClipP,
-                ClipSerial = _serial,
+                ClipSerial = _clips.Serial,
                 Base = FightActor.BaseOf(Base),
                 KoP = Base == ChoreoLib.Ko ? (ClipName == ChoreoLib.Ko ? ClipP : 1f) : -1f,
                 Hp = float.NaN,
                 Defeated = Base == ChoreoLib.Lose,
-                Idle = _clip == null && Base == ChoreoLib.Stance,
+                Idle = ClipName == null && Base == ChoreoLib.Stance,
                 Burn = Burning, Freeze = Frozen, Poison = Poisoned, Stun = Stunned, Shock = Shocked, Jam = Jammed, Phase = Phased,
                 Mouth = _frame[Ch.Mouth], Squint = _frame[Ch.Squint], Brow = _frame[Ch.Brow],
             };
