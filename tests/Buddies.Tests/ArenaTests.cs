@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Buddies.Arena.Kit;
+using Buddies.Body;
 using Buddies.Body.Kit;
+using Buddies.Evolution.Traits;
 using Buddies.Data;
 using Buddies.Data.Circuit;
 using Buddies.Data.Market;
@@ -267,6 +269,31 @@ namespace Buddies.Tests
             foreach (A ch in new[] { A.Yaw, A.Pitch, A.Roll, A.HeadRoll, A.Up, A.Lean })
                 moved += Math.Abs(actor.KoRoot(ch, 0.8f));
             Assert.True(moved > 0f);
+        }
+    
+        // ---- a veteran's war dress (the arena level's tiers)
+
+        [Fact]
+        public void TheWarDressGrowsWithTheArenaLevel()
+        {
+            var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+            var root = new UnityEngine.GameObject("dress-test").transform;
+            var fig = new BuddyFigure(kit, new BuddyTune());
+            try
+            {
+                string seed = Seed("veteran");
+                fig.Build(TraitsFor.Compute(seed), root);
+                WarDressKit dress = null;
+                var load = WarDressKit.Load(k => dress = k);
+                while (load.MoveNext()) { }
+                Assert.NotNull(dress);
+                Assert.Equal(0, WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", 1));
+                int chest = WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", WarDressRecipe.LvChest);
+                int all = WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", WarDressRecipe.LvSeams);
+                Assert.True(chest > 0);
+                Assert.True(all > chest);
+            }
+            finally { fig.DisposeImmediate(); UnityEngine.Object.DestroyImmediate(root.gameObject); }
         }
     }
 }

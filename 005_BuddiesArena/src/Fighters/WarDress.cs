@@ -40,8 +40,8 @@ namespace Buddies.Body
 
     /// <summary>
     /// A buddy's war dress: the seed's suit (WarDressRecipe) up to the tier its arena level has
-    /// earned, each piece hung on its anchor part of the figure and painted from the figure's
-    /// own colours. A later call replaces the earlier dress.
+    /// earned, each piece hung on its anchor part of the figure and painted from the seed's dress
+    /// palette. A later call replaces the earlier dress.
     /// </summary>
     public static class WarDress
     {
@@ -57,6 +57,7 @@ namespace Buddies.Body
             var host = new GameObject(Root).transform;
             host.SetParent(fig.Space, false);
             var mats = new Dictionary<string, Material>();
+            DressPalette pal = WarDressRecipe.Palette(seed, materiality);
             int n = 0;
             foreach (DressPiece p in WarDressRecipe.Build(seed, formFactor, materiality))
             {
@@ -71,31 +72,22 @@ namespace Buddies.Body
                 go.transform.localRotation = Quaternion.Euler(p.Rx, p.Ry, p.Rz);
                 go.transform.localScale = new Vector3(p.Sx, p.Sy, p.Sz);
                 go.AddComponent<MeshFilter>().sharedMesh = m;
-                go.AddComponent<MeshRenderer>().sharedMaterial = MatOf(mats, kit, fig, p.Slot);
+                go.AddComponent<MeshRenderer>().sharedMaterial = MatOf(mats, kit, pal, p.Slot);
                 n++;
             }
             return n;
         }
 
         /// <summary>One material per paint slot: body, shade, panel, accent and the two glows.</summary>
-        static Material MatOf(Dictionary<string, Material> mats, WarDressKit kit, BuddyFigure fig, string slot)
+        static Material MatOf(Dictionary<string, Material> mats, WarDressKit kit, DressPalette pal, string slot)
         {
             string s = slot ?? "body";
             Material m;
             if (mats.TryGetValue(s, out m)) return m;
-            Vector3 c;
-            switch (s)
-            {
-                case "shade": c = fig.ColBody * 0.6f; break;
-                case "panel": c = Vector3.Lerp(fig.ColBody, Vector3.one, 0.35f); break;
-                case "accent": c = fig.ColAccent; break;
-                case "glow": c = fig.ColGlow; break;
-                case "glow2": c = Vector3.Lerp(fig.ColGlow, Vector3.one, 0.4f); break;
-                default: c = fig.ColBody; break;
-            }
+            DressRgb c = pal.Of(s);
             m = new Material(kit.Shader) { name = "war-dress-" + s };
-            m.SetVector("_Color", new Vector4(c.x, c.y, c.z, 1f));
-            if (s == "glow" || s == "glow2") m.SetVector("_Emissive", new Vector4(c.x, c.y, c.z, 1f));
+            m.SetVector("_Color", new Vector4(c.R, c.G, c.B, 1f));
+            if (s == "glow" || s == "glow2") m.SetVector("_Emissive", new Vector4(c.R, c.G, c.B, 1f));
             mats[s] = m;
             return m;
         }
