@@ -1308,7 +1308,7 @@ namespace Buddies.Evolution.Fight
                 return;
             if (f.Twin != null && f.Twin.Anchor != null && f.Twin.Fig != null)
                 f.Twin.Fig.SetFxLight(false, Vector4.zero, Vector4.zero);
-            EvoFigure fig = f.Alive ? f.Fig : null;
+            var fig = f.Alive ? f.Fig : null;
             if (fig != null)
                 fig.SetFxLight(false, Vector4.zero, Vector4.zero);
         }

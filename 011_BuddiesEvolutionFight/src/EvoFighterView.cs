@@ -5,7 +5,6 @@ namespace Buddies.Evolution.Fight
     using Buddies.Arena.Fighters;
     using Buddies.Arena.Kit;
     using Buddies.Body;
-    using Buddies.Evolution.View.Form;
     using ResidentView = Buddies.Habitat.Live.ResidentView;
 
     /// <summary>
@@ -51,7 +50,7 @@ namespace Buddies.Evolution.Fight
         }
 
         public bool Alive { get { return Rv != null && Rv.Anchor != null && Rv.ActRoot != null; } }
-        public EvoFigure Fig { get { return Rv != null ? Rv.Fig : null; } }
+        public BuddyFigure Fig { get { return Rv != null ? Rv.Fig : null; } }
         /// <summary>The resident's size in the vale.</summary>
         public float FigureScale { get { return Alive ? Mathf.Max(0.05f, Rv.Anchor.lossyScale.y) : 1f; } }
 
