@@ -8,6 +8,7 @@ using Buddies.Body;
 using Buddies.Arena;
 using Buddies.Arena.Kit;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Habitat.Kit;
 using UnityEngine;
 
@@ -1366,7 +1367,7 @@ namespace Buddies.Lab
                     }
                     break;
                 }
-                case MoveTune.CtlKind.Toggle:
+                case MoveTune.CtlKind.Bool:
                 {
                     Tune.TryGet(c.p, out double v);
                     Def.TryGet(c.p, out double d);
