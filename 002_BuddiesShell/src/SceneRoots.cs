@@ -16,6 +16,7 @@ namespace Buddies.Shell
             {"Scan", typeof(Buddies.Scan.ScanScreen)},
             {"Card", typeof(Buddies.Cards.CardScreen)},
             {"Habitat", typeof(Buddies.Habitat.HabitatScreen)},
+            {"Arena", typeof(Buddies.Arena.ArenaScreen)},
         };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

@@ -418,6 +418,10 @@ namespace Buddies.Arena
             if (lost > 0) a.Hits.Add(new AftHit { Lost = lost, MaxHp = next.Participants[0].MaxHp, Slot = actor == 1 ? slot : -1, Turn = prev.Turn });
         }
 
+        // The expected score x1000 against a status gap (opponent minus own), Elo's curve at 400 as
+        // 012's Contest.End reckons it (012's Contest has no such member; this is the one the aftermath calls).
+        static int Expect1000(int gap) { return (int)System.Math.Round(1000.0 / (1 + System.Math.Pow(10, gap / 400.0))); }
+
         // Applies the verdict's aftermath to each own fighter's living life (loaded, changed and
         // saved). Returns the first fighter's short line; null = nothing applied.
         string ApplyAftermath(string result)
@@ -559,17 +563,17 @@ namespace Buddies.Arena
                 // This is an Elo-like step with K = 32 against an even opponent at 1000.
                 // Expect1000 is passed the status gap for the win and the loss cases, and the step
                 // is divided by 1000. The integer division truncates toward zero.
-                cl.Status = innitialStatus + 32 * (1000 - Buddies.Evolution.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = innitialStatus + 32 * (1000 - Expect1000(even - innitialStatus)) / 1000;
             }
             else if (lost)
             {
-                cl.Status = innitialStatus - 32 * (1000 - Buddies.Evolution.Organism.Contest.Expect1000(innitialStatus - even)) / 1000;
+                cl.Status = innitialStatus - 32 * (1000 - Expect1000(innitialStatus - even)) / 1000;
             }
             else
             {
                 // A draw uses half the weight (16) around an expectation of 500, so the status
                 // rises when below even and falls when above it.
-                cl.Status = innitialStatus + 16 * (500 - Buddies.Evolution.Organism.Contest.Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = innitialStatus + 16 * (500 - Expect1000(even - innitialStatus)) / 1000;
             }
 
             int bu = 0;

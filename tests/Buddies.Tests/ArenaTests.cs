@@ -2,7 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Buddies.Arena;
+using Buddies.Arena.Director;
 using Buddies.Arena.Kit;
+using Buddies.Evolution.Fight;
+using Buddies.Evolution.Organism;
+using Buddies.Habitat.Kit;
+using Buddies.Habitat.Live;
 using Buddies.Body;
 using Buddies.Body.Kit;
 using Buddies.Evolution.Traits;
@@ -294,6 +300,108 @@ namespace Buddies.Tests
                 Assert.True(all > chest);
             }
             finally { fig.DisposeImmediate(); UnityEngine.Object.DestroyImmediate(root.gameObject); }
+        }
+
+        // ---- 2, 3, 5 on the stage: the director plays a fight with the fighters' bodies, and its
+        // script replayed on a new stage reads identical
+
+        sealed class Runner : UnityEngine.MonoBehaviour { }
+
+        [Fact]
+        public void AStagedFightEndsAndItsReplayReadsIdentical()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var go = new UnityEngine.GameObject("arena-rig");
+            try
+            {
+                ValeAssets assets = null;
+                go.AddComponent<Runner>().StartCoroutine(ValeAssets.Load(x => assets = x));
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (assets == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+                Assert.NotNull(assets);
+                var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+                var tune = BuddyTuneFile.LoadBaked();
+                string a = Seed("rig-a"), b = Seed("rig-b");
+                ArenaRig Rig(ModePlan plan) => ArenaRig.Build(go.transform, go, assets.Kits, kit, tune, Turf.ThemeOf(b), 0.5,
+                    plan.Team[0][0].E, TraitsFor.Compute(a), .35f, plan.Team[1][0].E, TraitsFor.Compute(b), .35f, "SOUL", "A1", 7);
+                int Run(ArenaRig rig)
+                {
+                    int f = 0;
+                    while (!(rig.Dir.Phase == Phase.MatchEnd && rig.Dir.EndShowDone) && rig.Dir.ReplayBroken == null && f < 60 * 600) { rig.Frame(1f / 60f); f++; }
+                    return f;
+                }
+
+                var fought = Plan(Modes.Single, new[] { a }, new[] { b });
+                var r1 = Rig(fought);
+                r1.Dir.Auto = true; r1.Dir.AutoDecide = true;
+                r1.Dir.Begin(fought);
+                Run(r1);
+                Assert.Equal(Phase.MatchEnd, r1.Dir.Phase);
+                string script = r1.Dir.Script.ToString();
+                int turns = r1.Dir.TurnsPlayed, result = r1.Dir.MatchResult;
+                Assert.True(turns > 0);
+                r1.Dispose();
+
+                var replay = ReplayPlan.Build(Modes.Single, a, b, "SOUL", "A1", "", "", "", BattleRules.SpeciesParity);
+                var r2 = Rig(replay);
+                r2.Dir.Replay = new ScriptFeed(script);
+                r2.Dir.Begin(replay);
+                Run(r2);
+                Assert.Null(r2.Dir.ReplayBroken);
+                Assert.True(r2.Dir.Replay.Done);
+                Assert.Equal(turns, r2.Dir.TurnsPlayed);
+                Assert.Equal(result, r2.Dir.MatchResult);
+                Assert.Equal(fought.Detail(), replay.Detail());
+                r2.Dispose();
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+
+        // ---- 011: a fight move played in the evolution vale, on two residents' bodies
+
+        [Fact]
+        public void AnEvolutionValeMovePlaysOutAndLetsItsBodiesGo()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var world = new UnityEngine.GameObject("evo-vale");
+            var views = new List<ResidentView>();
+            var player = new EvoMovePlayer();
+            var store = Store();
+            try
+            {
+                var vale = ValeShared.Found("7e57ed0a11ce5eedc0ffee00000000000000000000000000000000000000c0de", 64, null, new List<WorldMark>());
+                var run = new ValeRunner(vale) { Log = _ => { } };
+                var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+                for (int i = 0; i < 2; i++)
+                {
+                    EntityRow row = store.AddEntity(Seed("evo-fight-" + i), "scan");
+                    Sim life = store.LoadLife(row);
+                    if (Identity.IsSpecies(life)) ValeSpecies.FoundOperated(vale, 4, life);
+                    Assert.True(run.Arrive(row, life, 0.45 + 0.1 * i, 0.5, 0), "arrive " + i);
+                }
+                for (int i = 0; i < 2; i++) views.Add(new ResidentView(run.Residents[i], i, kit, new BuddyTuneFile(), world.transform));
+                var eye = new UnityEngine.GameObject("eye").AddComponent<UnityEngine.Camera>();
+                eye.transform.SetParent(world.transform, false);
+                player.Prepare(eye);
+                Assert.True(player.Ready);
+                Assert.True(player.Play(views[0], views[1], EvoMovePlayer.S_BASIC, EvoMovePlayer.R_TUMBLE, EvoMovePlayer.FULL));
+                Assert.True(player.Busy(views[0]));
+                int f = 0;
+                while ((player.Busy(views[0]) || player.Busy(views[1])) && f < 60 * 30) { player.Tick(1f / 60f); f++; }
+                Assert.False(player.Busy(views[0]));
+                Assert.False(player.Busy(views[1]));
+                Assert.Equal(1, player.StartedCount);
+                Assert.Equal(1, player.FinishedCount);
+                Assert.True(player.StrikeCount >= 1);
+            }
+            finally
+            {
+                player.Dispose();
+                foreach (var v in views) v.Dispose();
+                UnityEngine.Object.DestroyImmediate(world);
+            }
         }
     }
 }
