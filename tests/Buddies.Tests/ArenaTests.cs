@@ -405,3 +405,85 @@ namespace Buddies.Tests
         }
     }
 }
+
+namespace Buddies.Tests
+{
+    [CollectionDefinition("arena-online", DisableParallelization = true)]
+    public class ArenaOnlineCollection { }
+
+    /// <summary>Part 005, job 6: the arena against the Nexus stand-in (in-process, on a free
+    /// loopback port). The Nexus client, the active slot and PlayerPrefs are the process's own,
+    /// so these run alone.</summary>
+    [Collection("arena-online")]
+    public class ArenaOnlineTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-arena-online-" + Guid.NewGuid().ToString("N"));
+        NexusServer.StandIn _server;
+        ArchiveStore _store;
+        UnityEngine.GameObject _go;
+
+        public void Dispose()
+        {
+            try { Buddies.Net.Nexus.SignOut().Wait(5000); } catch (Exception) { }
+            if (_go != null) UnityEngine.Object.DestroyImmediate(_go);
+            if (_store != null && !_store.Disposed) _store.Dispose();
+            if (_server != null) _server.Dispose();
+            UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.UrlPref);
+            UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.KeyPref);
+            ArchiveSlot.Active = "offline";
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        // ---- 6. battles left in flight are settled or returned when the arena opens
+
+        [Fact]
+        public async System.Threading.Tasks.Task ABattleLeftInFlightIsReturnedOrForfeitedAtOpen()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = new NexusServer.StandIn(Path.Combine(_dir, "nexus"), Buddies.Net.NexusTarget.LocalKey);
+            _server.Start(port);
+            UnityEngine.PlayerPrefs.SetString(Buddies.Net.NexusTarget.UrlPref, "http://127.0.0.1:" + port);
+            UnityEngine.PlayerPrefs.SetString(Buddies.Net.NexusTarget.KeyPref, Buddies.Net.NexusTarget.LocalKey);
+            Buddies.Net.Nexus.Boot();
+            Assert.Null(await Buddies.Net.Nexus.Authorize("arena@example.org", "secret-arena", true));
+            _store = new ArchiveStore(_dir, ArchiveSlot.Active);
+            Assert.True(_store.ServerLedger);
+
+            // the screen's resolve, on a screen whose lobby never opened (its Start not run)
+            _go = new UnityEngine.GameObject("arena");
+            var screen = _go.AddComponent<ArenaScreen>();
+            typeof(ArenaScreen).GetField("_store", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(screen, _store);
+            var resolve = typeof(ArenaScreen).GetMethod("ResolveRun", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            string seed = ArchiveStore.SeedFromText("online-lead");
+
+            // a battle engaged and never fought: its wager is returned
+            int had = Buddies.Net.Nexus.Bits;
+            Assert.True(had >= 50);
+            var engaged = await Buddies.Net.Nexus.Engage2("arena-b1", Modes.Single, 50, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
+            Assert.Equal(had - 50, engaged.Bits);
+            _store.SetOpenBattle("arena-b1", "mirror");
+            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            Assert.Null(_store.OpenBattle(out _));
+            Assert.Equal(had, Buddies.Net.Nexus.Bits);
+            Assert.Equal(had, _store.Bits);
+            var back = await Buddies.Net.Nexus.BattleVoid("arena-b1");
+            Assert.True(back.Already);
+            Assert.Equal("void", back.Result);
+
+            // a drawn rival's battle cannot be returned: it is started and forfeited, a loss
+            await Buddies.Net.Nexus.Engage2("arena-b2", Modes.Single, 0, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
+            _store.SetOpenBattle("arena-b2", "random");
+            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            Assert.Null(_store.OpenBattle(out _));
+            var verdict = await Buddies.Net.Nexus.RefereeSettle("arena-b2", "");
+            Assert.True(verdict.Ok);
+            Assert.True(verdict.Already);
+            Assert.Equal("loss", verdict.Result);
+        }
+    }
+}
