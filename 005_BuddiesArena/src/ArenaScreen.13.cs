@@ -357,6 +357,9 @@ namespace Buddies.Arena
             // The script is told of the forfeit before Settle, so the turn count and feats in the
             // record reflect the forfeit.
             if (_rig != null) _rig.Dir.Script.Forfeit();
+            // The stage stops with the fight (the result does not tick it): its pops and sparks go
+            // with it, as at a match's end, rather than hang frozen over the result.
+            if (_rig != null) _rig.Fx.Clear();
             Debug.Log("[ARENA] forfeit " + _battleId);
             ArenaFeel.On("match-lost", 1);
             Settle("forfeit"); // banks the loss
