@@ -10,13 +10,16 @@ using Buddies.Arena.Fighters;
 using Buddies.Arena.Kit;
 using Buddies.Body;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Core.Traits;
+using Buddies.Evolution.Traits;
 using Buddies.Data;
 using Buddies.Habitat.Live;
 using Buddies.Scan;
 using Buddies.Net;
 using Buddies.UI;
 using Debug = UnityEngine.Debug;
+using Palette = Buddies.UI.Palette;
 
 namespace Buddies.Arena
 {

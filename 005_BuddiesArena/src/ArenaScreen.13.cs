@@ -6,8 +6,10 @@ using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 using Buddies.Cards.Codex;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Net;
 using Buddies.Core.Organism;
+using Buddies.Evolution.Organism;
 using Buddies.Data;
 using Buddies.UI;
 using Buddies.Arena.Director;
@@ -310,7 +312,7 @@ namespace Buddies.Arena
 
         // Everything a settled battle (or a refereed one that has now returned) shows: the won
         // modes, the doctrine a first win unlocks, the lead's record, and the result screen.
-        void AfterSettle(string result, string leadSeed, Core.Pixels.Entity rivalE)
+        void AfterSettle(string result, string leadSeed, Evolution.Pixels.Entity rivalE)
         {
             // The won modes are captured before the store is re-read. A doctrine unlocks only when
             // this mode moves from not won to won in this settle, never on later wins.
@@ -355,6 +357,9 @@ namespace Buddies.Arena
             // The script is told of the forfeit before Settle, so the turn count and feats in the
             // record reflect the forfeit.
             if (_rig != null) _rig.Dir.Script.Forfeit();
+            // The stage stops with the fight (the result does not tick it): its pops and sparks go
+            // with it, as at a match's end, rather than hang frozen over the result.
+            if (_rig != null) _rig.Fx.Clear();
             Debug.Log("[ARENA] forfeit " + _battleId);
             ArenaFeel.On("match-lost", 1);
             Settle("forfeit"); // banks the loss

@@ -1,28 +1,17 @@
 using Buddies.Arena;
 using Buddies.Cards.Codex;
 using Buddies.Core;
-using Buddies.Core.Cards;
-using Buddies.Cards.Duel;
-using Buddies.Core.Effects;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Habitat;
 using Buddies.Net;
 using Buddies.Scan;
 using Buddies.Evolution;
 using Buddies.Body;
-using Buddies.Places;
-using Buddies.UI.Rework;
-using Buddies.Growthgrid;
-using Buddies.Telemetry;
 using Buddies.UI.Kit;
-using Buddies.UI.Scene;
 using Buddies.UI;
 using System;
-using Buddies.UI.Codex;
-using Buddies.UI.Duel;
-using Buddies.Save;
-using Buddies.Catch;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using System.Linq;
@@ -151,12 +140,12 @@ namespace Buddies.Arena
             {
                 // Any open sheet or refusal disables the lobby underneath it, so taps reach only
                 // the sheet.
-                GUI.enabled = !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.Off);
+                GUI.enabled = !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.None);
                 if (land) DrawLobbyLand(x, w, top, bottom, s, P); else DrawLobby(x, w, top, bottom, s, P);
                 GUI.enabled = true;
                 // Only one sheet is drawn at a time, checked in this order: multiplayer, ladder,
                 // picker, decks, doctrine.
-                if (_mp != Mp.Off) DrawMpSheet(x, w, top, bottom, s, P, land);
+                if (_mp != Mp.None) DrawMpSheet(x, w, top, bottom, s, P, land);
                 else if (_ladderSheet) DrawLadderSheet(x, w, top, bottom, s, P, land);
                 else if (_picker) DrawPicker(x, w, top, bottom, s, P, land);
                 else if (_decksSheet) DrawDecksSheet(x, w, top, bottom, s, P, land);

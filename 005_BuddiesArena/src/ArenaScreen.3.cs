@@ -4,6 +4,7 @@ using Buddies.Arena.Director;
 using Buddies.Arena.Fx;
 using Buddies.Cards;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Scan;
 using Buddies.UI;
@@ -105,7 +106,7 @@ namespace Buddies.Arena
             bool myTurn = MyTurn(d);
             // Fires only on the frame the ultimate turns ready, not on every frame it stays ready,
             // and not once the match is done.
-            if (ultReady && !_ultWasReady && d.Phase != ArenaPhase.Done)
+            if (ultReady && !_ultWasReady && d.Phase != Director.Phase.MatchEnd)
             {
                 Sfx.Play("reveal", 1f); //the ultimate just became available
                 ArenaFeel.On("banner", -1);

@@ -1,10 +1,11 @@
 using System; using System.Collections; using System.Collections.Generic;
 using System.Linq;
-using Buddies.Core; using Buddies.Core.Pixels;
+using Buddies.Core; using Buddies.Core.Pixels; using Buddies.Evolution.Pixels;
 using Buddies.Scan; using Buddies.Data; using Buddies.Cards; using Buddies.Body; using Buddies.Habitat; using Buddies.Net;
 using Buddies.UI; using Buddies.UI.Kit; using Buddies.Cards.Codex;
 using Buddies.Arena.Kit;
 using Buddies.Arena.Director;
+using Phase = Buddies.Arena.Director.Phase;
 using UnityEngine; using UnityEngine.InputSystem; using UnityEngine.InputSystem.Controls;
 
 namespace Buddies.Arena {
@@ -292,7 +293,7 @@ namespace Buddies.Arena {
     || _ruleStFor != _stFor || _ruleVer != UiLayout.Version) {
     _ruleFor = _def; _ruleWon = won; _ruleW = tw; _ruleStFor = _stFor; _ruleVer = UiLayout.Version;
     Doctrine d = Doctrines.Of(_def.Doctrine);
-    string rule = ArenaCodex.PlainRule(_def);
+    string rule = _def.Rule;
     float twoLines = UIKit.LineH(_sRule) * 2f + 1f;
     _ruleSt = _sRule;
     _ruleS = d == null ? rule : rule + (won ? "   -   " + d.Name + " doctrine earned" : "   -   your first win earns the " + d.Name + " doctrine");

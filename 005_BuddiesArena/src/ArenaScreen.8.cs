@@ -8,6 +8,7 @@ using Buddies.Body;
 using Buddies.Cards;
 using Buddies.Core;
 using Buddies.Core.Pixels;
+using Buddies.Evolution.Pixels;
 using Buddies.Data;
 using Buddies.Habitat;
 using Buddies.Net;
@@ -584,7 +585,7 @@ namespace Buddies.Arena
         /// Is the Nexus's question still unanswered? Only lost contact and a missing answer
         /// are worth a second ask; any other failure is the server's answer.
         /// </summary>
-        static bool Unanswered(NexusException e) { return e.Kind == NexusFail.Unreached || e.Kind == NexusFail.Unanswered; }
+        static bool Unanswered(NexusException e) { return e.Kind == NexusFail.Offline; }
 
         /// <summary>Engage, asked once more if no answer came.</summary>
         async Task<Engage2Answer> EngageAsk(string bid, EngageArgs q)

@@ -17,6 +17,9 @@ namespace Buddies.Evolution.Fight
     using Buddies.Evolution.View.Live;
     using Buddies.Scan;
     using P3 = UnityEngine.Vector3;
+    using Debug = UnityEngine.Debug;
+    using IValeMoves = Buddies.Habitat.Live.IValeMoves;
+    using ResidentView = Buddies.Habitat.Live.ResidentView;
 
     public sealed class EvoMovePlayer : IEvoMoves, IValeMoves
     {
@@ -762,10 +765,10 @@ namespace Buddies.Evolution.Fight
                     return;
                 }
             }
-            Buddies.Core.Pixels.Entity se = p.A.Rv.War;
+            Buddies.Evolution.Pixels.Entity se = p.A.Rv.War;
             if (se != null && se.Moves != null)
             {
-                Buddies.Core.Pixels.Move c = se.Moves.Get(slot);
+                Buddies.Evolution.Pixels.Move c = se.Moves.Get(slot);
                 if (c != null)
                 {
                     name = c.Name;
@@ -1305,7 +1308,7 @@ namespace Buddies.Evolution.Fight
                 return;
             if (f.Twin != null && f.Twin.Anchor != null && f.Twin.Fig != null)
                 f.Twin.Fig.SetFxLight(false, Vector4.zero, Vector4.zero);
-            EvoFigure fig = f.Alive ? f.Fig : null;
+            var fig = f.Alive ? f.Fig : null;
             if (fig != null)
                 fig.SetFxLight(false, Vector4.zero, Vector4.zero);
         }

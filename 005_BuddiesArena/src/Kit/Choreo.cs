@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Buddies.Core.Db;
 
 namespace Buddies.Arena.Kit
 {
@@ -237,7 +236,7 @@ namespace Buddies.Arena.Kit
         {
             return new Track(ch, keys);
         }
-        public static ChoreoEvent Ev(string n, float t)
+        public static ChoreoEvent Ev(string n, float t = 1f)
         {
             return new ChoreoEvent(n, t);
         }

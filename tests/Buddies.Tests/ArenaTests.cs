@@ -1,0 +1,489 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Buddies.Arena;
+using Buddies.Arena.Director;
+using Buddies.Arena.Kit;
+using Buddies.Evolution.Fight;
+using Buddies.Evolution.Organism;
+using Buddies.Habitat.Kit;
+using Buddies.Habitat.Live;
+using Buddies.Body;
+using Buddies.Body.Kit;
+using Buddies.Evolution.Traits;
+using Buddies.Data;
+using Buddies.Data.Circuit;
+using Buddies.Data.Market;
+using Buddies.Evolution.Pixels;
+using Xunit;
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 005: the arena's plans, scripts, beats and rules, played on 012's battle engine.</summary>
+    public class ArenaTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-arena-" + Guid.NewGuid().ToString("N"));
+        readonly List<ArchiveStore> _open = new List<ArchiveStore>();
+
+        public void Dispose()
+        {
+            foreach (var s in _open) if (!s.Disposed) s.Dispose();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        ArchiveStore Store()
+        {
+            var s = new ArchiveStore(_dir, "offline");
+            _open.Add(s);
+            return s;
+        }
+
+        static string Seed(string text) => ArchiveStore.SeedFromText(text);
+
+        static ModePlan Plan(string mode, IList<string> mine, IList<string> rival, string battleId = "A1")
+            => new ModePlan(ModeDef.Of(mode), mine, null, rival, "SOUL", battleId, BattleRules.SpeciesParity);
+
+        /// <summary>
+        /// Plays a plan to its end as the director does: each side's move (the computer's choice, or
+        /// the script's), the plan's verdict on each fight's end, and its choices between fights,
+        /// all written to the script. Returns the turns played; every turn's beats are checked
+        /// against the engine.
+        /// </summary>
+        static int Play(ModePlan plan, BattleScript script, ScriptFeed feed = null)
+        {
+            var ts = new TurnScript();
+            BattleState st = plan.Begin();
+            int turns = 0;
+            while (plan.Playing)
+            {
+                if (st.IsActive && !plan.CapReached)
+                {
+                    string act;
+                    if (feed != null) { Assert.True(feed.Next(out ScriptTok t)); act = BattleScript.ActionOf(t.K); }
+                    else act = SmartAi.Choose(st);
+                    BattleState next = Battle.ExecuteTurn(st, act);
+                    script.Action(act);
+                    Assert.False(ts.Build(st, next, act).Drift, ts.DriftWhy);
+                    st = next; plan.MoveCount++; turns++;
+                    continue;
+                }
+                int winner = st.IsActive || st.Winner == null ? -1 : st.Winner.Value;
+                Next nx = plan.OnEnd(winner, st);
+                switch (nx.Kind)
+                {
+                    case NextKind.Over: break;
+                    case NextKind.Choose:
+                        int idx = plan.AutoDeploy(); script.Deploy(idx);
+                        if (feed != null) { Assert.True(feed.Next(out ScriptTok d)); Assert.Equal('D', d.K); }
+                        st = plan.Deploy(idx); break;
+                    case NextKind.Survival:
+                        bool cash = plan.Streak >= 2;
+                        if (feed != null) { Assert.True(feed.Next(out ScriptTok c)); Assert.Equal(cash ? 'X' : 'N', c.K); }
+                        if (cash) { script.CashOut(); plan.CashOut(); }
+                        else { script.NextFoe(); st = plan.NextFoe(); }
+                        break;
+                    default: st = plan.Advance(); break;
+                }
+            }
+            return turns;
+        }
+
+        // ---- 2, 3. an offline fight on the battle engine
+
+        [Fact]
+        public void TheSameSeedsAndMovesGiveTheSameBattle()
+        {
+            string a = Seed("arena-a"), b = Seed("arena-b");
+            var s1 = new BattleScript(); var s2 = new BattleScript();
+            var p1 = Plan(Modes.Single, new[] { a }, new[] { b });
+            var p2 = Plan(Modes.Single, new[] { a }, new[] { b });
+            int t1 = Play(p1, s1), t2 = Play(p2, s2);
+            Assert.True(t1 > 0);
+            Assert.Equal(t1, t2);
+            Assert.Equal(s1.ToString(), s2.ToString());
+            Assert.Equal(p1.Detail(), p2.Detail());
+            Assert.Equal(p1.Result, p2.Result);
+        }
+
+        // ---- 5. a replay from the record
+
+        [Fact]
+        public void AReplayFromTheRecordPlaysOutIdentically()
+        {
+            string a = Seed("rep-a"), b = Seed("rep-b"), c = Seed("rep-c"), d = Seed("rep-d"), e = Seed("rep-e");
+            var fought = Plan(Modes.Gauntlet, new[] { a, b, c, d, e }, new[] { e, d, c, b, a }, "A7");
+            var script = new BattleScript();
+            int turns = Play(fought, script);
+            var row = new BattleRow
+            {
+                Mode = Modes.Gauntlet, Team = fought.TeamLine(0), RivalTeam = fought.TeamLine(1), Soul = "SOUL",
+                BattleId = "A7", Script = script.ToString(), Rules = ReplayPlan.RulesNo(BattleRules.SpeciesParity),
+            };
+            var replay = ReplayPlan.Build(row.Mode, row.Team, row.RivalTeam, row.Soul, row.BattleId, "", "", "",
+                ReplayPlan.RulesOf(row.Rules));
+            var feed = new ScriptFeed(row.Script);
+            var again = new BattleScript();
+            Assert.Equal(turns, Play(replay, again, feed));
+            Assert.True(feed.Done);
+            Assert.Equal(fought.Detail(), replay.Detail());
+            Assert.Equal(fought.Result, replay.Result);
+            Assert.Equal(row.Script, again.ToString());
+        }
+
+        // ---- 4. the result is recorded; a forfeit is a loss
+
+        [Fact]
+        public void AForfeitRecordsALoss()
+        {
+            var s = Store();
+            var lead = s.AddEntity(Seed("quitter"), "scan");
+            var plan = Plan(Modes.Single, new[] { lead.Id }, new[] { Seed("winner") });
+            plan.Begin();
+            var script = new BattleScript();
+            script.Action("basic");
+            script.Forfeit();
+            s.RecordBattle(new BattleRow { Lead = lead.Id, Rival = Seed("winner"), Mode = Modes.Single, Result = "forfeit",
+                Script = script.ToString(), Detail = plan.Detail() }, null, plan.PerCard("forfeit"));
+            var rec = s.BattleRec(lead.Id);
+            Assert.Equal(1, rec.Losses);
+            Assert.Equal(0, rec.Wins);
+            Assert.Equal("forfeit", s.Battles().Single().Result);
+            Assert.EndsWith("F", s.Battles().Single().Script);
+        }
+
+        // ---- 7. the training bout
+
+        [Fact]
+        public void TheTrainingBoutIsEvenCappedAndCreditsNoCard()
+        {
+            string lead = Seed("trainee");
+            var plan = Plan(Modes.Training, new[] { lead }, new[] { Seed("trainer") });
+            Assert.True(plan.Training);
+            Play(plan, new BattleScript());
+            Entity mine = plan.BattleEntity(0, 0), echo = plan.BattleEntity(1, 0);
+            Assert.Equal(mine.Stats.Hp, echo.Stats.Hp);
+            Assert.Equal(mine.Stats.Atk, echo.Stats.Atk);
+            Assert.True(plan.MoveCount <= 16);
+            Assert.NotEqual(-2, plan.Result);
+            Assert.Empty(plan.PerCard("won"));
+        }
+
+        // ---- 3. SURVIVAL: the chain, the heal and the pot
+
+        [Fact]
+        public void SurvivalPaysWhatTheStoreBanks()
+        {
+            var plan = Plan(Modes.Survival, new[] { Seed("survivor") }, new[] { Seed("chain") }, "A9");
+            Play(plan, new BattleScript());
+            if (plan.CashedOut)
+            {
+                Assert.Equal(0, plan.Result);
+                Assert.Equal(ArenaPay.Payout("survival", "won", 40, plan.Streak), plan.SurvivalPay(40));
+                Assert.True(plan.Team[1].Count >= 3);
+            }
+            else Assert.Equal(1, plan.Result);
+            Assert.Equal(SurvivalMath.FoeSeed("A9", 1), SurvivalMath.FoeSeed("A9", 1));
+            Assert.Equal(64, SurvivalMath.FoeSeed("A9", 1).Length);
+            Assert.Equal(25, SurvivalMath.Heal(100));
+        }
+
+        // ---- 1. the lobby's choices: doctrines, stims, fatigue
+
+        [Fact]
+        public void TheSixDoctrinesAreEarnedByTheirModesAndLeanTheFighter()
+        {
+            for (int i = 0; i < PieceGrants.BaseDoctrines.Length; i++)
+            {
+                Doctrine d = Doctrines.Of(PieceGrants.BaseDoctrines[i]);
+                Assert.NotNull(d);
+                Assert.Equal(PieceGrants.BaseDoctrineModes[i], d.UnlockMode);
+            }
+            Assert.Contains(Doctrines.All, d => d.UnlockMode == null);
+            var p = new Participant { MaxHp = 200, CurrentHp = 200, Energy = 0 };
+            Doctrines.Apply(Doctrines.Of("ironclad"), p);
+            Assert.Equal(220, p.MaxHp);
+            Assert.Equal(220, p.CurrentHp);
+            Doctrines.Apply(Doctrines.Of("tempo"), p);
+            Assert.Equal(28, p.Energy);
+            Assert.Equal(211, p.MaxHp);
+        }
+
+        [Fact]
+        public void ABuddyFoughtAgainAndAgainHasToRest()
+        {
+            long now = 1_000_000_000L, until = 0; int level = 0;
+            var rests = new List<long>();
+            for (int i = 0; i < 5; i++)
+            {
+                Fatigue.Apply(now, until, level, out level, out long ms, out until);
+                rests.Add(ms);
+                now = until;
+            }
+            Assert.Equal(new long[] { 0, 0, 0, 30000, 60000 }, rests.ToArray());
+            Assert.True(Fatigue.Resting(until, now - 1));
+            Assert.Equal("1 min", Fatigue.LeftText(60000));
+            Fatigue.Apply(now + 16 * 60000L, until, level, out int rested, out long fresh, out _);
+            Assert.Equal(1, rested);
+            Assert.Equal(0, fresh);
+        }
+
+        [Fact]
+        public void AStimBoostsOnlyTheLeadsCopy()
+        {
+            Entity e = Entity.GenerateComplexEntity(Seed("stimmed"));
+            int atk = e.Stats.Atk;
+            Entity c = Stims.Copy(e, "overclock");
+            Assert.Equal((int)Math.Round(atk * 1.2), c.Stats.Atk);
+            Assert.Equal(atk, e.Stats.Atk);
+            Assert.Same(e, Stims.Copy(e, "focus"));
+            Assert.Equal("OVERCLOCK", Stims.Name("overclock"));
+        }
+
+        // ---- 9. the move registry and clips other parts play
+
+        [Fact]
+        public void EveryMovePlaysAClipEveryBodyHas()
+        {
+            Assert.Equal("pulse_strike", MoveCatalog.Of("Pulse Strike", "basic", "Plasma").Identity);
+            Assert.Equal("generic_heavy", MoveCatalog.Of("Magma Slam", "heavy", "Thermal").Identity);
+            Assert.Equal("catalyst_refract", MoveCatalog.OfCatalyst("refract").Identity);
+            foreach (string slot in new[] { "basic", "heavy", "tactical", "ultimate", "guard", "catalyst" })
+                foreach (Delivery d in Enum.GetValues(typeof(Delivery)))
+                {
+                    string clip = MoveCatalog.Clip(slot, d);
+                    foreach (string fam in MoveCatalog.Families)
+                    {
+                        Choreo c = ChoreoLib.Get(fam, clip, 0, out _);
+                        Assert.True(c.Dur > 0f);
+                    }
+                }
+        }
+
+        [Fact]
+        public void AKnockoutCueFellsTheFighterAlongItsRootChannels()
+        {
+            var actor = new FightActor(Seed("faller"), 1.0, "AGGRESSIVE");
+            var r = new FightRead { Hp = 1f, KoP = -1f, Base = FightActor.B_STANCE };
+            actor.Tick(0.02f, ref r);
+            actor.Cue(FightCue.KoFall);
+            r.KoP = 0.6f; r.Base = FightActor.B_KO;
+            actor.Tick(0.02f, ref r);
+            Assert.NotNull(actor.KoClip);
+            Assert.StartsWith("fight.ko.fall", actor.KoClip.Id);
+            float moved = 0f;
+            foreach (A ch in new[] { A.Yaw, A.Pitch, A.Roll, A.HeadRoll, A.Up, A.Lean })
+                moved += Math.Abs(actor.KoRoot(ch, 0.8f));
+            Assert.True(moved > 0f);
+        }
+    
+        // ---- a veteran's war dress (the arena level's tiers)
+
+        [Fact]
+        public void TheWarDressGrowsWithTheArenaLevel()
+        {
+            var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+            var root = new UnityEngine.GameObject("dress-test").transform;
+            var fig = new BuddyFigure(kit, new BuddyTune());
+            try
+            {
+                string seed = Seed("veteran");
+                fig.Build(TraitsFor.Compute(seed), root);
+                WarDressKit dress = null;
+                var load = WarDressKit.Load(k => dress = k);
+                while (load.MoveNext()) { }
+                Assert.NotNull(dress);
+                Assert.Equal(0, WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", 1));
+                int chest = WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", WarDressRecipe.LvChest);
+                int all = WarDress.Attach(fig, dress, seed, "Bipedal", "quartz lattice", WarDressRecipe.LvSeams);
+                Assert.True(chest > 0);
+                Assert.True(all > chest);
+            }
+            finally { fig.DisposeImmediate(); UnityEngine.Object.DestroyImmediate(root.gameObject); }
+        }
+
+        // ---- 2, 3, 5 on the stage: the director plays a fight with the fighters' bodies, and its
+        // script replayed on a new stage reads identical
+
+        sealed class Runner : UnityEngine.MonoBehaviour { }
+
+        [Fact]
+        public void AStagedFightEndsAndItsReplayReadsIdentical()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var go = new UnityEngine.GameObject("arena-rig");
+            try
+            {
+                ValeAssets assets = null;
+                go.AddComponent<Runner>().StartCoroutine(ValeAssets.Load(x => assets = x));
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (assets == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+                Assert.NotNull(assets);
+                var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+                var tune = BuddyTuneFile.LoadBaked();
+                string a = Seed("rig-a"), b = Seed("rig-b");
+                ArenaRig Rig(ModePlan plan) => ArenaRig.Build(go.transform, go, assets.Kits, kit, tune, Turf.ThemeOf(b), 0.5,
+                    plan.Team[0][0].E, TraitsFor.Compute(a), .35f, plan.Team[1][0].E, TraitsFor.Compute(b), .35f, "SOUL", "A1", 7);
+                int Run(ArenaRig rig)
+                {
+                    int f = 0;
+                    while (!(rig.Dir.Phase == Phase.MatchEnd && rig.Dir.EndShowDone) && rig.Dir.ReplayBroken == null && f < 60 * 600) { rig.Frame(1f / 60f); f++; }
+                    return f;
+                }
+
+                var fought = Plan(Modes.Single, new[] { a }, new[] { b });
+                var r1 = Rig(fought);
+                r1.Dir.Auto = true; r1.Dir.AutoDecide = true;
+                r1.Dir.Begin(fought);
+                Run(r1);
+                Assert.Equal(Phase.MatchEnd, r1.Dir.Phase);
+                string script = r1.Dir.Script.ToString();
+                int turns = r1.Dir.TurnsPlayed, result = r1.Dir.MatchResult;
+                Assert.True(turns > 0);
+                r1.Dispose();
+
+                var replay = ReplayPlan.Build(Modes.Single, a, b, "SOUL", "A1", "", "", "", BattleRules.SpeciesParity);
+                var r2 = Rig(replay);
+                r2.Dir.Replay = new ScriptFeed(script);
+                r2.Dir.Begin(replay);
+                Run(r2);
+                Assert.Null(r2.Dir.ReplayBroken);
+                Assert.True(r2.Dir.Replay.Done);
+                Assert.Equal(turns, r2.Dir.TurnsPlayed);
+                Assert.Equal(result, r2.Dir.MatchResult);
+                Assert.Equal(fought.Detail(), replay.Detail());
+                r2.Dispose();
+            }
+            finally { UnityEngine.Object.DestroyImmediate(go); }
+        }
+
+        // ---- 011: a fight move played in the evolution vale, on two residents' bodies
+
+        [Fact]
+        public void AnEvolutionValeMovePlaysOutAndLetsItsBodiesGo()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var world = new UnityEngine.GameObject("evo-vale");
+            var views = new List<ResidentView>();
+            var player = new EvoMovePlayer();
+            var store = Store();
+            try
+            {
+                var vale = ValeShared.Found("7e57ed0a11ce5eedc0ffee00000000000000000000000000000000000000c0de", 64, null, new List<WorldMark>());
+                var run = new ValeRunner(vale) { Log = _ => { } };
+                var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
+                for (int i = 0; i < 2; i++)
+                {
+                    EntityRow row = store.AddEntity(Seed("evo-fight-" + i), "scan");
+                    Sim life = store.LoadLife(row);
+                    if (Identity.IsSpecies(life)) ValeSpecies.FoundOperated(vale, 4, life);
+                    Assert.True(run.Arrive(row, life, 0.45 + 0.1 * i, 0.5, 0), "arrive " + i);
+                }
+                for (int i = 0; i < 2; i++) views.Add(new ResidentView(run.Residents[i], i, kit, new BuddyTuneFile(), world.transform));
+                var eye = new UnityEngine.GameObject("eye").AddComponent<UnityEngine.Camera>();
+                eye.transform.SetParent(world.transform, false);
+                player.Prepare(eye);
+                Assert.True(player.Ready);
+                Assert.True(player.Play(views[0], views[1], EvoMovePlayer.S_BASIC, EvoMovePlayer.R_TUMBLE, EvoMovePlayer.FULL));
+                Assert.True(player.Busy(views[0]));
+                int f = 0;
+                while ((player.Busy(views[0]) || player.Busy(views[1])) && f < 60 * 30) { player.Tick(1f / 60f); f++; }
+                Assert.False(player.Busy(views[0]));
+                Assert.False(player.Busy(views[1]));
+                Assert.Equal(1, player.StartedCount);
+                Assert.Equal(1, player.FinishedCount);
+                Assert.True(player.StrikeCount >= 1);
+            }
+            finally
+            {
+                player.Dispose();
+                foreach (var v in views) v.Dispose();
+                UnityEngine.Object.DestroyImmediate(world);
+            }
+        }
+    }
+}
+
+namespace Buddies.Tests
+{
+    [CollectionDefinition("arena-online", DisableParallelization = true)]
+    public class ArenaOnlineCollection { }
+
+    /// <summary>Part 005, job 6: the arena against the Nexus stand-in (in-process, on a free
+    /// loopback port). The Nexus client, the active slot and PlayerPrefs are the process's own,
+    /// so these run alone.</summary>
+    [Collection("arena-online")]
+    public class ArenaOnlineTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-arena-online-" + Guid.NewGuid().ToString("N"));
+        NexusServer.StandIn _server;
+        ArchiveStore _store;
+        UnityEngine.GameObject _go;
+
+        public void Dispose()
+        {
+            try { Buddies.Net.Nexus.SignOut().Wait(5000); } catch (Exception) { }
+            if (_go != null) UnityEngine.Object.DestroyImmediate(_go);
+            if (_store != null && !_store.Disposed) _store.Dispose();
+            if (_server != null) _server.Dispose();
+            UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.UrlPref);
+            UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.KeyPref);
+            ArchiveSlot.Active = "offline";
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        // ---- 6. battles left in flight are settled or returned when the arena opens
+
+        [Fact]
+        public async System.Threading.Tasks.Task ABattleLeftInFlightIsReturnedOrForfeitedAtOpen()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = new NexusServer.StandIn(Path.Combine(_dir, "nexus"), Buddies.Net.NexusTarget.LocalKey);
+            _server.Start(port);
+            UnityEngine.PlayerPrefs.SetString(Buddies.Net.NexusTarget.UrlPref, "http://127.0.0.1:" + port);
+            UnityEngine.PlayerPrefs.SetString(Buddies.Net.NexusTarget.KeyPref, Buddies.Net.NexusTarget.LocalKey);
+            Buddies.Net.Nexus.Boot();
+            Assert.Null(await Buddies.Net.Nexus.Authorize("arena@example.org", "secret-arena", true));
+            _store = new ArchiveStore(_dir, ArchiveSlot.Active);
+            Assert.True(_store.ServerLedger);
+
+            // the screen's resolve, on a screen whose lobby never opened (its Start not run)
+            _go = new UnityEngine.GameObject("arena");
+            var screen = _go.AddComponent<ArenaScreen>();
+            typeof(ArenaScreen).GetField("_store", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(screen, _store);
+            var resolve = typeof(ArenaScreen).GetMethod("ResolveRun", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            string seed = ArchiveStore.SeedFromText("online-lead");
+
+            // a battle engaged and never fought: its wager is returned
+            int had = Buddies.Net.Nexus.Bits;
+            Assert.True(had >= 50);
+            var engaged = await Buddies.Net.Nexus.Engage2("arena-b1", Modes.Single, 50, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
+            Assert.Equal(had - 50, engaged.Bits);
+            _store.SetOpenBattle("arena-b1", "mirror");
+            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            Assert.Null(_store.OpenBattle(out _));
+            Assert.Equal(had, Buddies.Net.Nexus.Bits);
+            Assert.Equal(had, _store.Bits);
+            var back = await Buddies.Net.Nexus.BattleVoid("arena-b1");
+            Assert.True(back.Already);
+            Assert.Equal("void", back.Result);
+
+            // a drawn rival's battle cannot be returned: it is started and forfeited, a loss
+            await Buddies.Net.Nexus.Engage2("arena-b2", Modes.Single, 0, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
+            _store.SetOpenBattle("arena-b2", "random");
+            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            Assert.Null(_store.OpenBattle(out _));
+            var verdict = await Buddies.Net.Nexus.RefereeSettle("arena-b2", "");
+            Assert.True(verdict.Ok);
+            Assert.True(verdict.Already);
+            Assert.Equal("loss", verdict.Result);
+        }
+    }
+}
