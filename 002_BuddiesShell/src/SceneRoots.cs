@@ -13,6 +13,8 @@ namespace Buddies.Shell
     {
         static readonly Dictionary<string, Type> Roots = new Dictionary<string, Type>
         {
+            {"Boot", typeof(BootPill)},
+            {"Archive", typeof(HomeShell)},
             {"Scan", typeof(Buddies.Scan.ScanScreen)},
             {"Card", typeof(Buddies.Cards.CardScreen)},
             {"Habitat", typeof(Buddies.Habitat.HabitatScreen)},

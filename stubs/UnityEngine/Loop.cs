@@ -226,6 +226,7 @@ namespace UnityEngine
             Application.RaiseQuitting();
             foreach (var mb in Loop.Behaviours.ToArray()) Loop.Invoke(mb, "OnApplicationQuit", null);
             foreach (var g in Loop.Objects.Where(o => o.transform.parent == null).ToArray()) Loop.DestroyNow(g);
+            Loop.Forget();
             PlayerPrefs.Save();
         }
     }
@@ -244,6 +245,18 @@ namespace UnityEngine
         static readonly object _laterLock = new object();
 
         internal static void Register(GameObject g) => Objects.Add(g);
+
+        /// <summary>The run is over: work still waiting on the loop (posted continuations, timers)
+        /// is dropped, and the scene hooks go with it (a new boot installs its own).</summary>
+        internal static void Forget()
+        {
+            if (System.Threading.SynchronizationContext.Current == Context) System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+            Context = null;
+            lock (_laterLock) _later.Clear();
+            _routines.Clear();
+            Pending.Clear();
+            SceneManager.Forget();
+        }
         internal static void Unregister(GameObject g) => Objects.Remove(g);
 
         internal static void Added(Component c)
@@ -479,6 +492,8 @@ namespace UnityEngine.SceneManagement
         public static event Action<Scene, Scene> activeSceneChanged;
         public static int sceneCount => _active.IsValid() ? 1 : 0;
         public static int sceneCountInBuildSettings => _names.Count;
+
+        internal static void Forget() { sceneLoaded = null; sceneUnloaded = null; activeSceneChanged = null; _pending = null; }
 
         internal static int IndexOf(string n) { int i = _names.IndexOf(n); if (i < 0) { _names.Add(n); i = _names.Count - 1; } return i; }
         public static Scene GetActiveScene() => _active;

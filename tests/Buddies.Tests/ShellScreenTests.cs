@@ -24,8 +24,11 @@ namespace Buddies.Tests
             Host.Configure(_dir);
         }
 
+        // A booted game ends as a run does (its objects destroyed), and leaves the archive's role as found.
         public void Dispose()
         {
+            Host.Shutdown();
+            ArchiveStore.AtHomeApp = false;
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
 
