@@ -119,7 +119,7 @@ namespace NexusServer
                         var moves = new JsonArray();
                         for (int i = Math.Max(0, from); i < r.Moves.Count; i++)
                         {
-                            string[] m = r.Moves[i].Split('|');
+                            string[] m = r.Moves[i].Split('|', 3);
                             moves.Add(new JsonObject { ["Seq"] = i + 1, ["Side"] = int.Parse(m[0]), ["Tok"] = m[1], ["Sum"] = m[2] });
                         }
                         return new JsonObject { ["Moves"] = moves, ["Room"] = View(r, u) };
@@ -131,7 +131,7 @@ namespace NexusServer
                         int seq = Int(q, "Seq");
                         if (seq != r.Moves.Count + 1) return new JsonObject { ["Ok"] = false, ["Raced"] = true, ["Next"] = r.Moves.Count + 1 };
                         string tok = Str(q, "Tok"), sum = Str(q, "Sum");
-                        if (tok.Length == 0 || tok.Length > 64 || tok.Contains('|') || sum.Contains('|') || sum.Length > 128) return new JsonObject { ["Ok"] = false, ["Why"] = "not a move" };
+                        if (tok.Length == 0 || tok.Length > 64 || tok.Contains('|') || sum.Length > 128) return new JsonObject { ["Ok"] = false, ["Why"] = "not a move" };
                         r.Moves.Add((r.Host == u.Id ? 0 : 1) + "|" + tok + "|" + sum);
                         return new JsonObject { ["Ok"] = true, ["Seq"] = seq };
                     }
@@ -201,7 +201,7 @@ namespace NexusServer
 
         JsonObject Defense(User u, ArchiveStore st)
         {
-            return new JsonObject { ["Doctrine"] = u.DefenseDoctrine, ["Wins"] = u.DefenseWins, ["Losses"] = u.DefenseLosses, ["Bits"] = st.Bits, ["Seeds"] = Arr(u.DefenseSeeds) };
+            return new JsonObject { ["Doctrine"] = u.DefenseDoctrine, ["Wins"] = u.DefenseWins, ["Losses"] = u.DefenseLosses, ["Bits"] = u.DefenseBits, ["Seeds"] = Arr(u.DefenseSeeds) };
         }
 
         JsonObject MpJoin(User u, ArchiveStore st, JsonObject q)

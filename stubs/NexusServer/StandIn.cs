@@ -32,7 +32,7 @@ namespace NexusServer
         public List<string> Parcels = new List<string>();
         public List<string> DefenseSeeds = new List<string>();
         public string DefenseDoctrine = "";
-        public int DefenseWins, DefenseLosses;
+        public int DefenseWins, DefenseLosses, DefenseBits;   // what the fielded defense has won (no referee here: nothing yet)
         public string BirthDay = ""; public int BirthsToday;
     }
 
