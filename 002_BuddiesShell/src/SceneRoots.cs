@@ -19,6 +19,7 @@ namespace Buddies.Shell
             {"Card", typeof(Buddies.Cards.CardScreen)},
             {"Habitat", typeof(Buddies.Habitat.HabitatScreen)},
             {"Arena", typeof(Buddies.Arena.ArenaScreen)},
+            {"StyleLab", typeof(Buddies.Lab.StyleLabApp)},
         };
 
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]

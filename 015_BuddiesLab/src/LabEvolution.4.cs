@@ -129,11 +129,13 @@ namespace Buddies.Lab
             // With no 3D view or no figure built yet, the line still names the pass, the form and
             // the seed.
             if (rv == null || rv.Fig == null) return sb.Append(" (no view)").ToString();
-            Buddies.Evolution.View.Form.EvoPlan p = rv.Fig.Plan;
-            sb.Append("  plan [").Append(p.Describe()).Append("]  renderers ").Append(rv.Fig.CountRenderers())
+            // the vale draws the buddy figure: its plan is the one the form look gives its seed
+            Buddies.Evolution.View.Form.EvoPlan p = Buddies.Evolution.View.Form.EvoFormLook.PlanFor(rv.R.Seed, rv.R.T);
+            sb.Append("  plan [").Append(p.Describe()).Append("]  renderers ")
+              .Append(rv.Fig.Space != null ? rv.Fig.Space.GetComponentsInChildren<MeshRenderer>(true).Length : 0)
               .Append("  build ").Append(rv.BuildMs.ToString("0.0", IC)).Append(" ms");
-            // the projected light's own read: the count is what distinguishes the passes
-            sb.Append("  light quads ").Append(rv.Fig.ProjQuads);
+            // the projected light's own read (the form light): the count is what distinguishes the passes
+            sb.Append("  light quads ").Append(rv.SummonView != null ? rv.SummonView.Quads : 0);
             // the figure's own walk flag
             sb.Append("  walking ").Append(rv.Walking ? "yes" : "no");
             return sb.ToString();

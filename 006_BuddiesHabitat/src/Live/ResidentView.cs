@@ -56,6 +56,10 @@ namespace Buddies.Habitat.Live
         public Vector3 DrawnPos { get; private set; }
         public bool Held { get; private set; }
         public bool Fright { get; private set; }
+        /// <summary>True while the body walks after its place (this frame).</summary>
+        public bool Walking { get; private set; }
+        /// <summary>How long the figure took to build, in ms.</summary>
+        public float BuildMs { get; private set; }
         /// <summary>True for the one update in which a let-go body touched the ground.</summary>
         public bool JustLanded { get; private set; }
         public bool InBout { get; private set; }
@@ -136,9 +140,11 @@ namespace Buddies.Habitat.Live
             {
                 if (kit != null && tt != null)
                 {
+                    float t0 = Time.realtimeSinceStartup;
                     var fig = new BuddyFigure(kit, tune != null ? tune.form : new BuddyTune());
                     fig.Build(tt, ActRoot);
                     Fig = fig;
+                    BuildMs = (Time.realtimeSinceStartup - t0) * 1000f;
                 }
             }
             catch (Exception e) { Debug.LogError("[VALE] the body of " + seed + " could not be built: " + e.Message); Fig = null; }
@@ -379,6 +385,7 @@ namespace Buddies.Habitat.Live
             Vector3 step = DrawnPos - was; step.y = 0f;
             float speed = dt > 0f ? step.magnitude / dt : 0f;
             bool moving = !Held && !_falling && alive && speed > 0.25f;
+            Walking = moving;
 
             // which way it faces: along its walk, else its heading, else the effects' hold
             float want = _yaw;
