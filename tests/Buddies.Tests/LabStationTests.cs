@@ -14,12 +14,27 @@ namespace Buddies.Tests
     /// <summary>Part 015, the Style Lab's stations: each station built on the lab as its start builds it
     /// (the buddy kit, the world, the bench), its job run through its own code. The lab's root is a
     /// temp folder laid out by stubs/LabRoot; the outside programs are the stand-ins in stubs/.</summary>
-    [Collection("lab")]
+    /// The lab leaves what a started program keeps (the voice bus, the print forge's cell cap, the
+    /// quit hooks): these run with the booted-game tests, last, and end as a quit does.
+    [Collection("lab on the engine stand-in")]
     public class LabStationTests : IDisposable
     {
         readonly string _root = Path.Combine(Path.GetTempPath(), "buddies-lab-" + Guid.NewGuid().ToString("N"));
         static readonly string Repo = Application.ProjectRoot;
         readonly StyleLabApp _app;
+        readonly long _cells = PrintForge.MAXN;
+
+        /// <summary>Draws one station's strip and preview as the lab's OnGUI does once it is ready.</summary>
+        sealed class StationHost : MonoBehaviour
+        {
+            public static Action<Rect> Tool, View;
+            void OnGUI()
+            {
+                LabStyle.Init();
+                Tool?.Invoke(new Rect(0f, 100f, 1280f, 72f));
+                View?.Invoke(new Rect(0f, 172f, 1280f, 520f));
+            }
+        }
 
         public LabStationTests()
         {
@@ -42,8 +57,22 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
-            UnityEngine.Object.Destroy(_app.gameObject);
+            StationHost.Tool = StationHost.View = null;
+            Host.Shutdown();
+            PrintForge.MAXN = _cells;
             try { Directory.Delete(_root, true); } catch (Exception) { }
+        }
+
+        static void Click(string text)
+        {
+            GUIText? t = GUIRecord.Find(text);
+            Assert.True(t.HasValue, "\"" + text + "\" is not drawn");
+            Vector2 p = t.Value.ScreenRect.center;
+            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
+            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
+            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
+            Host.Frame();
         }
 
         static void Until(Func<bool> done, int ms = 20000)
@@ -197,6 +226,53 @@ namespace Buddies.Tests
             string[] wavs = Directory.GetFiles(dir, "*.wav", SearchOption.AllDirectories);
             Assert.Contains(wavs, w => Path.GetFileName(w) == "voicebox-conversation.wav");
             Assert.Equal((byte)'R', File.ReadAllBytes(wavs[0])[0]);
+        }
+    
+
+        [Fact]
+        public void AMoveIsStagedForItsOutcomeAndPlayedOnTheArenaBench()
+        {
+            LabMoves moves = _app.Moves;
+            moves.Begin();
+            moves.Enter();
+            Until(() => { Host.Frame(); return moves.TourReady; });
+            moves.TourPlay("heavy", "crit");
+            Assert.StartsWith("playing ", LabMsg.Line);
+            Assert.EndsWith("-> crit", LabMsg.Line);
+
+            StationHost.View = moves.DrawViewport;
+            new GameObject("station").AddComponent<StationHost>();
+            bool crit = false;
+            for (int i = 0; i < 600 && GUIRecord.Find("played: heavy") == null; i++)
+            {
+                moves.Update(1f / 60f, true);
+                Host.Frame();
+                crit |= GUIRecord.Find("CRITICAL!") != null;
+            }
+            Assert.True(crit);
+            Assert.NotNull(GUIRecord.Find("played: heavy"));
+        }
+
+        [Fact]
+        public void TheEvolutionValeRunsAndTheGeneticsBenchBreedsFromIt()
+        {
+            LabEvolution evo = _app.Evolution;
+            evo.Enter();
+            Assert.Equal(8, evo.Vale.Residents.Count);
+            long tick = evo.Vale.Tick;
+            for (int i = 0; i < 30; i++) evo.Update(1f / 60f, true);
+            Assert.True(evo.Vale.Tick > tick);
+
+            LabGenetics gen = _app.Genetics;
+            gen.Begin();
+            gen.Enter();
+            StationHost.Tool = gen.DrawTool;
+            StationHost.View = gen.DrawViewport;
+            new GameObject("station").AddComponent<StationHost>();
+            Host.Frame();
+            Click("BREED");
+            Assert.NotNull(GUIRecord.Find("CARRIER (XX)"));
+            Assert.NotNull(GUIRecord.Find("GEN 1  X"));            // the child of two GEN 0 lives
         }
     }
 }
