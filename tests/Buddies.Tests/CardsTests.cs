@@ -311,7 +311,8 @@ namespace Buddies.Tests
             var st = Store();
             DateTime now = DateTime.Now;
             TaskState t = st.Tasks(now).Tasks.First(x => string.IsNullOrEmpty(x.Task.Form));
-            st.TaskEvent(t.Task.Kind, now, t.Task.Elem, t.Task.Mode, t.Task.Need);
+            // a won fight is the event every win task counts ("win"); the others count their own kind
+            st.TaskEvent(t.Task.Kind.StartsWith("win") ? "win" : t.Task.Kind, now, t.Task.Elem == "NEUTRAL" ? "PLASMA" : t.Task.Elem, t.Task.Mode, t.Task.Need);
             int bits = st.Bits;
             CircuitSheet.Show(st, "signal");
             Sheet(CircuitSheet.Draw);
