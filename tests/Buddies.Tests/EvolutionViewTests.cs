@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Buddies.Body;
 using Buddies.Body.Print;
 using Buddies.Core.Traits;
@@ -9,6 +10,8 @@ using Buddies.Evolution.Traits;
 using Buddies.Evolution.View;
 using Buddies.Evolution.View.Form;
 using Buddies.UI;
+using Buddies.PeldeMex;
+using UnityEngine;
 using Xunit;
 using ThoughtWords = Buddies.Evolution.View.Live.ThoughtWords;
 
@@ -206,6 +209,50 @@ namespace Buddies.Tests
             var body = new EvoBodyLayout(plan);
             body.Fill(EvoRig2D.RigOf(t, plan, Standing()), 0, false, 0, 0.5, 0.5, 0.5, 0);
             return EvoPrint.InputOf(body, XX);
+        }
+    
+        // Jobs 1 and 2: the 3-D evolution vale builds only on a buddy kit that passes its pin (the
+        // placeholder kit here does not); its life effects play a link, a compile and a first
+        // execution over the residents' bodies.
+        [Fact]
+        public void TheEvolutionValeKeepsTheKitPinAndItsLifeEffectsPlayOverTheResidents()
+        {
+            string content = Path.Combine(Application.streamingAssetsPath, "vale");
+            EvoHome home = EvoVale.Load(content, "vale");
+            ValeShared v = EvoVale.Found(home, EvoVale.GoldenSeeds().Take(3).ToList(), 4, "sgwhc", "test", EvoFounders.Mind);
+            PartsKit kit = PartsKit.FromFile(Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
+            var view = new EvoValeView(kit);
+            Assert.False(view.Build(v, home, content, s => s.Substring(0, 6), out string why));
+            Assert.Equal("the buddy parts kit is not loaded", why);
+            view.Dispose();
+
+            var root = new GameObject("evo-test").transform;
+            var run = new Buddies.Habitat.Live.ValeRunner(v) { Log = _ => { } };
+            var views = new List<Buddies.Habitat.Live.ResidentView>();
+            try
+            {
+                for (int i = 0; i < v.Residents.Count; i++)
+                    views.Add(new Buddies.Habitat.Live.ResidentView(run.Add(v.Residents[i], "r" + i), i, kit, new BuddyTuneFile(), root));
+                var fx = new EvoLifeFx(root, views, i => v.Residents[i].GenomeSeed);
+                fx.Link(0, 1, 0.5f);
+                fx.Compile(0, 0.3f, "");
+                fx.FirstExecution(2, v.Residents[2].GenomeSeed, 0.2f);
+                Assert.Equal(3, fx.Active);
+                fx.Link(1, 0, 0.6f);                             // the same pair, named the other way round
+                Assert.Equal(3, fx.Active);
+                var cam = new GameObject("cam").AddComponent<Camera>();
+                for (int f = 0; f < 10; f++) fx.Tick(1f / 60f, f / 60f, cam, new Buddies.Habitat.Kit.ValeMath.Terrain("t", new Buddies.Habitat.Kit.ValeWorld(), false));
+                Assert.Null(fx.Problem);
+                fx.Clear();
+                Assert.Equal(0, fx.Active);
+                fx.Dispose();
+                UnityEngine.Object.DestroyImmediate(cam.gameObject);
+            }
+            finally
+            {
+                foreach (var rv in views) rv.Dispose();
+                UnityEngine.Object.DestroyImmediate(root.gameObject);
+            }
         }
     }
 }
