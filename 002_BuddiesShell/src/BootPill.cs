@@ -90,6 +90,7 @@ namespace Buddies.Shell
                 $"[BOOT] buddies-b22 · v50.12 · 2026-11-11 | BUDDIES-FLAVOUR-PLAYER | {SystemInfo.deviceModel} | {SystemInfo.graphicsDeviceType} | dpi {Screen.dpi:0} scale {UIKit.Scale:0.00} | screen {Screen.width}x{Screen.height} safe {Screen.safeArea}");
             Nexus.Boot();
             NexusHooks.Install();
+            SysSheet.AboutLine = () => BuildTag.Tag;
             PresetPill.Install();
             Induction.InductionDirector.Install();
             // Sweep updater leftovers from the last build.

@@ -32,6 +32,7 @@ internal static class SfxHooks
         Buddies.Cards.DecorateSheet.Sound  = k  => { try { Sfx.Play(k, 1f); } catch { } };
         Buddies.Cards.Codex.CodexSheet.Sound = k => { try { Sfx.Play(k, 1f); } catch { } };
         OsChrome.Sound                     = k  => { try { Sfx.Play(k, 1f); } catch { } };
+        SysSheet.Sound                     = k  => { try { Sfx.Play(k, 1f); } catch { } };
 
         // Setting the pack can fail like a sound can, so the swap is guarded the same way.
         PageLooks.MusicHook = id => { try { Sfx.MusicPack = id; } catch { } };

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using Buddies.Cards.Codex;
 using Buddies.Data;
 using Buddies.Net;
 using Buddies.Scan;
@@ -12,7 +14,8 @@ namespace Buddies.Cards
     /// <summary>
     /// Hosts OS's chrome in the collection. Supplies the sync state, the
     /// banner state, the operator's picture and the header's facts from the
-    /// collection, and takes a tip home to the archive.
+    /// collection, and takes a tip home to the archive. Wires the SYSTEM sheet's theme, codex and
+    /// archive hooks too.
     /// </summary>
     public static class OsChromeHost
     {
@@ -26,6 +29,47 @@ namespace Buddies.Cards
             OsChrome.BannerUp = () => Nexus.Banner != null;
             OsChrome.Picture = (r, initials, st, P) =>
                 OperatorAvatar.Draw(r, UiSchema.ArchivePicture, initials, st, P, 2.5f);
+            // The SYSTEM sheet's pages: OS THEME is OsTheme's list, THE CODEX key opens the codex
+            // where the reader stopped, and ARCHIVE reads and backs up the active slot's archive.
+            SysSheet.ThemeBody = OsTheme.Body;
+            SysSheet.ThemeBack = OsTheme.Back;
+            SysSheet.ThemeReset = OsTheme.Reset;
+            SysSheet.OpenCodex = chapter => CodexSheet.Show(chapter);
+            SysSheet.OpenCodexContinue = CodexSheet.ShowContinue;
+            SysSheet.CodexContinue = CodexAt;
+            SysSheet.ArchiveLine = () => Active(st => st.Count + " of " + st.Capacity);
+            SysSheet.TokensHeld = () => Active<IList<string>>(st => st.OwnedPieces());
+            SysSheet.Export = Export;
+            SysSheet.Import = () => NativeShare.PickTextFile((text, why) =>
+            {
+                if (text == null) { Debug.Log("[SYS] IMPORT: nothing read (" + why + ")"); return; }
+                int[] n = Active(st => st.ImportBackupJson(text));
+                Debug.Log("[SYS] IMPORT: " + n[0] + " imported, " + n[1] + " already here, " + n[2] + " refused");
+            });
+        }
+
+        // The active slot's archive, opened for one read or write and closed after.
+        private static T Active<T>(Func<ArchiveStore, T> f)
+        {
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active)) return f(st);
+        }
+
+        // The title of the chapter the codex's reading last stopped in, as the codex keeps it in
+        // the archive's prefs; null when nothing was read yet.
+        private static string CodexAt()
+        {
+            string last = CodexReadState.Parse("", Active(st => st.Pref(CodexReadState.LastKey, ""))).Last;
+            CodexChapter ch = last.Length > 0 ? CodexSheet.Book.Find(c => c.Id == last) : null;
+            return ch != null ? ch.Title : null;
+        }
+
+        // EXPORT: the archive's backup, saved as a text file the file picker finds again.
+        private static void Export()
+        {
+            string json = Active(st => st.ExportBackupJson());
+            string name = "archive-backup-" + ArchiveSlot.Active.Replace(':', '-') + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".txt";
+            string where = NativeShare.SaveToDownloads(name, json, out string why);
+            Debug.Log("[SYS] EXPORT: " + (where ?? "not saved (" + why + ")"));
         }
 
         private static string _initFor = "";

@@ -1,7 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
+using Buddies.Cards;
+using Buddies.Data;
 using Buddies.UI;
 using Buddies.UI.Kit;
 using UnityEngine;
@@ -201,6 +204,37 @@ namespace Buddies.Tests
                 Drawn("AN OPERATOR IS IN A ROOM WITH YOU");                   // the refusal, in words
             }
             finally { SysSheet.SignedIn = null; SysSheet.DeleteAccount = null; SysSheet.Hide(); }
+        }
+
+        [Fact]
+        public void TheArchiveTabsExportIsReadBackByItsImportIntoAFreshArchive()
+        {
+            typeof(OsChromeHost).GetMethod("Install", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            string id;
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
+                id = st.AddEntity(ArchiveStore.SeedFromText("sys backup"), "scan").Id;
+            try
+            {
+                SysSheet.Show(SysSheet.TabArchive);
+                Run(SysSheet.Draw);
+                Drawn("1 of ");                                                // ROOM: the archive's count
+                Click("EXPORT");
+                Assert.Single(Directory.GetFiles(Path.Combine(_dir, "exports"), "archive-backup-*.txt"));
+                foreach (string f in ArchiveStore.SlotFiles(_dir, ArchiveSlot.Active)) File.Delete(f);
+                Click("IMPORT");
+                Host.Frame();                                                  // the picker answers from its pump
+                using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
+                {
+                    Assert.Equal(1, st.Count);
+                    Assert.Equal("scan", st.Get(id).Provenance);
+                }
+            }
+            finally
+            {
+                SysSheet.Hide();
+                foreach (FieldInfo f in typeof(SysSheet).GetFields(BindingFlags.Static | BindingFlags.Public))
+                    if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
+            }
         }
 
         // ---------------------------------------------------------------- the guide
