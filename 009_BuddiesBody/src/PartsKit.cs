@@ -14,7 +14,7 @@ namespace Buddies.Body {
   // unit half-extent box; node transforms are discarded and normals are recomputed.
   public sealed class PartsKit {
     public const string RelPath = "kit/buddy-parts.glb";
-    public const string ExpectedMd5 = "d8e8bf4e0f488f00a0cbf812770c0922";
+    public const string ExpectedMd5 = "cab2481441be90b44eb48b7944f20c15";
     public static readonly string[] PART_NAMES = { "body", "head", "ear", "horn", "armU", "armL", "hand", "legU", "legL", "foot", "tooth" };
     private static readonly HashSet<string> LIMB_PARTS = new HashSet<string> { "armU", "armL", "legU", "legL" };
 

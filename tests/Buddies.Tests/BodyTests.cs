@@ -231,12 +231,16 @@ namespace Buddies.Tests
         [Fact]
         public void ThePartsKitReadsEveryPartAndKeepsItsPin()
         {
-            PartsKit kit = PartsKit.FromFile(Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
+            byte[] shipped = File.ReadAllBytes(Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
+            PartsKit kit = PartsKit.FromBytes(shipped);
             foreach (string n in PartsKit.PART_NAMES) Assert.True(kit.Mesh.ContainsKey(n), n);
-            // The placeholder is not the pinned art: the pin only warns.
-            Assert.StartsWith("KIT MD5 MISMATCH", kit.Warning);
-            Assert.False(kit.Ok);
-            Assert.Equal(8, kit.Mesh["head"].vertexCount);
+            Assert.True(kit.Ok, kit.Warning);
+            // A kit with other bytes is still refused by the pin.
+            byte[] other = (byte[])shipped.Clone();
+            other[other.Length - 1] ^= 1;
+            PartsKit refused = PartsKit.FromBytes(other);
+            Assert.StartsWith("KIT MD5 MISMATCH", refused.Warning);
+            Assert.False(refused.Ok);
         }
 
         // ---- presets ----

@@ -211,19 +211,17 @@ namespace Buddies.Tests
             return EvoPrint.InputOf(body, XX);
         }
     
-        // Jobs 1 and 2: the 3-D evolution vale builds only on a buddy kit that passes its pin (the
-        // placeholder kit here does not); its life effects play a link, a compile and a first
-        // execution over the residents' bodies.
+        // Jobs 1 and 2: the 3-D evolution vale builds on the buddy kit that passes its pin; its life
+        // effects play a link, a compile and a first execution over the residents' bodies.
         [Fact]
-        public void TheEvolutionValeKeepsTheKitPinAndItsLifeEffectsPlayOverTheResidents()
+        public void TheEvolutionValeBuildsOnThePinnedKitAndItsLifeEffectsPlayOverTheResidents()
         {
             string content = Path.Combine(Application.streamingAssetsPath, "vale");
             EvoHome home = EvoVale.Load(content, "vale");
             ValeShared v = EvoVale.Found(home, EvoVale.GoldenSeeds().Take(3).ToList(), 4, "sgwhc", "test", EvoFounders.Mind);
             PartsKit kit = PartsKit.FromFile(Path.Combine(Application.streamingAssetsPath, PartsKit.RelPath));
             var view = new EvoValeView(kit);
-            Assert.False(view.Build(v, home, content, s => s.Substring(0, 6), out string why));
-            Assert.Equal("the buddy parts kit is not loaded", why);
+            Assert.True(view.Build(v, home, content, s => s.Substring(0, 6), out string why), why);
             view.Dispose();
 
             var root = new GameObject("evo-test").transform;

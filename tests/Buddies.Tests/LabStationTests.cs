@@ -47,12 +47,12 @@ namespace Buddies.Tests
             mk.WaitForExit();
             LabPaths.SetRoot(_root);
             LabPaths.Ensure();
-            // The lab starts as on this machine: it builds its stations, then stops at the buddy kit's
-            // pin (the placeholder kit is not the pinned art); each test begins the station it needs.
+            // The lab starts as on this machine: it builds its stations and loads the pinned buddy kit;
+            // each test begins the station it needs.
             _app = new GameObject("style-lab").AddComponent<StyleLabApp>();
             Host.Frame();
             Host.Frame();
-            Assert.False(_app.Kit.Ok);
+            Assert.True(_app.Kit.Ok);
         }
 
         public void Dispose()
