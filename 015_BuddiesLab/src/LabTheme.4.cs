@@ -379,16 +379,17 @@ namespace Buddies.Lab
             if (GUI.Button(r, new GUIContent("", tip), GUIStyle.none)) { PickLandscape(i); LabGui.Relayout(); }
             GUI.Label(new Rect(r.x, r.yMax + 3f, r.width - 62f, capH - 3f),
                 "#" + (i + 1) + "   " + (s.Info.Length > 0 ? s.Info : "...") + "\nseed " + s.Seed.Substring(0, 8), LabStyle.Small);
-            // OPEN is disabled until the slot has a layout. GUI.enabled is reset afterwards so
-            // later controls are not greyed.
-            GUI.enabled = s.Layout != null;
+            // OPEN is disabled until the slot has a layout. GUI.enabled is put back afterwards, so
+            // later controls are not greyed and stay off under a sheet.
+            bool en = GUI.enabled;
+            GUI.enabled = en && s.Layout != null;
             if (GUI.Button(new Rect(r.xMax - 58f, r.yMax + 5f, 58f, 20f), new GUIContent("OPEN", "open this landscape in the HABITAT station, to finish it by hand"), LabStyle.BtnTiny))
             {
                 _sel = i;
                 OpenInHabitat(i);
                 LabGui.Relayout();
             }
-            GUI.enabled = true;
+            GUI.enabled = en;
         }
 
 
@@ -407,11 +408,12 @@ namespace Buddies.Lab
             var ev = Event.current;
             GUILayout.BeginHorizontal();
             GUILayout.Label(new GUIContent(ThemeTitle(), _origin), _head, GUILayout.Width(250f), GUILayout.Height(26f));
-            GUI.enabled = CanUndo;
+            bool en = GUI.enabled;
+            GUI.enabled = en && CanUndo;
             if (GUILayout.Button(new GUIContent("UNDO " + _undo.Count, "ctrl Z -- up to " + UndoDepth + " steps"), LabStyle.Btn, GUILayout.Width(66f), GUILayout.Height(26f))) { Undo(); LabGui.Relayout(); }
-            GUI.enabled = CanRedo;
+            GUI.enabled = en && CanRedo;
             if (GUILayout.Button(new GUIContent("REDO", "ctrl Y / ctrl shift Z"), LabStyle.Btn, GUILayout.Width(56f), GUILayout.Height(26f))) { Redo(); LabGui.Relayout(); }
-            GUI.enabled = true;
+            GUI.enabled = en;
             GUILayout.Space(10f);
             GUILayout.Label(new GUIContent("SEED", "the BASE seed: the eight landscapes are seeds 'seed-0' .. 'seed-7' (hashed). Type one (Enter applies it at once), or REROLL."), LabStyle.Small, GUILayout.Width(34f), GUILayout.Height(26f));
             GUI.SetNextControlName("th.seed");
@@ -453,18 +455,18 @@ namespace Buddies.Lab
             if (Mathf.Abs(nt - (float)_tod) > 0.0001f) SetTod(nt);
             GUILayout.Space(8f);
             // The camera buttons act only in the big view.
-            GUI.enabled = _big >= 0;
+            GUI.enabled = en && _big >= 0;
             if (GUILayout.Button(new GUIContent("FRAME", "F: the thumbnails' camera (the gate's projection)"), LabStyle.Btn, GUILayout.Width(60f), GUILayout.Height(24f))) FrameProj();
             if (GUILayout.Button(new GUIContent("NEAR", "the gate's near-front camera: down on the pad from the front"), LabStyle.Btn, GUILayout.Width(56f), GUILayout.Height(24f))) FrameNear();
             // OPEN is enabled only once the selected slot has a layout.
-            GUI.enabled = _slots[_sel].Layout != null;
+            GUI.enabled = en && _slots[_sel].Layout != null;
             GUILayout.Space(8f);
             if (GUILayout.Button(new GUIContent("OPEN #" + (_sel + 1) + " IN HABITAT", "hand landscape #" + (_sel + 1) + " to the HABITAT station: finish it by hand, then PUBLISH it there as an authored deed"), LabStyle.BtnPri, GUILayout.Width(150f), GUILayout.Height(24f)))
             {
                 OpenInHabitat(_sel);
                 LabGui.Relayout();
             }
-            GUI.enabled = true;
+            GUI.enabled = en;
             GUILayout.Space(8f);
             GUILayout.Label(Progress(), LabStyle.Small, GUILayout.Height(24f));
             GUILayout.FlexibleSpace();

@@ -75,6 +75,12 @@ namespace Buddies.Tests
             Host.Frame();
         }
 
+        static void Type(string text)
+        {
+            foreach (char c in text) Host.Queue(new Event(EventType.KeyDown) { character = c });
+            Host.Frame();
+        }
+
         static void Until(Func<bool> done, int ms = 20000)
         {
             var sw = Stopwatch.StartNew();
@@ -228,6 +234,17 @@ namespace Buddies.Tests
             Assert.Equal((byte)'R', File.ReadAllBytes(wavs[0])[0]);
         }
     
+
+        [Fact]
+        public void ThemeSavesANamedThemeThroughTheNameBoxOverItsLandscapes()
+        {
+            Click("THEME");
+            Host.Frame();
+            Click("1  SAVE  ctrl+S");                  // a built-in theme has no name: the box asks for one
+            Type("calm");
+            Click("SAVE");                             // the box's SAVE, over the landscapes' cells
+            Assert.True(File.Exists(LabPaths.PresetFile("theme", "calm")));
+        }
 
         [Fact]
         public void AMoveIsStagedForItsOutcomeAndPlayedOnTheArenaBench()
