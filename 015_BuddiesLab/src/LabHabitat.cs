@@ -1066,6 +1066,9 @@ namespace Buddies.Lab
         {
             Mouse mouse = Mouse.current; Keyboard kb = Keyboard.current;
             if (mouse == null || _stage == null || !_stage.Built) return;
+            // Nothing is read while a box, the build menu or the log covers the vale, so their
+            // clicks place and select nothing.
+            if (_app.Bench.Covering || LabMsg.LogOpen) return;
             Vector2 mp = mouse.position.ReadValue();
             bool inView = InView(mp);
             // While an IMGUI field holds the keyboard, no shortcut fires, so typing a name cannot

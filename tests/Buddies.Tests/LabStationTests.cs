@@ -247,6 +247,21 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void HabitatPlacesNothingWhereTheNameBoxIsClicked()
+        {
+            Click("HABITAT");
+            Until(() => { Host.Frame(); return _app.Habitat.TourReady; }, 60000);
+            Click("bush");                             // the brush: a click on the ground places a bush
+            string pieces = GUIRecord.Find(" of 4000 pieces").Value.Text;
+            Click("SAVE AS");
+            Type("dell");
+            Click("SAVE");                             // the box's SAVE, over the vale
+            Host.Frame();
+            Assert.True(File.Exists(LabPaths.PresetFile("layout", "dell")));
+            Assert.Equal(pieces, GUIRecord.Find(" of 4000 pieces").Value.Text);
+        }
+
+        [Fact]
         public void AMoveIsStagedForItsOutcomeAndPlayedOnTheArenaBench()
         {
             LabMoves moves = _app.Moves;
