@@ -382,7 +382,6 @@ namespace UnityEngine
             _clips.Clear(); _offset = Vector2.zero; _screenClip = new Rect(0, 0, Screen.width, Screen.height);
             GUILayout.Reset();
             _nextName = null;
-            _names.Clear();
         }
         internal static void EndFrame() { }
 
@@ -455,6 +454,7 @@ namespace UnityEngine
                 if (_focusWanted == _nextName) { GUIUtility.keyboardControl = id; _focusWanted = null; }
                 _nextName = null;
             }
+            else _names.Remove(id);   // names outlive the pass, as Unity's do: a control asks for its own before it draws
             return id;
         }
         public static void FocusControl(string n)

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (a host program that can't be had here): GUILayout as a plain one-pass
-// layout (elements take their content size, or the size their options give, stacked in groups) over
-// the GUI controls in Gui.cs.
+// layout (elements take their content size, or the size their options give, stacked in groups; the
+// expanding ones share what the Layout pass left over) over the GUI controls in Gui.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,9 +35,9 @@ namespace UnityEngine
             public Rect Rect; public bool Horizontal; public float Cx, Cy, W, H; public int Clips;
             public int Id; public float Fixed; public int Expanders;
         }
-        // What the Layout pass measured of each horizontal group (its fixed widths and how many
-        // elements expand), so the other passes share the spare width out as Unity's layout does.
-        static readonly Dictionary<(int, int), (float fixedW, int expanders)> _measured = new Dictionary<(int, int), (float, int)>();
+        // What the Layout pass measured of each group (its fixed widths in a row, heights in a column,
+        // and how many elements expand), so the other passes share the spare room out as Unity's layout does.
+        static readonly Dictionary<(int, int), (float fixedSize, int expanders)> _measured = new Dictionary<(int, int), (float, int)>();
         static int _groups;
         static readonly Stack<Group> _stack = new Stack<Group>();
         static Group Top => _stack.Peek();
@@ -74,6 +74,8 @@ namespace UnityEngine
             else
             {
                 if (Opt(o, GUILayoutOption.K.ExpandWidth, 0) > 0) w = Math.Max(w, g.Rect.width);
+                if (Opt(o, GUILayoutOption.K.ExpandHeight, 0) > 0) { h = Math.Max(h, Spare(g)); g.Expanders++; }
+                else g.Fixed += h + Gap;
                 r = new Rect(g.Rect.x, g.Rect.y + g.Cy, w, h);
                 g.Cy += h + Gap; g.H = Math.Max(g.H, g.Cy - Gap); g.W = Math.Max(g.W, w);
             }
@@ -102,13 +104,18 @@ namespace UnityEngine
             else Next(0, 8, null);
         }
 
-        // An expanding element's share of the row: what the Layout pass left over after the
-        // fixed elements, split among the expanding ones; before any Layout pass, the rest of the row.
+        // An expanding element's share of its row (or column): what the Layout pass left over after the
+        // fixed elements, split among the expanding ones; before any Layout pass, the rest of the group.
         static float Spare(Group g)
         {
+            float room = g.Horizontal ? g.Rect.width : g.Rect.height;
             if (Event.current != null && Event.current.type != EventType.Layout && _measured.TryGetValue((GUIUtility._base, g.Id), out var m) && m.expanders > 0)
-                return Math.Max(0, (g.Rect.width - m.fixedW) / m.expanders - Gap);
-            return Math.Max(0, g.Rect.width - g.Cx);
+                return Math.Max(0, (room - m.fixedSize) / m.expanders - Gap);
+            return Math.Max(0, room - (g.Horizontal ? g.Cx : g.Cy));
+        }
+        static void Measure(Group g)
+        {
+            if (Event.current != null && Event.current.type == EventType.Layout) _measured[(GUIUtility._base, g.Id)] = (g.Fixed, g.Expanders);
         }
 
         static void Push(bool horizontal, GUILayoutOption[] o)
@@ -124,12 +131,12 @@ namespace UnityEngine
         {
             if (_stack.Count <= 1) return;
             var g = _stack.Pop();
-            if (g.Horizontal && Event.current != null && Event.current.type == EventType.Layout) _measured[(GUIUtility._base, g.Id)] = (g.Fixed, g.Expanders);
+            Measure(g);
             for (int i = 0; i < g.Clips; i++) GUI.EndGroup();
             var p = Top;
             float w = g.Rect.width > 0 && g.Clips > 0 ? g.Rect.width : g.W, h = g.Rect.height > 0 ? g.Rect.height : g.H;
             if (p.Horizontal) { p.Cx += w + Gap; p.Fixed += w; p.W = Math.Max(p.W, p.Cx - Gap); p.H = Math.Max(p.H, h); }
-            else { p.Cy += h + Gap; p.H = Math.Max(p.H, p.Cy - Gap); p.W = Math.Max(p.W, w); }
+            else { p.Cy += h + Gap; p.Fixed += h; p.H = Math.Max(p.H, p.Cy - Gap); p.W = Math.Max(p.W, w); }
             GUILayoutUtility.SetLast(new Rect(g.Rect.x, g.Rect.y, w, h));
         }
 
@@ -146,7 +153,7 @@ namespace UnityEngine
         public static void BeginArea(Rect r, GUIStyle s)
         {
             GUI.BeginGroup(r);
-            _stack.Push(new Group { Rect = new Rect(0, 0, r.width, r.height), Clips = 0, Horizontal = false });
+            _stack.Push(new Group { Rect = new Rect(0, 0, r.width, r.height), Clips = 0, Horizontal = false, Id = ++_groups });
             _areas.Push(_stack.Count);
         }
         public static void BeginArea(Rect r, string t) { GUI.Label(r, t); BeginArea(r); }
@@ -157,7 +164,7 @@ namespace UnityEngine
         {
             int depth = _areas.Count > 0 ? _areas.Pop() : _stack.Count;
             while (_stack.Count > depth) _stack.Pop();
-            if (_stack.Count > 1) _stack.Pop();
+            if (_stack.Count > 1) Measure(_stack.Pop());
             GUI.EndGroup();
         }
 
@@ -168,9 +175,11 @@ namespace UnityEngine
         {
             var parent = Top;
             float w = Opt(o, GUILayoutOption.K.Width, parent.Horizontal ? parent.Rect.width - parent.Cx : parent.Rect.width);
-            float h = Opt(o, GUILayoutOption.K.Height, Math.Max(40f, (parent.Rect.height > 0 ? parent.Rect.height : Screen.height) - parent.Cy));
+            // With no height, a scroll view in a column of known height expands, as its style does in Unity.
+            bool grow = !parent.Horizontal && parent.Rect.height > 0 && Opt(o, GUILayoutOption.K.Height, 0) <= 0;
+            float h = Opt(o, GUILayoutOption.K.Height, Math.Max(40f, grow ? Spare(parent) : (parent.Rect.height > 0 ? parent.Rect.height : Screen.height) - parent.Cy));
             h = Math.Max(h, Opt(o, GUILayoutOption.K.MinHeight, 0)); h = Math.Min(h, Opt(o, GUILayoutOption.K.MaxHeight, float.MaxValue));
-            var r = Next(w, h, null);
+            var r = Next(w, h, grow ? new[] { ExpandHeight(true) } : null);
             if (parent.Horizontal) parent.Cx -= w + Gap; else parent.Cy -= h + Gap;
             scroll = GUI.BeginScrollView(r, scroll, new Rect(0, 0, r.width, 1e5f));
             _stack.Push(new Group { Rect = new Rect(0, 0, r.width, 0), Clips = 1 });
@@ -216,6 +225,9 @@ namespace UnityEngine
         public static string TextField(string t, GUIStyle s, params GUILayoutOption[] o) => TextField(t, -1, s, o);
         public static string TextField(string t, int max, GUIStyle s, params GUILayoutOption[] o)
         {
+            // Unity's text field style stretches: with no width option the field takes its group's width.
+            bool sized = o != null && o.Any(x => x != null && (x.Kind == GUILayoutOption.K.Width || x.Kind == GUILayoutOption.K.MaxWidth || x.Kind == GUILayoutOption.K.ExpandWidth));
+            if (!sized && (s ?? GUI.skin.textField).stretchWidth) o = (o ?? new GUILayoutOption[0]).Append(ExpandWidth(true)).ToArray();
             var r = Next(Math.Max(60f, (s ?? GUI.skin.textField).CalcSize(new GUIContent(t)).x), GUIStyle.LineH(s) + 6, o);
             return GUI.Edit(r, t, max, s ?? GUI.skin.textField, false, '\0');
         }

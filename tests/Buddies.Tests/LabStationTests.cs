@@ -262,6 +262,23 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ThePickerDeletesOneSavedLookAndOpensAnother()
+        {
+            IBench bench = _app.BuddyBench;
+            Assert.True(bench.BenchSaveAs("keep", false, out string msg), msg);
+            Assert.True(bench.BenchSaveAs("drop", false, out msg), msg);
+            _app.Bench.Open(bench);
+            Host.Frame();
+            Click("drop");
+            Click("DELETE drop");
+            Click("TAP AGAIN TO DELETE drop");
+            Assert.Single(Directory.GetFiles(LabTrash.Dir("buddy-tune"), "*drop*", SearchOption.AllDirectories));
+            Click("keep");
+            Click("OPEN");                             // the picker's own, below its list
+            Assert.Equal("keep", bench.BenchName);
+        }
+
+        [Fact]
         public void AMoveIsStagedForItsOutcomeAndPlayedOnTheArenaBench()
         {
             LabMoves moves = _app.Moves;
