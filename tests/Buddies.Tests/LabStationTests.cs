@@ -5,6 +5,7 @@ using System.Threading;
 using Buddies.Body;
 using Buddies.Body.Print;
 using Buddies.Lab;
+using Buddies.Scan;
 using Buddies.UI.Kit;
 using UnityEngine;
 using Xunit;
@@ -135,7 +136,9 @@ namespace Buddies.Tests
             Until(() => { Host.Frame(); sound.Update(1f / 60f, true); return sound.BakedSt.Ok; }, 60000);
             Assert.Equal("night", sound.BakedSt.Name);
             Assert.NotEmpty(sound.Tune.Events);
-            Assert.True(File.Exists(Path.Combine(_root, "Assets", "_Project", "Audio", "Resources", "Sfx", "th-neon-tap.wav")));
+            string audio = Path.Combine(_root, "Assets", "_Project", "Audio");
+            Assert.True(File.Exists(Path.Combine(audio, "Resources", SoundBank.ResourceFolder, "th-neon-tap.wav")));   // where the game loads it
+            Assert.Contains("\"id\": \"th-neon-tap\"", File.ReadAllText(Path.Combine(audio, "LICENSES.json")));
         }
 
         [Fact]

@@ -227,6 +227,7 @@ namespace Buddies.Tests
                 Script = Path.Combine(docs, "tools", "blender", "kit_family.py"),
                 OutDir = Path.Combine(LabPaths.Lab, "kits", "out"),
                 ParamsText = File.ReadAllText(Path.Combine(docs, "tools", "blender", "families", "tidelight.json")),
+                BaseGlb = Path.Combine(Repo, "StreamingAssets", "vale", "vale-kit.glb"),
             };
             job.Prepare();
             Directory.CreateDirectory(job.OutDir);
@@ -234,7 +235,7 @@ namespace Buddies.Tests
             KitRunner.Work(job);
             Assert.Null(job.Fail);
             Assert.True(job.ExportOk && job.LookReady && job.ValeReady);
-            Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(job.Glb), 0, 4));
+            Assert.NotEmpty(LabKitFiles.Load("tidelight", out string why).Pieces);      // the kit SEE IT IN THE VALE draws
         }
 
         [Fact]
