@@ -126,8 +126,9 @@ namespace Buddies.Scan
             _seasonal = seasonal;
             _pay = _ritual.ScanBits;
             _felt = _ritual.FeltLine();
-            // Kept until the commit, so a scan closed before it can be finished later.
-            if (_store != null) _store.SetPref(PendingPref, new PendingRecovery { Seed = _seed }.Encode());
+            // Kept whole until the commit (the run's salt names its ticket), so a scan closed
+            // before it can be finished later with what it earned.
+            if (_store != null) _store.SetPref(PendingPref, new PendingRecovery { Ticket = SeedMint.Sha256Hex(_ritual.Salt).Substring(0, 32), ClientSeed = _seed, Seed = _seed, Seasonal = _seasonal, Earn = _pay }.Encode());
             Guide.Mark("scan.done");
             Execute();
         }

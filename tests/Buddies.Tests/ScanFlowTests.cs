@@ -3,10 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Buddies.Data;
 using Buddies.Scan;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Buddies.Tests
@@ -100,31 +98,6 @@ namespace Buddies.Tests
             // a spent part costs the pristine bonus and its own salvage
             Assert.False(r.Pristine);
             Assert.Equal((r.Seq.Count - 1) * 2, r.SalvagePay);
-        }
-
-        [Fact]
-        public void PendingScanResumes()
-        {
-            string seed = SeedMint.Seed(SeedMint.Soul("curator"), "SCAN_1_0_000000", "quiet");
-            Assert.Equal(seed, PendingRecovery.Parse(new PendingRecovery { Seed = seed }.Encode()).Seed);
-            Assert.Null(PendingRecovery.Parse("W|not-a-ticket|" + seed + "||0|12"));
-            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active)) st.SetPref("pending_recovery", seed);
-
-            var go = new GameObject("ScanScreen");
-            _made.Add(go);
-            go.AddComponent<ScanScreen>();
-            Host.Frame(); Host.Frame();
-            Click("FINISH THE RECOVERY");
-            for (int i = 0; i < 3000 && GUIRecord.Find("COMMIT") == null; i++) Host.Frame();
-            Assert.Equal("Execution", ScanScreen.Live.ActName);
-            Click("COMMIT");
-            Host.Frame();
-            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
-            {
-                Assert.NotNull(st.Get(seed));
-                Assert.Equal("", st.Pref("pending_recovery", ""));
-            }
-            Assert.Equal("Archive", SceneManager.GetActiveScene().name);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Buddies.Data;
+using Buddies.Scan;
 using Buddies.Shell;
 using Buddies.Shell.Induction;
 using Buddies.UI;
@@ -11,8 +12,9 @@ using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>Part 002's screens: the start (Boot to the home screen), the home screen's keys and the
-    /// induction's pause and resume, through the engine stand-in's Host in a temp data folder.</summary>
+    /// <summary>Part 002's screens: the start (Boot to the home screen), the home screen's keys, the
+    /// scan that leaves for it and the induction's pause and resume, through the engine
+    /// stand-in's Host in a temp data folder.</summary>
     [Collection("engine stand-in")]
     public class ShellScreenTests : IDisposable
     {
@@ -54,6 +56,20 @@ namespace Buddies.Tests
             Host.Frame();
         }
 
+        /// <summary>Presses at a, moves to b over n frames and lets go.</summary>
+        static void Drag(Vector2 a, Vector2 b, int n)
+        {
+            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = a });
+            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = a, button = 0 });
+            for (int k = 0; k <= n; k++)
+            {
+                if (k > 0) Host.Queue(new Event(EventType.MouseDrag) { mousePositionScreen = Vector2.Lerp(a, b, (float)k / n), button = 0 });
+                Host.Frame();
+            }
+            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = b, button = 0 });
+            Host.Frame();
+        }
+
         // ---------------------------------------------------------------- the start
 
         [Fact]
@@ -82,6 +98,43 @@ namespace Buddies.Tests
             Assert.True(Frames(() => Drawn("OPEN THE VALE"), 30));
             Click("OPEN THE VALE");
             Assert.True(Frames(() => SceneManager.GetActiveScene().name == "Habitat", 60), "the vale did not open");
+        }
+
+        // ---------------------------------------------------------------- the scan, left and resumed
+
+        [Fact]
+        public void AScanLeftAndResumedCommitsWhatItEarned()
+        {
+            Host.Boot(typeof(ScanScreen).Assembly, "Scan");
+            Host.Frame();
+            int bits;
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active)) bits = st.Bits;
+            // The 300 x 310 stage stands at (361, 136) in the home build's 1280 x 800 window, 1.858 px a unit.
+            void Stroke(float u0, float v0, float u1, float v1, int n) =>
+                Drag(new Vector2(361.29f + u0 * 1.8581f, 136f + v0 * 1.8581f), new Vector2(361.29f + u1 * 1.8581f, 136f + v1 * 1.8581f), n);
+            InductionPlan.Want = true;   // tuck, cradle, pulse, soothe, compile: the touch plan
+            Click("BEGIN THE RECOVERY");
+            for (int i = 0; i < 6; i++) Stroke(124 + 52 * (i % 2), 87, 124 + 52 * (i % 2), 190, 60);   // tuck: slow strokes down
+            for (int i = 0; i < 14; i++) Stroke(105 + 90 * (i % 2), 155, 105 + 90 * (i % 2), 155, 80);   // cradle: side to side
+            Stroke(150, 155, 150, 155, 900);                                                        // pulse: the ring held
+            for (int i = 0; i < 24; i++)                                                             // soothe: slow circles
+                Stroke(150 + 62 * Mathf.Cos(i * Mathf.PI / 4), 142.6f + 62 * Mathf.Sin(i * Mathf.PI / 4),
+                       150 + 62 * Mathf.Cos((i + 1) * Mathf.PI / 4), 142.6f + 62 * Mathf.Sin((i + 1) * Mathf.PI / 4), 20);
+            foreach (string part in new[] { "WARMTH", "LATTICE", "PULSE" }) Click(part);             // compile: the chips link three seams,
+            for (int i = 0; i < 24; i++) Stroke(150 + 26.5f * Mathf.Cos(i * Mathf.PI / 6), 142.6f + 34 * Mathf.Sin(i * Mathf.PI / 6),
+                                                150 + 26.5f * Mathf.Cos(i * Mathf.PI / 6), 142.6f + 34 * Mathf.Sin(i * Mathf.PI / 6), 42);   // holds round the ring two
+            Assert.True(Frames(() => Drawn("COMMIT"), 30000), "the scan did not reach its commit");
+            string earned = GUIRecord.Find(" BITS")?.Text, eyes = GUIRecord.Find("ITS EYES OPEN")?.Text;
+            Click("LATER");
+            SceneManager.LoadScene("Scan");
+            Assert.True(Frames(() => Drawn("FINISH THE RECOVERY"), 30));
+            Click("FINISH THE RECOVERY");
+            Assert.True(Frames(() => Drawn("COMMIT"), 30000), "the resumed scan did not reach its commit");
+            Assert.Equal(eyes, GUIRecord.Find("ITS EYES OPEN")?.Text);
+            Assert.Equal(earned, GUIRecord.Find(" BITS")?.Text);
+            Click("COMMIT");
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
+                Assert.Equal(bits + int.Parse(earned.Trim('+', ' ', 'B', 'I', 'T', 'S')), st.Bits);
         }
 
         // ---------------------------------------------------------------- the induction
