@@ -31,20 +31,22 @@ namespace Buddies.Shell
             Max = Mathf.Max(0f, content - room);
             if (Max <= 0f) { Y = 0f; _down = false; Dragging = false; _fling.Stop(); return; }
 
-            if (e.type == EventType.ScrollWheel && view.Contains(e.mousePosition))
+            // A list on a disabled page (under a sheet) takes no input.
+            bool live = GUI.enabled;
+            if (live && e.type == EventType.ScrollWheel && view.Contains(e.mousePosition))
             {
                 // One wheel step moves 40 units, a touch pad's small deltas less.
                 Y += UIKit.WheelY(e) * 40f * s;
                 _fling.Stop();
                 e.Use();
             }
-            else if (e.type == EventType.MouseDown && e.button == 0 && view.Contains(e.mousePosition))
+            else if (live && e.type == EventType.MouseDown && e.button == 0 && view.Contains(e.mousePosition))
             {
                 // Not used: the keys under the press still see it.
                 _down = true; _from = _last = e.mousePosition;
                 _fling.Down();
             }
-            else if (e.type == EventType.MouseDrag && _down)
+            else if (live && e.type == EventType.MouseDrag && _down)
             {
                 Vector2 p = e.mousePosition;
                 if (!Dragging && (p - _from).magnitude >= DragFrom * s) Dragging = true;

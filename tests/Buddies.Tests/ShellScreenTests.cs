@@ -12,8 +12,8 @@ using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>Part 002's screens: the start (Boot to the home screen), the home screen's keys, the
-    /// scan that leaves for it and the induction's pause and resume, through the engine
+    /// <summary>Part 002's screens: the start (Boot to the home screen), the home screen's keys, its
+    /// codex, the scan that leaves for it and the induction's pause and resume, through the engine
     /// stand-in's Host in a temp data folder.</summary>
     [Collection("engine stand-in")]
     public class ShellScreenTests : IDisposable
@@ -98,6 +98,32 @@ namespace Buddies.Tests
             Assert.True(Frames(() => Drawn("OPEN THE VALE"), 30));
             Click("OPEN THE VALE");
             Assert.True(Frames(() => SceneManager.GetActiveScene().name == "Habitat", 60), "the vale did not open");
+        }
+
+        // ---------------------------------------------------------------- the codex
+
+        /// <summary>The home's SETTINGS > TO READ > OPEN THE CODEX, to its contents. The sheet keeps the
+        /// reading it loaded first (another test's too), so the chapter read last may reopen: BACK.</summary>
+        static void OpenTheCodex()
+        {
+            Host.Boot(typeof(HomeShell).Assembly, "Archive");
+            Assert.True(Frames(() => Drawn("START"), 120), "the guide did not open on a first start");
+            Click("START");
+            Assert.True(Frames(() => Drawn("SETTINGS"), 60));
+            Click("SETTINGS");
+            Click("TO READ");
+            Click("OPEN THE CODEX");
+            if (!Drawn("THE ARENA")) Click("BACK");
+        }
+
+        [Fact]
+        public void ACodexChapterScrollsToItsLinks()
+        {
+            OpenTheCodex();
+            Click("THE VALE");
+            for (int i = 0; i < 8 && !Drawn("-> THE CARDS"); i++) Drag(new Vector2(640, 700), new Vector2(640, 100), 30);
+            Click("-> THE CARDS");
+            Assert.True(Frames(() => Drawn("THE FACE"), 30), "the link did not turn to the cards");
         }
 
         // ---------------------------------------------------------------- the scan, left and resumed
