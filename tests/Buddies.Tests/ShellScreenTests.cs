@@ -126,6 +126,18 @@ namespace Buddies.Tests
             Assert.True(Frames(() => Drawn("THE FACE"), 30), "the link did not turn to the cards");
         }
 
+        [Fact]
+        public void BackFromAReopenedChapterShowsTheContents()
+        {
+            OpenTheCodex();
+            Click("THE CARDS");
+            Click("CLOSE");
+            Click("OPEN THE CODEX");
+            Assert.True(Frames(() => Drawn("THE FACE"), 30), "the codex did not reopen the chapter read last");
+            Click("BACK");
+            Assert.True(Drawn("THE ARENA"), "BACK did not turn to the contents");
+        }
+
         // ---------------------------------------------------------------- the scan, left and resumed
 
         [Fact]

@@ -113,11 +113,12 @@ namespace Buddies.Cards.Codex
             _shownAt = Time.unscaledTime;
         }
 
-        /// <summary>One step back: a see-also returns to its page, a chapter to the contents; the contents close.</summary>
-        public static void Back()
+        /// <summary>One step back: a see-also returns to its page, a chapter to the contents; the contents close.
+        /// By the key (Esc), a chapter opened from the desk closes.</summary>
+        public static void Back(bool key = true)
         {
             if (!Visible) return;
-            CodexBack b = _nav.Back(true);
+            CodexBack b = _nav.Back(key);
             if (b == CodexBack.Close) { Close(); return; }
             if (b == CodexBack.Contents) _scroll.Reset();
             Play("back");
@@ -193,7 +194,7 @@ namespace Buddies.Cards.Codex
             _h1.normal.textColor = P.Teal;
             UIKit.Fit(new Rect(head.x, head.y, head.width - 200f * s, head.height), ch != null ? ch.Title : "THE CODEX", _h1);
             if (UIKit.FitButton(new Rect(head.xMax - 92f * s, head.y, 92f * s, head.height), "CLOSE", UIKit.Btn)) { Close(); return false; }
-            if (ch != null && UIKit.FitButton(new Rect(head.xMax - 192f * s, head.y, 92f * s, head.height), "BACK", UIKit.Btn)) { Back(); return Visible; }
+            if (ch != null && UIKit.FitButton(new Rect(head.xMax - 192f * s, head.y, 92f * s, head.height), "BACK", UIKit.Btn)) { Back(false); return Visible; }
             if (e.type == EventType.KeyDown && e.keyCode == KeyCode.Escape) { Back(); e.Use(); return Visible; }
 
             Rect view = new Rect(sheet.x + 14f * s, head.yMax + 10f * s, sheet.width - 28f * s, sheet.yMax - head.yMax - 20f * s);
