@@ -15,6 +15,7 @@ using ValeRunner = Buddies.Habitat.Live.ValeRunner;
 using HomeLook = Buddies.Habitat.Live.HomeLook;
 using PondScene = Buddies.Habitat.Live.PondScene;
 using IValeMoves = Buddies.Habitat.Live.IValeMoves;
+using ValeMoves = Buddies.Habitat.Live.ValeMoves;
 using SummonKind = Buddies.Habitat.Live.SummonKind;
 using CritterKit = Buddies.Habitat.Live.CritterKit;
 using CritterView = Buddies.Habitat.Live.CritterView;
@@ -1737,7 +1738,7 @@ namespace Buddies.Evolution.View
         {
             // Nothing to do when no bench is on and no ghosts exist.
             if (!_bnOn && _bnA == null && _bnB == null) return;
-            var mv = Live.ValeMoves.Impl;
+            var mv = ValeMoves.Impl;
             // Stop all moves before the ghosts are disposed, so no move keeps playing on a
             // destroyed body.
             if (mv != null && (_bnA != null || _bnB != null)) { try { mv.StopAll(); } catch (Exception) { } }
@@ -2190,7 +2191,7 @@ namespace Buddies.Evolution.View
 
         // ------------------------------------------------------------ move player
 
-        Live.IEvoMoves Moves { get { return Live.ValeMoves.Impl as Live.IEvoMoves; } }
+        Live.IEvoMoves Moves { get { return ValeMoves.Impl as Live.IEvoMoves; } }
 
         public bool MovesRegistered { get { return Moves != null; } }
         public bool MovesOff { get { return _mvOff; } }
@@ -2243,7 +2244,7 @@ namespace Buddies.Evolution.View
             Live.EvoMoveHost.Ground = GroundAtV;
             Live.EvoMoveHost.Prepared = false;
             _mvPrepTried = false;
-            if (Live.ValeMoves.Impl == null)
+            if (ValeMoves.Impl == null)
                 Debug.Log("[EVO-FIGHT] no move player registered - the bodies play their own clips and the summons fire at once");
         }
 
@@ -2251,7 +2252,7 @@ namespace Buddies.Evolution.View
         {
             if (_mvPrepTried) return;
             _mvPrepTried = true;
-            var mv = Live.ValeMoves.Impl;
+            var mv = ValeMoves.Impl;
             if (mv == null) return;
             try
             {
@@ -2271,7 +2272,7 @@ namespace Buddies.Evolution.View
             // The bench goes first, because its ghosts rely on the move player being disposed
             // below.
             BenchClear();
-            var mv = Live.ValeMoves.Impl;
+            var mv = ValeMoves.Impl;
             if (mv != null)
             {
                 try
@@ -2318,7 +2319,7 @@ namespace Buddies.Evolution.View
                 BenchFxPass(dt);
                 BoutShows();
                 ContestShowPass(dt);
-                var mv = Live.ValeMoves.Impl;
+                var mv = ValeMoves.Impl;
                 if (mv != null && Live.EvoMoveHost.Prepared) mv.Tick(dt);
                 _mvFaults = 0;
             }
@@ -2331,7 +2332,7 @@ namespace Buddies.Evolution.View
                 if (_mvFaults >= 3)
                 {
                     MovesFailed("pass", e);
-                    var mv = Live.ValeMoves.Impl;
+                    var mv = ValeMoves.Impl;
                     if (mv != null) { try { mv.StopAll(); } catch (Exception) { } }
                 }
             }
@@ -2367,7 +2368,7 @@ namespace Buddies.Evolution.View
         /// <summary>A bout round a buddy shows for the first time starts its move.</summary>
         void BoutShows()
         {
-            var mv = Live.ValeMoves.Impl;
+            var mv = ValeMoves.Impl;
             if (mv == null) return;
             int n = _views.Count;
             // The show arrays grow together, to twice the roster and at least 16, copying the old

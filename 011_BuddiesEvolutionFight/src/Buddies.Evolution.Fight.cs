@@ -19,6 +19,7 @@ namespace Buddies.Evolution.Fight
     using P3 = UnityEngine.Vector3;
     using Debug = UnityEngine.Debug;
     using IValeMoves = Buddies.Habitat.Live.IValeMoves;
+    using ValeMoves = Buddies.Habitat.Live.ValeMoves;
     using ResidentView = Buddies.Habitat.Live.ResidentView;
 
     public sealed class EvoMovePlayer : IEvoMoves, IValeMoves

@@ -487,3 +487,35 @@ namespace Buddies.Tests
         }
     }
 }
+
+namespace Buddies.Tests
+{
+    /// <summary>Part 011's move player as the game joins it: its start hook registers it where the
+    /// Habitat screen reads it, and the vale that screen opens prepares it.</summary>
+    [Collection("engine stand-in")]
+    public class EvoMoveHookTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-moves-" + Guid.NewGuid().ToString("N"));
+
+        public EvoMoveHookTests()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Host.Shutdown();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        [Fact]
+        public void TheHabitatPreparesTheMovePlayerItsStartHookRegistered()
+        {
+            UnityEngine.Host.Boot(typeof(EvoMovePlayer).Assembly, "Habitat");
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!(ValeMoves.Impl is EvoMovePlayer p && p.Ready) && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+            Assert.True(ValeMoves.Impl is EvoMovePlayer mv && mv.Ready, "the Habitat's vale never prepared 011's move player");
+        }
+    }
+}

@@ -6,13 +6,6 @@ using Entity = Buddies.Evolution.Pixels.Entity;
 
 namespace Buddies.Evolution.View.Live
 {
-    /// <summary>The evolution vale's move player hook: EvoMovePlayer (011) registers here;
-    /// null leaves the bodies playing their own clips and the summons firing at once.</summary>
-    public static class ValeMoves
-    {
-        public static IValeMoves Impl;
-    }
-
     /// <summary>A move player that plays a contest turn's war read and reports its strikes.</summary>
     public interface IEvoMoves : IValeMoves
     {
