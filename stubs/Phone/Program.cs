@@ -5,7 +5,7 @@
 // never to a network.
 //
 //   dotnet run --project stubs/Phone -- --data .phone [--host 127.0.0.1] [--port 47632] STEP...
-//   steps: find | pair | same | differ | adopt SEED | send SEED | road | list | wait N
+//   steps: find | pair | same | differ | adopt SEED | send SEED | parcel ITEM N | road | list | wait N
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,6 +52,7 @@ namespace PhoneStandIn
                         case "differ": ok = phone.Answer(false); break;
                         case "adopt": ok = phone.Adopt(arg); i++; break;
                         case "send": ok = phone.Send(arg); i++; break;
+                        case "parcel": ok = phone.Parcel(arg, i + 2 < steps.Count ? steps[i + 2] : ""); i += 2; break;
                         case "road": ok = phone.Road(); break;
                         case "list": ok = phone.List(); break;
                         case "wait": Thread.Sleep(int.Parse(arg) * 1000); i++; ok = true; break;
@@ -161,6 +162,17 @@ namespace PhoneStandIn
         public bool Send(string seed)
         {
             string why = _d.Link.SealMove(CapsuleKit.NormSeed(seed) ?? "", true);
+            if (why != null) { Console.WriteLine("NOT SENT: " + why); return false; }
+            return Road();
+        }
+
+        /// <summary>A parcel of N of the phone archive's ITEM (a market token, e.g. prov:meal), sealed
+        /// by the app's phone side and sent on the road.</summary>
+        public bool Parcel(string item, string n)
+        {
+            int count;
+            string why = int.TryParse(n, out count)
+                ? _d.Link.SealParcel(new List<ParcelLine> { new ParcelLine { Item = item, N = count } }, true) : "NOT A COUNT: " + n;
             if (why != null) { Console.WriteLine("NOT SENT: " + why); return false; }
             return Road();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -119,6 +120,29 @@ namespace Buddies.Tests
                 Assert.Null(box.Read(HomeKit.BoxToHome, "x.homemove"));
             }
             finally { home.Stop(); }
+        }
+
+        // The phone's side of the link seals a parcel of its food; carried to the home vale's box,
+        // the home's pass takes it into its items.
+        [Fact]
+        public void AParcelSealedOnThePhoneReachesTheHomesItems()
+        {
+            var pair = new HomePairSecrets { Id = "0123456789abcdef", Key = LifeBlob.Sha256Hex(Encoding.UTF8.GetBytes("pair key")) };
+            ArchiveStore.AtHomeApp = true;
+            var home = new ArchiveStore(Path.Combine(_dir, "home"), "offline");
+            ArchiveStore.AtHomeApp = false;
+            using (home)
+            using (var phone = new ArchiveStore(Path.Combine(_dir, "phone"), "offline"))
+            {
+                HomeKit.KeepPair(home, pair);
+                HomeKit.KeepPair(phone, pair);
+                var homeBox = new DirMailbox(Path.Combine(_dir, "home-box"), "home");
+                var phoneLink = new HomeLink(phone, false, new DirMailbox(Path.Combine(_dir, "phone-box"), "phone"));
+                Assert.Null(phoneLink.SealParcel(new List<ParcelLine> { new ParcelLine { Item = "prov:meal", N = 5 } }, true));
+                phoneLink.Carry(homeBox);
+                Assert.Equal(1, new HomeLink(home, true, homeBox).Process().Taken);
+                Assert.Equal(5, home.Inventory("meal"));
+            }
         }
 
         [Fact]
