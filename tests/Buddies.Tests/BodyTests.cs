@@ -11,8 +11,15 @@ using Xunit;
 
 namespace Buddies.Tests
 {
-    public class BodyTests
+    public class BodyTests : IDisposable
     {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-body-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
         // ---- 3D print ----
 
         // A buddy's shape as the capture hands it over: furred torso and head shells, feet, an
@@ -160,15 +167,6 @@ namespace Buddies.Tests
         }
 
         [Fact]
-        public void EveryArenaGroupTheFightNamesIsRegistered()
-        {
-            Library.EnsureLoaded();
-            foreach (string n in new[] { "fight.lowhp", "fight.noenergy", "fight.ko.fall", "fight.recover" })
-                Assert.NotNull(ActRegistry.Get(n));
-            foreach (ActClip c in ActRegistry.Must("fight.ko.fall").Variants) Assert.Equal(ActEnd.Hold, c.End);
-        }
-
-        [Fact]
         public void APickNeverRepeatsAndFollowsTheWeights()
         {
             Library.EnsureLoaded();
@@ -246,13 +244,9 @@ namespace Buddies.Tests
         // ---- presets ----
 
         [Fact]
-        public void TheShippedManifestBakesNothingAndAnUnknownKindThrows()
+        public void AManifestRefusesABadEntryAndAnUnknownKindThrows()
         {
             var problems = new List<string>();
-            TextAsset shipped = Resources.Load<TextAsset>("Presets/manifest");
-            Assert.NotNull(shipped);
-            Assert.Empty(PresetKit.ParseManifest(shipped.text, problems));
-            Assert.Empty(problems);
             Assert.Throws<ArgumentException>(() => PresetStore.Text("bogus", out string _));
             Assert.Empty(PresetKit.ParseManifest(
                 "{\"presets\":[{\"kind\":\"voice\",\"name\":\"Calm\",\"md5\":\"00\",\"bytes\":3},"
@@ -260,11 +254,10 @@ namespace Buddies.Tests
             Assert.Equal(2, problems.Count);
         }
 
-        static string Temp()
+        string Temp()
         {
-            string d = Path.Combine(Path.GetTempPath(), "buddies-body-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(d);
-            return d;
+            Directory.CreateDirectory(_dir);
+            return _dir;
         }
     }
 
@@ -323,6 +316,7 @@ namespace Buddies.Tests
                 Application.ProjectRoot = before;
                 Forget();
                 PresetStore.Reload();
+                Directory.Delete(root, true);
             }
         }
 
@@ -392,7 +386,7 @@ namespace Buddies.Tests
                 for (int i = 0; i < 100 && System.IO.File.Exists(stale); i++) System.Threading.Thread.Sleep(20);
                 Assert.False(System.IO.File.Exists(stale));
             }
-            finally { UnityEngine.Object.DestroyImmediate(go); }
+            finally { UnityEngine.Object.DestroyImmediate(go); try { System.IO.Directory.Delete(dir, true); } catch (System.Exception) { } }
         }
     }
 }

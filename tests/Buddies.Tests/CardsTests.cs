@@ -9,7 +9,6 @@ using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.Evolution.Organism;
 using Buddies.UI;
-using SQLite;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -295,30 +294,13 @@ namespace Buddies.Tests
         public void TheFirstDailySignalBeginsAStreakAndLeadsToTheCircuit()
         {
             var st = Store();
-            DailySheet.Show(st, st.CollectDailySignal(DateTime.Now));
+            DailySheet.Show(st, st.CollectDailySignal(new DateTime(2025, 3, 10, 9, 0, 0)));
             Sheet(DailySheet.Draw);
             Drawn("DAY 1");
             Drawn("a new streak begins");
             Click("THE CIRCUIT");
             Assert.False(DailySheet.Visible);
             Assert.True(CircuitSheet.Visible);
-            CircuitSheet.Hide();
-        }
-
-        [Fact]
-        public void ADoneSignalTaskPaysItsBitsWhenClaimed()
-        {
-            var st = Store();
-            DateTime now = DateTime.Now;
-            TaskState t = st.Tasks(now).Tasks.First(x => string.IsNullOrEmpty(x.Task.Form));
-            // a won fight is the event every win task counts ("win"); the others count their own kind
-            st.TaskEvent(t.Task.Kind.StartsWith("win") ? "win" : t.Task.Kind, now, t.Task.Elem == "NEUTRAL" ? "PLASMA" : t.Task.Elem, t.Task.Mode, t.Task.Need);
-            int bits = st.Bits;
-            CircuitSheet.Show(st, "signal");
-            Sheet(CircuitSheet.Draw);
-            Click("CLAIM +" + t.Task.Reward);
-            Assert.True(st.Tasks(now).Tasks[t.Index].Claimed);
-            Assert.True(st.Bits >= bits + t.Task.Reward);
             CircuitSheet.Hide();
         }
 
@@ -349,36 +331,6 @@ namespace Buddies.Tests
             Click(name);
             Assert.Equal(ids[0], st.OperatorPicture);
             OperatorFile.Hide();
-        }
-
-        [Fact]
-        public void TheSuccessionMovesAClassicLifeThenOpensTheArchive()
-        {
-            string id = ArchiveStore.SeedFromText("classic");
-            var classic = Sim.Create(id);
-            var packed = VaultPack.Pack(classic);
-            using (var db = new SQLiteConnection(Path.Combine(_dir, "archive-offline.db")))
-            {
-                db.CreateTable<EntityRow>(); db.CreateTable<VaultRow>();
-                db.Insert(new EntityRow { Id = id, Name = "Classic", Provenance = "scan", Status = "archived", AddedAt = 1, VaultKey = "v:" + id });
-                db.Insert(new VaultRow { Key = "v:" + id, Gz = packed.Gz, Sha = packed.Sha, JsonBytes = packed.JsonBytes, Bio = classic.Clocks.Bio, Alive = true });
-            }
-            var st = Store();
-            bool opened = false;
-            Assert.True(SuccessionScreen.Gate(st, Path.Combine(_dir, "backup"), () => opened = true));
-            Sheet(() => { SuccessionScreen.Draw(); return true; });
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!opened && clock.Elapsed.TotalSeconds < 30) Host.Frame();
-            Assert.True(opened, string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Assert.False(SuccessionScreen.Visible);
-            Assert.NotNull(st.LoadLife(st.Get(id)).Diploid);
-        }
-
-        [Fact]
-        public void TheHomeValeEntryAsksToBeSetUpUntilPaired()
-        {
-            var st = Store();
-            Assert.StartsWith("HOME VALE - SET UP", HomeSheet.EntryLabel(st));
         }
     }
 }

@@ -30,18 +30,20 @@ namespace Buddies.Tests
         public void BridgeMapsTraitsOntoABodySpec()
         {
             TraitTree t = TraitsFor.Compute(SEED);
+            t.sat = 50; t.earType = 0;
             BodySpec s = Bridge.Of(t);
-            Assert.Equal(t.sat / 100.0, s.sat);
+            Assert.Equal(0.5, s.sat);
             Assert.InRange(s.eyes, 1, 3);
-            Assert.Equal(t.earType >= 0 && t.earType < Bridge.EAR_MAP.Length ? Bridge.EAR_MAP[t.earType] : 0, s.ear);
+            Assert.Equal(3, s.ear);                    // ear type 0 is the body's ear 3
         }
 
         [Fact]
         public void ThePaletteFadesWithAgeAndClampsItsLightness()
         {
             TraitTree t = TraitsFor.Compute(SEED);
+            t.sat = 50;
             Palette young = Palette.Of(t, 0), old = Palette.Of(t, 1);
-            Assert.Equal(t.sat * 0.84, old.sat, 6);
+            Assert.Equal(42, old.sat, 6);                // 16% paler at the end of its life
             Assert.True(young.sat >= old.sat);
             HslColor dark = young.BodyColor(0, -500), light = young.BodyColor(0, 500);
             Assert.Equal(6, dark.l);

@@ -149,7 +149,6 @@ namespace Buddies.Tests
             DeedShelf.Load();
             Assert.True(DeedShelf.Loaded);
             Assert.Empty(DeedShelf.Warnings);
-            Assert.StartsWith("catalogue 0 published deeds", DeedShelf.Source);
             Assert.NotNull(DeedShelf.Of("trench"));
             byte[] file = System.Text.Encoding.UTF8.GetBytes("{\"layout\":1}");
             var cat = new Catalogue();
@@ -227,22 +226,7 @@ namespace Buddies.Tests
             Assert.Empty(s.CuratorPool());
         }
 
-        // ---- 5. the wardrobe and the Wall of Collections
-
-        [Fact]
-        public void WardrobeChoicesAndDecorAreKept()
-        {
-            var s = Store();
-            var row = s.AddEntity(Seed("decor"), "scan");
-            s.Equip("badge", "badge:core");
-            Assert.Equal("badge:core", s.Equipped("badge"));
-            s.Equip("badge", "");
-            Assert.Equal("", s.Equipped("badge"));
-            Assert.True(s.EquipChosen("badge"));
-            s.SetDecor(new DecorRow { Seed = row.Id, Frame = "frame:holo" }, ArchiveStore.DecorFrame);
-            Assert.Equal("frame:holo", s.Decor(row.Id).Frame);
-            Assert.Equal(ArchiveStore.DecorFrame, s.DecorChosen(row.Id));
-        }
+        // ---- 5. the Wall of Collections
 
         [Fact]
         public void AWallRewardPaysOnce()

@@ -174,7 +174,6 @@ namespace Buddies.Tests
         public void AStrainsTintIsItsOwnAndAnUnreadStrainIsGrey()
         {
             string hex = "0123456789abcdef01234567";
-            Assert.Equal(StrainLook.TintHex(hex), StrainLook.TintHex(hex));
             Assert.NotEqual(StrainLook.TintHex(hex), StrainLook.TintHex("fedcba987654321001234567"));
             Assert.Equal(new UnityEngine.Color(0.55f, 0.60f, 0.66f, 1f), StrainLook.TintHex("not a strain"));
             Assert.Equal(-1f, StrainLook.HueHex("not a strain"));
@@ -185,15 +184,18 @@ namespace Buddies.Tests
         {
             string dir = Path.Combine(Path.GetTempPath(), "evo-parts-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(Path.Combine(dir, EvoPartsKit.FileName), new byte[] { 1, 2, 3 });
-            File.WriteAllText(Path.Combine(dir, EvoPartsKit.ManifestName), "{\"parts\":{}}");
-            EvoPartsKit kit = EvoPartsKit.Ensure(dir);
-            Assert.False(kit.Ok);
-            Assert.StartsWith("EVO-PARTS MD5 MISMATCH", kit.Warning);
-            Assert.False(kit.Has("claw"));
-            Assert.True(EvoFormLook.Projected("claw"));
-            Assert.False(EvoFormLook.Projected("legs"));   // the legs never need the kit
-            Directory.Delete(dir, true);
+            try
+            {
+                File.WriteAllBytes(Path.Combine(dir, EvoPartsKit.FileName), new byte[] { 1, 2, 3 });
+                File.WriteAllText(Path.Combine(dir, EvoPartsKit.ManifestName), "{\"parts\":{}}");
+                EvoPartsKit kit = EvoPartsKit.Ensure(dir);
+                Assert.False(kit.Ok);
+                Assert.StartsWith("EVO-PARTS MD5 MISMATCH", kit.Warning);
+                Assert.False(kit.Has("claw"));
+                Assert.True(EvoFormLook.Projected("claw"));
+                Assert.False(EvoFormLook.Projected("legs"));   // the legs never need the kit
+            }
+            finally { Directory.Delete(dir, true); }
         }
 
         static PoseState Standing()

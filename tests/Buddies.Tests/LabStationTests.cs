@@ -21,6 +21,8 @@ namespace Buddies.Tests
     {
         readonly string _root = Path.Combine(Path.GetTempPath(), "buddies-lab-" + Guid.NewGuid().ToString("N"));
         static readonly string Repo = Application.ProjectRoot;
+        // the sound library's place is read once a run (LabSound.LibraryRoot): one folder a run, removed after each test
+        static readonly string Audio = Path.Combine(Path.GetTempPath(), "buddies-lab-audio-" + Guid.NewGuid().ToString("N"));
         readonly StyleLabApp _app;
         readonly long _cells = PrintForge.MAXN;
 
@@ -41,7 +43,7 @@ namespace Buddies.Tests
             // the lab's settings point its fixed places at the stand-ins and at temp folders
             Environment.SetEnvironmentVariable("BUDDIES_LAB_ROOT", _root);
             Environment.SetEnvironmentVariable("BUDDIES_DOCS", Path.Combine(Repo, "stubs", "LabDocs"));
-            Environment.SetEnvironmentVariable("BUDDIES_AUDIO", Path.Combine(Path.GetTempPath(), "buddies-lab-audio"));
+            Environment.SetEnvironmentVariable("BUDDIES_AUDIO", Audio);
             Environment.SetEnvironmentVariable("BLENDER_EXE", Path.Combine(Repo, "stubs", "Blender", "blender"));
             var mk = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "LabRoot", "make-root.sh") + "\" \"" + _root + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             mk.WaitForExit();
@@ -60,7 +62,8 @@ namespace Buddies.Tests
             StationHost.Tool = StationHost.View = null;
             Host.Shutdown();
             PrintForge.MAXN = _cells;
-            try { Directory.Delete(_root, true); } catch (Exception) { }
+            foreach (string v in new[] { "BUDDIES_LAB_ROOT", "BUDDIES_DOCS", "BUDDIES_AUDIO", "BLENDER_EXE" }) Environment.SetEnvironmentVariable(v, null);
+            foreach (string d in new[] { _root, Audio }) try { Directory.Delete(d, true); } catch (Exception) { }
         }
 
         static void Click(string text)

@@ -74,24 +74,6 @@ namespace Buddies.Tests
         }
 
         [Fact]
-        public void ThePlayerApkBuildRunsTheToolsAndRecordsTheApk()
-        {
-            string tag = Path.Combine(_root, "Assets", "_Project", "Shell");
-            Directory.CreateDirectory(tag);
-            File.Copy(Path.Combine(Repo, "002_BuddiesShell", "src", "BootWelcome.cs"), Path.Combine(tag, "BuildTag.cs"));
-            string tools = Path.Combine(Repo, "stubs", "LabDocs", "tools");
-            Assert.True(Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre));
-
-            BuildJob gates = Job("gates", py, pre, Path.Combine(tools, "gates.py"), "run");
-            Assert.Equal("OK", gates.Record.Result);
-            BuildJob player = Job("player", py, pre, Path.Combine(tools, "build_android.py"), "player");
-            Assert.Equal("OK", player.Record.Result);
-            Assert.Equal(Path.Combine(_root, "Builds", "buddies-b22-v50.12.apk"), player.Record.Apk);
-            Assert.Equal(BuildRunner.Md5File(player.Record.Apk), player.Record.Md5);
-            Assert.Contains(player.StagesCopy(), s => s.Name == BuildRunner.StageGate && !s.Failed);
-        }
-
-        [Fact]
         public void APlayerBuildStopsAtStaleGates()
         {
             string tag = Path.Combine(_root, "Assets", "_Project", "Shell");

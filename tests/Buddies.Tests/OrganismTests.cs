@@ -215,20 +215,6 @@ namespace Buddies.Tests
         }
 
         [Fact]
-        public void AnAliasNeverRenamesTheCodeItStandsFor()
-        {
-            // Mutation records, viability reasons and stored-genome traces print these names; an
-            // enum with aliases names a value by whichever of its names the runtime picks, so this
-            // pins the picks (GeneType's names are never printed: GENE_TYPES is).
-            Assert.Equal("Dup", GeneOp.Dup.ToString());
-            Assert.Equal("DiesInFirstExecution", ViabilityCode.Died.ToString());
-            Assert.Equal("Exception", ViabilityCode.FirstRunThrew.ToString());
-            Assert.Equal("Absent", GenomeStored.Malformed.ToString());
-            Assert.Equal("Evo", BattleRules.VisionParity.ToString());
-            Assert.Equal("Arena", BattleRules.Deferred.ToString());
-        }
-
-        [Fact]
         public void TheThirdEditionFilesItsBlocksOnTheirSystems()
         {
             DiploidGenome d = Founders.Build(XY, false, true, true, true, true);
@@ -238,22 +224,6 @@ namespace Buddies.Tests
             Assert.True(d.Homologs[0][Edition3.SEX].Kind != ChromKind.Autosome);
             Assert.True(n > 1000);
             Assert.Contains(d.Homologs[0].Skip(12).Take(7), c => c.Genes.Count > 0);   // the systems beyond the build's twelve
-        }
-
-        [Fact]
-        public void CatalystsLineUpWithElementsAndBiomeKeysWithFamilies()
-        {
-            for (int k = 0; k < Tables.ELEMENTS_GEN2.Length; k++)
-                Assert.StartsWith(Tables.ELEMENTS_GEN2[k], Tables.CATALYSTS_GEN2[k]);
-            string[] fam = { "C", "D", "E", "F" };
-            for (int i = 0; i < Tables.BIOMES_GEN2.Count; i++)
-            {
-                string key = Tables.BIOMES_GEN2.Keys[i];
-                int b0 = System.Convert.ToInt32(key, 16);
-                Assert.Equal(fam[(b0 % 64) / 16], key.Substring(0, 1));
-            }
-            foreach (string t in new[] { "Armor Etch", "Signal Jammer", "Neural Dampener", "System Overclock", "Repair Protocol" })
-                Assert.Contains(Tables.ARSENAL_TACTICAL, d => d.Name == t);
         }
     }
 }

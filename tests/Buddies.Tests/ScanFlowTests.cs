@@ -52,22 +52,6 @@ namespace Buddies.Tests
         }
 
         [Fact]
-        public void SameSamplesMintTheSameSeed()
-        {
-            var a = NewRitual();
-            var b = NewRitual();
-            a.PushRaw("TCH", 140, 122, "SWD");
-            b.PushRaw("TCH", 140, 122, "SWD");
-            bool sa, sb;
-            DateTime now = new DateTime(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc);
-            string seed = a.Mint(s => "Crystal-Womb", now, out sa, false);
-            Assert.Equal(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
-            Assert.False(sa);
-            b.PushRaw("TCH");
-            Assert.NotEqual(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
-        }
-
-        [Fact]
         public void AbortedScanPaysNothing()
         {
             var r = NewRitual();

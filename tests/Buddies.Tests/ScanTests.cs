@@ -13,16 +13,14 @@ namespace Buddies.Tests
     public class ScanTests
     {
         [Fact]
-        public void SameInputsMintTheSameSeed()
+        public void AnotherSampleOrSaltMintsAnotherSeed()
         {
             string soul = SeedMint.Soul("curator"), salt = "SCAN_1700000000000_3_a1b2c3";
             string seed = SeedMint.Seed(soul, salt, "12|0|40|77|210");
-            Assert.Equal(seed, SeedMint.Seed(soul, salt, "12|0|40|77|210"));
             Assert.Matches("^[0-9a-f]{64}$", seed);
             // one sample more, or another salt, is another buddy
             Assert.NotEqual(seed, SeedMint.Seed(soul, salt, "12|0|40|77|210|1"));
             Assert.NotEqual(seed, SeedMint.Seed(soul, salt + "#SZN1", "12|0|40|77|210"));
-            Assert.Equal(SeedMint.FinaleOf(soul, salt), SeedMint.FinaleOf(soul, salt));
             Assert.StartsWith("SCAN_1700000000000_3_", SeedMint.Salt(1700000000000, 3, () => 0.99f));
         }
 

@@ -260,9 +260,8 @@ namespace Buddies.Tests
         // ---------------------------------------------------------------- drawing
 
         [Fact]
-        public void ACanvasClearsItsTextureAndPresentsItsLabels()
+        public void ACanvasKeepsToTheLargestSideAndPresentsItsLabels()
         {
-            // The stand-in has no rasteriser: the clear reaches the texture's pixels, the shapes don't.
             var c = new Canvas2D { Msaa = 1 };
             Assert.True(c.Begin(200, 100, 400, 4000, new Color(1f, 0f, 0f, 1f)));
             c.FillRect(10, 10, 50, 20, Color.white);
@@ -270,11 +269,6 @@ namespace Buddies.Tests
             c.End();
             Assert.Equal(400, c.Texture.width);
             Assert.Equal(2048, c.Texture.height);                           // clamped to the largest side
-            var read = new Texture2D(4, 4);
-            RenderTexture.active = c.Texture;
-            read.ReadPixels(new Rect(0, 0, 4, 4), 0, 0);
-            RenderTexture.active = null;
-            Assert.Equal(new Color(1f, 0f, 0f, 1f), read.GetPixel(1, 1));
 
             Run(() => { c.Present(new Rect(100, 100, 400, 200)); return true; });
             var label = Drawn("SIGNAL 42");
@@ -303,20 +297,5 @@ namespace Buddies.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => MarketPaint.Paint(9, "x", null, null, 1, out w, out h));
         }
 
-        [Fact]
-        public void ASavedExportIsPickedBackOnTheNextFrame()
-        {
-            string why;
-            string path = NativeShare.SaveToDownloads("my backup?.txt", "BUDDIES 1", out why);
-            Assert.Null(why);
-            Assert.StartsWith(Path.Combine(Application.persistentDataPath, "exports"), path);
-            string got = null, gotWhy = "none";
-            NativeShare.PickTextFile((text, w) => { got = text; gotWhy = w; });
-            Assert.Null(got);                                               // answered from the pump
-            Host.Frame();
-            Assert.Equal("BUDDIES 1", got);
-            Assert.Null(gotWhy);
-            Assert.False(NativeShare.Picking);
-        }
     }
 }

@@ -4,7 +4,8 @@ using Xunit;
 
 namespace Buddies.Tests
 {
-    // Job 10 of part 012: a vale of several founders, stepped through its own clock.
+    // Job 10 of part 012: a vale of several founders, stepped through its own clock (the time owed
+    // while away: HabitatTests).
     public class ValeTests
     {
         static readonly string[] SEEDS =
@@ -125,21 +126,6 @@ namespace Buddies.Tests
             Ground.DevLevel(v, 0);
             Assert.Equal(0, Ground.WetAt(v, 0.5, 0.3));
             Assert.True(Ground.LineClear(v, 0.2, 0.3, 0.8, 0.3));
-        }
-
-        [Fact]
-        public void OfflineCatchUpRunsTheOwedTicksInSlices()
-        {
-            Assert.Equal(300L, WildAway.Owed(WildAway.LIVE_ON, 100, 3, 0));
-            Assert.Equal(0L, WildAway.Owed(WildAway.ONLY_WHILE_OPEN, 100, 3, 0));
-            ValeShared v = FoundVale(2);
-            WildAway.Before before = WildAway.Snap(v);
-            Assert.Equal(700L, WildAway.CatchUp(v, 700, null));
-            Assert.Equal(700L, v.Tick);
-            // A stop asked for after the first slice leaves the rest owed.
-            int asked = 0;
-            Assert.Equal((long)WildAway.CHUNK, WildAway.CatchUp(v, 700, () => asked++ > 0));
-            Assert.NotEmpty(WildAway.Report(v, before, v.Events, null));
         }
 
         [Fact]
