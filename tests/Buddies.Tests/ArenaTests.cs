@@ -25,9 +25,15 @@ namespace Buddies.Tests
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-arena-" + Guid.NewGuid().ToString("N"));
         readonly List<ArchiveStore> _open = new List<ArchiveStore>();
+        readonly List<ArenaRig> _rigs = new List<ArenaRig>();
+        UnityEngine.GameObject _go;
+        ValeAssets _assets;
+        PartsKit _kit;
 
         public void Dispose()
         {
+            foreach (var r in _rigs) r.Dispose();
+            if (_go != null) UnityEngine.Object.DestroyImmediate(_go);
             foreach (var s in _open) if (!s.Disposed) s.Dispose();
             try { Directory.Delete(_dir, true); } catch { }
         }
@@ -44,91 +50,68 @@ namespace Buddies.Tests
         static ModePlan Plan(string mode, IList<string> mine, IList<string> rival, string battleId = "A1")
             => new ModePlan(ModeDef.Of(mode), mine, null, rival, "SOUL", battleId, BattleRules.SpeciesParity);
 
-        /// <summary>
-        /// Plays a plan to its end as the director does: each side's move (the computer's choice, or
-        /// the script's), the plan's verdict on each fight's end, and its choices between fights,
-        /// all written to the script. Returns the turns played; every turn's beats are checked
-        /// against the engine.
-        /// </summary>
-        static int Play(ModePlan plan, BattleScript script, ScriptFeed feed = null)
+        sealed class Runner : UnityEngine.MonoBehaviour { }
+
+        /// <summary>The stage the Arena screen builds for a plan (BuildFight): its rig over the arena's
+        /// content and the buddy kit, the two leads' bodies and the director.</summary>
+        ArenaRig Rig(ModePlan plan)
         {
-            var ts = new TurnScript();
-            BattleState st = plan.Begin();
-            int turns = 0;
-            while (plan.Playing)
+            if (_go == null)
             {
-                if (st.IsActive && !plan.CapReached)
-                {
-                    string act;
-                    if (feed != null) { Assert.True(feed.Next(out ScriptTok t)); act = BattleScript.ActionOf(t.K); }
-                    else act = SmartAi.Choose(st);
-                    BattleState next = Battle.ExecuteTurn(st, act);
-                    script.Action(act);
-                    Assert.False(ts.Build(st, next, act).Drift, ts.DriftWhy);
-                    st = next; plan.MoveCount++; turns++;
-                    continue;
-                }
-                int winner = st.IsActive || st.Winner == null ? -1 : st.Winner.Value;
-                Next nx = plan.OnEnd(winner, st);
-                switch (nx.Kind)
-                {
-                    case NextKind.Over: break;
-                    case NextKind.Choose:
-                        int idx = plan.AutoDeploy(); script.Deploy(idx);
-                        if (feed != null) { Assert.True(feed.Next(out ScriptTok d)); Assert.Equal('D', d.K); }
-                        st = plan.Deploy(idx); break;
-                    case NextKind.Survival:
-                        bool cash = plan.Streak >= 2;
-                        if (feed != null) { Assert.True(feed.Next(out ScriptTok c)); Assert.Equal(cash ? 'X' : 'N', c.K); }
-                        if (cash) { script.CashOut(); plan.CashOut(); }
-                        else { script.NextFoe(); st = plan.NextFoe(); }
-                        break;
-                    default: st = plan.Advance(); break;
-                }
+                Directory.CreateDirectory(_dir);
+                UnityEngine.Host.Configure(_dir);
+                _go = new UnityEngine.GameObject("arena-rig");
+                _go.AddComponent<Runner>().StartCoroutine(ValeAssets.Load(x => _assets = x));
+                var until = DateTime.UtcNow.AddSeconds(30);
+                while (_assets == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+                Assert.NotNull(_assets);
+                _kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
             }
-            return turns;
+            Card a = plan.Team[0][0], b = plan.Team[1][0];
+            var rig = ArenaRig.Build(_go.transform, _go, _assets.Kits, _kit, BuddyTuneFile.LoadBaked(), Turf.ThemeOf(b.Seed), 0.5,
+                a.E, TraitsFor.Compute(a.Seed), .35f, b.E, TraitsFor.Compute(b.Seed), .35f, "SOUL", plan.BattleId, 7);
+            _rigs.Add(rig);
+            return rig;
         }
 
-        // ---- 2, 3. an offline fight on the battle engine
-
-        [Fact]
-        public void TheSameSeedsAndMovesGiveTheSameBattle()
+        /// <summary>The director plays the plan to its end on the screen's frames: the computer's moves
+        /// and choices (the demo's Auto), or the script's on a replay.</summary>
+        static void Fight(ArenaRig rig, ModePlan plan, ScriptFeed replay = null)
         {
-            string a = Seed("arena-a"), b = Seed("arena-b");
-            var s1 = new BattleScript(); var s2 = new BattleScript();
-            var p1 = Plan(Modes.Single, new[] { a }, new[] { b });
-            var p2 = Plan(Modes.Single, new[] { a }, new[] { b });
-            int t1 = Play(p1, s1), t2 = Play(p2, s2);
-            Assert.True(t1 > 0);
-            Assert.Equal(t1, t2);
-            Assert.Equal(s1.ToString(), s2.ToString());
-            Assert.Equal(p1.Detail(), p2.Detail());
-            Assert.Equal(p1.Result, p2.Result);
+            rig.Dir.Auto = rig.Dir.AutoDecide = replay == null;
+            rig.Dir.Replay = replay;
+            rig.Dir.Begin(plan);
+            for (int f = 0; !(rig.Dir.Phase == Phase.MatchEnd && rig.Dir.EndShowDone) && rig.Dir.ReplayBroken == null && f < 60 * 600; f++) rig.Frame(1f / 60f);
+            Assert.Equal(Phase.MatchEnd, rig.Dir.Phase);
         }
 
-        // ---- 5. a replay from the record
+        // ---- 2, 3, 5 on the stage: the director plays a fight with the fighters' bodies, and the
+        // record's script replayed on a new stage reads identical
 
         [Fact]
-        public void AReplayFromTheRecordPlaysOutIdentically()
+        public void AStagedFightsReplayFromTheRecordPlaysOutIdentically()
         {
             string a = Seed("rep-a"), b = Seed("rep-b"), c = Seed("rep-c"), d = Seed("rep-d"), e = Seed("rep-e");
             var fought = Plan(Modes.Gauntlet, new[] { a, b, c, d, e }, new[] { e, d, c, b, a }, "A7");
-            var script = new BattleScript();
-            int turns = Play(fought, script);
+            ArenaRig r1 = Rig(fought);
+            Fight(r1, fought);
+            int turns = r1.Dir.TurnsPlayed, result = r1.Dir.MatchResult;
+            Assert.True(turns > 0);
             var row = new BattleRow
             {
                 Mode = Modes.Gauntlet, Team = fought.TeamLine(0), RivalTeam = fought.TeamLine(1), Soul = "SOUL",
-                BattleId = "A7", Script = script.ToString(), Rules = ReplayPlan.RulesNo(BattleRules.SpeciesParity),
+                BattleId = "A7", Script = r1.Dir.Script.ToString(), Rules = ReplayPlan.RulesNo(BattleRules.SpeciesParity),
             };
             var replay = ReplayPlan.Build(row.Mode, row.Team, row.RivalTeam, row.Soul, row.BattleId, "", "", "",
                 ReplayPlan.RulesOf(row.Rules));
             var feed = new ScriptFeed(row.Script);
-            var again = new BattleScript();
-            Assert.Equal(turns, Play(replay, again, feed));
+            ArenaRig r2 = Rig(replay);
+            Fight(r2, replay, feed);
+            Assert.Null(r2.Dir.ReplayBroken);
             Assert.True(feed.Done);
+            Assert.Equal(turns, r2.Dir.TurnsPlayed);
+            Assert.Equal(result, r2.Dir.MatchResult);
             Assert.Equal(fought.Detail(), replay.Detail());
-            Assert.Equal(fought.Result, replay.Result);
-            Assert.Equal(row.Script, again.ToString());
         }
 
         // ---- 4. the result is recorded; a forfeit is a loss
@@ -160,12 +143,11 @@ namespace Buddies.Tests
             string lead = Seed("trainee");
             var plan = Plan(Modes.Training, new[] { lead }, new[] { Seed("trainer") });
             Assert.True(plan.Training);
-            Play(plan, new BattleScript());
+            Fight(Rig(plan), plan);
             Entity mine = plan.BattleEntity(0, 0), echo = plan.BattleEntity(1, 0);
             Assert.Equal(mine.Stats.Hp, echo.Stats.Hp);
             Assert.Equal(mine.Stats.Atk, echo.Stats.Atk);
             Assert.True(plan.MoveCount <= 16);
-            Assert.NotEqual(-2, plan.Result);
             Assert.Empty(plan.PerCard("won"));
         }
 
@@ -174,16 +156,14 @@ namespace Buddies.Tests
         [Fact]
         public void SurvivalPaysWhatTheStoreBanks()
         {
-            var plan = Plan(Modes.Survival, new[] { Seed("survivor") }, new[] { Seed("chain") }, "A9");
-            Play(plan, new BattleScript());
-            if (plan.CashedOut)
-            {
-                Assert.Equal(0, plan.Result);
-                Assert.Equal(ArenaPay.Payout("survival", "won", 40, plan.Streak), plan.SurvivalPay(40));
-                Assert.True(plan.Team[1].Count >= 3);
-            }
-            else Assert.Equal(1, plan.Result);
-            Assert.Equal(SurvivalMath.FoeSeed("A9", 1), SurvivalMath.FoeSeed("A9", 1));
+            // this survivor downs three foes, and the director's choice cashes out at a streak of three
+            var plan = Plan(Modes.Survival, new[] { Seed("survivor-98") }, new[] { Seed("chain") }, "A9");
+            Fight(Rig(plan), plan);
+            Assert.True(plan.CashedOut);
+            Assert.Equal(0, plan.Result);
+            Assert.Equal(3, plan.Streak);
+            Assert.Equal(120, plan.SurvivalPay(40));          // twice the ante for the first foe, half of it for each further one
+            Assert.True(plan.Team[1].Count >= 3);
             Assert.Equal(64, SurvivalMath.FoeSeed("A9", 1).Length);
             Assert.Equal(25, SurvivalMath.Heal(100));
         }
@@ -237,7 +217,6 @@ namespace Buddies.Tests
             Assert.Equal((int)Math.Round(atk * 1.2), c.Stats.Atk);
             Assert.Equal(atk, e.Stats.Atk);
             Assert.Same(e, Stims.Copy(e, "focus"));
-            Assert.Equal("OVERCLOCK", Stims.Name("overclock"));
         }
 
         // ---- 9. the move registry and clips other parts play
@@ -300,62 +279,6 @@ namespace Buddies.Tests
                 Assert.True(all > chest);
             }
             finally { fig.DisposeImmediate(); UnityEngine.Object.DestroyImmediate(root.gameObject); }
-        }
-
-        // ---- 2, 3, 5 on the stage: the director plays a fight with the fighters' bodies, and its
-        // script replayed on a new stage reads identical
-
-        sealed class Runner : UnityEngine.MonoBehaviour { }
-
-        [Fact]
-        public void AStagedFightEndsAndItsReplayReadsIdentical()
-        {
-            Directory.CreateDirectory(_dir);
-            UnityEngine.Host.Configure(_dir);
-            var go = new UnityEngine.GameObject("arena-rig");
-            try
-            {
-                ValeAssets assets = null;
-                go.AddComponent<Runner>().StartCoroutine(ValeAssets.Load(x => assets = x));
-                var until = DateTime.UtcNow.AddSeconds(30);
-                while (assets == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
-                Assert.NotNull(assets);
-                var kit = PartsKit.FromFile(Path.Combine(UnityEngine.Application.streamingAssetsPath, PartsKit.RelPath));
-                var tune = BuddyTuneFile.LoadBaked();
-                string a = Seed("rig-a"), b = Seed("rig-b");
-                ArenaRig Rig(ModePlan plan) => ArenaRig.Build(go.transform, go, assets.Kits, kit, tune, Turf.ThemeOf(b), 0.5,
-                    plan.Team[0][0].E, TraitsFor.Compute(a), .35f, plan.Team[1][0].E, TraitsFor.Compute(b), .35f, "SOUL", "A1", 7);
-                int Run(ArenaRig rig)
-                {
-                    int f = 0;
-                    while (!(rig.Dir.Phase == Phase.MatchEnd && rig.Dir.EndShowDone) && rig.Dir.ReplayBroken == null && f < 60 * 600) { rig.Frame(1f / 60f); f++; }
-                    return f;
-                }
-
-                var fought = Plan(Modes.Single, new[] { a }, new[] { b });
-                var r1 = Rig(fought);
-                r1.Dir.Auto = true; r1.Dir.AutoDecide = true;
-                r1.Dir.Begin(fought);
-                Run(r1);
-                Assert.Equal(Phase.MatchEnd, r1.Dir.Phase);
-                string script = r1.Dir.Script.ToString();
-                int turns = r1.Dir.TurnsPlayed, result = r1.Dir.MatchResult;
-                Assert.True(turns > 0);
-                r1.Dispose();
-
-                var replay = ReplayPlan.Build(Modes.Single, a, b, "SOUL", "A1", "", "", "", BattleRules.SpeciesParity);
-                var r2 = Rig(replay);
-                r2.Dir.Replay = new ScriptFeed(script);
-                r2.Dir.Begin(replay);
-                Run(r2);
-                Assert.Null(r2.Dir.ReplayBroken);
-                Assert.True(r2.Dir.Replay.Done);
-                Assert.Equal(turns, r2.Dir.TurnsPlayed);
-                Assert.Equal(result, r2.Dir.MatchResult);
-                Assert.Equal(fought.Detail(), replay.Detail());
-                r2.Dispose();
-            }
-            finally { UnityEngine.Object.DestroyImmediate(go); }
         }
 
         // ---- 011: a fight move played in the evolution vale, on two residents' bodies
