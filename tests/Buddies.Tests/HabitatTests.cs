@@ -1,7 +1,6 @@
-// Part 006: the vale the Habitat screen runs, through the pieces it opens it with (the vale
-// content, the layout, its walk grid and footprint, the runner and its doors).
+// Part 006: the vale's runner and its doors, on a vale opened bare, and a deed's layout. The
+// screen's own founding is tested through the Habitat scene (ShellScreenTests).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using Buddies.Data;
@@ -15,8 +14,6 @@ namespace Buddies.Tests
 {
     public class HabitatTests : IDisposable
     {
-        sealed class Runner : MonoBehaviour { }
-
         const string WORLD = "7e57ed0a11ce5eedc0ffee00000000000000000000000000000000000000c0de";
         static readonly string[] SEEDS =
         {
@@ -26,7 +23,6 @@ namespace Buddies.Tests
 
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-vale-" + Guid.NewGuid().ToString("N"));
         readonly List<ArchiveStore> _stores = new List<ArchiveStore>();
-        readonly List<GameObject> _made = new List<GameObject>();
 
         public HabitatTests()
         {
@@ -36,7 +32,6 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
-            foreach (var g in _made) if (g != null) UnityEngine.Object.DestroyImmediate(g);
             foreach (var s in _stores) if (!s.Disposed) s.Dispose();
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
@@ -46,37 +41,6 @@ namespace Buddies.Tests
             var s = new ArchiveStore(Path.Combine(_dir, "archive"), "offline");
             _stores.Add(s);
             return s;
-        }
-
-        // The vale content as the screen loads it: the coroutine run on the player loop.
-        ValeAssets Assets()
-        {
-            var go = new GameObject("runner");
-            _made.Add(go);
-            ValeAssets got = null;
-            go.AddComponent<Runner>().StartCoroutine(ValeAssets.Load(a => got = a));
-            // The files are read off the loop's own time: frames are run until they land.
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (got == null && DateTime.UtcNow < until) { Host.Frame(); System.Threading.Thread.Sleep(1); }
-            Assert.NotNull(got);
-            return got;
-        }
-
-        // A vale founded on a layout the way the screen founds one: its walk grid, its ground,
-        // the scenery's footprint for the feet, then the runner; a species life founds the
-        // species vale it operates (the succession).
-        static ValeRunner Open(ValeLayout layout, ValeKits kits, Sim first = null)
-        {
-            ValeWorld w = ValeMath.WorldOf(layout);
-            byte[] grid = ValeGridBuilder.Build(layout, kits, 64);
-            var vale = ValeShared.Found(WORLD, w.Span, grid, new List<WorldMark>());
-            if (first != null && Identity.IsSpecies(first)) ValeSpecies.FoundOperated(vale, 4, first);
-            var run = new ValeRunner(vale) { Log = _ => { } };
-            run.BuildGround(layout, w);
-            var names = new List<string>();
-            World2DFoot.SetScenery(vale, ValeGridBuilder.FootDiscs(layout, kits, names), names, 1.0, 4);
-            World2DFoot.ClosePockets(vale);
-            return run;
         }
 
         // Buddies made for this archive, and their lives as the store loads them.
@@ -105,40 +69,16 @@ namespace Buddies.Tests
             return rs;
         }
 
-        ValeRunner OpenWith(string deed, int buddies, out List<ValeRunner.Resident> rs)
+        // A vale opened bare (no layout) on the runner, a species life founding the species vale it
+        // operates, and the buddies woken into it.
+        ValeRunner OpenWith(int buddies, out List<ValeRunner.Resident> rs)
         {
-            ValeAssets a = Assets();
-            Assert.True(a.Ok);
-            ValeLayout layout = ValeLayoutJson.Parse(a.LayoutText[deed], out string warn);
-            Assert.Equal("", warn);
             var lives = Made(Store(), buddies);
-            ValeRunner run = Open(layout, a.Kits, lives[0].Value);
+            var vale = ValeShared.Found(WORLD, 64, null, new List<WorldMark>());
+            if (Identity.IsSpecies(lives[0].Value)) ValeSpecies.FoundOperated(vale, 4, lives[0].Value);
+            var run = new ValeRunner(vale) { Log = _ => { } };
             rs = Wake(run, lives);
             return run;
-        }
-
-        // Job 1: the deed's vale opens on its authored layout, buddies wake into it, and they
-        // live on the vale's clock: it ticks, they age, and they get about.
-        [Fact]
-        public void TheValeOpensAndItsResidentsLive()
-        {
-            ValeAssets a = Assets();
-            ValeLayout layout = ValeLayoutJson.Parse(a.LayoutText["vale"], out _);
-            ValeGridStats grid = ValeGridBuilder.Stats(ValeGridBuilder.Build(layout, a.Kits, 64));
-            Assert.True(grid.OpenFraction >= SceneCheck.OpenFloor);
-            ValeRunner run = OpenWith("vale", 2, out var residents);
-            var bio = new long[2]; var at = new double[2, 2];
-            for (int i = 0; i < 2; i++) { bio[i] = residents[i].Sim.Clocks.Bio; at[i, 0] = residents[i].Sim.World.X; at[i, 1] = residents[i].Sim.World.Y; }
-            for (int f = 0; f < 60 * 40; f++) run.Tick(1.0 / 60);
-            Assert.True(run.Vale.Tick >= 100);
-            Assert.Empty(run.Vale.Faulted);
-            bool moved = false;
-            for (int i = 0; i < 2; i++)
-            {
-                Assert.True(residents[i].Sim.Clocks.Bio > bio[i]);
-                moved |= Math.Abs(residents[i].Sim.World.X - at[i, 0]) + Math.Abs(residents[i].Sim.World.Y - at[i, 1]) > 1e-3;
-            }
-            Assert.True(moved);
         }
 
         // Job 1, away: time owed while the app was shut is caught up on the runner, the count
@@ -146,7 +86,7 @@ namespace Buddies.Tests
         [Fact]
         public void TheAwayTimeIsCaughtUpAndStopsWhenAsked()
         {
-            ValeRunner run = OpenWith("small", 1, out _);
+            ValeRunner run = OpenWith(1, out _);
             long t0 = run.Vale.Tick, seen = 0;
             Assert.Equal(40, run.CatchUp(40, null, n => seen = n));
             Assert.Equal(40, seen);
@@ -159,7 +99,7 @@ namespace Buddies.Tests
         [Fact]
         public void ALiftedBuddyIsSetDownWhereTheHandLetsGo()
         {
-            ValeRunner run = OpenWith("vale", 1, out var rs);
+            ValeRunner run = OpenWith(1, out var rs);
             var r = rs[0];
             bool took = false;
             run.Lift(r, (ok, fright) => took = ok);
@@ -180,7 +120,7 @@ namespace Buddies.Tests
         [Fact]
         public void FoodGivenIsPlacedAndOfferedToTheBuddy()
         {
-            ValeRunner run = OpenWith("vale", 1, out var rs);
+            ValeRunner run = OpenWith(1, out var rs);
             var r = rs[0];
             int food = Array.FindIndex(Norvanor.KIND_INFO, k => k.Name == "food");
             int idx = -2;
@@ -191,9 +131,9 @@ namespace Buddies.Tests
             Assert.Equal(idx, World2DStep.OfferedIdx(r.Sim));
         }
 
-        // Job 6: a deed bought with bits is held, and its vale founds on the frontier's own land.
+        // Job 6: a deed bought with bits is held, and its layout is the frontier's own land.
         [Fact]
-        public void ABoughtDeedIsHeldAndItsValeFounds()
+        public void ABoughtDeedIsHeldAndItsLayoutIsLegal()
         {
             ArchiveStore store = Store();
             int price = Buddies.Data.Market.MarketItems.DeedPrice("glass");
@@ -209,8 +149,6 @@ namespace Buddies.Tests
             Assert.True(ValeLayoutJson.IsLegal(layout, out string why), why);
             Assert.NotEmpty(layout.Placed);
             Assert.NotNull(layout.Ground);
-            ValeRunner run = Open(layout, null);
-            Assert.NotNull(run.Vale.Ground);
             Assert.Equal("that vale is already yours", store.BuyDeedOffline("glass").Why);
         }
     }
