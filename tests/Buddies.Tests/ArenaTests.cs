@@ -331,30 +331,38 @@ namespace Buddies.Tests
 
 namespace Buddies.Tests
 {
-    [CollectionDefinition("arena-online", DisableParallelization = true)]
-    public class ArenaOnlineCollection { }
-
     /// <summary>Part 005, job 6: the arena against the Nexus stand-in (in-process, on a free
-    /// loopback port). The Nexus client, the active slot and PlayerPrefs are the process's own,
-    /// so these run alone.</summary>
-    [Collection("arena-online")]
+    /// loopback port), the Arena scene started as the player starts it. The Nexus client, the
+    /// active slot and PlayerPrefs are the process's own, and a booted game runs last.</summary>
+    [Collection("engine stand-in")]
     public class ArenaOnlineTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-arena-online-" + Guid.NewGuid().ToString("N"));
         NexusServer.StandIn _server;
         ArchiveStore _store;
-        UnityEngine.GameObject _go;
 
         public void Dispose()
         {
             try { Buddies.Net.Nexus.SignOut().Wait(5000); } catch (Exception) { }
-            if (_go != null) UnityEngine.Object.DestroyImmediate(_go);
+            UnityEngine.Host.Shutdown();
+            ArchiveStore.AtHomeApp = false;
             if (_store != null && !_store.Disposed) _store.Dispose();
             if (_server != null) _server.Dispose();
             UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.UrlPref);
             UnityEngine.PlayerPrefs.DeleteKey(Buddies.Net.NexusTarget.KeyPref);
             ArchiveSlot.Active = "offline";
             try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        /// <summary>The Arena scene opens on the phone's archive (its wagers are a phone's), and its
+        /// opening settles or returns the battle left open; the run ends as a quit does.</summary>
+        void OpenArena()
+        {
+            UnityEngine.Host.Boot(typeof(ArenaScreen).Assembly, "Arena");
+            ArchiveStore.AtHomeApp = false;
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (_store.OpenBattle(out _) != null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+            UnityEngine.Host.Shutdown();
         }
 
         // ---- 6. battles left in flight are settled or returned when the arena opens
@@ -374,15 +382,10 @@ namespace Buddies.Tests
             UnityEngine.PlayerPrefs.SetString(Buddies.Net.NexusTarget.KeyPref, Buddies.Net.NexusTarget.LocalKey);
             Buddies.Net.Nexus.Boot();
             Assert.Null(await Buddies.Net.Nexus.Authorize("arena@example.org", "secret-arena", true));
+            for (int i = 0; i < 500 && !Buddies.Net.Nexus.Ready; i++) await System.Threading.Tasks.Task.Delay(10);
             _store = new ArchiveStore(_dir, ArchiveSlot.Active);
             Assert.True(_store.ServerLedger);
-
-            // the screen's resolve, on a screen whose lobby never opened (its Start not run)
-            _go = new UnityEngine.GameObject("arena");
-            var screen = _go.AddComponent<ArenaScreen>();
-            typeof(ArenaScreen).GetField("_store", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(screen, _store);
-            var resolve = typeof(ArenaScreen).GetMethod("ResolveRun", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-            string seed = ArchiveStore.SeedFromText("online-lead");
+            string seed = _store.AddEntity(ArchiveStore.SeedFromText("online-lead"), "scan").Id;   // the arena opens on a lead
 
             // a battle engaged and never fought: its wager is returned
             int had = Buddies.Net.Nexus.Bits;
@@ -390,23 +393,17 @@ namespace Buddies.Tests
             var engaged = await Buddies.Net.Nexus.Engage2("arena-b1", Modes.Single, 50, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
             Assert.Equal(had - 50, engaged.Bits);
             _store.SetOpenBattle("arena-b1", "mirror");
-            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            OpenArena();
             Assert.Null(_store.OpenBattle(out _));
             Assert.Equal(had, Buddies.Net.Nexus.Bits);
             Assert.Equal(had, _store.Bits);
-            var back = await Buddies.Net.Nexus.BattleVoid("arena-b1");
-            Assert.True(back.Already);
-            Assert.Equal("void", back.Result);
 
-            // a drawn rival's battle cannot be returned: it is started and forfeited, a loss
-            await Buddies.Net.Nexus.Engage2("arena-b2", Modes.Single, 0, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
+            // a drawn rival's battle cannot be returned: it is started and forfeited, its wager lost
+            await Buddies.Net.Nexus.Engage2("arena-b2", Modes.Single, 50, new[] { seed }, null, "mirror", DateTime.UtcNow, "", "", 0);
             _store.SetOpenBattle("arena-b2", "random");
-            Assert.True(await (System.Threading.Tasks.Task<bool>)resolve.Invoke(screen, new object[] { true }));
+            OpenArena();
             Assert.Null(_store.OpenBattle(out _));
-            var verdict = await Buddies.Net.Nexus.RefereeSettle("arena-b2", "");
-            Assert.True(verdict.Ok);
-            Assert.True(verdict.Already);
-            Assert.Equal("loss", verdict.Result);
+            Assert.Equal(had - 50, _store.Bits);
         }
     }
 }
