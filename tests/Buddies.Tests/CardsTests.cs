@@ -15,13 +15,10 @@ using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>The engine stand-in is one world: these tests run alone.</summary>
-    [CollectionDefinition("cards", DisableParallelization = true)]
-    public class CardsCollection { }
-
     /// <summary>Part 008: the Card scene (browse, turn, read, decorate, manage), the codex, and a rule
-    /// of each phone sheet, through the archive store in a temporary folder.</summary>
-    [Collection("cards")]
+    /// of each phone sheet, through the archive store in a temporary folder. The scenes are started
+    /// as the player starts them: these run with the booted-game tests, last.</summary>
+    [Collection("engine stand-in")]
     public class CardsTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-cards-" + Guid.NewGuid().ToString("N"));
@@ -36,6 +33,7 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
+            Host.Shutdown();
             SheetHost.Draw = null;
             MarketSheet.Hide(); CircuitSheet.Hide(); DailySheet.Hide(); WallSheet.Hide(); OperatorFile.Hide();
             if (DecorateSheet.Visible) DecorateSheet.Hide();
@@ -68,18 +66,18 @@ namespace Buddies.Tests
             return ids;
         }
 
-        /// <summary>The Card scene as the home screen opens it: the deck and the card, then the scene's root.</summary>
+        /// <summary>The Card scene as the home screen opens it: the deck and the card, then the scene
+        /// (SceneRoots makes its root), on the archive's role the test chose (the start makes it the
+        /// home app's).</summary>
         CardScreen OpenCard(List<string> deck, string id)
         {
+            bool home = ArchiveStore.AtHomeApp;
             CardScreen.Deck = deck;
             CardScreen.OpenId = id;
-            SceneManager.LoadScene("Card");
-            Host.Frame();
-            var go = new GameObject("CardScreen");
-            _made.Add(go);
-            var cs = go.AddComponent<CardScreen>();
+            Host.Boot(typeof(CardScreen).Assembly, "Card");
+            ArchiveStore.AtHomeApp = home;
             Frames(3);
-            return cs;
+            return UnityEngine.Object.FindAnyObjectByType<CardScreen>();
         }
 
         void Sheet(Func<bool> draw)
@@ -199,6 +197,13 @@ namespace Buddies.Tests
             Assert.True(DecorateSheet.Visible);
             Click("FAVOURITE - TAP TO MARK THIS CARD");
             Drawn("FAVOURITE - MARKED");
+            // the home app's window is landscape: the wheel scrolls DONE up into the sheet
+            Vector2 over = Drawn("FAVOURITE - MARKED").ScreenRect.center;
+            for (int i = 0; i < 20 && GUIRecord.Find("DONE") == null; i++)
+            {
+                Host.Queue(new Event(EventType.ScrollWheel) { mousePositionScreen = over, delta = new Vector2(0f, 3f) });
+                Host.Frame();
+            }
             Click("DONE");
             Assert.False(DecorateSheet.Visible);
             var st = Store();
@@ -260,10 +265,13 @@ namespace Buddies.Tests
             Assert.NotNull(book[1].SectionOf("deeds"));     // the sections the habitat opens the vale at
             Assert.NotNull(book[2].SectionOf("lobby"));
 
-            CodexSheet.Show("vale", "deeds");
-            Sheet(CodexSheet.Draw);
+            // the vale's ? key opens its chapter over the Habitat screen
+            Host.Boot(typeof(CardScreen).Assembly, "Habitat");
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (GUIRecord.Find("ADD A BUDDY") == null && DateTime.UtcNow < until) { Host.Frame(); System.Threading.Thread.Sleep(1); }
+            Click("?");
             Assert.True(CodexSheet.Visible);
-            Drawn("THE VALE");
+            Drawn("Where your buddies live");
             Click("CLOSE");
             Assert.False(CodexSheet.Visible);
             CodexSheet.ShowContinue();

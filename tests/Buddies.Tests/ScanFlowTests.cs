@@ -11,6 +11,9 @@ using Xunit;
 
 namespace Buddies.Tests
 {
+    /// <summary>The recovery's resume starts the Scan scene as the player starts it and ends on the
+    /// home screen: these run with the booted-game tests, last.</summary>
+    [Collection("engine stand-in")]
     public class ScanFlowTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-scan-" + Guid.NewGuid().ToString("N"));
@@ -24,6 +27,8 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
+            Host.Shutdown();
+            ArchiveStore.AtHomeApp = false;
             foreach (var g in _made) if (g != null) UnityEngine.Object.DestroyImmediate(g);
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
@@ -94,9 +99,7 @@ namespace Buddies.Tests
             Assert.Null(PendingRecovery.Parse("W|not-a-ticket|" + seed + "||0|12"));
             using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active)) st.SetPref("pending_recovery", seed);
 
-            var go = new GameObject("ScanScreen");
-            _made.Add(go);
-            go.AddComponent<ScanScreen>();
+            Host.Boot(typeof(ScanScreen).Assembly, "Scan");
             Host.Frame(); Host.Frame();
             Click("FINISH THE RECOVERY");
             for (int i = 0; i < 3000 && GUIRecord.Find("COMMIT") == null; i++) Host.Frame();
