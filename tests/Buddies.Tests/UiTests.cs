@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using Buddies.Cards;
 using Buddies.Data;
@@ -13,7 +12,9 @@ using Xunit;
 namespace Buddies.Tests
 {
     /// <summary>Part 003: the layout knobs, the kit's drawing, the sign-in and SYSTEM sheets driven by
-    /// IMGUI events through the engine stand-in, the guide's gate and the market painter.</summary>
+    /// IMGUI events through the engine stand-in, the guide's gate and the market painter. The SYSTEM
+    /// sheet's hooks are the started game's: these run with the booted-game tests, last.</summary>
+    [Collection("engine stand-in")]
     public class UiTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-ui-" + Guid.NewGuid().ToString("N"));
@@ -27,6 +28,8 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
+            Host.Shutdown();
+            ArchiveStore.AtHomeApp = false;
             if (_host != null) UnityEngine.Object.DestroyImmediate(_host);
             SheetHost.Draw = null;
             UiLayout.Apply(null);
@@ -34,7 +37,8 @@ namespace Buddies.Tests
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
 
-        /// <summary>Draws a sheet from OnGUI, as the screen that opens it does.</summary>
+        /// <summary>Draws a sheet from OnGUI, as the screen that opens it would: no screen of this build
+        /// draws the SYSTEM sheet, nor the sign-in sheet (the home screen's OS mode draws neither).</summary>
         sealed class SheetHost : MonoBehaviour
         {
             public static Func<bool> Draw;
@@ -189,6 +193,12 @@ namespace Buddies.Tests
             {
                 SysSheet.Show(SysSheet.TabAccount);
                 Run(SysSheet.Draw);
+                // the started game's codex row stands above: the wheel scrolls DELETE into the sheet
+                for (int i = 0; i < 20 && GUIRecord.Find("DELETE") == null; i++)
+                {
+                    Host.Queue(new Event(EventType.ScrollWheel) { mousePositionScreen = Drawn("SIGN OUT").ScreenRect.center, delta = new Vector2(0f, 3f) });
+                    Host.Frame();
+                }
                 Click("DELETE");
                 Drawn("TYPE DELETE TO CONFIRM");
                 Click("DELETE MY ACCOUNT");
@@ -209,7 +219,7 @@ namespace Buddies.Tests
         [Fact]
         public void TheArchiveTabsExportIsReadBackByItsImportIntoAFreshArchive()
         {
-            typeof(OsChromeHost).GetMethod("Install", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            Host.RunInitializers(typeof(OsChromeHost).Assembly, RuntimeInitializeLoadType.BeforeSceneLoad);   // the SYSTEM sheet's hooks, as the player starts
             string id;
             using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
                 id = st.AddEntity(ArchiveStore.SeedFromText("sys backup"), "scan").Id;
@@ -229,12 +239,7 @@ namespace Buddies.Tests
                     Assert.Equal("scan", st.Get(id).Provenance);
                 }
             }
-            finally
-            {
-                SysSheet.Hide();
-                foreach (FieldInfo f in typeof(SysSheet).GetFields(BindingFlags.Static | BindingFlags.Public))
-                    if (typeof(Delegate).IsAssignableFrom(f.FieldType)) f.SetValue(null, null);
-            }
+            finally { SysSheet.Hide(); }
         }
 
         // ---------------------------------------------------------------- the guide
