@@ -45,6 +45,8 @@ namespace Buddies.Tests
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
 
+        /// <summary>Draws a phone sheet from OnGUI, as the screen that opens it would: no screen of this
+        /// build draws the market, circuit, daily, wall or operator sheets.</summary>
         sealed class SheetHost : MonoBehaviour
         {
             public static Func<bool> Draw;

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Buddies.Body;
 using Buddies.Body.Print;
@@ -26,18 +27,6 @@ namespace Buddies.Tests
         readonly StyleLabApp _app;
         readonly long _cells = PrintForge.MAXN;
 
-        /// <summary>Draws one station's strip and preview as the lab's OnGUI does once it is ready.</summary>
-        sealed class StationHost : MonoBehaviour
-        {
-            public static Action<Rect> Tool, View;
-            void OnGUI()
-            {
-                LabStyle.Init();
-                Tool?.Invoke(new Rect(0f, 100f, 1280f, 72f));
-                View?.Invoke(new Rect(0f, 172f, 1280f, 520f));
-            }
-        }
-
         public LabStationTests()
         {
             // the lab's settings point its fixed places at the stand-ins and at temp folders
@@ -47,6 +36,7 @@ namespace Buddies.Tests
             Environment.SetEnvironmentVariable("BLENDER_EXE", Path.Combine(Repo, "stubs", "Blender", "blender"));
             var mk = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(Repo, "stubs", "LabRoot", "make-root.sh") + "\" \"" + _root + "\"") { UseShellExecute = false, RedirectStandardOutput = true });
             mk.WaitForExit();
+            Host.Configure(Path.Combine(_root, "player"));     // the lab's own PlayerPrefs and data folder
             LabPaths.SetRoot(_root);
             LabPaths.Ensure();
             // The lab starts as on this machine: it builds its stations and loads the pinned buddy kit;
@@ -59,16 +49,16 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
-            StationHost.Tool = StationHost.View = null;
             Host.Shutdown();
             PrintForge.MAXN = _cells;
             foreach (string v in new[] { "BUDDIES_LAB_ROOT", "BUDDIES_DOCS", "BUDDIES_AUDIO", "BLENDER_EXE" }) Environment.SetEnvironmentVariable(v, null);
             foreach (string d in new[] { _root, Audio }) try { Directory.Delete(d, true); } catch (Exception) { }
         }
 
+        /// <summary>Presses the newest text that reads exactly so, else the newest that holds it.</summary>
         static void Click(string text)
         {
-            GUIText? t = GUIRecord.Find(text);
+            GUIText? t = GUIRecord.LastFrame.Where(x => x.Text == text).Select(x => (GUIText?)x).LastOrDefault() ?? GUIRecord.Find(text);
             Assert.True(t.HasValue, "\"" + text + "\" is not drawn");
             Vector2 p = t.Value.ScreenRect.center;
             Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
@@ -138,21 +128,16 @@ namespace Buddies.Tests
         [Fact]
         public void AStudioShotIsSavedAndRecorded()
         {
-            LabStudio studio = _app.Studio;
-            studio.Begin();
-            IBench bench = studio;
+            Click("STUDIO");
+            IBench bench = _app.Studio;
             Assert.True(bench.BenchSaveAs("opening", false, out string msg), msg);
-            string spec = Path.Combine(LabStudio.ShotsDir, "opening.json");
-            LabShot shot = LabShot.FromJson(File.ReadAllText(spec), out string why);
+            LabShot shot = LabShot.FromJson(File.ReadAllText(Path.Combine(LabStudio.ShotsDir, "opening.json")), out string why);
             Assert.Null(why);
 
-            // RECORD's job: python -u studio.py shot <the saved shot>
-            Assert.True(Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre));
-            var job = new BuildJob { Kind = "studio-record", Title = "record", Exe = py, Args = pre + "-u \"" + LabStudio.Tool + "\" shot \"" + spec + "\"", TimeoutMs = 60000 };
-            BuildRunner.Work(job);
-            Assert.Equal("OK", job.Record.Result);
-            string done = File.ReadAllText(Path.Combine(LabStudio.TakesDir, "opening", "done.json"));
-            Assert.Contains("\"frames\": " + shot.Frames, done);
+            Click("RECORD");                           // python -u studio.py shot <the saved shot>
+            string done = Path.Combine(LabStudio.TakesDir, "opening", "done.json");
+            Until(() => { Host.Frame(); return File.Exists(done) && !LabStudio.TakeRunning; }, 60000);
+            Assert.Contains("\"frames\": " + shot.Frames, File.ReadAllText(done));
         }
 
         [Fact]
@@ -176,6 +161,25 @@ namespace Buddies.Tests
                 Environment.SetEnvironmentVariable("ADB_EXE", null);
                 Environment.SetEnvironmentVariable("ADB_PHONE", null);
             }
+        }
+
+        [Fact]
+        public void APlayerBuildStopsAtStaleGates()
+        {
+            LabBuild.Start(_app, BuildKind.PlayerApk);
+            Until(() => { LabBuild.Tick(_app); return !LabBuild.Running; }, 60000);
+            Assert.Equal("FAILED", LabBuild.LastJob.Record.Result);
+            Assert.Equal(BuildRunner.StageGates, LabBuild.LastJob.Record.Stage);
+        }
+
+        [Fact]
+        public void AKitFamilyIsGeneratedByBlender()
+        {
+            Click("KITS");                             // the starter proposal, tidelight
+            Click("GENERATE");
+            Until(() => { Host.Frame(); return LabMsg.Line.Contains("is generated"); }, 60000);
+            foreach (string f in new[] { "tidelight.glb", "tidelight-look.png", "tidelight-vale.png" })
+                Assert.True(File.Exists(Path.Combine(LabPaths.Lab, "kits", "out", f)), f);
         }
 
         [Fact]
@@ -236,19 +240,15 @@ namespace Buddies.Tests
         public void AMoveIsStagedForItsOutcomeAndPlayedOnTheArenaBench()
         {
             LabMoves moves = _app.Moves;
-            moves.Begin();
-            moves.Enter();
+            Click("MOVES");
             Until(() => { Host.Frame(); return moves.TourReady; });
             moves.TourPlay("heavy", "crit");
             Assert.StartsWith("playing ", LabMsg.Line);
             Assert.EndsWith("-> crit", LabMsg.Line);
 
-            StationHost.View = moves.DrawViewport;
-            new GameObject("station").AddComponent<StationHost>();
             bool crit = false;
             for (int i = 0; i < 600 && GUIRecord.Find("played: heavy") == null; i++)
             {
-                moves.Update(1f / 60f, true);
                 Host.Frame();
                 crit |= GUIRecord.Find("CRITICAL!") != null;
             }
@@ -260,19 +260,13 @@ namespace Buddies.Tests
         public void TheEvolutionValeRunsAndTheGeneticsBenchBreedsFromIt()
         {
             LabEvolution evo = _app.Evolution;
-            evo.Enter();
+            Click("EVOLUTION");
             Assert.Equal(8, evo.Vale.Residents.Count);
             long tick = evo.Vale.Tick;
-            for (int i = 0; i < 30; i++) evo.Update(1f / 60f, true);
+            for (int i = 0; i < 30; i++) Host.Frame();
             Assert.True(evo.Vale.Tick > tick);
 
-            LabGenetics gen = _app.Genetics;
-            gen.Begin();
-            gen.Enter();
-            StationHost.Tool = gen.DrawTool;
-            StationHost.View = gen.DrawViewport;
-            new GameObject("station").AddComponent<StationHost>();
-            Host.Frame();
+            Click("GENETICS");
             Click("BREED");
             Assert.NotNull(GUIRecord.Find("CARRIER (XX)"));
             Assert.NotNull(GUIRecord.Find("GEN 1  X"));            // the child of two GEN 0 lives

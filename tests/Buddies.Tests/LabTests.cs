@@ -14,9 +14,9 @@ using Xunit;
 namespace Buddies.Tests
 {
     /// <summary>Part 015, the Style Lab: its preset disk (save and bake into the game), the tooling
-    /// (a build job through the build runner and the docs folder's tools, a phone preview over adb),
-    /// the UI LAYOUT's live link and SHIP IT's steps. The lab's root is a temp folder; the outside
-    /// programs are the stand-ins in stubs/.</summary>
+    /// (a phone preview over adb; the builds and the kit family run on the lab's stations in
+    /// LabStationTests), the UI LAYOUT's live link and SHIP IT's steps. The lab's root is a temp
+    /// folder; the outside programs are the stand-ins in stubs/.</summary>
     [Collection("lab")]
     public class LabTests : IDisposable
     {
@@ -71,27 +71,6 @@ namespace Buddies.Tests
             Assert.False(LabDisk.Bake("voice", "copy", null, out msg));
             Assert.Contains("carries kind", msg);
             Assert.False(File.Exists(LabPaths.GameFile("voice")));
-        }
-
-        [Fact]
-        public void APlayerBuildStopsAtStaleGates()
-        {
-            string tag = Path.Combine(_root, "Assets", "_Project", "Shell");
-            Directory.CreateDirectory(tag);
-            File.Copy(Path.Combine(Repo, "002_BuddiesShell", "src", "BootWelcome.cs"), Path.Combine(tag, "BuildTag.cs"));
-            Pythons.Find(Environment.GetEnvironmentVariable("PATH"), out string py, out string pre);
-            BuildJob player = Job("player", py, pre, Path.Combine(Repo, "stubs", "LabDocs", "tools", "build_android.py"), "player");
-            Assert.Equal("FAILED", player.Record.Result);
-            Assert.Equal(BuildRunner.StageGates, player.Record.Stage);
-        }
-
-        BuildJob Job(string kind, string py, string pre, string script, string cmd)
-        {
-            var j = new BuildJob { Kind = kind, Title = kind, Exe = py, Args = pre + "-u \"" + script + "\" " + cmd, WorkDir = Path.GetDirectoryName(script), TimeoutMs = 60000 };
-            j.Env["BUDDIES_LAB_ROOT"] = _root;
-            j.ApkGuess = "";
-            BuildRunner.Work(j);
-            return j;
         }
 
         [Fact]
@@ -197,26 +176,6 @@ namespace Buddies.Tests
             Assert.Equal(text, File.ReadAllText(Path.Combine(LabPublish.Vale, "themes", "frostglass.json")));
             Assert.False(LabPublish.PublishDeed("frostglass", "FROSTGLASS 2", "", "#6ab0d0", 900, "themed", text + " ", null, out msg));
             Assert.Contains("forever", msg);
-        }
-
-        [Fact]
-        public void AKitFamilyIsGeneratedByBlender()
-        {
-            string docs = Path.Combine(Repo, "stubs", "LabDocs");
-            var job = new KitJob
-            {
-                Id = "tidelight", Exe = Path.Combine(Repo, "stubs", "Blender", "blender"),
-                Script = Path.Combine(docs, "tools", "blender", "kit_family.py"),
-                OutDir = Path.Combine(LabPaths.Lab, "kits", "out"),
-                ParamsText = File.ReadAllText(Path.Combine(docs, "tools", "blender", "families", "tidelight.json")),
-            };
-            job.Prepare();
-            Directory.CreateDirectory(job.OutDir);
-            File.WriteAllText(job.WorkFile, job.ParamsText);
-            KitRunner.Work(job);
-            Assert.Null(job.Fail);
-            Assert.True(job.ExportOk && job.LookReady && job.ValeReady);
-            Assert.Equal("glTF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(job.Glb), 0, 4));
         }
 
         [Fact]
