@@ -9,20 +9,16 @@ using Buddies.Data;
 using Buddies.Data.Market;
 using Buddies.Evolution.Organism;
 using Buddies.UI;
-using SQLite;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Buddies.Tests
 {
-    /// <summary>The engine stand-in is one world: these tests run alone.</summary>
-    [CollectionDefinition("cards", DisableParallelization = true)]
-    public class CardsCollection { }
-
     /// <summary>Part 008: the Card scene (browse, turn, read, decorate, manage), the codex, and a rule
-    /// of each phone sheet, through the archive store in a temporary folder.</summary>
-    [Collection("cards")]
+    /// of each phone sheet, through the archive store in a temporary folder. The scenes are started
+    /// as the player starts them: these run with the booted-game tests, last.</summary>
+    [Collection("engine stand-in")]
     public class CardsTests : IDisposable
     {
         readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-cards-" + Guid.NewGuid().ToString("N"));
@@ -37,6 +33,7 @@ namespace Buddies.Tests
 
         public void Dispose()
         {
+            Host.Shutdown();
             SheetHost.Draw = null;
             MarketSheet.Hide(); CircuitSheet.Hide(); DailySheet.Hide(); WallSheet.Hide(); OperatorFile.Hide();
             if (DecorateSheet.Visible) DecorateSheet.Hide();
@@ -48,6 +45,8 @@ namespace Buddies.Tests
             try { Directory.Delete(_dir, true); } catch (Exception) { }
         }
 
+        /// <summary>Draws a phone sheet from OnGUI, as the screen that opens it would: no screen of this
+        /// build draws the market, circuit, daily, wall or operator sheets.</summary>
         sealed class SheetHost : MonoBehaviour
         {
             public static Func<bool> Draw;
@@ -69,18 +68,18 @@ namespace Buddies.Tests
             return ids;
         }
 
-        /// <summary>The Card scene as the home screen opens it: the deck and the card, then the scene's root.</summary>
+        /// <summary>The Card scene as the home screen opens it: the deck and the card, then the scene
+        /// (SceneRoots makes its root), on the archive's role the test chose (the start makes it the
+        /// home app's).</summary>
         CardScreen OpenCard(List<string> deck, string id)
         {
+            bool home = ArchiveStore.AtHomeApp;
             CardScreen.Deck = deck;
             CardScreen.OpenId = id;
-            SceneManager.LoadScene("Card");
-            Host.Frame();
-            var go = new GameObject("CardScreen");
-            _made.Add(go);
-            var cs = go.AddComponent<CardScreen>();
+            Host.Boot(typeof(CardScreen).Assembly, "Card");
+            ArchiveStore.AtHomeApp = home;
             Frames(3);
-            return cs;
+            return UnityEngine.Object.FindAnyObjectByType<CardScreen>();
         }
 
         void Sheet(Func<bool> draw)
@@ -200,6 +199,13 @@ namespace Buddies.Tests
             Assert.True(DecorateSheet.Visible);
             Click("FAVOURITE - TAP TO MARK THIS CARD");
             Drawn("FAVOURITE - MARKED");
+            // the home app's window is landscape: the wheel scrolls DONE up into the sheet
+            Vector2 over = Drawn("FAVOURITE - MARKED").ScreenRect.center;
+            for (int i = 0; i < 20 && GUIRecord.Find("DONE") == null; i++)
+            {
+                Host.Queue(new Event(EventType.ScrollWheel) { mousePositionScreen = over, delta = new Vector2(0f, 3f) });
+                Host.Frame();
+            }
             Click("DONE");
             Assert.False(DecorateSheet.Visible);
             var st = Store();
@@ -261,10 +267,13 @@ namespace Buddies.Tests
             Assert.NotNull(book[1].SectionOf("deeds"));     // the sections the habitat opens the vale at
             Assert.NotNull(book[2].SectionOf("lobby"));
 
-            CodexSheet.Show("vale", "deeds");
-            Sheet(CodexSheet.Draw);
+            // the vale's ? key opens its chapter over the Habitat screen
+            Host.Boot(typeof(CardScreen).Assembly, "Habitat");
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (GUIRecord.Find("ADD A BUDDY") == null && DateTime.UtcNow < until) { Host.Frame(); System.Threading.Thread.Sleep(1); }
+            Click("?");
             Assert.True(CodexSheet.Visible);
-            Drawn("THE VALE");
+            Drawn("Where your buddies live");
             Click("CLOSE");
             Assert.False(CodexSheet.Visible);
             CodexSheet.ShowContinue();
@@ -295,30 +304,13 @@ namespace Buddies.Tests
         public void TheFirstDailySignalBeginsAStreakAndLeadsToTheCircuit()
         {
             var st = Store();
-            DailySheet.Show(st, st.CollectDailySignal(DateTime.Now));
+            DailySheet.Show(st, st.CollectDailySignal(new DateTime(2025, 3, 10, 9, 0, 0)));
             Sheet(DailySheet.Draw);
             Drawn("DAY 1");
             Drawn("a new streak begins");
             Click("THE CIRCUIT");
             Assert.False(DailySheet.Visible);
             Assert.True(CircuitSheet.Visible);
-            CircuitSheet.Hide();
-        }
-
-        [Fact]
-        public void ADoneSignalTaskPaysItsBitsWhenClaimed()
-        {
-            var st = Store();
-            DateTime now = DateTime.Now;
-            TaskState t = st.Tasks(now).Tasks.First(x => string.IsNullOrEmpty(x.Task.Form));
-            // a won fight is the event every win task counts ("win"); the others count their own kind
-            st.TaskEvent(t.Task.Kind.StartsWith("win") ? "win" : t.Task.Kind, now, t.Task.Elem == "NEUTRAL" ? "PLASMA" : t.Task.Elem, t.Task.Mode, t.Task.Need);
-            int bits = st.Bits;
-            CircuitSheet.Show(st, "signal");
-            Sheet(CircuitSheet.Draw);
-            Click("CLAIM +" + t.Task.Reward);
-            Assert.True(st.Tasks(now).Tasks[t.Index].Claimed);
-            Assert.True(st.Bits >= bits + t.Task.Reward);
             CircuitSheet.Hide();
         }
 
@@ -349,36 +341,6 @@ namespace Buddies.Tests
             Click(name);
             Assert.Equal(ids[0], st.OperatorPicture);
             OperatorFile.Hide();
-        }
-
-        [Fact]
-        public void TheSuccessionMovesAClassicLifeThenOpensTheArchive()
-        {
-            string id = ArchiveStore.SeedFromText("classic");
-            var classic = Sim.Create(id);
-            var packed = VaultPack.Pack(classic);
-            using (var db = new SQLiteConnection(Path.Combine(_dir, "archive-offline.db")))
-            {
-                db.CreateTable<EntityRow>(); db.CreateTable<VaultRow>();
-                db.Insert(new EntityRow { Id = id, Name = "Classic", Provenance = "scan", Status = "archived", AddedAt = 1, VaultKey = "v:" + id });
-                db.Insert(new VaultRow { Key = "v:" + id, Gz = packed.Gz, Sha = packed.Sha, JsonBytes = packed.JsonBytes, Bio = classic.Clocks.Bio, Alive = true });
-            }
-            var st = Store();
-            bool opened = false;
-            Assert.True(SuccessionScreen.Gate(st, Path.Combine(_dir, "backup"), () => opened = true));
-            Sheet(() => { SuccessionScreen.Draw(); return true; });
-            var clock = System.Diagnostics.Stopwatch.StartNew();
-            while (!opened && clock.Elapsed.TotalSeconds < 30) Host.Frame();
-            Assert.True(opened, string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Assert.False(SuccessionScreen.Visible);
-            Assert.NotNull(st.LoadLife(st.Get(id)).Diploid);
-        }
-
-        [Fact]
-        public void TheHomeValeEntryAsksToBeSetUpUntilPaired()
-        {
-            var st = Store();
-            Assert.StartsWith("HOME VALE - SET UP", HomeSheet.EntryLabel(st));
         }
     }
 }

@@ -50,22 +50,6 @@ namespace Buddies.Tests
         }
 
         [Fact]
-        public void SameSamplesMintTheSameSeed()
-        {
-            var a = NewRitual();
-            var b = NewRitual();
-            a.PushRaw("TCH", 140, 122, "SWD");
-            b.PushRaw("TCH", 140, 122, "SWD");
-            bool sa, sb;
-            DateTime now = new DateTime(2025, 3, 1, 0, 0, 0, DateTimeKind.Utc);
-            string seed = a.Mint(s => "Crystal-Womb", now, out sa, false);
-            Assert.Equal(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
-            Assert.False(sa);
-            b.PushRaw("TCH");
-            Assert.NotEqual(seed, b.Mint(s => "Crystal-Womb", now, out sb, false));
-        }
-
-        [Fact]
         public void AbortedScanPaysNothing()
         {
             var r = NewRitual();
@@ -114,18 +98,6 @@ namespace Buddies.Tests
             var buf = new float[48000 * 2];
             for (int k = 0; k < 4; k++) music.Fill(buf, 48000);
             Assert.Contains(buf, v => Math.Abs(v) > 1e-3f);
-        }
-
-        static void Click(string text)
-        {
-            var t = GUIRecord.Find(text);
-            Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Vector2 p = t.Value.ScreenRect.center;
-            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
-            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
-            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using Buddies.Data;
 using Buddies.Scan;
+using Buddies.Net;
 using Buddies.Shell;
 using Buddies.Shell.Induction;
 using Buddies.UI;
@@ -13,8 +14,9 @@ using Xunit;
 namespace Buddies.Tests
 {
     /// <summary>Part 002's screens: the start (Boot to the home screen), the home screen's keys, its
-    /// codex, the scan that leaves for it and the induction's pause and resume, through the engine
-    /// stand-in's Host in a temp data folder.</summary>
+    /// codex, the scan that leaves for it and the induction's pause and resume; the vale and the arena
+    /// started on their own scenes as the player starts them (005, 006); through the engine stand-in's
+    /// Host in a temp data folder.</summary>
     [Collection("engine stand-in")]
     public class ShellScreenTests : IDisposable
     {
@@ -41,6 +43,37 @@ namespace Buddies.Tests
         }
 
         static bool Drawn(string text) => GUIRecord.Find(text) != null;
+
+        /// <summary>Frames until TEXT is drawn, while the screen loads its content off the loop's time.</summary>
+        static bool Loaded(string text) => Loaded(() => Drawn(text));
+
+        static bool Loaded(Func<bool> done)
+        {
+            var until = DateTime.UtcNow.AddSeconds(60);
+            while (!done() && DateTime.UtcNow < until) { Host.Frame(); System.Threading.Thread.Sleep(1); }
+            return done();
+        }
+
+        /// <summary>A buddy the phone sent home over the link: the phone seals its move into the home's
+        /// mailbox and the home's side of the link takes it in. Its seed.</summary>
+        string SentHome(string text)
+        {
+            string box = Path.Combine(_dir, "home");
+            var pair = new HomePairSecrets { Id = "0123456789abcdef", Key = ArchiveStore.SeedFromText("pair-key") };
+            using (var phone = new ArchiveStore(Path.Combine(_dir, "phone"), "offline"))
+            {
+                HomeKit.KeepPair(phone, pair);
+                string seed = phone.AddEntity(ArchiveStore.SeedFromText(text), "scan").Id;
+                Assert.Null(new HomeLink(phone, false, new DirMailbox(box, "the home's mailbox")).SealMove(seed, true));
+                ArchiveStore.AtHomeApp = true;
+                using (var home = new ArchiveStore(_dir, ArchiveSlot.Active))
+                {
+                    HomeKit.KeepPair(home, pair);
+                    Assert.Equal(1, new HomeLink(home, true, new DirMailbox(box, "this home vale's mailbox")).Process().Taken);
+                }
+                return seed;
+            }
+        }
 
         /// <summary>Presses the newest text that reads exactly so, else the newest that holds it.</summary>
         static void Click(string text)
@@ -173,6 +206,40 @@ namespace Buddies.Tests
             Click("COMMIT");
             using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
                 Assert.Equal(bits + int.Parse(earned.Trim('+', ' ', 'B', 'I', 'T', 'S')), st.Bits);
+        }
+
+        [Fact]
+        public void TheValeOpensAndWakesABuddyHeldAtHome()
+        {
+            SentHome("vale-resident");                       // the roster of the home app lists the buddies held at home
+            Host.Boot(typeof(HomeShell).Assembly, "Habitat");
+            Assert.True(Loaded("ADD A BUDDY"), "the vale did not open");
+            Click("ADD A BUDDY");
+            Click("WAKE HERE");
+            Assert.True(Frames(() => Drawn("LIVES HERE"), 60));
+            Assert.Equal(1, Buddies.Habitat.HabitatScreen.Live.ResidentCount);
+            // the vale prepares 011's move player, which its start hook registered where the screen reads it
+            Assert.True(Loaded(() => Buddies.Habitat.Live.ValeMoves.Impl is Buddies.Evolution.Fight.EvoMovePlayer mv && mv.Ready), "the vale never prepared the move player");
+        }
+
+        [Fact]
+        public void TheArenaLobbyFightsAnOfflineBoutAndRecordsItsResult()
+        {
+            string seed = SentHome("arena-lead");
+            Host.Boot(typeof(HomeShell).Assembly, "Arena");
+            Assert.True(Loaded("ENGAGE"), "the lobby did not open");
+            Click("ENGAGE");
+            Assert.True(Frames(() => Drawn("AUTO"), 60));
+            Click("AUTO");                                   // the fight plays itself out
+            Assert.True(Frames(() => Drawn("LOBBY"), 60 * 300), "the fight did not end");
+            using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
+            {
+                BattleRow fought = st.Battles().Single();
+                Assert.Equal(seed, fought.Lead);
+                Assert.Contains(fought.Result, new[] { "won", "lost", "draw" });
+                BattleRecRow rec = st.BattleRec(seed);
+                Assert.Equal(1, rec.Wins + rec.Losses + rec.Draws);
+            }
         }
 
         // ---------------------------------------------------------------- the induction
