@@ -40,9 +40,10 @@ namespace Buddies.Tests
             Host.Configure(Path.Combine(_root, "player"));     // the lab's own PlayerPrefs and data folder
             LabPaths.SetRoot(_root);
             LabPaths.Ensure();
-            // The lab starts as on this machine: it builds its stations and loads the pinned buddy kit;
-            // each test begins the station it needs.
-            _app = new GameObject("style-lab").AddComponent<StyleLabApp>();
+            // The lab starts on its scene as on this machine: it builds its stations and loads the pinned
+            // buddy kit; each test begins the station it needs.
+            Host.Boot(typeof(StyleLabApp).Assembly, "StyleLab");
+            _app = UnityEngine.Object.FindObjectOfType<StyleLabApp>();
             Host.Frame();
             Host.Frame();
             Assert.True(_app.Kit.Ok);
