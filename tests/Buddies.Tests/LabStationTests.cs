@@ -10,6 +10,7 @@ using Buddies.Scan;
 using Buddies.UI.Kit;
 using UnityEngine;
 using Xunit;
+using static Buddies.Tests.Pointer;
 
 namespace Buddies.Tests
 {
@@ -55,19 +56,6 @@ namespace Buddies.Tests
             PrintForge.MAXN = _cells;
             foreach (string v in new[] { "BUDDIES_LAB_ROOT", "BUDDIES_DOCS", "BUDDIES_AUDIO", "BLENDER_EXE" }) Environment.SetEnvironmentVariable(v, null);
             foreach (string d in new[] { _root, Audio }) try { Directory.Delete(d, true); } catch (Exception) { }
-        }
-
-        /// <summary>Presses the newest text that reads exactly so, else the newest that holds it.</summary>
-        static void Click(string text)
-        {
-            GUIText? t = GUIRecord.LastFrame.Where(x => x.Text == text).Select(x => (GUIText?)x).LastOrDefault() ?? GUIRecord.Find(text);
-            Assert.True(t.HasValue, "\"" + text + "\" is not drawn");
-            Vector2 p = t.Value.ScreenRect.center;
-            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
-            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
-            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
         }
 
         static void Type(string text)

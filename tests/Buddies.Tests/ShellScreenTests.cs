@@ -10,6 +10,7 @@ using Buddies.UI;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
+using static Buddies.Tests.Pointer;
 
 namespace Buddies.Tests
 {
@@ -73,20 +74,6 @@ namespace Buddies.Tests
                 }
                 return seed;
             }
-        }
-
-        /// <summary>Presses the newest text that reads exactly so, else the newest that holds it.</summary>
-        static void Click(string text)
-        {
-            var exact = GUIRecord.LastFrame.Where(x => x.Text == text).ToList();
-            var t = exact.Count > 0 ? exact[exact.Count - 1] : GUIRecord.Find(text);
-            Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Vector2 p = t.Value.ScreenRect.center;
-            Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
-            Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
-            Host.Queue(new Event(EventType.MouseUp) { mousePositionScreen = p, button = 0 });
-            Host.Frame();
         }
 
         /// <summary>Presses at a, moves to b over n frames and lets go.</summary>
