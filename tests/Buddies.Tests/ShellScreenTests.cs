@@ -147,6 +147,21 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ACodexEditOfTheTextPresetShowsInItsChapter()
+        {
+            TextPreset.SetLive(TextPreset.Parse("{\"kind\":\"text\",\"v\":1,\"name\":\"pack\",\"swaps\":[],\"codex\":[{\"op\":\"edit\","
+                + "\"ch\":\"vale\",\"id\":\"gifts\",\"body\":\"A gift is food or a treat from your knapsack.\\n\"}],\"tutorial\":[]}", out _));
+            try
+            {
+                OpenTheCodex();
+                Click("THE VALE");
+                for (int i = 0; i < 8 && !Drawn("GIFTS"); i++) Drag(new Vector2(640, 700), new Vector2(640, 100), 30);
+                Assert.True(Drawn("from your knapsack."), "the preset's edit did not reach the chapter");
+            }
+            finally { TextPreset.SetLive(null); }
+        }
+
+        [Fact]
         public void BackFromAReopenedChapterShowsTheContents()
         {
             OpenTheCodex();

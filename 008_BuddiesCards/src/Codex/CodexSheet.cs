@@ -19,6 +19,7 @@ namespace Buddies.Cards.Codex
         public static Action<string> Sound;
 
         static List<CodexChapter> _book;
+        static int _bookVer;
         static readonly Dictionary<string, CodexChapter> _by = new Dictionary<string, CodexChapter>(StringComparer.Ordinal);
         static readonly List<CodexProblem> _problems = new List<CodexProblem>();
         static readonly CodexNav _nav = new CodexNav();
@@ -40,20 +41,25 @@ namespace Buddies.Cards.Codex
 
         public static string PerfLabel { get { return _nav.Page == CodexPage.Contents ? "codex/contents" : "codex/" + (_nav.Chapter ?? ""); } }
 
-        /// <summary>The chapters, read once from the resources (a wrong file keeps what parsed, and says why).</summary>
+        /// <summary>The chapters, read from the resources through the text preset in force, and again when
+        /// it changes (a wrong file keeps what parsed, and says why).</summary>
         public static List<CodexChapter> Book
         {
             get
             {
-                if (_book != null) return _book;
+                if (_book != null && _bookVer == TextPreset.Version) return _book;
+                _bookVer = TextPreset.Version;
                 _book = new List<CodexChapter>();
                 _by.Clear();
                 _problems.Clear();
                 string index = Read("Codex/index");
                 if (index == null) { Debug.LogError("[CODEX] no Codex/index"); return _book; }
-                foreach (string id in CodexText.ParseIndex(index, "Codex/index.txt", _problems))
+                List<KeyValuePair<string, string>> extra = TextPreset.CodexExtra();
+                foreach (string id in TextPreset.CodexOrder(CodexText.ParseIndex(index, "Codex/index.txt", _problems)))
                 {
                     string text = Read("Codex/" + id);
+                    foreach (KeyValuePair<string, string> x in extra) if (text == null && x.Key == id) text = x.Value;
+                    text = TextPreset.Codex(id, text, g => Read("Codex/" + g));
                     if (text == null) { _problems.Add(new CodexProblem { File = id + ".txt", Fail = true, Message = "the chapter is missing" }); continue; }
                     CodexChapter c = CodexText.Parse(id, text);
                     c.Index = _book.Count;
