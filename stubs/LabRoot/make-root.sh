@@ -2,7 +2,8 @@
 # Stand-in for the developer's Unity project folder (D:\Buddies), the Style Lab's root: makes DIR laid
 # out as that project is -- Assets/_Project/... and Assets/StreamingAssets -- holding this repository's
 # game files the lab reads and bakes into: the preset pins (009), the deed catalogue (013), the codex
-# (008), the induction script and the shell's BuildTag (002), StreamingAssets (the vale and kit files).
+# (008), the induction script and the shell's BuildTag (002), StreamingAssets (the vale and kit files),
+# and each part's code (0NN_BuddiesX/src as Assets/_Project/X/src, the lab's own under Lab).
 # They are copied, so the lab's bakes and publishes stay in DIR; with --link they are links, and a bake
 # changes this repository's game files as it changes the game's. Point the lab at DIR with
 # BUDDIES_LAB_ROOT=DIR (or run the player with --data DIR: the lab finds Assets/_Project above its data
@@ -21,5 +22,6 @@ put 008_BuddiesCards/Resources "$p/Cards/Codex/Resources"
 put 002_BuddiesShell/Resources "$p/Shell/Induction/Resources"
 put 002_BuddiesShell/src/BootWelcome.cs "$p/Shell/BuildTag.cs"
 put StreamingAssets Assets/StreamingAssets
+for part in "$repo"/0*_Buddies*/src; do part=$(basename "$(dirname "$part")"); put "$part/src" "$p/${part#*_Buddies}/src"; done
 mkdir -p "$dir/$p/Audio/Resources"
 echo "the Style Lab's root: $dir"
