@@ -23,10 +23,12 @@ namespace Buddies.Habitat
             for (int i = 0; i < _pendTo.Length; i++) _pendTo[i] = -1;
             if (ValeMoves.Impl == null)
                 Debug.Log("[VALE] no move player registered - the bodies play their own clips and the summons fire at once");
+            SpeciesOpen();
         }
 
         private void PlayClose()
         {
+            SpeciesClose();
             var mv = ValeMoves.Impl;
             if (mv != null && _movesPrepared)
             {

@@ -148,6 +148,12 @@ namespace Buddies.Evolution.Fight
 
         public Action<ResidentView, ResidentView, int, bool> Strike { get; set; }
 
+        /// <summary>Seconds from the strike being reported until its play's impact (the peak) and
+        /// its end; read inside the Strike hook, 0 outside it.</summary>
+        public float StrikePeakIn { get; private set; }
+
+        public float StrikeEndIn { get; private set; }
+
         public string FullMove
         {
             get
@@ -1038,8 +1044,14 @@ namespace Buddies.Evolution.Fight
             Action<ResidentView, ResidentView, int, bool> h = Strike;
             if (h == null)
                 return;
+            // The play runs at the vale's pace (1 to 4, as Tick steps it), so its moments are
+            // that much sooner on screen. A guard show has no impact, so no peak.
+            float pace = Mathf.Clamp(ResidentView.PlaySpeed, 1f, 4f);
+            StrikePeakIn = Mathf.Max(0f, p.EvImpact - p.EvStrike) / pace;
+            StrikeEndIn = Mathf.Max(0f, p.EndAt - p.EvStrike) / pace;
             try { h(p.A.Rv, p.D.Rv, p.Slot, p.Slot == S_GUARD); }
             catch (Exception e) { Fault("strike hook", e); }
+            StrikePeakIn = StrikeEndIn = 0f;
         }
 
         void DodgeNow(PlayRun p)

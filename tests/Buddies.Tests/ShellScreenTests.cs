@@ -60,6 +60,7 @@ namespace Buddies.Tests
         string SentHome(string text)
         {
             string box = Path.Combine(_dir, "home");
+            ArchiveStore.AtHomeApp = false;                  // the phone's side first (a buddy sent before left it the home's)
             var pair = new HomePairSecrets { Id = "0123456789abcdef", Key = ArchiveStore.SeedFromText("pair-key") };
             using (var phone = new ArchiveStore(Path.Combine(_dir, "phone"), "offline"))
             {
@@ -207,6 +208,24 @@ namespace Buddies.Tests
             Assert.Equal(1, Buddies.Habitat.HabitatScreen.Live.ResidentCount);
             // the vale prepares 011's move player, which its start hook registered where the screen reads it
             Assert.True(Loaded(() => Buddies.Habitat.Live.ValeMoves.Impl is Buddies.Evolution.Fight.EvoMovePlayer mv && mv.Ready), "the vale never prepared the move player");
+        }
+
+        [Fact]
+        public void TheValesContestTurnsPlayThroughTheMovePlayer()
+        {
+            foreach (string seed in new[] { "one", "two", "three" }) SentHome(seed);   // README's phone buddies
+            // the curator's soul seeds the vale; this one's residents come to blows within a minute at 8x
+            using (var home = new ArchiveStore(_dir, ArchiveSlot.Active)) home.SetPref("curator_soul", ArchiveStore.SeedFromText("vale"));
+            Host.Boot(typeof(HomeShell).Assembly, "Habitat");
+            Assert.True(Loaded("ADD A BUDDY"), "the vale did not open");
+            Click("ADD A BUDDY");
+            for (int i = 0; i < 3; i++) Click("WAKE HERE");
+            Click("1x");
+            var mv = (Buddies.Evolution.Fight.EvoMovePlayer)Buddies.Habitat.Live.ValeMoves.Impl;
+            long strikes = mv.StrikeCount;
+            // at 8x the residents meet and contest; each turn the vale shows is played (and struck) by the move player
+            Assert.True(Frames(() => mv.StrikeCount > strikes, 60 * 300), "no contest turn reached the move player");
+            Assert.Contains("|", mv.LastIdentity);
         }
 
         [Fact]

@@ -2,20 +2,14 @@ using System;
 using Buddies.Body;
 using Buddies.Habitat.Live;
 using UnityEngine;
-using Entity = Buddies.Evolution.Pixels.Entity;
 
 namespace Buddies.Evolution.View.Live
 {
     /// <summary>A move player that plays a contest turn's war read and reports its strikes.</summary>
-    public interface IEvoMoves : IValeMoves
+    public interface IEvoMoves : ISpeciesMoves
     {
-        bool PlayWar(ResidentView shower, ResidentView receiver, int playSlot, Entity war, int react, int detail, bool summonAtStrike);
-        /// <summary>Called at each strike with shower, receiver, play slot and whether it is a guard show.</summary>
-        Action<ResidentView, ResidentView, int, bool> Strike { get; set; }
         long StartedCount { get; }
         long FinishedCount { get; }
-        long StrikeCount { get; }
-        string LastIdentity { get; }
         int LastDetail { get; }
     }
 
