@@ -54,11 +54,9 @@ namespace Buddies.Cards.Codex
                 _problems.Clear();
                 string index = Read("Codex/index");
                 if (index == null) { Debug.LogError("[CODEX] no Codex/index"); return _book; }
-                List<KeyValuePair<string, string>> extra = TextPreset.CodexExtra();
                 foreach (string id in TextPreset.CodexOrder(CodexText.ParseIndex(index, "Codex/index.txt", _problems)))
                 {
-                    string text = Read("Codex/" + id);
-                    foreach (KeyValuePair<string, string> x in extra) if (text == null && x.Key == id) text = x.Value;
+                    string text = Read("Codex/" + id) ?? TextPreset.CodexExtraMarkup(id);
                     text = TextPreset.Codex(id, text, g => Read("Codex/" + g));
                     if (text == null) { _problems.Add(new CodexProblem { File = id + ".txt", Fail = true, Message = "the chapter is missing" }); continue; }
                     CodexChapter c = CodexText.Parse(id, text);
