@@ -433,10 +433,7 @@ namespace Buddies.Evolution.Fight
             // A single frame is capped at 0.05 s, so a hitch never jumps a whole move ahead.
             if (dt > 0.05f)
                 dt = 0.05f;
-            float sp = ResidentView.PlaySpeed;
-            // Play speed is clamped to the range 1 to 4; a speed at or below 1.01 counts as 1, so
-            // slow motion never slows the moves.
-            sp = sp > 1.01f ? (sp < 4f ? sp : 4f) : 1f;
+            float sp = Pace();
             float d = dt * sp;
             // Splits a long frame into equal substeps of at most about 0.05 s, so event times are
             // not skipped. Example: dt 0.05 at speed 3 gives d 0.15, n 3, sub 0.05.
@@ -1044,14 +1041,22 @@ namespace Buddies.Evolution.Fight
             Action<ResidentView, ResidentView, int, bool> h = Strike;
             if (h == null)
                 return;
-            // The play runs at the vale's pace (1 to 4, as Tick steps it), so its moments are
-            // that much sooner on screen. A guard show has no impact, so no peak.
-            float pace = Mathf.Clamp(ResidentView.PlaySpeed, 1f, 4f);
+            // The play runs at the vale's pace, as Tick steps it, so its moments are that much
+            // sooner on screen. A guard show has no impact, so no peak.
+            float pace = Pace();
             StrikePeakIn = Mathf.Max(0f, p.EvImpact - p.EvStrike) / pace;
             StrikeEndIn = Mathf.Max(0f, p.EndAt - p.EvStrike) / pace;
             try { h(p.A.Rv, p.D.Rv, p.Slot, p.Slot == S_GUARD); }
             catch (Exception e) { Fault("strike hook", e); }
             StrikePeakIn = StrikeEndIn = 0f;
+        }
+
+        // Play speed is clamped to the range 1 to 4; a speed at or below 1.01 counts as 1, so
+        // slow motion never slows the moves.
+        static float Pace()
+        {
+            float sp = ResidentView.PlaySpeed;
+            return sp > 1.01f ? (sp < 4f ? sp : 4f) : 1f;
         }
 
         void DodgeNow(PlayRun p)
