@@ -230,7 +230,8 @@ namespace Buddies.Net
                 if (sim != null) lives[seed] = new KeyValuePair<byte[], Sim>(gz, sim);
                 else Debug.LogWarning("[NEXUS] the life of " + seed.Substring(0, 12) + " was refused (" + why + ") -- it hatches anew");
             }
-            if (p.Id.Length > 0) st.ApplyPurchase(NexusMarket.Grant(p), lives, true);
+            // The home vale's food, stims and plans come only in the phone's parcels.
+            if (p.Id.Length > 0) st.ApplyPurchase(NexusMarket.Grant(p), lives, !st.IsHomeRole);
             if (p.Bits >= 0) { Bits = p.Bits; st.MirrorBalance(p.Bits); }
             Touch();
         }

@@ -193,8 +193,9 @@ namespace NexusServer
                         if (!J64(seed)) throw new Refuse(400, "bad_seed", "not a buddy");
                         int was = u.Custody.TryGetValue(seed, out prev) ? int.Parse(prev.Split('|')[1]) : 0;
                         if (was >= moves) return new JsonObject { ["Ok"] = false, ["Already"] = was == moves, ["Moves"] = was, ["Why"] = was == moves ? "" : "its custody moved on since" };
-                        u.Custody[seed] = (Bool(q, "ToHome") ? "1" : "0") + "|" + moves + "|" + Str(q, "MoveId");
-                        return new JsonObject { ["Ok"] = true, ["Moves"] = moves, ["Holder"] = Bool(q, "ToHome") ? 1 : 0, ["Seed"] = seed, ["MoveId"] = Str(q, "MoveId") };
+                        u.Custody[seed] = (Bool(q, "ToHome") ? "1" : "0") + "|" + moves + "|" + Str(q, "MoveId") + "|" + (Bool(q, "HomeOnly") ? "1" : "0") + "|" + Long(q, "Weight");
+                        return new JsonObject { ["Ok"] = true, ["Moves"] = moves, ["Holder"] = Bool(q, "ToHome") ? 1 : 0, ["Seed"] = seed, ["MoveId"] = Str(q, "MoveId"),
+                            ["HomeOnly"] = Bool(q, "HomeOnly"), ["Weight"] = Long(q, "Weight") };
                     }
                 case "parcel_taken":
                     u.Parcels.RemoveAll(x => Str(JsonNode.Parse(x) as JsonObject, "Id") == Str(q, "Id"));
@@ -244,7 +245,8 @@ namespace NexusServer
             foreach (var kv in u.Custody)
             {
                 string[] c = kv.Value.Split('|');
-                a.Add(new JsonObject { ["Seed"] = kv.Key, ["Holder"] = int.Parse(c[0]), ["Moves"] = int.Parse(c[1]), ["MoveId"] = c[2] });
+                a.Add(new JsonObject { ["Seed"] = kv.Key, ["Holder"] = int.Parse(c[0]), ["Moves"] = int.Parse(c[1]), ["MoveId"] = c[2],
+                    ["HomeOnly"] = c.Length > 4 && c[3] == "1", ["Weight"] = c.Length > 4 ? long.Parse(c[4]) : 0 });
             }
             return a;
         }

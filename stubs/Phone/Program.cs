@@ -2,10 +2,12 @@
 // protocol (the UDP "ARCHIVE-HOME?" shout on 47633, AHV1 frames on TCP 47632) over loopback only.
 // It keeps its own phone archive in --data and drives the app's phone side of the link
 // (HomeDriver as a phone, HomeLanMailbox) as the phone app would; its shout goes to 127.0.0.1,
-// never to a network.
+// never to a network. With --account it signs in as the phone app does (Nexus.Boot, Nexus.Authorize,
+// the Nexus from BUDDIES_NEXUS_URL) and plays on the account's archive; --data is then also the
+// engine stand-in's persistentDataPath and PlayerPrefs.
 //
-//   dotnet run --project stubs/Phone -- --data .phone [--host 127.0.0.1] [--port 47632] STEP...
-//   steps: find | pair | same | differ | adopt SEED | send SEED | parcel ITEM N | road | list | wait N
+//   dotnet run --project stubs/Phone -- --data .phone [--account EMAIL PASSWORD] [--host 127.0.0.1] [--port 47632] STEP...
+//   steps: find | pair | same | differ | adopt SEED | send SEED | buy ITEM N | parcel ITEM N | road | list | wait N
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -15,6 +17,7 @@ using System.Text;
 using System.Threading;
 using Buddies.Data;
 using Buddies.Net;
+using UnityEngine;
 
 namespace PhoneStandIn
 {
@@ -22,7 +25,7 @@ namespace PhoneStandIn
     {
         public static int Main(string[] args)
         {
-            string data = ".phone", host = "127.0.0.1";
+            string data = ".phone", host = "127.0.0.1", email = null, password = null;
             int port = HomeWire.Port;
             var steps = new List<string>();
             for (int i = 0; i < args.Length; i++)
@@ -30,14 +33,18 @@ namespace PhoneStandIn
                 if (args[i] == "--data" && i + 1 < args.Length) data = args[++i];
                 else if (args[i] == "--host" && i + 1 < args.Length) host = args[++i];
                 else if (args[i] == "--port" && i + 1 < args.Length) port = int.Parse(args[++i]);
+                else if (args[i] == "--account" && i + 2 < args.Length) { email = args[++i]; password = args[++i]; }
                 else steps.Add(args[i]);
             }
             IPAddress ip;
             if (!IPAddress.TryParse(host, out ip) || !IPAddress.IsLoopback(ip)) { Console.Error.WriteLine("the stand-in phone talks to this machine only (127.0.0.1)"); return 2; }
             data = Path.GetFullPath(data);
             Directory.CreateDirectory(data);
-            using (var store = new ArchiveStore(data, "offline") { Log = s => Console.WriteLine(s) })
+            string slot = email == null ? "offline" : SignIn(data, email, password);
+            if (slot == null) return 1;
+            using (var store = new ArchiveStore(data, slot) { Log = s => Console.WriteLine(s) })
             {
+                if (store.IsOnline) store.BindOwner(Nexus.CurrentKey);
                 var phone = new Phone(store, Path.Combine(data, "home"), host, port);
                 for (int i = 0; i < steps.Count; i++)
                 {
@@ -52,6 +59,7 @@ namespace PhoneStandIn
                         case "differ": ok = phone.Answer(false); break;
                         case "adopt": ok = phone.Adopt(arg); i++; break;
                         case "send": ok = phone.Send(arg); i++; break;
+                        case "buy": ok = phone.Buy(arg, i + 2 < steps.Count ? steps[i + 2] : ""); i += 2; break;
                         case "parcel": ok = phone.Parcel(arg, i + 2 < steps.Count ? steps[i + 2] : ""); i += 2; break;
                         case "road": ok = phone.Road(); break;
                         case "list": ok = phone.List(); break;
@@ -62,6 +70,19 @@ namespace PhoneStandIn
                 }
             }
             return 0;
+        }
+
+        /// <summary>The app's own sign-in: the session and prefs kept in the data folder, the
+        /// account's first sync run; the account's archive slot, or null.</summary>
+        static string SignIn(string data, string email, string password)
+        {
+            Host.Configure(data);
+            Nexus.Boot();
+            string why = Nexus.Authorize(email, password, false).GetAwaiter().GetResult();
+            while (Nexus.Syncing) Thread.Sleep(50);
+            if (why != null) { Console.WriteLine("NOT SIGNED IN: " + why); return null; }
+            Console.WriteLine("SIGNED IN - THE ACCOUNT'S ARCHIVE " + Nexus.AccountSlot);
+            return Nexus.AccountSlot;
         }
     }
 
@@ -159,22 +180,48 @@ namespace PhoneStandIn
             return true;
         }
 
+        /// <summary>Offline the move is sealed onto the road; an online archive's buddy moves by the
+        /// account's custody ticket and its life goes up for the home vale's next sync.</summary>
         public bool Send(string seed)
         {
-            string why = _d.Link.SealMove(CapsuleKit.NormSeed(seed) ?? "", true);
+            seed = CapsuleKit.NormSeed(seed) ?? "";
+            string why = _store.ServerLedger ? Nexus.CustodyMove(_store, seed, true).GetAwaiter().GetResult() : _d.Link.SealMove(seed, true);
             if (why != null) { Console.WriteLine("NOT SENT: " + why); return false; }
-            return Road();
+            return _store.ServerLedger ? Account() : Road();
+        }
+
+        /// <summary>The account's market: N of ITEM bought with the account's bits by the Nexus's
+        /// rules, and the order applied to this archive as the market sheet applies it.</summary>
+        public bool Buy(string item, string n)
+        {
+            int count;
+            if (!_store.ServerLedger || !int.TryParse(n, out count)) { Console.WriteLine("NOT BOUGHT: the account's market (--account), N a count"); return false; }
+            try { Nexus.Apply(_store, Nexus.Buy(item, count).GetAwaiter().GetResult()).GetAwaiter().GetResult(); }
+            catch (NexusException e) { Console.WriteLine("NOT BOUGHT: " + e.Say()); return false; }
+            Console.WriteLine("BOUGHT " + count + " " + ArchiveStore.ItemName(item) + " - " + _store.Bits + " BITS LEFT");
+            return true;
         }
 
         /// <summary>A parcel of N of the phone archive's ITEM (a market token, e.g. prov:meal), sealed
-        /// by the app's phone side and sent on the road.</summary>
+        /// by the app's phone side and sent on the road (an online archive's, through the account).</summary>
         public bool Parcel(string item, string n)
         {
             int count;
-            string why = int.TryParse(n, out count)
-                ? _d.Link.SealParcel(new List<ParcelLine> { new ParcelLine { Item = item, N = count } }, true) : "NOT A COUNT: " + n;
+            bool counted = int.TryParse(n, out count);
+            var lines = new List<ParcelLine> { new ParcelLine { Item = item, N = count } };
+            string why = !counted ? "NOT A COUNT: " + n
+                : _store.ServerLedger ? Nexus.ParcelSend(_store, lines).GetAwaiter().GetResult() : _d.Link.SealParcel(lines, true);
             if (why != null) { Console.WriteLine("NOT SENT: " + why); return false; }
-            return Road();
+            return _store.ServerLedger ? Account() : Road();
+        }
+
+        /// <summary>The archive's lives and state go up to the account now.</summary>
+        bool Account()
+        {
+            try { Nexus.Uplink().GetAwaiter().GetResult(); }
+            catch (NexusException e) { Console.WriteLine("NOT UP: " + e.Say()); return false; }
+            Console.WriteLine("SENT THROUGH THE ACCOUNT - THE HOME VALE TAKES IT AT ITS NEXT SYNC");
+            return true;
         }
 
         public bool Road()

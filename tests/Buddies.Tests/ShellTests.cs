@@ -1,9 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
+using Buddies.Data;
+using Buddies.Net;
 using Buddies.Shell;
 using UnityEngine;
 using Xunit;
@@ -136,5 +140,63 @@ namespace Buddies.Tests
             Assert.Contains("NOT TRUSTED", UpdateCheck.Line);
         }
 
+    }
+
+    /// <summary>Part 002 with 014: the home vale on its account's archive takes in what a phone
+    /// signed in to the same account sends (the Nexus stand-in in-process, each side in its own
+    /// data folder, the Archive scene started as the player starts it).</summary>
+    [Collection("engine stand-in")]
+    public class HomeAccountTests : IDisposable
+    {
+        readonly string _dir = Path.Combine(Path.GetTempPath(), "buddies-account-" + Guid.NewGuid().ToString("N"));
+        NexusServer.StandIn _server;
+
+        public void Dispose()
+        {
+            try { Nexus.SignOut().Wait(5000); } catch (Exception) { }
+            Host.Shutdown();
+            ArchiveStore.AtHomeApp = false;
+            ArchiveSlot.Active = "offline";
+            if (_server != null) _server.Dispose();
+            try { Directory.Delete(_dir, true); } catch (Exception) { }
+        }
+
+        [Fact]
+        public async Task ASignedInPhonesBuddyAndParcelReachTheSignedInHome()
+        {
+            string phoneDir = Path.Combine(_dir, "phone"), homeDir = Path.Combine(_dir, "home"), seed = ArchiveStore.SeedFromText("sent home");
+            Host.Configure(phoneDir);
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = new NexusServer.StandIn(Path.Combine(_dir, "nexus"), NexusTarget.LocalKey);
+            _server.Start(port);
+            PlayerPrefs.SetString(NexusTarget.UrlPref, "http://127.0.0.1:" + port);
+            PlayerPrefs.SetString(NexusTarget.KeyPref, NexusTarget.LocalKey);
+            Nexus.Boot();
+            Assert.Null(await Nexus.Authorize("pat@example.org", "secret-pat", true));
+            // The phone: a buddy moved by the account's custody, meals bought and sent as a parcel.
+            using (var phone = new ArchiveStore(phoneDir, Nexus.AccountSlot))
+            {
+                phone.BindOwner(Nexus.CurrentKey);
+                phone.AddEntity(seed, "phone", ArchiveStore.FounderLife(seed));
+                Assert.Null(await Nexus.CustodyMove(phone, seed, true));
+                await Nexus.Apply(phone, await Nexus.Buy("prov:meal", 10));
+                Assert.Null(await Nexus.ParcelSend(phone, new List<ParcelLine> { new ParcelLine { Item = "prov:meal", N = 10 } }));
+                await Nexus.Uplink();
+            }
+            // The home vale asks the account as its screen does; the meals come only in the parcel.
+            Host.Configure(homeDir);
+            Host.Boot(typeof(HomeShell).Assembly, "Archive");
+            ArchiveStore.AtHomeApp = true;
+            using (var home = new ArchiveStore(homeDir, Nexus.AccountSlot))
+            {
+                var until = DateTime.UtcNow.AddSeconds(60);
+                while ((home.Inventory("meal") == 0 || Nexus.Syncing) && DateTime.UtcNow < until) { Host.Frame(); Thread.Sleep(1); }
+                Assert.Contains(home.HomeHeld(), r => r.Id == seed);
+                Assert.Equal(10, home.Inventory("meal"));
+            }
+        }
     }
 }
