@@ -10,6 +10,7 @@ using Buddies.Data;
 using Buddies.Evolution.Organism;
 using Buddies.Net;
 using NexusServer;
+using UnityEngine;
 using Xunit;
 
 namespace Buddies.Tests
@@ -145,6 +146,42 @@ namespace Buddies.Tests
             }
         }
 
+        // The home's link server and the phone's side of the link, each driven as its app drives it:
+        // the four glyphs come up alike on both ends; SAME on both pairs them, NOT THE SAME on one pairs neither.
+        [Fact]
+        public void ThePhonePairsWithTheHomeOnlyWhenBothSaySame()
+        {
+            using (var phoneStore = new ArchiveStore(Path.Combine(_dir, "phone"), "offline"))
+            using (var homeStore = new ArchiveStore(Path.Combine(_dir, "home"), "offline"))
+            {
+                var phone = new HomeDriver(phoneStore, false, Path.Combine(_dir, "phone-box"), "");
+                var home = new HomeDriver(homeStore, true, Path.Combine(_dir, "home-box"), "");   // last: the server's hooks reach the newest driver
+                bool Until(Func<bool> done)
+                {
+                    for (DateTime end = DateTime.UtcNow.AddSeconds(30); !done() && DateTime.UtcNow < end; Thread.Sleep(20)) { phone.RoadNow(); home.Tick(true); }
+                    return done();
+                }
+                Assert.True(home.StartServer());
+                try
+                {
+                    foreach (bool same in new[] { false, true })
+                    {
+                        home.BeginPairing();
+                        phone.BeginPairing();
+                        phone.UseHost(new HomeFound { Host = "127.0.0.1", Port = HomeWire.Port });
+                        Assert.True(Until(() => home.Pairing.Glyphs != null && phone.Pairing.Glyphs != null), "the glyphs never came up");
+                        Assert.Equal(home.Pairing.Glyphs, phone.Pairing.Glyphs);
+                        home.AnswerGlyphs(true);
+                        phone.AnswerGlyphs(same);
+                        Assert.True(Until(() => !home.PairingOpen && !phone.PairingOpen && !phone.Pairing.OwesNo), "the pairing never ended");
+                        Assert.Equal(same, home.Paired);
+                        Assert.Equal(same, phone.Paired);
+                    }
+                }
+                finally { home.StopServer(); }
+            }
+        }
+
         [Fact]
         public void SealedHomeFileReadsOnlyUnderItsPairing()
         {
@@ -178,6 +215,44 @@ namespace Buddies.Tests
             Assert.True(await link.ForceRefresh());
             Assert.NotEqual(first, link.AccessToken);
             Assert.Equal(s.UserId, link.UserId);
+        }
+
+        // The accounts' sync, with the Nexus set as the game sets it: a buddy and the bits of the
+        // account reach a second device (its own data folder) that signs in to the same account.
+        [Fact]
+        public async Task ASyncCarriesTheAccountsBuddyAndBitsToASecondDevice()
+        {
+            Serve();
+            void Device(string name)
+            {
+                Host.Configure(Path.Combine(_dir, name));
+                PlayerPrefs.SetString(NexusTarget.UrlPref, _target.Url);
+                PlayerPrefs.SetString(NexusTarget.KeyPref, Key);
+                Nexus.Boot();
+            }
+            string seed = Seed(5);
+            try
+            {
+                Device("pc");
+                Assert.Null(await Nexus.Authorize("dee@example.org", "secret-four", true));
+                using (var pc = new ArchiveStore(Application.persistentDataPath, Nexus.AccountSlot)) pc.AddEntity(seed, "scan");
+                ServerPaid paid = await Nexus.Claim("task", "2025-03-10:0", 40);
+                Assert.Null(await Nexus.Sync());
+                Device("phone");
+                Assert.Null(await Nexus.Authorize("dee@example.org", "secret-four", false));   // its first sync runs
+                using (var phone = new ArchiveStore(Application.persistentDataPath, Nexus.AccountSlot))
+                {
+                    Assert.NotNull(phone.Get(seed));
+                    Assert.Equal(paid.Balance, phone.Bits);
+                }
+            }
+            finally
+            {
+                await Nexus.SignOut();
+                PlayerPrefs.DeleteKey(NexusTarget.UrlPref);
+                PlayerPrefs.DeleteKey(NexusTarget.KeyPref);
+                Nexus.Boot();                                // the Nexus the settings name again: none
+            }
         }
 
         [Fact]
