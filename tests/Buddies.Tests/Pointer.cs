@@ -12,7 +12,12 @@ namespace Buddies.Tests
         {
             GUIText? t = GUIRecord.LastFrame.Where(x => x.Text == text).Select(x => (GUIText?)x).LastOrDefault() ?? GUIRecord.Find(text);
             Assert.True(t.HasValue, "\"" + text + "\" is not drawn; drawn: " + string.Join(" | ", GUIRecord.LastFrame.Select(x => x.Text)));
-            Vector2 p = t.Value.ScreenRect.center;
+            Click(t.Value.ScreenRect.center);
+        }
+
+        /// <summary>Presses and releases the mouse at a point of the screen.</summary>
+        public static void Click(Vector2 p)
+        {
             Host.Queue(new Event(EventType.MouseMove) { mousePositionScreen = p });
             Host.Queue(new Event(EventType.MouseDown) { mousePositionScreen = p, button = 0 });
             Host.Frame();

@@ -121,17 +121,44 @@ namespace Buddies.Tests
             Assert.True(Frames(() => SceneManager.GetActiveScene().name == "Habitat", 60), "the vale did not open");
         }
 
-        // ---------------------------------------------------------------- the codex
-
-        /// <summary>The home's SETTINGS > TO READ > OPEN THE CODEX, to its contents. The sheet keeps the
-        /// reading it loaded first (another test's too), so the chapter read last may reopen: BACK.</summary>
-        static void OpenTheCodex()
+        /// <summary>The booted home, past the guide of a first start, on its SETTINGS page.</summary>
+        static void OpenSettings()
         {
             Host.Boot(typeof(HomeShell).Assembly, "Archive");
             Assert.True(Frames(() => Drawn("START"), 120), "the guide did not open on a first start");
             Click("START");
             Assert.True(Frames(() => Drawn("SETTINGS"), 60));
             Click("SETTINGS");
+        }
+
+        /// <summary>SETTINGS > THE LOOK: a theme worn there is the palette the home draws with, its
+        /// text style remade in that palette's ink.</summary>
+        [Fact]
+        public void AThemeWornInTheLookIsThePaletteTheHomeDrawsWith()
+        {
+            string was = ArchiveTheme.PieceIdOf(ArchiveTheme.P);
+            try
+            {
+                OpenSettings();
+                Click("THE LOOK");
+                Click(GUIRecord.LastFrame.First(t => t.Text == "CHANGE").ScreenRect.center);   // the THEME row's, the first kind
+                Click("WEAR");                                                                 // the last theme listed, AMBER
+                Click("< ALL");
+                Palette amber = ArchiveTheme.OfPiece("theme:amber");
+                Assert.Same(amber, ArchiveTheme.P);
+                Assert.Equal(amber.Ink, UIKit.Body.normal.textColor);
+                Assert.True(Drawn("AMBER"), "THE LOOK's theme row does not name the theme worn");
+            }
+            finally { ArchiveTheme.ApplyPiece(was); }
+        }
+
+        // ---------------------------------------------------------------- the codex
+
+        /// <summary>The home's SETTINGS > TO READ > OPEN THE CODEX, to its contents. The sheet keeps the
+        /// reading it loaded first (another test's too), so the chapter read last may reopen: BACK.</summary>
+        static void OpenTheCodex()
+        {
+            OpenSettings();
             Click("TO READ");
             Click("OPEN THE CODEX");
             if (!Drawn("THE ARENA")) Click("BACK");
