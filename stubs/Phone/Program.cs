@@ -195,7 +195,7 @@ namespace PhoneStandIn
         public bool Buy(string item, string n)
         {
             int count;
-            if (!_store.ServerLedger || !int.TryParse(n, out count)) { Console.WriteLine("NOT BOUGHT: the account's market (--account), N a count"); return false; }
+            if (!_store.ServerLedger || !int.TryParse(n, out count) || count < 1) { Console.WriteLine("NOT BOUGHT: the account's market (--account), N a count of 1 or more"); return false; }
             try { Nexus.Apply(_store, Nexus.Buy(item, count).GetAwaiter().GetResult()).GetAwaiter().GetResult(); }
             catch (NexusException e) { Console.WriteLine("NOT BOUGHT: " + e.Say()); return false; }
             Console.WriteLine("BOUGHT " + count + " " + ArchiveStore.ItemName(item) + " - " + _store.Bits + " BITS LEFT");
