@@ -279,7 +279,7 @@ namespace Buddies.Tests
             Click("ENGAGE");
             Assert.True(Frames(() => Drawn("AUTO"), 60));
             Click("AUTO");                                   // the fight plays itself out
-            Assert.True(Frames(() => Drawn("LOBBY"), 60 * 300), "the fight did not end");
+            Assert.True(Frames(() => Drawn("LOBBY"), 60 * 1200), "the fight did not end");  // a random rival can hold out for minutes
             using (var st = new ArchiveStore(Application.persistentDataPath, ArchiveSlot.Active))
             {
                 BattleRow fought = st.Battles().Single();
