@@ -117,6 +117,8 @@ namespace Buddies.Shell
             string st = Path.Combine(want, "beside.cmd");
             var c = new System.Text.StringBuilder();
             c.AppendLine("@echo off");
+            // The script is written as UTF-8, so cmd reads the lines after this one in that code page.
+            c.AppendLine("chcp 65001 >nul");
             // About three seconds of pings give this process time to quit before the folder is
             // moved.
             c.AppendLine("ping -n 4 127.0.0.1 >nul");
