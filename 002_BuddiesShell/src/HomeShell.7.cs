@@ -359,13 +359,17 @@ namespace Buddies.Shell
             GUI.contentColor = old;
         }
 
+        // Whether pairing was already up on the last Update, so the sheet opens once per pairing.
+        private bool _linkPairUpSeen;
+
         private void Update()
         {
             if (_driver != null) _driver.Tick(true);
-            // Only opens the link sheet, never closes it. Once the user closes it, it reopens
-            // while pairing glyphs are up and pairing is open.
-            if (_driver != null && !_showLink && _driver.Pairing.Glyphs != null && _driver.PairingOpen)
-                _showLink = true;
+            // Only opens the link sheet, never closes it. It opens once when pairing glyphs come
+            // up with pairing open; once the user closes it, it stays closed for that pairing.
+            bool pairUp = _driver != null && _driver.Pairing.Glyphs != null && _driver.PairingOpen;
+            if (pairUp && !_linkPairUpSeen) _showLink = true;
+            _linkPairUpSeen = pairUp;
             UpdateAsk();
             UpdateOs();
             UpdatePages();
