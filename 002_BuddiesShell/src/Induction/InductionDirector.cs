@@ -1860,6 +1860,7 @@ namespace Buddies.Shell.Induction
         {
             // Hit rects are cleared each paint so a button not drawn this frame cannot be hit.
             _nextRect = _skipRect = _menuKeyRect = _finishRect = _chipRect = _tskipRect = default;
+            _strip = _menuRect = default;
             Rect none = default;
             Guide.Chrome3 = Guide.Chrome2 = Guide.Chrome = none;
 
