@@ -117,7 +117,7 @@ namespace Buddies.Shell
                 _tf = new GUIStyle(GUI.skin.textField) { fontSize = Mathf.RoundToInt(11 * u) };
             }
             var sa = Screen.safeArea;
-            float x = sa.x + 16f, y = sa.y + 16f, w = sa.width - 32f;
+            float x = sa.x + 16f, y = Screen.height - sa.yMax + 16f, w = sa.width - 32f;
             // Row height follows the button font, e.g. font 22 gives rows of 52.8.
             float row = _btn.fontSize * 2.4f;
             GUI.Label(new Rect(x, y, w, row), "THREE READS  buddies-b22 · v50.12 · 2026-11-11", _h);
@@ -135,7 +135,7 @@ namespace Buddies.Shell
             y += row + 8;
             // Content height is fixed at about 40 lines of body text; longer output is cut off
             // rather than scrolled.
-            _scroll = GUI.BeginScrollView(new Rect(x, y, w, sa.yMax - y - 16), _scroll, new Rect(0, 0, w - 20, 40 * _b.fontSize * 1.5f));
+            _scroll = GUI.BeginScrollView(new Rect(x, y, w, Screen.height - sa.y - y - 16), _scroll, new Rect(0, 0, w - 20, 40 * _b.fontSize * 1.5f));
             GUI.Label(new Rect(0, 0, w - 20, 40 * _b.fontSize * 1.5f), _out, _b);
             GUI.EndScrollView();
         }
