@@ -543,7 +543,7 @@ namespace Buddies.UI
             Tri(); C(c);
             // A fan from the first point gives n-2 triangles. This is correct only for convex or
             // star-shaped outlines.
-            for (int i = 1; i < n - 1; i++) { V(pts[0].x, pts[0].y); V(pts[i].x, pts[i].y); V(pts[i + 1].x, pts[i + 1].y); }
+            for (int i = 1; i < n - 1; i++) { Tri(); V(pts[0].x, pts[0].y); V(pts[i].x, pts[i].y); V(pts[i + 1].x, pts[i + 1].y); }
         }
 
         public void StrokePoly(Vector2[] pts, int n, Color c, float w, bool close = true)
