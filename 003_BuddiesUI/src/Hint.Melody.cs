@@ -70,7 +70,7 @@ namespace Buddies.UI
             w = _mW; h = _mH; nameH = _mNameH; wordsH = _mWordsH;
             // A new key or new words restart the fade; null words are stored as "" so the null
             // check still means no bubble shown.
-            if (_lastWords == null || _lastKey != _askKey || !ReferenceEquals(_lastWords, _askWords))
+            if (_lastWords == null || _lastKey != _askKey || !ReferenceEquals(_lastWords, _askWords ?? ""))
             { _lastKey = _askKey; _lastWords = _askWords ?? ""; _since = Time.unscaledTime; }
             // Unscaled time keeps the 0.12 s fade running when the game is paused or slowed.
             float t = Mathf.Clamp01((Time.unscaledTime - _since) / FadeIn);
