@@ -169,8 +169,8 @@ namespace Buddies.UI
         /// value while a shower is landing.</summary>
         internal static void DrawCounter(Rect r, int bits, GUIStyle st)
         {
-            if (_start < 0) _start = Mathf.Max(0, bits - _gain); // first paint of this shower: catch up
-            float v = bits < _start ? bits : Mathf.Min(bits, _start + _disp);
+            if (_rolling && _start < 0) _start = Mathf.Max(0, bits - _gain); // first paint of this shower: catch up
+            float v = !_rolling || bits < _start ? bits : Mathf.Min(bits, _start + _disp);
             if (v < 0) v = 0;
             int whole = Mathf.FloorToInt(v); float frac = v - whole;
             // Cell width is the widest digit glyph in this style, measured once per font and size.
