@@ -390,7 +390,7 @@ namespace Buddies.UI.Kit
             if (strings != null)
             {
                 // from is not range-checked; a negative from throws when the list is indexed.
-                for (int i = from; i < strings.Count; i++)
+                for (int i = from; i < strings.Count && taken < UiLinkProto.MaxStrings; i++)
                 {
                     int before = sb.Length;
                     if (taken > 0) sb.Append(',');
