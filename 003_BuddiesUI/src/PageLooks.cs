@@ -1149,8 +1149,9 @@ namespace Buddies.UI
                 int o = (LookData.SetAt[set] + layer) * LayerFloats + 8 + stop * 4;
                 L[o] = c.r; L[o + 1] = c.g; L[o + 2] = c.b; L[o + 3] = R[i + 6];
             }
-            // Bumping the version tells drawers to repaint. Baked swatches in the look cache are
-            // not cleared by this.
+            // Baked swatches in the look cache are released so they bake again with the new
+            // colours. Bumping the version tells drawers to repaint.
+            for (int i = 0; i < LOOK_SLOTS; i++) if (_lt[i] != null) { UnityEngine.Object.Destroy(_lt[i]); _lt[i] = null; }
             Version++;
         }
 
