@@ -153,8 +153,9 @@ namespace Buddies.UI
             // Panels cached before the cap was reached are never evicted by this ring.
             if (_panelRingN == PANEL_RING)
             {
-                // The ring is full: destroy and forget the panel in the slot being reused.
-                if (_panels.TryGetValue(_panelRing[_panelRingAt], out var old))
+                // The ring is full: destroy and forget the panel in the slot being reused, unless a
+                // cached style still draws it, in which case it stays cached.
+                if (_panels.TryGetValue(_panelRing[_panelRingAt], out var old) && !StyleUses(old.T))
                 {
                     if (old.T != null) UnityEngine.Object.Destroy(old.T);
                     _panels.Remove(_panelRing[_panelRingAt]);
@@ -164,6 +165,14 @@ namespace Buddies.UI
             _panelRing[_panelRingAt] = key;
             // Wraps the write position, for example from 63 back to 0 when PANEL_RING is 64.
             _panelRingAt = (_panelRingAt + 1) % PANEL_RING;
+        }
+
+        static bool StyleUses(Texture2D t)
+        {
+            if (t == null) return false;
+            foreach (var st in new[] { _btn, _btnPri, _btnDanger, _tab, _tabOn, _chip })
+                if (st != null && (st.normal.background == t || st.active.background == t)) return true;
+            return _tf != null && _tf.normal.background == t;
         }
 
         // A panel texture: fill + border + outline + bottom lip (+ optional glow), rounded corners.
