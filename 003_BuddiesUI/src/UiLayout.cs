@@ -20,7 +20,7 @@ namespace Buddies.UI
         public static UiTune Tune { get { return _tune; } }
         public static event System.Action Changed;
 
-        public static void Apply(UiTune t) { ApplyCore(t, true); }
+        public static void Apply(UiTune t) { _live = false; ApplyCore(t, true); }
 
         static void ApplyCore(UiTune t, bool flush)
         {
@@ -77,7 +77,7 @@ namespace Buddies.UI
         }
 
         // committed result only, without a flush
-        public static void Reapply() { ApplyCore(_tune, false); }
+        public static void Reapply() { _live = false; ApplyCore(_tune, false); }
 
         // ---- original rect first, edit after --------------------------
         //
