@@ -109,7 +109,8 @@ namespace Buddies.Scan
         {
             string id = IdOf(pack, mode);
             // Asking again for a stem that is still playing does nothing, so callers can call Want
-            // every frame.
+            // every frame; asking for the live stem (the menu tune a victory handed over to) counts too.
+            if (id == _liveId && Playing) _asked = id;
             if (id == _asked && Playing) return;
             _asked = id;
             Start(id, xfade, id.EndsWith("-victory") ? (pack + "-menu") : null);
