@@ -432,9 +432,12 @@ namespace Buddies.Scan
                 JuiceMilestones(ph);
                 UpdatePoke(dt, ph);
                 TickGlitch(dt, ph);
-                // The assist is added on every frame while it is above zero, not once.
+                // The assist is added once, on the next frame, and then cleared.
                 if (_assist > 0f && ph.Key != "cryst" && Progress < 1f)
+                {
                     Progress = Mathf.Min(1f, Progress + _assist);
+                    _assist = 0f;
+                }
                 if (ph.Key != "cryst" && ph.Key != "idle")
                 {
                     _fragT -= dt;
