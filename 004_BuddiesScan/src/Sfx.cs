@@ -426,7 +426,7 @@ public static class Sfx
         _hushBase = BasePlace();
         _forced = null;
         // Nothing to fade when the score is not playing; the hush is still recorded.
-        if (_previewing || _musicSource == null || !_musicSource.isPlaying) return;
+        if (_previewing || _musicSource == null || !(_musicSource.isPlaying || MusicTracks.Playing)) return;
         if (seconds <= 0f) { Silence(); return; }
         FadeTo(0f, seconds, true);
     }
