@@ -369,7 +369,7 @@ namespace Buddies.Arena
         {
             // A doctrine that stakes bits can leave less than the same stake: clamp to the
             // available bits before the next launch.
-            if (_store.Bits < ArenaEconomy.Clamp(_ante, _store.Bits)) _ante = ArenaEconomy.Clamp(_ante, _store.Bits);
+            if (_store.Bits < _ante) _ante = ArenaEconomy.Clamp(_ante, _store.Bits);
             // An online curated rival is drawn afresh from the lobby instead of reused.
             if (Online && CuratorKind(_rivalKind))
             {
