@@ -206,13 +206,24 @@ namespace Buddies.Arena
                 // The stake sent is capped at 12000 whatever _ante holds; the server takes it, so
                 // the balance is mirrored from its answer.
                 MpAnswer a = await Nexus.MpJoin(_mpKind, _def.Key, Math.Min(_ante, 12000), _pick.Seeds[0], doct);
-                if (this == null) return;
+                // A screen left while the join was out leaves the queue too (Leave cancels a search).
+                if (this == null) { if (a.Status != "matched") { _mpQueue = a.Queue; MpCancel(null); } return; }
                 // The balance is mirrored before the status is checked, because the stake has left
                 // the account whether or not the match came at once.
                 MirrorTo(a.Bits, _mpKind + " stake");
                 if (a.Status == "matched" && a.Room != null)
                 {
                     OnMatched(a.Room);
+                    return;
+                }
+                if (_mp != Mp.Finding)
+                {
+                    // The search was cancelled while the join was out; the queue is left at once.
+                    if (a.Queue > 0)
+                    {
+                        _mpQueue = a.Queue;
+                        MpCancel("SEARCH CANCELLED - YOUR STAKE IS BACK");
+                    }
                     return;
                 }
                 _mpQueue = a.Queue;
@@ -242,8 +253,8 @@ namespace Buddies.Arena
             long queue = _mpQueue;
             _mp = Mp.None;
             _mpQueue = 0;
-            // A zero queue means the join never reached the queue, so no stake is held and there
-            // is nothing to ask the server for.
+            // A zero queue means the join has not reached the queue yet, so there is nothing to ask
+            // the server for here; MpFind leaves the queue when its join returns.
             if (queue <= 0) return;
             try
             {
