@@ -174,18 +174,6 @@ namespace Buddies.Habitat
             string tag = _store.ShelfTag(row.Id);
             if (tag != null)
             { Banner(BuddyName.Upper(row) + " IS " + tag + " - it cannot live in a vale"); return -1; }
-            // ONE RESIDENCE: moving is OUT then IN - pull the body off any other den's
-            // roster BEFORE it joins this one, or two dens would each carry its own copy of it.
-            foreach (var other in _store.Habitats())
-            {
-                if (other.DeedId == _deed) continue;
-                // A missing roster reads as empty; Remove returning false means this den never
-                // held the body, so nothing is rewritten.
-                var keep = System.Linq.Enumerable.ToList((other.Roster ?? "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries));
-                if (!keep.Remove(row.Id)) continue;
-                other.Roster = string.Join(",", keep);
-                _store.SaveHabitat(other);
-            }
             Sim life = _store.LoadLife(row);
             // a species vale gives a body its species life before it joins
             if (_run.Species && !Identity.IsSpecies(life)) life = Succession.Ensure(_store, row, life);
@@ -198,9 +186,23 @@ namespace Buddies.Habitat
                     + " -- A VALE HAS ONE SPECIES (nothing changed)");
                 return -1;
             }
+            // The body is not added while a background save may still be packing the vale.
+            if (!WaitSave()) { Banner("STILL SAVING - TAP TO INVITE AGAIN IN A MOMENT"); return -1; }
             // The arrival slot is the current count, so each new body takes the next place on the
             // spawn spiral.
             if (!ArriveAt(row, life, _run.Residents.Count)) return -1;
+            // ONE RESIDENCE: moving is OUT then IN - pull the body off any other den's
+            // roster once it has joined this one, or two dens would each carry its own copy of it.
+            foreach (var other in _store.Habitats())
+            {
+                if (other.DeedId == _deed) continue;
+                // A missing roster reads as empty; Remove returning false means this den never
+                // held the body, so nothing is rewritten.
+                var keep = System.Linq.Enumerable.ToList((other.Roster ?? "").Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries));
+                if (!keep.Remove(row.Id)) continue;
+                other.Roster = string.Join(",", keep);
+                _store.SaveHabitat(other);
+            }
             var r = _run.Residents[_run.Residents.Count - 1];
             _views.Add(new ResidentView(r, _views.Count, _kit, _tune, _world));
             Haptics.Buzz(new[] { 14, 30, 20 });
@@ -663,7 +665,12 @@ namespace Buddies.Habitat
                         _views[i].Dispose();
                         _views.RemoveAt(i);
                     }
+                    if (_gRes == i) { _gRes = -1; if (_g == G.Pet) _g = G.Spent; }
+                    else if (_gRes > i) _gRes--;
+                    if (_petWho == i) _petWho = -1;
+                    else if (_petWho > i) _petWho--;
                     if (_sel == i) { _sel = -1; _follow = false; }
+                    else if (_sel > i) _sel--;
                 }
                 _hrow.Roster = string.Join(",", _run.Residents.Select(x => x.Seed));
             }
