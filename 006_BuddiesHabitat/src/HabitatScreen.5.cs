@@ -681,7 +681,7 @@ namespace Buddies.Habitat
             // Night is the first quarter of the time-of-day value.
             bool nightOk = _todT >= 0 && _todT < 0.25;
             bool wantOn = _cfGlow && nightOk && selOk
-                && _views[_sel].R != null && _views[_sel].R.Sim.Alive
+                && _views[_sel].R != null && _views[_sel].R.Sim != null && _views[_sel].R.Sim.Alive
                 && _carry != _views[_sel];
             if (!wantOn)
             {
