@@ -457,9 +457,16 @@ namespace Buddies.Habitat
             if (_run == null || _run.Residents.Count == 0)
                 return new Vector3(0f, _terrain != null ? (float)_terrain.Y(0d, _W.Cz) : 0f, -(float)_W.Cz);
             Vector3 sum = Vector3.zero;
+            int n = 0;
             foreach (var res in _run.Residents)
-                sum += ResidentView.UnitToUnity(_W, _terrain, res.Sim.World.X, res.Sim.World.Y);
-            sum /= (float)_run.Residents.Count;
+            {
+                var w = res.Sim != null ? res.Sim.World : null;
+                if (w == null) continue;
+                sum += ResidentView.UnitToUnity(_W, _terrain, w.X, w.Y); n++;
+            }
+            if (n == 0)
+                return new Vector3(0f, _terrain != null ? (float)_terrain.Y(0d, _W.Cz) : 0f, -(float)_W.Cz);
+            sum /= (float)n;
             return sum;
         }
 
