@@ -63,7 +63,7 @@ namespace Buddies.Habitat {
             bool rowActTarget = false;
             for (int i = 0; i < _rosterRows.Count; i++) {
                 var e = _rosterRows[i]; float ry = i * rh;
-                var res = _run.Residents.FirstOrDefault(q => q.Seed == e.Id);
+                var res = _run?.Residents.FirstOrDefault(q => q.Seed == e.Id);
                 // A buddy counts as away only when it is not a resident here and it has an off
                 // label.
                 string offWhere = null; bool away = res == null && _rosterOff.TryGetValue(e.Id, out offWhere);
@@ -75,7 +75,7 @@ namespace Buddies.Habitat {
                 FitLine(new Rect(4f * s, ry + 4f * s + UIKit.LineH(UIKit.Body), content.width * CARE_HOLD_S, UIKit.LineH(UIKit.Small)), e.Rarity.ToUpperInvariant() + THOUGHT_SELF_SEP + line, UIKit.Colored(UIKit.Small, res != null ? P.Teal : P.Dim));
                 var br = new Rect(content.width - 104f * s, ry + (rh - bh) / 2f, 100f * s, bh);
                 if (res != null) { int ri = _run.Residents.FindIndex(q => q.Seed == e.Id); if (UIKit.FitButton(br, "FOLLOW", UIKit.Btn)) { _sheet = Sheet.None; Select(ri); } }
-                else if (!away && _run.Residents.Count < RosterCap) {
+                else if (!away && _run != null && _run.Residents.Count < RosterCap) {
                     // only the first wakeable row is the guide's target
                     if (!rowActTarget) { rowActTarget = true; Guide.Target("vale.wake", br); }
                     // Setting the rebuild time to -9 makes the two-second check pass on the next
