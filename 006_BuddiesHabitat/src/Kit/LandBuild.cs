@@ -670,10 +670,10 @@ namespace Buddies.Habitat.Kit
             for (int i = 0; i < ng; i++)
             {
                 int n = (int)Math.Round(this.In(this.Spec.GroveSize, "grove", "n", i));
-                int got = 0;
-                // Groves keep trying centres until one yields at least 2 giants; got is reset per
-                // centre, so only the last centre's count is kept.
-                for (int t = 0; t < 60 && got < 2; t++)
+                int got = 0, all = 0;
+                // Groves keep trying centres until one yields at least 2 giants, or the whole grove
+                // when it is smaller; got is reset per centre, and all counts every giant placed.
+                for (int t = 0; t < 60 && got < Math.Min(2, n); t++)
                 {
                     double x, z; this.PadPoint("grove", i * 64 + t, out x, out z);
                     if (!this.Ok(x, z, 4.0, SOLID, 6.0)) continue;
@@ -685,10 +685,10 @@ namespace Buddies.Habitat.Kit
                         if (kind < 0) break;
                         double dx, dz; ValeDesign.Dir(this.U("grove", "a", iq), out dx, out dz);
                         double d = 3.0 + 10.0 * this.U("grove", "d", iq);
-                        if (this.PutGiant(kind, x + dx * d, z + dz * d, "grovegiant", iq, 1.0)) got++;
+                        if (this.PutGiant(kind, x + dx * d, z + dz * d, "grovegiant", iq, 1.0)) { got++; all++; }
                     }
                 }
-                if (got > 0) { this.Stats.Groves++; this.Stats.GroveGiants += got; }
+                if (all > 0) { this.Stats.Groves++; this.Stats.GroveGiants += all; }
                 else this.Stats.Refused += 1;
             }
             int nm = this.Dens(this.Spec.Mixed, "mixed");
