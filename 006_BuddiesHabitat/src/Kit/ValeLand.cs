@@ -254,7 +254,10 @@ namespace Buddies.Habitat.Kit
                 }
                 // Each failed round shrinks the pond by a fifth; after three rounds, pr has gone
                 // down by a factor of 0.512.
-                pr *= 0.8;
+                if (!got)
+                {
+                    pr *= 0.8;
+                }
             }
             if (!got)
             {
