@@ -384,14 +384,14 @@ namespace Buddies.Habitat.Live {
                 case 13: Gaze(a.X, a.Y, 0.7); break;
                 case 7: {
                     int res = a.Recipe;
-                    Sim target = res >= 0 && res < vs.Residents.Count ? vs.Residents[res] : null;
+                    Sim target = res >= 0 && vs != null && res < vs.Residents.Count ? vs.Residents[res] : null;
                     if (target != null && target.World != null) Gaze(target.World.X, target.World.Y, 1.7);
                     else Gaze(a.X, a.Y, 1.7);
                     break;
                 }
                 case 10: {
                     int res = a.Recipe;
-                    Sim other = res >= 0 && res < vs.Residents.Count ? vs.Residents[res] : null;
+                    Sim other = res >= 0 && vs != null && res < vs.Residents.Count ? vs.Residents[res] : null;
                     if (other != null && other.World != null) Gaze(other.World.X, other.World.Y, 1.3);
                     else Gaze(a.X, a.Y, 1.3);
                     break;
