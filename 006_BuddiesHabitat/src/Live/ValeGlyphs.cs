@@ -153,7 +153,9 @@ namespace Buddies.Habitat.Live
             // The glint peaks at n = (-0.35, 0.4) and vanishes beyond 1/2.2 ≈ 0.45 from that
             // point. Cubing the value tightens its falloff.
             var glint = Mathf.Pow(Mathf.Clamp01(1f - (n - new Vector2(-0.35f, 0.4f)).magnitude * 2.2f), 3f);
-            return Color.Lerp(c * diffuse, Color.white, glint * 0.7f);
+            var shaded = c * diffuse;
+            shaded.a = 1f;
+            return Color.Lerp(shaded, Color.white, glint * 0.7f);
         }
 
         // An approximate ellipse distance, scaled by the smaller radius.
