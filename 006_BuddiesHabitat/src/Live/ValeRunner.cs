@@ -810,7 +810,7 @@ namespace Buddies.Habitat.Live
                 // the room is checked again from the top.
                 if (BudOut()) continue;                                 // a colony budded whole
                 // lowest dispersal rank first; within a rank, the older adult first
-                Resident y = null; double yAge = double.MaxValue; int yRank = int.MaxValue;
+                Resident y = null; double yAge = double.MinValue; int yRank = int.MaxValue;
                 for (int i = 0; i < Residents.Count; i++)
                 {
                     Sim s = Residents[i].Sim;
@@ -819,9 +819,9 @@ namespace Buddies.Habitat.Live
                     if (s.World != null && s.World.Carried) continue;
                     int rank = Colony.DispersalRank(Vale, s);
                     double age = Buddies.Evolution.Organism.Body.Age(s);
-                    // The test age <= yAge favours the older adult. Because of <=, an equal age
+                    // The test age >= yAge favours the older adult. Because of >=, an equal age
                     // goes to the later one in the roster.
-                    if (rank < yRank || (rank == yRank && age <= yAge)) { yRank = rank; yAge = age; y = Residents[i]; }
+                    if (rank < yRank || (rank == yRank && age >= yAge)) { yRank = rank; yAge = age; y = Residents[i]; }
                 }
                 // When only carried or young lives are left, nothing can move out, so the room may
                 // stay over its cap.
