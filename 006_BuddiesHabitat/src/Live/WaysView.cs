@@ -180,7 +180,7 @@ namespace Buddies.Habitat.Live
                 // A stone counts as covered only from stage 2 on, where the ford is at least 0.9
                 // deep.
                 var covered = tv.Stage >= 2 && depth >= 0.9;
-                var sig = Sig(v, i, tv, covered, surf);
+                var sig = Sig(v, i, tv, covered, surf) * 31 + ksig;
 
                 var e = Find(tv.Id);
                 if (e == null)
