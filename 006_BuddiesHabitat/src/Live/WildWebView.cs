@@ -275,8 +275,8 @@ namespace Buddies.Habitat.Live
                                 Vector3 a = ring[i], b = ring[(i + 1) % 4];
                                 // The top and bottom faces are wound in opposite order so both
                                 // sets of triangles face outward.
-                                t.Add(top); t.Add(b); t.Add(a);
-                                t.Add(bot); t.Add(a); t.Add(b);
+                                t.Add(top); t.Add(a); t.Add(b);
+                                t.Add(bot); t.Add(b); t.Add(a);
                         }
                 }
 
