@@ -177,7 +177,7 @@ namespace Buddies.Habitat.Stage
                 for (int k = 0; k < 3; k++)
                 {
                     Buddies.Habitat.Kit.SkyEnv tk = _stops[k].Sky ?? _E.Sky;
-                    stars[k] = tk.Stars ?? new Buddies.Habitat.Kit.StarsEnv();
+                    stars[k] = tk?.Stars ?? new Buddies.Habitat.Kit.StarsEnv();
                     n = Mathf.Max(n, stars[k].Count); starSum[k] = (float)stars[k].Brightness;
                 }
                 // A star index can exist for some stops and not others; n is the largest count,
