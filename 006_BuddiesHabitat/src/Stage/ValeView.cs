@@ -434,6 +434,6 @@ namespace Buddies.Habitat.Stage
         /// <summary>
         /// Frees the same resources as destruction without destroying this component.
         /// </summary>
-        public void Shutdown() { OnDestroy(); }
+        public void Shutdown() { OnDestroy(); enabled = false; }
     }
 }
