@@ -89,9 +89,9 @@ namespace Buddies.PeldeMex {
             if (x.Kind == GenKind.Wanderer || x.Kind == GenKind.Migrant) { // a leaf by fiat
                 v = new[] { 1.0, 0.0 }; memo[id] = v; return v;
             }
-            // A node that has one parent but not both ends the walk as a fully accounted founder,
+            // A node that has neither parent ends the walk as a fully accounted founder,
             // {0, 0}.
-            if (x.Carrier == null || x.Sire == null) { v = new double[2]; memo[id] = v; return v; }
+            if (x.Carrier == null && x.Sire == null) { v = new double[2]; memo[id] = v; return v; }
             var a = Share(pop, x.Carrier, memo, depth + 1);
             var b = Share(pop, x.Sire,    memo, depth + 1);
             // Each parent passes on half. A migrant parent and a known-founder parent give {0.5,
