@@ -142,7 +142,7 @@ namespace Buddies.Cards
             {
                 // Row 0 always holds four tabs; row 1 holds whatever remains, split across the
                 // full width, so with 9 tabs row 1 has five narrower tabs.
-                int row = i / 4, col = i % 4, rowN = row == 0 ? 4 : Dossier.TABS.Length - 4;
+                int row = i < 4 ? 0 : 1, col = row == 0 ? i : i - 4, rowN = row == 0 ? 4 : Dossier.TABS.Length - 4;
                 float ncw = row == 0 ? cw : (tabsHit.width - (rowN - 1) * gap) / rowN;
                 var tr = new Rect(tabsHit.x + col * (ncw + gap), tabsHit.y + row * (tabH + 6 * s), ncw, tabH);
                 if (tr.yMax < 0 || tr.y > Screen.height) continue; // a row scrolled off-screen is skipped
