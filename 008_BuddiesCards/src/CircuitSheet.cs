@@ -979,6 +979,8 @@ namespace Buddies.Cards
             string gate = _store.TaskClaimable(i, DateTime.Now, out baseline, out all);   // cheap local refusals BEFORE the trip
             if (gate != null) { Play("error"); Toast(gate.ToUpperInvariant(), true); return; }
             if (!NexusReady()) return;
+            ArchiveStore store = _store;   // the archive and the account the server stamps this for
+            if (Nexus.AccountSlot != store.Slot) { Play("error"); Toast("THIS ARCHIVE IS NOT THE SIGNED-IN ACCOUNT'S", true); return; }
             _claiming = true;
             Vector2 from = Jackpot.Here();
             try
@@ -990,7 +992,7 @@ namespace Buddies.Cards
                 // The all-three bonus is a second stamp in the same trip. The result counts as
                 // "already" only if both stamps were already stamped.
                 if (all) { ServerPaid extra = await Nexus.Claim("task", day + ":all", 20); paid = new ServerPaid { Paid = paid.Paid + extra.Paid, Balance = extra.Balance, Already = paid.Already && extra.Already }; }
-                if (_store == null) return;
+                if (_store != store || Nexus.AccountSlot != store.Slot) { Debug.LogWarning("[CIRCUIT] the archive or the account changed while task " + i + " was claimed -- not recorded here"); return; }
                 ClaimResult r = _store.ClaimTask(i, DateTime.Now, paid);
                 if (r.Why == null)
                 {
@@ -1095,13 +1097,15 @@ namespace Buddies.Cards
             string mustNot = _store.CommendationClaimable(c.Id);
             if (mustNot != null) { Play("error"); Toast(mustNot.ToUpperInvariant(), true); return; }
             if (!NexusReady()) return;
+            ArchiveStore store = _store;   // the archive and the account the server stamps this for
+            if (Nexus.AccountSlot != store.Slot) { Play("error"); Toast("THIS ARCHIVE IS NOT THE SIGNED-IN ACCOUNT'S", true); return; }
             _claiming = true;
             Vector2 from = Jackpot.Here();
             try
             {
                 // The ledger kind is the tab name "commend", and the id is the commendation's own.
                 ServerPaid s = await Nexus.Claim(Commend, c.Id, c.Bits);
-                if (_store == null) return;
+                if (_store != store || Nexus.AccountSlot != store.Slot) { Debug.LogWarning("[CIRCUIT] the archive or the account changed while commendation " + c.Id + " was claimed -- not recorded here"); return; }
                 ClaimResult r = _store.ClaimCommendation(c.Id, s);
                 if (r.Why == null)
                 {
@@ -1241,12 +1245,14 @@ namespace Buddies.Cards
             string gate = _store.SortiePreview(NowMs(), FamOf, out d, out id);
             if (gate != null) { Play("error"); Toast(gate.ToUpperInvariant(), true); return; }
             if (!NexusReady()) return;
+            ArchiveStore store = _store;   // the archive and the account the server stamps this for
+            if (Nexus.AccountSlot != store.Slot) { Play("error"); Toast("THIS ARCHIVE IS NOT THE SIGNED-IN ACCOUNT'S", true); return; }
             _claiming = true;
             Vector2 from = Jackpot.Here();
             try
             {
                 ServerPaid paid = await Nexus.Claim(Sortie, id, d.Bits);
-                if (_store == null) return;
+                if (_store != store || Nexus.AccountSlot != store.Slot) { Debug.LogWarning("[CIRCUIT] the archive or the account changed while sortie " + id + " was claimed -- not recorded here"); return; }
                 // d is handed back by the store, so the debrief is restated to match what the
                 // server paid.
                 ClaimResult r = _store.ClaimSortie(NowMs(), FamOf, out d, paid);
