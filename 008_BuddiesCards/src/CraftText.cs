@@ -35,7 +35,7 @@ namespace Buddies.Cards
                     // A spot counts as seen when its score is zero or above and it has a spot
                     // reason above zero. A spot taken by another home (score -2) or one it passed
                     // by (no reason) is left out of the count.
-                    for (int k = 0; k < h.N; k++) if (h.Score[k] >= 0 && h.Why[k] > 0) seen++;
+                    for (int k = 0; k < h.N; k++) if (k < h.Score.Length && k < h.Why.Length && h.Score[k] >= 0 && h.Why[k] > 0) seen++;
                     p.Row("SEEN", seen + " of " + h.N + (h.N == 1 ? " place" : " places")
                         + (h.FromLookout ? " - chosen from a lookout, across the whole vale" : " - round its corner of the vale"));
                     for (int k = 0; k < h.N; k++) p.Row((k + 1).ToString(CultureInfo.InvariantCulture), HuntSpot(h, k, f.FavFam));
