@@ -139,7 +139,7 @@ namespace Buddies.Cards
             if (!Visible) return;
             // The keyboard is polled before it is dropped, so text typed since the last frame
             // reaches _nick and the dirty save below.
-            if (_kb != null) { PollKeyboard(); _kb.active = false; _kb = null; }
+            if (_kb != null) { PollKeyboard(); if (_kb != null) _kb.active = false; _kb = null; }
             if (_nickDirty) Save("nickname", 8);
             Visible = false;
             Guide.Mark("decorate.close");
