@@ -58,17 +58,20 @@ namespace Buddies.Cards
                     // The capsule is made off the main thread.
                     var from = OfflineName();
                     string code = null, bad = null;
-                    await Task.Run(() => GuestMakeCmd(_store, parts, from, ref code, ref bad));
+                    var store = _store;
+                    await Task.Run(() => GuestMakeCmd(store, parts, from, ref code, ref bad));
                     // A missing code counts as failure even without an error text, so the shelf is
                     // never freed without a capsule to hold its parts.
                     if (bad != null || code == null)
                     {
+                        if (_store == null) return;                            // the Market closed meanwhile
                         Play("error"); Toast("NOT SEALED - " + (bad ?? "no capsule").ToUpperInvariant(), true);
                         return;
                     }
                     // THEN free the shelf — the capsule exists; release runs
                     // on the main thread
-                    _store.ReleaseIntoCapsule(parts, code);
+                    store.ReleaseIntoCapsule(parts, code);
+                    if (_store == null) return;                                // the Market closed meanwhile
                     Play("coins"); Haptics.Buzz(14);
                     // A local capsule is keyed by the parts' seed and has no service cap, so the
                     // view gets an empty cap string.
