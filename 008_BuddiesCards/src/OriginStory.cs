@@ -396,6 +396,7 @@ namespace Buddies.Cards
             private readonly bool born, first, founder;
             private readonly string kw, fd, nz, hb;
             private readonly string rs, od;
+            private int nest;
             public Teller(OriginFacts facts)
             {
                 f = facts;
@@ -554,10 +555,9 @@ namespace Buddies.Cards
                             // One missing word drops the whole sentence, so no half-filled line is
                             // ever shown.
                             if (v.Length == 0) return null;                            // we had no word for it
-                            // Only one level of nesting is expected here, such as "{RS}" holding
-                            // "{its}". The recursion would stop on a value that nests itself only
-                            // because Tok returns fixed strings.
-                            if (v.IndexOf('{') >= 0) v = X(v);                         // "{a}" itself holding "{b}"
+                            // Only one level of nesting is filled here, such as "{RS}" holding
+                            // "{its}". A value met inside that nested pass is copied as it stands.
+                            if (v.IndexOf('{') >= 0 && nest == 0) { nest++; try { v = X(v); } finally { nest--; } }   // "{a}" itself holding "{b}"
                             if (v == null) return null;
                             sb.Append(v);
                             i = j;
