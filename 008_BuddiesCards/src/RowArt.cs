@@ -115,6 +115,7 @@ namespace Buddies.Cards
         {
             foreach (var t in _rt.Values) { t.Release(); Object.Destroy(t); }
             _rt.Clear();
+            _lru.Clear();
             _c.Release();
         }
     }
