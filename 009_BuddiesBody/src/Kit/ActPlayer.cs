@@ -277,7 +277,9 @@ namespace Buddies.Body.Kit {
             float p = PhaseOf(r);
             float gain = r.Gain;
             bool mirror = r.Mirror;
+            if (r.Clip.Tracks == null) return;
             foreach (ActTrack track in r.Clip.Tracks) {
+                if (track == null) continue;
                 float v = ActClip.SampleTrack(track, p);
                 int ch = (int)track.Ch;
                 float sign = 1f;
