@@ -509,7 +509,7 @@ namespace Buddies.Body.Kit
                 bool sof = (wf & ON_SOFT) != 0;
                 Note m = N(v, from, spn * F(VoiceSchema.WD_FILL), p,
                     p + (ask && last ? F(VoiceSchema.WD_P1ASK) : F(VoiceSchema.WD_P1)),
-                    p - (ask ? -F(VoiceSchema.WD_RISEASK) : F(VoiceSchema.WD_FALL)),
+                    p - (ask && last ? -F(VoiceSchema.WD_RISEASK) : F(VoiceSchema.WD_FALL)),
                     br * (sof ? F(VoiceSchema.WD_SOFTBR) : 1f), br, F(VoiceSchema.WD_GAIN));
                 m.Click = (wf & ON_HARD) != 0 ? F(VoiceSchema.WD_CLICK) : 0f;
                 m.Scoop = (wf & ON_GLIDE) != 0 ? F(VoiceSchema.WD_SCOOP) : 0f;
