@@ -413,8 +413,8 @@ namespace Buddies.Body.Print
                 var headC = head != null ? toLocal.MultiplyPoint3x4(head.position) : Vector3.zero;
                 var body = fig.Space.Find("root/bodyG/torso");
                 var bodyC = body != null ? toLocal.MultiplyPoint3x4(body.position) : Vector3.zero;
-                var dForward = toLocal.MultiplyVector(fig.HeadG.TransformDirection(Vector3.forward)).normalized;
-                var dUp = toLocal.MultiplyVector(fig.HeadG.TransformDirection(Vector3.down)).normalized;
+                var dForward = toLocal.MultiplyVector(fig.HeadG.TransformDirection(Vector3.back)).normalized;
+                var dUp = toLocal.MultiplyVector(fig.HeadG.TransformDirection(Vector3.up)).normalized;
                 @in.Fur = new PrintFur { fur = tt.fur, dens = tt.furDens, spike = tt.furSpike,
                     droop = tt.furDroop, mane = tt.mane,
                     seed = Fnv.Fnv1a("print:" + seed),
