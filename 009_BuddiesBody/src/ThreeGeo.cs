@@ -181,7 +181,7 @@ public static class ThreeGeo {
 				double u = x / (double)rs, th = u * Math.PI * 2;
 				V.Add(new Vector3((float)(radius * Math.Sin(th)), (float)(centre * sign), (float)(radius * Math.Cos(th))));
 				N.Add(new Vector3(0, sign, 0));
-				U.Add(new Vector2(0.5f, 0.5f));
+				U.Add(new Vector2((float)(Math.Cos(th) * 0.5 + 0.5), (float)(Math.Sin(th) * 0.5 * sign + 0.5)));
 				vi++;
 			}
 			for (int x = 0; x < rs; x++) {
