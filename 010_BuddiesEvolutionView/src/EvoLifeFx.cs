@@ -1745,7 +1745,7 @@ namespace Buddies.Evolution.View {
                 view.Fig.EyeGlowK = 0f;
             }
             if (touch.WasHide && view.R.Sim.Alive) {
-                view.Vanish = 0f;
+                SetHide(view, 0f);
             }
             touch.WasLit = touch.WasEye = touch.WasHide = false;
         }
