@@ -491,7 +491,7 @@ namespace Buddies.Evolution.View.Live
             UnityEngine.Vector3 px = c + new UnityEngine.Vector3(0, 0, lz), nx = c - new UnityEngine.Vector3(0, 0, lz);
             UnityEngine.Vector3 py = c + new UnityEngine.Vector3(0, ly, 0), ny = c - new UnityEngine.Vector3(0, ly, 0);
             UnityEngine.Vector3 pz = c + new UnityEngine.Vector3(lx, 0, 0), nz = c - new UnityEngine.Vector3(lx, 0, 0);
-            UnityEngine.Vector3[] ring = { px, pz, nx, nz };
+            UnityEngine.Vector3[] ring = { px, nz, nx, pz };
             for (int i = 0; i < 4; i++)
             {
                 UnityEngine.Vector3 a = ring[i], bq = ring[(i + 1) % 4];
