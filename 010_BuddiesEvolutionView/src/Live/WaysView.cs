@@ -155,6 +155,8 @@ namespace Buddies.Evolution.View.Live
             int knobs = KnobSig();
             bool knobsMoved = knobs != _knobSig;
             _knobSig = knobs;
+            if (knobsMoved)
+                for (int i = 0; i < MAX; i++) if (_ent[i] != null) _ent[i].Sig = long.MinValue;
 
             for (int i = 0; i < MAX; i++) if (_ent[i] != null) _ent[i].Seen = false;
             int n = Craft.ThingCount(v);
