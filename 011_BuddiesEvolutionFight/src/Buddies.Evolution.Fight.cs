@@ -568,8 +568,15 @@ namespace Buddies.Evolution.Fight
             PuppetBody d = BodyOf(receiver);
             // FULL needs a twin for both bodies. If either twin cannot be made, the run falls back
             // to LIGHT.
+            a.Used = d.Used = StartedCount + 1;
             if (det == FULL && (!EnsureTwin(a) || !EnsureTwin(d)))
                 det = LIGHT;
+            if (!a.Alive || !d.Alive)
+            {
+                det = LIGHT;
+                a = BodyOf(shower);
+                d = BodyOf(receiver);
+            }
             a.Place();
             d.Place();
             a.Fv.Adopt(0, d.Fv, _eye, a.Fv.Home);
