@@ -61,8 +61,8 @@ namespace Buddies.Evolution.Organism
             int[] m = Sanitize(b);
             // A second block that is too short leaves the sanitized first block unmerged.
             if (o == null || o.Length < V_LEN) return m;
-            // The raw memory values are averaged, not the sanitized ones.
-            m[V_MEM] = GeneExpression.Avg(b[V_MEM], o[V_MEM]);
+            // The sanitized first memory value is averaged against the second block's value.
+            m[V_MEM] = GeneExpression.Avg(m[V_MEM], o[V_MEM]);
             return m;
         }
 
