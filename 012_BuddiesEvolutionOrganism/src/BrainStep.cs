@@ -183,7 +183,7 @@ public static double NodeNoiseAt(double t, double salt, int idx)
   h = Rng.ToUint32((int)(h ^ (h >> 13)) * 3266489917.0);
   // Maps a hashed 32-bit value to roughly -1..1 and depends only on tick, salt and index, so it is
   // repeatable.
-  return (int)(h ^ (h >> 16)) / 4294967296.0 * 2 - 1;
+  return (uint)(h ^ (h >> 16)) / 4294967296.0 * 2 - 1;
 }
 
 static void InjectInputs(Sim sim, Brain brain)
