@@ -310,7 +310,7 @@ namespace Buddies.Evolution.Organism
                 if (sim.Alive)
                 {
                     BodyLife B = sim.Body;
-                    if (B.LastDrink == v.Tick) pkey = B.WaterOk ? WaterKey(v, B.WaterX, B.WaterY) : WaterKey(v, w.X, w.Y);
+                    if (B != null && B.LastDrink == v.Tick) pkey = B.WaterOk ? WaterKey(v, B.WaterX, B.WaterY) : WaterKey(v, w.X, w.Y);
                     else if (Ground.WadeAt(v, w.X, w.Y) != 0) pkey = WaterKey(v, w.X, w.Y);
                 }
                 for (int i = 0; i < ib.Inf.Length; i++)
