@@ -252,9 +252,9 @@ namespace Buddies.Evolution.Organism
                 // The neutralising share goes to 1/16 per tick as neut grows well past 8192 titre
                 // units in Q16, and then a flat innate amount comes off.
                 load -= load * neut / (neut + 536870912L) / 16 + innate;
-                // nk / 1024 is integer division, so this killing only acts when nk is the full
-                // 1024.
-                if (load > 0) load -= load * (nk / 1024L * fuelQ / 1024L) / 1024;
+                // NK killing scales with the product of nk and fuelQ, kept in Q10; at full values
+                // it removes 1/1024 of the load.
+                if (load > 0) load -= load * (nk * (long)fuelQ / 1024L) / 1024 / 1024;
                 // The stimulus is presentation scaled by NK and fuel, then by 614/1024, about 0.6.
                 int w = (int)((long)PresentQ(mhc, g.Sig) * nk / 1024 * fuelQ / 1024 * 614 / 1024);
                 if (w > 0 && im.MedUntil > sim.Clocks.Bio) w = w * 3 / 2;
