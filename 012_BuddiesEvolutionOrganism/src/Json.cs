@@ -201,6 +201,7 @@ public static class Json
                 if (ev < 10000000) ev = ev * 10 + (t[i] - '0');
             exp += en ? -ev : ev;                  // huge exponents become inf / 0
         }
+        if (i != t.Length) throw new FormatException("bad number " + t);
         if (digits.IsZero) return neg ? -0.0 : 0.0;
         // |value| is at least 10^(exp+sig-1) and below 10^(exp+sig): far past
         // either end of the double range.
