@@ -95,6 +95,7 @@ namespace Buddies.Evolution.Organism
             if (v.BodyVale) GermJson.ReadVale(raw, v); else v.Germs = null;
             MindWords.ReadVale(raw, v);
             v.LifeScale = Json.ClampInt(raw["lifeScale"], 1, 64);
+            v.Links = null;
             List<object> arr = Json.AsArr(raw["links"]);
             if (arr != null)
             {
@@ -130,6 +131,7 @@ namespace Buddies.Evolution.Organism
                     v.Links.Add(p);
                 }
             }
+            v.Ledger = null;
             JObj lj = Json.AsObj(raw["ledger"]);
             if (lj != null)
             {
