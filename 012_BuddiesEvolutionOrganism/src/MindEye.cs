@@ -1502,7 +1502,7 @@ namespace Buddies.Evolution.Organism {
       for (int i = 0; i < inputs; i++) E.SchX[i] = x[i];
       // The goal's sources are boosted when the prediction strays from the goal and the goal is
       // within the margin of winning. A predicted hurt class is never overridden.
-      if (goal >= 0 && pred >= 0 && pred != goal && pred != 2 && best - goalScore > -P.SchMargin) {
+      if (goal >= 0 && pred >= 0 && pred != goal && pred != 2 && best - goalScore < P.SchMargin) {
         for (int t = 0; t < 12; t++) {
           if (ClassOf(E, t, t < 4 ? t : -1) == goal) E.Boost[t] = (float)P.SchBoost;
         }
