@@ -214,9 +214,9 @@ namespace Buddies.Evolution.Organism {
 
     private static int I(object v) {
         double x = Json.Num(v);
-        if (!Js.IsFinite(x)) return int.MinValue;
+        if (!Js.IsFinite(x)) return 0;
         x = JsNum.MathRound(x);
-        // A non-finite value reads as int.MinValue; finite values round and then saturate to the
+        // A non-finite value reads as 0; finite values round and then saturate to the
         // int range instead of wrapping.
         return x > 2147483647.0 ? int.MaxValue
              : x < -2147483648.0 ? int.MinValue
@@ -564,9 +564,10 @@ namespace Buddies.Evolution.Organism {
             var nw = new float[NW * K];
             if (raw == null || raw.Count == 0) return nw;
             if (raw.Count == NW * K) { for (int i = 0; i < nw.Length; i++) nw[i] = Clamp01F(Json.Num(raw[i])); return nw; }
-            // A table whose length divides by NW and gives at most 32 entries per slot copies
-            // entry c of slot s to s*K + c; entries at index K or above are dropped.
-            if (raw.Count % NW == 0) {
+            // A table whose length divides by NW, is not the 16-slot length 16*K, and gives at
+            // most 32 entries per slot copies entry c of slot s to s*K + c; entries at index K or
+            // above are dropped.
+            if (raw.Count % NW == 0 && raw.Count != 16 * K) {
                 int src = raw.Count / NW;
                 if (src > 0 && src <= 32) {
                     for (int s = 0; s < NW; s++)
