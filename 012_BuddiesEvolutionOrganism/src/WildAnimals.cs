@@ -52,6 +52,7 @@ namespace Buddies.Evolution.Organism
                 if (a.Mode == ATTACHED) { Attached(v, w, a); continue; }
                 if (a.SeedT > 0 && --a.SeedT == 0) DropSeed(v, w, a);
                 Sense(v, w, a, now);
+                if (!a.Alive) continue;
                 // A fleeing animal keeps fleeing until its cooldown runs out; only then does the
                 // brain choose again. Think reads the shared IN buffer that Sense has just filled,
                 // so Sense must run first.
