@@ -304,7 +304,7 @@ namespace Buddies.Evolution.Organism
                     if (taught)
                     {
                         if (lex >= 0) MindWords.OnHeard(v, i, talker, j, listener, heardW, !knownBefore);
-                        if (!knownBefore) { listener.Play.WordsLearned = listener.Play.WordsLearned + 1; if (!listener.Play.DidWord) { listener.Play.DidWord = true; WorldStep.LogLife(listener, "milestone", "learned a word from another buddy"); } }
+                        if (!knownBefore && listener.Play != null) { listener.Play.WordsLearned = listener.Play.WordsLearned + 1; if (!listener.Play.DidWord) { listener.Play.DidWord = true; WorldStep.LogLife(listener, "milestone", "learned a word from another buddy"); } }
                         // Base 0.5 per word heard, plus 1.5 when the listener was the one
                         // addressed, giving 2.0 in total.
                         Friend heardFrom = World2DKin.Bump(listener, talker.GenomeSeed, 0.5 + (p.TalkTo == listener.GenomeSeed ? World2DKin.BOND_ADDRESS : 0.0));
