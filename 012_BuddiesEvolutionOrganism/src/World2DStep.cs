@@ -67,9 +67,9 @@ public static class World2DStep
             else if (!Detour2D(w, grid, me, ux, uy, oldX, oldY, sp)) Separate2D(w, grid, me, sp);
         }
         w.Facing = w.Hx >= 0 ? 1 : -1;
-        // The stimulus strength is scaled so that a full-speed adult step at span 0.02 gives 1.4;
-        // a smaller span or slower stage changes it in proportion through the 0.44 / Span base.
-        BiochemStep.FireStim(sim, 7, 1.4 * (0.44 / w.Span / 0.02), 0);
+        // The stimulus follows the step taken: a step of 0.02 gives 1.4, and a slower stage or a
+        // shorter step gives less in proportion.
+        BiochemStep.FireStim(sim, 7, 1.4 * (sp / 0.02), 0);
     }
 
     private static bool TryStep2D(World w, byte[] grid, int me, double ex, double ey) => TryStep2D(w, grid, me, ex, ey, 0);
