@@ -153,7 +153,7 @@ namespace Buddies.Data
             if (Get(id) != null) { r.Why = "you already hold this buddy"; return r; }
             // A capsule counts as coming back only when it names a soul and that soul is this
             // archive's own; an empty FromSoul never matches, so it always pays the fee.
-            bool back = c.FromSoul.Length > 0 && c.FromSoul == Soul12;
+            bool back = !string.IsNullOrEmpty(c.FromSoul) && c.FromSoul == Soul12;
             int fee = back ? 0 : 10;
             // Room is checked before the fee so a full archive reports its count and capacity even
             // when bits are also short.
@@ -225,10 +225,10 @@ namespace Buddies.Data
             // wait until r.Why has been checked.
             if (r.Why != null) return r;
             if (!back) AddFeat("capsules_in", 1);
-            // This reads c.From.Length when the capsule is not coming back, so a null From would
-            // throw after the redeem has already been committed.
+            // When the capsule is not coming back, a missing or empty From is logged as a
+            // curator.
             Log("[CAPSULE] redeemed " + id.Substring(0, 12) + " " + r.Name + " (" + c.Kind +
-                (back ? ", taken back" : ", from " + (c.From.Length > 0 ? c.From : "a curator")) +
+                (back ? ", taken back" : ", from " + (!string.IsNullOrEmpty(c.From) ? c.From : "a curator")) +
                 ") for " + fee + " bits");
             return r;
         } }
