@@ -23,6 +23,7 @@ namespace Buddies.Data.Circuit
         public Dictionary<string, int> ServerRegistry;  // registry counts sent by the server
         readonly Dictionary<string, int> _reg = new Dictionary<string, int>(StringComparer.Ordinal);
         int _regStamp = -1; // cache stamp built from the owned/doctrine set sizes
+        readonly HashSet<string> _regOwned = new HashSet<string>(StringComparer.Ordinal), _regDocs = new HashSet<string>(StringComparer.Ordinal);
 
         public int Num(string k) => Nums.TryGetValue(k, out var v) ? v : 0;
         /// <summary>
@@ -44,10 +45,15 @@ namespace Buddies.Data.Circuit
             // A server count for the kind is returned as is and is never cached or checked against
             // Owned.
             if (ServerRegistry != null && ServerRegistry.TryGetValue(kind ?? "", out int sr)) return sr;
-            // The stamp changes when either set's size changes. It misses a swap that leaves both
-            // sizes the same, and it can collide once EarnedDoctrines reaches 1000.
+            // The stamp changes when either set's size changes, and the cache is also cleared
+            // when either set's contents differ from the snapshot taken at the last clear.
             int stamp = Owned.Count * 1000 + EarnedDoctrines.Count;
-            if (stamp != _regStamp) { _reg.Clear(); _regStamp = stamp; }
+            if (stamp != _regStamp || !_regOwned.SetEquals(Owned) || !_regDocs.SetEquals(EarnedDoctrines))
+            {
+                _reg.Clear(); _regStamp = stamp;
+                _regOwned.Clear(); _regOwned.UnionWith(Owned);
+                _regDocs.Clear(); _regDocs.UnionWith(EarnedDoctrines);
+            }
             if (_reg.TryGetValue(kind ?? "", out int have)) return have;
             have = 0;
             // Hidden catalog items are never counted, even when owned.
