@@ -150,6 +150,7 @@ namespace Buddies.Data
             if (progress != null) { progress(0, rep.Total, "backup written"); }
 
             Dictionary<string, string> batch = null;          // current batch read's reasons map
+            int batchEnd = 0;                                 // first index past the current batch
             // `limit` counts rows handled in this run, so a limited run leaves the rest pending
             // for a later one.
             for (int i = 0; i < pending.Count && rep.Done < limit; i++)
@@ -159,10 +160,11 @@ namespace Buddies.Data
                 if (online && row != null)
                 {
                     // Ids are sent in pending order, in chunks of Batch rows.
-                    if (i % Batch == 0 || batch == null)
+                    if (i >= batchEnd || batch == null)
                     {
                         var chunk = new List<string>(Batch);
                         for (int k = i; k < pending.Count && chunk.Count < Batch; k++) { chunk.Add(pending[k]); }
+                        batchEnd = i + chunk.Count;
                         try { batch = Server(store, chunk); }
                         catch (SuccessionWait w) { rep.Waiting = true; rep.WaitWhy = w.Message; break; }
                         if (batch == null) { rep.Waiting = true; rep.WaitWhy = "the server gave no answer"; break; }
