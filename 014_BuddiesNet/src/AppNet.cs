@@ -346,6 +346,7 @@ namespace Buddies.Net
             if (_m == null || !_m.Write(box, name, data)) { _error = _m != null ? _m.Error : "the cable is not open"; return false; }
             // The key is box/name, and a repeated write of the same file is staged only once.
             if (!_push.Contains(box + "/" + name)) _push.Add(box + "/" + name);
+            _del.Remove(box + "/" + name);
             return true;
         }
         public bool Delete(string box, string name)
@@ -354,6 +355,7 @@ namespace Buddies.Net
             string key = box + "/" + name;
             // Each key is queued for deletion at most once.
             if (_pulled.Contains(key) && !_del.Contains(key)) _del.Add(key);
+            _push.Remove(key);
             return true;
         }
     }
