@@ -1931,6 +1931,7 @@ namespace Buddies.Lab
         {
             SpeciesOn = false;
             _spCapture = false;
+            SpeciesSolidShow(null);
             if (_spAura != null) { _spAura.Destroy(); _spAura = null; }
             if (_spFig != null) { _spFig.Dispose(); _spFig = null; }
             SpeciesShowStage();
