@@ -203,6 +203,8 @@ namespace Buddies.Lab
                 }
             }
 
+            // Hand the global look state back to the live 3D view.
+            BuddyLook.SetLights(b.Stage.Night, true, b.Tune.shade);
             LabFont.Draw(px, W, H, M, 12, "A.R.C.H.I.V.E. STYLE LAB  -  JUDGE SHEET", TEAL, 3);
             string bakedLine = bst.Ok ? "BAKED: '" + bst.Name + "'  md5 " + bst.Entry.md5
                 : bst.Problem != null ? "BAKED: PROBLEM (" + bst.Problem + ") -> the code defaults"
