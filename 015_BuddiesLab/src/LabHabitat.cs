@@ -870,7 +870,7 @@ namespace Buddies.Lab
             // Every cache keyed on a version is reset, because the new document's versions can
             // overlap the old one's.
             _builtVersion = -1; _changedAt = -1;
-            _gridVersion = -1; _overlayKey = int.MinValue;
+            _gridVersion = -1; _overlayKey = int.MinValue; _lookVersion = -1; _noteEdit = null;
             // A verdict from the previous vale must never let this one publish.
             _check = null;                                 // a verdict belongs to the vale that earned it
             // A vale with no world block keeps the slider where it was.
@@ -1651,6 +1651,7 @@ namespace Buddies.Lab
         const float LW = 132f;
         int _cat;
         string _noteEdit;
+        int _noteFor = -1;
         string _prefabName = "";
         string _bookmarkName = "";
 
@@ -1719,7 +1720,7 @@ namespace Buddies.Lab
                     GUILayout.Label(new GUIContent("note", "a note for this piece (kept in the file, <= 200 characters)"), LabStyle.Label, GUILayout.Width(LW));
                     // The note field holds its own draft until SET, and is then cleared so it
                     // re-reads the piece.
-                    if (_noteEdit == null) _noteEdit = p.Note ?? "";
+                    if (_noteEdit == null || _noteFor != _doc.Primary) { _noteEdit = p.Note ?? ""; _noteFor = _doc.Primary; }
                     _noteEdit = GUILayout.TextField(_noteEdit, 200, LabStyle.Field);
                     if (GUILayout.Button("SET", LabStyle.Btn, GUILayout.Width(44))) { CloseBrackets(); _doc.SetNote(_noteEdit); _noteEdit = null; _app.Say(_doc.LastOp, false); }
                     GUILayout.EndHorizontal();
