@@ -1911,6 +1911,8 @@ namespace Buddies.Lab
                 if (GUILayout.Button(new GUIContent("^", "act earlier"), LabStyle.BtnTiny, GUILayout.Width(22f), GUILayout.Height(22f)))
                 {
                     Take(LabTextOps.WithSwapMoved(_work, i, -1), "the swap '" + s.Find + "' acts earlier");
+                    if (_scrEditing == i) _scrEditing = i - 1;
+                    else if (_scrEditing == i - 1) _scrEditing = i;
                     // GUI.enabled is restored right after the click, so later rows draw enabled in
                     // this same event.
                     GUI.enabled = true;
@@ -1920,6 +1922,8 @@ namespace Buddies.Lab
                 if (GUILayout.Button(new GUIContent("v", "act later"), LabStyle.BtnTiny, GUILayout.Width(22f), GUILayout.Height(22f)))
                 {
                     Take(LabTextOps.WithSwapMoved(_work, i, +1), "the swap '" + s.Find + "' acts later");
+                    if (_scrEditing == i) _scrEditing = i + 1;
+                    else if (_scrEditing == i + 1) _scrEditing = i;
                     GUI.enabled = true;
                     LabGui.Relayout();
                 }
@@ -2559,6 +2563,7 @@ namespace Buddies.Lab
             // These are cleared so each editor reloads from the replaced draft. Any old FIND no
             // longer matches, so its hits are dropped.
             _scrLoaded = null;         // the open editors re-read the draft
+            _scrEditing = -1;
             _cxLoaded = null;
             _tuLoaded = null;
             _hits = null;
