@@ -283,6 +283,19 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ALargePolygonFillsABatchThatIsNearlyFull()
+        {
+            var c = new Canvas2D { Msaa = 1 };
+            Assert.True(c.Begin(200, 100, 400, 200, Color.black));
+            for (int i = 0; i < 19866; i++) c.Triangle(0, 0, Color.white, 1, 0, Color.white, 0, 1, Color.white);
+            var ring = new Vector2[200];
+            for (int i = 0; i < ring.Length; i++) ring[i] = new Vector2(100 + 40 * Mathf.Cos(i * 0.0314f), 50 + 40 * Mathf.Sin(i * 0.0314f));
+            c.FillPoly(ring, ring.Length, Color.white);
+            c.End();
+            c.Release();
+        }
+
+        [Fact]
         public void TheMarketPaintsAnItemAndAVale()
         {
             int w, h;
