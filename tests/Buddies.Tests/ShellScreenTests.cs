@@ -121,6 +121,26 @@ namespace Buddies.Tests
             Assert.True(Frames(() => SceneManager.GetActiveScene().name == "Habitat", 60), "the vale did not open");
         }
 
+        /// <summary>A phone pairing with the home: the link sheet that opened for its glyphs stays closed
+        /// once the user closes it.</summary>
+        [Fact]
+        public void TheLinkSheetClosedWhileAPhonePairsStaysClosed()
+        {
+            using (var st = new ArchiveStore(Path.Combine(_dir, "phone"), "offline"))
+            {
+                var phone = new HomeDriver(st, false, Path.Combine(_dir, "phone-box"), "");   // first: the home's driver is the server's
+                Host.Boot(typeof(HomeShell).Assembly, "Archive");
+                phone.BeginPairing();
+                phone.UseHost(new HomeFound { Host = "127.0.0.1", Port = HomeWire.Port });
+                Assert.True(Loaded(() => { phone.RoadNow(); return Drawn("NOT THE SAME"); }), "the glyphs never came up");
+                Click("CLOSE");
+                Host.Frame();
+                Assert.False(Drawn("NOT THE SAME"));
+                phone.AnswerGlyphs(false);                   // the pairing ends, for the next home
+                Assert.True(Loaded(() => { phone.RoadNow(); return !phone.PairingOpen && !phone.Pairing.OwesNo; }));
+            }
+        }
+
         /// <summary>The booted home, past the guide of a first start, on its SETTINGS page.</summary>
         static void OpenSettings()
         {
