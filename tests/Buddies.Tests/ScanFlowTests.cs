@@ -85,6 +85,23 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ASpentPartSurgesAMeasurePhaseOnce()
+        {
+            var go = new GameObject("stage");
+            _made.Add(go);
+            var stage = go.AddComponent<StageRenderer>();
+            stage.Init(1280, 720);
+            var rnd = new System.Random(3);
+            var plan = SequenceBuilder.Build(new Senses().Mask, () => (float)rnd.NextDouble(), Finale.Compile);
+            var r = new Ritual(new Senses(), stage, plan, SeedMint.Soul("curator"), "SCAN_1700000000000_0_000000", 7) { Autopilot = true };
+            r.Begin();
+            Until(r, () => r.Cur != null && r.Cur.Key == "tch_swipe");   // a measure phase, parts locked before it
+            Assert.NotNull(r.SpendPart(0, null));
+            for (int i = 0; i < 6; i++) r.Update(1f / 60f);
+            Assert.InRange(r.Progress, 0.15f, 0.2f);                     // one 15% surge, not 15% a frame
+        }
+
+        [Fact]
         public void SoundServicesSynthesiseClips()
         {
             foreach (string name in SfxSynth.Names)
