@@ -175,7 +175,7 @@ namespace Buddies.Habitat.Stage {
             // BuildAtmosEnv, where cheap means !parity.
             bool cheap = Fx.parity;
             var t = ValePaint.ToTexture(_E != null
-                ? ValePaint.SkyTextureEnv(_seed, _stops[i].Sky ?? _E.Sky, cheap)
+                ? ValePaint.SkyTextureEnv(_seed, _stops[i].Sky ?? _E.Sky ?? new SkyEnv(), cheap)
                 : ValePaint.SkyTexture(_seed, _stops[i].Src, cheap), true, false, "vale-sky-" + StopNames[i]);
             _owned.Add(t);
             return _skyTex[i] = t;
