@@ -414,14 +414,14 @@ namespace Buddies.Evolution.View.Live
                     int o = a.Recipe;
                     // For sit and push, Recipe holds a resident index. When it is out of range,
                     // the gaze falls back to the act point.
-                    var f = o >= 0 && o < vs.Residents.Count ? vs.Residents[o] : null;
+                    var f = o >= 0 && vs != null && o < vs.Residents.Count ? vs.Residents[o] : null;
                     if (f != null && f.World != null) Gaze(f.World.X, f.World.Y, 1.7); else Gaze(a.X, a.Y, 1.7);
                     break;
                 }
                 case CraftAct.PUSH:
                 {
                     int o = a.Recipe;
-                    var f = o >= 0 && o < vs.Residents.Count ? vs.Residents[o] : null;
+                    var f = o >= 0 && vs != null && o < vs.Residents.Count ? vs.Residents[o] : null;
                     if (f != null && f.World != null) Gaze(f.World.X, f.World.Y, 1.3); else Gaze(a.X, a.Y, 1.3);
                     break;
                 }
