@@ -2525,7 +2525,7 @@ namespace Buddies.Evolution.View.Stage
                 for (int i = 0; i < 3; i++)
                 {
                     var sky = _stops[i].Sky ?? _E.Sky;
-                    stars[i] = sky.Stars ?? new StarsEnv();
+                    stars[i] = sky?.Stars ?? new StarsEnv();
                     n = Math.Max(n, stars[i].Count);
                     stopBright[i] = (float)stars[i].Brightness;
                 }
@@ -2753,7 +2753,7 @@ namespace Buddies.Evolution.View.Stage
                 if (same) return _skyTex[i] = _skyTex[c];
             }
             bool parity = Fx.parity;
-            var tex = ValePaint.ToTexture(_E != null ? ValePaint.SkyTextureEnv(_seed, _stops[i].Sky ?? _E.Sky, parity)
+            var tex = ValePaint.ToTexture(_E != null ? ValePaint.SkyTextureEnv(_seed, _stops[i].Sky ?? _E.Sky ?? new SkyEnv(), parity)
                                                      : ValePaint.SkyTexture(_seed, _stops[i].Src, parity),
                                           true, false, "vale-sky-" + StopNames[i]);
             _owned.Add(tex);
