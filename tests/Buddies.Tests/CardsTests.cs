@@ -216,6 +216,20 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AnExpandedCardHoldsItsNineTabsInTwoRows()
+        {
+            var ids = Seed(1);
+            SysSheet.CardFlip = false;
+            CardView.TabMem = 0;
+            OpenCard(ids, ids[0]);
+            Deck().OnButton(CardPainter.BTN_EXPAND);
+            Frames(2);
+            GUIText history = GUIRecord.LastFrame.First(x => x.Text == "HISTORY"), family = GUIRecord.LastFrame.First(x => x.Text == "FAMILY");
+            Assert.Equal(history.ScreenRect.y, family.ScreenRect.y, 1);
+            Assert.True(family.ScreenRect.x > history.ScreenRect.x);
+        }
+
+        [Fact]
         public void ManageExtractsAfterASecondTapAndSellingWaitsForSignIn()
         {
             var ids = Seed(3);
