@@ -193,8 +193,8 @@ public static class EvoPrintCapture {
         // The torso transform is used as the body centre unless the body is printable or the torso
         // is missing.
         var Bd = inv.MultiplyPoint3x4(b != null && !fig.PrintableBody ? b.position : fig.BodyG.position);
-        var fDir = inv.MultiplyVector(fig.HeadG.TransformDirection(Vector3.forward)).normalized;
-        var uDir = inv.MultiplyVector(fig.HeadG.TransformDirection(Vector3.down)).normalized;
+        var fDir = inv.MultiplyVector(fig.HeadG.TransformDirection(Vector3.back)).normalized;
+        var uDir = inv.MultiplyVector(fig.HeadG.TransformDirection(Vector3.up)).normalized;
         inp.Fur = new PrintFur { fur = k.fur, dens = k.furDens, spike = k.furSpike, droop = k.furDroop,
             mane = k.mane, seed = Fnv.Fnv1a("print:" + inp.Seed),
             HeadC = new V3(H.x, H.y, H.z), BodyC = new V3(Bd.x, Bd.y, Bd.z),
