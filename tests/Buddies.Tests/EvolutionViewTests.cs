@@ -234,6 +234,7 @@ namespace Buddies.Tests
                 for (int i = 0; i < v.Residents.Count; i++)
                     views.Add(new Buddies.Habitat.Live.ResidentView(run.Add(v.Residents[i], "r" + i), i, kit, new BuddyTuneFile(), root));
                 var fx = new EvoLifeFx(root, views, i => v.Residents[i].GenomeSeed);
+                Vector3 at = views[2].Anchor.localPosition;
                 fx.Link(0, 1, 0.5f);
                 fx.Compile(0, 0.3f, "");
                 fx.FirstExecution(2, v.Residents[2].GenomeSeed, 0.2f);
@@ -245,6 +246,7 @@ namespace Buddies.Tests
                 Assert.Null(fx.Problem);
                 fx.Clear();
                 Assert.Equal(0, fx.Active);
+                Assert.True((views[2].Anchor.localPosition - at).magnitude < 1e-4f);   // the hidden one stands up again
                 fx.Dispose();
                 UnityEngine.Object.DestroyImmediate(cam.gameObject);
             }
