@@ -97,6 +97,15 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void TheBrainsNoiseIsCentredOnZero()
+        {
+            Sim s = FormFounder(XY);
+            double sum = 0;
+            for (int i = 0; i < 1000; i++) sum += BrainStep.NodeNoise(s, i);
+            Assert.InRange(sum / 1000, -0.1, 0.1);
+        }
+
+        [Fact]
         public void LookTraitsFollowTheSeed()
         {
             Dictionary<string, object> a = TraitsFor.Compute(XY).ToDictionary(), b = TraitsFor.Compute(XY).ToDictionary();
