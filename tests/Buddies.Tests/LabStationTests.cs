@@ -262,6 +262,22 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void ASwapMovedInItsEditorIsTheOneItsRemoveTakes()
+        {
+            string file = Path.Combine(_root, "two.json");
+            File.WriteAllText(file, "{\"kind\": \"text\", \"swaps\": [{\"find\": \"Archive\", \"with\": \"Vault\"}, {\"find\": \"buddy\", \"with\": \"pal\"}]}");
+            Click("TEXT");
+            Assert.True(_app.Text.Bench.BenchOpenPath(file, out string msg), msg);
+            _app.Text.TourPane(0);                     // THE SCREENS, with the swap list
+            Host.Frame();
+            Click("EDIT");                             // the last row: buddy -> pal
+            Click("^");                                // it acts first now
+            Click("REMOVE THIS SWAP");
+            Assert.NotNull(GUIRecord.Find("'Archive'  ->  'Vault'"));
+            Assert.Null(GUIRecord.Find("'buddy'  ->  'pal'"));
+        }
+
+        [Fact]
         public void ThePickerDeletesOneSavedLookAndOpensAnother()
         {
             IBench bench = _app.BuddyBench;
