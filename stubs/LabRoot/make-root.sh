@@ -3,7 +3,7 @@
 # out as that project is -- Assets/_Project/... and Assets/StreamingAssets -- holding this repository's
 # game files the lab reads and bakes into: the preset pins (009), the deed catalogue (013), the codex
 # (008), the induction script and the shell's BuildTag (002), StreamingAssets (the vale and kit files),
-# and each part's code (0NN_BuddiesX/src as Assets/_Project/X/src, the lab's own under Lab).
+# and each part's code (Buddies.X/src as Assets/_Project/X/src, the lab's own under Lab).
 # They are copied, so the lab's bakes and publishes stay in DIR; with --link they are links, and a bake
 # changes this repository's game files as it changes the game's. Point the lab at DIR with
 # BUDDIES_LAB_ROOT=DIR (or run the player with --data DIR: the lab finds Assets/_Project above its data
@@ -16,12 +16,12 @@ put() {  # put SRC DST: copy (or link) one file or folder of the repository into
   if [ "$mode" = "--link" ]; then ln -sfn "$repo/$1" "$dir/$2"; else rm -rf "$dir/$2"; cp -r "$repo/$1" "$dir/$2"; fi
 }
 p=Assets/_Project
-put 009_BuddiesBody/Resources/Presets "$p/Presets/Resources/Presets"
-put 013_BuddiesData/Resources/Vale "$p/Presets/Resources/Vale"
-put 008_BuddiesCards/Resources "$p/Cards/Codex/Resources"
-put 002_BuddiesShell/Resources "$p/Shell/Induction/Resources"
-put 002_BuddiesShell/src/BootWelcome.cs "$p/Shell/BuildTag.cs"
+put Buddies.Body/Resources/Presets "$p/Presets/Resources/Presets"
+put Buddies.Data/Resources/Vale "$p/Presets/Resources/Vale"
+put Buddies.Cards/Resources "$p/Cards/Codex/Resources"
+put Buddies.Shell/Resources "$p/Shell/Induction/Resources"
+put Buddies.Shell/src/BootWelcome.cs "$p/Shell/BuildTag.cs"
 put StreamingAssets Assets/StreamingAssets
-for part in "$repo"/0*_Buddies*/src; do part=$(basename "$(dirname "$part")"); put "$part/src" "$p/${part#*_Buddies}/src"; done
+for part in "$repo"/Buddies.*/src; do part=$(basename "$(dirname "$part")"); x=${part#Buddies.}; put "$part/src" "$p/${x//./}/src"; done
 mkdir -p "$dir/$p/Audio/Resources"
 echo "the Style Lab's root: $dir"

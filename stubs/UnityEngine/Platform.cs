@@ -229,7 +229,7 @@ namespace UnityEngine
         {
             var root = Application.ProjectRoot;
             if (!Directory.Exists(root)) yield break;
-            foreach (var d in Directory.GetDirectories(root, "0*").OrderBy(x => x))
+            foreach (var d in Directory.GetDirectories(root, "Buddies.*").OrderBy(x => x))
             {
                 var r = Path.Combine(d, "Resources");
                 if (Directory.Exists(r)) yield return r;

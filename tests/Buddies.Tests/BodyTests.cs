@@ -292,7 +292,7 @@ namespace Buddies.Tests
         public void PresetStoreChecksAPresetAgainstTheManifest()
         {
             string root = Path.Combine(Path.GetTempPath(), "buddies-presets-" + Guid.NewGuid().ToString("N"));
-            string dir = Path.Combine(root, "009_BuddiesBody", "Resources", "Presets");
+            string dir = Path.Combine(root, "Buddies.Body", "Resources", "Presets");
             Directory.CreateDirectory(dir);
             string before = Application.ProjectRoot;
             byte[] voice = Encoding.UTF8.GetBytes(VoiceTune.Defaults().ToJson("calm"));

@@ -141,7 +141,7 @@ namespace Buddies.Tests
             string project = Path.Combine(_root, "Assets", "_Project");
             string codex = TextSources.CodexDir(project);
             Directory.CreateDirectory(codex);
-            foreach (string f in Directory.GetFiles(Path.Combine(Repo, "008_BuddiesCards", "Resources", "Codex")))
+            foreach (string f in Directory.GetFiles(Path.Combine(Repo, "Buddies.Cards", "Resources", "Codex")))
                 File.Copy(f, Path.Combine(codex, Path.GetFileName(f)));
             TextSources src = TextSources.Read(project);
             var p = new TextPreset();
