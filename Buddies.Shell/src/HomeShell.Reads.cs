@@ -445,8 +445,8 @@ namespace Buddies.Shell
             // _livesIn and _deedNames are rebuilt from scratch here; AssignWhere depends on both.
             _livesIn.Clear();
             _deedNames.Clear();
-            List<Tile>[] sellenor = new List<Tile>[4];
-            for (int g = 0; g < 4; g++) sellenor[g] = new List<Tile>();
+            List<Tile>[] groups = new List<Tile>[4];
+            for (int g = 0; g < 4; g++) groups[g] = new List<Tile>();
             long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
             foreach (string id in ids)
@@ -508,11 +508,11 @@ namespace Buddies.Shell
                 t.NameW = -1f;
                 // sort: this pass's deed first, then founded with residents, then founded but empty, then not founded
                 int group = id == _deedId ? 0 : (!t.Founded ? 3 : (n > 0 ? 1 : 2));
-                sellenor[group].Add(t);
+                groups[group].Add(t);
 
                 MarketArt.Want(0, t.Key, t.Tint, null);
             }
-            for (int g = 0; g < 4; g++) _tiles.AddRange(sellenor[g]);
+            for (int g = 0; g < 4; g++) _tiles.AddRange(groups[g]);
             foreach (Tile dead in keep.Values) if (dead.Thumb != null) Destroy(dead.Thumb);
         }
 
