@@ -232,10 +232,10 @@ namespace Buddies.UI {
             // A pick is applied only when it is a real index that differs from the current one, so
             // an off-screen row writes nothing.
             if (irow != cur && irow >= 0) { UIKit.SetTextScale(UIKit.TextSizes[irow]); Version++; Guide.Mark("sys.set", "textsize"); }
-            int vlvl = Choice(ref y, rw, rowH, "CARD VIEW", DeckView ? "cards in a stack" : "one card at a time", OPT_DECK, DeckView ? 0 : 1);
-            if (vlvl >= 0 && (vlvl == 0) != DeckView) { DeckView = vlvl == 0; Guide.Mark("sys.set", "cardview"); }
-            int mincy = Choice(ref y, rw, rowH, "CARD MOTION", CardMotion ? "cards tilt and shine as you move" : "cards stay calm and still", OPT_MOTION, CardMotion ? 0 : 1);
-            if (mincy >= 0 && (mincy == 0) != CardMotion) { CardMotion = mincy == 0; Guide.Mark("sys.set", "cardmotion"); }
+            int deck = Choice(ref y, rw, rowH, "CARD VIEW", DeckView ? "cards in a stack" : "one card at a time", OPT_DECK, DeckView ? 0 : 1);
+            if (deck >= 0 && (deck == 0) != DeckView) { DeckView = deck == 0; Guide.Mark("sys.set", "cardview"); }
+            int motion = Choice(ref y, rw, rowH, "CARD MOTION", CardMotion ? "cards tilt and shine as you move" : "cards stay calm and still", OPT_MOTION, CardMotion ? 0 : 1);
+            if (motion >= 0 && (motion == 0) != CardMotion) { CardMotion = motion == 0; Guide.Mark("sys.set", "cardmotion"); }
             // THE CARE - HALO circles the buddy, DOCK is one row of buttons, CLASSIC is the familiar card
             int care = Choice(ref y, rw, rowH, "THE CARE", CARE_NOTES[CareStyle], OPT_CARE, CareStyle, "sys.row.care");
             if (care >= 0 && care != CareStyle) { CareStyle = care; Guide.Mark("sys.set", "care"); }
