@@ -4,7 +4,6 @@ using System.IO;
 using Buddies.Core;
 using Buddies.Data;
 using UnityEngine;
-using COA = UnityEngine.RuntimeInitializeOnLoadMethodAttribute;
 using Debug = UnityEngine.Debug;
 
 namespace Buddies.Shell
@@ -44,7 +43,7 @@ namespace Buddies.Shell
         /// go beside the app, when that is the truth.</summary>
         public static string SaveNote { get; private set; }
 
-        [COA(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
         static void Boot()
         {
             SaveNote = "";
