@@ -1,6 +1,5 @@
 using System;
 using Buddies.UI.Kit;
-using UiRect = UnityEngine.Rect;
 using UnityEngine;
 
 namespace Buddies.UI {
@@ -72,7 +71,7 @@ namespace Buddies.UI {
       return canvasTop + 76f * s;
     }
     //Card rectangle in GUI (top-origin) coordinates; empty unless laid out within the last two frames.
-    public static UiRect Area { get { return Time.frameCount - _areaFrame <= 2 ? _area : default(UiRect); } }
+    public static Rect Area { get { return Time.frameCount - _areaFrame <= 2 ? _area : default(Rect); } }
     public static bool Over(Vector2 guiPos) { var r = Area; return r.width > 0f && r.Contains(guiPos); } //zero-size rect must not match the origin point
     public static bool OverInput(Vector2 inputPos) { return Over(new Vector2(inputPos.x, Screen.height - inputPos.y)); } //input space (y upward) to GUI space
     public static float Bottom { get { var r = Area; return r.width > 0f ? r.yMax : 0f; } } //0 = no card shown
@@ -130,23 +129,23 @@ namespace Buddies.UI {
       if (_showCard) {
         // _w, _hCard and similar values are in scaled pixels. OnScreen then keeps the placed
         // rectangle at least 24x12 and fully on the screen.
-        _card = OnScreen(UiLayout.Place(UiSchema.BootPillLine, new UiRect(Mathf.Round(cx - _w * 0.5f), Mathf.Round(topY), _w, _hCard), UiAnchor.Top));
+        _card = OnScreen(UiLayout.Place(UiSchema.BootPillLine, new Rect(Mathf.Round(cx - _w * 0.5f), Mathf.Round(topY), _w, _hCard), UiAnchor.Top));
         float y0 = _card.yMax - PAD * s - KEY_H * s;
-        _close = new UiRect(_card.xMax - PAD * s - KEY_W * s, y0, KEY_W * s, KEY_H * s);
+        _close = new Rect(_card.xMax - PAD * s - KEY_W * s, y0, KEY_W * s, KEY_H * s);
         // "CLOSE ALL" only appears from three notices up. A zero-width rectangle means there is no
         // such button.
-        _all = _count >= 3 ? new UiRect(_close.x - 8f * s - ALL_W * s, y0, ALL_W * s, KEY_H * s) : default(UiRect);
+        _all = _count >= 3 ? new Rect(_close.x - 8f * s - ALL_W * s, y0, ALL_W * s, KEY_H * s) : default(Rect);
         // Only the notice card counts for Area, Over and Bottom, so the preview and the chip don't
         // block map clicks.
         _area = _card; _areaFrame = Time.frameCount;
       }
       if (_showPresetFull) {
         //Same x/w/top as the notice card.
-        _presetCard = OnScreen(UiLayout.Place(UiSchema.BootPillLine, new UiRect(Mathf.Round(cx - _w * 0.5f), Mathf.Round(topY), _w, _hPreset), UiAnchor.Top));
+        _presetCard = OnScreen(UiLayout.Place(UiSchema.BootPillLine, new Rect(Mathf.Round(cx - _w * 0.5f), Mathf.Round(topY), _w, _hPreset), UiAnchor.Top));
       }
       if (_showChip) {
         float configuredRight = Screen.safeArea.xMax;
-        _chip = OnScreen(UiLayout.Place(UiSchema.BootPillChip, new UiRect(configuredRight - _wChip - 6f * s, Screen.height * 0.33f, _wChip, _hChip), UiAnchor.Right));
+        _chip = OnScreen(UiLayout.Place(UiSchema.BootPillChip, new Rect(configuredRight - _wChip - 6f * s, Screen.height * 0.33f, _wChip, _hChip), UiAnchor.Right));
       }
     }
 
@@ -177,9 +176,9 @@ namespace Buddies.UI {
       _wChip = chipSize.x + 20f * s; _hChip = Mathf.Max(28f * s, chipSize.y + 10f * s);
     }
 
-    private static UiRect OnScreen(UiRect r) {
+    private static Rect OnScreen(Rect r) {
       float w = Mathf.Clamp(r.width, 24f, Screen.width), h = Mathf.Clamp(r.height, 12f, Screen.height);
-      return new UiRect(Mathf.Clamp(r.x, 0f, Screen.width - w), Mathf.Clamp(r.y, 0f, Screen.height - h), w, h);
+      return new Rect(Mathf.Clamp(r.x, 0f, Screen.width - w), Mathf.Clamp(r.y, 0f, Screen.height - h), w, h);
     }
 
     private static void Input(Event e) {
@@ -226,27 +225,27 @@ namespace Buddies.UI {
       if (_showCard) {
         Color accent = _problem ? Plain.BAD : Plain.INFO;
         var saveG = GUI.color; GUI.color = new Color(P.Deep.r, P.Deep.g, P.Deep.b, 1f);
-        GUI.DrawTexture(new UiRect(_card.x + 4f * s, _card.y + 4f * s, _card.width - 8f * s, _card.height - 8f * s), Texture2D.whiteTexture);
+        GUI.DrawTexture(new Rect(_card.x + 4f * s, _card.y + 4f * s, _card.width - 8f * s, _card.height - 8f * s), Texture2D.whiteTexture);
         GUI.color = saveG;
         UIKit.DrawPanel(_card, new Color(P.Surface.r, P.Surface.g, P.Surface.b, 0.97f), accent, 12f, 2.5f, 7f, 3f);
         float pad = PAD * s, x = _card.x + pad, w = _card.width - pad * 2f;
         float y = _card.y + pad;
-        var dot = new UiRect(x, y + _hTitle * 0.5f - 4f * s, 8f * s, 8f * s);
+        var dot = new Rect(x, y + _hTitle * 0.5f - 4f * s, 8f * s, 8f * s);
         var saveC = GUI.color; GUI.color = accent;
         GUI.DrawTexture(dot, UIKit.Disc(Color.white, Color.white, 0.09f)); GUI.color = saveC;
         float groupW = _wWhen + (_of != null ? _wOf + 12f * s : 0f);
         _stTitle.normal.textColor = accent;
-        UIKit.LabelRaw(new UiRect(x + pad, y, Mathf.Max(10f, w - pad - groupW - 8f * s), _hTitle), _title, _stTitle);
-        _stMeta.normal.textColor = P.Dim; UIKit.LabelRaw(new UiRect(x + w - _wWhen, y, _wWhen, _hTitle), _when, _stMeta);
-        if (_of != null) { _stMeta.normal.textColor = Plain.OKAY; UIKit.LabelRaw(new UiRect(x + w - _wWhen - 12f * s - _wOf, y, _wOf, _hTitle), _of, _stMeta); }
+        UIKit.LabelRaw(new Rect(x + pad, y, Mathf.Max(10f, w - pad - groupW - 8f * s), _hTitle), _title, _stTitle);
+        _stMeta.normal.textColor = P.Dim; UIKit.LabelRaw(new Rect(x + w - _wWhen, y, _wWhen, _hTitle), _when, _stMeta);
+        if (_of != null) { _stMeta.normal.textColor = Plain.OKAY; UIKit.LabelRaw(new Rect(x + w - _wWhen - 12f * s - _wOf, y, _wOf, _hTitle), _of, _stMeta); }
         y += _hTitle + 6f * s;
         // This is the room left for the body above the buttons after the detail line is reserved.
         // The body still gets at least one title line of height.
         float bodyLimit = _close.y - 12f * s - y - (_hDetail > 0f ? 4f * s + _hDetail : 0f);
         _stBody.normal.textColor = P.Ink;
-        UIKit.LabelRaw(new UiRect(x, y, w, Mathf.Max(_hTitle, Mathf.Min(_hBody, bodyLimit))), _body, _stBody);
+        UIKit.LabelRaw(new Rect(x, y, w, Mathf.Max(_hTitle, Mathf.Min(_hBody, bodyLimit))), _body, _stBody);
         y += Mathf.Min(_hBody, Mathf.Max(_hTitle, bodyLimit));
-        if (_hDetail > 0f) { _stDetail.normal.textColor = P.Dim; UIKit.LabelRaw(new UiRect(x, y + 4f * s, w, _hDetail), _detail, _stDetail); }
+        if (_hDetail > 0f) { _stDetail.normal.textColor = P.Dim; UIKit.LabelRaw(new Rect(x, y + 4f * s, w, _hDetail), _detail, _stDetail); }
         if (_all.width > 0f) UIKit.FitButton(_all, "CLOSE ALL", UIKit.Btn);
         UIKit.FitButton(_close, "CLOSE", UIKit.BtnPri);
         Plain.Act(_close, 0.55f);
@@ -257,9 +256,9 @@ namespace Buddies.UI {
         float pad = PAD * s, x = _presetCard.x + pad, w = _presetCard.width - pad * 2f;
         float y = _presetCard.y + pad;
         _stTitle.normal.textColor = accent;
-        UIKit.LabelRaw(new UiRect(x, y, w, _hTitle), _presetChip, _stTitle);
+        UIKit.LabelRaw(new Rect(x, y, w, _hTitle), _presetChip, _stTitle);
         _stBody.normal.textColor = P.Ink;
-        UIKit.LabelRaw(new UiRect(x, y + _hTitle + 6f * s, w, _hPresetBody), _presetLine, _stBody);
+        UIKit.LabelRaw(new Rect(x, y + _hTitle + 6f * s, w, _hPresetBody), _presetLine, _stBody);
       }
       if (_showChip) {
         Color accent = _presetProblem ? Plain.BAD : Plain.OKAY;
@@ -295,7 +294,7 @@ namespace Buddies.UI {
     /// -10 marks these as already stale, so at the first frame there is no hint and no card area.
     /// </summary>
     static int _hintFrame = -10, _areaFrame = -10;
-    static UiRect _area;
+    static Rect _area;
 
     static int _hostFrame = -10;
     static readonly GUIContent _gc = new GUIContent();
@@ -305,7 +304,7 @@ namespace Buddies.UI {
     static float _lS = -1f;
 
     static float _w, _hCard, _hTitle, _hBody, _hDetail, _wOf, _wWhen, _wChip, _hChip, _hPreset, _hPresetBody, _wPresetTitle;
-    static UiRect _card, _close, _all, _chip, _presetCard;
+    static Rect _card, _close, _all, _chip, _presetCard;
     static bool _showCard, _showPresetFull, _showChip;
     static int _pressKey = -1;
 
