@@ -456,7 +456,7 @@ public static class Sfx
         var dt = Time.unscaledDeltaTime;
 
         var sc = SceneManager.GetActiveScene();
-        var h = (int)sc.handle;
+        var h = sc.handle;
         // Scene handles, not names, are compared, so reloading the same scene still counts as a
         // new scene and resets the moment, lift and both ducks.
         if (h != _sceneHandle)

@@ -221,13 +221,13 @@ namespace Buddies.Shell
                 _conVer = UiLayout.Version;
                 _conFor = new GUIStyle(UIKit.Small)
                 {
-                    fontSize = (int)UIKit.Fs(10), alignment = TextAnchor.MiddleLeft, fontStyle = FontStyle.Bold,
+                    fontSize = UIKit.Fs(10), alignment = TextAnchor.MiddleLeft, fontStyle = FontStyle.Bold,
                     wordWrap = false, richText = false
                 };
                 _conFor.normal.textColor = CON_FOR_INK;
                 _conMail = new GUIStyle(UIKit.Body)
                 {
-                    fontSize = (int)UIKit.Fs(11), alignment = TextAnchor.MiddleLeft, fontStyle = FontStyle.Bold,
+                    fontSize = UIKit.Fs(11), alignment = TextAnchor.MiddleLeft, fontStyle = FontStyle.Bold,
                     wordWrap = false, richText = false
                 };
                 _conMail.normal.textColor = CON_MAIL_INK;
