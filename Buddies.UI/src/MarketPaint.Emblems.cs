@@ -426,13 +426,13 @@ namespace Buddies.UI
                     float t = i / 5f;
                     // Six footprints spread evenly over t = 0..1 along a rising line with one sine
                     // wobble. The last one lands near (68, 36), just by the X mark.
-                    c.Ellipse(28 + t * 40, 66 - 30 * t + 8 * Mathf.Sin(t * 3.1415927f * 2f), 2.6f, 4f, f, -.6f);
+                    c.Ellipse(28 + t * 40, 66 - 30 * t + 8 * Mathf.Sin(t * Mathf.PI * 2f), 2.6f, 4f, f, -.6f);
                 }
                 c.Line(64f, 28f, 72f, 36f, 3f, f); c.Line(72f, 28f, 64f, 36f, 3f, f);
             }
             else if (e == "shard") { c.Poly(f, 50f, 24f, 62f, 46f, 56f, 76f, 42f, 70f, 38f, 44f); c.Poly(b, 50f, 24f, 50f, 72f, 42f, 70f, 38f, 44f); c.Poly(f.Al(f.A * .45f), 50f, 24f, 50f, 72f, 42f, 70f, 38f, 44f); }
             else if (e == "ember") { c.Ellipse(50f, 62f, 16f, 8f, f, 0f); c.Poly(f, 42f, 58f, 46f, 40f, 50f, 50f, 54f, 34f, 58f, 58f); for (int i = 0; i < 4; i++) c.Circle(36 + i * 9, 30 + i % 2 * 8, 2f, f); }
-            else if (e == "icehex") { Hexagon(c, 50f, 50f, 22f, f, 0f); Hexagon(c, 50f, 50f, 16f, b, 0f); for (int i = 0; i < 3; i++) { float t = i * 3.1415927f / 3 + 0.5235988f; c.Line(50 - Mathf.Cos(t) * 14, 50 - Mathf.Sin(t) * 14, 50 + Mathf.Cos(t) * 14, 50 + Mathf.Sin(t) * 14, 2.4f, f); } }
+            else if (e == "icehex") { Hexagon(c, 50f, 50f, 22f, f, 0f); Hexagon(c, 50f, 50f, 16f, b, 0f); for (int i = 0; i < 3; i++) { float t = i * Mathf.PI / 3 + 0.5235988f; c.Line(50 - Mathf.Cos(t) * 14, 50 - Mathf.Sin(t) * 14, 50 + Mathf.Cos(t) * 14, 50 + Mathf.Sin(t) * 14, 2.4f, f); } }
             else if (e == "wave") { c.Arc(52f, 50f, 14f, 2.8274333f, 6.9115043f, 5f, f); c.Path(5f, f, 24f, 66f, 34f, 62f, 44f, 66f, 54f, 62f, 64f, 66f, 76f, 62f); c.Circle(60f, 42f, 3f, f); }
             else if (e == "cloud")
             {
@@ -441,7 +441,7 @@ namespace Buddies.UI
             }
             else if (e == "trident")
             {
-                c.Line(50f, 34f, 50f, 76f, 3.6f, f); c.Arc(50f, 40f, 14f, 0f, 3.1415927f, 3.6f, f); c.Line(36f, 40f, 36f, 28f, 3.6f, f); c.Line(64f, 40f, 64f, 28f, 3.6f, f);
+                c.Line(50f, 34f, 50f, 76f, 3.6f, f); c.Arc(50f, 40f, 14f, 0f, Mathf.PI, 3.6f, f); c.Line(36f, 40f, 36f, 28f, 3.6f, f); c.Line(64f, 40f, 64f, 28f, 3.6f, f);
                 c.Poly(f, 50f, 24f, 54f, 32f, 46f, 32f); c.Poly(f, 36f, 24f, 39f, 30f, 33f, 30f); c.Poly(f, 64f, 24f, 67f, 30f, 61f, 30f);
             }
             else if (e == "blackhole") { c.EllipseRing(50f, 50f, 24f, 8f, 3f, f, -.25f); c.Circle(50f, 50f, 11f, b); c.Ring(50f, 50f, 11f, 2f, f); c.Arc(50f, 50f, 16f, 3.4557521f, 5.0265484f, 1.6f, f.Al(f.A * .6f)); }
@@ -478,11 +478,11 @@ namespace Buddies.UI
                 int n = e == "gear8" ? 8 : 6;
                 // The teeth run from radius 14 to 23, so they stick out 6 units past the radius-17
                 // hub.
-                for (int i = 0; i < n; i++) { float a = i * 3.1415927f * 2 / n; c.Line(50 + Mathf.Cos(a) * 14, 50 + Mathf.Sin(a) * 14, 50 + Mathf.Cos(a) * 23, 50 + Mathf.Sin(a) * 23, n == 8 ? 7f : 9f, f); }
+                for (int i = 0; i < n; i++) { float a = i * Mathf.PI * 2 / n; c.Line(50 + Mathf.Cos(a) * 14, 50 + Mathf.Sin(a) * 14, 50 + Mathf.Cos(a) * 23, 50 + Mathf.Sin(a) * 23, n == 8 ? 7f : 9f, f); }
                 c.Circle(50, 50, 17, f); c.Circle(50, 50, 7, b);
             }
             else if (e == "atom") { c.EllipseRing(50f, 50f, 22f, 7f, 2.2f, f, 0f); c.EllipseRing(50f, 50f, 22f, 7f, 2.2f, f, 1.0471976f); c.EllipseRing(50f, 50f, 22f, 7f, 2.2f, f, -1.0471976f); c.Circle(50f, 50f, 5f, f); c.Circle(72f, 50f, 2.6f, f); }
-            else if (e == "hexchip") { Hexagon(c, 50f, 50f, 20f, f, 0f); Hexagon(c, 50f, 50f, 12f, b, 0f); c.Circle(50f, 50f, 4f, f); for (int i = 0; i < 6; i++) { float a = i * 3.1415927f / 3; c.Line(50 + Mathf.Cos(a) * 19, 50 + Mathf.Sin(a) * 19, 50 + Mathf.Cos(a) * 25, 50 + Mathf.Sin(a) * 25, 2.4f, f); } }
+            else if (e == "hexchip") { Hexagon(c, 50f, 50f, 20f, f, 0f); Hexagon(c, 50f, 50f, 12f, b, 0f); c.Circle(50f, 50f, 4f, f); for (int i = 0; i < 6; i++) { float a = i * Mathf.PI / 3; c.Line(50 + Mathf.Cos(a) * 19, 50 + Mathf.Sin(a) * 19, 50 + Mathf.Cos(a) * 25, 50 + Mathf.Sin(a) * 25, 2.4f, f); } }
             else if (e == "star8") { StarPoly(c, 50, 50, 25, 9, 8, f, -Mathf.PI / 2); c.Circle(50, 50, 4, b); }
             else if (e == "lotus") { c.Ellipse(50, 46, 7, 16, f, 0); c.Ellipse(40, 52, 6, 14, f, -.6f); c.Ellipse(60, 52, 6, 14, f, .6f); c.Ellipse(32, 60, 5, 11, f, -1.1f); c.Ellipse(68, 60, 5, 11, f, 1.1f); c.Line(30, 68, 70, 68, 2.4f, f); }
             else if (e == "crescent") Crescent(c, 48, 50, 22, 10, f);
@@ -493,16 +493,16 @@ namespace Buddies.UI
             else if (e == "dieiso") { c.Poly(f.Lift(.25f), 50f, 26f, 72f, 38f, 50f, 50f, 28f, 38f); c.Poly(f.Mul(.75f), 28f, 38f, 50f, 50f, 50f, 74f, 28f, 62f); c.Poly(f, 72f, 38f, 50f, 50f, 50f, 74f, 72f, 62f); c.Ellipse(50f, 38f, 3.4f, 2f, b, 0f); c.Circle(35f, 50f, 2.2f, b); c.Circle(43f, 62f, 2.2f, b); c.Circle(57f, 52f, 2.2f, b); c.Circle(61f, 58f, 2.2f, b); c.Circle(65f, 64f, 2.2f, b); }
             else if (e == "swords") { c.Line(32, 30, 66, 66, 3.4f, f); c.Line(68, 30, 34, 66, 3.4f, f); c.Line(58, 62, 66, 54, 3.0f, f); c.Line(42, 62, 34, 54, 3.0f, f); c.Circle(68, 68, 3, f); c.Circle(32, 68, 3, f); }
             else if (e == "notes") { c.Ellipse(38f, 64f, 6f, 4.4f, f, -.4f); c.Ellipse(62f, 58f, 6f, 4.4f, f, -.4f); c.Line(43.4f, 63f, 43.4f, 32f, 2.6f, f); c.Line(67.4f, 57f, 67.4f, 26f, 2.6f, f); c.Poly(f, 42f, 30f, 69f, 24f, 69f, 31f, 42f, 37f); }
-            else if (e == "clover") { for (int i = 0; i < 4; i++) { float a = i * 3.1415927f / 2 + .7853982f; c.Circle(50 + Mathf.Cos(a) * 9, 46 + Mathf.Sin(a) * 9, 8.4f, f); } c.Path(2.6f, f, 50, 50, 52, 62, 58, 72); }
+            else if (e == "clover") { for (int i = 0; i < 4; i++) { float a = i * Mathf.PI / 2 + .7853982f; c.Circle(50 + Mathf.Cos(a) * 9, 46 + Mathf.Sin(a) * 9, 8.4f, f); } c.Path(2.6f, f, 50, 50, 52, 62, 58, 72); }
             else if (e == "king") { c.Poly(f, 38f, 70f, 62f, 70f, 58f, 56f, 60f, 44f, 40f, 44f, 42f, 56f); c.Rect(36f, 68f, 28f, 5f, f); c.Circle(50f, 40f, 7f, f); c.Line(50, 22, 50, 32, 3, f); c.Line(45, 27, 55, 27, 3, f); }
-            else if (e == "rosette") { for (int i = 0; i < 8; i++) { float a = i * 3.1415927f / 4; c.Circle(50 + Mathf.Cos(a) * 15, 50 + Mathf.Sin(a) * 15, 6.4f, f); } c.Circle(50, 50, 10, f); c.Circle(50, 50, 5, b); }
-            else if (e == "tapespool") { c.Circle(50f, 50f, 22f, f); for (int i = 0; i < 3; i++) { float a = i * 3.1415927f * 2 / 3 - 1.5707964f; c.Circle(50 + Mathf.Cos(a) * 11, 50 + Mathf.Sin(a) * 11, 5f, b); } c.Circle(50f, 50f, 3f, b); c.Line(68f, 64f, 76f, 74f, 3.0f, f); }
+            else if (e == "rosette") { for (int i = 0; i < 8; i++) { float a = i * Mathf.PI / 4; c.Circle(50 + Mathf.Cos(a) * 15, 50 + Mathf.Sin(a) * 15, 6.4f, f); } c.Circle(50, 50, 10, f); c.Circle(50, 50, 5, b); }
+            else if (e == "tapespool") { c.Circle(50f, 50f, 22f, f); for (int i = 0; i < 3; i++) { float a = i * Mathf.PI * 2 / 3 - 1.5707964f; c.Circle(50 + Mathf.Cos(a) * 11, 50 + Mathf.Sin(a) * 11, 5f, b); } c.Circle(50f, 50f, 3f, b); c.Line(68f, 64f, 76f, 74f, 3.0f, f); }
             else if (e == "benzene")
             {
                 var p = new float[12];
                 // Six hexagon corners at radius 21, the first at the top because of the -π/2
                 // offset. The next loop joins each one to its neighbour, wrapping round with % 6.
-                for (int i = 0; i < 6; i++) { float a = i * 3.1415927f / 3 - 1.5707964f; p[i * 2] = 50 + Mathf.Cos(a) * 21; p[i * 2 + 1] = 50 + Mathf.Sin(a) * 21; }
+                for (int i = 0; i < 6; i++) { float a = i * Mathf.PI / 3 - 1.5707964f; p[i * 2] = 50 + Mathf.Cos(a) * 21; p[i * 2 + 1] = 50 + Mathf.Sin(a) * 21; }
                 for (int i = 0; i < 6; i++) c.Line(p[i * 2], p[i * 2 + 1], p[((i + 1) % 6) * 2], p[((i + 1) % 6) * 2 + 1], 3.4f, f);
                 c.Ring(50f, 50f, 11f, 2.6f, f);
             }
@@ -511,12 +511,12 @@ namespace Buddies.UI
             else if (e == "moth") { c.Ellipse(38, 44, 12, 9, f, -.5f); c.Ellipse(62, 44, 12, 9, f, .5f); c.Ellipse(41, 60, 8, 6, f, .4f); c.Ellipse(59, 60, 8, 6, f, -.4f); c.Ellipse(50, 52, 3.4f, 13, f, 0); c.Path(1.4f, f, 48, 40, 44, 30); c.Path(1.4f, f, 52, 40, 56, 30); c.Circle(38, 44, 3, b); c.Circle(62, 44, 3, b); }
             else if (e == "coreshard") { c.Poly(f, 50, 24, 68, 50, 50, 76, 32, 50); c.Poly(b, 50, 34, 60, 50, 50, 66, 40, 50); c.Circle(50, 50, 4, f); }
             else if (e == "crowncrack") { c.Poly(f, 30, 64, 28, 36, 40, 48, 50, 30, 60, 48, 72, 36, 70, 64); c.Rect(30, 62, 40, 6, f); c.Path(1.8f, b, 52, 34, 48, 44, 54, 52, 48, 62); }
-            else if (e == "geode") { c.Circle(50, 50, 22, f); c.Circle(50, 50, 15, b); for (int i = 0; i < 9; i++) { float a = i * 3.1415927f * 2 / 9; float x = 50 + Mathf.Cos(a) * 15, y = 50 + Mathf.Sin(a) * 15, x2 = 50 + Mathf.Cos(a) * 6, y2 = 50 + Mathf.Sin(a) * 6, px = -Mathf.Sin(a) * 3, py = Mathf.Cos(a) * 3; c.Poly(f, x - px, y - py, x2, y2, x + px, y + py); } }
+            else if (e == "geode") { c.Circle(50, 50, 22, f); c.Circle(50, 50, 15, b); for (int i = 0; i < 9; i++) { float a = i * Mathf.PI * 2 / 9; float x = 50 + Mathf.Cos(a) * 15, y = 50 + Mathf.Sin(a) * 15, x2 = 50 + Mathf.Cos(a) * 6, y2 = 50 + Mathf.Sin(a) * 6, px = -Mathf.Sin(a) * 3, py = Mathf.Cos(a) * 3; c.Poly(f, x - px, y - py, x2, y2, x + px, y + py); } }
             else if (e == "urn") { c.Ellipse(50, 56, 15, 14, f, 0); c.Rect(45, 32, 10, 14, f); c.Rect(41, 28, 18, 5, f); c.Arc(36, 44, 7, 1.5707964f, 4.712389f, 2.4f, f); c.Arc(64, 44, 7, -1.5707964f, 1.5707964f, 2.4f, f); c.Rect(42, 68, 16, 5, f); c.Line(38, 56, 62, 56, 1.6f, b); }
             else if (e == "fuse") { c.RRectLine(36, 38, 28, 24, 6, 2.4f, f); c.Rect(28, 38, 9, 24, f); c.Rect(63, 38, 9, 24, f); c.Path(1.8f, f, 37, 50, 42, 44, 47, 56, 52, 44, 57, 56, 63, 50); }
             else if (e == "coresample") { c.RRect(38, 26, 24, 48, 4, f); for (int i = 0; i < 4; i++) c.Rect(38, 34 + i * 10, 24, 3, b); c.Ellipse(50, 27, 12, 3, f.Lift(.3f), 0); }
             else if (e == "prismtri") { c.Poly(f, 50, 26, 72, 68, 28, 68); c.Poly(b, 50, 38, 62, 62, 38, 62); c.Line(22, 52, 42, 50, 1.8f, f); c.Line(58, 52, 78, 46, 1.6f, f); c.Line(58, 54, 78, 54, 1.6f, f); c.Line(58, 56, 78, 62, 1.6f, f); }
-            else if (e == "beads") { c.Arc(50, 30, 26, .62831855f, 2.5132742f, 1.4f, f); for (int i = 0; i < 5; i++) { float a = 3.1415927f * (.22f + i * .14f); c.Circle(50 + Mathf.Cos(a) * 26, 30 + Mathf.Sin(a) * 26, 5.4f, f); } }
+            else if (e == "beads") { c.Arc(50, 30, 26, .62831855f, 2.5132742f, 1.4f, f); for (int i = 0; i < 5; i++) { float a = Mathf.PI * (.22f + i * .14f); c.Circle(50 + Mathf.Cos(a) * 26, 30 + Mathf.Sin(a) * 26, 5.4f, f); } }
             else if (e == "signet") { c.Ring(50, 58, 14, 5, f); c.Ellipse(50, 38, 13, 10, f, 0); c.Ellipse(50, 38, 8, 6, b, 0); StarPoly(c, 50, 38, 5, 2.2f, 5, f, -Mathf.PI / 2); }
             else if (e == "vial") { c.Rect(45, 26, 10, 18, f); c.Rect(43, 24, 14, 4, f); c.Circle(50, 56, 15, f); c.Fill(35, 44, 65, 71, b, (x, y) => Mathf.Max(Mathf.Sqrt((x - 50) * (x - 50) + (y - 56) * (y - 56)) - 11, 54 - y)); c.Fill(35, 44, 65, 71, f.Al(f.A * .6f), (x, y) => Mathf.Max(Mathf.Sqrt((x - 50) * (x - 50) + (y - 56) * (y - 56)) - 11, 58 - y)); }
             else if (e == "lens") { c.Fill(36, 24, 64, 76, f, (x, y) => Mathf.Max(Mathf.Sqrt((x - 76) * (x - 76) + (y - 50) * (y - 50)) - 30, Mathf.Sqrt((x - 24) * (x - 24) + (y - 50) * (y - 50)) - 30)); c.Line(47, 36, 47, 46, 2, b); }
@@ -526,7 +526,7 @@ namespace Buddies.UI
                 for (int i = 0; i < 5; i++) c.Line(38, 38 + i * 6, 62, 36 + i * 6, 1.2f, b);
                 c.Path(1.8f, f, 62, 50, 70, 56, 74, 70);
             }
-            else if (e == "keystone") { c.Poly(f, 38, 26, 62, 26, 56, 52, 44, 52); c.Arc(50, 72, 20, 3.1415927f, 6.2831855f, 5, f); c.Line(30, 72, 30, 76, 5, f); c.Line(70, 72, 70, 76, 5, f); }
+            else if (e == "keystone") { c.Poly(f, 38, 26, 62, 26, 56, 52, 44, 52); c.Arc(50, 72, 20, Mathf.PI, 6.2831855f, 5, f); c.Line(30, 72, 30, 76, 5, f); c.Line(70, 72, 70, 76, 5, f); }
             else if (e == "resistor") { c.Line(22, 50, 78, 50, 2.6f, f); c.RRect(34, 40, 32, 20, 8, f); c.Rect(40, 40, 3.4f, 20, b); c.Rect(48, 40, 3.4f, 20, b); c.Rect(56, 40, 3.4f, 20, b); }
             else if (e == "diode") { c.Line(22, 50, 78, 50, 2.6f, f); c.Poly(f, 38, 36, 60, 50, 38, 64); c.Rect(60, 36, 4, 28, f); }
             else if (e == "pill") { c.Line(36, 64, 64, 36, 16, f); c.Line(46, 42, 58, 54, 2, b); c.Line(38, 62, 52, 48, 16, f.Mul(.75f)); }
@@ -535,7 +535,7 @@ namespace Buddies.UI
             else if (e == "orbit") { c.Circle(50, 50, 8, f); c.EllipseRing(50, 50, 22, 10, 2, f, -.3f); c.Circle(70, 44, 3.4f, f); }
             else if (e == "battery") { c.RRect(34, 30, 32, 44, 5, f); c.Rect(43, 25, 14, 6, f); c.Poly(b, 53, 36, 42, 54, 49, 54, 46, 68, 58, 48, 51, 48); }
             else if (e == "filament") { c.Ring(50, 44, 15, 3, f); c.Rect(43, 58, 14, 10, f); c.Path(1.8f, f, 45, 58, 45, 46, 48, 40, 51, 46, 54, 40, 55, 46, 55, 58); }
-            else if (e == "sprocket") { for (int i = 0; i < 12; i++) { float a = i * 3.1415927f / 6; c.Line(50 + Mathf.Cos(a) * 18, 50 + Mathf.Sin(a) * 18, 50 + Mathf.Cos(a) * 24, 50 + Mathf.Sin(a) * 24, 4, f); } c.Ring(50, 50, 17, 4, f); Rays(c, 50, 50, 4, 16, 5, 2.4f, f, 0); c.Circle(50, 50, 5, f); }
+            else if (e == "sprocket") { for (int i = 0; i < 12; i++) { float a = i * Mathf.PI / 6; c.Line(50 + Mathf.Cos(a) * 18, 50 + Mathf.Sin(a) * 18, 50 + Mathf.Cos(a) * 24, 50 + Mathf.Sin(a) * 24, 4, f); } c.Ring(50, 50, 17, 4, f); Rays(c, 50, 50, 4, 16, 5, 2.4f, f, 0); c.Circle(50, 50, 5, f); }
             else if (e == "bobbin") { c.Poly(f, 34, 28, 66, 28, 56, 50, 66, 72, 34, 72, 44, 50); c.Ellipse(50, 50, 9, 14, b, 0); for (int i = 0; i < 4; i++) c.Line(43, 42 + i * 5, 57, 40 + i * 5, 1.4f, f); }
             else if (e == "horseshoe") { c.Arc(50, 46, 16, 2.670354f, 6.7544246f, 7, f); c.Rect(30, 50, 7, 18, f); c.Rect(63, 50, 7, 18, f); for (int i = 0; i < 3; i++) { c.Circle(33.5f, 54 + i * 5, 1.2f, b); c.Circle(66.5f, 54 + i * 5, 1.2f, b); } }
             else if (e == "totem")
@@ -555,8 +555,8 @@ namespace Buddies.UI
                 c.Poly(b, 40, 32, 60, 32, 50, 46); c.Poly(b, 50, 54, 58, 66, 42, 66);
                 c.Poly(f.Al(f.A * .8f), 44, 66, 56, 66, 50, 60);
             }
-            else if (e == "fork") { c.Line(42, 26, 42, 50, 4, f); c.Line(58, 26, 58, 50, 4, f); c.Arc(50, 50, 8, 0, 3.1415927f, 4, f); c.Line(50, 58, 50, 76, 4, f); }
-            else if (e == "magnet") { c.Arc(50, 46, 16, 3.1415927f, 6.2831855f, 8, f); c.Rect(30, 46, 8, 16, f); c.Rect(62, 46, 8, 16, f); c.Rect(30, 62, 8, 6, b); c.Rect(62, 62, 8, 6, b); c.RRectLine(30, 62, 8, 6, 1, 1.6f, f); c.RRectLine(62, 62, 8, 6, 1, 1.6f, f); }
+            else if (e == "fork") { c.Line(42, 26, 42, 50, 4, f); c.Line(58, 26, 58, 50, 4, f); c.Arc(50, 50, 8, 0, Mathf.PI, 4, f); c.Line(50, 58, 50, 76, 4, f); }
+            else if (e == "magnet") { c.Arc(50, 46, 16, Mathf.PI, 6.2831855f, 8, f); c.Rect(30, 46, 8, 16, f); c.Rect(62, 46, 8, 16, f); c.Rect(30, 62, 8, 6, b); c.Rect(62, 62, 8, 6, b); c.RRectLine(30, 62, 8, 6, 1, 1.6f, f); c.RRectLine(62, 62, 8, 6, 1, 1.6f, f); }
             else if (e == "quill") { c.Ellipse(54, 42, 9, 20, f, .6f); c.Line(36, 72, 56, 44, 2.4f, f); c.Line(42, 58, 62, 34, 1.2f, b); }
             else if (e == "anvil") { c.Poly(f, 26, 40, 70, 40, 74, 34, 74, 48, 60, 50, 58, 58, 66, 66, 34, 66, 42, 58, 40, 50, 30, 48); c.Rect(30, 66, 40, 6, f); }
             else if (e == "kettlebell") { c.Ring(50, 34, 9, 4, f); c.Circle(50, 56, 17, f); c.Rect(42, 40, 16, 6, f); c.Circle(44, 50, 3.4f, WHITE.Al(f.A * .35f)); }
@@ -565,7 +565,7 @@ namespace Buddies.UI
             else if (e == "sundial") { HalfDisc(c, 50, 64, 24, f, true); c.Poly(b, 50, 64, 50, 42, 62, 64); c.Poly(f.Lift(.3f), 50, 62, 50, 44, 60, 62); Rays(c, 50, 64, 18, 23, 5, 1.4f, b, 3.4557521f); c.Rect(24, 64, 52, 5, f); }
             else if (e == "astrolabe") { c.Ring(50, 52, 20, 3, f); c.Ring(50, 52, 12, 1.8f, f); c.Ring(50, 28, 4, 2, f); StarPoly(c, 50, 52, 16, 3, 4, f, .4f); c.Circle(50, 52, 2.4f, b); }
             else if (e == "sextant") { c.Arc(50, 30, 38, 1.1309735f, 2.0106194f, 4, f); c.Line(50, 30, 36, 66, 2.6f, f); c.Line(50, 30, 64, 66, 2.6f, f); c.Line(50, 30, 56, 66, 2.0f, f); c.RRect(42, 28, 16, 6, 2, f); c.Circle(50, 31, 3, b); }
-            else if (e == "gauge") { c.Arc(50, 58, 22, 3.1415927f, 6.2831855f, 4, f); Rays(c, 50, 58, 14, 19, 7, 2, f, Mathf.PI); c.Line(50, 58, 62, 42, 3, f); c.Circle(50, 58, 4, f); c.Rect(30, 62, 40, 6, f); }
+            else if (e == "gauge") { c.Arc(50, 58, 22, Mathf.PI, 6.2831855f, 4, f); Rays(c, 50, 58, 14, 19, 7, 2, f, Mathf.PI); c.Line(50, 58, 62, 42, 3, f); c.Circle(50, 58, 4, f); c.Rect(30, 62, 40, 6, f); }
             else if (e == "metronome") { c.Poly(f, 40, 26, 60, 26, 70, 72, 30, 72); c.Poly(b, 45, 34, 55, 34, 61, 62, 39, 62); c.Line(50, 64, 60, 30, 2.6f, f); c.Rect(55, 40, 7, 5, f); }
             else StarPoly(c, 50, 50, 22, 9, 6, f, -Mathf.PI / 2);
         }

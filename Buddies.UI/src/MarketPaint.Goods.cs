@@ -373,8 +373,8 @@ namespace Buddies.UI
                     c.RRectLine(64f, 44f, 14f, 34f, 2f, 1.6f, MarketPaint.WHITE);
                     // Angles run from π to 2π, a half circle. Both arcs share the centre (50,44),
                     // which is the top of the two pillars.
-                    c.Arc(50f, 44f, 28f, 3.1415927f, 6.2831855f, 1.6f, MarketPaint.WHITE);
-                    c.Arc(50f, 44f, 14f, 3.1415927f, 6.2831855f, 1.6f, MarketPaint.WHITE);
+                    c.Arc(50f, 44f, 28f, Mathf.PI, 6.2831855f, 1.6f, MarketPaint.WHITE);
+                    c.Arc(50f, 44f, 14f, Mathf.PI, 6.2831855f, 1.6f, MarketPaint.WHITE);
                     for (int n = 1; n < 6; n++)
                     {
                         // n runs 1..5, so only the five spokes between the ends of the half-ring
