@@ -140,7 +140,7 @@ public static class ThemeSynth {
     foreach (var g in rc.G) total = Math.Max(total, g.At + (g.Rep - 1) * g.RepMs + g.Dur * 1.6);
     // Length in frames at 48 kHz plus a room tail scaled by decay, with 64 spare frames. Example:
     // a 500 ms recipe with RoomDecay 0.6 gives (0.5 + 0.9*0.96)*48000 + 64 = 65536 frames.
-    int n = (int)((total / 1000.0 + TAIL_S * (0.4 + 0.6 * th.RoomDecay)) * 48000.0) + 64;
+    int n = (int)((total / 1000.0 + TAIL_S * (0.4 + 0.6 * th.RoomDecay)) * ThemeDsp.Rate) + 64;
     var l = new double[n]; var r = new double[n]; var send = new double[n];
     /* A re-roll (variant>0) jitters every gesture's timing, tuning, level and pan
        from a seed of the recipe, variant and step; variant 0 renders unjittered.
@@ -227,7 +227,7 @@ public static class ThemeSynth {
     // The envelope body is at least 10 ms; the tail runs 1.6x the duration plus 20 ms, matching
     // the length estimate in Render.
     double dur = g.Dur / 1000, body = Math.Max(0.01, dur * p.Decay), tail = dur * 1.6 + 0.02;
-    int s0 = (int)(atMs / 1000.0 * 48000), nn = (int)(tail * 48000);
+    int s0 = (int)(atMs / 1000.0 * ThemeDsp.Rate), nn = (int)(tail * ThemeDsp.Rate);
     // Unison is limited to 1 to 3 voices because the phase arrays hold three entries.
     int uni = Math.Max(1, Math.Min(3, p.Unison));
     var ph = new double[3]; var fmph = new double[3];
@@ -238,7 +238,7 @@ public static class ThemeSynth {
       int idx = s0 + i;
       if (idx < 0) continue;
       if (idx >= l.Length) break;
-      double t = i / 48000.0;
+      double t = i / (double)ThemeDsp.Rate;
       double a = ThemeDsp.Env(t, p.AttackMs / 1000.0, body, tail);
       if (a <= 0) continue;
       double pr = Math.Min(1.0, t / Math.Max(1e-4, dur));
@@ -251,7 +251,7 @@ public static class ThemeSynth {
         // cents.
         double det = uni == 1 ? 1 : Math.Pow(2, ((u - (uni - 1) * 0.5) * p.Detune) / 1200.0);
         double fi = f * det;
-        double inc = fi / 48000.0;
+        double inc = fi / ThemeDsp.Rate;
         if (p.FmIndex > 0) {
           // The FM index decays with FmTau, so brightness fades after the attack.
           double e = p.FmIndex * Math.Exp(-t / Math.Max(1e-3, p.FmTau));
@@ -263,8 +263,8 @@ public static class ThemeSynth {
       }
       // Dividing by the voice count keeps the level steady as Unison changes.
       x /= uni;
-      if (p.Sub > 0) { x += p.Sub * Math.Sin(2 * Math.PI * sub); sub += f * 0.5 / 48000; sub -= Math.Floor(sub); }
-      if (p.Shimmer > 0) { x += p.Shimmer * Math.Sin(2 * Math.PI * shim) * Math.Exp(-t / (body * 0.6)); shim += f * 2 / 48000; shim -= Math.Floor(shim); }
+      if (p.Sub > 0) { x += p.Sub * Math.Sin(2 * Math.PI * sub); sub += f * 0.5 / ThemeDsp.Rate; sub -= Math.Floor(sub); }
+      if (p.Shimmer > 0) { x += p.Shimmer * Math.Sin(2 * Math.PI * shim) * Math.Exp(-t / (body * 0.6)); shim += f * 2 / ThemeDsp.Rate; shim -= Math.Floor(shim); }
       // The cutoff starts at FilterPluck*Sweep times its base and relaxes to 1x with FilterTau;
       // the 0.05 floor below keeps it positive.
       double fenv = 1 + (p.FilterPluck * g.Sweep - 1) * Math.Exp(-t / Math.Max(1e-3, p.FilterTau));
@@ -281,7 +281,7 @@ public static class ThemeSynth {
     double f0 = ThemeDsp.MidiHz(Pitch(th, deg, g.Octave - 2, 0)) * Math.Pow(2, cents / 1200);
     while (f0 > 140) f0 *= 0.5; while (f0 < 38) f0 *= 2;
     double dur = g.Dur / 1000, body = Math.Max(0.02, dur * th.BodyDecay), tail = dur * 1.3 + 0.02;
-    int s0 = (int)(atMs / 1000.0 * 48000), nn = (int)(tail * 48000);
+    int s0 = (int)(atMs / 1000.0 * ThemeDsp.Rate), nn = (int)(tail * ThemeDsp.Rate);
     Pan(pan, out double gl, out double grr);
     var no = new ThemeRng(seed);
     var flt = default(Svf);
@@ -290,13 +290,13 @@ public static class ThemeSynth {
       int idx = s0 + i;
       if (idx < 0) continue;
       if (idx >= l.Length) break;
-      double t = i / 48000.0;
+      double t = i / (double)ThemeDsp.Rate;
       // The strike starts at BodyStart*Sweep times the pitch and drops toward it with time
       // constant BodyDrop.
       double f = f0 * (1 + (th.BodyStart * g.Sweep - 1) * Math.Exp(-t / th.BodyDrop))
                  * Math.Pow(2, g.Glide * Math.Min(1, t / dur) / 12.0);
       double x = Math.Sin(2 * Math.PI * ph);
-      ph += f / 48000; ph -= Math.Floor(ph);
+      ph += f / ThemeDsp.Rate; ph -= Math.Floor(ph);
       x = ThemeDsp.Soft(x, th.BodyDrive) * ThemeDsp.Env(t, 0.0015, body, tail);
       // A 12 ms filtered-noise click, fading linearly, marks the strike's onset.
       if (t < 0.012) x += th.BodyClick * flt.Run(no.Signed(), 2500, 0.7, 2) * (1 - t / 0.012);
@@ -309,7 +309,7 @@ public static class ThemeSynth {
                   double[] l, double[] r, double[] send, uint seed) {
     double f0 = ThemeDsp.MidiHz(Pitch(th, deg, g.Octave + 1, 0)) * th.AirBright;
     double dur = g.Dur / 1000, tail = dur + 0.03;
-    int s0 = (int)(atMs / 1000.0 * 48000), nn = (int)(tail * 48000);
+    int s0 = (int)(atMs / 1000.0 * ThemeDsp.Rate), nn = (int)(tail * ThemeDsp.Rate);
     Pan(pan, out double gl, out double grr);
     var no = new ThemeRng(seed);
     var fl = default(Svf); var fr = default(Svf);
@@ -318,7 +318,7 @@ public static class ThemeSynth {
       int idx = s0 + i;
       if (idx < 0) continue;
       if (idx >= l.Length) break;
-      double t = i / 48000.0;
+      double t = i / (double)ThemeDsp.Rate;
       double pr = Math.Min(1.0, t / Math.Max(1e-4, dur));
       // The centre sweeps exponentially from f0 to f0*Sweep over the duration; the 0.01 floor
       // keeps the power defined for Sweep of zero or below.
@@ -342,7 +342,7 @@ public static class ThemeSynth {
                    double[] l, double[] r, double[] send, uint seed) {
     double f0 = ThemeDsp.MidiHz(Pitch(th, deg, g.Octave + 1, 0));
     double dur = g.Dur / 1000, tail = dur + 0.01;
-    int s0 = (int)(atMs / 1000.0 * 48000), nn = (int)(tail * 48000);
+    int s0 = (int)(atMs / 1000.0 * ThemeDsp.Rate), nn = (int)(tail * ThemeDsp.Rate);
     Pan(pan, out double gl, out double grr);
     var no = new ThemeRng(seed);
     var flt = default(Svf);
@@ -353,7 +353,7 @@ public static class ThemeSynth {
       int idx = s0 + i;
       if (idx < 0) continue;
       if (idx >= l.Length) break;
-      double t = i / 48000.0;
+      double t = i / (double)ThemeDsp.Rate;
       double pr = Math.Min(1.0, t / Math.Max(1e-4, dur));
       if (i % crush == 0) held = no.Signed();
       double f = f0 * Math.Pow(Math.Max(0.01, g.Sweep), pr);
@@ -376,7 +376,7 @@ public static class ThemeSynth {
      high-pass at about 120 Hz. */
   public static double Loudest(double[] l, double[] r, int n) {
     const int win = 2400;                       // 50 ms at 48 kHz
-    double alp = Math.Exp(-2 * Math.PI * 120 / 48000);
+    double alp = Math.Exp(-2 * Math.PI * 120 / ThemeDsp.Rate);
     double ix = 0, ox = 0, iy = 0, oy = 0;
     var sq = new double[n];
     for (int i = 0; i < n; i++) {
