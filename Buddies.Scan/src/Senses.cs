@@ -338,9 +338,8 @@ namespace Buddies.Scan
             float y0 = nsdf[best - 1], y1 = nsdf[best], y2 = nsdf[best + 1];
             float d = y0 - 2f * y1 + y2;
             // Parabolic interpolation through three points gives a sub-lag offset, clamped to ±1.
-            // The 16000 must stay equal to MicRate.
             float off = Mathf.Abs(d) > 1e-6f ? 0.5f * (y0 - y2) / d : 0f;
-            return 16000f / (best + Mathf.Clamp(off, -1f, 1f));
+            return MicRate / (best + Mathf.Clamp(off, -1f, 1f));
         }
 
         private void ReadCam()
