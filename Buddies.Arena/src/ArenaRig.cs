@@ -72,7 +72,7 @@ namespace Buddies.Arena
             // The tune is applied here, before any effect, camera or screen part exists, so only
             // the static state (FxScale, colours, the ramp, FamilyStyle) takes it now; everything
             // built below reads those values while it is being built.
-            a.Moves = moves ?? MoveTune.Defaults();          // v30: apply the tune BEFORE creating effects (pool sizes, styles) / moid v30: собственный тюн немедленно (Mind)
+            a.Moves = moves ?? MoveTune.Defaults();          // apply the tune BEFORE creating effects (pool sizes, styles)
             a.ApplyTune(a.Moves);
             a.Root = new GameObject("arena").transform;
             a.Root.SetParent(parent, false);
@@ -134,9 +134,9 @@ namespace Buddies.Arena
             return a;
         }
 
-        /// <summary>The LIVE tune (creature's federated sheet, r28): swaps the presentation gains and the effects' timing sets.
+        /// <summary>The LIVE tune (creature's federated sheet): swaps the presentation gains and the effects' timing sets.
         /// Cheap, every frame is in the budgets, effects in flight get the new timings. null -> the authored defaults.</summary>
-        /// <summary>BUG v39.1: Turning Effects 2 OFF had no effect on ANY card — FxScale.W multiplies
+        /// <summary>Turning Effects 2 OFF had no effect on ANY card — FxScale.W multiplies
         /// every radius built during WARMUP, so the scale has to track the extras flag, and the v2
         /// layer must really go away (an atlas, a pool, and the emitters that feed them).</summary>
         public MoveTune Moves { get; private set; }
@@ -147,7 +147,7 @@ namespace Buddies.Arena
             // FxScale is reset before W is written, so nothing from the previous tune carries
             // over; W is 2.2 times fxScale, for example 2.2 at a scale of 1.
             FxScale.Reset();
-            /// v30: feel и размер — отдельные ручки (fxScale: насколько шире/тяжелее эффекты и хиты; feel: диапазон отскока/пружины)
+            /// feel и размер — отдельные ручки (fxScale: насколько шире/тяжелее эффекты и хиты; feel: диапазон отскока/пружины)
             FxScale.W = 2.2f * Moves.global.fxScale;
             ArenaColors.Apply(Moves);
             var want2 = Fx2Wanted(Moves);
@@ -193,14 +193,14 @@ namespace Buddies.Arena
                     // on again picks up a new vale_tier.
                     _fx2Tier = Fx2Tier();
                     Fx.X2 = new Fx2(Fx, Stage.World, g.budget2);
-                    Fx.X2.FloorY = Stage.Home(0).y;   // v36.1 EDGE: the emitters default to the origin, not the ground
+                    Fx.X2.FloorY = Stage.Home(0).y;   // the emitters default to the origin, not the ground
                     UnityEngine.Debug.Log(
                         $"[FX2] on: tier {_fx2Tier} (vale_tier), pool {Fx.X2.P.Capacity}, floor y {Fx.X2.FloorY.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)}");
                 }
                 else Fx.SetBudget2(g.budget2);
                 var x = Fx.X2;
                 Fx2Gains(x, g, _fx2Tier);
-                x.Fighters = F;             // the channel coil follows its casters (v38.1)
+                x.Fighters = F;             // the channel coil follows its casters
             }
             if (Present != null)
             {
@@ -228,7 +228,7 @@ namespace Buddies.Arena
         /// <summary>Effects 2 follows the tune's fx2 flag.</summary>
         private static bool Fx2Wanted(MoveTune m)
         {
-            return m.global.fx2;    // v39.2: GlobalDefaults().fx2 = false - Effects 2 OFF by default (the last 2D device), money HUD and the burn ramp are classic; 'true' is an explicit per-buddy opt-in
+            return m.global.fx2;    // GlobalDefaults().fx2 = false - Effects 2 OFF by default (the last 2D device), money HUD and the burn ramp are classic; 'true' is an explicit per-buddy opt-in
         }
 
         /// <summary>The device tier from vale_tier (low/mid/high). Decides the density multiplier,
@@ -287,7 +287,7 @@ namespace Buddies.Arena
                 // not leak the old views.
                 if (F[i] != null) F[i].Dispose();
                 var e = i == 0 ? p : r;
-                var look = Look(e);                              // v40.3: the look of the seed's species, memoized (it owns its materializer) / moid v40.4: lookOf = кэш вида
+                var look = Look(e);                              // the look of the seed's species, memoized (it owns its materializer)
                 var fighter = new FighterView(i, e.FormFactor, look != null ? look.Tree : (i == 0 ? pT : rT),
                                  look != null ? look.Detail.LifeF : (i == 0 ? pLife : rLife), _kit, _tune, Stage.World, _seed * 31 + i * 7, MaterialOf(e), e.SeedKey, e.Personality, look);
                 fighter.Home = Stage.Home(i);
@@ -296,7 +296,7 @@ namespace Buddies.Arena
                 fighter.Cam = MainCam;
                 var stg = Stage;
                 // The lambda captures the stage in a local rather than going through the rig.
-                fighter.Ground = pos => stg.GroundY(pos);        // v36.2: the buddy stands ON the terrain, not at the y=0 of its tile
+                fighter.Ground = pos => stg.GroundY(pos);        // the buddy stands ON the terrain, not at the y=0 of its tile
                 F[i] = fighter;
             }
             F[0].Opponent = F[1];
@@ -313,11 +313,11 @@ namespace Buddies.Arena
             {
                 Cam.P0 = F[0];
                 Cam.P1 = F[1];
-                FaceTheEye();                              // facing-to-the-eye joint BEFORE the first rept() (xval v17)
+                FaceTheEye();                              // facing-to-the-eye joint BEFORE the first rept()
             }
         }
 
-        /// <summary>r35.1: The soul feeds the eye's aspect; the cast geometry, the settle and the framing follow it (xval v31).
+        /// <summary>The soul feeds the eye's aspect; the cast geometry, the settle and the framing follow it.
         /// Only reshaping (the distances are the fitted ones, the floor stays the fitted one); the camera motion lives in Reshape.</summary>
         public void SetAspect(float aspect)
         {
@@ -328,9 +328,9 @@ namespace Buddies.Arena
             Cam.Reshape();                                   // swing + buddies' cast reshape + settle + sets that stay put
         }
 
-        private void FaceTheEye()                                // xval v17 facing-to-the-eye joint
+        private void FaceTheEye()                                // facing-to-the-eye joint
         {
-            for (var i = 0; i < 2; i++) F[i].FacingYaw = Cam.FacingFor(i);   // xval v26: each faces the ORBIT's smooth stance (P0's yaw + 180)
+            for (var i = 0; i < 2; i++) F[i].FacingYaw = Cam.FacingFor(i);   // each faces the ORBIT's smooth stance (P0's yaw + 180)
         }
 
         /// <summary>Battle-screen opener: replace both fighters with the battle's own entities, drop the effects in flight.</summary>

@@ -18,7 +18,7 @@ namespace Buddies.Arena.Moves
         private Vector3 _p0, _p1;
         private PSpec _dot, _flow, _static;
 
-        // v2 — WORLD (§9): charge static + flow + core journey + the glitch burst
+        // v2 — WORLD: charge static + flow + core journey + the glitch burst
         //   and distortion on the head.
         private bool _v2;
         private float _uChargeUntil = -1f, _uRelT = -1f, _uDur, _uSpan, _uGlitchT = -1f, _uBrowUntil = -1f;
@@ -223,7 +223,7 @@ namespace Buddies.Arena.Moves
             Lit(Jam, 0.16f * dm, 0.3f);
         }
 
-        // ===================== WORLD (§9) =====================
+        // ===================== WORLD =====================
         public override void Begin()
         {
             if (Fx.V2) BeginV2();
