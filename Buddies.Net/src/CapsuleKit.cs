@@ -7,7 +7,7 @@ using Buddies.Evolution.Organism;
 namespace Buddies.Net {
 
     /// <summary>
-    /// Buddy egg capsules (Nexus v63): a friend hands a buddy over by ENVELOPING it (never composing
+    /// Buddy egg capsules: a friend hands a buddy over by ENVELOPING it (never composing
     /// it): the cloud row's own life blob base64-wrapped in a small JSON envelope, shipped by
     /// clipboard, file or QR.  The envelope carries its hash and verifies on open.  Legacy "V"
     /// envelopes OPEN into a personal seed, nothing else.
@@ -19,7 +19,7 @@ namespace Buddies.Net {
         /// </summary>
         public const int MaxText = 2097152;             // 2 MiB cap -- the life's own blob rides b64
 
-        // v64.1 (charter §2): the TICKET-ONLY share surface.  Friends trade a ticket the SERVER
+        // The TICKET-ONLY share surface.  Friends trade a ticket the SERVER
         // made, never a life seed or an opening.
         public const string TicketPrefix = "BUDDIES:CAP:";
         public const int Fee = 10;                      // the emp, once, per sealed open (CAPSULE_FEE)
@@ -43,7 +43,7 @@ namespace Buddies.Net {
             return TicketPrefix + cap + ":" + key;
         }
 
-        // ---------------------------------------------------------------- the WONDER (v64.2)
+        // ---------------------------------------------------------------- the WONDER
 
         /// <summary>A STASIS capsule's opening bundle: the gzipped life wrapped in a small JSON (class "B"),
         /// base64'd, ready to pipe.  seed is the life's birth seed.</summary>
@@ -73,7 +73,7 @@ namespace Buddies.Net {
         }
 
         /// <summary>The release's file name: an ASCII-folded slug of the name plus the birth seed's head
-        /// (charter B8) -- a save never shadows another life.</summary>
+        /// -- a save never shadows another life.</summary>
         public static string FileName(string name, string seed)
         {
             var sb = new StringBuilder();
@@ -207,7 +207,7 @@ namespace Buddies.Net {
             if (env == null) { why = why ?? "a damaged code"; return null; }
             if (J.Int(env, "v", -1) != 1) { why = "an unknown capsule version"; return null; }
 
-            // v64.1 (U-34): an ABSENT class is never accepted as stasis -- a sealed open must never
+            // An ABSENT class is never accepted as stasis -- a sealed open must never
             // hinge on the OMISSION of a label.
             string cls = J.Str(env, "class");
             var r = new CapsuleRead { Code = b64 };

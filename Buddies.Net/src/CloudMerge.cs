@@ -6,8 +6,8 @@ using Buddies.Evolution.Organism;
 namespace Buddies.Net {
 
     /// <summary>
-    /// The cloud-save merge gate (charter v61, R-2): when local and cloud life copies differ, pull
-    /// can never widen into a destructive LWW choice -- the LARGER life wins (divergence, R-1).
+    /// The cloud-save merge gate: when local and cloud life copies differ, pull
+    /// can never widen into a destructive LWW choice -- the LARGER life wins (divergence).
     /// Pure and pinnable.
     /// </summary>
     public static class CloudMerge
@@ -26,7 +26,7 @@ namespace Buddies.Net {
             return cloudAge > localAge ? Way.Pull : Way.Push;      // bigger life wins; ties keep local
         }
 
-        /// <summary>v64.2: the collection merge.  Keys in the server list but not the cache are
+        /// <summary>The collection merge.  Keys in the server list but not the cache are
         /// ADOPTED, keys in the cache but not the server are DEPARTED -- NEITHER deletes the
         /// other.</summary>
         public static CollectionPlan Collection(IEnumerable<string> serverSeeds, IEnumerable<string> localSeeds)
@@ -52,7 +52,7 @@ namespace Buddies.Net {
         /// <summary>Upload outcomes, fed from the genesis PUT replies (REFERENCE_TABLE).</summary>
         public enum Upload { Unknown, Accepted, Refused }
 
-        /// <summary>v64.4 (U-8 remedy): the DEPARTURE plan after a FULL listing.  The second look
+        /// <summary>The DEPARTURE plan after a FULL listing.  The second look
         /// confirms a departure, and an ambiguous row stays LOCAL -- never deleted on a guessed
         /// absence.</summary>
         public static DeparturePlan Departures(IEnumerable<string> local, IEnumerable<string> first,

@@ -7,7 +7,7 @@ using Buddies.Evolution.Organism;
 
 namespace Buddies.Net {
     /// <summary>
-    /// Cloud life blobs (charter v61): the save as the CLIENT stores it -- a gzipped JSON blob per
+    /// Cloud life blobs: the save as the CLIENT stores it -- a gzipped JSON blob per
     /// (user, seed) keyed by an SHA-256 the client CHECKS at pull.
     /// </summary>
     public static class LifeBlob

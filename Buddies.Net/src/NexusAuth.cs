@@ -6,7 +6,7 @@ using Buddies.Evolution.Organism;
 namespace Buddies.Net {
 
     /// <summary>A session as the client holds it: the access token, the refresh token (the phone
-    /// is one of the user's places -- charter v61), the expiry (unix seconds) and who.</summary>
+    /// is one of the user's places), the expiry (unix seconds) and who.</summary>
     public sealed class NexusSession
     {
         public string AccessToken = "";

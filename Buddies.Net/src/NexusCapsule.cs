@@ -57,9 +57,9 @@ namespace Buddies.Net {
         public int Trades;
     }
 
-    // ===================================================================== v64.2  FIELD SORTIES
+    // ===================================================================== FIELD SORTIES
 
-    /// <summary>A sealed sortie ticket (charter §2.8).</summary>
+    /// <summary>A sealed sortie ticket.</summary>
     public sealed class SortieTicket
     {
         public string Id = "";
