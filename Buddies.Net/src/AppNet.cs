@@ -29,7 +29,7 @@ namespace Buddies.Net
                     // when no reply comes in.
                     c.Client.ReceiveTimeout = 400;
                     byte[] ask = Encoding.ASCII.GetBytes("ARCHIVE-HOME?");
-                    c.Send(ask, ask.Length, new IPEndPoint(IPAddress.Broadcast, 47633));
+                    c.Send(ask, ask.Length, new IPEndPoint(IPAddress.Broadcast, HomeWire.DiscoveryPort));
                     IPAddress me = LocalAddress();
                     if (me != null)
                     {
@@ -41,7 +41,7 @@ namespace Buddies.Net
                             try
                             {
                                 c.Send(ask, ask.Length,
-                                    new IPEndPoint(new IPAddress(new byte[] { b[0], b[1], b[2], (byte)last }), 47633));
+                                    new IPEndPoint(new IPAddress(new byte[] { b[0], b[1], b[2], (byte)last }), HomeWire.DiscoveryPort));
                             }
                             catch (Exception) { }
                         }

@@ -614,7 +614,7 @@ namespace Buddies.Net
                     string from = link.PeerName.Length > 0 ? link.PeerName : J.Str(meat, "name");
                     // The default port is left off the remembered host, so the stored form matches
                     // a bare address.
-                    if (!Pairing.PhoneGot(J.Str(meat, "b"), host + (port != 47632 ? ":" + port : ""), from))
+                    if (!Pairing.PhoneGot(J.Str(meat, "b"), host + (port != HomeWire.Port ? ":" + port : ""), from))
                     {
                         Pairing.Say("THE HOME VALE'S ANSWER WAS DAMAGED - TRYING AGAIN");
                         return;
@@ -653,7 +653,7 @@ namespace Buddies.Net
         bool PhoneHost(out string host, out int port)
         {
             host = "";
-            port = 47632;
+            port = HomeWire.Port;
 
             string addr = WifiAddress;
             // An address already chosen by the pairing overrides the saved Wi-Fi address.
@@ -689,7 +689,7 @@ namespace Buddies.Net
         HomeReport CarryPhone(bool manual)
         {
             string addr = WifiAddress;
-            int port = 47632;
+            int port = HomeWire.Port;
 
             if (addr.Length == 0)
             {
