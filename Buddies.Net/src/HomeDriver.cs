@@ -602,19 +602,19 @@ namespace Buddies.Net
 
                 if (Pairing.State == HomePairing.Step.Waiting)
                 {
-                    JObj meat = link.Pair("pair1", Pairing.Session, null, null, null);
-                    if (meat == null || !J.Bool(meat, "ok"))
+                    JObj answer = link.Pair("pair1", Pairing.Session, null, null, null);
+                    if (answer == null || !J.Bool(answer, "ok"))
                     {
                         Pairing.Say(link.Error);
                         // A host the saved address does not answer is not
                         // remembered - this home is no longer the one to walk.
-                        if (meat == null) WifiAddress = "";
+                        if (answer == null) WifiAddress = "";
                         return;
                     }
-                    string from = link.PeerName.Length > 0 ? link.PeerName : J.Str(meat, "name");
+                    string from = link.PeerName.Length > 0 ? link.PeerName : J.Str(answer, "name");
                     // The default port is left off the remembered host, so the stored form matches
                     // a bare address.
-                    if (!Pairing.PhoneGot(J.Str(meat, "b"), host + (port != HomeWire.Port ? ":" + port : ""), from))
+                    if (!Pairing.PhoneGot(J.Str(answer, "b"), host + (port != HomeWire.Port ? ":" + port : ""), from))
                     {
                         Pairing.Say("THE HOME VALE'S ANSWER WAS DAMAGED - TRYING AGAIN");
                         return;
@@ -626,11 +626,11 @@ namespace Buddies.Net
                 // pair3 from sending the public key again.
                 if (!Pairing.Revealed)
                 {
-                    JObj meat = link.Pair("pair2", Pairing.Session, Pairing.MyPublic, null, null);
+                    JObj answer = link.Pair("pair2", Pairing.Session, Pairing.MyPublic, null, null);
                     // A null answer means no reply. The step is retried on the next pass with the
                     // pairing state unchanged.
-                    if (meat == null) return;
-                    if (!J.Bool(meat, "ok")) { Pairing.PhoneLost(link.Error); return; }
+                    if (answer == null) return;
+                    if (!J.Bool(answer, "ok")) { Pairing.PhoneLost(link.Error); return; }
                     Pairing.Revealed = true;
                 }
 

@@ -451,22 +451,22 @@ namespace Buddies.Net
         public int[] Glyphs { get; private set; }
         public string Note { get; private set; }
 
-        public string Session => _c;
+        public string Session => _session;
         public string MyPublic => _pub;
         public string Host => _host;
         public string MyAnswer => !_mineAnswered ? "" : (_mineOk ? "1" : "0");
         /// <summary>
         /// The phone's MAC is offered only after it has answered same; a NO carries no MAC.
         /// </summary>
-        public string MyMac => _mineAnswered && _mineOk ? HomeCrypto.SameMac(_s, "phone") : "";
+        public string MyMac => _mineAnswered && _mineOk ? HomeCrypto.SameMac(_pair, "phone") : "";
 
         readonly bool _home;
         readonly ArchiveStore _store;
-        string _c = "";                 // the session, or on the home side whatever was heard
+        string _session = "";           // the session, or on the home side whatever was heard
         string _pub = "";
         string _host = "";
         byte[] _sk;
-        HomePairSecrets _s;
+        HomePairSecrets _pair;
         bool _mineOk, _theirOk;
         bool _mineAnswered;
         public bool Revealed;
@@ -487,9 +487,9 @@ namespace Buddies.Net
         {
             // Starting drops every secret and flag, so nothing from an earlier attempt can
             // complete this one.
-            _c = _pub = _host = "";
+            _session = _pub = _host = "";
             _sk = null;
-            _s = null;
+            _pair = null;
             _mineOk = _theirOk = _mineAnswered = false;
             Revealed = OwesNo = false;
             Glyphs = null;
@@ -512,7 +512,7 @@ namespace Buddies.Net
             // sent before the home's key is known.
             HomeCrypto.NewKeyPair(out _sk, out var pub);
             _pub = HomeCrypto.Hex(pub);
-            _c = HomeCrypto.CommitOf(_pub);
+            _session = HomeCrypto.CommitOf(_pub);
             Note = "LOOKING FOR THE HOME VALE ON YOUR WI-FI ...";
         }
 
@@ -539,7 +539,7 @@ namespace Buddies.Net
             // succeed only once per Begin.
             var pair = HomeCrypto.DerivePair(_sk, _pub, pkHome, asSide: true);
             if (pair == null) return false;
-            _s = pair; _sk = null; _host = host ?? "";
+            _pair = pair; _sk = null; _host = host ?? "";
             Glyphs = pair.Glyphs;
             State = Step.Glyphs;
             var who = J.Ascii(name, 24).ToUpperInvariant();
@@ -555,7 +555,7 @@ namespace Buddies.Net
         /// </summary>
         public void PhoneHeard(string state, string homeMac)
         {
-            if (_home || (State != Step.Glyphs && State != Step.Confirmed) || _s == null) return;
+            if (_home || (State != Step.Glyphs && State != Step.Confirmed) || _pair == null) return;
             if (state == "refused")
             {
                 Fail("THE PC SAID THE GLYPHS DID NOT MATCH - NOTHING WAS PAIRED");
@@ -566,7 +566,7 @@ namespace Buddies.Net
             {
                 // A MAC that does not match this pairing's "home" MAC fails the pairing outright
                 // instead of being ignored.
-                if (!HomeCrypto.SameHex(homeMac, HomeCrypto.SameMac(_s, "home")))
+                if (!HomeCrypto.SameHex(homeMac, HomeCrypto.SameMac(_pair, "home")))
                 {
                     Fail("THE PC'S ANSWER DID NOT CARRY THIS PAIRING'S KEY - NOTHING WAS PAIRED");
                     return;
@@ -588,7 +588,7 @@ namespace Buddies.Net
         public void HomeGot(string c, HomePairSecrets s, string from)
         {
             if (!_home || s == null) return;
-            _c = c; _s = s;
+            _session = c; _pair = s;
             // Each phone heard resets both answers, so a confirmation given to an earlier phone
             // never carries over.
             _mineOk = _theirOk = _mineAnswered = false;
@@ -602,7 +602,7 @@ namespace Buddies.Net
         {
             // The home keeps the pair only after its own same; a finish heard before that is
             // ignored.
-            if (_home && State == Step.Confirmed && _mineOk && _s != null)
+            if (_home && State == Step.Confirmed && _mineOk && _pair != null)
             {
                 _theirOk = true;
                 Keep();
@@ -639,7 +639,7 @@ namespace Buddies.Net
         void Keep()
         {
             // The pair is kept only here, once both answers are same; a failure never writes it.
-            HomeKit.KeepPair(_store, _s);
+            HomeKit.KeepPair(_store, _pair);
             State = Step.Paired;
             Note = "PAIRED - " + (_home ? "THIS PHONE" : "THIS HOME VALE") + " IS YOURS";
         }
