@@ -21,7 +21,7 @@ namespace Buddies.Arena
         // =========================================================================
         private void DeckSlot(Rect r, int i, float s, Palette P)
         {
-            r = (Rect)UiLayout.Place(UiSchema.LobbySlot, r, UiAnchor.TopLeft);
+            r = UiLayout.Place(UiSchema.LobbySlot, r, UiAnchor.TopLeft);
             string seed = i < _pick.Seeds.Count ? _pick.Seeds[i] : null;
             bool ally = seed != null && i < _pick.Ally.Count && _pick.Ally[i];
             bool inDeck = seed != null && i < _deck.Count && _deck[i] == seed;
@@ -133,7 +133,7 @@ namespace Buddies.Arena
             // The doctrine chip gets whatever the stims leave, held between 120 and 190 scaled
             // units, so it always has room.
             float dw = Mathf.Clamp(r.width - span, 120f * s, 190f * s);
-            Rect doct = (Rect)UiLayout.Place(UiSchema.LobbyDoctrine, new Rect(r.xMax - dw, r.y, dw, r.height), UiAnchor.TopRight);
+            Rect doct = UiLayout.Place(UiSchema.LobbyDoctrine, new Rect(r.xMax - dw, r.y, dw, r.height), UiAnchor.TopRight);
 
             int pills = 0;
             foreach (string stim in Stims.All)
@@ -148,7 +148,7 @@ namespace Buddies.Arena
                 // after them; pills already counted stay counted, so the empty-row copy does not
                 // show.
                 if (x + w > doct.x - 6f * s) break;
-                Rect pill = (Rect)UiLayout.Place(UiSchema.LobbyStim, new Rect(x, r.y, w, r.height), UiAnchor.TopLeft);
+                Rect pill = UiLayout.Place(UiSchema.LobbyStim, new Rect(x, r.y, w, r.height), UiAnchor.TopLeft);
                 bool on = _stim == stim;
                 UIKit.DrawPanel(pill, on ? A(P.Teal, 0.32f) : P.Deep, on ? P.Teal : P.Border,
                     UiSchema.LobbyStim, 8f, on ? 2f : 1.5f, on ? 5f : 0f);
@@ -207,7 +207,7 @@ namespace Buddies.Arena
         /// team row, the turf line and the season line.</summary>
         private void RivalBlock(Rect zone, float cardH, bool season, float s, Palette P)
         {
-            zone = (Rect)UiLayout.Place(UiSchema.LobbyRival, zone, UiAnchor.TopLeft);
+            zone = UiLayout.Place(UiSchema.LobbyRival, zone, UiAnchor.TopLeft);
             ZoneWidths();
             Color ink = RivalInk(P);
             float ty = ZonePlate(zone, UiSchema.LobbyRival, ink, ZoneRival, _zoneRivalW, s, P);
@@ -247,7 +247,7 @@ namespace Buddies.Arena
 
             // The card always lands below the kind rows, whose height depends on Online and Land
             // above.
-            Rect cr = (Rect)UiLayout.Place(UiSchema.LobbyRivalCard, new Rect(body.x, y, body.width, cardH), UiAnchor.TopLeft);
+            Rect cr = UiLayout.Place(UiSchema.LobbyRivalCard, new Rect(body.x, y, body.width, cardH), UiAnchor.TopLeft);
             string title = _def.Survival ? "THE CHAIN'S FIRST FOE" : _rivalKind == "daily" ? "TODAY'S RIVAL"
                 : _rivalKind == "mirror" ? "YOUR MIRROR" : "A WANDERING RIVAL";
             FighterCard(cr, _rivalSeed, _rivalE, title, false, s, P);
@@ -262,7 +262,7 @@ namespace Buddies.Arena
                 float mw = Mathf.Min(40f * s, (body.width - (_def.Cap - 1) * 4 * s) / _def.Cap);
                 for (int i = 0; i < _rivalTeam.Count; i++)
                 {
-                    Rect mr = (Rect)UiLayout.Place(UiSchema.LobbyMini, new Rect(body.x + i * (mw + 4 * s), y, mw, 40f * s), UiAnchor.TopLeft);
+                    Rect mr = UiLayout.Place(UiSchema.LobbyMini, new Rect(body.x + i * (mw + 4 * s), y, mw, 40f * s), UiAnchor.TopLeft);
                     Entity me = Ent(_rivalTeam[i]);
                     // The first rival member gets a full-strength, thicker rim to mark it as the
                     // lead.
@@ -287,7 +287,7 @@ namespace Buddies.Arena
         /// <summary>The three casts: daily (fixed), mirror (yours), wild (random).</summary>
         private void RivalKinds(Rect r, float s, Palette P)
         {
-            r = (Rect)UiLayout.Place(UiSchema.LobbyKinds, r, UiAnchor.TopLeft);
+            r = UiLayout.Place(UiSchema.LobbyKinds, r, UiAnchor.TopLeft);
             float bw = (r.width - 12f * s) / 3f;
             Color ink = RivalInk(P);
             for (int i = 0; i < 3; i++)
@@ -323,7 +323,7 @@ namespace Buddies.Arena
             Texture2D still = _stills != null ? _stills.Get(seed) : null;
             // The still keeps a 256:300 aspect, so a 150-tall still inside 16 units of padding is
             // 128 wide.
-            Rect st = (Rect)UiLayout.Place(UiSchema.LobbyStill, new Rect(r.x + 8 * s, r.y + 8 * s, (r.height - 16 * s) * 256f / 300f, r.height - 16 * s), UiAnchor.TopLeft);
+            Rect st = UiLayout.Place(UiSchema.LobbyStill, new Rect(r.x + 8 * s, r.y + 8 * s, (r.height - 16 * s) * 256f / 300f, r.height - 16 * s), UiAnchor.TopLeft);
             UIKit.DrawPanel(st, P.Deep, A(ink, 0.7f), UiSchema.LobbyStill, 10f, 1.5f);
             if (still != null && Event.current.type == EventType.Repaint)
                 GUI.DrawTexture(st, still, ScaleMode.ScaleToFit); // whole character, no crop
@@ -386,17 +386,17 @@ namespace Buddies.Arena
         private void Wager(Rect wr, float s, Palette P)
         {
             int bal = BitsNow();
-            wr = (Rect)UiLayout.Place(UiSchema.LobbyWager, wr, UiAnchor.BottomLeft);
+            wr = UiLayout.Place(UiSchema.LobbyWager, wr, UiAnchor.BottomLeft);
             UIKit.DrawPanel(wr, A(P.Surface, 0.9f), _wagerLock ? P.Green : P.Border, UiSchema.LobbyWager, 12f, 2f, lip: 2f);
             float ry = wr.y + (wr.height - 34f * s) * 0.5f;
             Label(new Rect(wr.x + 12 * s, wr.y, 86f * s, wr.height), "WAGER", _sMid, P.Dim);
 
-            Rect minus = (Rect)UiLayout.Place(UiSchema.LobbyStep, new Rect(wr.x + 92 * s, ry, 40f * s, 34f * s), UiAnchor.TopLeft);
-            Rect plus = (Rect)UiLayout.Place(UiSchema.LobbyStep, new Rect(wr.x + 206 * s, ry, 40f * s, 34f * s), UiAnchor.TopLeft);
-            Rect max = (Rect)UiLayout.Place(UiSchema.LobbyMax, new Rect(wr.xMax - 64 * s, ry, 56f * s, 34f * s), UiAnchor.TopRight);
+            Rect minus = UiLayout.Place(UiSchema.LobbyStep, new Rect(wr.x + 92 * s, ry, 40f * s, 34f * s), UiAnchor.TopLeft);
+            Rect plus = UiLayout.Place(UiSchema.LobbyStep, new Rect(wr.x + 206 * s, ry, 40f * s, 34f * s), UiAnchor.TopLeft);
+            Rect max = UiLayout.Place(UiSchema.LobbyMax, new Rect(wr.xMax - 64 * s, ry, 56f * s, 34f * s), UiAnchor.TopRight);
             // The lock sits left of MAX, offset by HiddenPlateH; it is drawn only if it clears the
             // plus button by 4 units, so narrow rows hide it.
-            Rect @lock = (Rect)UiLayout.Place(UiSchema.LobbyWagerLock, new Rect(max.x - HiddenPlateH * s, ry, 64f * s, 34f * s), UiAnchor.TopLeft);
+            Rect @lock = UiLayout.Place(UiSchema.LobbyWagerLock, new Rect(max.x - HiddenPlateH * s, ry, 64f * s, 34f * s), UiAnchor.TopLeft);
 
             // WAGER LOCKED refuses the steppers with the same banner and error
             // sound as DECK LOCKED.
@@ -484,7 +484,7 @@ namespace Buddies.Arena
 
         private void EngageButton(Rect eg, float s, Palette P)
         {
-            eg = (Rect)UiLayout.Place(UiSchema.LobbyEngage, eg, UiAnchor.BottomRight);
+            eg = UiLayout.Place(UiSchema.LobbyEngage, eg, UiAnchor.BottomRight);
             // The button still takes taps when disabled; Engage is called either way, only the
             // sound differs.
             bool enabled = _pick.Missing == 0 && _pick.Resting == null;

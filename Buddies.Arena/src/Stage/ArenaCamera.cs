@@ -238,7 +238,7 @@ namespace Buddies.Arena.Stage
         {
             double pitch = pitchDeg * Mathf.Deg2Rad;
             double tanV = Math.Tan((fovDeg * 0.5) * (Mathf.Deg2Rad));
-            double asp = (double)(Aspect);
+            double asp = Aspect;
             double[] x = new double[]
             {
                 eye.x,
@@ -263,10 +263,10 @@ namespace Buddies.Arena.Stage
                 double v2;
                 double z2;
                 Proj(b, v[0], v[1], v[2], v[3], pitch, tanV, asp, out u2, out v2, out z2);
-                o[0] = u - (double)(sa.x);
-                o[1] = vv - (double)(sa.y);
-                o[2] = u2 - (double)(sb.x);
-                o[3] = v2 - (double)(sb.y);
+                o[0] = u - sa.x;
+                o[1] = vv - sa.y;
+                o[2] = u2 - sb.x;
+                o[3] = v2 - sb.y;
                 return (z1 > 0.5) && (z2 > 0.5);
             };
             int it = 0;
@@ -1009,7 +1009,7 @@ namespace Buddies.Arena.Stage
 
         public void Tick(float real)
         {
-            if ((UnityEngine.Object)Cam == (UnityEngine.Object)null || !_init)
+            if (Cam == null || !_init)
             {
                 return;
             }
