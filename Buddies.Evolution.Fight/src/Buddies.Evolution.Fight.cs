@@ -453,7 +453,7 @@ namespace Buddies.Evolution.Fight
                 PlayRun p = _runs[i];
                 if (p == null || !p.Active)
                     continue;
-                if (p.Detail > 0)
+                if (p.Detail > BODY)
                     detailed = true;
                 try { Advance(p, dt); }
                 catch (Exception e)
@@ -1262,7 +1262,7 @@ namespace Buddies.Evolution.Fight
             catch (Exception e) { Fault("finish", e); }
             // A run that had detail keeps the hub alive for 3 s afterwards, so its effects can
             // fade out.
-            if (p.Detail > 0)
+            if (p.Detail > BODY)
                 _hubT = 3f;
         }
 
