@@ -191,11 +191,11 @@ namespace Buddies.Arena
             // Say whose buddy gave up.
             BattleDirector d = _rig != null ? _rig.Dir : null;
             // Forfeits skip the gave-up wording; any side other than 0 or 1 means no one yielded.
-            int yould = d != null && res != "forfeit" ? d.YieldedSide : -1;
-            if (yould == 0 || yould == 1)
+            int yielded = d != null && res != "forfeit" ? d.YieldedSide : -1;
+            if (yielded == 0 || yielded == 1)
             {
-                string who = yould == Mine ? "YOUR BUDDY GAVE UP"
-                                            : (d.E[yould] != null ? BuddyName.Upper(d.E[yould]) : foe) + " GAVE UP";
+                string who = yielded == Mine ? "YOUR BUDDY GAVE UP"
+                                              : (d.E[yielded] != null ? BuddyName.Upper(d.E[yielded]) : foe) + " GAVE UP";
                 // Single-match results drop the rival name to make room for the gave-up text;
                 // other modes keep their full line after it.
                 _resLine = def.Elimination || def.Survival || def.Matches > 1 ? who + "   " + _resLine
@@ -424,19 +424,19 @@ namespace Buddies.Arena
             r = UiLayout.Place(UiSchema.ArenaTag, r, UiAnchor.TopLeft);
             bool live = d.CanTagNow && !d.Auto;
             bool spent = d.Plan.Def.RoundTag && d.Plan.SwapUsed[0];
-            int bench2 = 0;
+            int benched = 0;
             foreach (Card bc in d.Plan.Team[0])
-                if (!bc.Down) bench2++;
+                if (!bc.Down) benched++;
             // Counts living team members minus the one on the field; with everyone down it clamps
             // to 0, not -1.
-            bench2 = Mathf.Max(0, bench2 - 1); // the fielded buddy is not on the bench
+            benched = Mathf.Max(0, benched - 1); // the fielded buddy is not on the bench
             UIKit.DrawPanel(r, live ? A(P.Teal, 0.28f) : A(P.Deep, 0.8f),
                 live ? P.Teal : A(P.Border, 0.6f), UiSchema.ArenaTag, 9f, 2f, live ? 6f : 0f, 2f);
             HudRect(r);
             Label(new Rect(r.x, r.y + 3 * s, r.width, r.height * 0.5f),
                 spent ? "TAG" : "TAG IN", _sMidC, live ? P.Ink : A(P.Dim, 0.7f));
             Label(new Rect(r.x, r.y + r.height * 0.5f, r.width, r.height * 0.45f),
-                spent ? "SPENT" : HS(7, bench2), _sTinyC, live ? P.Teal : A(P.Dim, 0.6f));
+                spent ? "SPENT" : HS(7, benched), _sTinyC, live ? P.Teal : A(P.Dim, 0.6f));
             // An invisible button covers the chip, so the tap area is the whole chip. A tap that
             // is neither live nor spent only plays the error sound.
             if (UIKit.Button(r, "", GUIStyle.none))

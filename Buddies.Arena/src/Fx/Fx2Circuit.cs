@@ -62,7 +62,7 @@ namespace Buddies.Arena.Fx
             _f1 = 0.15f + 0.25f * R();
             _f2 = 0.5f + 0.25f * R();
             float c = 0.85f + 0.3f * R();
-            float fff = 0.06f * S();
+            float coverJit = 0.06f * S();
             // Per-family shape tuning. _kRa scales half-width into field radius, _kHl scales stand
             // height into field half-height, and _kC is the centre height as a fraction of stand
             // height.
@@ -104,7 +104,7 @@ namespace Buddies.Arena.Fx
             _swell = _swell * c;
             // Cover is clamped to 0.3–0.72 after jitter, so no family's base value can push it out
             // of range.
-            _cover = Mathf.Clamp(_cover + fff, 0.3f, 0.72f);
+            _cover = Mathf.Clamp(_cover + coverJit, 0.3f, 0.72f);
             _sparkle = _sparkle * Mathf.Clamp(_density, 0.7f, 1.3f);
             _shimmer = Mathf.Clamp01(_shimmer + 0.1f * S());
             _veinSpd = _veinSpd * (0.85f + 0.3f * R());
