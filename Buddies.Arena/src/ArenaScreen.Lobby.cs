@@ -504,13 +504,13 @@ namespace Buddies.Arena
             // The label's width is measured only when the label or the scale changes.
             if ((object)_engWOf != label || _engWFor != _stFor)
             { _engWOf = label; _engWFor = _stFor; _engW = TextW(_sBtnLbl, label); }
-            float gliph = staked ? 28f * s : 0f;
+            float glyph = staked ? 28f * s : 0f;
             // The label width is capped so the text plus the 28-unit bits glyph stays 24 units
             // inside the button.
-            float tw = Mathf.Min(_engW + 2f * s, eg.width - 24f * s - gliph);
-            FitLabel(new Rect(eg.center.x - (tw + gliph) * 0.5f, eg.y, tw, eg.height - 3f * s),
+            float tw = Mathf.Min(_engW + 2f * s, eg.width - 24f * s - glyph);
+            FitLabel(new Rect(eg.center.x - (tw + glyph) * 0.5f, eg.y, tw, eg.height - 3f * s),
                 label, _sBtnLbl, style.normal.textColor);
-            if (staked) Icon(new Rect(eg.center.x - (tw + gliph) * 0.5f + tw + 8f * s,
+            if (staked) Icon(new Rect(eg.center.x - (tw + glyph) * 0.5f + tw + 8f * s,
                 eg.center.y - 11f * s, 20f * s, 20f * s), "bits", P.Ink);
         }
 

@@ -556,29 +556,29 @@ namespace Buddies.Arena
             if (a.Turns > 0) Buddies.Evolution.Organism.BiochemStep.FireStim(s, 7, 3d * a.Turns, 0);
 
             // The status moves against an opponent at the even status of 1000.
-            ContestLife cl = s.Form.Contest; int innitialStatus = cl.Status;
+            ContestLife cl = s.Form.Contest; int initialStatus = cl.Status;
             int even = 1000;
             if (won)
             {
                 // This is an Elo-like step with K = 32 against an even opponent at 1000.
                 // Expect1000 is passed the status gap for the win and the loss cases, and the step
                 // is divided by 1000. The integer division truncates toward zero.
-                cl.Status = innitialStatus + 32 * (1000 - Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = initialStatus + 32 * (1000 - Expect1000(even - initialStatus)) / 1000;
             }
             else if (lost)
             {
-                cl.Status = innitialStatus - 32 * (1000 - Expect1000(innitialStatus - even)) / 1000;
+                cl.Status = initialStatus - 32 * (1000 - Expect1000(initialStatus - even)) / 1000;
             }
             else
             {
                 // A draw uses half the weight (16) around an expectation of 500, so the status
                 // rises when below even and falls when above it.
-                cl.Status = innitialStatus + 16 * (500 - Expect1000(even - innitialStatus)) / 1000;
+                cl.Status = initialStatus + 16 * (500 - Expect1000(even - initialStatus)) / 1000;
             }
 
             int bu = 0;
             for (int i = 0; i < 5; i++) { cl.Uses.Uses[i] += a.Uses[i]; bu += a.Uses[i]; }   // the move's per-kind tally
-            int statusMove = cl.Status - innitialStatus;
+            int statusMove = cl.Status - initialStatus;
             // The short line: new scars, and whether the status rose or fell.
             _aftWounds = newWounds;
             _aftShort = (newWounds > 0 ? newWounds == 1 ? "1 NEW SCAR" : newWounds + " NEW SCARS" : "NOT A SCRATCH") +
@@ -588,7 +588,7 @@ namespace Buddies.Arena
                 (dealtTotal > 0 ? " (held at " + Buddies.Evolution.Organism.JsNum.ToFixed(100d, 0) + ": " + Buddies.Evolution.Organism.JsNum.ToFixed(dealtTotal, 1) + " not dealt)" : "") +
                 ", " + (won ? "WIN " + 100 : lost ? "LOSE " + 100 : "no win / lose") +
                 ", EXERT " + Buddies.Evolution.Organism.JsNum.ToFixed(3d * a.Turns, 0) +
-                ", status " + innitialStatus + " -> " + cl.Status +
+                ", status " + initialStatus + " -> " + cl.Status +
                 ", uses +" + bu + " (b" + a.Uses[0] + " h" + a.Uses[1] + " t" + a.Uses[2] + " u" + a.Uses[3] + " g" + a.Uses[4] + ")";
         }
 

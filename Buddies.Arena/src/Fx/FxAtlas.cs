@@ -237,9 +237,9 @@ namespace Buddies.Arena.Fx
                     float ring = Mathf.Abs(Mathf.Sqrt(u * u + (v - 0.1f) * (v - 0.1f)) - 0.6f);
                     // Blanking the ring below v = -0.25 inside |u| < 0.42 opens the bottom of the
                     // loop, which the two foot bars then flank.
-                    bool looopUnder = v < -0.25f && Mathf.Abs(u) < 0.42f; // through the opening
+                    bool loopUnder = v < -0.25f && Mathf.Abs(u) < 0.42f; // through the opening
                     float bar = Mathf.Min(Line(u, v, -0.75f, -0.72f, -0.3f, -0.72f), Line(u, v, 0.3f, -0.72f, 0.75f, -0.72f));
-                    float d = Mathf.Min(looopUnder ? 1f : ring, bar);
+                    float d = Mathf.Min(loopUnder ? 1f : ring, bar);
                     a = 1f - Sm(0.08f, 0.14f, d);
                     break;
                 }

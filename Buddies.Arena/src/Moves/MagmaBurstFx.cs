@@ -373,11 +373,11 @@ internal sealed class MagmaBurstFx : BespokeFx
         c.P.Burst(f + Vector3.up * 0.3f, N(5f), sp, Vector3.up, 0.8f, 0.3f);
         sp.Sprite = Spr2.FlameB;
         c.P.Burst(f + Vector3.up * 0.3f, N(5f), sp, Vector3.up, 0.8f, 0.3f);
-        var fash = c.M.Billboard(Fx2Kit.Behind(c, f, 0.5f) + Vector3.up * 0.45f, Flip.Explosion,
+        var flash = c.M.Billboard(Fx2Kit.Behind(c, f, 0.5f) + Vector3.up * 0.45f, Flip.Explosion,
             1.4f * m, 0.7f, FxBlend.Add, rp);
         // A negative ramp index means no colour ramp applies, so the flash is tinted from the
         // palette directly.
-        if (rp < 0) fash.Col = Fx2Kit.Op(op.Main);
+        if (rp < 0) flash.Col = Fx2Kit.Op(op.Main);
         BasicHeavyV2.Shock(c, f, op.Main, op.Core, 0.3f, 2.4f * m, 0.45f, true, 0.16f, 0.035f);
         BlobsV2(f, k);
         _rainUntil = T + 1f;
