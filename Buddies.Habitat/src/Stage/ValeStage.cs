@@ -168,11 +168,11 @@ namespace Buddies.Habitat.Stage
             for (int i = 0; i < gr.Decks.Count; i++)
             {
                 var d = gr.Decks[i];
-                // A deck row needs at least nine values: A (0,1), B (2,3), half-width (4), end
+                // A deck row needs at least nine values: A (0,1), B (2,3), width (4), end
                 // heights (5,6), sag (7) and fix (8); shorter rows are skipped.
                 if (d == null || d.Length < 9) continue;
                 double ax = d[0], az = d[1], bx = d[2], bz = d[3];
-                double half = Math.Max(SEAM_W, d[4]); // the road's half-width, at its ground's scale
+                double width = Math.Max(SEAM_W, d[4]); // the road's full width, at its ground's scale
                 double dx = bx - ax, dz = bz - az;
                 double len = Math.Sqrt(dx * dx + dz * dz);
                 // Runs shorter than half a unit are dropped before the divide, so the direction
@@ -181,7 +181,7 @@ namespace Buddies.Habitat.Stage
                 dx /= len; dz /= len;
                 // Across the run: the rails and a plank's span.
                 double nx = -dz, nz = dx;
-                double hw = half * 0.5;
+                double hw = width * 0.5;
                 int fix = (int)d[8];
                 // At least four steps per deck; a 9 u run at DECK_STEP_U 0.9 gives ceil(10) = 10
                 // steps.
