@@ -89,7 +89,7 @@ namespace Buddies.Habitat
             float w = _thfW, h = _thfH;
             var sim = _run.Residents[_sel].Sim;
             // The thought's own plan spine — its behind-the-scenes departure and
-            // arrival read card-style above its life, never the verdict (§7).
+            // arrival read card-style above its life, never the verdict.
             float strip2 = lesson ? 0f : PlanStripH(sim, s);
             // The strip can widen the bubble up to 90% of the screen, but it only adds height
             // below the text.
@@ -156,7 +156,7 @@ namespace Buddies.Habitat
         }
 
         // ——— the plan spine — the mind's behind-the-scenes plan, read card-by-
-        // card (never a new pipeline, §7): completed steps ticked, the current
+        // card (never a new pipeline): completed steps ticked, the current
         // step lit, the rest dim, each joined by a small arrow; the verdict
         // never shows ———
 
@@ -215,7 +215,7 @@ namespace Buddies.Habitat
             var feet = WorldToScreen(v.Pos);
             if (sp.z <= 0f) return;
             // Auto-fades after its set idle delay; a tour target
-            // keeps it up (ADR-0013 iii) without changing what any touch does.
+            // keeps it up without changing what any touch does.
             float idle = UiLayout.K(UiSchema.ValeHaloIdle);
             // Example: with idle 3 s, the halo stays fully visible until 3 s after the last touch,
             // then fades over 0.45 s (vis is 0.5 at 3.225 s). An idle of zero or less disables the

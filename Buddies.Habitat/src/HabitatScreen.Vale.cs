@@ -14,12 +14,12 @@ using U = Buddies.UI.UIKit;
 
 namespace Buddies.Habitat
 {
-    /// The aquarium room (ADOPT step 8/GAP C/D).
+    /// The aquarium room.
     public sealed partial class HabitatScreen : MonoBehaviour, ILifeRows
     {
         bool ConsoleOpen => _con != Con.None;
 
-        //  THE COMMAND DECK -- the footer (scars 39 & 60).
+        //  THE COMMAND DECK -- the footer.
 
         Rect DrawDock(Rect free, bool land, bool live)
         {
@@ -81,9 +81,8 @@ namespace Buddies.Habitat
             {
                 if (!alive)
                 {
-                    //Held resident (VI BUG 7): REBIRTH is destructive --
-                    //ARM FIRST (scar 45), and it says exactly what it does.
-                    //TEST F1 two-tap law.
+                    //Held resident: REBIRTH is destructive --
+                    //ARM FIRST, and it says exactly what it does.
                     string rk = "rebirth:" + r.Row.Id;
                     // Rebirth takes two taps. The first only arms the key, and the second clears
                     // the arm and rebirths.
@@ -95,7 +94,7 @@ namespace Buddies.Habitat
             return dr;
         }
 
-        //  MORE -- the overflow (scars 15, 22, 54, 58, 60).
+        //  MORE -- the overflow.
 
         void DrawMore()
         {
@@ -151,8 +150,7 @@ namespace Buddies.Habitat
             if (U.FitButton(pet, "PET", U.Btn))
             { PetOnce(r, mv); _haloTouchT = Time.unscaledTime; MoreShut(); }
 
-            // TEST F1: the two-tap law now holds under GUIDE too (tap 2 was
-            // blocked 5/5; a player doing StasisPiSpecies never bound it).
+            // The two-tap law holds under GUIDE too.
             string sk = "stasis:" + r.Row.Id;
             bool sArmed = Armed(sk);
             if (U.FitButton(MC(1), sArmed ? "TAP AGAIN" : "TO STASIS", sArmed ? U.BtnPri : U.Btn))
@@ -187,7 +185,7 @@ namespace Buddies.Habitat
 
         void MoreShut() { _moreOpen = false; Modal.Uncover(0); }
 
-        //Click-away / idle close (scar 22).
+        //Click-away / idle close.
         void MoreAutoClose()
         {
             if (!_moreOpen) return;
@@ -200,7 +198,7 @@ namespace Buddies.Habitat
                 if (_moreRect.Contains(pm)) _moreT = t;
                 //Only a press the OVERLAY sees away-closes it; presses the
                 //harnesses (and native) add elsewhere do not reach it, /arm
-                //does not ride them (TEST F4) -- and may now say so.
+                //does not ride them -- and may now say so.
                 else if (!_moreAnchor.Contains(pm) && InUi(pm)) MoreShut();
             }
             else if (ev.type == EventType.Repaint && t - _moreT > 6f) MoreShut();
@@ -236,7 +234,7 @@ namespace Buddies.Habitat
             Palette p = ArchiveTheme.P;
             float s = UIKit.Scale;
             Event ev = Event.current;
-            //VI BUG 2 (live review 11): the handle is the grab ANCHOR, not
+            //The handle is the grab ANCHOR, not
             //the whole boundary drag. In-world the drag crush-solved the fish
             //to uFrame 0.049 (0.0032 at peak) and sat there -- the sheet
             //boundary now steps over the bezel and never touches the tank.
@@ -268,7 +266,7 @@ namespace Buddies.Habitat
             }
         }
 
-        //GAP D: one sound per REAL transition -- including the canvas's own
+        //One sound per REAL transition -- including the canvas's own
         //close button and slide-away. The drag moves the dirty flags only.
         void SheetSoundWatch()
         {
@@ -290,8 +288,8 @@ namespace Buddies.Habitat
         void OpenConsole(ValeRunner.Resident r, Con c)
         {
             if (r == null || !r.Sim.Alive) return;
-            //Console up-close (REVIEW_2026-09 §II-1): the tank yields the
-            //canvas EXACTLY as PEEK/LOOK mode (§I-2) -- never a second screen.
+            //Console up-close: the tank yields the
+            //canvas EXACTLY as PEEK/LOOK mode -- never a second screen.
             if (_con == c && _conR == r) { CloseConsole(); return; }
             // The lens goes to Peek only when coming from no console. Switching between consoles
             // keeps whatever lens the player has.
@@ -313,9 +311,8 @@ namespace Buddies.Habitat
         {
             if (_con == Con.None) return;
             _con = Con.None; _conR = null; _conSlow = null; _conDragBar = false; _conCol = false; _conCanvasVis = new Rect(0, 0, 0, 0);
-            //Post (scar 8): the console unwinds at TANK depth -- borrow the
-            //glass's slot, THEN release it (the '11 post shipped the release
-            //and forgot the borrow: ghost tint / black glass). WantFrost goes
+            //The console unwinds at TANK depth -- borrow the
+            //glass's slot, THEN release it. WantFrost goes
             //false before the reset so no late frame re-frosts the wall.
             if (_view != null) _view.WantFrost = false;
             if (_cam != null && Classic) _cam.ResetProjectionMatrix();
@@ -353,7 +350,7 @@ namespace Buddies.Habitat
             { _glassLogT = 5f; Debug.Log("[VALE] console glass: backdrop luma " + luma.ToString("0.00") + " -> tint " + _glassA.ToString("0.00") + " (want " + want.ToString("0.00") + ")"); }
             _conSlowT += dt; _conDrawT += dt;
             if (_conSlowT >= CS_GAP) { _conSlowT = 0f; _conSlow = Reports.BrainActivity(_conR.Sim); }
-            //Hold-pinch zoom runs ahead of the frame (GAP E): two fingers,
+            //Hold-pinch zoom runs ahead of the frame: two fingers,
             //MOVE datum -- New-Input-System only, both systems coexist (the
             //boot's InputSystemUIInputModule replacement is what makes the
             //Touchscreen writes land).
