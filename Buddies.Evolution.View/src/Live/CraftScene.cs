@@ -170,7 +170,7 @@ namespace Buddies.Evolution.View.Live
             // Wraps the rounded hue into 0..359 before scaling to 0..1: 372 becomes 12, -20
             // becomes 340.
             var rgb = ThreeCol.Hsl(((int)System.Math.Round(h) % 360 + 360) % 360 / 360.0, s, l);
-            return new UnityEngine.Color((float)rgb.x, (float)rgb.y, (float)rgb.z, 1f);
+            return new UnityEngine.Color(rgb.x, rgb.y, rgb.z, 1f);
         }
 
         // A material piece's half-height: the kit's "hh" ref when it has one,

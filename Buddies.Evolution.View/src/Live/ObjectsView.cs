@@ -697,7 +697,7 @@ public sealed class ObjectsView : IDisposable
             _panelKind = show;
             _panelMat.SetTexture(ValeIds.MainTex, PanelTex(show));
         }
-        ((Component)_plate).gameObject.SetActive(o.Locked);
+        _plate.gameObject.SetActive(o.Locked);
         // a resident conversing at the dispenser gives it a twitch
         float nudge = 0;
         foreach (var m in run.Residents)

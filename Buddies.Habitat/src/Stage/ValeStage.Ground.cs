@@ -327,7 +327,7 @@ public sealed partial class ValeStage
 		  // Mirroring is a negative z scale.
 		  var tr = ThreeXform.Make(px, foot, pz, 0, a0, 0, size, size, mirrored ? -size : size);
 		  var anchor = ToUnity(px, foot, pz);
-		  float phase = Phase((int)(i + 104729)), sway = FloraSway(kind);   // a phase of its own
+		  float phase = Phase(i + 104729), sway = FloraSway(kind);   // a phase of its own
 		  if (mesh[tile] == null) mesh[tile] = new ValeMeshBuilder("vale-flora-" + tile, true, true, 2);
 		  AddPiece(mesh[tile], km, tr, col, km.MaxY, anchor, phase, sway, 0f, mirrored);
 		  FloraTris += km.TriCount;

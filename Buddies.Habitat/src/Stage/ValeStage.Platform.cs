@@ -244,7 +244,7 @@ namespace Buddies.Habitat.Stage
             // The low 10 bits span 0..1023. Dividing by 1023 and subtracting 0.5 maps 0 to -0.5
             // and 1023 to +0.5. The next 10 bits give v the same way.
             float cu = ((uint)(h & 1023)) / 1023f - 0.5f;    // 10 bits → [-0.5..0.5]
-            float cv = ((uint)(((uint)h >> 10) & 1023)) / 1023f - 0.5f;
+            float cv = (((uint)h >> 10) & 1023) / 1023f - 0.5f;
             // Only x and z are offset, each by at most ±0.35. y and w stay zero.
             return new Vector4(cu * 0.7f, 0f, cv * 0.7f, 0f);
         }
