@@ -74,15 +74,15 @@ namespace Buddies.Habitat.Kit
             {
                 var b = bs[k];
                 double rx = x - b[0], rz = z - b[1];
-                double rad = b[2] * b[2];
+                double r2 = b[2] * b[2];
                 double d2 = rx * rx + rz * rz;
-                if (d2 >= rad)
+                if (d2 >= r2)
                 {
                     continue;
                 }
                 // Falls from 1 at the centre to 0 at radius b[2], measured on squared distance, so
                 // the edge meets the flat ground with no crease.
-                double u = Sm(1.0 - d2 / rad);
+                double u = Sm(1.0 - d2 / r2);
                 // b[4] sharpens the profile: a middle value u = 0.5 with b[4] = 1 becomes 0.75,
                 // while u = 0 and u = 1 stay fixed, so neither the peak height nor the footprint
                 // changes.
