@@ -1046,7 +1046,7 @@ namespace Buddies.Habitat.Live
             s.Pivot.localRotation = Quaternion.identity;
             s.Axis = x.F.Dir(1, 0, 0).normalized;
             // The kit hangs from the pivot, its origin back down at the foot.
-            M34 half = M34.Translate(0, -hung, 0);
+            M34 hang = M34.Translate(0, -hung, 0);
 
             float code = ThingLook.Code(0, 0);
             float codeG = ThingLook.Code(0, 5);
@@ -1060,9 +1060,9 @@ namespace Buddies.Habitat.Live
                 KitMeshData part = ThingLook.PartPiece(13, tv.Variant, pi, out slotEnd);
                 if (part == null) continue;
                 int set = Craft.PartOf(v, i, pi);
-                if (set == 0) { if (ThingLook.KWire > 0.001f) HomeBake.Wire(x, HoloWire.Of(part), half, false, hologram, Color.white, _lanes); continue; }
+                if (set == 0) { if (ThingLook.KWire > 0.001f) HomeBake.Wire(x, HoloWire.Of(part), hang, false, hologram, Color.white, _lanes); continue; }
                 // Swings use 0.6 of the wonkiness.
-                M34 m = half.Mul(ThingLook.Crook(tv.Id, pi, set, part, 0.6f * ThingLook.KWonky, false));
+                M34 m = hang.Mul(ThingLook.Crook(tv.Id, pi, set, part, 0.6f * ThingLook.KWonky, false));
                 HomeBake.Lit(x, part, m, false, code, 0f, 0, Color.white, 0f, 0, 1, null);
                 float gd = (pi * 0.37f) % 1f;
                 KitMeshData glPart = ThingLook.Twin(13, tv.Variant, pi, 1);
