@@ -76,8 +76,8 @@ public static class BuddyName
     public static string Upper(string name, string seed)
     {
         if (string.IsNullOrEmpty(name)) return "";
-        // Upper always mixes, even short names, so Upper("Zed") can differ from Shown("Zed")
-        // uppercased.
+        // Upper always mixes, even short names; the mix returns names of 4 chars or fewer
+        // unchanged, so Upper("Zed") is Shown("Zed") uppercased.
         var e = Get(name, seed);
         // Filled lazily under the lock, so one uppercase string is made per entry and then reused.
         lock (_cache) return e.Upper ??= e.Mixed.ToUpperInvariant();
