@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Buddies.Data;
 
 /// <summary>
-/// LIVING PRESENCE (BD-136): the archive's OWN short-lived alerts, kept on
+/// LIVING PRESENCE: the archive's OWN short-lived alerts, kept on
 /// THIS phone until the player clears them. Nothing here travels off the
 /// device and nothing is persisted -- a restart drops the open alerts.
 /// <see cref="Say"/> is the plain one-liner; <see cref="Raise"/> marks a
@@ -48,7 +48,7 @@ public static class ArchiveAlerts
     public static string Note { get { lock (Gate) return _note; } }
 
     static int _count;
-    /// <summary>How many alerts this boot has raised (BD-146).</summary>
+    /// <summary>How many alerts this boot has raised.</summary>
     public static int Count { get { lock (Gate) return _count; } }
     /// <summary>The raise counter the hub reads.</summary>
     public static int Version => _version;
@@ -77,7 +77,7 @@ public static class ArchiveAlerts
         if (_items.Count > KEEP) _items.RemoveAt(0);
     }
 
-    /// <summary>A content change counter (BD-152): bumps on every raise,
+    /// <summary>A content change counter: bumps on every raise,
     /// say, dismissal, and clear-all.</summary>
     static int _changed;
     /// <summary>
@@ -96,7 +96,7 @@ public static class ArchiveAlerts
     }
 
     /// <summary>Clear ONE alert by id, or -- pass 0 -- EVERY alert in the
-    /// set (BD-146). Counted once as a change.</summary>
+    /// set. Counted once as a change.</summary>
     public static void Close(int id)
     {
         lock (Gate)

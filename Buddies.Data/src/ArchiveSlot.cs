@@ -3,7 +3,7 @@ using System;
 namespace Buddies.Data;
 
 /// <summary>
-/// ONLINE AND OFFLINE, EXCLUSIVE COHORTS (BD-59). Values:
+/// ONLINE AND OFFLINE, EXCLUSIVE COHORTS. Values:
 ///   offline              -- the default archive
 ///   online:&lt;playerId&gt;   -- a signed-in archive
 ///   practice             -- practice, its OWN book
@@ -16,7 +16,7 @@ public static class ArchiveSlot
     /// </summary>
     static string _active = "offline";
 
-    /// <summary>One-way latch (BD-144): once a sandbox is latched, a later
+    /// <summary>One-way latch: once a sandbox is latched, a later
     /// <see cref="Active"/> move out of that slot is refused (logged,
     /// no-op). No unlatch.</summary>
     static bool _latched;
@@ -56,7 +56,7 @@ public static class ArchiveSlot
     /// <summary>True when the active slot is a signed-in player account.</summary>
     public static bool IsOnline => _active.StartsWith("online:", StringComparison.Ordinal);
 
-    /// <summary>Practice is its OWN exclusive cohort (BD-59).</summary>
+    /// <summary>Practice is its OWN exclusive cohort.</summary>
     public static bool IsPractice => _active == "practice";
 
     /// <summary>Whether the active slot is one of the known kinds: offline,

@@ -12,7 +12,7 @@ namespace Buddies.Data
 {
     public sealed partial class ArchiveStore : IDisposable
     {
-        /// <summary>The war's marks for this buddy (plan30 M2): its wins and losses together. Reads straight from the data file.</summary>
+        /// <summary>The war's marks for this buddy: its wins and losses together. Reads straight from the data file.</summary>
         public int ServiceOf(string seed)
         {
             // Wins and losses are summed from the same battle record; draws do not count towards
@@ -24,11 +24,11 @@ namespace Buddies.Data
             }
         }
 
-        /// <summary>Home marks: how many of this service a loop ceremony has already counted (BD-58).</summary>
+        /// <summary>Home marks: how many of this service a loop ceremony has already counted.</summary>
         public int MarksSeen(string seed) { lock (Gate) return PrefNum("marks:" + Rng.NormHex(seed)); }
         public void SetMarksSeen(string seed, int n) { lock (Gate) SetPref("marks:" + Rng.NormHex(seed), Num(n)); }
 
-        /// <summary>A sandbox-only lever (BD-69): raises a buddy's record, never lowers it; any other store refuses.</summary>
+        /// <summary>A sandbox-only lever: raises a buddy's record, never lowers it; any other store refuses.</summary>
         public void DevSetService(string seed, int wins, int losses)
         {
             lock (Gate)
@@ -98,10 +98,10 @@ namespace Buddies.Data
             return true;
         }
 
-        /// <summary>On the clock (BD-77): pick the debrief up — the squad pays and the log stays — when the
+        /// <summary>On the clock: pick the debrief up — the squad pays and the log stays — when the
         /// squad is back. While it runs the answer says how long.</summary>
         public ClaimResult ClaimSortie(long nowMs, Func<string, string> famOf, out SortieDebrief debrief) { lock (Gate) return ClaimSortie(nowMs, famOf, out debrief, null); }
-        /// <summary>The summit's "This card" paragraph (BD-84 R8): the same pure resolution ClaimSortie
+        /// <summary>The summit's "This card" paragraph: the same pure resolution ClaimSortie
         /// uses, read WITHOUT claiming — nothing paid, nothing stamped, nothing claimed, under the SAME
         /// key the debrief would carry (the sortie's ServerId). No debrief when none runs or one
         /// is still out.</summary>
@@ -125,7 +125,7 @@ namespace Buddies.Data
             }
         }
 
-        /// <summary>With a server payment the paid amount and balance are the server's own (BD-84 R5);
+        /// <summary>With a server payment the paid amount and balance are the server's own;
         /// without one the debrief earns its bits here.</summary>
         public ClaimResult ClaimSortie(long nowMs, Func<string, string> famOf, out SortieDebrief debrief, ServerPaid paid)
         {
@@ -166,7 +166,7 @@ namespace Buddies.Data
         /// <summary>M7's server close (tools/account.js closeQuestsAndSorties after a 'lapsed'
         /// settle): the local debrief was never taken, so the map showed "run out" forever —
         /// retire exactly that row. NO balance and NO bits in the result: the server's ledger is
-        /// the truth and the next seal carries it down (BD-84 R5 kept for the subtraction).</summary>
+        /// the truth and the next seal carries it down.</summary>
         public bool RetireLapsedSortie(string serverId, long nowMs)
         {
             var done = false;
@@ -195,7 +195,7 @@ namespace Buddies.Data
             return done;
         }
 
-        /// <summary>Every server claim refused at this seal. A string PREFIX set (BD-58), today three shapes:
+        /// <summary>Every server claim refused at this seal. A string PREFIX set, today three shapes:
         /// "commend:&lt;code&gt;", "task:&lt;dd/MM&gt;:&lt;id&gt;[:all]", and "wall:&lt;id&gt;". Locally redeemable things this
         /// device has no longer holds are MARKED redeemed so the next closing stops offering them; nothing else moves —
         /// the authoritative effect already happened server-side.</summary>
@@ -293,18 +293,18 @@ namespace Buddies.Data
             return string.Join(",", keep.ToArray());
         }
 
-        // ============================================================ Home network (H16-H35)
+        // ============================================================ Home network
 
         /// <summary>Is this store the account's home archive?</summary>
         public bool IsHomeRole => _homeRole;
         /// <summary>Custody's place ids: 1 the home vale, 0 a phone.</summary>
         private int Place => _homeRole ? 1 : 0;
 
-        // ============================================================ Home: custody by store (BD-74)
-        // holder 1 = the home vale, 0 = a phone. Moves = the H01 counter the seed binds; MoveId = the change being waited on HERE; PairId = the tickets that moved it; At = when it last changed.
+        // ============================================================ Home: custody by store
+        // holder 1 = the home vale, 0 = a phone. Moves = the move counter the seed binds; MoveId = the change being waited on HERE; PairId = the tickets that moved it; At = when it last changed.
 
         /// <summary>Every store keeps its own copy of the custody table; a counter shared by every store in the
-        /// process says whether anything changed, so the table is re-read only then (BD-75).</summary>
+        /// process says whether anything changed, so the table is re-read only then.</summary>
         private void EnsureCustody()
         {
             // The shared version is read with a volatile read, so a bump from another store on
@@ -340,9 +340,9 @@ namespace Buddies.Data
 
         /// <summary>Does THIS store hold the buddy's life? The vale: only when its custody row says the vale
         /// holds it. A phone: when there is no row, or the row puts it on the phone. Every refusal reads this
-        /// — never the absence of a file (BD-74).</summary>
+        /// — never the absence of a file.</summary>
         public bool HeldHere(string seed) { lock (Gate) { EnsureCustody(); CustodyRow r; var away = _custody.TryGetValue(Rng.NormHex(seed ?? ""), out r); return _homeRole ? away && r.Holder == 1 : !away || r.Holder == 0; } }
-        /// <summary>BD-51: a heavy buddy that is too heavy for a phone and still waits on this one until the
+        /// <summary>A heavy buddy that is too heavy for a phone and still waits on this one until the
         /// home vale takes it. The ONE screen for anything that would show or touch that life.</summary>
         public bool WaitsForHome(string seed) { lock (Gate) { EnsureCustody(); CustodyRow r; return !_homeRole && _custody.TryGetValue(Rng.NormHex(seed ?? ""), out r) && r.HomeOnly && r.Holder == 0; } }
         /// <summary>The row says the buddy is away from here: the vale sees anything it does not hold; a phone sees home custody or a buddy too heavy for its own life.</summary>
@@ -381,7 +381,7 @@ namespace Buddies.Data
             return _custody[seed].Holder == 1 ? SHELF_AT_HOME : SHELF_HOME_ONLY;
         }
 
-        /// <summary>One line for a buddy's scene on the shelf (H30/BD-55): where its life is and what it's doing there. Empty when the life is here.</summary>
+        /// <summary>One line for a buddy's scene on the shelf: where its life is and what it's doing there. Empty when the life is here.</summary>
         public string CustodyNote(string seed)
         {
             lock (Gate)
@@ -401,7 +401,7 @@ namespace Buddies.Data
         }
 
         /// <summary>Would sealing now be refused by this phone's own custody row? The phone shows WHY on the
-        /// move/carry screens rather than a silent disabled button (BD-51); the refusal still bites.</summary>
+        /// move/carry screens rather than a silent disabled button; the refusal still bites.</summary>
         public string WhyNotToPhone(string seed)
         {
             var row = CustodyOf(seed);
@@ -417,7 +417,7 @@ namespace Buddies.Data
         }
         public long WeightOfSeed(string seed) { lock (Gate) return WeightOfGenome(GenomeOf(seed)); }
 
-        /// <summary>The residency quota (BD-82): on only off the home vale and when the budget is above zero.</summary>
+        /// <summary>The residency quota: on only off the home vale and when the budget is above zero.</summary>
         public bool ValeBudgetOn { get { return !_homeRole && ValeBudget() > 0; } }
         /// <summary>
         /// Each buddy weighs at least 1, so even a zero-weight buddy uses budget. Three buddies of
@@ -451,7 +451,7 @@ namespace Buddies.Data
         public string HomePairId { get { lock (Gate) return Pref(PairIdPref, ""); } }
         public string HomePairKey { get { lock (Gate) return Pref(PairKeyPref, ""); } }
 
-        /// <summary>Do the tickets still have their matching key? A pair id alone is not the pair (BD-59).</summary>
+        /// <summary>Do the tickets still have their matching key? A pair id alone is not the pair.</summary>
         public bool HomePaired { get { lock (Gate) return IsHex64(Pref(PairKeyPref, "")) && Pref(PairIdPref, "").Length == DecorFav; } }
 
         public void SetHomePair(string id16, string key64)
@@ -472,7 +472,7 @@ namespace Buddies.Data
             lock (Gate) { _db.Execute("delete from prefs where Key = ? or Key = ? or Key = ?", PairIdPref, PairKeyPref, PairAtPref); Log.Invoke("[HOME] unpaired"); }
         }
 
-        /// <summary>Change parts: the buddy's STORED life (BD-55). Stored TEXT travels as TEXT so what
+        /// <summary>Change parts: the buddy's STORED life. Stored TEXT travels as TEXT so what
         /// gets sealed is what is on disk; the genome rides as ITS blob too. Under the lock.</summary>
         public HomeMoveParts HomeMovePartsOf(string seed, bool toHome, string moveId, string pair, out string why, bool withGenomes = true, bool pickUp = false)
         {
@@ -482,7 +482,7 @@ namespace Buddies.Data
                 why = null; seed = Rng.NormHex(seed ?? "");
                 var row = Get(seed);
                 if (row == null) { why = "not in this archive"; return null; }
-                // This store must hold THIS buddy's life (BD-61); a pick-up reads it while it is absent.
+                // This store must hold THIS buddy's life; a pick-up reads it while it is absent.
                 if (!pickUp && !HeldHere(seed)) { why = _homeRole ? "it is on the phone" : "it is already away from this phone"; return null; }
                 // A pick-up skips the holding and residency checks, since it reads a life that is
                 // absent from here.
@@ -490,12 +490,12 @@ namespace Buddies.Data
                 if (IsListed(seed) || IsSealed(seed)) { why = "it is " + (IsSealed(seed) ? "in a capsule" : "on the market"); return null; }
                 _custody.TryGetValue(seed, out var prev);
                 // Only one pending move per buddy is allowed.
-                if (prev != null && prev.Pending != 0) { why = "a move of it is already on its way"; return null; } // sealing a second change over a pending one would let whichever ticket lands second overwrite the custody write (BD-72)
+                if (prev != null && prev.Pending != 0) { why = "a move of it is already on its way"; return null; } // sealing a second change over a pending one would let whichever ticket lands second overwrite the custody write
                 var homeOnly = prev != null && prev.HomeOnly;
                 // A known home-only buddy is refused before its life is loaded; the check is
                 // repeated after the weight is computed.
                 if (!toHome && homeOnly) { why = "too heavy for a phone"; return null; }
-                LoadLife(row); // the seal reads the stored text or re-derives a genesis buddy (BD-46)
+                LoadLife(row); // the seal reads the stored text or re-derives a genesis buddy
                 var v = _db.Find<VaultRow>(row.VaultKey);
                 // A vault row without blob data or a valid 64-hex hash cannot be sealed.
                 if (v == null || v.Gz == null || !IsHex64(v.Sha)) { why = "its life could not be read"; return null; }
@@ -517,7 +517,7 @@ namespace Buddies.Data
         }
 
         /// <summary>The single-buddy move's commit: the gates, then custody, the rosters and the sealed
-        /// move in ONE transaction (BD-55).</summary>
+        /// move in ONE transaction.</summary>
         public string CommitMoveOut(HomeMoveParts p, string moveText, bool server)
         {
             lock (Gate)
@@ -556,7 +556,7 @@ namespace Buddies.Data
         public List<HomeMoveRow> MovesWaiting() { lock (Gate) { EnsureCustody(); return _db.Table<HomeMoveRow>().Where(m => m.Dir == "out" && m.State == "sealed").ToList(); } }
 
         /// <summary>The moves this store SENT that have not settled yet — the recovery list's own
-        /// question (BD-63). "sent" names a delivery, nothing more.</summary>
+        /// question. "sent" names a delivery, nothing more.</summary>
         public List<HomeMoveRow> MovesSent() { lock (Gate) { EnsureCustody(); return _db.Table<HomeMoveRow>().Where(m => m.Dir == "out" && m.State == "sent").ToList(); } }
         public HomeMoveRow MoveRowOf(string moveId) { lock (Gate) { EnsureCustody(); return _db.Find<HomeMoveRow>(moveId ?? ""); } }
         public void MarkMoveSent(string moveId)
@@ -584,8 +584,8 @@ namespace Buddies.Data
             }
         }
 
-        /// <summary>The side that SENT a move gets the far side's verdict and settles (BD-55 review
-        /// P2): a refusal means the buddy's life never changed hands here, so the move closes,
+        /// <summary>The side that SENT a move gets the far side's verdict and settles:
+        /// a refusal means the buddy's life never changed hands here, so the move closes,
         /// life stays on the shelf, and custody returns to this place. Any move not yet done may abort.</summary>
         public bool AbortMoveOut(string moveId, string why)
         {
@@ -608,7 +608,7 @@ namespace Buddies.Data
             }
         }
 
-        /// <summary>The bank's own receipt about a buddy that departed (BD-63 recovery): settle this
+        /// <summary>The bank's own receipt about a buddy that departed: settle this
         /// side's move out of it as if the move completed here — same custody row, same endpoint state.
         /// Only a "sealed" or "sent" move with the matching move count settles; a done one already has.
         /// Under the lock.</summary>

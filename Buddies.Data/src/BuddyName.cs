@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Buddies.Data;
 
 /// <summary>
-/// The show-only styled name (BD-56) -- the seam through which a
+/// The show-only styled name -- the seam through which a
 /// player-visible buddy name comes. The input name (EntityRow.Name) stays
 /// canonical everywhere else.
 ///
@@ -94,7 +94,7 @@ public static class BuddyName
     public static string Upper(EntityRow r) =>
         r == null ? "" : Upper(r.Name, r.Id);
 
-    /// <summary>RIVAL DISPLAY FACE (BD-52). A missing rival name gives the
+    /// <summary>RIVAL DISPLAY FACE. A missing rival name gives the
     /// caller's fallback word. Rooms, survival tickets and names with a
     /// space carry an already-complete display line and pass through
     /// verbatim; any other name goes through <see cref="Shown(string, string)"/>.</summary>

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// A capsule THIS phone minted (BD-55). The server export is the durable
+/// A capsule THIS phone minted. The server export is the durable
 /// record; this local copy lets the toss page and the capsule detail name it
 /// without a network round trip.
 /// </summary>

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// One buddy in the server's curator pool (BD-54) -- kept in the archive
+/// One buddy in the server's curator pool -- kept in the archive
 /// so the hall page opens instantly and the last-known roster survives a
 /// bad connection.
 ///

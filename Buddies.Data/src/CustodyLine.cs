@@ -1,7 +1,7 @@
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME (BD-114): one custody entry as it travels, the plain
+/// RETURN TO HOME: one custody entry as it travels, the plain
 /// field form of a <see cref="CustodyRow"/>.
 /// </summary>
 public sealed class CustodyLine

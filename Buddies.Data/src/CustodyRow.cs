@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME, CUSTODY SIDE (BD-114) -- who is holding one buddy on
+/// RETURN TO HOME, CUSTODY SIDE -- who is holding one buddy on
 /// THIS device. Holder is 0 mine / 1 out.
 ///
 /// Pending is the most recent COPY-MOVE's state; MoveId is the pinned id

@@ -24,5 +24,5 @@ public sealed class DecorRow
     /// A local petname that never leaves the phone.
     /// </summary>
     public string Nick { get; set; }      // custom petname, local only
-    public bool Fav { get; set; }         // favourite (BD-100)
+    public bool Fav { get; set; }         // favourite
 }

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// A life that has ended and is kept off the bench (BD-60). Gz/Sha are the
+/// A life that has ended and is kept off the bench. Gz/Sha are the
 /// block of THIS life.
 /// </summary>
 [global::SQLite.Table("departed")]

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// BD-112: an ended life's metadata record, kept when its full copy is
+/// An ended life's metadata record, kept when its full copy is
 /// taken off the phone -- the name, the end state and a few summary
 /// counts, plus the player's last note. Plain columns only, FROZEN once
 /// written.

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// One genome block (BD-102). Block is the gzipped vessel; Hash the
+/// One genome block. Block is the gzipped vessel; Hash the
 /// sha256 of that vessel. Plain columns, FROZEN once written.
 /// </summary>
 [global::SQLite.Table("genomes")]

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// The habitat this phone keeps for its own buddy (BD-112): what is needed
+/// The habitat this phone keeps for its own buddy: what is needed
 /// to rebuild the player's own habitat -- world seed, theme, layout,
 /// roster, scene and a small thumbnail. Plain columns, FROZEN once written.
 /// </summary>

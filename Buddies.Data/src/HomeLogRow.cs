@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME, THIS-DEVICE SIDE (BD-114) -- the record the connected
+/// RETURN TO HOME, THIS-DEVICE SIDE -- the record the connected
 /// surfaces show: Kind is what happened, Note the words that go with it.
 /// </summary>
 [global::SQLite.Table("home_log")]

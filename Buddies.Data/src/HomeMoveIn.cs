@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME, THE INBOUND SIDE (BD-114) -- a buddy granted INTO this
+/// RETURN TO HOME, THE INBOUND SIDE -- a buddy granted INTO this
 /// archive's set. Life is the reconstituted card; Sha is the stamp it is
 /// checked against. HomeOnly marks a buddy that only lives at home; Pair
 /// names its pair. Genomes: the genome set riding along for seating.
@@ -49,9 +49,9 @@ public sealed class HomeMoveResult
     /// <summary>
     /// The running move count, carried back to the caller.
     /// </summary>
-    public int Moves;           // BD-114: the running move count
+    public int Moves;           // the running move count
     /// <summary>
     /// True when this phone's own receipt already marks the move done.
     /// </summary>
-    public bool Already;        // BD-114: this phone's own DONE receipt
+    public bool Already;        // this phone's own DONE receipt
 }

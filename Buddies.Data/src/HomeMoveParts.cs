@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME, THIS PHONE'S OWN BUDDIES (BD-114) -- the body a SENT
+/// RETURN TO HOME, THIS PHONE'S OWN BUDDIES -- the body a SENT
 /// move offers, with the genome rows that travel along with it.
 /// </summary>
 public sealed class HomeMoveParts
@@ -26,7 +26,7 @@ public sealed class HomeMoveParts
 }
 
 /// <summary>
-/// One genome block as it travels (BD-101, BD-114).
+/// One genome block as it travels.
 /// </summary>
 public sealed class BackupGenomeRow
 {

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// RETURN TO HOME, THIS-PHONE-SENT SIDE (BD-114) -- the receipt for a
+/// RETURN TO HOME, THIS-PHONE-SENT SIDE -- the receipt for a
 /// COPY-MOVE this phone sent: MoveId is the phone-minted id every resend
 /// rides, State the move's last known state, and Text the block minted at
 /// first send so a resend ships the same block. Plain columns only,

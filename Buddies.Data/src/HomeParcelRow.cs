@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// BD-113 HOME SIDE -- one home&lt;-&gt;vault parcel's LAST KNOWN state on THIS
+/// HOME SIDE -- one home&lt;-&gt;vault parcel's LAST KNOWN state on THIS
 /// device. Id is the client-generated id, Dir the direction, Items the
 /// parcel's item ids, State the server's own word for it. FROZEN once
 /// written.

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// An ENDED LIFE KEPT COMPLETE on this phone (BD-117). Gz/Sha: the life
+/// An ENDED LIFE KEPT COMPLETE on this phone. Gz/Sha: the life
 /// block and its hash. Why: the reason it was kept.
 /// </summary>
 [global::SQLite.Table("vault_kept")]

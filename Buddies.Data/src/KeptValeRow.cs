@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// A kept WORLD (BD-115) -- the generator's recipe (world seed, theme,
+/// A kept WORLD -- the generator's recipe (world seed, theme,
 /// layout) keyed by the deed's server id, plus the packed scene and its
 /// sha when present.
 /// </summary>

@@ -3,10 +3,10 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// A reward-shop PURCHASE -- a transaction, never a list (BD-51).
+/// A reward-shop PURCHASE -- a transaction, never a list.
 /// Seq is the server's grant sequence, Id the client id the grant is
 /// keyed by. Plain columns, FROZEN once written. Online marks an
-/// online action (BD-61).
+/// online action.
 /// </summary>
 [SQLite.Table("market_buys")]
 public sealed class MarketBuyRow
@@ -28,5 +28,5 @@ public sealed class MarketBuyRow
     /// <summary>
     /// Marks a purchase made as an online action.
     /// </summary>
-    public bool Online { get; set; }      // BD-61
+    public bool Online { get; set; }
 }

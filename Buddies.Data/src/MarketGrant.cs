@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Buddies.Data;
 
 /// <summary>
-/// A decoded shop grant (BD-50) -- what a purchase applies to the archive.
+/// A decoded shop grant -- what a purchase applies to the archive.
 /// </summary>
 public sealed class MarketGrant
 {

@@ -1,7 +1,7 @@
 namespace Buddies.Data;
 
 /// <summary>
-/// HOME SIDE (BD-113): one line of a home parcel's item list.
+/// HOME SIDE: one line of a home parcel's item list.
 /// </summary>
 public sealed class ParcelLine
 {

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// A phone SETTING (BD-490) -- one key per preference. Plain columns,
+/// A phone SETTING -- one key per preference. Plain columns,
 /// FROZEN once written.
 /// </summary>
 [global::SQLite.Table("prefs")]

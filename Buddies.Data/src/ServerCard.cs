@@ -1,7 +1,7 @@
 namespace Buddies.Data;
 
 /// <summary>
-/// The account achievement card's bout totals (BD-90), as the server
+/// The account achievement card's bout totals, as the server
 /// reports them.
 /// </summary>
 public sealed class ServerCard

@@ -1,6 +1,6 @@
 namespace Buddies.Data;
 
-/// <summary>What the one paid verb said (BD-35/BD-52/BD-56) -- the
+/// <summary>What the one paid verb said -- the
 /// server already mutated; this mirrors it locally.</summary>
 public sealed class ServerPaid
 {

@@ -4,8 +4,8 @@ using System;
 namespace Buddies.Data;
 
 /// <summary>
-/// One Order-and-Circuit SORTIE -- a buddy away working on its own
-/// (BD-49). The end is STORED (<see cref="EndsAt"/>), never re-rolled.
+/// One Order-and-Circuit SORTIE -- a buddy away working on its own.
+/// The end is STORED (<see cref="EndsAt"/>), never re-rolled.
 /// <see cref="Claimed"/> is 0 while it is out and 1 once it is home.
 /// </summary>
 [Table("sorties")]

@@ -17,7 +17,7 @@ public sealed class TaskState
     public bool Done => Got >= Task.Need;
 }
 
-/// <summary>The three tasks of one day (BD-50).</summary>
+/// <summary>The three tasks of one day.</summary>
 public sealed class TasksToday
 {
     public string Day;

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// ONE exchange on THIS phone (BD-55) -- a capsule sent or one received.
+/// ONE exchange on THIS phone -- a capsule sent or one received.
 /// Local only: this row keeps a foreign name readable after the server has
 /// forgotten it.
 ///

@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// One buddy's LIFE as bytes (BD-86): a gzipped save blob plus the facts
+/// One buddy's LIFE as bytes: a gzipped save blob plus the facts
 /// the picker sorts by (Bio, Alive). Sha is the sha256 of the gzipped
 /// bytes. JsonBytes keeps the uncompressed length.
 /// </summary>

@@ -5,7 +5,7 @@ using Buddies.Data.Market;
 namespace Buddies.Data;
 
 /// <summary>
-/// One reward tag claimed off the wall (BD-504). A tag already claimed
+/// One reward tag claimed off the wall. A tag already claimed
 /// elsewhere comes back marked Already.
 /// </summary>
 public sealed class WallClaimResult

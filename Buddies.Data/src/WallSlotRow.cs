@@ -3,7 +3,7 @@ using SQLite;
 namespace Buddies.Data;
 
 /// <summary>
-/// One television on the showroom wall and the buddy it holds (BD-504):
+/// One television on the showroom wall and the buddy it holds:
 /// Key is the slot position, Seed the entity id, At when it was set.
 /// Plain columns, FROZEN.
 /// </summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Buddies.Data;
 
 /// <summary>What the showroom wall shows and what this archive owns
-/// (BD-504) -- slot -> seed, and the claimed seeds.</summary>
+/// -- slot -> seed, and the claimed seeds.</summary>
 public sealed class WallState
 {
     /// <summary>
