@@ -452,13 +452,13 @@ namespace Buddies.Data
         public string HomePairKey { get { lock (Gate) return Pref(PairKeyPref, ""); } }
 
         /// <summary>Do the tickets still have their matching key? A pair id alone is not the pair.</summary>
-        public bool HomePaired { get { lock (Gate) return IsHex64(Pref(PairKeyPref, "")) && Pref(PairIdPref, "").Length == DecorFav; } }
+        public bool HomePaired { get { lock (Gate) return IsHex64(Pref(PairKeyPref, "")) && Pref(PairIdPref, "").Length == 16; } }
 
         public void SetHomePair(string id16, string key64)
         {
             lock (Gate)
             {
-                if (id16 == null || id16.Length != DecorFav || !IsHex64(key64)) throw new ArgumentException("SetHomePair: a 16-hex id and a 64-hex key");
+                if (id16 == null || id16.Length != 16 || !IsHex64(key64)) throw new ArgumentException("SetHomePair: a 16-hex id and a 64-hex key");
                 SetPref(PairIdPref, id16);
                 SetPref(PairKeyPref, key64);
                 SetPref(PairAtPref, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture));

@@ -389,14 +389,14 @@ namespace Buddies.Data
         //     One piece per kind, kept as a local mirror beside its wire original like Listed() above.
         public string Equipped(string kind)
         {
-            lock (Gate) return Pref("eq:" + Clean(kind, DecorFav), "");
+            lock (Gate) return Pref("eq:" + Clean(kind, 16), "");
         }
 
         // v59T rehearsal P2 — CLEAR (empty id) is a REAL choice now, recorded: eqset:<kind>
         //     marks "I chose" even with nothing worn.
         public void Equip(string kind, string pieceId)
         {
-            var k = Clean(kind, DecorFav);
+            var k = Clean(kind, 16);
             lock (Gate) _db.RunInTransaction(() =>
             {
                 // Clearing deletes the eq row, but eqset below is still written, so the clear is
@@ -412,7 +412,7 @@ namespace Buddies.Data
         public bool EquipChosen(string kind)
         {
             // An older archive that has eq:<kind> but no eqset mark still counts as chosen.
-            lock (Gate) { var k = Clean(kind, DecorFav); return Pref("eqset:" + k, "") == "1" || Pref("eq:" + k, "").Length > 0; }
+            lock (Gate) { var k = Clean(kind, 16); return Pref("eqset:" + k, "") == "1" || Pref("eq:" + k, "").Length > 0; }
         }
 
         public Dictionary<string, string> EquippedAll()
