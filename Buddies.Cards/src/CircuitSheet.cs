@@ -1131,7 +1131,7 @@ namespace Buddies.Cards
 
         private static void DrawSortie(ref float y, float w, float vh, float s, Palette P, long now)
         {
-            { string _t = _hue.Dim(SORTIE_INTRO, P); float _h16 = H(_val, _t, w - 8 * s); Label(new Rect(4 * s, y, w - 8 * s, _h16), _t, _val, Color.white); y += _h16 + 8 * s; }
+            { string intro = _hue.Dim(SORTIE_INTRO, P); float introH = H(_val, intro, w - 8 * s); Label(new Rect(4 * s, y, w - 8 * s, introH), intro, _val, Color.white); y += introH + 8 * s; }
             if (_hasDebrief) DrawDebrief(ref y, w, s, P);
             if (_sortie != null) DrawAway(ref y, w, s, P, now);
             else DrawDispatch(ref y, w, vh, s, P, now);
@@ -1419,14 +1419,14 @@ namespace Buddies.Cards
 
         private static bool DrawReplays(ref float y, float w, float vh, float s, Palette P, long now)
         {
-            { string _t = _hue.Dim(REPLAY_INTRO, P); float _h17 = H(_val, _t, w - 8 * s); Label(new Rect(4 * s, y, w - 8 * s, _h17), _t, _val, Color.white); y += _h17 + 8 * s; }
+            { string intro = _hue.Dim(REPLAY_INTRO, P); float introH = H(_val, intro, w - 8 * s); Label(new Rect(4 * s, y, w - 8 * s, introH), intro, _val, Color.white); y += introH + 8 * s; }
             if (_replays.Count == 0)
             {
-                string _gm = _hue.Dim("No battles to watch yet - fight one and it will wait here.", P);
-                float nh = H(_smallC, _gm, w - 24 * s) + 24 * s;
+                string none = _hue.Dim("No battles to watch yet - fight one and it will wait here.", P);
+                float nh = H(_smallC, none, w - 24 * s) + 24 * s;
                 Rect nr = UiLayout.Place(UiSchema.CircuitNote, new Rect(0, y, w, nh));
                 UIKit.DrawPanel(nr, P.Deep, P.Line, UiSchema.CircuitNote, 12, 1.5f);
-                Label(new Rect(nr.x + 12 * s, nr.y + 12 * s, nr.width - 24 * s, nr.height - 24 * s), _gm, _smallC, Color.white);
+                Label(new Rect(nr.x + 12 * s, nr.y + 12 * s, nr.width - 24 * s, nr.height - 24 * s), none, _smallC, Color.white);
                 y += nr.height + 6 * s;
                 return false;
             }

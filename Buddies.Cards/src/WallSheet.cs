@@ -759,9 +759,9 @@ namespace Buddies.Cards
             if (Btn(new Rect(0, y, 200f * s, 38f * s), "< BACK TO THE WALL", UIKit.Btn)) { ClosePicker(true); return; }
             y += 46f * s;
 
-            string _inText = _hue.Dim(_pickIntro, P);
-            float inH = H(_val, _inText, w - 8f * s);
-            Label(new Rect(4f * s, y, w - 8f * s, inH), _inText, _val, UnityEngine.Color.white);
+            string inText = _hue.Dim(_pickIntro, P);
+            float inH = H(_val, inText, w - 8f * s);
+            Label(new Rect(4f * s, y, w - 8f * s, inH), inText, _val, UnityEngine.Color.white);
             y += inH + 8f * s;
             if (_pick.Count == 0)
             {
