@@ -749,7 +749,7 @@ namespace Buddies.Cards
                 // The toast's wrap and height are measured once per text/width/font change.
                 if (!string.Equals(_toastFor, _toast) || _toastW != tw || _toastF != _row.fontSize)
                 { _toastFor = _toast; _toastW = tw; _toastF = _row.fontSize; _toastWrap = UIKit.Width(_toast, _row) > tw * 1.15f; _toastH = _toastWrap ? Mathf.Min(H(_rowW, _toast, tw), 4f * UIKit.LineH(_rowW)) : 20 * s; }
-                float th2 = Mathf.Max(20 * s, (float)_toastH);
+                float th2 = Mathf.Max(20 * s, _toastH);
                 Rect tr = UiLayout.Place(UiSchema.CircuitToast, new Rect(body.x + 20 * s, body.yMax - 38 * s - th2, w - 40 * s, th2 + 20 * s), UiAnchor.Bottom);
                 UIKit.DrawPanel(tr, P.Deep, _toastBad ? P.Red : P.Gold, UiSchema.CircuitToast, 10, 2, 6);
                 Rect tin = new Rect(tr.x + 10 * s, tr.y + 10 * s, tw, th2);

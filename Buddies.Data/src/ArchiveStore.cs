@@ -438,7 +438,7 @@ namespace Buddies.Data
         {
             // A stored value is clamped into 0..BlueprintMax on read, and a key that is not a
             // blueprint always counts zero.
-            lock (Gate) return IsBlueprintKey(key) ? Math.Max(0, Math.Min(BlueprintMax, (int)PrefNum(BpPref + key))) : 0;
+            lock (Gate) return IsBlueprintKey(key) ? Math.Max(0, Math.Min(BlueprintMax, PrefNum(BpPref + key))) : 0;
         }
 
         /// <summary>Spend one copy; false when none is held.</summary>

@@ -1837,7 +1837,7 @@ namespace Buddies.Cards.Art
                 // The inner point is used only when it lies within both adjacent segments.
                 if (inDist <= _len[ga] && inDist <= _len[gb])
                 {
-                    _inS[v] = (int)_turn[v];
+                    _inS[v] = _turn[v];
                     _inX[v] = cxv + _turn[v] * daX * adv;
                     _inY[v] = cyv + _turn[v] * daY * adv;
                 }

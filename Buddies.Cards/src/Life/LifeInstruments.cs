@@ -888,8 +888,8 @@ namespace Buddies.Cards.Life
                 sim.OrganActive.TryGetValue(i, out bool want);
                 bool dead = B.LT[i] <= 0;
                 _slSt[i] = (byte)(dead ? 3 : want ? 1 : 2);
-                _slEff[i] = dead ? 0 : Mathf.Clamp01((float)B.Eff[i]);
-                _slPaid[i] = Mathf.Clamp01((float)B.Paid[i]);
+                _slEff[i] = dead ? 0 : Mathf.Clamp01(B.Eff[i]);
+                _slPaid[i] = Mathf.Clamp01(B.Paid[i]);
                 // The cause is the damage source with the most damage, and it must be above 0.5;
                 // smaller damage leaves -1, which SlCause shows as no cause. The damage table
                 // holds 15 sources per organ.
