@@ -154,7 +154,7 @@ namespace Buddies.Data
             // A capsule counts as coming back only when it names a soul and that soul is this
             // archive's own; an empty FromSoul never matches, so it always pays the fee.
             bool back = !string.IsNullOrEmpty(c.FromSoul) && c.FromSoul == Soul12;
-            int fee = back ? 0 : 10;
+            int fee = back ? 0 : CapsuleFee;
             // Room is checked before the fee so a full archive reports its count and capacity even
             // when bits are also short.
             if (!HasRoom) {
@@ -590,7 +590,7 @@ namespace Buddies.Data
         public SortieRow ActiveSortie() { lock (Gate)
             return _db.Query<SortieRow>("select * from sorties where Claimed = 0 order by Id desc limit 1").FirstOrDefault(); }
 
-        public List<SortieRow> SortieLog(int n = 8) { lock (Gate)
+        public List<SortieRow> SortieLog(int n = SortieLogKeep) { lock (Gate)
             return _db.Query<SortieRow>("select * from sorties where Claimed = 1 order by Id desc limit ?",
                 Math.Max(1, n)); }
 

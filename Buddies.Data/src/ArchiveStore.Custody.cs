@@ -153,7 +153,7 @@ namespace Buddies.Data
                     res.Balance = paid == null ? EarnBits(deb.Bits, "sortie " + deb.Tier) : MirrorPaid(paid, "sortie " + deb.Tier);
                     // Keeps only the newest eight claimed sorties by Id and deletes older claimed
                     // rows. An unclaimed row is never touched by this delete.
-                    _db.Execute("delete from sorties where Claimed = 1 and Id not in (select Id from sorties where Claimed = 1 order by Id desc limit ?)", 8);
+                    _db.Execute("delete from sorties where Claimed = 1 and Id not in (select Id from sorties where Claimed = 1 order by Id desc limit ?)", SortieLogKeep);
                 });
                 debrief = deb;
                 // A refusal logs only its reason; a claim logs tier, bits, affinity and the new
@@ -252,7 +252,7 @@ namespace Buddies.Data
             }
         }
 
-        public List<BattleRow> Replays(int n = 10)
+        public List<BattleRow> Replays(int n = ReplaysKeep)
         {
             // Only battles with a non-empty script are replays; n below 1 is raised to 1, and the
             // newest come first.

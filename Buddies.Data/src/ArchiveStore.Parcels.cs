@@ -115,7 +115,7 @@ namespace Buddies.Data
                     var item = part.Substring(0, eq);
                     // Counts outside 1..999 are dropped, so an empty or all-invalid text yields an
                     // empty list.
-                    if (IsParcelItem(item) && n > 0 && n <= 999) lines.Add(new ParcelLine { Item = item, N = n });
+                    if (IsParcelItem(item) && n > 0 && n <= ParcelMaxN) lines.Add(new ParcelLine { Item = item, N = n });
                 }
             }
             return lines;
@@ -146,7 +146,7 @@ namespace Buddies.Data
                 foreach (var group in lines.GroupBy(x => x.Item))
                 {
                     int n = group.Sum(x => x.N);
-                    if (!IsParcelItem(group.Key) || n < 1 || n > 999) return "that is not an item that travels";
+                    if (!IsParcelItem(group.Key) || n < 1 || n > ParcelMaxN) return "that is not an item that travels";
                     if (ParcelCount(group.Key) < n) return "not enough " + ItemName(group.Key).ToLowerInvariant() + " to send";
                 }
                 // The counts are taken down and the row is written in one transaction, so items
@@ -309,13 +309,13 @@ namespace Buddies.Data
                 {
                     var it = IsParcelItem(group.Key) ? MarketItems.Of(group.Key) : null;
                     int n = group.Sum(x => x.N);
-                    if (it == null || n < 1 || n > 999) return "an item this app does not know";
+                    if (it == null || n < 1 || n > ParcelMaxN) return "an item this app does not know";
                     // Each summed item must fit under its cap before anything is added;
                     // AddParcelCount would clamp an overflow, so the extra would be lost silently.
                     if (it.Kind == "prov" && (long)Inventory(it.Key) + n > FoodCap)
                         return "the satchel holds at most " + FoodCap + " " + it.Name.ToLowerInvariant();
-                    if (it.Kind == "blueprint" && BlueprintCount(it.Key) + n > 999)
-                        return "the satchel holds at most " + 999 + " " + it.Name.ToLowerInvariant();
+                    if (it.Kind == "blueprint" && BlueprintCount(it.Key) + n > BlueprintMax)
+                        return "the satchel holds at most " + BlueprintMax + " " + it.Name.ToLowerInvariant();
                 }
                 // Counts and the "in" row are written together, so a retry after a failure neither
                 // doubles the items nor loses them.
