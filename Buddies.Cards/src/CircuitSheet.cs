@@ -276,8 +276,8 @@ namespace Buddies.Cards
                 _cmHead = _claimedIds.Count + " / " + Commendations.All.Count + " CLAIMED" + (_readyIds.Count > 0 ? "   -   " + _readyIds.Count + " READY TO CLAIM" : "");
                 _cmWait = Commendations.WaitingLine;
                 _sortie = _store.ActiveSortie();
-                _log = _store.SortieLog(8);
-                _replays = _store.Replays(10);
+                _log = _store.SortieLog(ArchiveStore.SortieLogKeep);
+                _replays = _store.Replays(ArchiveStore.ReplaysKeep);
                 // Built in the same order as _replays, so index i of each list describes the same
                 // battle.
                 _replayWho.Clear(); foreach (BattleRow b in _replays) _replayWho.Add(Words.Shown(BuddyName.Rival(b, "?")).ToUpperInvariant());

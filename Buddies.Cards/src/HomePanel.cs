@@ -348,7 +348,7 @@ namespace Buddies.Cards
                     if (!_sending && UIKit.FitButton(
                         new Rect(x + w - bw, y + 3f * s, bw, rh - 6f * s),
                         "SEND ALL", UIKit.BtnPri))
-                        Send(_have[i], Mathf.Min(_have[i].N, 999));
+                        Send(_have[i], Mathf.Min(_have[i].N, ArchiveStore.ParcelMaxN));
                     y += rh;
                 }
                 if (_have.Count > Per)

@@ -464,7 +464,7 @@ namespace Buddies.Cards {
         int have;
         _bps.TryGetValue(m.Key, out have);
         // At 999 held, buying is blocked and the note says the bag is full.
-        bool full = have >= 999;
+        bool full = have >= ArchiveStore.BlueprintMax;
         _bpRows.Add(new Row {
           Name = m.Name, Sub = m.Desc, Tint = true, Pal = have > 0 ? 3 : 1,
           Btn = "BUY", Price = m.Price, Ok = !full, Tag = m, Tid = Tid(m.Item), PriceT = N(m.Price), Need = NeedOf(m.Price),
