@@ -93,8 +93,7 @@ namespace Buddies.Cards.Consoles
         {
             // An out-of-range kind gives "something", and Plural then makes that "somethings".
             if (kind < 0 || kind >= Norvanor.KIND_INFO.Length) return "something";
-            string cell = Norvanor.KIND_INFO[kind].Name;
-            return cell;
+            return Norvanor.KIND_INFO[kind].Name;
         }
 
         /// <summary>'leaf' reads as 'leaves'; every noun in the table that ends in y is a
