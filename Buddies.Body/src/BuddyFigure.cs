@@ -153,7 +153,7 @@ namespace Buddies.Body
             n = 64; st = _patSt; thr = _patP;
             return field != null;
         }
-        // the slit set: torso slits carry mass 2, head slits mass 1. Returns the count,
+        // the slit set: head slits carry mass 2, torso slits mass 1. Returns the count,
         // densely packed at low indices.
         internal int PrintSlits(Vector4[] P, Vector4[] T, int[] mass)
         {
@@ -161,7 +161,7 @@ namespace Buddies.Body
             // refreshed here first.
             if (_scarDirty) ApplyShaderScars();
             int n = 0;
-            // Torso slits are packed first, then head slits. When P is shorter than 8, head slits
+            // Head slits are packed first, then torso slits. When P is shorter than 8, torso slits
             // are the ones dropped.
             for (int i = 0; i < 4 && n < P.Length; i++) if (_scP[i].w > 0f)
             { P[n] = _scP[i]; T[n] = _scT[i]; mass[n] = 2; n++; }
