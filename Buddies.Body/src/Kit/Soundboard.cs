@@ -63,8 +63,8 @@ namespace Buddies.Body.Kit
                 case 4: return Tone.Squeak;
                 case 5: return Tone.Purr;
                 case 6: return Tone.Click;
-                // Choices 7 and 8 depend on the voice's own tone, so a voice is never given the
-                // tone it already has.
+                // Choices 7 and 8 depend on the voice's own tone: 7 keeps it unless it is blip
+                // (then coo), 8 gives bloop unless it is squeak (then coo).
                 case 7: return v.Tone != Tone.Blip ? v.Tone : Tone.Coo;
                 case 8: return v.Tone != Tone.Squeak ? Tone.Bloop : Tone.Coo;
                 default: return v.Tone;
