@@ -279,7 +279,7 @@ namespace Buddies.Body.Print {
             double gap = -1, start = 0;
             bool entered = false;
             // Steps are half a cell. The loop may run to reach plus the sphere's diameter, because
-            // reach is counted only from the first sample inside the ellipsoid.
+            // reach is counted only from the first sample outside the ellipsoid.
             for (double t = 0; t <= reach + rad * 2; t += G.h * .5) {
                 V3 q = pc + dir * t;
                 int id = G.At(q);
