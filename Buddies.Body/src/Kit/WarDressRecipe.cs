@@ -128,20 +128,20 @@ namespace Buddies.Body.Kit
 
             string spine = fam + "_spine_" + V[vx];
 
-            Add(d, "chest",  fam + "_chest_"  + V[v4],            "torso", S[0], LvChest);
-            Add(d, "chest_x", fam + "_chest_" + V[v4] + "x", "torso", S[9], LvChest);
+            Add(d, "chest",  fam + "_chest_"  + V[v4],            "torso", S[S_CHEST], LvChest);
+            Add(d, "chest_x", fam + "_chest_" + V[v4] + "x", "torso", S[S_X], LvChest);
             // The back piece always appears for these forms, whatever the roll.
             if (growthAt3 || ff is "Monolithic" or "Quadrupedal")
             {
-                Add(d, "back",    fam + "_back",  "torso", S[1], LvChest);
-                Add(d, "back_x",  fam + "_back_"  + V[v10] + "x", "torso", S[9], LvChest);
+                Add(d, "back",    fam + "_back",  "torso", S[S_BACK], LvChest);
+                Add(d, "back_x",  fam + "_back_"  + V[v10] + "x", "torso", S[S_X], LvChest);
             }
             if (toCrown || ff is "Geometric" or "Amorphous")
                 Add(d, "core", fam + "_core", "torso", "glow", LvChest, 0, -0.2f, 1.22f, 0, 0, 0, 0.22f);
             for (int s = 0; s < 2; s++)
             {
-                Add(d, "pauldron",   fam + "_paul_" + V[v5],          "armU" + s, S[2], LvShoulders, 0, PauldronDrop);
-                Add(d, "pauldron_x", fam + "_paul_" + V[v5] + "x", "armU" + s, S[9], LvShoulders, 0, PauldronDrop);
+                Add(d, "pauldron",   fam + "_paul_" + V[v5],          "armU" + s, S[S_PAUL], LvShoulders, 0, PauldronDrop);
+                Add(d, "pauldron_x", fam + "_paul_" + V[v5] + "x", "armU" + s, S[S_X], LvShoulders, 0, PauldronDrop);
                 // d[^1] is the "_x" pauldron just added, so only that overlay spins, mirrored per
                 // side.
                 if (plXrm) d[^1].Spin = (float)(handed * perch * (s == 0 ? 70 : -70));
@@ -155,27 +155,27 @@ namespace Buddies.Body.Kit
                     .Unless = "armU0";
             }
 
-            Add(d, "helm",    fam + "_helm",                "head", S[3], LvHelm);
-            Add(d, "helm_x",  fam + "_helm_"  + V[v6] + "x", "head", S[9], LvHelm);
+            Add(d, "helm",    fam + "_helm",                "head", S[S_HELM], LvHelm);
+            Add(d, "helm_x",  fam + "_helm_"  + V[v6] + "x", "head", S[S_X], LvHelm);
             if (plXrm && v6 == 0) { d[^1].Spin = (float)(handed * perch * 40); d[^1].Bob = 0.04f; }
             if (plXrm && v6 == 2) d[^1].Spin = (float)(handed * perch * 55);
             Add(d, "visor",   fam + "_visor", "head", "glow", LvHelm);
             if (facetplates) for (int i = 0; i < 3; i++)
-                Add(d, "horncap", fam + "_horncap", "horn" + i, S[7], LvHelm);
+                Add(d, "horncap", fam + "_horncap", "horn" + i, S[S_HORN], LvHelm);
 
             for (int s = 0; s < 2; s++)
             {
-                Add(d, "gauntlet",   fam + "_gaunt_" + V[v7],              "armL" + s, S[4], LvLimbs);
-                Add(d, "gauntlet_x", fam + "_gaunt_" + V[v7] + "x", "armL" + s, S[9], LvLimbs);
+                Add(d, "gauntlet",   fam + "_gaunt_" + V[v7],              "armL" + s, S[S_GAUNT], LvLimbs);
+                Add(d, "gauntlet_x", fam + "_gaunt_" + V[v7] + "x", "armL" + s, S[S_X], LvLimbs);
                 if (plXrm && v7 == 0) d[^1].Spin = (float)(handed * perch * 90);
             }
             for (int s = 0; s < 2; s++)
             {
-                Add(d, "boot",   fam + "_boot",              "foot" + s, S[5], LvLimbs);
-                Add(d, "boot_x", fam + "_boot_" + V[v8] + "x", "foot" + s, S[9], LvLimbs);
+                Add(d, "boot",   fam + "_boot",              "foot" + s, S[S_BOOT], LvLimbs);
+                Add(d, "boot_x", fam + "_boot_" + V[v8] + "x", "foot" + s, S[S_X], LvLimbs);
             }
             if (greaves) for (int s = 0; s < 2; s++)
-                Add(d, "greave", fam + "_greave", "legL" + s, S[6], LvLimbs);
+                Add(d, "greave", fam + "_greave", "legL" + s, S[S_GREAVE], LvLimbs);
 
             for (int i = 0; i < spines; i++)
             {
@@ -191,7 +191,7 @@ namespace Buddies.Body.Kit
                 Add(d, "blade", fam + "_blade", "wing" + s, S[S_BLADE], LvLimbs, 0, 0, 0.12f, 0, 0, 0, 0.75f);
 
             if (ff == "Serpentine") for (int i = 0; i < 8; i++)
-                Add(d, "tailplate", fam + "_tail", "tail" + i, S[8], LvLimbs);
+                Add(d, "tailplate", fam + "_tail", "tail" + i, S[S_TAIL], LvLimbs);
             if (ff is "Arachnoid" or "Quadrupedal") for (int s = 0; s < 2; s++)
                 Add(d, "spine", spine, "legU" + s, S[S_SPINE], LvLimbs, 0, -0.1f, 0.9f, 70, 0, 0, 0.8f * doubled);
             // Radial, not bilateral.
