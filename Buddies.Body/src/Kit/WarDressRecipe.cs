@@ -120,11 +120,11 @@ namespace Buddies.Body.Kit
             int v6 = rng.Int(3), v7 = rng.Int(2), v8 = rng.Int(2);
             int vx = rng.Int(2);
             float handed   = rng.Next() < 0.5 ? -1 : 1;
-            // Perch scales plasma spin speeds by 0.75 to 1.25.
-            float perch    = 0.75f + (float)rng.Next() * 0.5f;
-            // Doubled scales spine size by 0.9 to 1.15.
-            float doubled  = 0.9f + (float)rng.Next() * 0.25f;
-            bool  plXrm    = fam == "pla";
+            // spinK scales plasma spin speeds by 0.75 to 1.25.
+            float spinK    = 0.75f + (float)rng.Next() * 0.5f;
+            // spineK scales spine size by 0.9 to 1.15.
+            float spineK   = 0.9f + (float)rng.Next() * 0.25f;
+            bool  plasma   = fam == "pla";
 
             string spine = fam + "_spine_" + V[vx];
 
@@ -144,21 +144,21 @@ namespace Buddies.Body.Kit
                 Add(d, "pauldron_x", fam + "_paul_" + V[v5] + "x", "armU" + s, S[S_X], LvShoulders, 0, PauldronDrop);
                 // d[^1] is the "_x" pauldron just added, so only that overlay spins, mirrored per
                 // side.
-                if (plXrm) d[^1].Spin = (float)(handed * perch * (s == 0 ? 70 : -70));
+                if (plasma) d[^1].Spin = (float)(handed * spinK * (s == 0 ? 70 : -70));
             }
             for (int i = 0; i < 2; i++)
             {
                 float side = (i == 0) ? 1 : -1;
                 // Each shoulder spine is skipped where an "armU0" anchor exists.
                 Add(d, "spine", spine, "torso", S[S_SPINE], LvShoulders,
-                    side * 0.8f, -0.66f, 0.05f, 0, 0, side * 35, 0.9f * doubled)
+                    side * 0.8f, -0.66f, 0.05f, 0, 0, side * 35, 0.9f * spineK)
                     .Unless = "armU0";
             }
 
             Add(d, "helm",    fam + "_helm",                "head", S[S_HELM], LvHelm);
             Add(d, "helm_x",  fam + "_helm_"  + V[v6] + "x", "head", S[S_X], LvHelm);
-            if (plXrm && v6 == 0) { d[^1].Spin = (float)(handed * perch * 40); d[^1].Bob = 0.04f; }
-            if (plXrm && v6 == 2) d[^1].Spin = (float)(handed * perch * 55);
+            if (plasma && v6 == 0) { d[^1].Spin = (float)(handed * spinK * 40); d[^1].Bob = 0.04f; }
+            if (plasma && v6 == 2) d[^1].Spin = (float)(handed * spinK * 55);
             Add(d, "visor",   fam + "_visor", "head", "glow", LvHelm);
             if (facetplates) for (int i = 0; i < 3; i++)
                 Add(d, "horncap", fam + "_horncap", "horn" + i, S[S_HORN], LvHelm);
@@ -167,7 +167,7 @@ namespace Buddies.Body.Kit
             {
                 Add(d, "gauntlet",   fam + "_gaunt_" + V[v7],              "armL" + s, S[S_GAUNT], LvLimbs);
                 Add(d, "gauntlet_x", fam + "_gaunt_" + V[v7] + "x", "armL" + s, S[S_X], LvLimbs);
-                if (plXrm && v7 == 0) d[^1].Spin = (float)(handed * perch * 90);
+                if (plasma && v7 == 0) d[^1].Spin = (float)(handed * spinK * 90);
             }
             for (int s = 0; s < 2; s++)
             {
@@ -182,9 +182,9 @@ namespace Buddies.Body.Kit
                 // Spreads the spines over t in [-1, 1]. For 3 spines t is -1, 0, 1; a single spine
                 // sits at t = 0.
                 float t = spines == 1 ? 0 : (float)i / (spines - 1) * 2 - 1;
-                // Outer spines shrink by up to 15%. At |t| = 1 the scale is 0.85 × doubled.
+                // Outer spines shrink by up to 15%. At |t| = 1 the scale is 0.85 × spineK.
                 Add(d, "spine", spine, "torso", S[S_SPINE], LvLimbs,
-                    0, -0.35f + t * PauldronDrop, -1.18f, 50 + (float)twist, 0, 0, (1 - 0.15f * System.Math.Abs(t)) * doubled);
+                    0, -0.35f + t * PauldronDrop, -1.18f, 50 + (float)twist, 0, 0, (1 - 0.15f * System.Math.Abs(t)) * spineK);
             }
 
             if (ff == "Aerial") for (int s = 0; s < 2; s++)
@@ -193,7 +193,7 @@ namespace Buddies.Body.Kit
             if (ff == "Serpentine") for (int i = 0; i < 8; i++)
                 Add(d, "tailplate", fam + "_tail", "tail" + i, S[S_TAIL], LvLimbs);
             if (ff is "Arachnoid" or "Quadrupedal") for (int s = 0; s < 2; s++)
-                Add(d, "spine", spine, "legU" + s, S[S_SPINE], LvLimbs, 0, -0.1f, 0.9f, 70, 0, 0, 0.8f * doubled);
+                Add(d, "spine", spine, "legU" + s, S[S_SPINE], LvLimbs, 0, -0.1f, 0.9f, 70, 0, 0, 0.8f * spineK);
             // Radial, not bilateral.
             if (ff is "Geometric" or "Amorphous") for (int t = 0; t < blades; t++)
             {
