@@ -108,7 +108,7 @@ namespace Buddies.Body.Kit
             {
                 // Ground keys are authored in seconds but stored as a fraction of the clip, so a
                 // key at 0.85 s in a 1.7 s clip becomes 0.5.
-                float u = keys[i].T / (float)c.Dur;
+                float u = keys[i].T / c.Dur;
                 // A key before zero or beyond the clip's end throws instead of being clamped; the
                 // 0.0001 slack lets a key written at exactly the duration pass despite float
                 // rounding of the division.

@@ -306,7 +306,7 @@ namespace Buddies.Body.Kit
                     }
                     sample += bassLevel * under * bassEnv * n.Gain;
                 }
-                if (murLevel > 0 && n.Tone != Tone.Click) sample += Murmur(v, T, f, ten, (float)n.Trill, tsec, inc) * env * n.Gain * murLevel;
+                if (murLevel > 0 && n.Tone != Tone.Click) sample += Murmur(v, T, f, ten, n.Trill, tsec, inc) * env * n.Gain * murLevel;
                 if (noiseLevel > 0) sample += Noise(v, T, tsec) * (T.On(VoiceSchema.NOISE_ONSET) ? (float)Math.Exp(-tsec / 0.03f) : env) * n.Gain * noiseLevel;
                 v.Hp += (sample - v.Hp) * topCoef;
                 sample = v.Hp;

@@ -144,7 +144,7 @@ namespace Buddies.Body.Kit
                 Add(d, "pauldron_x", fam + "_paul_" + V[v5] + "x", "armU" + s, S[S_X], LvShoulders, 0, PauldronDrop);
                 // d[^1] is the "_x" pauldron just added, so only that overlay spins, mirrored per
                 // side.
-                if (plasma) d[^1].Spin = (float)(handed * spinK * (s == 0 ? 70 : -70));
+                if (plasma) d[^1].Spin = handed * spinK * (s == 0 ? 70 : -70);
             }
             for (int i = 0; i < 2; i++)
             {
@@ -157,8 +157,8 @@ namespace Buddies.Body.Kit
 
             Add(d, "helm",    fam + "_helm",                "head", S[S_HELM], LvHelm);
             Add(d, "helm_x",  fam + "_helm_"  + V[v6] + "x", "head", S[S_X], LvHelm);
-            if (plasma && v6 == 0) { d[^1].Spin = (float)(handed * spinK * 40); d[^1].Bob = 0.04f; }
-            if (plasma && v6 == 2) d[^1].Spin = (float)(handed * spinK * 55);
+            if (plasma && v6 == 0) { d[^1].Spin = handed * spinK * 40; d[^1].Bob = 0.04f; }
+            if (plasma && v6 == 2) d[^1].Spin = handed * spinK * 55;
             Add(d, "visor",   fam + "_visor", "head", "glow", LvHelm);
             if (facetplates) for (int i = 0; i < 3; i++)
                 Add(d, "horncap", fam + "_horncap", "horn" + i, S[S_HORN], LvHelm);
@@ -167,7 +167,7 @@ namespace Buddies.Body.Kit
             {
                 Add(d, "gauntlet",   fam + "_gaunt_" + V[v7],              "armL" + s, S[S_GAUNT], LvLimbs);
                 Add(d, "gauntlet_x", fam + "_gaunt_" + V[v7] + "x", "armL" + s, S[S_X], LvLimbs);
-                if (plasma && v7 == 0) d[^1].Spin = (float)(handed * spinK * 90);
+                if (plasma && v7 == 0) d[^1].Spin = handed * spinK * 90;
             }
             for (int s = 0; s < 2; s++)
             {
