@@ -379,11 +379,10 @@ namespace Buddies.Body.Print
                     V3 nLoc = NormalLocal(mz.Part.M, nrm);
                     // Roots within 2.6 slit half-widths of a slit on the same mass are skipped.
                     if (Parted(c, mz, li, 2.6)) continue; // the cleft
-                    double tmp = (1 - 0.85 * Sm(0.25, 0.75, nLoc.y))
+                    double lenF = (1 - 0.85 * Sm(0.25, 0.75, nLoc.y))
                                * (mz.Face ? (1 - 0.95 * Sm(0.45, 0.8, nLoc.z)) : 1)
                                * (1 - mz.Skirt * Sm(0.18, 0.85, li.y));
-                    double WL = mz.Len;
-                    double E0 = WL * mz.Part.M.D(nLoc).Len * tmp * l.kE * K.furLen;
+                    double E0 = mz.Len * mz.Part.M.D(nLoc).Len * lenF * l.kE * K.furLen;
                     V3 loc = new V3((li.x - mz.C.x) / Math.Max(1e-06, mz.E.x),
                                     (li.y - mz.C.y) / Math.Max(1e-06, mz.E.y),
                                     (li.z - mz.C.z) / Math.Max(1e-06, mz.E.z));
