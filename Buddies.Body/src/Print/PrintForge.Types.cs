@@ -277,15 +277,15 @@ namespace Buddies.Body.Print {
 
             // March from the sphere toward its sink and measure the gap to the first solid.
             double gap = -1, start = 0;
-            bool entered = false;
+            bool outside = false;
             // Steps are half a cell. The loop may run to reach plus the sphere's diameter, because
             // reach is counted only from the first sample outside the ellipsoid.
             for (double t = 0; t <= reach + rad * 2; t += G.h * .5) {
                 V3 q = pc + dir * t;
                 int id = G.At(q);
                 if (id < 0) break;
-                if (!entered) {
-                    if (EllD(inv, q) < 0) { entered = true; start = t; }
+                if (!outside) {
+                    if (EllD(inv, q) < 0) { outside = true; start = t; }
                 } else {
                     // Only the solid bit decides where the march stops.
                     if ((G.g[id] & (target | 1)) != 0 && (G.g[id] & 1) != 0) { gap = t - start; break; }
