@@ -150,7 +150,7 @@ namespace Buddies.Body
             // The field is always 64 cells a side. st and thr carry the same tiling/offset and
             // threshold vectors that are written to the fur materials.
             field = _patOn && _pat != null ? _pat.Field : null;
-            n = 64; st = _patSt; thr = _patP;
+            n = BuddyPattern.N; st = _patSt; thr = _patP;
             return field != null;
         }
         // the slit set: head slits carry mass 2, torso slits mass 1. Returns the count,
