@@ -326,8 +326,8 @@ namespace Buddies.Evolution.Organism
             double sex = Math.Max(chem[54], chem[55]);
             double cort = chem[(int)Chem.CORTISOL];
             double pace = chem[53];
-            // A zero adult mass gives full energy rather than a division by zero.
-            double energy = phen.AdultMass > 0 ? rpt.Mass / phen.AdultMass : 1.0;
+            // A zero adult mass gives a mass ratio of 1 rather than a division by zero.
+            double massRatio = phen.AdultMass > 0 ? rpt.Mass / phen.AdultMass : 1.0;
             double eg = Body.Eff(sim, 5), ea = Body.Eff(sim, 6), el = Body.Eff(sim, 4),
                    ap = Body.Eff(sim, 7), vg = Body.Eff(sim, 8), sr = Body.Eff(sim, 3);
             double drive = chem[48] / 60.0;
@@ -341,10 +341,10 @@ namespace Buddies.Evolution.Organism
             double[] raw = new double[6];                 // the life's state factors
             // These six factors line up with the stat order HP..SPR and multiply the generated
             // stats in Build.
-            raw[0] = Math.Pow(energy, 0.75) * (eg + ea + el + ap) / 4 * (1.0 - 0.5 * injury);
-            raw[1] = Math.Pow(energy, 0.67) * vg * (0.8 + 0.2 * drive) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
+            raw[0] = Math.Pow(massRatio, 0.75) * (eg + ea + el + ap) / 4 * (1.0 - 0.5 * injury);
+            raw[1] = Math.Pow(massRatio, 0.67) * vg * (0.8 + 0.2 * drive) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
                      * (1.0 - 0.3 * fear) * (1.0 - 0.3 * pain);
-            raw[2] = Math.Pow(energy, 0.33) * (1.0 - 0.4 * injury) * (1.0 - 0.3 * wary) * (0.9 + 0.1 * urge);
+            raw[2] = Math.Pow(massRatio, 0.33) * (1.0 - 0.4 * injury) * (1.0 - 0.3 * wary) * (0.9 + 0.1 * urge);
             raw[3] = (1.0 + (pace - 128) / 256) * (eg + ea + vg) / 3
                      * (1.0 - 0.3 * fear) * (1.0 - 0.2 * injury);
             raw[4] = (1.0 - 0.3 * fear) * (1.0 - 0.3 * wary);
@@ -354,10 +354,10 @@ namespace Buddies.Evolution.Organism
                      * (1.0 + 0.1 * SB(affection / 100))
                      * (1.0 + 0.1 * status);
 
-            double armor = (1.0 - 0.5 * fear) * (1.0 - 0.3 * pain);
+            double energy = (1.0 - 0.5 * fear) * (1.0 - 0.3 * pain);
             long[] rawq = new long[N_STATS];
             for (int i = 0; i < N_STATS; i++) rawq[i] = ExactBoundary.FromDouble(raw[i]);
-            return Build(phen, gn, rpt.Form, id, name, rarity, uses, raw, rawq, armor,
+            return Build(phen, gn, rpt.Form, id, name, rarity, uses, raw, rawq, energy,
                          ExactBoundary.FromDouble(pace), ExactBoundary.FromDouble(adr),
                          ExactBoundary.FromDouble(sr),
                          ExactBoundary.FromDouble(sex),
