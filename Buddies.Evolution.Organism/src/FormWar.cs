@@ -319,9 +319,9 @@ namespace Buddies.Evolution.Organism
             // Injury is divided by AROUSAL_LO (200), reusing that constant as a scale, so an
             // injury of 200 counts as 1.
             double injury = sim.Injury / AROUSAL_LO;
-            double wary = chem[51] / 255.0;
-            double fear = chem[17] / 255.0;
-            double pain = chem[16] / 255.0;
+            double sickness = chem[51] / 255.0;
+            double fatigue = chem[Chem.FATIGUE] / 255.0;
+            double hunger = chem[Chem.HUNGER] / 255.0;
             double adr = chem[(int)Chem.ADRENALIN];
             double sex = Math.Max(chem[54], chem[55]);
             double cort = chem[(int)Chem.CORTISOL];
@@ -330,8 +330,8 @@ namespace Buddies.Evolution.Organism
             double massRatio = phen.AdultMass > 0 ? rpt.Mass / phen.AdultMass : 1.0;
             double eg = Body.Eff(sim, 5), ea = Body.Eff(sim, 6), el = Body.Eff(sim, 4),
                    ap = Body.Eff(sim, 7), vg = Body.Eff(sim, 8), sr = Body.Eff(sim, 3);
-            double drive = chem[48] / 60.0;
-            double urge = ((double)chem[46] + chem[207]) / 60.0;
+            double muscle = chem[Norvanor.STORED_MUSCLE] / 60.0;
+            double fat = ((double)chem[Norvanor.STORED_FAT] + chem[Norvanor.STORED_BODYFAT]) / 60.0;
             BodyLife body = sim.Body;
             double cortAvg = body != null ? body.CortAvg : 0.0;
             double hor = body != null ? body.Hormesis : 0.0;
@@ -342,19 +342,19 @@ namespace Buddies.Evolution.Organism
             // These six factors line up with the stat order HP..SPR and multiply the generated
             // stats in Build.
             raw[0] = Math.Pow(massRatio, 0.75) * (eg + ea + el + ap) / 4 * (1.0 - 0.5 * injury);
-            raw[1] = Math.Pow(massRatio, 0.67) * vg * (0.8 + 0.2 * drive) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
-                     * (1.0 - 0.3 * fear) * (1.0 - 0.3 * pain);
-            raw[2] = Math.Pow(massRatio, 0.33) * (1.0 - 0.4 * injury) * (1.0 - 0.3 * wary) * (0.9 + 0.1 * urge);
+            raw[1] = Math.Pow(massRatio, 0.67) * vg * (0.8 + 0.2 * muscle) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
+                     * (1.0 - 0.3 * fatigue) * (1.0 - 0.3 * hunger);
+            raw[2] = Math.Pow(massRatio, 0.33) * (1.0 - 0.4 * injury) * (1.0 - 0.3 * sickness) * (0.9 + 0.1 * fat);
             raw[3] = (1.0 + (pace - 128) / 256) * (eg + ea + vg) / 3
-                     * (1.0 - 0.3 * fear) * (1.0 - 0.2 * injury);
-            raw[4] = (1.0 - 0.3 * fear) * (1.0 - 0.3 * wary);
+                     * (1.0 - 0.3 * fatigue) * (1.0 - 0.2 * injury);
+            raw[4] = (1.0 - 0.3 * fatigue) * (1.0 - 0.3 * sickness);
             // Only average cortisol above 40 lowers spirit, by at most 0.3 when it reaches 255.
             raw[5] = (1.0 - 0.3 * Math.Max(0.0, cortAvg - 40) / 215)
                      * (1.0 + 0.1 * Math.Min(255.0, hor) / 255)
                      * (1.0 + 0.1 * SB(affection / 100))
                      * (1.0 + 0.1 * status);
 
-            double energy = (1.0 - 0.5 * fear) * (1.0 - 0.3 * pain);
+            double energy = (1.0 - 0.5 * fatigue) * (1.0 - 0.3 * hunger);
             long[] rawq = new long[N_STATS];
             for (int i = 0; i < N_STATS; i++) rawq[i] = ExactBoundary.FromDouble(raw[i]);
             return Build(phen, gn, rpt.Form, id, name, rarity, uses, raw, rawq, energy,
