@@ -328,8 +328,9 @@ namespace Buddies.Evolution.Organism
             double pace = chem[53];
             // A zero adult mass gives a mass ratio of 1 rather than a division by zero.
             double massRatio = phen.AdultMass > 0 ? rpt.Mass / phen.AdultMass : 1.0;
-            double eg = Body.Eff(sim, 5), ea = Body.Eff(sim, 6), el = Body.Eff(sim, 4),
-                   ap = Body.Eff(sim, 7), vg = Body.Eff(sim, 8), sr = Body.Eff(sim, 3);
+            double heartEff = Body.Eff(sim, ORG.HEART), lungsEff = Body.Eff(sim, ORG.LUNGS),
+                   liverEff = Body.Eff(sim, ORG.LIVER), kidneysEff = Body.Eff(sim, ORG.KIDNEYS),
+                   muscleEff = Body.Eff(sim, ORG.MUSCLE), gutEff = Body.Eff(sim, ORG.GUT);
             double muscle = chem[Norvanor.STORED_MUSCLE] / 60.0;
             double fat = ((double)chem[Norvanor.STORED_FAT] + chem[Norvanor.STORED_BODYFAT]) / 60.0;
             BodyLife body = sim.Body;
@@ -341,11 +342,11 @@ namespace Buddies.Evolution.Organism
             double[] raw = new double[6];                 // the life's state factors
             // These six factors line up with the stat order HP..SPR and multiply the generated
             // stats in Build.
-            raw[0] = Math.Pow(massRatio, 0.75) * (eg + ea + el + ap) / 4 * (1.0 - 0.5 * injury);
-            raw[1] = Math.Pow(massRatio, 0.67) * vg * (0.8 + 0.2 * muscle) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
+            raw[0] = Math.Pow(massRatio, 0.75) * (heartEff + lungsEff + liverEff + kidneysEff) / 4 * (1.0 - 0.5 * injury);
+            raw[1] = Math.Pow(massRatio, 0.67) * muscleEff * (0.8 + 0.2 * muscle) * (1.0 + 0.15 * sex / 255 + 0.15 * adr / 255)
                      * (1.0 - 0.3 * fatigue) * (1.0 - 0.3 * hunger);
             raw[2] = Math.Pow(massRatio, 0.33) * (1.0 - 0.4 * injury) * (1.0 - 0.3 * sickness) * (0.9 + 0.1 * fat);
-            raw[3] = (1.0 + (pace - 128) / 256) * (eg + ea + vg) / 3
+            raw[3] = (1.0 + (pace - 128) / 256) * (heartEff + lungsEff + muscleEff) / 3
                      * (1.0 - 0.3 * fatigue) * (1.0 - 0.2 * injury);
             raw[4] = (1.0 - 0.3 * fatigue) * (1.0 - 0.3 * sickness);
             // Only average cortisol above 40 lowers spirit, by at most 0.3 when it reaches 255.
@@ -359,7 +360,7 @@ namespace Buddies.Evolution.Organism
             for (int i = 0; i < N_STATS; i++) rawq[i] = ExactBoundary.FromDouble(raw[i]);
             return Build(phen, gn, rpt.Form, id, name, rarity, uses, raw, rawq, energy,
                          ExactBoundary.FromDouble(pace), ExactBoundary.FromDouble(adr),
-                         ExactBoundary.FromDouble(sr),
+                         ExactBoundary.FromDouble(gutEff),
                          ExactBoundary.FromDouble(sex),
                          ExactBoundary.FromDouble(cort), sim);
         }
