@@ -259,7 +259,7 @@ namespace Buddies.Evolution.Organism
             if (L == null || L.HungerN <= 0) return 0;
             // Each feeding takes off 12 points, the value of FED_EASE; an average hunger of 80
             // with 3 feedings gives 44.
-            long s = (long)(L.HungerSum / L.HungerN) - L.Fed * 12L;
+            long s = L.HungerSum / L.HungerN - L.Fed * 12L;
             return s < 0 ? 0 : s > 255 ? 255 : (int)s;
         }
 

@@ -466,7 +466,7 @@ namespace Buddies.Evolution.Organism
 				// no entry once it is full.
 				if (sim.LifeLog != null && sim.LifeLog.Count < 512)
 				{
-					sim.LifeLog.Add(new LifeLogEntry { T = (long)(sim.LightT.Value), Kind = "milestone", Note = "first daylight" });
+					sim.LifeLog.Add(new LifeLogEntry { T = sim.LightT.Value, Kind = "milestone", Note = "first daylight" });
 				}
 			}
 			return true;
@@ -506,7 +506,7 @@ namespace Buddies.Evolution.Organism
 				sim.DidHand = true;
 				if (sim.LifeLog != null && sim.LifeLog.Count < 512)
 				{
-					sim.LifeLog.Add(new LifeLogEntry { T = (long)(sim.HandT.Value), Kind = "milestone", Note = "the keeper's hand entered its world" });
+					sim.LifeLog.Add(new LifeLogEntry { T = sim.HandT.Value, Kind = "milestone", Note = "the keeper's hand entered its world" });
 				}
 			}
 			return true;

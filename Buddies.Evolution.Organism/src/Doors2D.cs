@@ -64,7 +64,7 @@ namespace Buddies.Evolution.Organism
 				sim.DidHand = true;
 				if (sim.LifeLog != null && sim.LifeLog.Count < 512)
 				{
-					sim.LifeLog.Add(new LifeLogEntry { T = (long)(sim.HandT.Value), Kind = "milestone", Note = "the curator's hand entered its world" });
+					sim.LifeLog.Add(new LifeLogEntry { T = sim.HandT.Value, Kind = "milestone", Note = "the curator's hand entered its world" });
 				}
 			}
 			return true;

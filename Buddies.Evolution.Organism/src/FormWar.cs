@@ -322,9 +322,9 @@ namespace Buddies.Evolution.Organism
             double sickness = chem[51] / 255.0;
             double fatigue = chem[Chem.FATIGUE] / 255.0;
             double hunger = chem[Chem.HUNGER] / 255.0;
-            double adr = chem[(int)Chem.ADRENALIN];
+            double adr = chem[Chem.ADRENALIN];
             double sex = Math.Max(chem[54], chem[55]);
-            double cort = chem[(int)Chem.CORTISOL];
+            double cort = chem[Chem.CORTISOL];
             double pace = chem[53];
             // A zero adult mass gives a mass ratio of 1 rather than a division by zero.
             double massRatio = phen.AdultMass > 0 ? rpt.Mass / phen.AdultMass : 1.0;

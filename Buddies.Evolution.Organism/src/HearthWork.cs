@@ -611,7 +611,7 @@ namespace Buddies.Evolution.Organism
                 case HearthAct.PRACTICE: Practice(v, hs, sim, L); break;
                 case HearthAct.WARM:
                     BiochemStep.FireStim(sim, STIM_REST, 9, 0);
-                    sim.Chem[Chem.LONELINESS] = (float)Math.Max(0, sim.Chem[Chem.LONELINESS] - 10);
+                    sim.Chem[Chem.LONELINESS] = Math.Max(0, sim.Chem[Chem.LONELINESS] - 10);
                     break;
                 case HearthAct.TEND: Tend(v, hs, sim, L); break;
                 case HearthAct.GIFT_HOME:
@@ -947,7 +947,7 @@ namespace Buddies.Evolution.Organism
                 LifeOf(sim).SeenForm |= 1 << h.Form;
                 if ((L.Firsts & HearthFirst.VISITED) == 0) { L.Firsts |= HearthFirst.VISITED; WorldStep.LogLife(sim, "milestone", "visited a friend's home"); }
                 if ((LifeOf(owner).Firsts & HearthFirst.GUEST) == 0) { LifeOf(owner).Firsts |= HearthFirst.GUEST; WorldStep.LogLife(owner, "milestone", "had a guest"); }
-                sim.Chem[Chem.LONELINESS] = (float)Math.Max(0, sim.Chem[Chem.LONELINESS] - 40);
+                sim.Chem[Chem.LONELINESS] = Math.Max(0, sim.Chem[Chem.LONELINESS] - 40);
                 Touch(v, h);
                 return true;
             }

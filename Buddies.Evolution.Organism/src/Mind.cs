@@ -177,7 +177,7 @@ namespace Buddies.Evolution.Organism
                         {
                             int ag = Norvanor.AgId(i), ab = Norvanor.AbId(i);
                             if (sim.Chem[ag] <= sim.Chem[ab]) continue;
-                            sim.Chem[ab] = (float)Math.Min(255, sim.Chem[ab] + amount * 8);
+                            sim.Chem[ab] = Math.Min(255, sim.Chem[ab] + amount * 8);
                             done++;
                         }
                         if (sim.DevMod != null && sim.DevMod.Length >= 4) { sim.DevMod[1] -= amount * 4; sim.DevMod[2] -= amount * 8; }

@@ -1198,7 +1198,7 @@ namespace Buddies.Evolution.Organism {
       }
       if (sim.Recall != null) cand[C_RECALL] = (float)(sim.Recall.Strength * Math.Abs(sim.Recall.Val));
       if (E.CtrlTarget >= 0) cand[C_PLAN] = E.CtrlConf;
-      else if (E.CtrlStep >= 0) cand[C_PLAN] = (float)Math.Max(E.CtrlMemV, E.CtrlBelV);
+      else if (E.CtrlStep >= 0) cand[C_PLAN] = Math.Max(E.CtrlMemV, E.CtrlBelV);
       double fore = 0d;
       for (int a = 0; a < E.A; a++) {
         double v = E.Fore[a] < 0f ? -E.Fore[a] : E.Fore[a];

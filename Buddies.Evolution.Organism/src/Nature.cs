@@ -65,7 +65,7 @@ namespace Buddies.Evolution.Organism
             bool hoarderHome = n.Hunt == 1 || n.Hunt == 2;
             // Hunt 1 or 2 makes a cache on two of the three residues, and the others on one, so
             // about 2/3 versus 1/3.
-            n.Cache = (int)((nh % 3) < (uint)(hoarderHome ? 2 : 1) ? 1 : 0);
+            n.Cache = (nh % 3) < (uint)(hoarderHome ? 2 : 1) ? 1 : 0;
             // Non-overlapping bit windows feed each pick, so the choices vary independently.
             n.FavSpeciesPick = (int)(((nh >> 4) % (uint)FAV_SPECIES[n.Group].Length));
             n.FavFamPick = (int)(((nh >> 9) % (uint)FAV_FAM[n.Group].Length));

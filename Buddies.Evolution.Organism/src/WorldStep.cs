@@ -812,7 +812,7 @@ namespace Buddies.Evolution.Organism
             // The reward is computed before the counts are bumped, so the first piece scores as n
             // = 0.
             var dev = CairnDevelop(w, typ);
-            w.CairnN = w.CairnN + 1; if (typ >= 0 && typ < NMAT) w.CairnComp[typ] = (float)(w.CairnComp[typ] + 1);
+            w.CairnN = w.CairnN + 1; if (typ >= 0 && typ < NMAT) w.CairnComp[typ] = w.CairnComp[typ] + 1;
             Consume(w, mi);
             return dev;
         }
@@ -887,7 +887,7 @@ namespace Buddies.Evolution.Organism
             var world = sim.World; if (world == null) return;
             world.EnsureHome();
             // Nest attraction is home scent scaled by fill, reaching full strength at 12 items.
-            var pull = world.NestN / (double)NEST_FAM_FULL; if (pull > 1) pull = 1;
+            var pull = world.NestN / NEST_FAM_FULL; if (pull > 1) pull = 1;
             sim.NestNear = C255(HomeScent(sim) * pull);
         }
         /// <summary>
