@@ -139,7 +139,7 @@ namespace Buddies.Evolution.Organism
 			int old = -1;
 			// Eviction picks the smallest learn/hear time T, so the least recently heard slot from
 			// SAY_MAX on goes first; ties keep the lower index.
-			double oloT = double.PositiveInfinity;
+			double oldT = double.PositiveInfinity;
 			for (int i0 = 0; i0 < l.Length; i0++)
 			{
 				if (l[i0] != null && l[i0].W == w)
@@ -166,9 +166,9 @@ namespace Buddies.Evolution.Organism
 			// slot is found and the result is -1.
 			for (int i1 = SAY_MAX; i1 < l.Length; i1++)
 			{
-				if (l[i1] != null && l[i1].T < oloT)
+				if (l[i1] != null && l[i1].T < oldT)
 				{
-					oloT = l[i1].T;
+					oldT = l[i1].T;
 					old = i1;
 				}
 			}

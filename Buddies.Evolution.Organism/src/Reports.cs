@@ -976,7 +976,7 @@ namespace Buddies.Evolution.Organism
             BiochemStep.RefreshLobeActivity(sim);
             // Only the first diffusing chemical is reported, and k is the column read from the six
             // per-cell chemical values.
-            int rivo = plan.DiffChem[0];
+            int chem = plan.DiffChem[0];
             int k = 0;
             int nc = BiochemStep.NCOf(sim);
             int[] deg = new int[nc];
@@ -990,7 +990,7 @@ namespace Buddies.Evolution.Organism
                 if (v < lo) lo = v;
                 if (v > hi) hi = v;
             }
-            r.Peak = BiochemStep.GradPeak(sim, plan, rivo);
+            r.Peak = BiochemStep.GradPeak(sim, plan, chem);
             // Spread is 0 when no placed cell was seen.
             r.Spread = hi > -1000000000 && lo < 1000000000 ? hi - lo : 0;
             r.Edges = space.NE; r.Chems = plan.DiffChem.Count; r.HasSpace = true;

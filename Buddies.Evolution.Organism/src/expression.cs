@@ -202,8 +202,8 @@ public static class GeneExpression {
 			return;
 		}
 		if (SameShape(a.Gene, b.Gene)) {
-			bool amump = a.Dominance >= b.Dominance;
-			Emit(outs, a, 0, amump ? Merge(a.Gene, b.Gene) : Merge(b.Gene, a.Gene));
+			bool aDominant = a.Dominance >= b.Dominance;
+			Emit(outs, a, 0, aDominant ? Merge(a.Gene, b.Gene) : Merge(b.Gene, a.Gene));
 			return;
 		}
 		Emit(outs, a, 0, Allele.CopyGene(a.Gene));
