@@ -664,7 +664,7 @@ static void InjectSelfSocial(Sim sim, Brain brain)
   }
 }
 
-// B5's word-meaning hook: while a heard word is hot, tie it weakly to
+// The word-meaning hook: while a heard word is hot, tie it weakly to
 // whatever category is currently referred to. Bounded per-token-per-kind
 // weights — a neural association matrix, not a symbol table.
 static void BindLanguage(Sim sim)

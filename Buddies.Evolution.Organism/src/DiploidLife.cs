@@ -29,7 +29,7 @@ namespace Buddies.Evolution.Organism {
       return sim;
     }
 
-    // Whether a sim's stored expression is HER GENOME'S page [I: P5]. Read-side
+    // Whether a sim's stored expression is HER GENOME'S page. Read-side
     // only — PASSIVE: restoring is never judged.
     public static bool ExpressionMatches(Sim sim) {
       // Returns false when any part is missing. Otherwise it compares hashes of a fresh expression

@@ -22,14 +22,14 @@ namespace Buddies.Evolution.Organism
         public const int SLOT_SOCIETY = 250;
         public const int SOCIETY_GENES = 11;
 
-        /// <summary> Linkage (M25). </summary>
+        /// <summary> Linkage. </summary>
         public const int SLOT_LINK = SLOT_SOCIETY + SOCIETY_GENES;
 
         /// <summary> The sex chromosomes. </summary>
         public const int CHROM_X = 12;
         public const int CHROM_Y = 13;
 
-        /// <summary> M29: the build chromosomes: 0-11 pairs, X, Y. </summary>
+        /// <summary> The build chromosomes: 0-11 pairs, X, Y. </summary>
         public const int BUILD_PAIRS = 13;
         public const int BUILD_AUTOSOMES = 12;
         public const int BUILD_SEX = CHROM_X;
@@ -64,7 +64,7 @@ namespace Buddies.Evolution.Organism
             return t;
         }
 
-        /// <summary> Which chromosome a founder slot lives on; -1 for a post-M29 appended slot. </summary>
+        /// <summary> Which chromosome a founder slot lives on; -1 for an appended slot. </summary>
         public static int ChromosomeOf(int slot)
         {
             // Negative and appended slots (261 and up) both give -1 rather than throwing.
@@ -109,7 +109,7 @@ namespace Buddies.Evolution.Organism
         /// <summary> The locus a founder gene at a slot is counted under. </summary>
         public static ulong FounderLocus(int slot) { return (ulong)(slot + 1); }
 
-        /// <summary> Post-M29 behavioural loci have the high bit. </summary>
+        /// <summary> Appended behavioural loci have the high bit. </summary>
         public static bool IsFounderLocus(ulong locus) { return (locus & (1UL << 63)) == 0; }
 
         /// <summary> Checks that every founder slot is mapped to exactly one chromosome. </summary>

@@ -8,7 +8,7 @@ using static Buddies.Evolution.Organism.Norvanor;
 using static Buddies.Evolution.Organism.BodyChem; // BodyTune constants
 
 /// <summary>
-/// The "society" genome layout (P2).
+/// The "society" genome layout.
 /// </summary>
 public static class GenomeTemplate
 {

@@ -95,7 +95,7 @@ namespace Buddies.Evolution.Organism
         public Attend Attend;
     }
 
-    // the structured per-frame activity snapshot (M23): every number the brain
+    // the structured per-frame activity snapshot: every number the brain
     // inspector shows, gathered once per frame.
     public sealed class BrainActivityReport
     {

@@ -8,7 +8,7 @@ using System.Text;
 namespace Buddies.Evolution.Organism
 {
     /// <summary>
-    /// Port of organism/ablation.js — B19 counterfactual switches. STRICTLY INERT in normal
+    /// Port of organism/ablation.js — counterfactual switches. STRICTLY INERT in normal
     /// runs (off unless B19_ABLATE is set); with ablation off every dormant branch is skipped
     /// and hashes are never read, so substrate digests are byte-identical.
     /// </summary>

@@ -3,7 +3,7 @@ namespace Buddies.Evolution.Organism
     /// <summary>
     /// One wild kind: its id, class (0 plant, 1 small animal, 2 predator, 3 decomposer), names,
     /// chromosome and neuron counts, the loci it carries with their founder values, its old
-    /// family or species number (B18, -1 for none), and how many start in a new web.
+    /// family or species number (-1 for none), and how many start in a new web.
     /// </summary>
     public sealed class WildKind
     {
