@@ -52,7 +52,7 @@ namespace Buddies.Lab
         static readonly GUIContent G_SELECTED = new GUIContent("SELECTED", "the event or bed the PLAY keys and the inspector work on -- click one in the list");
         static readonly GUIContent G_VOL = new GUIContent("volume", "the lab's listening volume (the game's master level, saved on this PC only)");
         static readonly GUIContent G_BUS = new GUIContent("bus", "where this event is heard: the bus's level (SYS x the tune) and its CLASSIC switch apply");
-        /// <summary>BD-155: the classic recipe row's and its row slider's tooltips.</summary>
+        /// <summary>The classic recipe row's and its row slider's tooltips.</summary>
         static readonly GUIContent G_CLASSIC = new GUIContent("classic recipe", "today's synth recipe (one of the 45 the game had) played as a layer of its own. A bus switched CLASSIC plays this alone at 0 dB.");
         static readonly GUIContent G_CLASSICGAIN = new GUIContent("classic gain", "the classic layer's level inside the upgraded sound (dB). -60 = left out. A new event starts at 0 dB, so it first sounds exactly like today.");
         static readonly GUIContent G_GAIN = new GUIContent("gain", "the whole event's level (dB), on top of its bus");
