@@ -67,7 +67,7 @@ namespace Buddies.Lab
 
         Scan.SoundEvent CurEvent()
         {
-            if (_selKind != 1) return null;
+            if (_selKind != KindEvent) return null;
             var ev = Tune.Find(_selId);
             if (ev != null) return ev;
             // An event absent from the tune is shown through a ghost built from the catalogue; it
@@ -79,7 +79,7 @@ namespace Buddies.Lab
 
         Scan.SoundBed CurBed()
         {
-            if (_selKind != 2) return null;
+            if (_selKind != KindBed) return null;
             var bed = Tune.FindBed(_selId);
             if (bed != null) return bed;
             // Beds have no catalogue defaults, so the ghost is an empty bed carrying only the id.
@@ -190,7 +190,7 @@ namespace Buddies.Lab
         // the library's "ADD A CLIP HERE": into the selection, one click
         void AddFromLibrary(LibClip c)
         {
-            if (_selKind == 2)
+            if (_selKind == KindBed)
             {
                 var bed = CurBed();
                 if (Array.IndexOf(bed.Clips, c.Id) >= 0) { _app.Say("'" + c.Id + "' is already in this bed", true); return; }
@@ -199,7 +199,7 @@ namespace Buddies.Lab
                 EditedBed(bed);
                 _app.Say("added '" + c.Id + "' to the bed " + bed.Id, false);
             }
-            else if (_selKind == 1)
+            else if (_selKind == KindEvent)
             {
                 var ev = CurEvent();
                 // An event with no layers gets one first, so the clamp below always has a valid
@@ -242,7 +242,7 @@ namespace Buddies.Lab
 
         internal void Play(bool burst)
         {
-            if (_selKind == 2)
+            if (_selKind == KindBed)
             {
                 var bed = CurBed();
                 if (bed.Clips.Length == 0) { _app.Say("this bed has no clip yet -- ADD one from the library", true); return; }
@@ -324,7 +324,7 @@ namespace Buddies.Lab
 
         void AddEventRow(List<Row>[] per, string id, string where, string catClassic, int catBus, Scan.SoundEvent e, string q)
         {
-            int st = _mode == 1 ? ThemeStateOf(id, out var txt) : StateOf(e, catClassic, out txt);
+            int st = _mode == ModeTheme ? ThemeStateOf(id, out var txt) : StateOf(e, catClassic, out txt);
             // A row stays when the query appears in the id, the where-text or the state text, all
             // compared without case, so typing a state such as SILENT filters by it.
             if (q.Length > 0 && id.IndexOf(q, StringComparison.OrdinalIgnoreCase) < 0
@@ -332,7 +332,7 @@ namespace Buddies.Lab
                 && txt.IndexOf(q, StringComparison.OrdinalIgnoreCase) < 0) return;
             // The catalogue bus is used in theme mode and whenever the tune has no event; an
             // out-of-range bus falls into group 0 rather than being dropped.
-            int bus = e != null && _mode == 0 ? e.Bus : catBus;
+            int bus = e != null && _mode == ModeEvents ? e.Bus : catBus;
             if (bus < 0 || bus >= per.Length) bus = 0;
             per[bus].Add(new Row { Kind = 1, Id = id, Where = where, State = st, StateText = txt });
         }
@@ -360,7 +360,7 @@ namespace Buddies.Lab
             string q = _find.Trim();
             var per = new List<Row>[7];
             for (int i = 0; i < per.Length; i++) per[i] = new List<Row>();
-            bool music = _mode == 1;
+            bool music = _mode == ModeTheme;
             if (music) _edCount = 0;
             for (int i = 0; i < Scan.SoundCatalog.ALL.Length; i++)
             {
@@ -462,8 +462,8 @@ namespace Buddies.Lab
         internal void DrawTool(Rect r)
         {
             Styles();
-            if (_mode == 2) { DrawMusicTool(r); return; }
-            if (_mode == 1) { DrawThemeTool(r); return; }
+            if (_mode == ModeMusic) { DrawMusicTool(r); return; }
+            if (_mode == ModeTheme) { DrawThemeTool(r); return; }
             // The last-played text is updated only during Layout so Layout and Repaint draw the
             // same controls in one frame.
             if (Scan.SoundBank.Fired != _firedSeen && Event.current.type == EventType.Layout)
@@ -487,10 +487,10 @@ namespace Buddies.Lab
             GUILayout.EndHorizontal();
             GUILayout.Space(3);
             GUILayout.BeginHorizontal();
-            if (GUILayout.Button(new GUIContent(_selKind == 2 ? "BED ON/OFF" : "PLAY", _selKind == 2
+            if (GUILayout.Button(new GUIContent(_selKind == KindBed ? "BED ON/OFF" : "PLAY", _selKind == KindBed
                 ? "start / stop this bed at full level (the vale would set the level)  (Space)"
                 : "play the selected event as the game does (the ration is skipped)  (Space)"),
-                LabStyle.BtnPri, GUILayout.Width(_selKind == 2 ? 100 : 70), GUILayout.Height(26))) Play(false);
+                LabStyle.BtnPri, GUILayout.Width(_selKind == KindBed ? 100 : 70), GUILayout.Height(26))) Play(false);
             if (GUILayout.Button(new GUIContent("PLAY x5", "five plays, 120 ms apart: hear the round robin (never the same clip twice running) and the streak ladder"), LabStyle.Btn, GUILayout.Width(80), GUILayout.Height(26)))
                 Play(true);
             if (GUILayout.Button(new GUIContent("PLAY CLASSIC", "today's synth recipe of this event, alone (at its bus) -- the A in an A/B"), LabStyle.Btn, GUILayout.Width(LabelW), GUILayout.Height(26)))
@@ -510,7 +510,7 @@ namespace Buddies.Lab
         internal void DrawViewport(Rect vr)
         {
             Styles();
-            if (_mode == 2) { DrawMusicView(vr); return; }
+            if (_mode == ModeMusic) { DrawMusicView(vr); return; }
             var ev = Event.current;
             // Any key press or click inside the viewport opens an edit before controls handle it.
             if ((ev.type == EventType.MouseDown && vr.Contains(ev.mousePosition)) || ev.type == EventType.KeyDown)
@@ -527,7 +527,7 @@ namespace Buddies.Lab
                 DrawList(new Rect(vr.x + 8f, vr.y + 8f, vr.width - 16f, vr.height - 16f));
                 return;
             }
-            if (_mode == 1) { DrawList(list); DrawThemePane(new Rect(rx, vr.y + 8f, rw, vr.height - 16f)); return; }
+            if (_mode == ModeTheme) { DrawList(list); DrawThemePane(new Rect(rx, vr.y + 8f, rw, vr.height - 16f)); return; }
             // The bus panel is 120 to 246 px tall and leaves about 170 px below it for the
             // library.
             float busH = Mathf.Min(246f, Mathf.Max(120f, vr.height - 16f - 170f));

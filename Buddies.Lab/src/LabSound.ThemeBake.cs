@@ -130,7 +130,7 @@ namespace Buddies.Lab
             Recipe rc = CurRecipe();
             if (rc == null)
             {
-                _app.Say(_selKind == 2 ? "a bed is real recorded ambience -- it has no theme recipe" : "pick an event in the list first", true);
+                _app.Say(_selKind == KindBed ? "a bed is real recorded ambience -- it has no theme recipe" : "pick an event in the list first", true);
                 return;
             }
             // Variants are 1-based and clamped to 1..Variants; 0 means the recipe has no variants.
@@ -257,7 +257,7 @@ namespace Buddies.Lab
                 if (j.Gen != _audGen) continue;                              // the audition was stopped meanwhile
                 // A finished job is removed even when the lab is not active or not in theme mode,
                 // so a render that lands then is dropped unheard.
-                if (active && _active && _mode == 1)
+                if (active && _active && _mode == ModeTheme)
                 {
                     if (j.Err != null)
                     {
@@ -691,9 +691,9 @@ namespace Buddies.Lab
         private void DrawModeSwitch()
         {
             GUILayout.Label(T_MODE, LabStyle.Head, GUILayout.Width(46));
-            if (LabGui.Pick(_mode == 0, T_EVENTS, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(0);
-            if (LabGui.Pick(_mode == 1, T_THEME, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(1);
-            if (LabGui.Pick(_mode == 2, T_MUSIC, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(2);
+            if (LabGui.Pick(_mode == ModeEvents, T_EVENTS, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(ModeEvents);
+            if (LabGui.Pick(_mode == ModeTheme, T_THEME, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(ModeTheme);
+            if (LabGui.Pick(_mode == ModeMusic, T_MUSIC, GUILayout.Width(80), GUILayout.Height(RowH))) SetMode(ModeMusic);
         }
     }
 }

@@ -220,7 +220,7 @@ namespace Buddies.Lab
         /// <summary>The recipe the THEME selection points at (null: a theme row, or nothing).</summary>
         private Recipe CurRecipe()
         {
-            if (!_thReady || _selKind != 1) return null;
+            if (!_thReady || _selKind != KindEvent) return null;
             Recipe c;
             return _rc.TryGetValue(_selId, out c) ? c : null;
         }
@@ -253,9 +253,9 @@ namespace Buddies.Lab
             // Switching to the current mode is a no-op, so scroll and edit state are not reset for
             // nothing.
             if (m == _mode) return;
-            if (m == 1) EnsureTheme();
+            if (m == ModeTheme) EnsureTheme();
             // Leaving MUSIC flushes its tune before the mode changes.
-            if (_mode == 2) MusicFlushTune();
+            if (_mode == ModeMusic) MusicFlushTune();
             _mode = m;
             _confirm = null;
             // An audition from the previous mode must not keep playing into the new one.

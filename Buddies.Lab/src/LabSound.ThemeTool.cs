@@ -428,7 +428,7 @@ namespace Buddies.Lab
         {
             GUILayout.Label(_selTitle, LabStyle.Head);
             // Beds, selection kind 2, have no editable recipe here.
-            if (_selKind == 2)
+            if (_selKind == KindBed)
             {
                 GUILayout.Label("A bed is looped RECORDED ambience (the vale's day, night, wind, rain, water, fireflies): it keeps its real clips; the theme does not render it. Switch to EVENTS to edit a bed.", LabStyle.Help);
                 return;

@@ -99,7 +99,7 @@ namespace Buddies.Lab
             {
                 // Index 0 of the slot list counts as no proposal: only a match past the first
                 // entry jumps the slot, so a miss or a match at 0 gets the hint message instead.
-                int at = _selKind == 1 ? _slots.IndexOf(_selId) : -1;
+                int at = _selKind == KindEvent ? _slots.IndexOf(_selId) : -1;
                 if (at > 0)
                 { _slotIdx = at; _libViewDirty = true; _libScroll = Vector2.zero; }
                 else
@@ -158,8 +158,8 @@ namespace Buddies.Lab
         internal void DrawPanel(Rect pr)
         {
             Styles();
-            if (_mode == 2) { DrawMusicPanel(pr); return; }
-            if (_mode == 1) { DrawThemePanel(pr); return; }
+            if (_mode == ModeMusic) { DrawMusicPanel(pr); return; }
+            if (_mode == ModeTheme) { DrawThemePanel(pr); return; }
 
             EventType et = Event.current.type;
             // Undo and Space only fire while no text field has keyboard focus (keyboardControl 0),
@@ -179,8 +179,8 @@ namespace Buddies.Lab
             GUILayout.BeginArea(new Rect(pr.x + 10f, pr.y + 8f, pr.width - 18f, pr.height - 16f - 64f));
             DrawHeader();
             _scroll = GUILayout.BeginScrollView(_scroll, false, true);
-            if (_selKind == 1) DrawEvent();
-            else if (_selKind == 2) DrawBed();
+            if (_selKind == KindEvent) DrawEvent();
+            else if (_selKind == KindBed) DrawBed();
             else GUILayout.Label("pick an event or a bed in the list at the left", LabStyle.Help);
             GUILayout.Space(10f);
             GUILayout.EndScrollView();
