@@ -360,16 +360,16 @@ namespace Buddies.Lab
             string q = _find.Trim();
             var per = new List<Row>[7];
             for (int i = 0; i < per.Length; i++) per[i] = new List<Row>();
-            bool music = _mode == ModeTheme;
-            if (music) _edCount = 0;
+            bool theme = _mode == ModeTheme;
+            if (theme) _edCount = 0;
             for (int i = 0; i < Scan.SoundCatalog.ALL.Length; i++)
             {
                 var c = Scan.SoundCatalog.ALL[i];
                 // In theme mode tune events are passed as null so only catalogue data and the
                 // theme state decide each row.
-                AddEventRow(per, c.Id, c.Where, c.Classic, c.Bus, music ? null : Tune.Find(c.Id), q);
+                AddEventRow(per, c.Id, c.Where, c.Classic, c.Bus, theme ? null : Tune.Find(c.Id), q);
             }
-            if (!music)
+            if (!theme)
             {
                 // Tune events with ids outside the catalogue are listed too, so orphan entries can
                 // still be found and edited.
@@ -390,11 +390,11 @@ namespace Buddies.Lab
                 // tab buttons jump to; this holds only while every row is RowH tall.
                 _groupY.Add(_rows.Count * RowH);
                 _groupName.Add(Scan.SoundBuses.LABELS[b]);
-                _rows.Add(new Row { Kind = 0, Text = Scan.SoundBuses.LABELS[b] + "  (" + per[b].Count + ")" + (!music && _realClassic[b] ? "      CLASSIC SWITCH ON" : "") });
+                _rows.Add(new Row { Kind = 0, Text = Scan.SoundBuses.LABELS[b] + "  (" + per[b].Count + ")" + (!theme && _realClassic[b] ? "      CLASSIC SWITCH ON" : "") });
                 _rows.AddRange(per[b]);
             }
             // Theme mode lists events only; beds are skipped.
-            if (music) return;
+            if (theme) return;
             var beds = new List<Row>();
             for (int i = 0; i < Scan.SoundTune.BED_IDS.Length; i++)
                 AddBedRow(beds, Scan.SoundTune.BED_IDS[i],
