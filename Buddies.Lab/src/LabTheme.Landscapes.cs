@@ -414,7 +414,7 @@ namespace Buddies.Lab
 			if (_version != _jobVer)
 			{
 				// Refresh waits for edits to settle, and waits longer while the big view is open.
-				bool quiet = now - _editAt >= (_big >= 0 ? SettleBig : 0.5f) && !_open;
+				bool quiet = now - _editAt >= (_big >= 0 ? SettleBig : Settle) && !_open;
 				bool holding = _big >= 0 && _stageHolds == _big && now - _lastBigAt >= 1f;
 				if (quiet || holding)
 				{
