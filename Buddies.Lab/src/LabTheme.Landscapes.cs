@@ -293,7 +293,7 @@ namespace Buddies.Lab
 
 		private void ReSeed()
 		{
-			for (int i = 0; i < 8; i++)
+			for (int i = 0; i < Landscapes; i++)
 				if (_slots[i] != null) _slots[i].Seed = JsNum.Sha256Hex("HOLODECK|" + _baseSeed + "-" + i);
 		}
 

@@ -161,7 +161,7 @@ namespace Buddies.Lab
             if (GUILayout.Button("REROLL", LabStyle.Btn, GUILayout.Width(76f))) Reroll();
             GUILayout.EndHorizontal();
             GUILayout.Label("THE EIGHT   (" + Progress() + ")", LabStyle.Group);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Landscapes; i++)
             {
                 var s = _slots[i];
                 GUILayout.BeginHorizontal();

@@ -33,7 +33,7 @@ namespace Buddies.Lab
 
         // -------------------------------------------------- the slots
         private string _kindOpen = "";
-        private readonly Slot[] _slots = new Slot[8];
+        private readonly Slot[] _slots = new Slot[Landscapes];
         private int _big = -1;
         private int _stageHolds = -1;
         private int _bigVer = -1;
@@ -70,7 +70,7 @@ namespace Buddies.Lab
         internal LabTheme(StyleLabApp app)
         {
             _app = app;
-            for (int i = 0; i < 8; i++) _slots[i] = new Slot { Index = i };
+            for (int i = 0; i < Landscapes; i++) _slots[i] = new Slot { Index = i };
             ReSeed();
         }
 

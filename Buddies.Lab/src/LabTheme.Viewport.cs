@@ -179,8 +179,8 @@ namespace Buddies.Lab
             // Slots drawn at another stop are counted as made but not as drawn.
             foreach (var s in _slots) { if (s.Phase >= 2) made++; if (s.Phase == 3 && s.Error.Length == 0 && s.DrawnStop == StopOf(_tod)) drawn++; }
             // The big view only needs the checks, so its status does not count thumbnails.
-            if (_big >= 0) return made < 8 ? "checked " + made + " of " + 8 : "all eight checked";
-            return drawn >= 8 ? "all eight drawn" : "made " + made + " of " + 8 + ", drawn " + drawn + " of " + 8;
+            if (_big >= 0) return made < Landscapes ? "checked " + made + " of " + Landscapes : "all eight checked";
+            return drawn >= Landscapes ? "all eight drawn" : "made " + made + " of " + Landscapes + ", drawn " + drawn + " of " + Landscapes;
         }
 
         private static void EnsureStyles()
@@ -258,7 +258,7 @@ namespace Buddies.Lab
             Rect head = new Rect(vr.x + 8f, vr.y + 6f, vr.width - 16f, 24f);
             GUI.DrawTexture(head, LabStyle.TexShade);
             // s.Seed must hold at least 8 characters, or Substring throws.
-            string txt = "LANDSCAPE #" + (_big + 1) + " of " + 8
+            string txt = "LANDSCAPE #" + (_big + 1) + " of " + Landscapes
                 + "   " + (s.Verdict.Length > 0 ? s.Verdict + "   " + s.Info : "making ...") + "   seed " + s.Seed.Substring(0, 8) + "   (" + StopNames[StopOf(_tod)] + ")"
                 + "   drag = orbit  right-drag = pan  wheel = zoom  F = frame  Esc = the sheet";
             GUI.Label(new Rect(head.x + 8f, head.y, head.width - 16f, head.height), txt, _head);
@@ -308,7 +308,7 @@ namespace Buddies.Lab
             for (int cols = 1; cols <= 4; cols++)
             {
                 // The row count is rounded up: 3 columns give 3 rows for 8 cells.
-                int rows = (8 + cols - 1) / cols;
+                int rows = (Landscapes + cols - 1) / cols;
                 float w2 = (grid.width - (cols - 1) * 10f) / cols;
                 float h2 = (grid.height - (rows - 1) * 10f) / rows - capH;
                 // The cell width is the smaller of the width share and the height share turned
@@ -316,14 +316,14 @@ namespace Buddies.Lab
                 float cw = Mathf.Min(w2, h2 * 16f / 9f);
                 if (cw > bestW) { bestW = cw; best = cols; }
             }
-            int gridRows = (8 + best - 1) / best;
+            int gridRows = (Landscapes + best - 1) / best;
             float cellW = bestW, cellH = cellW * 9f / 16f;
             float wall = best * cellW + (best - 1) * 10f;
             float hall = gridRows * (cellH + capH) + (gridRows - 1) * 10f;
             // The block is centred in the grid, but never moved past its top-left corner when it
             // overflows.
             float x0 = grid.x + Mathf.Max(0f, (grid.width - wall) * 0.5f), y0 = grid.y + Mathf.Max(0f, (grid.height - hall) * 0.5f);
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Landscapes; i++)
             {
                 Rect r = new Rect(x0 + (i % best) * (cellW + 10f), y0 + (i / best) * (cellH + capH + 10f), cellW, cellH);
                 DrawCell(i, r, capH);
@@ -426,7 +426,7 @@ namespace Buddies.Lab
             if (GUILayout.Button(new GUIContent("REROLL", "eight new landscapes: a new random base seed"), LabStyle.Btn, GUILayout.Width(66f), GUILayout.Height(26f))) Reroll();
             GUILayout.Space(8f);
             // --- eight thumbnail buttons: how they came out (green / amber / red), click = the big view ---
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Landscapes; i++)
             {
                 Slot s = _slots[i];
                 Color prev = GUI.contentColor;
