@@ -422,7 +422,7 @@ namespace Buddies.Lab
             // Both the main Return key and keypad Enter apply the seed, but only while the seed
             // field has focus. _seedAt = -10 stops the typing delay from applying it a second
             // time.
-            if (ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || (int)ev.keyCode == 271) && GUI.GetNameOfFocusedControl() == "th.seed") { _seedAt = -10f; SetBaseSeed(_seedEdit, true); GUIUtility.keyboardControl = 0; ev.Use(); }
+            if (ev.type == EventType.KeyDown && (ev.keyCode == KeyCode.Return || ev.keyCode == KeyCode.KeypadEnter) && GUI.GetNameOfFocusedControl() == "th.seed") { _seedAt = -10f; SetBaseSeed(_seedEdit, true); GUIUtility.keyboardControl = 0; ev.Use(); }
             if (GUILayout.Button(new GUIContent("REROLL", "eight new landscapes: a new random base seed"), LabStyle.Btn, GUILayout.Width(66f), GUILayout.Height(26f))) Reroll();
             GUILayout.Space(8f);
             // --- eight thumbnail buttons: how they came out (green / amber / red), click = the big view ---

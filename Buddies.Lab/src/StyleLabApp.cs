@@ -679,10 +679,10 @@ namespace Buddies.Lab
             if (_ready && Bench != null) Bench.Keys(CurrentBench);
             if (e.type == EventType.KeyDown && (e.control || e.command))
             {
-                // Both the named keys and the raw key codes are accepted for each step.
-                if (e.keyCode == KeyCode.Minus || (int)e.keyCode == 269) { StepUi(-1); e.Use(); }
-                else if (e.keyCode == KeyCode.Equals || e.keyCode == KeyCode.Plus || (int)e.keyCode == 270) { StepUi(+1); e.Use(); }
-                else if (e.keyCode == KeyCode.Alpha0 || (int)e.keyCode == 256) { _uiManual = 0f; SaveUi(); Say("UI scale: FIT (shrinks to fit the window)"); e.Use(); }
+                // Both the main and the keypad keys are accepted for each step.
+                if (e.keyCode == KeyCode.Minus || e.keyCode == KeyCode.KeypadMinus) { StepUi(-1); e.Use(); }
+                else if (e.keyCode == KeyCode.Equals || e.keyCode == KeyCode.Plus || e.keyCode == KeyCode.KeypadPlus) { StepUi(+1); e.Use(); }
+                else if (e.keyCode == KeyCode.Alpha0 || e.keyCode == KeyCode.Keypad0) { _uiManual = 0f; SaveUi(); Say("UI scale: FIT (shrinks to fit the window)"); e.Use(); }
             }
 
             LabStyle.Fill(TopRect, LabStyle.TexBar);
