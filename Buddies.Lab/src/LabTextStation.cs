@@ -1454,17 +1454,17 @@ namespace Buddies.Lab
                 RunFind();
                 LabGui.Relayout();
             }
-            bool f3 = GUI.enabled;
-            GUI.enabled = f3 && _hits != null && _findVer == _ver;
+            bool was = GUI.enabled;
+            GUI.enabled = was && _hits != null && _findVer == _ver;
             if (GUILayout.Button(new GUIContent("REPLACE CHECKED", "change every ticked hit (one UNDO step); each part is checked by the game's own readers first"), LabStyle.BtnWarn, GUILayout.Width(170f), GUILayout.Height(30f)))
             {
                 RunReplace();
                 // GUI.enabled is restored at once, because the rows drawn after this one would
                 // otherwise stay disabled for this event.
-                GUI.enabled = f3;
+                GUI.enabled = was;
                 LabGui.Relayout();
             }
-            GUI.enabled = f3;
+            GUI.enabled = was;
             GUILayout.EndHorizontal();
             DrawAnswer();
             Section("WHAT REPLACE DOES");
@@ -1476,7 +1476,7 @@ namespace Buddies.Lab
                 : _lits != null ? _lits.Count + " player-facing strings in " + _scanFiles + " files" + (_scanUnread > 0 ? " (" + _scanUnread + " unreadable)" : "") : "not read yet (FIND reads it)";
             GUILayout.BeginHorizontal();
             GUILayout.Label(cinfo + (_scanWhy != null ? "  -- " + _scanWhy : ""), _scanWhy != null ? LabStyle.LabelOn : LabStyle.Small);
-            GUI.enabled = f3 && !_scanBusy;
+            GUI.enabled = was && !_scanBusy;
             if (GUILayout.Button(new GUIContent("READ AGAIN", "read the game's code and the codex / tutorial files again (after an edit outside the lab)"), LabStyle.Btn, GUILayout.Width(110f), GUILayout.Height(24f)))
             {
                 StartScan(true);
@@ -1484,7 +1484,7 @@ namespace Buddies.Lab
                 _hits = null;
                 LabGui.Relayout();
             }
-            GUI.enabled = f3;
+            GUI.enabled = was;
             GUILayout.EndHorizontal();
             GUILayout.Space(10f);
             GUILayout.EndScrollView();
