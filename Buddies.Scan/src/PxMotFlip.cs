@@ -9,6 +9,7 @@ namespace Buddies.Scan
     public sealed class PxMotFlip : Phase
     {
         private float _inlock;
+        private float _boost;   // the flips' share of the progress, kept beside the lock time
         private float _target;
         private float _dir;
         private float _dial;
@@ -38,7 +39,7 @@ namespace Buddies.Scan
             if (d < 22f)
             {
                 _inlock += dt;
-                R.Progress = Mathf.Min(1f, _inlock / Need);
+                R.Progress = Mathf.Min(1f, _inlock / Need + _boost);
                 R.PushE((int)cur);
                 if (R.Rnd() < 0.2f)
                     R.Burst(W / 2f + Mathf.Cos((_target - 90f) * Mathf.PI / 180f) * 68f,
@@ -48,6 +49,7 @@ namespace Buddies.Scan
             else _inlock = Mathf.Max(0f, _inlock - dt * 0.5f);
             if (Z(v.flip) > 0.5f)
             {
+                _boost += 0.12f;
                 R.Progress = Mathf.Min(1f, R.Progress + 0.12f);
                 R.Buzz(30);
                 R.Flash();

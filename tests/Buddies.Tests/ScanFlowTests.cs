@@ -102,6 +102,24 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AFlipsBoostOutlastsTheNextLockedTick()
+        {
+            var r = NewRitual();
+            var ph = PhaseCatalog.Make("mot_flip", null);
+            ph.R = r;
+            ph.Enter();
+            var bot = new ScanBot();
+            ph.AutoPlay(bot, 0f, 0f);
+            ph.AutoPlay(bot, 1f, 0f);                                    // the bot's finger on the target arc
+            ph.Pointer(bot.X, bot.Y, PtrKind.Down);
+            r.V.flip = 1f;
+            ph.Tick(0.01f);
+            r.V.flip = 0f;
+            ph.Tick(0.01f);                                              // still over the target
+            Assert.True(r.Progress > 0.12f, "progress " + r.Progress);
+        }
+
+        [Fact]
         public void SoundServicesSynthesiseClips()
         {
             foreach (string name in SfxSynth.Names)
