@@ -99,6 +99,7 @@ namespace Buddies.Scan
 
         public override void Pointer(float x, float y, PtrKind kind)
         {
+            if (kind == PtrKind.Hover) return;                               // only a pressed finger stirs the ring
             if (kind == PtrKind.Up) { _hasAng = false; _ft = 0; return; }   // a restart is a fresh sweep, not a spin
             Feed(Mathf.Atan2(y - 142.6f, x - 150f));
             R.PushE("ORB", (int)x);

@@ -120,6 +120,22 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AHoveringPointerDoesNotSpinTheOrbit()
+        {
+            var r = NewRitual();
+            var ph = PhaseCatalog.Make("mot_orbit", null);
+            ph.R = r;
+            ph.Enter();
+            r.Progress = 0f;
+            for (int i = 0; i < 60; i++)
+            {
+                ph.Pointer(150f + Mathf.Cos(i * 0.3f) * 54f, 142.6f + Mathf.Sin(i * 0.3f) * 54f, PtrKind.Hover);
+                ph.Tick(1f / 60f);
+            }
+            Assert.Equal(0f, r.Progress);
+        }
+
+        [Fact]
         public void SoundServicesSynthesiseClips()
         {
             foreach (string name in SfxSynth.Names)
