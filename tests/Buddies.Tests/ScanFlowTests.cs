@@ -102,6 +102,40 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AFlipsBoostOutlastsTheNextLockedTick()
+        {
+            var r = NewRitual();
+            var ph = PhaseCatalog.Make("mot_flip", null);
+            ph.R = r;
+            ph.Enter();
+            var bot = new ScanBot();
+            ph.AutoPlay(bot, 0f, 0f);
+            ph.AutoPlay(bot, 1f, 0f);                                    // the bot's finger on the target arc
+            ph.Pointer(bot.X, bot.Y, PtrKind.Down);
+            r.V.flip = 1f;
+            ph.Tick(0.01f);
+            r.V.flip = 0f;
+            ph.Tick(0.01f);                                              // still over the target
+            Assert.True(r.Progress > 0.12f, "progress " + r.Progress);
+        }
+
+        [Fact]
+        public void AHoveringPointerDoesNotSpinTheOrbit()
+        {
+            var r = NewRitual();
+            var ph = PhaseCatalog.Make("mot_orbit", null);
+            ph.R = r;
+            ph.Enter();
+            r.Progress = 0f;
+            for (int i = 0; i < 60; i++)
+            {
+                ph.Pointer(150f + Mathf.Cos(i * 0.3f) * 54f, 142.6f + Mathf.Sin(i * 0.3f) * 54f, PtrKind.Hover);
+                ph.Tick(1f / 60f);
+            }
+            Assert.Equal(0f, r.Progress);
+        }
+
+        [Fact]
         public void SoundServicesSynthesiseClips()
         {
             foreach (string name in SfxSynth.Names)
