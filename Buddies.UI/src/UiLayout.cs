@@ -10,8 +10,9 @@ namespace Buddies.UI
     /// </summary>
     public static class UiLayout
     {
-        static UiTune _tune;           // the accepted result; cleared when reset to contract
+        static UiTune _tune;           // the tune drawn (the held one while a knob is held); cleared when reset to contract
         static double[] _v;            // its aligned vector; null = reproduction (exact)
+        static UiTune _kept;           // the accepted result, kept apart from a held tune
         static int _version;
 
         public static int Version { get { return _version; } }
@@ -20,7 +21,7 @@ namespace Buddies.UI
         public static UiTune Tune { get { return _tune; } }
         public static event System.Action Changed;
 
-        public static void Apply(UiTune t) { _live = false; ApplyCore(t, true); }
+        public static void Apply(UiTune t) { _live = false; _kept = t; ApplyCore(t, true); }
 
         static void ApplyCore(UiTune t, bool flush)
         {
@@ -51,7 +52,7 @@ namespace Buddies.UI
             _live = true;
             // While a knob is held, the UI flushes only if a HOUSE dial moved against the
             // committed vector; other dials repaint without a flush.
-            ApplyCore(t, HouseDiffers(_v, t != null && t.ChangedCount() > 0 ? t.V : null));
+            ApplyCore(t, HouseDiffers(_kept != null ? _kept.V : null, t != null && t.ChangedCount() > 0 ? t.V : null));
         }
 
         // real render state for comparison: the committed vector, never the held
@@ -77,7 +78,7 @@ namespace Buddies.UI
         }
 
         // committed result only, without a flush
-        public static void Reapply() { _live = false; ApplyCore(_tune, false); }
+        public static void Reapply() { _live = false; ApplyCore(_kept, false); }
 
         // ---- original rect first, edit after --------------------------
         //

@@ -110,6 +110,21 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AHeldKnobDrawsAndTheCommittedTuneComesBackOnReapply()
+        {
+            string why;
+            var t = UiTune.FromJson("{\"kind\": \"ui\", \"name\": \"t\", \"p\": {\"boot.splash-hold\": 3}}", out why);
+            var held = t.Clone();
+            held.V[UiSchema.BootSplashHold.Id] = 4;
+            UiLayout.Apply(t);
+            UiLayout.SetLive(held);
+            Assert.Equal(4f, UiLayout.K(UiSchema.BootSplashHold), 3);
+            UiLayout.Reapply();
+            Assert.Equal(3f, UiLayout.K(UiSchema.BootSplashHold), 3);
+            Assert.Same(t, UiLayout.Tune);
+        }
+
+        [Fact]
         public void APresetIsClampedToTheSchemaAndUnknownKnobsAreCounted()
         {
             string why;
