@@ -1189,7 +1189,8 @@ namespace Buddies.Evolution.Organism
             World w = sim != null ? sim.World : null; ValeShared v = w != null ? w.Shared : null;
             if (v == null || v.Ground == null) return r;
             r.Has = true; r.Height = Ground.FeetY(w); r.Lv = w.Lv;
-            // Grade is never assigned in this method, so Steep reflects only the default grade.
+            // Grade is the rise along the heading over one step, as the climb count reads it.
+            r.Grade = Ground.Grade(v, w.X, w.Y, w.Hx, w.Hy, 0.44);
             r.Steep = r.Grade >= 0.45;
             r.Wading = Ground.WadeAt(v, w.X, w.Y) != 0;
             r.UnderCanopy = Ground.CanopyAt(v, w.X, w.Y);

@@ -129,6 +129,18 @@ namespace Buddies.Tests
         }
 
         [Fact]
+        public void AWalkerFacingUpAHillReadsSteepGround()
+        {
+            ValeShared v = FoundVale(1);
+            Ground.Build(v, new GroundSpec { Bumps = new double[] { 0.5, 0.5, 8, 10, 0 } });
+            World w = v.Residents[0].World;
+            w.X = 0.5 - 4.0 / v.Span; w.Y = 0.5; w.Hx = 1; w.Hy = 0; w.Lv = 0;
+            GroundRead g = Reports.GroundOf(v.Residents[0]);
+            Assert.True(g.Grade >= 0.45, "grade " + g.Grade);
+            Assert.True(g.Steep);
+        }
+
+        [Fact]
         public void ASlicedTickHoldsItsPlaceUntilItCompletes()
         {
             ValeShared v = FoundVale(2);
