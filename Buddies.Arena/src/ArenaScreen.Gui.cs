@@ -121,6 +121,7 @@ namespace Buddies.Arena
             Styles(s);
             var P = ArchiveTheme.P; var safe = Screen.safeArea;
             bool land = Land;
+            bool on = GUI.enabled;     // the caller's: off under the codex card
             float x = safe.x + 10f * s; float w = safe.width - 20f * s;
             // Screen.safeArea measures y from the bottom, but GUI measures from the top. The top
             // inset is therefore the height minus safe.yMax.
@@ -140,9 +141,9 @@ namespace Buddies.Arena
             {
                 // Any open sheet or refusal disables the lobby underneath it, so taps reach only
                 // the sheet.
-                GUI.enabled = !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.None);
+                GUI.enabled = on && !(_picker || _decksSheet || _doctrineSheet || _refusal != null || _ladderSheet || _mp != Mp.None);
                 if (land) DrawLobbyLand(x, w, top, bottom, s, P); else DrawLobby(x, w, top, bottom, s, P);
-                GUI.enabled = true;
+                GUI.enabled = on;
                 // Only one sheet is drawn at a time, checked in this order: multiplayer, ladder,
                 // picker, decks, doctrine.
                 if (_mp != Mp.None) DrawMpSheet(x, w, top, bottom, s, P, land);
@@ -162,13 +163,13 @@ namespace Buddies.Arena
             // While the director waits for a choice, the fight view is disabled and the matching
             // sheet is drawn over it.
             bool pick = _mode == Mode.Fight && _rig != null && _rig.Dir.Choosing;
-            GUI.enabled = !(_compare || _bench || pick || _confirmForfeit || _refusal != null);
+            GUI.enabled = on && !(_compare || _bench || pick || _confirmForfeit || _refusal != null);
             if (_mode == Mode.Fight && _rig != null)
             {
                 if (land) DrawFightLand(x, w, top, bottom, s, P); else DrawFight(x, w, top, bottom, s, P);
             }
             if (_mode == Mode.Result) DrawResult(x, w, top, bottom, s, P, land);
-            GUI.enabled = true;
+            GUI.enabled = on;
             if (_mode == Mode.Fight && _rig != null)
             {
                 // An open forfeit confirmation hides the choice sheet, so the two never stack.

@@ -332,8 +332,9 @@ namespace Buddies.Tests
 namespace Buddies.Tests
 {
     /// <summary>Part 005, job 6: the arena against the Nexus stand-in (in-process, on a free
-    /// loopback port), the Arena scene started as the player starts it. The Nexus client, the
-    /// active slot and PlayerPrefs are the process's own, and a booted game runs last.</summary>
+    /// loopback port), and its lobby under the codex card, the Arena scene started as the player
+    /// starts it. The Nexus client, the active slot and PlayerPrefs are the process's own, and a
+    /// booted game runs last.</summary>
     [Collection("engine stand-in")]
     public class ArenaOnlineTests : IDisposable
     {
@@ -363,6 +364,24 @@ namespace Buddies.Tests
             var until = DateTime.UtcNow.AddSeconds(30);
             while (_store.OpenBattle(out _) != null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
             UnityEngine.Host.Shutdown();
+        }
+
+        // ---- the codex card over the lobby: the arena under it takes no tap from the card's first frame
+
+        [Fact]
+        public void TheLobbyUnderAnOpeningCodexCardStandsDown()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            using (var s = new ArchiveStore(_dir, ArchiveSlot.Active)) s.AddEntity(ArchiveStore.SeedFromText("codex-lead"), "scan");
+            UnityEngine.Host.Boot(typeof(ArenaScreen).Assembly, "Arena");
+            ArchiveStore.AtHomeApp = false;
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (UnityEngine.GUIRecord.Find("ENGAGE") == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+            for (int i = 0; i < 30; i++) UnityEngine.Host.Frame();    // the lobby settles before the first tap
+            Pointer.Click("?");
+            Assert.True(Buddies.Cards.Codex.CodexSheet.Visible);
+            Assert.False(UnityEngine.GUIRecord.Find("ENGAGE").Value.Enabled);
         }
 
         // ---- 6. battles left in flight are settled or returned when the arena opens
