@@ -256,6 +256,27 @@ namespace Buddies.Tests
             Assert.True(moved > 0f);
         }
     
+        // ---- the looks of a status: a stun's orbiting stars go when it ends; a yield with no side is a KO
+
+        [Fact]
+        public void AStunsStarsGoWhenTheStunEnds()
+        {
+            var plan = Plan(Modes.Single, new[] { Seed("stunner") }, new[] { Seed("stunned") });
+            ArenaRig rig = Rig(plan);
+            MoveTune classic = MoveTune.Defaults();
+            classic.global.fx2 = false;                 // the classic look, as the tune's v2 switch turns it
+            rig.ApplyTune(classic);
+            BattleState st = Battle.InitBattle(plan.Team[0][0].E, plan.Team[1][0].E, "SOUL", 1, "A1", BattleRules.SpeciesParity);
+            rig.Dir.DevStage(st);
+            int before = rig.Fx.P.Live;
+            st.Participants[1].Statuses.Add(new StatusInstance { Kind = "stun", TurnsLeft = 1 });
+            rig.Dir.DevStage(st);
+            Assert.True(rig.Fx.P.Live > before);
+            st.Participants[1].Statuses.Clear();
+            rig.Dir.DevStage(st);
+            Assert.Equal(before, rig.Fx.P.Live);
+        }
+
         // ---- a veteran's war dress (the arena level's tiers)
 
         [Fact]

@@ -523,6 +523,7 @@ namespace Buddies.Arena.Director
             {
                 F[i].Frozen = F[i].Stunned = F[i].Shocked = F[i].Poisoned = F[i].Burning = F[i].Jammed = false;
                 F[i].Tint(Color.black, 0f);
+                Fx.P.KillOrbit(F[i].Motion, Vector3.up * 2.9f);     // the stun orbit
             }
         }
 
@@ -544,6 +545,7 @@ namespace Buddies.Arena.Director
                     _look[i, k] = on;
                     if (cue) CueStatus(f, StatusOrder[k], on);
                     if (_lookShape[i, k] != null) { _lookShape[i, k].Kill(); _lookShape[i, k] = null; }
+                    if (StatusOrder[k] == "stun") Fx.P.KillOrbit(f.Motion, Vector3.up * 2.9f);
                     if (!on) continue;
                     switch (StatusOrder[k])
                     {
@@ -567,8 +569,8 @@ namespace Buddies.Arena.Director
                         {
                             var sp = PSpec.Make(Spr.StarPt, FxBlend.Add,
                                 ArenaColors.Status("stun"), ArenaColors.Status("stun"), 0.28f, 0.28f, 600f, 0f);
-                            // The stun orbit is not stored in _lookShape, so nothing here removes
-                            // it when the stun ends.
+                            // The stun orbit is not stored in _lookShape: the lines above and
+                            // ClearStatusLooksFor end it by its centre and offset.
                             Fx.P.Orbiting(f.Motion, Vector3.up * 2.9f, 3, sp, 0.55f, 4.5f);
                             break;
                         }

@@ -303,6 +303,13 @@ public sealed class FxParticles : IDisposable
         }
     }
 
+    /// <summary>Ends the live particles Orbiting put around <paramref name="center"/> at <paramref name="offset"/>.</summary>
+    public void KillOrbit(Transform center, Vector3 offset)
+    {
+        for (int i = 0; i < _max; i++)
+            if (_p[i].Alive && _p[i].Orbit == center && _p[i].OrbitAt == offset) { _p[i].Alive = false; _count--; }
+    }
+
     /// <summary>
     /// Slots keep their old fields; Emit overwrites the whole struct when a slot is reused.
     /// </summary>
@@ -323,8 +330,8 @@ public sealed class FxParticles : IDisposable
             if (!_p[i].Alive) continue;
             ref P p = ref _p[i];
             p.Age += dt;
-            // The counter drops here and on homing arrival, the only places a live particle dies,
-            // which keeps _count matching the live flags.
+            // The counter drops here, on homing arrival and in KillOrbit, the only places a live
+            // particle dies, which keeps _count matching the live flags.
             if (p.Age >= p.Life) { p.Alive = false; _count--; continue; }
             float t = p.Age / p.Life;
 
