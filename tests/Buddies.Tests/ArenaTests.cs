@@ -277,6 +277,17 @@ namespace Buddies.Tests
             Assert.Equal(before, rig.Fx.P.Live);
         }
 
+        [Fact]
+        public void AYieldBeatWithNoSideFallsBackToAKnockout()
+        {
+            var plan = Plan(Modes.Single, new[] { Seed("stayer") }, new[] { Seed("quitter-2") });
+            ArenaRig rig = Rig(plan);
+            rig.Dir.DevStage(Battle.InitBattle(plan.Team[0][0].E, plan.Team[1][0].E, "SOUL", 1, "A1", BattleRules.SpeciesParity));
+            typeof(BattleDirector).GetMethod("YieldBeat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(rig.Dir, new object[] { new Beat { Kind = BeatKind.Ko, Actor = 0, Target = -1 } });
+            Assert.Equal(-1, rig.Dir.YieldedSide);
+        }
+
         // ---- a veteran's war dress (the arena level's tiers)
 
         [Fact]

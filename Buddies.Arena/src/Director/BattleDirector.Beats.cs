@@ -295,8 +295,9 @@ namespace Buddies.Arena.Director
         void YieldBeat(Beat b)
         {
             int d = b.Target;
-            // A side outside 0..1 cannot be yielded, so the beat falls back to a plain KO.
-            if (d < 0 || d > 1) { KoBeat(b); return; }
+            // A side outside 0..1 cannot be yielded, so the beat falls back to a plain KO of the
+            // actor's foe.
+            if (d < 0 || d > 1) { b.Target = 1 - b.Actor; KoBeat(b); return; }
             var f = F[d];
             YieldedSide = d;
             if (Cam != null) Cam.Go(Cam.Ko(d));
