@@ -256,6 +256,38 @@ namespace Buddies.Tests
             Assert.True(moved > 0f);
         }
     
+        // ---- the looks of a status: a stun's orbiting stars go when it ends; a yield with no side is a KO
+
+        [Fact]
+        public void AStunsStarsGoWhenTheStunEnds()
+        {
+            var plan = Plan(Modes.Single, new[] { Seed("stunner") }, new[] { Seed("stunned") });
+            ArenaRig rig = Rig(plan);
+            MoveTune classic = MoveTune.Defaults();
+            classic.global.fx2 = false;                 // the classic look, as the tune's v2 switch turns it
+            rig.ApplyTune(classic);
+            BattleState st = Battle.InitBattle(plan.Team[0][0].E, plan.Team[1][0].E, "SOUL", 1, "A1", BattleRules.SpeciesParity);
+            rig.Dir.DevStage(st);
+            int before = rig.Fx.P.Live;
+            st.Participants[1].Statuses.Add(new StatusInstance { Kind = "stun", TurnsLeft = 1 });
+            rig.Dir.DevStage(st);
+            Assert.True(rig.Fx.P.Live > before);
+            st.Participants[1].Statuses.Clear();
+            rig.Dir.DevStage(st);
+            Assert.Equal(before, rig.Fx.P.Live);
+        }
+
+        [Fact]
+        public void AYieldBeatWithNoSideFallsBackToAKnockout()
+        {
+            var plan = Plan(Modes.Single, new[] { Seed("stayer") }, new[] { Seed("quitter-2") });
+            ArenaRig rig = Rig(plan);
+            rig.Dir.DevStage(Battle.InitBattle(plan.Team[0][0].E, plan.Team[1][0].E, "SOUL", 1, "A1", BattleRules.SpeciesParity));
+            typeof(BattleDirector).GetMethod("YieldBeat", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(rig.Dir, new object[] { new Beat { Kind = BeatKind.Ko, Actor = 0, Target = -1 } });
+            Assert.Equal(-1, rig.Dir.YieldedSide);
+        }
+
         // ---- a veteran's war dress (the arena level's tiers)
 
         [Fact]
@@ -332,8 +364,9 @@ namespace Buddies.Tests
 namespace Buddies.Tests
 {
     /// <summary>Part 005, job 6: the arena against the Nexus stand-in (in-process, on a free
-    /// loopback port), the Arena scene started as the player starts it. The Nexus client, the
-    /// active slot and PlayerPrefs are the process's own, and a booted game runs last.</summary>
+    /// loopback port), and its lobby under the codex card, the Arena scene started as the player
+    /// starts it. The Nexus client, the active slot and PlayerPrefs are the process's own, and a
+    /// booted game runs last.</summary>
     [Collection("engine stand-in")]
     public class ArenaOnlineTests : IDisposable
     {
@@ -363,6 +396,24 @@ namespace Buddies.Tests
             var until = DateTime.UtcNow.AddSeconds(30);
             while (_store.OpenBattle(out _) != null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
             UnityEngine.Host.Shutdown();
+        }
+
+        // ---- the codex card over the lobby: the arena under it takes no tap from the card's first frame
+
+        [Fact]
+        public void TheLobbyUnderAnOpeningCodexCardStandsDown()
+        {
+            Directory.CreateDirectory(_dir);
+            UnityEngine.Host.Configure(_dir);
+            using (var s = new ArchiveStore(_dir, ArchiveSlot.Active)) s.AddEntity(ArchiveStore.SeedFromText("codex-lead"), "scan");
+            UnityEngine.Host.Boot(typeof(ArenaScreen).Assembly, "Arena");
+            ArchiveStore.AtHomeApp = false;
+            var until = DateTime.UtcNow.AddSeconds(30);
+            while (UnityEngine.GUIRecord.Find("ENGAGE") == null && DateTime.UtcNow < until) { UnityEngine.Host.Frame(); System.Threading.Thread.Sleep(1); }
+            for (int i = 0; i < 30; i++) UnityEngine.Host.Frame();    // the lobby settles before the first tap
+            Pointer.Click("?");
+            Assert.True(Buddies.Cards.Codex.CodexSheet.Visible);
+            Assert.False(UnityEngine.GUIRecord.Find("ENGAGE").Value.Enabled);
         }
 
         // ---- 6. battles left in flight are settled or returned when the arena opens

@@ -295,8 +295,9 @@ namespace Buddies.Arena.Director
         void YieldBeat(Beat b)
         {
             int d = b.Target;
-            // A side outside 0..1 cannot be yielded, so the beat falls back to a plain KO.
-            if (d < 0 || d > 1) { KoBeat(b); return; }
+            // A side outside 0..1 cannot be yielded, so the beat falls back to a plain KO of the
+            // actor's foe.
+            if (d < 0 || d > 1) { b.Target = 1 - b.Actor; KoBeat(b); return; }
             var f = F[d];
             YieldedSide = d;
             if (Cam != null) Cam.Go(Cam.Ko(d));
@@ -523,6 +524,7 @@ namespace Buddies.Arena.Director
             {
                 F[i].Frozen = F[i].Stunned = F[i].Shocked = F[i].Poisoned = F[i].Burning = F[i].Jammed = false;
                 F[i].Tint(Color.black, 0f);
+                Fx.P.KillOrbit(F[i].Motion, Vector3.up * 2.9f);     // the stun orbit
             }
         }
 
@@ -544,6 +546,7 @@ namespace Buddies.Arena.Director
                     _look[i, k] = on;
                     if (cue) CueStatus(f, StatusOrder[k], on);
                     if (_lookShape[i, k] != null) { _lookShape[i, k].Kill(); _lookShape[i, k] = null; }
+                    if (StatusOrder[k] == "stun") Fx.P.KillOrbit(f.Motion, Vector3.up * 2.9f);
                     if (!on) continue;
                     switch (StatusOrder[k])
                     {
@@ -567,8 +570,8 @@ namespace Buddies.Arena.Director
                         {
                             var sp = PSpec.Make(Spr.StarPt, FxBlend.Add,
                                 ArenaColors.Status("stun"), ArenaColors.Status("stun"), 0.28f, 0.28f, 600f, 0f);
-                            // The stun orbit is not stored in _lookShape, so nothing here removes
-                            // it when the stun ends.
+                            // The stun orbit is not stored in _lookShape: the lines above and
+                            // ClearStatusLooksFor end it by its centre and offset.
                             Fx.P.Orbiting(f.Motion, Vector3.up * 2.9f, 3, sp, 0.55f, 4.5f);
                             break;
                         }
