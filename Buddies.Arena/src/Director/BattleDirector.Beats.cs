@@ -524,7 +524,7 @@ namespace Buddies.Arena.Director
             {
                 F[i].Frozen = F[i].Stunned = F[i].Shocked = F[i].Poisoned = F[i].Burning = F[i].Jammed = false;
                 F[i].Tint(Color.black, 0f);
-                Fx.P.KillOrbit(F[i].Motion, Vector3.up * 2.9f);     // the stun orbit
+                Fx.P.KillOrbit(F[i].Motion, StunOrbitAt);
             }
         }
 
@@ -546,7 +546,7 @@ namespace Buddies.Arena.Director
                     _look[i, k] = on;
                     if (cue) CueStatus(f, StatusOrder[k], on);
                     if (_lookShape[i, k] != null) { _lookShape[i, k].Kill(); _lookShape[i, k] = null; }
-                    if (StatusOrder[k] == "stun") Fx.P.KillOrbit(f.Motion, Vector3.up * 2.9f);
+                    if (StatusOrder[k] == "stun") Fx.P.KillOrbit(f.Motion, StunOrbitAt);
                     if (!on) continue;
                     switch (StatusOrder[k])
                     {
@@ -572,7 +572,7 @@ namespace Buddies.Arena.Director
                                 ArenaColors.Status("stun"), ArenaColors.Status("stun"), 0.28f, 0.28f, 600f, 0f);
                             // The stun orbit is not stored in _lookShape: the lines above and
                             // ClearStatusLooksFor end it by its centre and offset.
-                            Fx.P.Orbiting(f.Motion, Vector3.up * 2.9f, 3, sp, 0.55f, 4.5f);
+                            Fx.P.Orbiting(f.Motion, StunOrbitAt, 3, sp, 0.55f, 4.5f);
                             break;
                         }
                     }

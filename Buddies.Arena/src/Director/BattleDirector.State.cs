@@ -75,6 +75,7 @@ namespace Buddies.Arena.Director
         };
 
         // ---- status looks -------------------------------------------
+        static readonly Vector3 StunOrbitAt = Vector3.up * 2.9f;   // where the stun's stars orbit; KillOrbit finds them by it
         readonly bool[,] _look = new bool[2, 9];
         readonly FxShape[,] _lookShape = new FxShape[2, 9];
         readonly FxShape[] _guardDome = new FxShape[2];
